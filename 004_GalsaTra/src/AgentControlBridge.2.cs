@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using GalsaTra.Platform;
+using static GalsaTra.Platform;
 
 namespace GalsaTra
 {

@@ -16,7 +16,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using GalsaTra.Platform;
+using static GalsaTra.Platform;
 
 namespace GalsaTra
 {

@@ -13,7 +13,7 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Threading;
-using GalsaTra.Platform;
+using static GalsaTra.Platform;
 
 namespace GalsaTra
 {

@@ -30,7 +30,7 @@ namespace GalsaTra
         // Throttle of re-saving a held grant while it is used - including the LIVE
         // ONE, whose in-registry lastSeen the beat already touches a few seconds
         // apart: an eternal session must not write its file to disk on every call.
-        private static DateTime _grantTouchedAt341 = DateTime.MinValue;
+        // (_grantTouchedAt341 is declared once, in AgentMcpServer.19.cs.)
         /// <summary>
         /// Writes every well-formed grant in the registry to its state file. Without force it
         /// returns early while the last save is more recent than TouchEvery94, so frequent calls
@@ -740,14 +740,8 @@ namespace GalsaTra
         /// Flags and cached version checks kept for the life of the process. ResetStaleToolsForTest
         /// returns all of them and the reconnect cache to their starting values.
         /// </summary>
-        private static bool _staleSaid = false;
-        private static bool _staleSaidOpen = false;
-        private static bool _staleSaidTalk94 = false;
-        private static string? _staleCacheVer = null;
-        private static DateTime _staleCacheAt = DateTime.MinValue;
-        // ReconnectVersionNow's 60 s cache.
-        private static string? _reconnCacheVer = null;
-        private static DateTime _reconnCacheAt = DateTime.MinValue;
+        // (declared once, with _staleLive, in AgentMcpServer.19.cs; ReconnectVersionNow's 60 s
+        // cache is the _reconnCache pair there.)
         // Test seams (no real process / filesystem probe).
         internal static void ResetStaleToolsForTest()
         { _staleSaid = false; _staleSaidOpen = false; _staleSaidTalk94 = false; _staleCacheVer = null; _staleCacheAt = DateTime.MinValue; _reconnCacheVer = null; _reconnCacheAt = DateTime.MinValue; ResetBridgeDiff98ForTest(); }

@@ -307,7 +307,7 @@ internal static partial class AgentMcpServer {
   /// string (a number, null or an object). Escapes are decoded, and reading stops at the first
   /// unescaped quote; an unterminated string returns the rest of the text.
   /// </summary>
-  private static string JStr(string j, string key) {
+  internal static string JStr(string j, string key) {
     if (string.IsNullOrEmpty(j)) return "";
     int k = j.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
     if (k < 0) return "";
@@ -355,7 +355,7 @@ internal static partial class AgentMcpServer {
   /// digits: "007" gives 7, "-3" gives def, and a value too large for int fails TryParse and gives
   /// def.
   /// </summary>
-  private static int JInt(string j, string key, int def) {
+  internal static int JInt(string j, string key, int def) {
     if (string.IsNullOrEmpty(j)) return def;
     int k = j.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
     if (k < 0) return def;
@@ -373,7 +373,7 @@ internal static partial class AgentMcpServer {
   /// Signed version of JInt: an optional leading '-' is accepted, so "-12" gives -12, while a lone
   /// "-" or no digits gives def.
   /// </summary>
-  private static int JIntS(string j, string key, int def) {
+  internal static int JIntS(string j, string key, int def) {
     if (string.IsNullOrEmpty(j)) return def;
     int k = j.IndexOf("\"" + key + "\"", StringComparison.Ordinal);
     if (k < 0) return def;

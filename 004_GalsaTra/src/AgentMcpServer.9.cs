@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using GalsaTra.Platform;
+using static GalsaTra.Platform;
 
 namespace GalsaTra;
 

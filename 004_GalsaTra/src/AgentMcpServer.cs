@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Collections.Concurrent;
-using GalsaTra.Platform;
+using static GalsaTra.Platform;
 
 namespace GalsaTra;
 

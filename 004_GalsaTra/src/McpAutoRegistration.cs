@@ -17,6 +17,15 @@ public static class McpAutoRegistration
         try { return McpAutoRegister.OptOutReasonNow(); } catch { return null; }
     }
 
+    /// <summary>The variable that turns registration off, when it does.</summary>
+    public static string EnvironmentOffReason() => McpAutoRegister.EnvironmentOffReason();
+
+    /// <summary>The user's switch (Account page): true unless turned off.</summary>
+    public static bool SwitchOn => McpAutoRegister.SwitchOn();
+
+    /// <summary>Saves the user's switch; false when it cannot be written.</summary>
+    public static bool SetSwitch(bool on) => McpAutoRegister.SetSwitch(on);
+
     public static List<string> Declined() => Declined(null);
 
     public static List<string> Declined(string dataDir)

@@ -1,0 +1,117 @@
+/*
+ * The tools/call dispatcher of the agent server. HandleToolCall reads the tool name, refuses a name
+ * the catalog does not hold, rewrites the alias tools into the call they stand for, refuses a
+ * grant_id that is not this conversation's, and hands the call to HandleToolCallCore, then adds
+ * the stale-tools notice. HandleToolCallCore forwards the call to the running app's control
+ * bridge: list_projects reads /mcp/projects, every other tool posts its arguments to
+ * /mcp/bridge/<route>. A bridge answer that says ok comes back as the tool's text, any other
+ * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace GalsaTra
+{
+    internal static partial class AgentMcpServer
+    {
+        /// <summary>The bridge route of each tool whose route is not its own name.</summary>
+        private static readonly Dictionary<string, string> _bridgeRouteOf = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            { "open_project", "request_grant" },
+            { "project_program", "program" },
+            { "list_suggestions", "suggestions" },
+            { "project_activity", "activity" },
+            { "update_intent", "intent" },
+            { "read_many", "read_batch" },
+            { "stat_many", "stat_batch" },
+            { "db_query", "db" }, { "db_exec", "db" }, { "db_ping", "db" }, { "db_tables", "db" },
+            { "db_describe", "db" }, { "db_schema", "db" }, { "db_databases", "db" }, { "db_connections", "db" },
+        };
+
+        /// <summary>The tool names of the catalog, read once from tools/list.</summary>
+        private static HashSet<string> _toolNames;
+
+        private static HashSet<string> ToolNames()
+        {
+            var names = _toolNames;
+            if (names != null) return names;
+            names = new HashSet<string>(StringComparer.Ordinal);
+            var list = MiniJson.Parse(ToolsListJson()) as List<object>;
+            if (list != null) foreach (object o in list) if (o is Dictionary<string, object> t) { string n = MiniJson.Str(t, "name"); if (n != "") names.Add(n); }
+            foreach (string a in AliasToolNames) names.Add(a);
+            _toolNames = names;
+            return names;
+        }
+
+        /// <summary>The name of the tool a tools/call line asks for ("" when absent).</summary>
+        private static string ToolNameOf(string line)
+        {
+            string p = BalancedAfter(line ?? "", "params", '{', '}');
+            return p == null ? "" : (AgentControlBridge.TopLevelStr(p, "name") ?? "");
+        }
+
+        /// <summary>One tools/call: checks, alias rewrites, then the forward.</summary>
+        private static string HandleToolCall(string line, string id)
+        {
+            string tool = ToolNameOf(line);
+            if (tool == "") return ErrorMsg(id, -32602, "tools/call needs params.name");
+            if (!ToolNames().Contains(tool)) return ToolErr(id, "unknown tool: " + tool + " (tools/list names every tool this GalsaTra offers)");
+
+            // The standalone planning/environment tools are project_program calls.
+            if (IsPlanEnvTool(tool)) { line = PlanEnvAsProgram(tool, line); tool = "project_program"; }
+            // An answer or a comment is a post on the conversation.
+            else if (tool == "syndication_answer" || tool == "syndication_comment")
+            {
+                line = line.Replace("\"name\":\"" + tool + "\"", "\"name\":\"syndication_post\"");
+                tool = "syndication_post";
+            }
+
+            string refused = GrantNonDiQuestoAgente(tool, line, id);
+            if (refused != null) return refused;
+            line = NormalizzaGrantDellAgente(line);
+
+            if (tool == "syndication_post")
+            {
+                string split = SplitPost97(line, id);
+                if (split != null) return split;
+            }
+            return WithStaleTools(tool, HandleToolCallCore(line, id));
+        }
+
+        /// <summary>Forwards one tool call to the app's control bridge and wraps its answer.</summary>
+        private static string HandleToolCallCore(string line, string id)
+        {
+            string tool = ToolNameOf(line);
+            string args = _argOnly(line);
+            if (args == null || args == line || args.Length < 2 || args[0] != '{') args = "{}";
+            bool ok;
+            string fwd;
+            try
+            {
+                if (tool == "list_projects")
+                {
+                    string q = "";
+                    if (TopLevelRaw(args, "coworking") == "true") q += (q == "" ? "?" : "&") + "coworking=1";
+                    if (TopLevelRaw(args, "compact") == "true") q += (q == "" ? "?" : "&") + "compact=1";
+                    fwd = Forward("GET", "/mcp/projects" + q, null, out ok);
+                }
+                else
+                {
+                    string route;
+                    if (!_bridgeRouteOf.TryGetValue(tool, out route)) route = tool;
+                    string body = args;
+                    if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3));
+                    fwd = Forward("POST", "/mcp/bridge/" + route, body, out ok);
+                }
+            }
+            catch (Exception e)
+            {
+                McpDiag.Ex("tools/call " + tool, e);
+                return ToolErr(id, tool + ": GalsaTra is not running or not signed in on this PC (" + e.Message + "). Start GalsaTra and sign in, then call " + tool + " again. Nothing was done.");
+            }
+            if (ok && TopLevelOk(fwd) != false) return ToolText(id, fwd ?? "");
+            string expired = SessionExpiredText(tool, fwd);
+            return ToolErr(id, expired ?? fwd ?? (tool + ": no answer"));
+        }
+    }
+}
