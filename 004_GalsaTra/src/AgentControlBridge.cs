@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Threading;
-using static GalsaTra.Platform;
 
 namespace GalsaTra
 {

@@ -15,8 +15,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 
 #pragma warning disable IDE0005
-using static GalsaTra.Platform;
-using GalsaTra.Platform.Windows;
 #pragma warning restore IDE0005
 
 namespace GalsaTra;
@@ -25,6 +23,15 @@ internal static partial class AgentMcpServer
 {
     private sealed partial class em
     {
+        // The state va shares across items (the captured locals of its caller).
+        public Dictionary<string, string> byPath = new Dictionary<string, string>(StringComparer.Ordinal);
+        public HashSet<string> served = new HashSet<string>(StringComparer.Ordinal);
+        public int redN0, redSz0, okN, redattiN, sostituitiN;
+        public string redSha0;
+        public bool dlKeep82, residuo;
+        public System.Text.StringBuilder okSb = new System.Text.StringBuilder();
+        public List<string[]> bad95 = new List<string[]>();
+
         /// <summary>
         /// Walks each top-level object in resultJson; cause and detail are used only to build the
         /// advice for budget-skipped files.
