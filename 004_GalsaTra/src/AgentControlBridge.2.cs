@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using GalsaTra.Platform;
 
 namespace GalsaTra
 {

@@ -16,7 +16,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using GalsaTra.Platform;
 
 namespace GalsaTra
 {

@@ -8,7 +8,6 @@
  * raw text rather than parse it, and every failure becomes a JSON error string plus an HTTP-style
  * status.
  */
-using GalsaTra.Platform;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Threading;
-using GalsaTra.Platform;
 
 namespace GalsaTra
 {

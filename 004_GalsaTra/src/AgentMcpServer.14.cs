@@ -20,7 +20,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.IO.Compression;
-using GalsaTra.Platform;    // AgentMcpServer (partial): GalsaTra MCP (local)
 namespace GalsaTra {
     internal static partial class AgentMcpServer {
         // the raw value of the first "id" field: a quoted string with its quotes, or the bare token

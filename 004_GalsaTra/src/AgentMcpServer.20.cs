@@ -15,8 +15,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 
 #pragma warning disable IDE0005
-using GalsaTra.Platform;
-using GalsaTra.Platform.Windows;
 #pragma warning restore IDE0005
 
 namespace GalsaTra;

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using GalsaTra.Platform;
 
 namespace GalsaTra;
 

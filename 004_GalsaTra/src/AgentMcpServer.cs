@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Collections.Concurrent;
-using GalsaTra.Platform;
 
 namespace GalsaTra;
 

@@ -19,7 +19,6 @@ using System.Security.Cryptography;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using GalsaTra.Platform;
 
 namespace GalsaTra {
     internal static partial class AgentControlBridge {
