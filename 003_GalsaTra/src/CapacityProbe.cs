@@ -197,13 +197,26 @@ public static class Platform
     public static bool IsMacOS => OperatingSystem.IsMacOS();
 
     /// <summary>
-    /// Any OS other than Windows or macOS fails here, so Current throws on such hosts.
+    /// Any OS other than Windows or macOS gets CreateOther: the data folder the core uses, a
+    /// settings.json store and no secret store.
     /// </summary>
     private static PlatformServices Create()
     {
         if (OperatingSystem.IsWindows()) return CreateWindows();
         if (OperatingSystem.IsMacOS()) return CreateMac();
-        throw new PlatformNotSupportedException("GalsaTra runs on Windows and macOS only");
+        return CreateOther();
+    }
+
+    /// <summary>
+    /// Hosts that are neither Windows nor macOS (Linux): paths are the core's AppPaths (so the
+    /// instance lock sits in the same data folder CoreBoot uses), settings.json sits in BaseDir as on
+    /// macOS, and secrets are refused, as CoreSecrets does on such hosts.
+    /// </summary>
+    private static PlatformServices CreateOther()
+    {
+        var paths = new CoreAppPaths();
+        var settings = new JsonSettingsStore(System.IO.Path.Combine(paths.BaseDir, "settings.json"));
+        return new PlatformServices(PlatformKind.Other, paths, new UnsupportedSecretStore(), settings, new HostWorkstationIdentity());
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]

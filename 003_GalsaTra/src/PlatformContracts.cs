@@ -16,6 +16,8 @@ public enum PlatformKind
 {
     Windows,
     MacOS,
+    /// <summary>Neither Windows nor macOS (Linux).</summary>
+    Other,
 }
 
 /// <summary>Where the application keeps its data on this machine.</summary>

@@ -44,8 +44,9 @@ namespace GalsaTra
             // for its OS.
             if (OperatingSystem.IsWindows()) return new WindowsMutexSingleInstance(name ?? "GalsaTra_SingleInstance_267dbe11");
             if (OperatingSystem.IsMacOS()) return new UnixLockSingleInstance(Paths.BaseDir, name ?? "instance");
-            // Any OS other than Windows and macOS throws here.
-            throw new PlatformNotSupportedException();
+            // Any OS other than Windows and macOS takes the same lock file and socket as macOS
+            // (UnixLockSingleInstance tells Linux's EWOULDBLOCK apart).
+            return new UnixLockSingleInstance(Paths.BaseDir, name ?? "instance");
         }
     }
 
