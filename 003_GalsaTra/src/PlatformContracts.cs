@@ -183,7 +183,7 @@ public interface ILocalConditionsProbe
 }
 
 /// <summary>One capacity sample: CPU ticks, memory, power and idle time.</summary>
-public struct CapacityReading
+public sealed class CapacityReading
 {
     public bool CpuOk;
     /// <summary>Busy and total CPU time in 100 ns units since boot; callers take deltas.</summary>
