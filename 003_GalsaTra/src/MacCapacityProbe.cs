@@ -49,7 +49,7 @@ internal sealed class MacCapacityProbe : ICapacityProbe
 
     public bool Read(out CapacityReading r)
     {
-        r = default;
+        r = new CapacityReading();
         lock (_lk)
         {
             try

@@ -51,7 +51,7 @@ internal sealed unsafe class WindowsCapacityProbe : ICapacityProbe
 
     public bool Read(out CapacityReading r)
     {
-        r = default;
+        r = new CapacityReading();
         try
         {
             if (GetSystemTimes(out long idle, out long kernel, out long user))
