@@ -194,14 +194,15 @@ internal sealed unsafe class WindowsCapacityProbe : ICapacityProbe
         try
         {
             if (PdhGetFormattedCounterArrayW(counter, PDH_FMT_DOUBLE, ref size, out count, buf) != 0) return list;
-            // PDH_FMT_COUNTERVALUE_ITEM_W: name pointer, then { DWORD CStatus; union (8-aligned) }.
-            int stride = IntPtr.Size + 16;
+            // PDH_FMT_COUNTERVALUE_ITEM_W: name pointer, then the 8-aligned
+            // { DWORD CStatus; union { double ... } } at offset 8: 24 bytes per item.
+            const int stride = 24;
             for (int i = 0; i < count; i++)
             {
                 IntPtr item = buf + i * stride;
                 string? name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(item));
-                uint cstatus = (uint)Marshal.ReadInt32(item + IntPtr.Size);
-                double v = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(item + IntPtr.Size + 8));
+                uint cstatus = (uint)Marshal.ReadInt32(item + 8);
+                double v = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(item + 16));
                 // PDH_CSTATUS_VALID_DATA (0) and PDH_CSTATUS_NEW_DATA (1) only.
                 if (name == null || cstatus > 1) continue;
                 list.Add(new KeyValuePair<string, double>(name, v));
