@@ -137,4 +137,57 @@ public class PlatformTests
         Assert.Equal("LINUX", c.OsFamily);
         Assert.Throws<PlatformNotSupportedException>(() => Platform.Current.Secrets.Protect(new byte[] { 1 }));
     }
+
+    /// <summary>An in-memory keychain answering OSStatus codes; Unavailable makes every call answer it.</summary>
+    sealed class FakeKeychain : IKeychainCalls
+    {
+        public readonly Dictionary<bool, byte[]> Items = new();
+        public int Unavailable;
+        public int Read(string service, string account, bool dataProtection, out byte[] data)
+        {
+            data = null!;
+            if (Unavailable != 0) return Unavailable;
+            if (!Items.TryGetValue(dataProtection, out var d)) return MacSecretStore.errSecItemNotFound;
+            data = (byte[])d.Clone();
+            return 0;
+        }
+        public int Add(string service, string account, bool dataProtection, bool withAccessible, byte[] key)
+        {
+            if (Unavailable != 0) return Unavailable;
+            if (Items.ContainsKey(dataProtection)) return MacSecretStore.errSecDuplicateItem;
+            Items[dataProtection] = (byte[])key.Clone();
+            return 0;
+        }
+        public int Update(string service, string account, bool dataProtection, byte[] key) { Items[dataProtection] = key; return 0; }
+        public int Delete(string service, string account, bool dataProtection) => Items.Remove(dataProtection) ? 0 : MacSecretStore.errSecItemNotFound;
+    }
+
+    [Fact]
+    public void MacSecrets_UseTheKeychainKey_AndFallBackToTheFileKeyOnlyWhenUnavailableAndAllowed()
+    {
+        var secret = new byte[] { 1, 2, 3, 4, 5 };
+        var keychain = new FakeKeychain();
+        var store = new MacSecretStore(NewDir(), false, "test.galsatra", keychain);
+        var blob = store.Protect(secret);
+        Assert.Equal("SNK1", System.Text.Encoding.ASCII.GetString(blob, 0, 4));
+        Assert.Equal(4 + 12 + 16 + secret.Length, blob.Length);
+        // A second store (the next start) finds the same key in the keychain.
+        Assert.Equal(secret, new MacSecretStore(NewDir(), false, "test.galsatra", keychain).Unprotect(blob));
+        blob[^1] ^= 0xFF;
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => store.Unprotect(blob));
+
+        // Keychain unavailable (-25308): refused without the fallback, file key with it.
+        var locked = new FakeKeychain { Unavailable = MacSecretStore.errSecInteractionNotAllowed };
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(
+            () => new MacSecretStore(NewDir(), false, "test.galsatra", locked).Protect(secret));
+        var dir = NewDir();
+        var fileBlob = new MacSecretStore(dir, true, "test.galsatra", locked).Protect(secret);
+        Assert.Equal("SNF1", System.Text.Encoding.ASCII.GetString(fileBlob, 0, 4));
+        Assert.Equal(secret, new MacSecretStore(dir, true, "test.galsatra", locked).Unprotect(fileBlob));
+
+        // Any other keychain error never falls back to the file key.
+        var denied = new FakeKeychain { Unavailable = MacSecretStore.errSecAuthFailed };
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(
+            () => new MacSecretStore(NewDir(), true, "test.galsatra", denied).Protect(secret));
+    }
 }
