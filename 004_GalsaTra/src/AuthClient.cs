@@ -312,8 +312,8 @@ namespace GalsaTra
                     FO.Log("AUTH A12.2: legacy auth.dat con remember_me=false → clear + return null (= force OTP login)");
                     try { SnLog.Emit("auth", "auth_dat_legacy_remember_me_false_cleared",
                             EventClass.Audit, EventLevel.Notice,
-                            detail: "auth_dat_legacy_remember_me_false",
-                            data: new Dictionary<string, object> {
+                            decision: "auth_dat_legacy_remember_me_false",
+                            context: new Dictionary<string, object> {
                                 { "user_id_short", (s.UserId ?? "").Length > 12 ? s.UserId.Substring(0,12) : (s.UserId ?? "") },
                                 { "action", "clear_local_session_force_otp" }
                             });
@@ -415,8 +415,8 @@ namespace GalsaTra
             // Telemetry errors are swallowed so a failing logger never changes the false result.
             try { SnLog.Emit("auth", "auth_dat_persist_failed",
                     EventClass.Observed, EventLevel.Warn,
-                    detail: "auth_dat_persist_failed",
-                    data: new Dictionary<string, object> { { "origin", origin ?? "" } });
+                    decision: "auth_dat_persist_failed",
+                    context: new Dictionary<string, object> { { "origin", origin ?? "" } });
             } catch { }
             // The caller gets false and reads LastPersistFailure for the text to show.
             return false;
@@ -443,8 +443,8 @@ namespace GalsaTra
                 AuthAudit("repersist", "auth.dat mancante mentre la sessione e' viva, origin=" + origin);
                 try { SnLog.Emit("auth", "auth_dat_missing_while_authenticated",
                         EventClass.Observed, EventLevel.Warn,
-                        detail: "auth_dat_missing_while_authenticated",
-                        data: new Dictionary<string, object> { { "origin", origin ?? "" } });
+                        decision: "auth_dat_missing_while_authenticated",
+                        context: new Dictionary<string, object> { { "origin", origin ?? "" } });
                 } catch { }
                 // Rewrites through the verified path with the origin prefixed "repersist_", so the
                 // audit log tells these writes apart from logins.

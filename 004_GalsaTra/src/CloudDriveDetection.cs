@@ -13,12 +13,12 @@ namespace GalsaTra
     /// </summary>
     public class CloudDriveDetection
     {
-        public CloudDriveProvider Provider = CloudDriveProvider.Unknown;
+        public CloudDriveProvider Provider = CloudDriveProvider.None;
         /// <summary>
         /// Derived from Provider, so setting Provider to any value other than Unknown is enough to
         /// mark a detection.
         /// </summary>
-        public bool IsDetected => Provider != CloudDriveProvider.Unknown;
+        public bool IsDetected => Provider != CloudDriveProvider.None;
 
         // Codice di provenienza (log/telemetria): da quale fonte abbiamo inferito il provider.
         public string ReasonCode = "";

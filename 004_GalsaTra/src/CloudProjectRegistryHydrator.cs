@@ -254,7 +254,7 @@ namespace GalsaTra
                         string ourShort = userId.Length > 12 ? userId.Substring(0, 12) : userId;
                         FO.Log("LANE93 HYDRATE_BEARER_MISMATCH bearer_user=" + ourShort + " server_resolved=" + curShort + " → ABORT hydration, server returned different user");
                         try { OtaReport.CountSecurityAnomaly("hydrate_bearer_user_mismatch"); } catch { }
-                        try { SnLog.Emit("auth", "hydrate_bearer_user_mismatch", EventClass.Decided, EventLevel.Error, outcome: "server_resolved_user_id_differs_from_bearer", facts: new Dictionary<string, object>{{"bearer_user_short", ourShort}, {"server_user_short", curShort}}); } catch { }
+                        try { SnLog.Emit("auth", "hydrate_bearer_user_mismatch", EventClass.Decided, EventLevel.Error, result: "server_resolved_user_id_differs_from_bearer", context: new Dictionary<string, object>{{"bearer_user_short", ourShort}, {"server_user_short", curShort}}); } catch { }
                         report.Notes = report.Notes + " | bearer_user_mismatch server=" + curShort;
                         report.CloudReachable = false;
                         return report;
@@ -341,7 +341,7 @@ namespace GalsaTra
                         FO.Log("HYDRATE_OWNER_FILTER_DROPPED user_short=" + (userId.Length > 12 ? userId.Substring(0, 12) : userId) + " drop_count=" + droppedCount + " dropped=[" + string.Join("|", droppedSites.ToArray()) + "]");
                         // The event sample keeps at most five dropped entries, followed by "..."
                         // when there are more.
-                        try { SnLog.Emit("auth", "hydrate_owner_user_id_mismatch", EventClass.Decided, EventLevel.Warn, outcome: "client_side_strict_filter_drop", facts: new Dictionary<string, object>{{"user_short", userId.Length > 12 ? userId.Substring(0, 12) : userId}, {"drop_count", droppedCount}, {"dropped_sample", droppedSites.Count > 5 ? string.Join("|", droppedSites.GetRange(0, 5).ToArray()) + "..." : string.Join("|", droppedSites.ToArray())}}); } catch { }
+                        try { SnLog.Emit("auth", "hydrate_owner_user_id_mismatch", EventClass.Decided, EventLevel.Warn, result: "client_side_strict_filter_drop", context: new Dictionary<string, object>{{"user_short", userId.Length > 12 ? userId.Substring(0, 12) : userId}, {"drop_count", droppedCount}, {"dropped_sample", droppedSites.Count > 5 ? string.Join("|", droppedSites.GetRange(0, 5).ToArray()) + "..." : string.Join("|", droppedSites.ToArray())}}); } catch { }
                         report.Notes = report.Notes + " | owner_filter_dropped=" + droppedCount;
                         report.CloudActiveCount = cloudActive.Count;
                     }
@@ -369,7 +369,7 @@ namespace GalsaTra
                     cloudRowsIgnored = true;
                     report.UnverifiedReason = "cloud_empty_cache_kept";
                     try { FO.Log("CLOUD_EMPTY_GUARD user=" + (userId.Length > 12 ? userId.Substring(0, 12) : userId) + " cloud_active=0 -> cache kept, registry NOT verified"); } catch { }
-                    try { SnLog.Emit("recovery", "cloud_empty_wipe_guard_tripped", EventClass.Decided, EventLevel.Warn, outcome: "cloud_empty_preserve_local_registry_unverified", facts: new Dictionary<string, object>{{"user_short", userId.Length > 12 ? userId.Substring(0, 12) : userId}, {"cloud_active_count", 0}, {"action_taken", "keep_local_cache"}, {"status_marker", "registry_unverified"}}); } catch { }
+                    try { SnLog.Emit("recovery", "cloud_empty_wipe_guard_tripped", EventClass.Decided, EventLevel.Warn, result: "cloud_empty_preserve_local_registry_unverified", context: new Dictionary<string, object>{{"user_short", userId.Length > 12 ? userId.Substring(0, 12) : userId}, {"cloud_active_count", 0}, {"action_taken", "keep_local_cache"}, {"status_marker", "registry_unverified"}}); } catch { }
                     report.Notes = report.Notes + " | cloud_empty_guard";
                     report.SeededFromCloud = 0;
                     report.RestoredFromPendingDelete = 0;
@@ -479,7 +479,7 @@ namespace GalsaTra
                     FO.Log("LANE9_2 HYDRATE_COMPLETE " + sb.ToString());
                     // A verified pass is emitted as an Info Invariant event; an unverified pass as
                     // a Warn Decided event.
-                    SnLog.Emit("recovery", "cloud_registry_hydrated", report.RegistryVerified ? EventClass.Invariant : EventClass.Decided, report.RegistryVerified ? EventLevel.Info : EventLevel.Warn, outcome: report.RegistryVerified ? "cloud_registry_hydrated" : "cloud_registry_not_verified", facts: new Dictionary<string, object>{{"trigger", report.Trigger ?? ""}, {"registry_verified", report.RegistryVerified}, {"unverified_reason", report.UnverifiedReason ?? ""}, {"cloud_reachable", report.CloudReachable}, {"cloud_registry_version", report.CloudRegistryVersion}, {"cloud_active_count", report.CloudActiveCount}, {"server_active_count", report.ServerActiveCount}, {"parsed_active_count", report.ParsedActiveCount}, {"cloud_deleted_count", report.CloudDeletedCount}, {"seeded", report.SeededFromCloud}, {"restored_pending_delete", report.RestoredFromPendingDelete}, {"preserved_local_only", report.PreservedLocalOnly}, {"elapsed_ms", report.ElapsedMs}});
+                    SnLog.Emit("recovery", "cloud_registry_hydrated", report.RegistryVerified ? EventClass.Invariant : EventClass.Decided, report.RegistryVerified ? EventLevel.Info : EventLevel.Warn, result: report.RegistryVerified ? "cloud_registry_hydrated" : "cloud_registry_not_verified", context: new Dictionary<string, object>{{"trigger", report.Trigger ?? ""}, {"registry_verified", report.RegistryVerified}, {"unverified_reason", report.UnverifiedReason ?? ""}, {"cloud_reachable", report.CloudReachable}, {"cloud_registry_version", report.CloudRegistryVersion}, {"cloud_active_count", report.CloudActiveCount}, {"server_active_count", report.ServerActiveCount}, {"parsed_active_count", report.ParsedActiveCount}, {"cloud_deleted_count", report.CloudDeletedCount}, {"seeded", report.SeededFromCloud}, {"restored_pending_delete", report.RestoredFromPendingDelete}, {"preserved_local_only", report.PreservedLocalOnly}, {"elapsed_ms", report.ElapsedMs}});
                 }
                 catch { }
                 if (onComplete != null) { try { onComplete(report); } catch { } }

@@ -97,6 +97,10 @@ public enum EventLevel
     Warn,
     Error,
     Critical,
+    // Added after Critical so the numbers above stay as documented: Notice is an audit-grade
+    // note, Local an event that stays on this machine (SnLogCloudQueue never sends it).
+    Notice,
+    Local,
 }
 
 public enum FileStatus

@@ -227,8 +227,8 @@ namespace GalsaTra
                             fields["previous_invoke_timeouts"] = _consecutiveInvokeTimeouts;
                             SnLog.Emit("ui", "layout_watchdog_recovered",
                                 EventClass.Decided, EventLevel.Info,
-                                cause: "task_panel_back_to_renderable",
-                                fields: fields);
+                                decision: "task_panel_back_to_renderable",
+                                context: fields);
                         }
                         catch { /* log 失敗無視 */ }
                         // The cooldown stamp is not reset, so a panel that collapses again within
@@ -323,8 +323,8 @@ namespace GalsaTra
                     fields["reflow_attempt"] = attempt;
                     SnLog.Emit("ui", "layout_watchdog_invoke_timeout",
                         EventClass.Decided, EventLevel.Critical,
-                        cause: "ui_thread_unresponsive",
-                        fields: fields);
+                        decision: "ui_thread_unresponsive",
+                        context: fields);
                 }
                 catch { /* log 失敗無視 */ }
 
@@ -357,8 +357,8 @@ namespace GalsaTra
                 fields["max_attempts"] = MAX_REFLOW_ATTEMPTS;
                 SnLog.Emit("ui", "layout_watchdog_emergency_show_marshal",
                     EventClass.Decided, EventLevel.Warn,
-                    cause: "reflow_attempts_exhausted",
-                    fields: fields);
+                    decision: "reflow_attempts_exhausted",
+                    context: fields);
             }
             catch { }
 
@@ -440,7 +440,7 @@ namespace GalsaTra
                 fields["consecutive_invoke_timeouts"] = _consecutiveInvokeTimeouts;
                 SnLog.Emit("ui", "layout_watchdog_tick_alive",
                     EventClass.Observed, EventLevel.Info,
-                    fields: fields);
+                    context: fields);
             }
             catch { }
 
@@ -512,8 +512,8 @@ namespace GalsaTra
                     fields["threshold"] = UI_DEAD_ALERT_AFTER_CONSECUTIVE_TIMEOUTS;
                     SnLog.Emit("ui", "layout_watchdog_ui_dead_alert_emitted",
                         EventClass.Decided, EventLevel.Critical,
-                        cause: "consecutive_invoke_timeouts_threshold_reached",
-                        fields: fields);
+                        decision: "consecutive_invoke_timeouts_threshold_reached",
+                        context: fields);
                 }
                 catch { /* log 失敗無視 */ }
             }

@@ -153,8 +153,8 @@ namespace GalsaTra
                     // first as a sample. Per-folder detail goes to the log lines above and to the
                     // report.
                     SnLog.Emit("safety", "orphan_fs_detected", EventClass.Observed, EventLevel.Warn,
-                        filePath: null, filePath2: null, reasonCode: "orphan_fs_no_gc", bridgeResult: null, fileSize: 0L,
-                        extras: new Dictionary<string, object> {
+                        pathRel: null, reasonCode: "orphan_fs_no_gc",
+                        context: new Dictionary<string, object> {
                             { "orphan_count", orphans.Count },
                             { "min_age_days_threshold", MIN_AGE_DAYS },
                             { "known_sites", knownNames.Count },

@@ -163,14 +163,14 @@ internal static class ProjectPlanClient
         return Sem.PlanInProgress(status) ? "NOW" : "ARCHIVE";
     }
 
-    /// <example>NewId(PlanKind.Roadmap, utc, rnd) gives "RDM-U20260720083100-3FA2"</example>
+    /// <example>NewId(PlanKind.Planning, utc, rnd) gives "RDM-U20260720083100-3FA2"</example>
     internal static string NewId(PlanKind k, DateTime utc, int rnd)
     {
         // Only the low 16 bits of rnd are kept and printed as four uppercase hex digits with
         // leading zeros, so rnd 10 gives "000A" and 0x13FA2 gives "3FA2". utc is formatted as
         // given, not converted, so the caller must pass a UTC time for the id to follow the
         // documented form. Two ids made in the same second collide only when those 16 bits match.
-        return (k == PlanKind.Roadmap ? "RDM-U" : "ENV-U") + utc.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + "-" + ((rnd & 0xffff).ToString("X4", System.Globalization.CultureInfo.InvariantCulture));
+        return (k == PlanKind.Planning ? "RDM-U" : "ENV-U") + utc.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + "-" + ((rnd & 0xffff).ToString("X4", System.Globalization.CultureInfo.InvariantCulture));
     }
 
     /// <summary>Comma/semicolon/newline separated list, deduplicated, trimmed.</summary>
@@ -370,7 +370,7 @@ internal static class ProjectPlanClient
         // revisions, because Parse returns at once on null.
         ListResult res = new ListResult();
         string err, scode;
-        Dictionary<string, object> o = Post(bearer, "{\"action\":\"get\",\"project\":" + MiniJson.Q(project) + ",\"section\":\"" + (k == PlanKind.Roadmap ? "planning" : "environment") + "\"}", out err, out scode);
+        Dictionary<string, object> o = Post(bearer, "{\"action\":\"get\",\"project\":" + MiniJson.Q(project) + ",\"section\":\"" + (k == PlanKind.Planning ? "planning" : "environment") + "\"}", out err, out scode);
         if (o == null) { res.Error = err; return res; }
         Parse(MiniJson.Obj(o, "data"), k, res);
         res.Ok = true;
@@ -403,7 +403,7 @@ internal static class ProjectPlanClient
         r.Revision = (int)MiniJson.Num(data, "program_revision", 0);
         object ex;
         r.Exists = data.TryGetValue("exists", out ex) && ex is bool && (bool)ex;
-        if (k == PlanKind.Roadmap)
+        if (k == PlanKind.Planning)
         {
             r.SectionRevision = (int)MiniJson.Num(data, "planning_revision", 0);
             Dictionary<string, object> planning = MiniJson.Obj(data, "planning");
@@ -1081,7 +1081,7 @@ internal static class ProjectPlanClient
 
     internal static string RetireBody(string project, PlanKind k, Item it, int revision)
     {
-        bool roadmap = k == PlanKind.Roadmap;
+        bool roadmap = k == PlanKind.Planning;
         // Sends no fields, because Amend drops them on null. The kind, the item id and the
         // revision identify what is retired.
         return Amend(project, roadmap ? "planning" : "environment", "retire", it.Id, null, roadmap ? "Removed on the Planning page of the GalsaTra client" : "Removed on the Rules page of the GalsaTra client", revision);
@@ -1122,7 +1122,7 @@ internal static class ProjectPlanClient
     {
         // section is a fixed literal chosen by k and the text is trimmed before quoting.
         // exclude_id and scope are added only when they are not empty.
-        return "{\"project\":" + MiniJson.Q(project) + ",\"section\":\"" + (k == PlanKind.Roadmap ? "planning" : "environment") + "\",\"text\":" + MiniJson.Q((text ?? "").Trim())
+        return "{\"project\":" + MiniJson.Q(project) + ",\"section\":\"" + (k == PlanKind.Planning ? "planning" : "environment") + "\",\"text\":" + MiniJson.Q((text ?? "").Trim())
             + (string.IsNullOrEmpty(excludeId) ? "" : ",\"exclude_id\":" + MiniJson.Q(excludeId))
             + (string.IsNullOrEmpty(scope) ? "" : ",\"scope\":" + MiniJson.Q(scope)) + "}";
     }
@@ -1179,7 +1179,7 @@ internal static class ProjectPlanClient
         string q = (query ?? "").Trim().ToLowerInvariant();
         if (q.Length == 0) return true;
         string hay = (it.Title + " " + it.Objective + " " + it.Reason + " " + it.Description + " " + it.Status + " " + it.Priority + " " + it.Name + " " + it.Value + " " + it.Version + " " + it.Category + " "
-            + (k == PlanKind.Roadmap ? Sem.PlanCategoryLabel(it.Category) + " " + Sem.PlanStateLabel(it.Status) + " " + Sem.PlanAppliesTerms(it.AppliesTo) + " " + Sem.PriorityMeta(it.Priority) : RuleScopeLabel(it.Scope))
+            + (k == PlanKind.Planning ? Sem.PlanCategoryLabel(it.Category) + " " + Sem.PlanStateLabel(it.Status) + " " + Sem.PlanAppliesTerms(it.AppliesTo) + " " + Sem.PriorityMeta(it.Priority) : RuleScopeLabel(it.Scope))
             + " " + it.Scope + " " + it.Notes + " " + it.Id + " " + string.Join(" ", it.Paths.ToArray()) + " " + string.Join(" ", it.Incompatible.ToArray()) + " " + string.Join(" ", it.Areas.ToArray()) + " " + it.ShortCode).ToLowerInvariant();
         foreach (string w in q.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
             if (hay.IndexOf(w, StringComparison.Ordinal) < 0) return false;

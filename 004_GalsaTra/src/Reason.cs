@@ -272,17 +272,6 @@ public enum FileClass
     Critical,
 }
 
-/// <summary>
-/// Unknown is declared last (2), so the default value is Standard: a profile left unset reads as
-/// the standard profile rather than as Unknown.
-/// </summary>
-public enum ProviderProfile
-{
-    Standard,
-    Aruba,
-    Unknown,
-}
-
 public enum SyncSeverity
 {
     /// <summary>
@@ -333,6 +322,9 @@ public enum EventClass
     Suppressed,
     Retained,
     Purged,
+    Invariant,
+    Failed,
+    Audit,
 }
 
 public enum CriticalContentClass
@@ -375,26 +367,6 @@ public enum UserFacingSiteState
     AttentionRequired,
     Error,
     Paused,
-}
-
-/// <summary>
-/// EX-DESIGN-2: cycle lifecycle phases.
-/// </summary>
-public enum CyclePhase
-{
-    /// <summary>
-    /// Scan is the zero value, so an unset phase reads as Scan.
-    /// </summary>
-    Scan,
-    Listing,
-    Hash,
-    Verify,
-    Retry,
-    Bootstrap,
-    Staging,
-    Rename,
-    Deploy,
-    Cleanup,
 }
 
 /// <summary>
@@ -480,22 +452,6 @@ public enum CleanupPathStatus
     Verified,
     Resurrected,
     Failed,
-}
-
-public enum CleanupPlanStatus
-{
-    /// <summary>
-    /// Draft is the zero value. Failed (6) and RequiresUserReview (7) follow Completed (5), so the
-    /// numbers do not rank how far a plan got.
-    /// </summary>
-    Draft,
-    Preview,
-    Confirmed,
-    Executing,
-    CompletedPendingVerify,
-    Completed,
-    Failed,
-    RequiresUserReview,
 }
 
 public enum PreimageSource

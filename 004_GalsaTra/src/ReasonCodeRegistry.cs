@@ -287,9 +287,9 @@ namespace GalsaTra
         /// supply the new fields when needed. Used inside ReasonCodeRegistry.
         /// </summary>
         public static void AddV2(string code, ReasonCategory cat, EventLevel sev,
-                                 string title, string body, string supportNote,
-                                 string action, bool requiresUserAction,
-                                 string recommendedCorrectionId, ReasonAudience audience)
+                                 string title, string body = "", string detail = "",
+                                 string actionText = "", bool requiresHumanAction = false,
+                                 string correctionAction = null, ReasonAudience audience = ReasonAudience.Technical)
         {
             // Also assigns through the indexer, so an AddV2 call for a code seeded by Add replaces
             // it and clears its MigrationPhase to null. There is no locking, so concurrent
@@ -297,9 +297,9 @@ namespace GalsaTra
             _byCode[code] = new ReasonDef {
                 Code = code, Category = cat, Severity = sev,
                 UserCopyTitle = title, UserCopyBody = body,
-                SupportNote = supportNote, SuggestedAction = action,
-                RequiresUserAction = requiresUserAction,
-                RecommendedCorrectionId = recommendedCorrectionId,
+                SupportNote = detail, SuggestedAction = actionText,
+                RequiresUserAction = requiresHumanAction,
+                RecommendedCorrectionId = correctionAction,
                 Audience = audience,
                 MigrationPhase = null,
             };

@@ -498,13 +498,13 @@ namespace GalsaTra
             {
                 // Both events are emitted before the invoker runs, and a logging failure is
                 // swallowed so it cannot stop the correction.
-                SnLog.Emit("scheduler", "scheduler_watchdog_triggered", EventClass.Observed, ReasonCodes.SchedulerWatchdogTriggered, EventLevel.Warn, extraTags: new System.Collections.Generic.Dictionary<string, object>
+                SnLog.Emit("scheduler", "scheduler_watchdog_triggered", EventClass.Observed, ReasonCodes.SchedulerWatchdogTriggered, EventLevel.Warn, context: new System.Collections.Generic.Dictionary<string, object>
                 {
                     {"site", siteName}, {"last_schedule_applied_utc", plan.LastScheduleAppliedUtc == DateTime.MinValue ? "" : plan.LastScheduleAppliedUtc.ToString("o")},
                     {"next_due_utc", plan.NextDueUtc == DateTime.MinValue ? "" : plan.NextDueUtc.ToString("o")}, {"interval_seconds", plan.IntervalSeconds},
                     {"now_utc", nowUtc.ToString("o")}, {"correction_id", action.CorrectionId}
                 });
-                SnLog.Emit("correction", "correction_planned", EventClass.Decided, ReasonCodes.CorrectionPlanned, EventLevel.Info, extraTags: new System.Collections.Generic.Dictionary<string, object>
+                SnLog.Emit("correction", "correction_planned", EventClass.Decided, ReasonCodes.CorrectionPlanned, EventLevel.Info, context: new System.Collections.Generic.Dictionary<string, object>
                 {
                     {"site", siteName}, {"correction_id", action.CorrectionId}, {"action_id", action.ActionId}, {"expected_effect", action.ExpectedEffect}
                 });
@@ -516,7 +516,7 @@ namespace GalsaTra
                 // the next pass. The arguments are CorrectionId then ActionId.
                 _correctionInvoker(siteName, action.CorrectionId, action.ActionId);
                 action.MarkApplied();
-                SnLog.Emit("correction", "correction_applied", EventClass.Executed, ReasonCodes.CorrectionApplied, EventLevel.Info, extraTags: new System.Collections.Generic.Dictionary<string, object>
+                SnLog.Emit("correction", "correction_applied", EventClass.Executed, ReasonCodes.CorrectionApplied, EventLevel.Info, context: new System.Collections.Generic.Dictionary<string, object>
                 {
                     {"site", siteName}, {"correction_id", action.CorrectionId}, {"action_id", action.ActionId}
                 });
@@ -526,7 +526,7 @@ namespace GalsaTra
                 // After a failed invoker call no memory is written, so no cooldown starts, and the
                 // next pass can try again if the site is still Dead.
                 action.MarkFailed(_ex.Message);
-                try { SnLog.Emit("correction", "correction_failed", EventClass.Executed, ReasonCodes.CorrectionFailed, EventLevel.Warn, extraTags: new System.Collections.Generic.Dictionary<string, object>
+                try { SnLog.Emit("correction", "correction_failed", EventClass.Executed, ReasonCodes.CorrectionFailed, EventLevel.Warn, context: new System.Collections.Generic.Dictionary<string, object>
                     { {"site", siteName}, {"correction_id", action.CorrectionId}, {"failure_reason", _ex.Message} }); } catch { }
                 // Returning here keeps a failed correction out of the memory, so verification
                 // never waits for it.
@@ -591,7 +591,7 @@ namespace GalsaTra
                 {
                     string nextDueStr = plan.NextDueUtc == DateTime.MinValue ? "" : plan.NextDueUtc.ToString("o");
                     SnLog.Emit("correction", "correction_verified", EventClass.Verified, ReasonCodes.CorrectionVerified, EventLevel.Info,
-                        extraTags: new System.Collections.Generic.Dictionary<string, object>
+                        context: new System.Collections.Generic.Dictionary<string, object>
                         {
                             {"site", siteName}, {"correction_id", mem.LastCorrectionId ?? ""}, {"correction_action_code", "recreate_scheduler"},
                             {"scheduler_status", statusNow.ToString()}, {"timer_alive", schedulerFine}, {"timer_count", timerCount},
@@ -681,9 +681,8 @@ namespace GalsaTra
                 try
                 {
                     SnLog.Emit("cycle", "site_no_cycle_warning", EventClass.Observed, EventLevel.Warn,
-                        reasonCode: null, reasonText: "site_no_cycle_warning",
-                        phaseId: null,
-                        extraTags: new System.Collections.Generic.Dictionary<string, object>
+                        reasonCode: null, decision: "site_no_cycle_warning",
+                        context: new System.Collections.Generic.Dictionary<string, object>
                         {
                             {"site", siteName}, {"last_schedule_applied_utc", plan.LastScheduleAppliedUtc.ToString("o")},
                             {"gap_s", gap}, {"slept_s", slept}, {"interval_s", expected}, {"warn_threshold_s", warnThreshold},
@@ -726,9 +725,8 @@ namespace GalsaTra
             try
             {
                 SnLog.Emit("cycle", "site_stalled_recreate_scheduler", EventClass.Decided, EventLevel.Error,
-                    reasonCode: null, reasonText: "site_stalled_recreate_scheduler",
-                    phaseId: null,
-                    extraTags: new System.Collections.Generic.Dictionary<string, object>
+                    reasonCode: null, decision: "site_stalled_recreate_scheduler",
+                    context: new System.Collections.Generic.Dictionary<string, object>
                     {
                         {"site", siteName}, {"gap_s", gap}, {"slept_s", slept}, {"critical_threshold_s", criticalThreshold},
                         {"scheduler_status", status.ToString()}, {"interval_s", expected},
@@ -746,7 +744,7 @@ namespace GalsaTra
                 try
                 {
                     SnLog.Emit("correction", "correction_applied", EventClass.Executed, ReasonCodes.CorrectionApplied, EventLevel.Info,
-                        extraTags: new System.Collections.Generic.Dictionary<string, object>
+                        context: new System.Collections.Generic.Dictionary<string, object>
                         {
                             {"site", siteName}, {"correction_id", action.CorrectionId}, {"action_id", action.ActionId}, {"trigger_reason", "site_stalled_recreate_scheduler"}
                         });
@@ -768,7 +766,7 @@ namespace GalsaTra
                 // corrected again on the next pass if it is still past the critical threshold.
                 action.MarkFailed(_ex.Message);
                 try { SnLog.Emit("correction", "correction_failed", EventClass.Executed, ReasonCodes.CorrectionFailed, EventLevel.Warn,
-                        extraTags: new System.Collections.Generic.Dictionary<string, object>
+                        context: new System.Collections.Generic.Dictionary<string, object>
                         { {"site", siteName}, {"correction_id", action.CorrectionId}, {"failure_reason", _ex.Message}, {"trigger_reason", "site_stalled_recreate_scheduler"} }); } catch { }
             }
         }
@@ -835,9 +833,8 @@ namespace GalsaTra
                 // correction and never consults the scheduler status.
                 SnLog.Emit("diagnostic", "rate_baseline_deviation_detected", EventClass.Observed, EventLevel.Info,
                     reasonCode: null,
-                    reasonText: "rate_baseline_deviation_detected",
-                    phaseId: null,
-                    extraTags: new System.Collections.Generic.Dictionary<string, object>
+                    decision: "rate_baseline_deviation_detected",
+                    context: new System.Collections.Generic.Dictionary<string, object>
                     {
                         {"site", siteName},
                         {"delta_observed_ms", deltaMs},

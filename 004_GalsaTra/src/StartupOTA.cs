@@ -214,7 +214,7 @@ namespace GalsaTra
                 try { OtaProviderState.RecordError(failClass.ToString(), DateTime.UtcNow); } catch { }
                 try { BridgeDiag.Emit("ota_manifest_fetch_attempt", new Dictionary<string, object> { { "outcome", "fail" }, { "http_status", httpStatus }, { "class", failClass.ToString() } }); } catch { }
                 try { SnLog.Emit("ota", "ota_check_unreachable", EventClass.Observed, EventLevel.Warn,
-                    message: "ota_server_unreachable", context: diag.ToContext()); } catch { }
+                    decision: "ota_server_unreachable", context: diag.ToContext()); } catch { }
                 return info;
             }
 
@@ -292,7 +292,7 @@ namespace GalsaTra
             else if (m.MinVersion.Length > 0 && OTAUtil.CompareVersions(info.LocalVersion, m.MinVersion) < 0)
             { info.Result = OTAResult.UpdateRequired; FO.Log("STARTUP OTA: OBBLIGATORIO (locale " + info.LocalVersion + " < minimum " + m.MinVersion + ")"); }
             else
-            { info.Result = m.Force ? OTAResult.UpdateForced : OTAResult.UpdateAvailable; FO.Log("STARTUP OTA: " + (m.Force ? "FORZATO" : "disponibile") + " (locale " + info.LocalVersion + " < v" + m.Version + ")"); }
+            { info.Result = m.Force ? OTAResult.UpdateRequired : OTAResult.UpdateAvailable; FO.Log("STARTUP OTA: " + (m.Force ? "FORZATO" : "disponibile") + " (locale " + info.LocalVersion + " < v" + m.Version + ")"); }
             // Build cercata davvero su questo PC: finestra persistita per non rifarlo dopo il riavvio.
             try { OtaProviderState.RecordVerifiedManifest(m.Version, m.MinVersion, m.Sha256, DateTime.UtcNow); } catch { }
             // Persists the target version with phase CHECK and the chosen result, so that later
@@ -336,7 +336,7 @@ namespace GalsaTra
             info.ErrorMessage = OtaDiagnostics.FormatUserFacingError(diag);
             try { OTAState.Save(info.LocalVersion, "FAILED", reason); } catch { }
             try { SnLog.Emit("ota", "ota_verify_failed", EventClass.Decided, EventLevel.Critical,
-                    message: "ota_manifest_verify_failed", outcome: "rejected",
+                    decision: "ota_manifest_verify_failed", result: "rejected",
                     context: new Dictionary<string, object> { { "reason", reason }, { "kid", kid ?? "" }, { "local_version", info.LocalVersion ?? "" } }); } catch { }
             // Counts the verification failure and sends a report at once. Errors in reporting are
             // swallowed so that the rejection itself always completes.
@@ -366,7 +366,7 @@ namespace GalsaTra
                 return null;
             }
             SnLog.Emit("ota", "ota_download_started", EventClass.Executed, EventLevel.Info,
-                message: "ota_check_available",
+                decision: "ota_check_available",
                 context: new Dictionary<string, object> { { "version", manifest.Version }, { "url", manifest.Url }, { "size", manifest.Size }, { "serial", manifest.Serial } });
             var dlSw = DateTime.UtcNow;
             string tempPath = null;
@@ -405,7 +405,7 @@ namespace GalsaTra
                     // other failures are logged at Warn level and not counted as verification
                     // failures.
                     SnLog.Emit("ota", "ota_download_completed", EventClass.Failed, dlErr.Contains("sha256") || dlErr.Contains("size") ? EventLevel.Error : EventLevel.Warn,
-                        message: "ota_download_failed_hash", outcome: "failed", durationMs: dlMs,
+                        decision: "ota_download_failed_hash", result: "failed", durationMs: dlMs,
                         context: new Dictionary<string, object> { { "version", currentVersion }, { "reason", dlErr } });
                     if (dlErr.Contains("sha256") || dlErr.Contains("size"))
                     { try { OtaReport.CountOtaVerifyFailed(); OtaReport.SendNow("dl_" + dlErr); } catch { } }
@@ -413,7 +413,7 @@ namespace GalsaTra
                 }
                 AppLog.OTA("OTA_DOWNLOAD_END version=" + currentVersion + " result=success bytes=" + manifest.Size + " sha256=" + manifest.Sha256.Substring(0, 16) + " duration_ms=" + dlMs);
                 SnLog.Emit("ota", "ota_download_completed", EventClass.Verified, EventLevel.Info,
-                    message: "ota_download_success", outcome: "ok", durationMs: dlMs,
+                    decision: "ota_download_success", result: "ok", durationMs: dlMs,
                     context: new Dictionary<string, object> { { "version", currentVersion }, { "bytes", manifest.Size }, { "sha256_prefix", manifest.Sha256.Substring(0, 16) }, { "signed_serial", manifest.Serial } });
                 OTAState.Save(currentVersion, "DOWNLOADED", "size_sha_ok");
                 // These two fields are the only input Apply trusts. They are set together, and

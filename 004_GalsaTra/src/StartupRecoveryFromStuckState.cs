@@ -508,7 +508,7 @@ namespace GalsaTra
                         "startup_recovery_complete",
                         EventClass.Verified,
                         EventLevel.Info,
-                        summary: "startup_recovery_complete",
+                        decision: "startup_recovery_complete",
                         context: new System.Collections.Generic.Dictionary<string, object>
                         {
                             { "reason", report.Reason ?? "" },

@@ -184,7 +184,7 @@ namespace GalsaTra
                     // time since the last call, not how long the state has been shown. Logging
                     // runs while the lock is held.
                     SnLog.Emit("state.hold", "state_hold_snapshot", EventClass.Derived, EventLevel.Info,
-                        data: new Dictionary<string, object>
+                        context: new Dictionary<string, object>
                         {
                             { "site", kvp.Key },
                             { "last_confirmed", kvp.Value.LastConfirmedState.ToString() },
