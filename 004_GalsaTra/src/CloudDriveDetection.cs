@@ -3,7 +3,6 @@
  * from, its root, and the ready-made warning texts.
  */
 using Microsoft.Win32;
-using GalsaTra.Platform;
 
 namespace GalsaTra
 {

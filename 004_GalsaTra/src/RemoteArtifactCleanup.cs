@@ -4,7 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Text.Json;
-using GalsaTra.Platform;
 
 namespace GalsaTra
 {

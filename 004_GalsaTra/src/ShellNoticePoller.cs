@@ -275,7 +275,7 @@ namespace GalsaTra
             if (shown == null || shown.Count == 0) return;
             // Preference filters run outside the lock, since they call back into user settings.
             shown = ProjectNotices.Filter(shown, _notificationsOn, _conversationsShown);
-            shown = ProjectNotices.FilterByCategory(shown, _categoryOn);
+            shown = ProjectNotices.FilterByCategory(shown, _categoryOn, _conversationsShown);
             if (shown.Count == 0) return;
             try { NoteProjectNoticeSites(shown); } catch { }
             // Groups are drained from the queue one by one, and each group becomes one balloon

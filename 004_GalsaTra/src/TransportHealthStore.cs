@@ -11,7 +11,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using GalsaTra.Connector.Models;
 
 namespace GalsaTra
 {
