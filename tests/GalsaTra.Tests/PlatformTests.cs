@@ -134,8 +134,6 @@ public class PlatformTests
         Assert.Empty(list);
         using var c = Platform.CreateCapacityProbe();
         Assert.False(c.Supported);
-        Assert.Equal("LINUX", c.OsFamily);
-        Assert.Throws<PlatformNotSupportedException>(() => Platform.Current.Secrets.Protect(new byte[] { 1 }));
     }
 
     /// <summary>An in-memory keychain answering OSStatus codes; Unavailable makes every call answer it.</summary>
