@@ -64,7 +64,7 @@ public partial class App : Application
                 host = MacHostForApp(boot, desktop);
                 MacShell.Window = host;
                 host.PrepareMenuBarIcon();
-                ShellStartup.Begin(host, ShellStartup.LaunchSource);
+                ShellStartup.Begin(host, ShellStartup.LaunchSource, ShellStartup.WaitMs);
                 sw = host;
                 // The dock menu and menu polishing sit in empty catches, so a failure there never
                 // stops startup. The dock menu's callback shows the host window.

@@ -16,7 +16,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using GalsaTra.Platform;
 
 namespace GalsaTra.App
 {

@@ -65,7 +65,7 @@ public static class Program
         // Toast notifications (Windows only, with a loaded Core).
         if (!App.StartInSampleMode && CoreBoot.IsLoaded && OperatingSystem.IsWindows())
         {
-            AppToastLaunch.StartForApp(intent, GalsaTra.App.Areas.Updates.WinOtaConfig.ForThisProcess().Enabled, CoreOtaWin.ExePath);
+            AppToastLaunch.StartForApp(intent, GalsaTra.App.Areas.Updates.WinOtaConfig.ForThisProcess(App.StartInSampleMode).Enabled, CoreOtaWin.ExePath);
         }
 
         // MCP is wired before the UI loop starts.

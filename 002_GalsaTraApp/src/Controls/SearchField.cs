@@ -18,7 +18,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
-using GalsaTra.Core;
 using GalsaTra.App.Theme;
 
 namespace GalsaTra.App.Controls

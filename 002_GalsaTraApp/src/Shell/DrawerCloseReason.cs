@@ -12,5 +12,6 @@ public enum DrawerCloseReason
     Code,
     Button,
     Escape,
-    Outside
+    Outside,
+    Gesture
 }

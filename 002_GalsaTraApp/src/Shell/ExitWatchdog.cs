@@ -7,11 +7,11 @@
  * parameters, so callers choose what runs.
  */
 using System;
+using static GalsaTra.Platform;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using GalsaTra.Platform;
 
 namespace GalsaTra.App.Shell;
 

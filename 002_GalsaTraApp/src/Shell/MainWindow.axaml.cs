@@ -21,8 +21,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalsaTra.App.Login;
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Shell;
 
@@ -119,7 +117,7 @@ public partial class MainWindow : Window
         // The build number on the window title so a glance shows which build is actually running.
         Title = "GalsaTra - build " + BuildLabel();
         // The window icon.
-        Icon = Theme.Icons.WindowIcon();
+        Icon = GalsaTra.App.Theme.Icons.WindowIcon();
 
         _pageHost = PageHost;
         _nav = new NavBar();

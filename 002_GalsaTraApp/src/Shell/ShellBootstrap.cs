@@ -8,10 +8,7 @@
 using System;
 using Avalonia;
 using Avalonia.VisualTree;
-using GalsaTra.App.Pages;
 using GalsaTra.App.Services;
-using GalsaTra.Core;
-using GalsaTra.Platform;
 
 namespace GalsaTra.App.Shell;
 
@@ -136,7 +133,7 @@ internal sealed class ShellLifecycle : IShellLifecycle
                 continue;
             bool detached;
             // If the attachment check throws, the handler is kept rather than dropped.
-            try { detached = !VisualExtensions.IsAttachedToVisualTree(visual); }
+            try { detached = !Avalonia.VisualTree.VisualExtensions.IsAttachedToVisualTree(visual); }
             catch { detached = false; }
             if (detached)
             {

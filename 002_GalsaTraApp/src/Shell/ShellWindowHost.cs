@@ -15,10 +15,7 @@ using System.Runtime.Versioning;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
-using GalsaTra.App.Pages;
 using GalsaTra.App.Services;
-using GalsaTra.Core;
-using GalsaTra.Platform;
 
 namespace GalsaTra.App.Shell;
 

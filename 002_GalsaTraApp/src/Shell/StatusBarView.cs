@@ -161,7 +161,7 @@ public sealed class StatusBarView : Border
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions($"*,{NetWidth}") };
 
         // The alert: a red "!" shown beside the text while the line reports an error.
-        _alert = Theme.Icons.Tinted("alert", Tokens.Danger, 16);
+        _alert = GalsaTra.App.Theme.Icons.Tinted("alert", Tokens.Danger, 16);
         _alert.VerticalAlignment = VerticalAlignment.Center;
         _alert.Margin = new Thickness(0, 0, 6, 0);
         // Hidden until Refresh finds an error.

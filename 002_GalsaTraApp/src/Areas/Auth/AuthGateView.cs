@@ -608,10 +608,10 @@ public sealed class AuthGateView : UserControl
         _subtitle.Text = "Sign in to your account or create a new one to get started.";
         // Rows are stacked 80 pixels apart starting at y=160.
         double top = 160;
-        _rowLogin = new WelcomeRow("Sign in", "Already have an account", primary: true, width: ColW);
+        _rowLogin = new WelcomeRow("Sign in", "Already have an account", first: true, width: ColW);
         _rowLogin.Click += () => ShowStep(Step.Login);
         Add(_rowLogin, X, top);
-        _rowRegister = new WelcomeRow("Sign up", "Create a new account", primary: false, width: ColW);
+        _rowRegister = new WelcomeRow("Sign up", "Create a new account", first: false, width: ColW);
         _rowRegister.Click += () => ShowStep(Step.Register);
         Add(_rowRegister, X, top + 80);
     }

@@ -50,7 +50,7 @@ public sealed class AuthGateWindow : Window
         CanMaximize = false;
         ShowInTaskbar = true;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = new SolidColorBrush(Theme.Tokens.AppBg);
+        Background = new SolidColorBrush(GalsaTra.App.Theme.Tokens.AppBg);
 
         // If drawing the bitmap throws, the window keeps the platform's default icon.
         try { Icon = new WindowIcon(DrawIcon()); } catch { }
@@ -59,7 +59,7 @@ public sealed class AuthGateWindow : Window
         Content = new Border
         {
             Padding = new Thickness(28),
-            Background = new SolidColorBrush(Theme.Tokens.AppBg),
+            Background = new SolidColorBrush(GalsaTra.App.Theme.Tokens.AppBg),
             Child = View
         };
 
@@ -95,7 +95,7 @@ public sealed class AuthGateWindow : Window
         var bmp = new RenderTargetBitmap(sz, new Vector(96, 96));
         using (var dc = bmp.CreateDrawingContext())
         {
-            dc.DrawRectangle(new SolidColorBrush(Theme.Tokens.Heading), null,
+            dc.DrawRectangle(new SolidColorBrush(GalsaTra.App.Theme.Tokens.Heading), null,
                 new RoundedRect(new Rect(1, 1, 30, 30), 4d));
             // The object initializer runs after the constructor, so the strokes end up with Round
             // joins, not the Miter passed as an argument.

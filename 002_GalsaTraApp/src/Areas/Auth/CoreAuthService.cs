@@ -8,7 +8,6 @@
  * file is missing.
  */
 using System;
-using GalsaTra.Core.Auth;
 
 namespace GalsaTra.App.Areas.Auth;
 
@@ -99,7 +98,7 @@ public sealed class CoreAuthService : IAuthService
         notice = null;
         // The core fills n by ref. The reply is returned whatever happened, but notice is set only
         // when n came back valid, so a failed or partial fetch leaves it null.
-        var reply = Run("privacy-notice", () => AuthClient.GetPrivacyNotice(ref n));
+        var reply = Run("privacy-notice", () => AuthClient.GetPrivacyNotice(out n));
         if (n != null && n.Valid)
         {
             notice = new PrivacyNoticeInfo

@@ -7,7 +7,6 @@
  * source per project, kind and connection, all sharing one bearer function.
  */
 using System;
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Areas.Auth;
 

@@ -9,6 +9,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using GalsaTra.App.Areas.Syndication;
 
 namespace GalsaTra.App.Areas.Auth;
 
@@ -18,7 +19,7 @@ namespace GalsaTra.App.Areas.Auth;
 /// </summary>
 public sealed class QrChipView : Control
 {
-    internal const QrEcc Level = QrEcc.Q;
+    internal const GalsaTra.App.Areas.Syndication.QrEcc Level = GalsaTra.App.Areas.Syndication.QrEcc.Q;
     public const int QuietModules = 4;
     public const int IdPx = 11;
     public const int ModulePx = 2;         // pixels per module
