@@ -10,6 +10,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using GalsaTra.App.Shell;
+using GalsaTra.App.Services;
 using GalsaTra.App.Services.Activation;
 
 namespace GalsaTra.App;

@@ -400,7 +400,7 @@ public static class PageRegistry
                 // Reaching Core means sample is false, so ForThisProcess always receives false
                 // here. A config from WinOtaStartup takes precedence over it.
                 var otaCfg = WinOtaStartup.Config ?? WinOtaConfig.ForThisProcess(sample);   // shipped posture
-                hub.Register<IUpdatesService>(new CoreUpdatesService(otaConfig: otaCfg));
+                hub.Register<IUpdatesService>(new CoreUpdatesService(ota: otaCfg));
                 // Prompt store: WPF %APPDATA% timestamp when installed (legacy posture, byte-identical);
                 // MEMORY default when not (page convention: deliver once, stay silent).
                 hub.Register<IUpdatePromptStore>(
