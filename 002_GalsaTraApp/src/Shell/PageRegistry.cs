@@ -257,7 +257,7 @@ public static class PageRegistry
             // The four conversation scenarios (39 §6) — the sample service owns the
             // scripted set so the request-backed contact shortcut and the code
             // publisher stay coherent with each other
-            var syndication = new SampleSyndicationService(SampleScenario.Full);
+            var syndication = new SampleSyndicationService(GalsaTra.App.Areas.Syndication.SampleScenario.Full);
             hub.Register<ISyndicationService>(syndication);
             // The host string is passed verbatim to the sample codes publisher.
             hub.Register<IConversationCodes>(new SampleConversationCodes(syndication, "www.example.com"));
