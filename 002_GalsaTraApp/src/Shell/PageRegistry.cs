@@ -257,7 +257,7 @@ public static class PageRegistry
             // The four conversation scenarios (39 §6) — the sample service owns the
             // scripted set so the request-backed contact shortcut and the code
             // publisher stay coherent with each other
-            var syndication = new SampleSyndicationService(SampleScenario.Full);
+            var syndication = new SampleSyndicationService(GalsaTra.App.Areas.Syndication.SampleScenario.Full);
             hub.Register<ISyndicationService>(syndication);
             // The host string is passed verbatim to the sample codes publisher.
             hub.Register<IConversationCodes>(new SampleConversationCodes(syndication, "www.example.com"));
@@ -400,7 +400,7 @@ public static class PageRegistry
                 // Reaching Core means sample is false, so ForThisProcess always receives false
                 // here. A config from WinOtaStartup takes precedence over it.
                 var otaCfg = WinOtaStartup.Config ?? WinOtaConfig.ForThisProcess(sample);   // shipped posture
-                hub.Register<IUpdatesService>(new CoreUpdatesService(otaConfig: otaCfg));
+                hub.Register<IUpdatesService>(new CoreUpdatesService(ota: otaCfg));
                 // Prompt store: WPF %APPDATA% timestamp when installed (legacy posture, byte-identical);
                 // MEMORY default when not (page convention: deliver once, stay silent).
                 hub.Register<IUpdatePromptStore>(
