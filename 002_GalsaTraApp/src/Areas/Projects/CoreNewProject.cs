@@ -13,14 +13,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using GalsaTra.Contracts.Response;
-using GalsaTra.Core;
 using GalsaTra.App.Services;
-using GalsaTra.App.Services.UX;
-using GalsaTra.App.Cloud;
-using GalsaTra.App.Services.Platform;
 using GalsaTra.App.Services.Background;
-using GalsaTra.App.Features.ProjectRegistry;
 using Tasks = System.Threading.Tasks;
 
 namespace GalsaTra.App.Areas.Projects

@@ -79,20 +79,20 @@ namespace GalsaTra.App.Areas.Projects
             {
                 // Removal uses optimistic concurrency: each remove carries the current revision,
                 // and the revision returned by a success is passed into the next call.
-                var cg = Workspace.GetConnections(bearer, siteName);
+                var cg = CoreSeamBridge.Workspace.GetConnections(bearer, siteName);
                 if (cg != null && cg.Ok && cg.HasState)
                 {
                     var rev = cg.Revision;
                     foreach (var label in MysqlRemovalOrder(cg))
                     {
-                        var r = Workspace.RemoveConnection(bearer, siteName, "mysql", label, rev);
+                        var r = CoreSeamBridge.Workspace.RemoveConnection(bearer, siteName, "mysql", label, rev);
                         // On a conflict the server's newer revision is adopted and the remove is
                         // retried once. If that retry also fails, the label is recorded as a
                         // failure.
                         if (r != null && !r.Ok && r.Conflict && r.HasState)
                         {
                             rev = r.Revision;
-                            r = Workspace.RemoveConnection(bearer, siteName, "mysql", label, rev);
+                            r = CoreSeamBridge.Workspace.RemoveConnection(bearer, siteName, "mysql", label, rev);
                         }
                         if (r != null && r.Ok && r.HasState) rev = r.Revision;
                         else fails.Add("MySQL " + label);
@@ -164,7 +164,7 @@ namespace GalsaTra.App.Areas.Projects
             // A throwaway SC is filled from the connection state so its fields can be read. The
             // "primary" label is listed when any of MyHo, MyUs or MyPaEnc is non-empty.
             var tmp = new SC();
-            Workspace.ConnectionsApplyToSite(tmp, g);
+            CoreSeamBridge.Workspace.ConnectionsApplyToSite(tmp, g);
             var labels = new List<string>();
             if (!string.IsNullOrEmpty(tmp.MyHo) || !string.IsNullOrEmpty(tmp.MyUs) || !string.IsNullOrEmpty(tmp.MyPaEnc)) labels.Add("primary");
             if (tmp.MyConns != null)

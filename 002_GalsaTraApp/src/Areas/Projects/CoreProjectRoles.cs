@@ -99,7 +99,7 @@ namespace GalsaTra.App.Areas.Projects
         internal static bool NotRegisteredOn(string site, string localPid)
         {
             // A failed check counts as registered.
-            try { return Workspace.NotRegisteredNow(site ?? "", localPid ?? ""); } catch { return false; }
+            try { return CoreSeamBridge.Workspace.NotRegisteredNow(site ?? "", localPid ?? ""); } catch { return false; }
         }
 
         // What the project's remove/leave button means for the current user.

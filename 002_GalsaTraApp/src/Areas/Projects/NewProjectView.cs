@@ -572,8 +572,8 @@ namespace GalsaTra.App.Areas.Projects
         /// values but not the root.
         /// </summary>
         private List<string> MissingNow() => ProjectsRules.MissingFor(
-            CheckSite(), siteTouched: true, SiteBox.Text, hostTouched: true,
-            rootTouched: false, _host.Text, _user.Text, _pass.Text, _rootBox.Text);
+            CheckSite(), siteApplies: true, SiteBox.Text, hosting: true,
+            editMode: false, _host.Text, _user.Text, _pass.Text, _rootBox.Text);
 
         private void UpdateReady()
         {

@@ -47,7 +47,7 @@ public static class ProjectExitFlow
 
         if (!await StyledDialog.Confirm(owner,
                 ProjectsText.RemoveTitle(site), ProjectsText.DeleteWarningBody(site, asManager),
-                "Remove project", "Cancel", destructive: true)) return false;
+                "Remove project", "Cancel", danger: true)) return false;
 
         // The overlay opens only after the user confirms.
         var overlay = LoadingOverlay.Show(owner, ProjectsText.Removing(site));
@@ -107,7 +107,7 @@ public static class ProjectExitFlow
         }
 
         if (!await StyledDialog.Confirm(owner, "Disconnect from project",
-            ProjectsText.DisconnectBody(site), "Disconnect", "Cancel", destructive: true)) return false;
+            ProjectsText.DisconnectBody(site), "Disconnect", "Cancel", danger: true)) return false;
 
         var overlay = LoadingOverlay.Show(owner, ProjectsText.Disconnecting(site));
         // LeaveProjectAsync takes no progress callback, so the bar sits at a fixed 30 for the

@@ -15,20 +15,6 @@ using System.Threading.Tasks;
 namespace GalsaTra.App.Areas.Projects
 {
     /// <summary>
-    /// Picks which canned answer LoadAsync gives; only EmptyUnverified also changes what
-    /// RefreshFromCloudAsync answers.
-    /// </summary>
-    public enum SampleScenario
-    {
-        Loading,       // the request is still in flight
-        Error,         // it failed
-        Empty,         // signed in, verified, nothing on the account
-        EmptyUnverified, // signed in, never once verified
-        Offline,       // signed in, verified before, the last attempt failed
-        WithInvites,   // the projects plus one invitation
-    }
-
-    /// <summary>
     /// An in-memory, deterministic projects service: remove, leave and accept really
     /// change the list.
     /// </summary>
@@ -44,8 +30,8 @@ namespace GalsaTra.App.Areas.Projects
         public TimeSpan Latency = TimeSpan.FromMilliseconds(600);
 
         /// <summary>
-        /// Loading is the enum's first member, so a service whose Scenario is never set returns a
-        /// load that never completes.
+        /// Picks which canned answer LoadAsync gives (SampleScenario in ProjectsPage.2.cs); Full is
+        /// the enum's first member, so a service whose Scenario is never set lists the projects.
         /// </summary>
         public SampleScenario Scenario;
         /// <summary>

@@ -13,7 +13,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalsaTra.App.Areas.Account;
-using GalsaTra.Core.Api;
 
 namespace GalsaTra.App.Areas.Workspace;
 

@@ -20,7 +20,6 @@ using Avalonia.Styling;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Shell;
 using GalsaTra.App.Theme;
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Areas.Workspace;
 
@@ -709,7 +708,7 @@ internal sealed class ConnectionsView : StackPanel
             var ch = await ed.ShowOver(owner);
             // A null change means the editor was closed without a change, and nothing is saved.
             if (ch == null) return;
-            if (ch.Kind == DbChangeKind.Save)  // a name that already exists is refused
+            if (ch.Kind == DbChangeKind.Add)  // a name that already exists is refused
             {
                 // The typed name is compared, ignoring case, with every listed database's Name and
                 // display name; for example "shop" matches a saved "Shop" and stops the save with

@@ -13,7 +13,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-using GalsaTra.Platform.Rclone;
 
 namespace GalsaTra.App.Areas.Workspace
 {

@@ -405,7 +405,7 @@ internal sealed class CoworkingTabView : StackPanel
                 bool ok;
                 try
                 {
-                    ok = await StyledDialog.Confirm(this, "Suspend your coworking", CoworkingText.MySuspendConfirmText(_project), "Suspend", "Cancel");
+                    ok = await StyledDialog.Confirm(this, "Suspend your coworking", CoworkingText.MySuspendConfirmText(_project), "Suspend", "Cancel", false);
                 }
                 catch { ok = false; } // if the dialog cannot host, do not suspend silently
                 if (!ok) return;

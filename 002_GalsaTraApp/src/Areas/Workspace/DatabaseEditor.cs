@@ -19,7 +19,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using GalsaTra.App.Controls;
-using GalsaTra.Core.Services;
 
 namespace GalsaTra.App.Areas.Workspace;
 
@@ -589,7 +588,7 @@ internal sealed class DatabaseEditor
         // Saving and Rejected are handled below; every other classification leads to the
         // confirmation.
         DbSaveTest d = DatabaseRules.ClassifySaveTest(fx.Ok, fx.Code, fx.Via, fx.Transport);
-        if (d == DbSaveTest.Saving)
+        if (d == DbSaveTest.Ok)
         {
             SetStatus(DatabaseRules.SavingText(fx.Via), DbTone.Muted);
             // Set before Commit, so if Commit stops with an error, such as an invalid name, the

@@ -307,7 +307,7 @@ namespace GalsaTra.App.Areas.Workspace
             // Success needs both halves; an agent pong with a failed direct probe still shows
             // Danger under "Agents now: OK".
             bool bothOk = connected && agentPong;
-            return new DbTestLine { Text = head + "\n" + line, Tone = bothOk ? DbTone.Success : DbTone.Danger, RepairOnSave = stale };
+            return new DbTestLine { Text = head + "\n" + line, Tone = bothOk ? DbTone.Primary : DbTone.Danger, RepairOnSave = stale };
         }
         // The agent ping's verdict text (a successful pong is the empty message).
         internal static string AgentMessage(DbPing ar, out bool agentOk)

@@ -506,7 +506,7 @@ namespace GalsaTra.App.Areas.Workspace
         private void OverviewBody(InsightsData s)
         {
             // A fixed grid once the totals stop fitting one line.
-            var m = new MetricLine(WsText.Metrics(s)) { GridWhenCompact = true, Margin = new Avalonia.Thickness(0, 0, 0, 36), Tag = "insights-metrics" };
+            var m = new MetricLine(WsText.Metrics(s), false) { GridWhenCompact = true, Margin = new Avalonia.Thickness(0, 0, 0, 36), Tag = "insights-metrics" };
             Children.Add(m);
             Metrics = m;
             // Map clicks go to OpenDay and OpenMonth, which turn a local day or month into a UTC

@@ -557,7 +557,7 @@ namespace GalsaTra.App.Areas.Workspace
             who.Children.Add(name);
             if (!string.IsNullOrEmpty(meta))
             {
-                var m = WsUi.Para(meta, 13, Tokens.Muted, lines: 2);
+                var m = WsUi.Para(meta, 13, Tokens.Muted, maxLines: 2);
                 m.Margin = new Thickness(0, 2, 0, 0);
                 who.Children.Add(m);
             }
@@ -731,7 +731,7 @@ namespace GalsaTra.App.Areas.Workspace
             Children.Add(actions);
             // The note always exists with MinHeight 20, so showing a message does not shift the
             // layout.
-            var note = WsUi.Para(_inviteMsg, 13, _inviteMsgColor, lines: 0);
+            var note = WsUi.Para(_inviteMsg, 13, _inviteMsgColor, maxLines: 0);
             note.MinHeight = 20;
             note.Margin = new Thickness(0, 10, 0, 48);
             note.Tag = "invite-status";

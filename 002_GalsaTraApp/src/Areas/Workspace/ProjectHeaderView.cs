@@ -470,7 +470,7 @@ internal sealed class ProjectHeaderView : StackPanel
 internal sealed class TitleRow : Panel
 {
     private readonly TextBlock _name;
-    private readonly Control _statusHost;
+    private readonly ContentControl _statusHost;
     private readonly Border _menu;
     private readonly Border _menuIcon;
     /// <summary>

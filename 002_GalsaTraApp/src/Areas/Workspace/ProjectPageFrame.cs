@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using GalsaTra.App.Areas.AreaShell;
 using GalsaTra.App.Services;
 using GalsaTra.App.Services.AgentHost;
 using GalsaTra.App.Shell;

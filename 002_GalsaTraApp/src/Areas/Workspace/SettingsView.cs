@@ -17,7 +17,6 @@ using Avalonia.Media;
 using GalsaTra.App.Areas.Projects;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Shell;
-using GalsaTra.Core.Contracts;
 
 /// <summary>
 /// The Settings tab of a project: one screen, grouped, with the danger action at the end.
@@ -151,7 +150,7 @@ internal sealed class SettingsView : StackPanel
         Children.Clear();
         double w = W;
 
-        var help = WsUi.Para("How GalsaTra behaves for this project. Connected systems are in Connections; what agents must always follow is in Rules.", 14, Theme.Tokens.Muted);
+        var help = WsUi.Para("How GalsaTra behaves for this project. Connected systems are in Connections; what agents must always follow is in Rules.", 14, GalsaTra.App.Theme.Tokens.Muted);
         help.MinHeight = 40;
         help.VerticalAlignment = VerticalAlignment.Center;
         var helpBox = new Border { MinHeight = 40, Child = help, Margin = new Avalonia.Thickness(0, 0, 0, 36) };
@@ -174,7 +173,7 @@ internal sealed class SettingsView : StackPanel
 
         // ---- Notifications ----
         Section("Notifications");
-        var sub = WsUi.Para("Choose which news from this project shows a notification.", 14, Theme.Tokens.Muted);
+        var sub = WsUi.Para("Choose which news from this project shows a notification.", 14, GalsaTra.App.Theme.Tokens.Muted);
         sub.Margin = new Avalonia.Thickness(0, 0, 0, 10);
         Children.Add(sub);
         // Boxes are editable only after a successful load that allows editing; before the load all
@@ -196,7 +195,7 @@ internal sealed class SettingsView : StackPanel
             // NotifyBoxes was cleared above, so after the loop it holds only this render's boxes.
             NotifyBoxes[c] = box;
             Children.Add(box);
-            var note = WsUi.Para(WsText.NotifyHint(c), 13, Theme.Tokens.Muted);
+            var note = WsUi.Para(WsText.NotifyHint(c), 13, GalsaTra.App.Theme.Tokens.Muted);
             note.Margin = new Avalonia.Thickness(HintIndent, 0, 0, 10);
             Children.Add(note);
         }
@@ -207,13 +206,13 @@ internal sealed class SettingsView : StackPanel
         var report = WsUi.Para(_prefs != null && !_prefs.Ok && !string.IsNullOrEmpty(_prefs.Error)
             ? _prefs.Error
             : "These choices are shared by everyone who manages the project. Only the news you tick counts in the numbers next to the project's tabs, in its number in Projects and on the GalsaTra taskbar icon; with at least one on, a dot shows when someone else is working.",
-            13, _prefs != null && !_prefs.Ok ? Theme.Tokens.Danger : Theme.Tokens.Muted);
+            13, _prefs != null && !_prefs.Ok ? GalsaTra.App.Theme.Tokens.Danger : GalsaTra.App.Theme.Tokens.Muted);
         report.Margin = new Avalonia.Thickness(HintIndent, 0, 0, 0);
         Children.Add(report);
         // The extra line shows only after a successful load with non-empty WindowsOffLine text.
         if (_prefs != null && _prefs.Ok && _prefs.WindowsOffLine.Length > 0)
         {
-            var truncated = WsUi.Para(_prefs.WindowsOffLine, 13, Theme.Tokens.Text);
+            var truncated = WsUi.Para(_prefs.WindowsOffLine, 13, GalsaTra.App.Theme.Tokens.Text);
             truncated.Margin = new Avalonia.Thickness(HintIndent, 4, 0, 0);
             Children.Add(truncated);
         }
@@ -242,7 +241,7 @@ internal sealed class SettingsView : StackPanel
         Section("Coworking");
         // The switch lives on the Coworking tab; Settings only points to it.
         var box = new StackPanel { Tag = "coworking-pointer", Margin = new Avalonia.Thickness(0, 0, 0, 48) };
-        box.Children.Add(WsUi.Para(CoworkingPointerText, 14, Theme.Tokens.Muted));
+        box.Children.Add(WsUi.Para(CoworkingPointerText, 14, GalsaTra.App.Theme.Tokens.Muted));
         // The link's handler captures these copies; without a navigator, clicking does nothing.
         var nav = _nav; var proj = _project;
         var link = new WsLink(CoworkingPointerLink, () => { if (nav != null) ProjectPages.Open(nav, ProjectPages.Coworking, proj); })
@@ -274,17 +273,17 @@ internal sealed class SettingsView : StackPanel
             Margin = new Avalonia.Thickness(0, 0, 0, bottomGap),
             Tag = "fact:" + label,
         };
-        var l = WsUi.Line(label, 14, Theme.Tokens.Muted);
+        var l = WsUi.Line(label, 14, GalsaTra.App.Theme.Tokens.Muted);
         l.MinHeight = 22;
         // The right gap applies only when the label is beside its value.
         l.Margin = new Avalonia.Thickness(0, 0, narrow ? 0 : 10, 0);
         grid.Children.Add(l);
         var valueBox = new StackPanel();
-        var v = WsUi.Para(value, 14, Theme.Tokens.Heading, Theme.Tokens.MediumWeight, 3);
+        var v = WsUi.Para(value, 14, GalsaTra.App.Theme.Tokens.Heading, GalsaTra.App.Theme.Tokens.MediumWeight, 3);
         v.MinHeight = 22; // an empty value keeps its line
         valueBox.Children.Add(v);
         // An empty help string adds no line, so a fact with "" shows only its value.
-        if (!string.IsNullOrEmpty(help)) valueBox.Children.Add(WsUi.Para(help, 13, Theme.Tokens.Muted));
+        if (!string.IsNullOrEmpty(help)) valueBox.Children.Add(WsUi.Para(help, 13, GalsaTra.App.Theme.Tokens.Muted));
         if (narrow) { grid.RowDefinitions = new RowDefinitions("Auto,Auto"); Grid.SetRow(valueBox, 1); }
         else Grid.SetColumn(valueBox, 1);
         grid.Children.Add(valueBox);
@@ -302,7 +301,7 @@ internal sealed class SettingsView : StackPanel
         var text = WsUi.Para(remove
                 ? "Remove this project from GalsaTra. Remote files, databases and hosting are not deleted."
                 : "Leave this project. You lose access through GalsaTra; the owner can invite you again.",
-            14, Theme.Tokens.Text);
+            14, GalsaTra.App.Theme.Tokens.Text);
         // Side by side from 490 pixels up, the threshold OnSizeChanged watches.
         if (SideBySide(w))
         {

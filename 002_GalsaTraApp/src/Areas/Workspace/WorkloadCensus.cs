@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using GalsaTra.Core.Chat;
 
 namespace GalsaTra.App.Areas.Workspace
 {

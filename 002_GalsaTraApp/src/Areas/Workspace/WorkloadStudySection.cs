@@ -133,7 +133,7 @@ internal sealed class WorkloadStudySection : StackPanel
         // lead, blocks or peer line.
         if (m.State == "error")
         {
-            Children.Add(WsUi.Para("The workload study could not be loaded."));
+            Children.Add(WsUi.Para("The workload study could not be loaded.", 14, Tokens.Text));
             Shown.Add("The workload study could not be loaded.");
             if (m.Error.Length > 0)
             {

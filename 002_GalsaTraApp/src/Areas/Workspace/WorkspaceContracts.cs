@@ -15,6 +15,7 @@ internal enum ConnState
     NotConfigured,
     Checking,
     AccessRevoked,
+    Unknown,
 }
 
 /// <summary>

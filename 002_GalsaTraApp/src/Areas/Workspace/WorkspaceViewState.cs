@@ -50,12 +50,6 @@ namespace GalsaTra.App.Areas.Workspace
         public List<InviteInfo> Invites = new List<InviteInfo>();
     }
 
-    /// <summary>
-    /// Gives the kind of one DatabaseChange. All three kinds carry Row, while Password and
-    /// ForceRestore are marked for Add.
-    /// </summary>
-    internal enum DbChangeKind { Add, Edit, Remove }
-
     // Outcome of one operation; Live carries a hosting row when present.
     internal sealed class OpResult
     {

@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using GalsaTra.App.Backend;
 using GalsaTra.App.Shell;
 
 namespace GalsaTra.App.Areas.Workspace

@@ -99,12 +99,19 @@ namespace GalsaTra.App.Areas.Workspace
             return t;
         }
 
+        // Sets the margin and hands the control back, so a built control can be added in one line.
+        internal static T M<T>(this T c, double left, double top, double right, double bottom) where T : Control
+        {
+            c.Margin = new Thickness(left, top, right, bottom);
+            return c;
+        }
+
         // Single non-wrapping line with ellipsis.
         internal static TextBlock Line(string text, double size, Avalonia.Media.Color color, FontWeight weight = FontWeight.Normal)
             => new TextBlock { Text = text ?? "", FontSize = size, Foreground = B(color), FontWeight = weight, TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis };
 
         /// <summary>The section strip (34px caption, 40px heading): optional action at the right, a bottom border separating it from the section below. Tagged <c>section:{title}</c>.</summary>
-        internal static Control SectionHeader(string title, bool caption, string action = null, Action onAction = null)
+        internal static Control SectionHeader(string title, bool caption = false, string action = null, Action onAction = null)
         {
             // Fixed strip height
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Height = caption ? 34 : 40 };
