@@ -50,10 +50,14 @@ namespace GalsaTra.App.Areas.Workspace
             };
             // Every service except the workspace service is fetched with TryGet, so the tab view
             // can be handed null for any of them.
-            return ProjectPageFrame.Build(hub, p, Title,
-                new CoworkingTabView(svc, p, hub.TryGet<INavigator>(), hub.TryGet<ICoworkingPrefService>(), liveFactory,
-                                     hub.TryGet<ICoworkingRunningBox>(), hub.TryGet<ICoworkingAssignmentsService>()),
-                24);
+            // The owner governs the project and may invite managers; the team listing below the
+            // tab is read-only for everyone else.
+            var nav = hub.TryGet<INavigator>();
+            bool owner = svc.ManagesProject(p);
+            var team = new ManagersView(svc, p, nav, true, !owner) { Margin = new Avalonia.Thickness(0, WsUi.SectionGap, 0, 0) };
+            var view = new CoworkingTabView(svc, hub.TryGet<ICoworkingPrefService>(), p, nav, liveFactory,
+                                     team, owner, hub.TryGet<ICoworkingRunningBox>(), hub.TryGet<ICoworkingAssignmentsService>());
+            return ProjectPageFrame.Build(hub, p, Title, new StackPanel { Children = { view, team } }, 24);
         }
     }
 }

@@ -115,7 +115,7 @@ internal sealed class CoworkingTabView : StackPanel
             Team = team;
             Owner = owner;
             _running = running ?? CoworkingRunner.Shared;
-            _assignmentsSvc = assignments ?? new AgentHostCoworkingAssignments();
+            _assignmentsSvc = assignments ?? new CoreCoworkingAssignmentsService();
             _run.Children.Add(_monitorHost);
 
             Children.Add(_state);
