@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using CoreSeamBridge = GalsaTra.Core.Interop.CoreSeamBridge;
 
 namespace GalsaTra.App.Areas.Workspace
 {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
-using CoreSeamBridge = GalsaTra.Core.Interop.CoreSeamBridge;
 
 namespace GalsaTra.App.Areas.Workspace
 {
