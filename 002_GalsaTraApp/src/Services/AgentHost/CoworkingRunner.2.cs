@@ -30,6 +30,9 @@ public sealed class CoworkingRunner : ICoworkingStartBox, ICoworkingReleaseBox, 
 {
     public const bool AutoStartEnabled = false;
 
+    /// <summary>The runner of this app, set by whoever starts it; the Coworking tab reads its running tasks.</summary>
+    public static CoworkingRunner? Shared { get; set; }
+
     /// <summary>The runner's dependencies and settings.</summary>
     private readonly CoworkingRunnerOptions _o;
 
