@@ -239,8 +239,11 @@ internal static class ProjectPlanClient
 
     // ------------------------- Read -------------------------
 
-    internal sealed class Item
+    internal sealed record Item
     {
+        // A record only so the app's sample data can use `with`; equality stays by reference.
+        public bool Equals(Item other) => ReferenceEquals(this, other);
+        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         /// <summary>
         /// True only on the item Parse builds from planning.target_state, whose Id is TargetId and
         /// Status "TARGET". That item carries no order and no votes.
@@ -319,6 +322,8 @@ internal static class ProjectPlanClient
         public bool Exists;
         public string Error = "";
         public List<Item> Items = new List<Item>();
+        /// <summary>environment.retired_total: how many rules were removed (the app's Rules page).</summary>
+        public int RetiredTotal;
     }
 
     /// <summary>
@@ -359,6 +364,7 @@ internal static class ProjectPlanClient
         public bool CanVote;
         public string LastModifiedUtc = "";
         public List<Person> Voters = new List<Person>();
+        internal Votes Clone() { Votes v = (Votes)MemberwiseClone(); v.Voters = new List<Person>(Voters); return v; }
     }
 
     /// <summary>"get". section planning|environment; k only decides which

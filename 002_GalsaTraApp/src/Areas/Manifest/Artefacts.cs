@@ -18,6 +18,8 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 
+using QrMatrix = GalsaTra.App.Areas.Syndication.QrCode;
+
 namespace GalsaTra.App.Areas.Manifest;
 
 /// The square block code: a QR with the code text under it, the whole thing
@@ -44,7 +46,7 @@ internal sealed class CodeBox : Control
         {
             // If encoding throws, _qr stays null and Render draws the code text under an empty
             // square instead of failing.
-            try { _qr = QrMatrix.Encode(_code, QrMatrixEcc.Q); } catch { _qr = null; }
+            try { _qr = QrMatrix.Encode(_code, Syndication.QrEcc.Q); } catch { _qr = null; }
             Cursor = new Cursor(StandardCursorType.Hand);
             AutomationProperties.SetName(this, "Code " + _code);
             PointerEntered += (_, _) => { _hot = true; InvalidateVisual(); };
@@ -85,16 +87,16 @@ internal sealed class CodeBox : Control
         {
             // The check takes the middle half of the QR square; with mod = 42 it is 21 px wide at
             // left + 10.5.
-            AreaIcons.Draw(ctx, "check", new Rect(left + mod / 4, top + mod / 4, mod / 2, mod / 2), Theme.Tokens.Primary);
+            AreaIcons.Draw(ctx, "check", new Rect(left + mod / 4, top + mod / 4, mod / 2, mod / 2), GalsaTra.App.Theme.Tokens.Primary);
         }
         else if (_qr != null)
         {
-            var brush = Mx.B(Theme.Tokens.Heading);
+            var brush = Mx.B(GalsaTra.App.Theme.Tokens.Heading);
             for (var r = 0; r < n; r++)
                 for (var c = 0; c < n; c++)
                     if (_qr.Dark(r, c)) ctx.FillRectangle(brush, new Rect(left + c * Module, top + r * Module, Module, Module));
         }
-        var id = Mx.Ft(_code, IdPx, FontWeight.Regular, _hot ? Theme.Tokens.Primary : Theme.Tokens.Text, Mx.Mono);
+        var id = Mx.Ft(_code, IdPx, FontWeight.Regular, _hot ? GalsaTra.App.Theme.Tokens.Primary : GalsaTra.App.Theme.Tokens.Text, Mx.Mono);
         ctx.DrawText(id, new Point(Math.Round((Bounds.Width - id.Width) / 2), top + mod + 8 - 2));
     }
 }
@@ -167,9 +169,9 @@ internal sealed class VoteThumb : Control
     public event Action? Activated;
 
     private Color IconColor =>
-        ReadOnly || _busy ? Theme.Tokens.Muted
-        : Filled || _hot ? Theme.Tokens.Primary
-        : Theme.Tokens.Text;
+        ReadOnly || _busy ? GalsaTra.App.Theme.Tokens.Muted
+        : Filled || _hot ? GalsaTra.App.Theme.Tokens.Primary
+        : GalsaTra.App.Theme.Tokens.Text;
 
     public override void Render(DrawingContext ctx)
     {
@@ -178,10 +180,10 @@ internal sealed class VoteThumb : Control
         // The outline shows on hover only when interactive, but always on keyboard focus. The
         // half-pixel deflate keeps the 1 px pen inside the bounds.
         if ((_hot && Interactive) || IsFocused)
-            ctx.DrawRectangle(null, new Pen(Mx.B(Theme.Tokens.Primary)), rect.Deflate(0.5), 5, 5);
+            ctx.DrawRectangle(null, new Pen(Mx.B(GalsaTra.App.Theme.Tokens.Primary)), rect.Deflate(0.5), 5, 5);
         AreaIcons.Draw(ctx, Filled ? "thumb-up-filled" : "thumb-up",
             new Rect(PadX, (rect.Height - IconSide) / 2, IconSide, IconSide), IconColor);
-        var t = Mx.Ft(CountText, 13, FontWeight.Regular, Filled ? Theme.Tokens.Primary : Theme.Tokens.Muted);
+        var t = Mx.Ft(CountText, 13, FontWeight.Regular, Filled ? GalsaTra.App.Theme.Tokens.Primary : GalsaTra.App.Theme.Tokens.Muted);
         ctx.DrawText(t, new Point(30, (rect.Height - t.Height) / 2));
     }
 }
@@ -221,7 +223,7 @@ internal sealed class PickBox : StackPanel
         _label = new TextBlock
         {
             Text = text ?? "", FontSize = 14, FontFamily = Mx.Family,
-            Foreground = new SolidColorBrush(Theme.Tokens.Text),
+            Foreground = new SolidColorBrush(GalsaTra.App.Theme.Tokens.Text),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
         if (!string.IsNullOrEmpty(text)) Children.Add(_label);
@@ -265,22 +267,22 @@ internal sealed class PickBox : StackPanel
     private void Apply()
     {
         var fill = Colors.Transparent;
-        var stroke = Theme.Tokens.CheckBorder;
+        var stroke = GalsaTra.App.Theme.Tokens.CheckBorder;
         // Precedence is disabled, then checked, then focused. A checked box that is focused uses
         // PrimaryActive for both fill and border.
         if (!IsEnabled)
         {
-            fill = Theme.Tokens.MutedBg;
-            stroke = Theme.Tokens.Border;
+            fill = GalsaTra.App.Theme.Tokens.MutedBg;
+            stroke = GalsaTra.App.Theme.Tokens.Border;
         }
         else if (_checked)
         {
-            fill = IsFocused ? Theme.Tokens.PrimaryActive : Theme.Tokens.Primary;
+            fill = IsFocused ? GalsaTra.App.Theme.Tokens.PrimaryActive : GalsaTra.App.Theme.Tokens.Primary;
             stroke = fill;
         }
         else if (IsFocused)
         {
-            stroke = Theme.Tokens.Primary;
+            stroke = GalsaTra.App.Theme.Tokens.Primary;
         }
         _box.Background = new SolidColorBrush(fill);
         _box.BorderBrush = new SolidColorBrush(stroke);
@@ -316,8 +318,8 @@ internal sealed class ManifestRow : Border
         Width = w;
         // Set before the title is built, because the title weight depends on it.
         Unread = unread;
-        Background = Mx.B(Theme.Tokens.AppBg);
-        BorderBrush = Mx.B(Theme.Tokens.Border);
+        Background = Mx.B(GalsaTra.App.Theme.Tokens.AppBg);
+        BorderBrush = Mx.B(GalsaTra.App.Theme.Tokens.Border);
         BorderThickness = new Thickness(0, 0, 0, 1);
         Focusable = true;
         Cursor = new Cursor(StandardCursorType.Hand);
@@ -349,8 +351,8 @@ internal sealed class ManifestRow : Border
         var stack = new StackPanel { Width = textW, Spacing = 0 };
         // Titles get up to 3 lines for rules or compact cards and 2 lines otherwise; unread rows
         // use bold.
-        _title = Mx.Text(it.Title, 16, Theme.Tokens.Heading,
-            unread ? FontWeight.Bold : Theme.Tokens.MediumWeight,
+        _title = Mx.Text(it.Title, 16, GalsaTra.App.Theme.Tokens.Heading,
+            unread ? FontWeight.Bold : GalsaTra.App.Theme.Tokens.MediumWeight,
             isRule ? 3 : Compact ? 3 : 2, clip: true);
         if (unread) AutomationProperties.SetHelpText(this, "Unread");
         stack.Children.Add(_title);
@@ -367,7 +369,7 @@ internal sealed class ManifestRow : Border
             };
             if (by.Length > 0)
             {
-                ByLine = Mx.Text(by, 13, Theme.Tokens.Muted, FontWeight.Regular, 1);
+                ByLine = Mx.Text(by, 13, GalsaTra.App.Theme.Tokens.Muted, FontWeight.Regular, 1);
                 ByLine.Margin = new Thickness(0, 0, 14, 0);
                 ByLine.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
                 AutomationProperties.SetName(ByLine, isRule ? "Written by" : "Proposed by");
@@ -376,7 +378,7 @@ internal sealed class ManifestRow : Border
             }
             if (blocked)
             {
-                Blocked = StatusDot.Create("Blocked", Theme.Tokens.Warning, 13);
+                Blocked = StatusDot.Create("Blocked", GalsaTra.App.Theme.Tokens.Warning, 13);
                 meta.Children.Add(Blocked);
             }
             stack.Children.Add(meta);
@@ -388,14 +390,14 @@ internal sealed class ManifestRow : Border
             var desc = ManifestProtocol.Txt(it.Description);
             if (desc.Length > 0)
             {
-                Preview = Mx.Text(desc, 14, Theme.Tokens.Text, FontWeight.Regular, 3, clip: true);
+                Preview = Mx.Text(desc, 14, GalsaTra.App.Theme.Tokens.Text, FontWeight.Regular, 3, clip: true);
                 Preview.Margin = new Thickness(0, 2, 0, 0);
                 stack.Children.Add(Preview);
             }
         }
         else if ((it.Objective ?? "").Length > 0)
         {
-            Preview = Mx.Text(it.Objective, 14, Theme.Tokens.Muted, FontWeight.Regular, 2, clip: true);
+            Preview = Mx.Text(it.Objective, 14, GalsaTra.App.Theme.Tokens.Muted, FontWeight.Regular, 2, clip: true);
             Preview.Margin = new Thickness(0, 2, 0, 0);
             stack.Children.Add(Preview);
         }
@@ -496,17 +498,17 @@ internal sealed class ManifestRow : Border
         // Mirrors what the constructor sets: the title weight and the "Unread" help text. Null
         // clears the help text.
         Unread = v;
-        _title.FontWeight = v ? FontWeight.Bold : Theme.Tokens.MediumWeight;
+        _title.FontWeight = v ? FontWeight.Bold : GalsaTra.App.Theme.Tokens.MediumWeight;
         AutomationProperties.SetHelpText(this, v ? "Unread" : null);
     }
 
     private void Sync()
     {
         var on = _hot || IsFocused;
-        Background = Mx.B(on ? Theme.Tokens.MutedBg : Theme.Tokens.AppBg);
+        Background = Mx.B(on ? GalsaTra.App.Theme.Tokens.MutedBg : GalsaTra.App.Theme.Tokens.AppBg);
         _copy.IsVisible = on || IsFocused;
         // The title turns Primary on pointer hover only; keyboard focus changes just the
         // background and the copy button.
-        _title.Foreground = Mx.B(_hot ? Theme.Tokens.Primary : Theme.Tokens.Heading);
+        _title.Foreground = Mx.B(_hot ? GalsaTra.App.Theme.Tokens.Primary : GalsaTra.App.Theme.Tokens.Heading);
     }
 }

@@ -440,7 +440,7 @@ internal sealed class ChronicleView : Border
         else if (x.EntriesExcluded > 0) bits.Add(x.EntriesExcluded + (x.EntriesExcluded == 1 ? " entry" : " entries") + " left out");
         else if (x.State != "DONE" && ChronicleProtocol.StateText(x.State).Length > 0) bits.Add(ChronicleProtocol.StateText(x.State));
         string meta = string.Join(" · ", bits);
-        text.Children.Add(Mx.Text(meta, 13, Tokens.Muted, wrap: 2));
+        text.Children.Add(Mx.Text(meta, 13, Tokens.Muted, maxLines: 2));
         var cell = new Border
         {
             Child = text,
@@ -544,12 +544,12 @@ internal sealed class ChronicleView : Border
         {
             var en = e;
             var label = new StackPanel { Spacing = 1 };
-            label.Children.Add(Mx.Text(en.Title, 13, en.Included ? Tokens.Text : Tokens.Muted, wrap: 2));
+            label.Children.Add(Mx.Text(en.Title, 13, en.Included ? Tokens.Text : Tokens.Muted, maxLines: 2));
             var bits = new List<string>();
             if (en.Heading.Length > 0) bits.Add(en.Heading);
             bits.Add(en.From == en.To ? "line " + en.From : "lines " + en.From + "-" + en.To);
             if (!en.Included) bits.Add("Not used in the manual");
-            label.Children.Add(Mx.Text(string.Join(" · ", bits), 13, Tokens.Muted, wrap: 1));
+            label.Children.Add(Mx.Text(string.Join(" · ", bits), 13, Tokens.Muted, maxLines: 1));
             var cell = new Border
             {
                 Child = label,

@@ -339,7 +339,7 @@ internal sealed class ContextMemory
     // Correcting an agent's entry rewrites the same key on every platform: the
     // client never writes the files itself, and the next write back keeps the
     // correction as the account's one note.
-    public System.Threading.Tasks.Task Correct(AgentMemoryEntry e, string action, string content) =>
+    public System.Threading.Tasks.Task Correct(AgentMemoryEntry e, string action, string content = null) =>
         LastCorrection = CorrectCore(e, action, content);
 
     /// <summary>

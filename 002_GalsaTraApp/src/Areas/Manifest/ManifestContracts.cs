@@ -43,6 +43,9 @@ internal enum PlanKind
 {
     Planning,
     Environment,
+    // The names the pages were first written with.
+    Plan = Planning,
+    Rules = Environment,
 }
 
 internal enum QrMatrixEcc { M, L, H, Q }

@@ -5,7 +5,6 @@
  * that record and returns it. All reads and writes of the two records happen under one lock.
  */
 using System;
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Areas.Manifest;
 

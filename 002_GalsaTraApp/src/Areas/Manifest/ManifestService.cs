@@ -12,7 +12,6 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Areas.Manifest;
 

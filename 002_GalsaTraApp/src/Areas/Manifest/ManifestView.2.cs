@@ -17,7 +17,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalsaTra.Core.Manifest;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Theme;
 using static GalsaTra.App.Theme.Tokens;
@@ -39,7 +38,7 @@ internal sealed partial class ManifestView : Grid
         // exist in this layout.
         ContextRows.Clear();
         _rowBoxes.Clear();
-        ContextLeft = ContextRight = ContextDetail = null;
+        ContextLeft = ContextRight = null; ContextDetail = null;
         ClearFiltersLink = null; HiddenToggleLink = null; ContextTabs = null;
 
         // Con la crónica disponible, contexto y reglas se cambian con tabs.
@@ -223,7 +222,7 @@ internal sealed partial class ManifestView : Grid
         {
             var advisory = Mx.Text(_mem.SearchError, 14, Text, FontWeight.Normal, wrap: true);
             advisory.Margin = new Thickness(0, 10, 0, 0); advisory.Tag = "context-memory-search-error"; cards.Children.Add(advisory);
-            cards.Children.Add(new TextLink("Try again", () => _mem.SearchRetry()) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) });
+            cards.Children.Add(new TextLink("Try again", () => _mem.Search(q)) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) });
         }
         if (memLoading)
         {
@@ -238,7 +237,7 @@ internal sealed partial class ManifestView : Grid
             {
                 var memLoadError = Mx.Text(_mem.StaleError.Length > 0 ? _mem.StaleError : _mem.List.Error, 14, Text, FontWeight.Normal, wrap: true);
                 memLoadError.Margin = new Thickness(0, 10, 0, 0); memLoadError.Tag = "context-memory-error"; cards.Children.Add(memLoadError);
-                cards.Children.Add(new TextLink("Try again", () => _mem.Load()) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) });
+                cards.Children.Add(new TextLink("Try again", () => _mem.Reload()) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) });
             }
         }
 

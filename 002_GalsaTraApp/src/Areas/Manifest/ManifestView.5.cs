@@ -9,7 +9,6 @@
 using GalsaTra.App.Controls;
 using GalsaTra.App.Services.Live;
 using GalsaTra.App.Theme;
-using GalsaTra.Platform;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

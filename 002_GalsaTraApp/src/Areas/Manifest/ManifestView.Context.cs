@@ -459,7 +459,7 @@ internal sealed partial class ManifestView : Grid
     private async Task CopyEntry(TextLink l, string label, string text)
     {
         // LastCopied is set before the copy is tried, so it holds the text even if copying fails.
-        global::GalsaTra.App.Theme.Mx.LastCopied = text;
+        Mx.LastCopied = text;
         var copied = await Mx.CopyAsync(this, text);
 
         // The error is shown only when a clipboard exists and the copy failed; if no clipboard is

@@ -18,7 +18,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Theme;
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Areas.Manifest;
 
@@ -294,7 +293,7 @@ internal sealed partial class ManifestView
     /// Id is already in flight in _voting, so a double click sends a single request. A null Id is
     /// looked up as an empty string.
     /// </summary>
-    public async Task ToggleVote(PlanItem it, bool fromDrawer)
+    public async Task ToggleVote(PlanItem it, bool fromDrawer = false)
     {
         if (it == null || it.Votes == null || !it.Votes.CanVote || _voting.Contains(it.Id ?? ""))
             return;

@@ -17,7 +17,6 @@ using Avalonia.Threading;
 using Avalonia.LogicalTree;
 using System.Linq;
 using GalsaTra.App.Services;
-using GalsaTra.App.States;
 using GalsaTra.App.Theme;
 using System.Collections.Generic;
 
@@ -48,7 +47,7 @@ internal sealed partial class ManifestView : Grid
     /// Null until InitContext finds an agent-memory service; every use here null-checks it, so the
     /// view still builds without that service.
     /// </summary>
-    private Context.ContextMemory? _mem;
+    private ContextMemory? _mem;
 
     /// <summary>
     /// Null when no cloud service is injected or registered; the cloud members then do nothing, or
@@ -134,7 +133,7 @@ internal sealed partial class ManifestView : Grid
     internal Avalonia.Controls.TextBlock? CloudEmptyText { get; private set; }
 
     /// <summary>The dashboard's desk, reachable to both trees of a test. Null before the load.</summary>
-    internal Context.ContextMemory? Memory { get { return _mem; } }
+    internal ContextMemory? Memory { get { return _mem; } }
 
     /// <summary>The assembled rows, header first: what the two trees draw from.</summary>
     internal System.Collections.Generic.IReadOnlyList<ContextEntry> ContextEntries { get { return _ctxAll; } }
@@ -210,7 +209,7 @@ internal sealed partial class ManifestView : Grid
 
     private GalsaTra.App.Areas.Timeline.ActDropdown? _filtersDd;
 
-    internal GalsaTra.App.Controls.PickBox? SelectAllBox { get; private set; }
+    internal PickBox? SelectAllBox { get; private set; }
 
     internal TextLink? HideSelectedLink { get; private set; }
 
@@ -251,7 +250,7 @@ internal sealed partial class ManifestView : Grid
     public readonly System.Collections.Generic.List<ContextRow> ContextRows = new System.Collections.Generic.List<ContextRow>();
 
     /// <summary>Every row's box by memory name. Kept by <see cref="ContextRows"/>.</summary>
-    private readonly System.Collections.Generic.Dictionary<string, GalsaTra.App.Controls.PickBox> _rowBoxes = new System.Collections.Generic.Dictionary<string, GalsaTra.App.Controls.PickBox>();
+    private readonly System.Collections.Generic.Dictionary<string, PickBox> _rowBoxes = new System.Collections.Generic.Dictionary<string, PickBox>();
 
     /// <summary>
     /// Created only when a memory service exists; MemoryQueryTick and MemoryQueryPending both allow
@@ -264,9 +263,9 @@ internal sealed partial class ManifestView : Grid
 
     /// <summary>The row's box, MATERIALIZING the row when it is dormant.
     /// Null on a memory the list doesn't hold.</summary>
-    internal GalsaTra.App.Controls.PickBox? RowBox(string name)
+    internal PickBox? RowBox(string name)
     {
-        GalsaTra.App.Controls.PickBox? b;
+        PickBox? b;
         // Fast path: the row is already built and its box is registered.
         if (_rowBoxes.TryGetValue(name ?? "", out b)) return b;
         // Otherwise the memory is looked up among the shown rows only, so a memory hidden by a
@@ -313,7 +312,7 @@ internal sealed partial class ManifestView : Grid
             // Cloud results re-render through the same handler as memory changes, which keeps the
             // scroll position.
             _cloud.Changed += OnMemoryChanged;
-            _cloud.Reported += (t, err) => SetStatus(t, err ? GalsaTra.App.Controls.Tone.Danger : GalsaTra.App.Controls.Tone.Good);
+            _cloud.Reported += (t, err) => SetStatus(t, err ? GalsaTra.App.Controls.Tone.Danger : GalsaTra.App.Controls.Tone.Success);
             // The panel's own debounce: 250 ms after the last keystroke.
             _cloudTimer = new Avalonia.Threading.DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(250) };
             // The timer is created and wired here but not started; each tick stops it again, so
@@ -339,7 +338,7 @@ internal sealed partial class ManifestView : Grid
         // a second construction path used to double every message.
         var mem = _hub?.TryGet<IAgentMemoryService>() ?? _memorySvc;
         if (mem == null) return; // standalone preview without the memory service
-        _mem = new Context.ContextMemory(mem, _project);
+        _mem = new ContextMemory(mem, _project);
         // Settled changes re-render the whole surface, while text arrivals only patch rows and, at
         // most, the detail panel.
         _mem.Changed += OnMemoryChanged;
@@ -350,7 +349,7 @@ internal sealed partial class ManifestView : Grid
         _mem.Reported += (t, err) =>
         {
             if (!err) _memEditing = null; // success: the mode ends, the listing says the rest
-            SetStatus(t, err ? GalsaTra.App.Controls.Tone.Danger : GalsaTra.App.Controls.Tone.Good);
+            SetStatus(t, err ? GalsaTra.App.Controls.Tone.Danger : GalsaTra.App.Controls.Tone.Success);
         };
         // Called last, after every handler above is attached.
         _mem.Start(); // entries, and Deferred when every chat is off
@@ -550,7 +549,7 @@ internal sealed partial class ManifestView : Grid
         HeadingBlock.VerticalAlignment = VerticalAlignment.Center;
         // Rules count only after load, so before load this call creates no Copy rules link.
         bool rulesShown = _loaded && ManifestProtocol.RuleCount(_items) > 0;
-        if (rulesShown) CopyRulesLink = new TextLink("Copy rules", CopyAllRules); // EXACTLY the rule lines (issue 15)
+        if (rulesShown) CopyRulesLink = new TextLink("Copy rules", () => CopyAllRules()); // EXACTLY the rule lines (issue 15)
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 24 };
         btns.VerticalAlignment = VerticalAlignment.Center;
         btns.HorizontalAlignment = HorizontalAlignment.Right;

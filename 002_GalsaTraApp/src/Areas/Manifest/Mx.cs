@@ -67,10 +67,10 @@ namespace GalsaTra.App.Areas.Manifest
         /// Widths round up to whole pixels, so a measured slot never clips the last glyph. The
         /// colour plays no part in the width.
         /// </summary>
-        public static double TextWidth(string text, double size, FontWeight w) =>
+        public static double TextWidth(string text, double size, FontWeight w = FontWeight.Normal) =>
             Math.Ceiling(Ft(text, size, w, Colors.Black).Width);
 
-        public static TextBlock Text(string text, double size, Color c, FontWeight w = FontWeight.Normal, int maxLines = 0, bool wrap = true)
+        public static TextBlock Text(string text, double size, Color c, FontWeight w = FontWeight.Normal, int maxLines = 0, bool wrap = true, bool trim = false, bool clip = false)
         {
             var t = new TextBlock
             {
@@ -83,7 +83,7 @@ namespace GalsaTra.App.Areas.Manifest
             };
             // A positive `maxLines` caps the block and ends overflow with an ellipsis. Zero leaves
             // the line count unbounded.
-            if (maxLines > 0) { t.MaxLines = maxLines; t.TextTrimming = TextTrimming.CharacterEllipsis; }
+            if (maxLines > 0 || trim || clip) { if (maxLines > 0) t.MaxLines = maxLines; t.TextTrimming = TextTrimming.CharacterEllipsis; }
             return t;
         }
 

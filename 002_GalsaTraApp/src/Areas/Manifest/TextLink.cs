@@ -81,7 +81,7 @@ namespace GalsaTra.App.Areas.Manifest
                 : (_hot ? Tokens.PrimaryHover : Tokens.Primary));
             // Only hovered non-danger links are underlined. Removing the hover clears the
             // underline.
-            TextDecorations = _hot && !_danger ? TextDecorations.Underline : null;
+            TextDecorations = _hot && !_danger ? Avalonia.Media.TextDecorations.Underline : null;
         }
     }
 }
