@@ -1,5 +1,5 @@
 /*
- * Converts chat objects from CoreSeamBridge.Chat into the app's ChatModel types, and turns a few
+ * Converts chat objects from the core (ChatClient, SyndicationClient) into the app's ChatModel types, and turns a few
  * ChatModel request objects back into core form. Nested objects go through the matching Of
  * overload, lists through L and string sets through H, so the two sides share no list or set
  * instances. Every Of overload maps null to null. Each result's Error text passes through Words,
@@ -37,7 +37,7 @@ internal static class ChatCopy
     private static HashSet<string> H(HashSet<string> s) => s is null ? null : new HashSet<string>(s, s.Comparer);
 
     // ---- blob copies: one per target, identical field order ---------------------------------------------------
-    internal static ChatModel.Person Of(CoreSeamBridge.Chat.Person p) => p is null ? null : new ChatModel.Person
+    internal static ChatModel.Person Of(ChatClient.Person p) => p is null ? null : new ChatModel.Person
     {
         Type = p.Type,
         Label = p.Label,
@@ -48,7 +48,7 @@ internal static class ChatCopy
         IsYourAgent = p.IsYourAgent
     };
 
-    internal static ChatModel.Edit Of(CoreSeamBridge.Chat.Edit e) => e is null ? null : new ChatModel.Edit
+    internal static ChatModel.Edit Of(SyndicationClient.Edit e) => e is null ? null : new ChatModel.Edit
     {
         Field = e.Field,
         Original = e.Original,
@@ -56,7 +56,7 @@ internal static class ChatCopy
         Provenance = e.Provenance
     };
 
-    internal static ChatModel.Attachment Of(CoreSeamBridge.Chat.Attachment a) => a is null ? null : new ChatModel.Attachment
+    internal static ChatModel.Attachment Of(ChatClient.Attachment a) => a is null ? null : new ChatModel.Attachment
     {
         Id = a.Id,
         Name = a.Name,
@@ -69,7 +69,7 @@ internal static class ChatCopy
     /// By becomes a Person copy, and the Edits and Attachments lists are rebuilt element by element
     /// with the Edit and Attachment overloads. A null list stays null.
     /// </summary>
-    internal static ChatModel.Message Of(CoreSeamBridge.Chat.Message m) => m is null ? null : new ChatModel.Message
+    internal static ChatModel.Message Of(ChatClient.Message m) => m is null ? null : new ChatModel.Message
     {
         Id = m.Id,
         ConversationId = m.ConversationId,
@@ -90,7 +90,7 @@ internal static class ChatCopy
     /// LastBy and StartedBy are converted to Person copies. Every other field is assigned as it
     /// stands.
     /// </summary>
-    internal static ChatModel.Topic Of(CoreSeamBridge.Chat.Topic t) => t is null ? null : new ChatModel.Topic
+    internal static ChatModel.Topic Of(ChatClient.Topic t) => t is null ? null : new ChatModel.Topic
     {
         Id = t.Id,
         Code = t.Code,
@@ -108,7 +108,7 @@ internal static class ChatCopy
         Messages = t.Messages
     };
 
-    internal static ChatModel.PersonRef Of(CoreSeamBridge.Chat.PersonRef p) => p is null ? null : new ChatModel.PersonRef
+    internal static ChatModel.PersonRef Of(ChatClient.PersonRef p) => p is null ? null : new ChatModel.PersonRef
     {
         Label = p.Label,
         Ref = p.Ref,
@@ -116,7 +116,7 @@ internal static class ChatCopy
         IsYou = p.IsYou
     };
 
-    internal static ChatModel.Session Of(CoreSeamBridge.Chat.Session s) => s is null ? null : new ChatModel.Session
+    internal static ChatModel.Session Of(SyndicationClient.Session s) => s is null ? null : new ChatModel.Session
     {
         Label = s.Label,
         UserLabel = s.UserLabel,
@@ -130,7 +130,7 @@ internal static class ChatCopy
         CanAnswerKnown = s.CanAnswerKnown
     };
 
-    internal static ChatModel.Answerer Of(CoreSeamBridge.Chat.Answerer a) => a is null ? null : new ChatModel.Answerer
+    internal static ChatModel.Answerer Of(SyndicationClient.Answerer a) => a is null ? null : new ChatModel.Answerer
     {
         Label = a.Label,
         UserRef = a.UserRef,
@@ -142,7 +142,7 @@ internal static class ChatCopy
     /// Refused is rebuilt through H, so later changes to the model's set never reach the core's
     /// set.
     /// </summary>
-    internal static ChatModel.Limits Of(CoreSeamBridge.Chat.Limits l) => l is null ? null : new ChatModel.Limits
+    internal static ChatModel.Limits Of(ChatClient.Limits l) => l is null ? null : new ChatModel.Limits
     {
         FileBytes = l.FileBytes,
         ProjectBytes = l.ProjectBytes,
@@ -190,7 +190,7 @@ internal static class ChatCopy
     }
 
     // ---- result projections ----------------------------------------------------------------------------------
-    internal static ChatModel.ListResult Of(CoreSeamBridge.Chat.ListResult r) => r is null ? null : new ChatModel.ListResult
+    internal static ChatModel.ListResult Of(ChatClient.ListResult r) => r is null ? null : new ChatModel.ListResult
     {
         Ok = r.Ok,
         OldServer = r.OldServer,
@@ -218,7 +218,7 @@ internal static class ChatCopy
     /// WaitingFor is copied into a new list, and Messages and Topic go through their projections.
     /// Error is translated even on success, so Words receives whatever r.Error holds.
     /// </summary>
-    internal static ChatModel.Detail Of(CoreSeamBridge.Chat.Detail d) => d is null ? null : new ChatModel.Detail
+    internal static ChatModel.Detail Of(ChatClient.Detail d) => d is null ? null : new ChatModel.Detail
     {
         Ok = d.Ok,
         OldServer = d.OldServer,
@@ -247,7 +247,7 @@ internal static class ChatCopy
     /// <summary>
     /// Bytes is an array reference, so the model and the core result point to the same byte array.
     /// </summary>
-    internal static ChatModel.DownloadResult Of(CoreSeamBridge.Chat.DownloadResult r) => r is null ? null : new ChatModel.DownloadResult
+    internal static ChatModel.DownloadResult Of(ChatClient.DownloadResult r) => r is null ? null : new ChatModel.DownloadResult
     {
         Ok = r.Ok,
         NoAttachments = r.NoAttachments,
@@ -258,7 +258,7 @@ internal static class ChatCopy
         Sha256 = r.Sha256
     };
 
-    internal static ChatModel.DeletedTopic Of(CoreSeamBridge.Chat.DeletedTopic t) => t is null ? null : new ChatModel.DeletedTopic
+    internal static ChatModel.DeletedTopic Of(ChatClient.DeletedTopic t) => t is null ? null : new ChatModel.DeletedTopic
     {
         Id = t.Id,
         Code = t.Code,
@@ -274,7 +274,7 @@ internal static class ChatCopy
     /// <summary>
     /// Items is projected through the DeletedTopic overload, which also converts each StartedBy.
     /// </summary>
-    internal static ChatModel.DeletedResult Of(CoreSeamBridge.Chat.DeletedResult r) => r is null ? null : new ChatModel.DeletedResult
+    internal static ChatModel.DeletedResult Of(ChatClient.DeletedResult r) => r is null ? null : new ChatModel.DeletedResult
     {
         Ok = r.Ok,
         OldServer = r.OldServer,
@@ -285,7 +285,7 @@ internal static class ChatCopy
     };
 
     // ---- request copies --------------------------------------------------------------------------------------
-    internal static CoreSeamBridge.Chat.Query ToCore(ChatModel.Query q) => new()
+    internal static ChatClient.Query ToCore(ChatModel.Query q) => new()
     {
         Filter = q.Filter,
         Q = q.Q,
@@ -298,7 +298,7 @@ internal static class ChatCopy
     /// This copies the model's target field by field. The IsYou and IsYouKnown flags travel
     /// together.
     /// </summary>
-    internal static CoreSeamBridge.Chat.Target ToCore(ChatModel.Target t) => new()
+    internal static SyndicationClient.Target ToCore(ChatModel.Target t) => new()
     {
         Type = t.Type,
         Label = t.Label,
@@ -314,7 +314,7 @@ internal static class ChatCopy
     /// <summary>
     /// This mirrors the Limits projection the other way round, with Refused again copied through H.
     /// </summary>
-    internal static CoreSeamBridge.Chat.Limits ToCore(ChatModel.Limits l) => new()
+    internal static ChatClient.Limits ToCore(ChatModel.Limits l) => new()
     {
         FileBytes = l.FileBytes,
         ProjectBytes = l.ProjectBytes,

@@ -1,0 +1,237 @@
+/*
+ * The seam's smaller parts. Unread reads the per-section unread and badge counts the overview
+ * answer carries (ProjectOverviewStore), refreshes them from /coord/overview.php, and keeps the
+ * items this user has opened since, so a plan or rule item reads as read at once. Roles reads the
+ * cached project roles and the member-list refusals, NewProject the wording and reconciling rules
+ * of ServerProject84, Account the account rules of AuthClient, the agent bridge and the content
+ * language, Vault the reveal window's ticket, ConfigSync the sites a config save sends, and
+ * AuthClient the one account call the app names through the seam.
+ */
+using System;
+using System.Collections.Generic;
+using GalsaTra;
+
+namespace CoreSeamBridge
+{
+    internal static class Unread
+    {
+        internal static Func<string> Bearer;
+        internal static Func<string> User;
+
+        private static readonly object _lk = new object();
+        // "user|project|section" -> ids opened since the counts were last read from the server.
+        private static readonly Dictionary<string, HashSet<string>> _read = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, string> _open = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        private static string Now(Func<string> f) { try { return (f != null ? f() : null) ?? ""; } catch { return ""; } }
+        private static string Key(string project, string section) { return Now(User) + "|" + (project ?? "") + "|" + (section ?? ""); }
+        private static ProjectOverviewStore.Info InfoOf(string project) { return ProjectOverviewStore.Get(project ?? "", DateTime.UtcNow); }
+
+        // The unread count of one section; -1 when the server has not said.
+        internal static int Count(string project, string section)
+        {
+            ProjectOverviewStore.Info i = InfoOf(project);
+            int n;
+            return i != null && i.Sections != null && i.Sections.TryGetValue(section ?? "", out n) ? n : -1;
+        }
+
+        internal static bool CappedOf(string project, string section) { ProjectOverviewStore.Info i = InfoOf(project); return i != null && i.SectionsCapped && Count(project, section) >= 0; }
+
+        // The badge of one tab; -1 when unknown. capped tells whether the server capped the badges.
+        internal static int TabBadgeCount(string project, string section, ref bool capped)
+        {
+            ProjectOverviewStore.Info i = InfoOf(project);
+            int n;
+            if (i == null || i.Badges == null || !i.Badges.TryGetValue(section ?? "", out n)) return -1;
+            capped = i.BadgesCapped;
+            return n;
+        }
+
+        internal static bool ConversationsHidden(string project) { return ConversationsGate.Hidden(project ?? ""); }
+
+        // The unread badge of a project row ("" when nothing is unread).
+        internal static string ProjectBadge(string site)
+        {
+            if (string.IsNullOrEmpty(site)) return "";
+            bool capped;
+            return UnreadStore.BadgeText(UnreadTotals.OfProject(site, out capped), capped);
+        }
+
+        // Reads the overview again when the cached counts of this project are stale, or always
+        // when forced; the answer replaces the cached counts of every project it lists.
+        internal static void RefreshNow(string site, bool force)
+        {
+            string bearer = Now(Bearer);
+            if (bearer.Length == 0) return;
+            if (!force && InfoOf(site) != null) return;
+            ApiResponse resp = RemoteApi.PostJson(ProjectOverviewStore.Endpoint, "{}", bearer, 20000);
+            if (resp == null || !resp.Ok) return;
+            Dictionary<string, ProjectOverviewStore.Info> parsed = ProjectOverviewStore.Parse(resp.RawBody ?? "", DateTime.UtcNow);
+            if (parsed == null) return;
+            foreach (var kv in parsed)
+            {
+                ProjectOverviewStore.Set(kv.Key, kv.Value);
+                ConversationsGate.NoteServer(kv.Key, kv.Value.Solo);
+                // Fresh counts from the server: what was opened before them is already counted.
+                string prefix = Key(kv.Key, "");
+                lock (_lk) foreach (string k in new List<string>(_read.Keys)) if (k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) _read.Remove(k);
+            }
+        }
+
+        // The tab this user has open in a project.
+        internal static void SetOpenSection(string project, string section)
+        {
+            lock (_lk) _open[Now(User) + "|" + (project ?? "")] = section ?? "";
+        }
+
+        // The open tab of a project, "" when none was recorded.
+        internal static string OpenSection(string project)
+        {
+            lock (_lk) { string s; return _open.TryGetValue(Now(User) + "|" + (project ?? ""), out s) ? s : ""; }
+        }
+
+        // Zeroes the counts and badges of the given sections until the server answers again.
+        internal static void MarkAllRead(string project, string[] sections)
+        {
+            ProjectOverviewStore.Info i = InfoOf(project);
+            if (i == null) return;
+            lock (_lk)
+                foreach (string s in sections ?? new string[0])
+                {
+                    if (i.Sections != null && i.Sections.ContainsKey(s)) i.Sections[s] = 0;
+                    if (i.Badges != null && i.Badges.ContainsKey(s)) i.Badges[s] = 0;
+                }
+        }
+
+        // An item is unread while its section has unread items and this user has not opened it.
+        internal static bool IsUnread(string project, string section, string id)
+        {
+            if (string.IsNullOrEmpty(id) || Count(project, section) <= 0) return false;
+            lock (_lk) { HashSet<string> r; return !(_read.TryGetValue(Key(project, section), out r) && r.Contains(id)); }
+        }
+
+        // Records the item as opened; true when it was unread, and the section count drops by one.
+        internal static bool MarkRead(string project, string section, string id)
+        {
+            if (!IsUnread(project, section, id)) return false;
+            ProjectOverviewStore.Info i = InfoOf(project);
+            lock (_lk)
+            {
+                string k = Key(project, section);
+                HashSet<string> r;
+                if (!_read.TryGetValue(k, out r)) _read[k] = r = new HashSet<string>(StringComparer.Ordinal);
+                if (!r.Add(id)) return false;
+                int n;
+                if (i != null && i.Sections != null && i.Sections.TryGetValue(section, out n) && n > 0) i.Sections[section] = n - 1;
+                if (i != null && i.Badges != null && i.Badges.TryGetValue(section, out n) && n > 0) i.Badges[section] = n - 1;
+            }
+            return true;
+        }
+    }
+
+    internal static class Roles
+    {
+        internal static bool MembersDenied(string site) { return MembersClient.IsDenied(site); }
+        internal static string ProjectRoleOf(string site) { return CoreShellBridge.RoleOf(site); }
+        internal static string ProjectIamRoleOf(string site) { return CoreShellBridge.IamRoleOf(site); }
+        // The role the membership list gives this account on the project, "" when not listed.
+        internal static string MembershipRoleOf(string site) { MembershipEntry e = ProjectMembership.FindCached(site ?? ""); return e != null ? (e.Role ?? "") : ""; }
+        internal static string ListAccessOf(string site) { return ProjectAuthorityIndex.Access(site ?? ""); }
+    }
+
+    internal static class NewProject
+    {
+        internal static bool IsCanonical(string pid) { return ProjectRef.IsCanonical(pid); }
+        internal static bool IsSessionEndingResponse(ApiResponse r) { return GalsaTra.AuthClient.IsSessionEndingResponse(r); }
+        internal static string CreatingStatus(string site) { return ServerProject84.CreatingStatus(site); }
+        internal static string CheckingStatus(string site) { return ServerProject84.CheckingStatus(site); }
+        internal static string NotCreatedText(string site, string why) { return ServerProject84.NotCreatedText(site, why); }
+        internal static string UncertainText(string site, string why, bool askedAgain) { return ServerProject84.UncertainText(site, why, askedAgain); }
+        internal static string RestoreUncertainText(string site, string why, bool askedAgain) { return ServerProject84.RestoreUncertainText(site, why, askedAgain); }
+        internal static string UncertainWhy(ApiResponse r, int waitedMs) { return ServerProject84.UncertainWhy(r, waitedMs); }
+
+        internal static ApiResponse RestoreReconciling(ApiResponse first, Func<ApiResponse> again, ref bool uncertain)
+        {
+            bool u;
+            ApiResponse r = ServerProject84.RestoreReconciling(first, again, out u);
+            uncertain = u;
+            return r;
+        }
+    }
+
+    internal static class Account
+    {
+        internal static bool ApplyProfile(AuthState s, ApiResponse r) { return GalsaTra.AuthClient.ApplyProfile(s, r); }
+        internal static bool DeleteMeClearsLocalSession(ApiResponse r) { return GalsaTra.AuthClient.DeleteMeClearsLocalSession(r); }
+        internal static int AgentBridgeSignedOut(string why) { return AgentControlBridge.OnAccountSignedOut(why); }
+        internal static int AgentIoWipeAll() { return AgentIo.WipeAll(); }
+        internal static string AgentIoRoot() { return AgentIo.Root(); }
+        internal static string McpCtrlPath() { return CoreMcpPlatform.McpCtrlFile(); }
+
+        internal const string LanguagePath = "/account/language.php";
+
+        internal sealed class LanguageState
+        {
+            public bool Ok, OldServer, Chosen;
+            public string Language = "en", Source = "", Error = "", Code = "";
+        }
+
+        internal static LanguageState LanguageGet(string bearer) { return Language(bearer, "{\"action\":\"get\"}"); }
+        internal static LanguageState LanguageSet(string bearer, string code) { return Language(bearer, "{\"action\":\"set\",\"language\":" + MiniJson.Q(code ?? "") + "}"); }
+
+        // The content language the account writes for people in: the chosen one, or the one the
+        // server derived (source says from what). A 404 is a server without the setting.
+        private static LanguageState Language(string bearer, string body)
+        {
+            var st = new LanguageState();
+            if (string.IsNullOrEmpty(bearer)) { st.Error = "not signed in to GalsaTra"; st.Code = "NOT_SIGNED_IN"; return st; }
+            ApiResponse r = RemoteApi.PostJson(LanguagePath, body, bearer, 15000);
+            string error, code;
+            Dictionary<string, object> d = WsJson.Data(r, out error, out code);
+            if (d == null)
+            {
+                st.OldServer = r != null && !r.TransportError && r.HttpStatus == 404;
+                st.Error = error; st.Code = code;
+                return st;
+            }
+            st.Ok = true;
+            string lang = MiniJson.Str(d, "language").Trim();
+            st.Language = lang.Length > 0 ? lang : "en";
+            st.Chosen = WsJson.Bool(d, "chosen");
+            st.Source = MiniJson.Str(d, "source");
+            return st;
+        }
+    }
+
+    internal static class Vault
+    {
+        // The ticket of the reveal window opened with the emailed code; "" when none is open.
+        internal static string RevealTicketFor(string bearer) { return CredentialVaultClient.RevealWindow.TicketFor(bearer); }
+    }
+
+    internal static class ConfigSync
+    {
+        // The sites a config save sends: none while the registry is being reloaded after a stale
+        // answer (lastSeen below zero), else a copy of the local sites without those deleted from
+        // this account (tombstoned), so the save cannot bring them back.
+        internal static Dictionary<string, SC> SitesToSync(Dictionary<string, SC> sites, int lastSeen)
+        {
+            var r = new Dictionary<string, SC>(StringComparer.OrdinalIgnoreCase);
+            if (sites == null || lastSeen < 0) return r;
+            string user = "";
+            try { var f = Workspace.PrefsUser; user = (f != null ? f() : null) ?? ""; } catch { user = ""; }
+            foreach (var kv in sites)
+            {
+                if (kv.Value == null) continue;
+                if (user.Length > 0 && ProjectRegistryStore.IsTombstoned(user, kv.Key)) continue;
+                r[kv.Key] = kv.Value;
+            }
+            return r;
+        }
+    }
+
+    internal static class AuthClient
+    {
+        internal static ApiResponse RevokeCollaborator(string bearer, string email, string siteName) { return GalsaTra.AuthClient.RevokeCollaborator(bearer, email, siteName); }
+    }
+}
