@@ -78,29 +78,47 @@ namespace CoreSeamBridge
             }
         }
 
-        // The tab this user has open in a project.
+        // The tab this user has open in a project: a change is told to the server as a visit of
+        // that section (presence), off the calling thread; the same tab again sends nothing.
         internal static void SetOpenSection(string project, string section)
         {
-            lock (_lk) _open[Now(User) + "|" + (project ?? "")] = section ?? "";
+            string bearer = Now(Bearer);
+            string k = Now(User) + "|" + (project ?? "");
+            lock (_lk)
+            {
+                string was;
+                if (_open.TryGetValue(k, out was) && was == (section ?? "")) return;
+                _open[k] = section ?? "";
+            }
+            if (bearer.Length == 0 || string.IsNullOrEmpty(project)) return;
+            string body = "{\"site_name\":" + MiniJson.Q(project) + ",\"section\":" + MiniJson.Q(section ?? "") + "}";
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            {
+                try { RemoteApi.PostJson(ProjectOverviewStore.VisitEndpoint, body, bearer, 15000); } catch { }
+            });
         }
 
-        // The open tab of a project, "" when none was recorded.
-        internal static string OpenSection(string project)
-        {
-            lock (_lk) { string s; return _open.TryGetValue(Now(User) + "|" + (project ?? ""), out s) ? s : ""; }
-        }
-
-        // Zeroes the counts and badges of the given sections until the server answers again.
+        // Zeroes the counts and badges of the given sections here at once, and tells the server
+        // the sections were visited (off the calling thread) so its next counts start from now.
         internal static void MarkAllRead(string project, string[] sections)
         {
+            sections = sections ?? new string[0];
             ProjectOverviewStore.Info i = InfoOf(project);
-            if (i == null) return;
             lock (_lk)
-                foreach (string s in sections ?? new string[0])
+                foreach (string s in sections)
                 {
-                    if (i.Sections != null && i.Sections.ContainsKey(s)) i.Sections[s] = 0;
-                    if (i.Badges != null && i.Badges.ContainsKey(s)) i.Badges[s] = 0;
+                    if (i != null && i.Sections != null && i.Sections.ContainsKey(s)) i.Sections[s] = 0;
+                    if (i != null && i.Badges != null && i.Badges.ContainsKey(s)) i.Badges[s] = 0;
                 }
+            string bearer = Now(Bearer);
+            if (bearer.Length == 0 || string.IsNullOrEmpty(project) || sections.Length == 0) return;
+            var list = new List<string>();
+            foreach (string s in sections) list.Add(MiniJson.Q(s ?? ""));
+            string body = "{\"site_name\":" + MiniJson.Q(project) + ",\"sections\":[" + string.Join(",", list) + "]}";
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            {
+                try { RemoteApi.PostJson(ProjectOverviewStore.VisitEndpoint, body, bearer, 15000); } catch { }
+            });
         }
 
         // An item is unread while its section has unread items and this user has not opened it.
