@@ -21,5 +21,3 @@ public interface ISyndicationFiles
 }
 
 internal enum LinkKind { Normal, Muted, Danger }
-
-internal enum QrEcc { M, L, H, Q }

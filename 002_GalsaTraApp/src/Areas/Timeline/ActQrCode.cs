@@ -16,8 +16,6 @@ namespace GalsaTra.App.Areas.Timeline
 /// before writing the format bits. The finished matrix is read through Dark, IsFunction and Rows
 /// and never changes after construction.
 /// </summary>
-internal enum ActQrEcc { L, M, Q, H }
-
 internal sealed class ActQrCode
 {
     /// <summary>
