@@ -9,9 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using GalsaTra.Core.Auth;
-using GalsaTra.Core.Config;
-using GalsaTra.Core.Mcp;
 
 namespace GalsaTra.App.Services;
 
@@ -71,7 +68,7 @@ internal static class AppMcpWiring
             // Start is refused while the core is unloaded or coordination mode is off; a null
             // config does not block it.
             if (!CoreBoot.IsLoaded) return false;
-            CoreConfig? cfg = CoreBoot.Config;
+            AC? cfg = CoreBoot.Config;
             if (cfg != null && !cfg.CoordinationMode) return false;
             if (!CoreMcpBridge.StartControlBridge(new CoreMcpBridge.BridgeHost
             {
