@@ -1,9 +1,10 @@
 /*
  * The tools/call dispatcher of the agent server. HandleToolCall reads the tool name, refuses a name
- * the catalog does not hold, rewrites the alias tools into the call they stand for, refuses a
- * grant_id that is not this conversation's, and hands the call to HandleToolCallCore, then adds
- * the stale-tools notice. HandleToolCallCore forwards the call to the running app's control
- * bridge: list_projects reads /mcp/projects, every other tool posts its arguments to
+ * the catalog does not hold, rewrites the planning/environment tools into the project_program call
+ * they stand for, refuses a grant_id that is not this conversation's, splits a long
+ * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
+ * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
+ * /mcp/projects (compact:true rebuilt here), every other tool posts its arguments to
  * /mcp/bridge/<route>. A bridge answer that says ok comes back as the tool's text, any other
  * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
  */
@@ -59,12 +60,6 @@ namespace GalsaTra
 
             // The standalone planning/environment tools are project_program calls.
             if (IsPlanEnvTool(tool)) { line = PlanEnvAsProgram(tool, line); tool = "project_program"; }
-            // An answer or a comment is a post on the conversation.
-            else if (tool == "syndication_answer" || tool == "syndication_comment")
-            {
-                line = line.Replace("\"name\":\"" + tool + "\"", "\"name\":\"syndication_post\"");
-                tool = "syndication_post";
-            }
 
             string refused = GrantNonDiQuestoAgente(tool, line, id);
             if (refused != null) return refused;
@@ -90,10 +85,13 @@ namespace GalsaTra
             {
                 if (tool == "list_projects")
                 {
-                    string q = "";
-                    if (TopLevelRaw(args, "coworking") == "true") q += (q == "" ? "?" : "&") + "coworking=1";
-                    if (TopLevelRaw(args, "compact") == "true") q += (q == "" ? "?" : "&") + "compact=1";
-                    fwd = Forward("GET", "/mcp/projects" + q, null, out ok);
+                    fwd = Forward("GET", "/mcp/projects" + (TopLevelRaw(args, "coworking") == "true" ? "?coworking=1" : ""), null, out ok);
+                    // compact:true is rebuilt here from the full answer; the coworking status rides along.
+                    if (ok && TopLevelRaw(args, "compact") == "true")
+                    {
+                        string compact = AgentMcp96Synd.CompactProjects(fwd);
+                        if (compact != null) fwd = KeepCoworking393(fwd, compact);
+                    }
                 }
                 else
                 {
