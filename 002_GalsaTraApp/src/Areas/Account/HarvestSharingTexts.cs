@@ -56,3 +56,10 @@ public static class HarvestSharingTexts
     /// </summary>
     public const int PreviewChars = 280;
 }
+
+/// <summary>Counted nouns of the "your files in the projects" row.</summary>
+public static class MyMemoriesTexts
+{
+    public static string Files(int n) => n == 1 ? "1 file" : n + " files";
+    public static string Projects(int n) => n == 1 ? "1 project" : n + " projects";
+}
