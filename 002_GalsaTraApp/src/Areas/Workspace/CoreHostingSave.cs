@@ -34,8 +34,8 @@ namespace GalsaTra.App.Areas.Workspace
             hosting = hosting ?? new HostingInfo();
             string nm = (project ?? "").Trim();
             if (nm == "") return OpResult.Warn("Invalid site name", "Use letters, numbers, dots and hyphens only.");
-            AppConfig cfg = CoreBoot.Config;
-            SiteConfig modSite = null;
+            AC cfg = CoreBoot.Config;
+            SC modSite = null;
             // The profile is looked up under the config lock, and a name with no entry stops the
             // save because this is the profile that gets rewritten later.
             lock (CoreBoot.ConfigLock) { if (cfg != null && cfg.Sites != null) cfg.Sites.TryGetValue(nm, out modSite); }
@@ -102,7 +102,7 @@ namespace GalsaTra.App.Areas.Workspace
                     "Save blocked for safety.");
             }
 
-            st(ConnectionStateStore.PhaseLabel(ConnectionPhase.Testing) + "...");
+            st(ConnectionStateStore.PhaseLabel(ConnectionPhase.CheckingAccess) + "...");
 
             // Test the connection on a worker thread so the UI stays responsive (an FTP open can take several seconds).
             string testResult;
@@ -112,7 +112,7 @@ namespace GalsaTra.App.Areas.Workspace
             if (vaultKept)
             {
                 testResult = "SKIP|vault_credential_kept";
-                try { Ftp.Log("DOSAVE_SKIP_FTP_TEST site=" + nm + " reason=vault_credential_kept"); } catch { }
+                try { FO.Log("DOSAVE_SKIP_FTP_TEST site=" + nm + " reason=vault_credential_kept"); } catch { }
             }
             else
             {
@@ -134,10 +134,10 @@ namespace GalsaTra.App.Areas.Workspace
                         if (ro == "/" && nm.Contains("."))
                         {
                             string cand = "/" + nm + "/";
-                            var probe = Ftp.Test(new SiteConfig { Ho = host, Po = ftpPort, Us = user, Pa = pa, En = enc, Ro = cand });
+                            var probe = FO.Test(new SC { Ho = host, Po = ftpPort, Us = user, Pa = pa, En = enc, Ro = cand });
                             if (probe.StartsWith("OK")) ro = cand;
                         }
-                        captured = Ftp.Test(new SiteConfig { Ho = host, Po = ftpPort, Us = user, Pa = pa, En = enc, Ro = ro });
+                        captured = FO.Test(new SC { Ho = host, Po = ftpPort, Us = user, Pa = pa, En = enc, Ro = ro });
                         capturedRo = ro;
                     }
                     catch (Exception ex) { captured = "ERR|" + ex.Message; }
@@ -155,7 +155,7 @@ namespace GalsaTra.App.Areas.Workspace
                 {
                     // FTP probe timed out: save as the user typed it; the next sync verifies the connection.
                     testResult = "TIMEOUT|no answer from the FTP server within 20 s";
-                    try { Ftp.Log("DOSAVE_FTP_TEST_TIMEOUT site=" + nm + " — proceeding with save, will verify on next cycle"); } catch { }
+                    try { FO.Log("DOSAVE_FTP_TEST_TIMEOUT site=" + nm + " — proceeding with save, will verify on next cycle"); } catch { }
                 }
                 else
                 {
@@ -247,8 +247,8 @@ namespace GalsaTra.App.Areas.Workspace
             {
                 try
                 {
-                    SiteConfig keep;
-                    AppConfig lc = CoreBoot.Config; lock (CoreBoot.ConfigLock) keep = lc != null && lc.Sites != null && lc.Sites.ContainsKey(nm) ? lc.Sites[nm] : null;
+                    SC keep;
+                    AC lc = CoreBoot.Config; lock (CoreBoot.ConfigLock) keep = lc != null && lc.Sites != null && lc.Sites.ContainsKey(nm) ? lc.Sites[nm] : null;
                     if (keep != null) live = CoreWorkspaceService.HostingOf(nm, keep, fresh);
                 }
                 catch { live = null; }
@@ -297,16 +297,16 @@ namespace GalsaTra.App.Areas.Workspace
             try { string t = Path.Combine(localFolder, ".galsatra_write_test"); File.WriteAllText(t, "t"); File.Delete(t); }
             catch { return OpResult.Warn("Permission error", "The folder does not have write permissions:\n" + localFolder); }
 
-            AppConfig cfg = CoreBoot.Config;
+            AC cfg = CoreBoot.Config;
             lock (CoreBoot.ConfigLock)
             {
-                SiteConfig prev;
+                SC prev;
                 // The entry is looked up again under the lock because the profile may have changed
                 // or been removed while the server call ran.
                 if (cfg == null || cfg.Sites == null || !cfg.Sites.TryGetValue(nm, out prev) || prev == null) return OpResult.Fail("This project is not on this PC.");
                 // A new profile replaces the old one. The password fields are left empty so none
                 // is stored locally, and only the listed fields are copied from prev.
-                var mod = new SiteConfig
+                var mod = new SC
                 {
                     Pr = proto,
                     En = enc,
@@ -365,10 +365,10 @@ namespace GalsaTra.App.Areas.Workspace
             // connections.
             if (string.IsNullOrEmpty(site) || c == null || !c.HasState) return;
             CoreSeamBridge.Workspace.ConnectionsPut(site, c);
-            AppConfig cfg = CoreBoot.Config;
+            AC cfg = CoreBoot.Config;
             lock (CoreBoot.ConfigLock)
             {
-                SiteConfig s;
+                SC s;
                 if (cfg != null && cfg.Sites != null && cfg.Sites.TryGetValue(site, out s) && s != null)
                     CoreSeamBridge.Workspace.ConnectionsApplyToSite(s, c);
             }
