@@ -15,6 +15,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Threading;
+using GalsaTra.App.Theme;
 
 namespace GalsaTra.App.Areas.Syndication;
 
@@ -84,7 +85,7 @@ internal sealed class CodeChip : Control
         if (_code.Length == 0) return false;
         try
         {
-            var clip = GetTopLevel(this)?.Clipboard;
+            var clip = TopLevel.GetTopLevel(this)?.Clipboard;
             // The clipboard task is not awaited, so Copy stays synchronous and returns true even
             // if the write later fails.
             if (clip is not null) _ = clip.SetTextAsync(_code);

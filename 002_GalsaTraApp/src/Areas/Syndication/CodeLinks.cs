@@ -15,7 +15,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using ConversationCodeText = GalsaTra.Core.Services.Syndication.ConversationCodeText;
+using Avalonia;
 
 namespace GalsaTra.App.Areas.Syndication;
 

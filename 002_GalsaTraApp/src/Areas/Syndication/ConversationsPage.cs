@@ -13,7 +13,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Media;
-using ChatModel;
+using static GalsaTra.App.Areas.Syndication.ChatModel;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Shell;
 using GalsaTra.App.Theme;

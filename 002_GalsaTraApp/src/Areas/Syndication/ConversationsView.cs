@@ -1336,7 +1336,7 @@ public sealed class ConversationsView : DockPanel
             if (_query.Narrowed)
             {
                 _state = "content";
-                var line = SynUi.Para("No chats match.", 14, Tokens.Muted, alwaysWrap: true);
+                var line = SynUi.Para("No chats match.", 14, Tokens.Muted, wrap: true);
                 line.MaxWidth = 640; line.HorizontalAlignment = HorizontalAlignment.Left;
                 line.Margin = new Thickness(0, 12, 0, 0);
                 line.Tag = "state:nomatch";
@@ -1396,7 +1396,7 @@ public sealed class ConversationsView : DockPanel
             {
                 // Shown when the server says more chats exist than it sent, so the page is not
                 // read as the complete list.
-                var hint = SynUi.Para(ChatText.ShowingMostRecent(_last.Topics.Count), 13, Tokens.Muted, alwaysWrap: true);
+                var hint = SynUi.Para(ChatText.ShowingMostRecent(_last.Topics.Count), 13, Tokens.Muted, wrap: true);
                 hint.Margin = new Thickness(0, 8, 0, 0);
                 stack.Children.Add(hint);
             }

@@ -7,8 +7,6 @@
  * detaches it. Peek calls and token reads swallow exceptions so that failures draw nothing rather
  * than throw.
  */
-using GalsaTra.App.ViewModels;
-using GalsaTra.Platform.Core;
 
 namespace GalsaTra.App.Areas.Syndication;
 

@@ -19,7 +19,7 @@ internal static class PageStateView
 {
     /// <paramref name="inline"/> is for the places a note sits inside another
     /// margin (a dialog, a field's help, a card section).
-    public static Control Build(string kind, string title, string text, string? action, System.Action? onAction,
+    public static Control Build(string kind, string title, string text, string? action = null, System.Action? onAction = null,
                                 bool inline = false)
     {
         // Only a full-page loading state is delegated; an inline one falls through to the spinner

@@ -20,7 +20,7 @@ public interface ISyndicationService
     ChatModel.Detail Get(string site, string topic);
 
     ChatModel.Detail Post(string site, string topic, string body, string requestId,
-        IList<string> attachmentIds);
+        IList<string> attachmentIds = null);
 
     ChatModel.Detail Edit(string site, string topic, string messageId, string body);
     ChatModel.Detail DeleteMessage(string site, string topic, string messageId);

@@ -41,7 +41,7 @@ internal sealed class ActCodeChip : Control
 
     public event System.Action<string>? Copied;
 
-    public ActCodeChip(string code, string glyph)
+    public ActCodeChip(string code, string glyph = "")
     {
         _code = (code ?? "").Trim();
         _glyph = glyph ?? "";

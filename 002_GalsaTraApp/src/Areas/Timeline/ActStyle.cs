@@ -88,7 +88,7 @@ namespace GalsaTra.App.Areas.Timeline
         // Truncated display text with a "…" that actually fits the width. End-elided
         // strings keep the first glyphs and drop the end; `middle` keeps both ends
         // (file paths, task ids).
-        public static string Ellipsize(string t, double size, Avalonia.Media.FontWeight weight, double width, bool middle,
+        public static string Ellipsize(string t, double size, Avalonia.Media.FontWeight weight, double width, bool middle = false,
             Avalonia.Media.FontFamily family = null)
         {
             t = t ?? "";

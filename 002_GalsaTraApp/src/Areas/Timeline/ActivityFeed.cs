@@ -60,7 +60,7 @@ namespace GalsaTra.App.Areas.Timeline
 
         internal static string DisplayName(string name)
         {
-            return Workspace.DisplayName(name);
+            return CoreSeamBridge.Workspace.DisplayName(name);
         }
 
         // ---- cooperation card codes -------------------------------------

@@ -14,7 +14,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Theme;
-using GalsaTra.Core;
 
 namespace GalsaTra.App.Areas.Timeline;
 

@@ -2,7 +2,6 @@
  * Keeps one ActivityModel over the shared activity service, and replaces it whenever the
  * callback's user string differs, by ordinal comparison, from the user that model was built for.
  */
-using GalsaTra.Core.Activity;
 
 namespace GalsaTra.App.Areas.Timeline;
 

@@ -15,10 +15,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using GalsaTra.Core;
-using GalsaTra.Core.Auth;
-using GalsaTra.Core.Constants;
-using GalsaTra.Platform.Abstractions.Paths;
 
 namespace GalsaTra.App.Areas.Timeline;
 
@@ -284,7 +280,7 @@ public sealed class CoreTimelineService : ITimelineService
         switch (ev)
         {
             case "timeline_opened":
-                return new SnLogCall { Component = "ui.timeline", Class = EventClass.OBSERVE, Level = EventLevel.I,
+                return new SnLogCall { Component = "ui.timeline", Class = EventClass.Observed, Level = EventLevel.Info,
                     Reason = null, Keys = new[] { "site" } };
             case "timeline_cloud_fetch_failed":
                 // When the feature's own local fallback rendered useful rows,
@@ -296,24 +292,24 @@ public sealed class CoreTimelineService : ITimelineService
                 return new SnLogCall
                 {
                     Component = "ui",
-                    Class = EventClass.SYS,
-                    Level = usable ? EventLevel.I : EventLevel.W,
+                    Class = EventClass.Observed,
+                    Level = usable ? EventLevel.Info : EventLevel.Warn,
                     Reason = usable ? "timeline_cloud_unreachable_local_fallback_active" : "timeline_cloud_unreachable",
                     Keys = usable ? new[] { "site", "err", "local_events_count", "fallback_mode" } : new[] { "site", "err", "fallback_local_state" } };
             case "timeline_retry_requested":
-                return new SnLogCall { Component = "ui.timeline", Class = EventClass.INTERACTION, Level = EventLevel.I,
+                return new SnLogCall { Component = "ui.timeline", Class = EventClass.Decided, Level = EventLevel.Info,
                     Reason = ev, Keys = new[] { "site", "previous_err" } };
             case "timeline_retry_completed":
-                return new SnLogCall { Component = "ui.timeline", Class = EventClass.OUTCOME, Level = EventLevel.I,
+                return new SnLogCall { Component = "ui.timeline", Class = EventClass.Executed, Level = EventLevel.Info,
                     Reason = ev, Keys = new[] { "site" } };
             case "timeline_retry_failed":
-                return new SnLogCall { Component = "ui.timeline", Class = EventClass.OUTCOME, Level = EventLevel.W,
+                return new SnLogCall { Component = "ui.timeline", Class = EventClass.Executed, Level = EventLevel.Warn,
                     Reason = ev, Keys = new[] { "site", "err" } };
             case "timeline_diagnostic_copied":
-                return new SnLogCall { Component = "ui.timeline", Class = EventClass.INTERACTION, Level = EventLevel.I,
+                return new SnLogCall { Component = "ui.timeline", Class = EventClass.Decided, Level = EventLevel.Info,
                     Reason = ev, Keys = new[] { "site", "bytes_copied" } };
             case "timeline_project_alert_synthetic":
-                return new SnLogCall { Component = "ui.timeline", Class = EventClass.OBSERVE, Level = EventLevel.W,
+                return new SnLogCall { Component = "ui.timeline", Class = EventClass.Observed, Level = EventLevel.Warn,
                     Reason = ev, Keys = new[] { "site", "primary_state", "recommended_action" } };
         }
         return null;

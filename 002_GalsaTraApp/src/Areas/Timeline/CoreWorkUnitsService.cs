@@ -6,8 +6,6 @@
  */
 using System;
 using System.Threading.Tasks;
-using GalsaTra.Core;
-using GalsaTra.Core.Auth;
 
 namespace GalsaTra.App.Areas.Timeline;
 

@@ -167,7 +167,7 @@ public sealed class TimelineView : DockPanel
         LastCopiedText = text;
         try
         {
-            var clip = GetTopLevel(this)?.Clipboard;
+            var clip = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clip is not null) await clip.SetTextAsync(text);
         }
         catch (Exception ex) { _model.Service.Trace("ui.timeline", "TIMELINE_COPY_DIAG_CLIPBOARD_ERR", "ex=" + ex.Message); }

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using CoreSeamBridge;
-using GalsaTra.Core.Seams;
 
 namespace GalsaTra.App.Areas.Timeline;
 
