@@ -14,7 +14,6 @@ using GalsaTra.Core.Feedback;
 using GalsaTra.Core.Networking;
 using GalsaTra.Core.Session;
 using GalsaTra.App.Areas.Onboarding;
-using GalsaTra.App.GalsaTra;
 
 namespace GalsaTra.App.Areas.Account
 {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using GalsaTra;
-using GalsaTra.Platform.ProjectPath;
 
 namespace GalsaTra.App.Areas.Account
 {

@@ -25,7 +25,7 @@ namespace GalsaTra.App.Areas.Account;
 public sealed class FilterDropdown : Border
 {
     private readonly TextBlock _text;
-    private readonly Path _arrow;
+    private readonly Avalonia.Controls.Shapes.Path _arrow;
     private readonly List<KeyValuePair<string, string>> _options = new();
     /// <summary>
     /// Hover and open flags read only by Apply; _open is true from OpenMenu until the menu's Closed
@@ -65,7 +65,7 @@ public sealed class FilterDropdown : Border
         _text.TextTrimming = TextTrimming.CharacterEllipsis;
 
         // A naked vector path, pinned right inside the fixed height.
-        _arrow = new Path { Data = Geometry.Parse("M 0,0 L 8,0 L 4,5 Z") };
+        _arrow = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse("M 0,0 L 8,0 L 4,5 Z") };
         _arrow.HorizontalAlignment = HorizontalAlignment.Right;
         _arrow.VerticalAlignment = VerticalAlignment.Center;
         _arrow.Margin = new Thickness(0, 0, 11, 0);

@@ -63,7 +63,7 @@ public sealed class InlineAlert : Border
         _text.Foreground = new SolidColorBrush(textColor);
         TextColor = textColor;
         // A Warning notice carries a left rule, which marks it as a caution at a glance.
-        BorderBrush = _tone == Controls.Tone.Warning ? new SolidColorBrush(Theme.Tokens.Warning) : null;
+        BorderBrush = _tone == Controls.Tone.Warning ? new SolidColorBrush(GalsaTra.App.Theme.Tokens.Warning) : null;
         // Other tones set the thickness back to zero, so switching away from Warning drops the
         // rule.
         BorderThickness = _tone == Controls.Tone.Warning ? new Avalonia.Thickness(3, 0, 0, 0) : new Avalonia.Thickness(0);

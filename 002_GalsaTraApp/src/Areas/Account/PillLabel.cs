@@ -18,15 +18,15 @@ public sealed class PillLabel : Border
         Height = 22;
         // A radius of 11, half the height of 22, makes both ends fully round.
         CornerRadius = new Avalonia.CornerRadius(11);
-        Background = new SolidColorBrush(Theme.Tokens.MutedBg);
+        Background = new SolidColorBrush(GalsaTra.App.Theme.Tokens.MutedBg);
         Padding = new Avalonia.Thickness(7, 0);
         VerticalAlignment = VerticalAlignment.Top;
         var t = new TextBlock
         {
             Text = text ?? "",
             FontSize = 13,
-            FontWeight = Theme.Tokens.MediumWeight,
-            Foreground = new SolidColorBrush(Theme.Tokens.Muted),
+            FontWeight = GalsaTra.App.Theme.Tokens.MediumWeight,
+            Foreground = new SolidColorBrush(GalsaTra.App.Theme.Tokens.Muted),
         };
         t.VerticalAlignment = VerticalAlignment.Center;
         Child = t;

@@ -49,6 +49,19 @@ public sealed class ReportContext
         LastSentType = typeLabel ?? "";
         LastSentUtc = utc;
     }
+
+    /// <summary>Prefills for the next Report form: a type key, a description, one screenshot
+    /// path, and the technical-details box (consumed by the first form that reads it).</summary>
+    public string? PreType { get; set; }
+    public string? PreDescription { get; set; }
+    public string? PreAttach { get; set; }
+    public bool PreFeedback { get; set; }
+
+    /// <summary>Shows the last report sent this session, if any, through the form's receipt box.</summary>
+    public void ApplyRemembered(string pageLabel, Action<string, string, DateTime, bool> show)
+    {
+        if (LastSentId != "") show(LastSentId, LastSentType, LastSentUtc, true);
+    }
 }
 
 /// <summary>

@@ -737,13 +737,13 @@ namespace GalsaTra.App.Areas.Account
             }
         }
 
-        public ReportView(IReportService svc, ReportContext ctx = null)
+        public ReportView(IReportService svc, string from = null, Func<DateTime> now = null, ReportContext ctx = null)
         {
             _svc = svc;
             _ctx = ctx;
-            // The context label wins; otherwise the app's page title; otherwise "".
-            _pageLabel = ctx != null && !string.IsNullOrEmpty(ctx.Label)
-                ? ctx.Label : (App.Current.State.PageTitle ?? "");
+            if (now != null) _now = now;
+            // The page the report is about wins; otherwise the context's last page; otherwise "".
+            _pageLabel = !string.IsNullOrEmpty(from) ? from : (ctx?.LastPageLabel ?? "");
             // AccountPages builds the controls; this view only arranges and wires them.
             var out_ = new Account.AccountPages(svc).ReportView();
             TitleBlock = out_.TitleBlock;
@@ -766,7 +766,7 @@ namespace GalsaTra.App.Areas.Account
             _more = out_.SeeMoreLink;
             _browse = out_.BrowseLink;
 
-            Background = new SolidColorBrush(Tokens.PageBg, 1);
+            Background = new SolidColorBrush(Tokens.Bg, 1);
 
             _root = new Border();
             // Horizontal scrolling is off, so the content width follows the viewer width that
@@ -791,7 +791,7 @@ namespace GalsaTra.App.Areas.Account
                     {
                         if (ReportPayload.TypeKeys[i] == prefilled)
                         {
-                            Types.SelectedIndex = i;
+                            Types.Select(i, false);
                             break;
                         }
                     }
@@ -831,8 +831,8 @@ namespace GalsaTra.App.Areas.Account
             }
 
             // Attach: the links, or a click on the dashed box outside the thumbnails.
-            _browse.Click += async () => await Browse();
-            _more.Click += async () => await Browse();
+            _browse.Clicked += async () => await Browse();
+            _more.Clicked += async () => await Browse();
             // The empty state's first child counts as part of the drop zone only if it is a
             // TextBlock.
             var hint = _dropEmpty.Children.Count > 0 && _dropEmpty.Children[0] is TextBlock tb ? tb : null;
@@ -858,7 +858,7 @@ namespace GalsaTra.App.Areas.Account
                     RenderDetails();
                 }
             };
-            Types.SelectionChanged += i =>
+            Types.Changed += i =>
             {
                 if (_detOpen)
                 {
@@ -867,7 +867,7 @@ namespace GalsaTra.App.Areas.Account
             };
             // Nothing is built until the viewer first reports a size; that first SizeChanged finds
             // a null key and always runs Build.
-            ViewDetailsLink.Click += () => ToggleDetails();
+            ViewDetailsLink.Clicked += () => ToggleDetails();
             // Two columns or one, depending on the measured width.
             _scroll.SizeChanged += (s, e) => Relayout();
         }

@@ -274,7 +274,7 @@ public sealed class SessionsDialog : AccountModal
     /// <summary>
     /// Ends with Rebuild so the list reflects any removal and the notice shows in the new body.
     /// </summary>
-    void ShowNote(string text, bool error) { _note.Tone = error ? Tone.Error : Tone.Info; _note.Text = text; Rebuild(); }
+    void ShowNote(string text, bool error) { _note.Tone = error ? Tone.Danger : Tone.Primary; _note.Text = text; Rebuild(); }
 }
 
 /// <summary>Checkbox: a 16×16 box with a 1px border when unchecked; checked → primary fill with a

@@ -151,7 +151,7 @@ namespace GalsaTra.App.Areas.Updates
                 // Runs on the worker thread before the event fires, so any Required offer is
                 // already stored when handlers run and can call InstallUpdate.
                 var check = FromEngine(info);
-                if (info != null && info.Result == OTAResult.Required)
+                if (info != null && info.Result == OTAResult.UpdateRequired)
                 {
                     // Copied to a local so an unsubscribe between the null test and the call
                     // cannot leave a null delegate to invoke.
@@ -169,7 +169,7 @@ namespace GalsaTra.App.Areas.Updates
         public UpdateCheck FromEngine(StartupOTAInfo info)
         {
             // Record the offer only when it carries a manifest and is an update (InstallUpdate fails closed otherwise).
-            if (info != null && info.Manifest != null && (info.Result == OTAResult.UpdateAvailable || info.Result == OTAResult.Required))
+            if (info != null && info.Manifest != null && (info.Result == OTAResult.UpdateAvailable || info.Result == OTAResult.UpdateRequired))
             {
                 // Error and up-to-date results never replace the stored offer, and neither does an
                 // update without a manifest.
@@ -214,7 +214,7 @@ namespace GalsaTra.App.Areas.Updates
             // strings. Any result other than UpdateAvailable, Required or Error maps to UpToDate.
             if (info == null) { c.Outcome = UpdateOutcome.Error; info = new StartupOTAInfo { Result = OTAResult.Error }; }
             else c.Outcome = info.Result == OTAResult.UpdateAvailable ? UpdateOutcome.UpdateAvailable
-                : info.Result == OTAResult.Required ? UpdateOutcome.Required
+                : info.Result == OTAResult.UpdateRequired ? UpdateOutcome.UpdateRequired
                 : info.Result == OTAResult.Error ? UpdateOutcome.Error
                 : UpdateOutcome.UpToDate;
             // Nulls become "" so the UI never binds null. InstallUpdate later compares

@@ -204,7 +204,7 @@ public const string NotSignedTitle = "This copy of GalsaTra does not update itse
                     && MacUpdater.CompareVersions(running, r.Offer.MinimumVersion) < 0);
             return new UpdateCheck
             {
-                Outcome          = forced ? UpdateOutcome.UpdateAvailableForced : UpdateOutcome.UpdateAvailable,
+                Outcome          = forced ? UpdateOutcome.UpdateRequired : UpdateOutcome.UpdateAvailable,
                 AvailableVersion = r.Offer.Version,
                 LocalVersion     = running,
                 ReleaseNotes     = r.Offer.Manifest.Notes.Length > 0 ? r.Offer.Manifest.Notes : r.Offer.Notes,

@@ -67,7 +67,7 @@ public static class UpdatesIcons
         try
         {
             var px = src.PixelSize;
-            var wb = new WriteableBitmap(px, new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+            var wb = new WriteableBitmap(px, new Avalonia.Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
             using (var fb = wb.Lock())
             {
                 src.CopyPixels(fb);

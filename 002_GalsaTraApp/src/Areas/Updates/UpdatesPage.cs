@@ -32,7 +32,7 @@ internal sealed class UpdatesPage : IPage
             hub.TryGet<GalsaTra.App.Shell.INavigator>(),
             hub.TryGet<IUpdateIndicator>(),
             hub.TryGet<IStatusBar>(),
-            installFeedbackSurface: true);
+            startCheck: true);
 	}
 }
 
@@ -90,13 +90,13 @@ public sealed class BulletList : StackPanel
                     Text = Mark,
                     FontSize = 14,
                     FontWeight = FontWeight.Bold,
-                    Foreground = new SolidColorBrush(Theme.Tokens.Primary),
+                    Foreground = new SolidColorBrush(GalsaTra.App.Theme.Tokens.Primary),
                 });
                 var text = new TextBlock
                 {
                     Text = bullet,
                     FontSize = 14,
-                    Foreground = new SolidColorBrush(Theme.Tokens.Text),
+                    Foreground = new SolidColorBrush(GalsaTra.App.Theme.Tokens.Text),
                     TextWrapping = TextWrapping.Wrap,
                 };
                 Grid.SetColumn(text, 1);

@@ -226,7 +226,7 @@ namespace GalsaTra.App.Areas.Updates
                     bool offer = info.Result == OTAResult.UpdateAvailable ||
                                  info.Result == OTAResult.UpdateRequired;
                     SetDot(offer);
-                    if (info.Result == OTAResult.NoUpdate ||
+                    if (info.Result == OTAResult.UpToDate ||
                         info.Result == OTAResult.Error)
                     {
                         if (info.Result == OTAResult.Error)
@@ -330,7 +330,7 @@ namespace GalsaTra.App.Areas.Updates
                          info.Result == OTAResult.UpdateRequired;
             if (info.Result != OTAResult.Error) SetDot(offer);
 
-            if (info.Result == OTAResult.NoUpdate)
+            if (info.Result == OTAResult.UpToDate)
             {
                 if (ConsecutiveFailures > 0)
                 {
