@@ -382,8 +382,8 @@ namespace GalsaTra
             try
             {
                 SnLog.Emit("feedback", "agent_dev_feedback", EventClass.Observed, EventLevel.Info,
-                    source: "agent_session_end_dev_feedback",
-                    payload: new Dictionary<string, object> { { "site", site ?? "" }, { "agent", agentLabel ?? "" }, { "feedback", fb } });
+                    decision: "agent_session_end_dev_feedback",
+                    context: new Dictionary<string, object> { { "site", site ?? "" }, { "agent", agentLabel ?? "" }, { "feedback", fb } });
             }
             catch { }
 

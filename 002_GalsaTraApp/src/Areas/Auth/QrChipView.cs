@@ -35,7 +35,7 @@ public sealed class QrChipView : Control
     private static readonly Typeface IdFace =
         new(new FontFamily("Consolas, Menlo, $Default"), FontStyle.Normal, FontWeight.Normal, FontStretch.Normal);
 
-    private QrCode? _qr;
+    private GalsaTra.App.Areas.Syndication.QrCode? _qr;
     private string? _qrFor;
 
     public QrChipView()
@@ -55,7 +55,7 @@ public sealed class QrChipView : Control
     public bool Copied { get => GetValue(CopiedProperty); set => SetValue(CopiedProperty, value); }
     public bool Hot { get => GetValue(HotProperty); set => SetValue(HotProperty, value); }
 
-    internal QrCode? Qr
+    internal GalsaTra.App.Areas.Syndication.QrCode? Qr
     {
         get
         {
@@ -64,7 +64,7 @@ public sealed class QrChipView : Control
             // or an encoding failure caches null.
             if (asked == _qrFor) { return _qr; }
             _qrFor = asked;
-            try { _qr = asked.Length == 0 ? null : QrCode.Encode(asked, Level); }
+            try { _qr = asked.Length == 0 ? null : GalsaTra.App.Areas.Syndication.QrCode.Encode(asked, Level); }
             catch { _qr = null; }
             return _qr;
         }

@@ -1,0 +1,146 @@
+/*
+ * Unread counts per project and section, as the project overview (/coord/overview.php) reports
+ * them. UnreadTotals keeps, per account, each project's badge total from the latest overview, and
+ * answers the row badge and the list of known projects. UnreadStore holds the per-section counts of
+ * the projects a live notice touched (RefreshLive copies them from the fresh overview entry), and
+ * BadgeText writes a count as a badge. Both are cleared on sign-out, so one account's counts are
+ * never shown to another.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace GalsaTra
+{
+    internal static class UnreadStore
+    {
+        /// <summary>The unread_sections keys read from the overview, in tab order.</summary>
+        internal static readonly string[] Sections = new string[] { "planning", "environment", "syndication", "activity" };
+
+        private sealed class Counts { public Dictionary<string, int> Unread, Badges; public bool Capped; public DateTime ReceivedUtc; }
+
+        private static readonly object _lk = new object();
+        private static readonly Dictionary<string, Counts> _m = new Dictionary<string, Counts>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>"" for no unread; the count, with "+" when the server capped it; "99+" past 99.</summary>
+        internal static string BadgeText(int count, bool capped)
+        {
+            if (count <= 0) return "";
+            if (count > 99) return "99+";
+            return count.ToString(CultureInfo.InvariantCulture) + (capped ? "+" : "");
+        }
+
+        /// <summary>
+        /// Takes the site's section counts from its fresh overview entry, and its row total with
+        /// them. With no fresh entry the site's counts are dropped, so stale numbers are not shown.
+        /// </summary>
+        internal static void RefreshLive(string site)
+        {
+            if (string.IsNullOrEmpty(site)) return;
+            var info = ProjectOverviewStore.Get(site, DateTime.UtcNow);
+            lock (_lk)
+            {
+                if (info == null || info.Sections == null) { _m.Remove(site); return; }
+                _m[site] = new Counts
+                {
+                    Unread = new Dictionary<string, int>(info.Sections, StringComparer.Ordinal),
+                    Badges = info.Badges != null ? new Dictionary<string, int>(info.Badges, StringComparer.Ordinal) : new Dictionary<string, int>(StringComparer.Ordinal),
+                    Capped = info.SectionsCapped,
+                    ReceivedUtc = info.ReceivedUtc,
+                };
+            }
+            UnreadTotals.NoteSite(site, info);
+        }
+
+        /// <summary>The unread count of one section of a site; -1 when not known.</summary>
+        internal static int Count(string site, string section)
+        {
+            if (string.IsNullOrEmpty(site) || string.IsNullOrEmpty(section)) return -1;
+            lock (_lk)
+            {
+                Counts c; int n;
+                return _m.TryGetValue(site, out c) && c.Unread.TryGetValue(section, out n) ? n : -1;
+            }
+        }
+
+        internal static void Clear()
+        {
+            lock (_lk) { _m.Clear(); }
+        }
+    }
+
+    internal static class UnreadTotals
+    {
+        private sealed class Total { public int Count; public bool Capped; }
+
+        private static readonly object _lk = new object();
+        private static string _account = "";
+        private static readonly Dictionary<string, Total> _bySite = new Dictionary<string, Total>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Replaces the totals with the overview's: per site, the sum of its section badges
+        /// (capped when any section was). A different account starts from empty.
+        /// </summary>
+        internal static void NoteOverview(string account, Dictionary<string, ProjectOverviewStore.Info> parsed)
+        {
+            if (parsed == null) return;
+            lock (_lk)
+            {
+                _account = account ?? "";
+                _bySite.Clear();
+                foreach (var kv in parsed)
+                {
+                    var i = kv.Value;
+                    if (string.IsNullOrEmpty(kv.Key) || i == null || i.Badges == null) continue;
+                    _bySite[kv.Key] = Sum(i);
+                }
+            }
+        }
+
+        /// <summary>Replaces one site's total from its overview entry (a live notice between overviews).</summary>
+        internal static void NoteSite(string site, ProjectOverviewStore.Info i)
+        {
+            if (string.IsNullOrEmpty(site) || i == null || i.Badges == null) return;
+            lock (_lk) { _bySite[site] = Sum(i); }
+        }
+
+        private static Total Sum(ProjectOverviewStore.Info i)
+        {
+            long sum = 0;
+            foreach (var b in i.Badges.Values) if (b > 0) sum += b;
+            return new Total { Count = (int)Math.Min(100000, sum), Capped = i.BadgesCapped };
+        }
+
+        /// <summary>The site's unread total (0 when unknown); capped tells that the server cut a count.</summary>
+        internal static int OfProject(string site, out bool capped)
+        {
+            capped = false;
+            if (string.IsNullOrEmpty(site)) return 0;
+            lock (_lk)
+            {
+                Total t;
+                if (!_bySite.TryGetValue(site, out t)) return 0;
+                capped = t.Capped;
+                return t.Count;
+            }
+        }
+
+        /// <summary>
+        /// The sites the latest overview listed for the account (null: whatever account noted
+        /// last); another account's sites are never returned.
+        /// </summary>
+        internal static List<string> Sites(string account)
+        {
+            lock (_lk)
+            {
+                if (account != null && !string.Equals(account, _account, StringComparison.Ordinal)) return new List<string>();
+                return new List<string>(_bySite.Keys);
+            }
+        }
+
+        internal static void Clear()
+        {
+            lock (_lk) { _bySite.Clear(); _account = ""; }
+        }
+    }
+}
