@@ -242,7 +242,7 @@ internal static class ProjectPlanClient
     internal sealed record Item
     {
         // A record only so the app's sample data can use `with`; equality stays by reference.
-        public bool Equals(Item other) => ReferenceEquals(this, other);
+        public bool Equals(Item? other) => ReferenceEquals(this, other);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         /// <summary>
         /// True only on the item Parse builds from planning.target_state, whose Id is TargetId and
