@@ -140,7 +140,7 @@ namespace GalsaTra.App.Areas.Account
                 string id = null, err = null;
                 try
                 {
-                    id = BugReportUpload.PostMultipart(state, txt, tp, attachmentsCopy, diag, ref err);
+                    id = BugReportUpload.PostMultipart(state, txt, tp, attachmentsCopy, diag, out err);
                 }
                 catch (Exception ex) { err = ex.Message; }
                 // A null id means failure, reported with the error text PostMultipart set or the

@@ -94,7 +94,7 @@ namespace GalsaTra.App.Areas.Account
                 catch { }
                 try
                 {
-                    ProjectPath.StableProjectListSnapshot.Reset("auth_state_reset:" + why);
+                    StableProjectListSnapshot.Reset("auth_state_reset:" + why);
                     r.Done.Add("project_list_snapshot_reset");
                 }
                 catch { }
