@@ -283,4 +283,20 @@ public class CoreTests
         Assert.Equal("7+", UnreadStore.BadgeText(7, true));
         Assert.Equal("99+", UnreadStore.BadgeText(250, false));
     }
+    [Fact]
+    public void CoordinationSummary_FillsTheRowsStateAndLatestActivity()
+    {
+        string site = "c-" + Guid.NewGuid().ToString("N")[..8] + ".example";
+        var rx = DateTime.UtcNow;
+        string ts = rx.AddMinutes(-3).ToString("o");
+        string raw = "{\"ok\":true,\"data\":{\"projects\":[{\"site_name\":\"" + site + "\",\"busy\":1,\"busy_by\":\"ana\","
+            + "\"latest_seq\":7,\"latest_type\":\"file_modified\",\"latest_other_ts\":\"" + ts + "\",\"latest_other_type\":\"file_modified\","
+            + "\"latest_other_actor\":\"ana@example.com\",\"latest_other_path\":\"/index.php\"}]}}";
+        Assert.Equal(1, CoreRowsBridge.ApplySummary(raw, rx));
+        Assert.True(CoordBusyStore.Get(site)!.Busy);
+        Assert.Equal("Workflow", CoreRowsBridge.StateLabel(site, null, DateTime.UtcNow, out _));
+        Assert.StartsWith("Ana · modified /index.php · ", CoordActivityStore.RowLine(site, DateTime.UtcNow));
+        // The same event again is no change.
+        Assert.Equal(0, CoreRowsBridge.ApplySummary(raw, rx.AddSeconds(60)));
+    }
 }
