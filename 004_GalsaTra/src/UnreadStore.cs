@@ -1,10 +1,10 @@
 /*
- * Unread counts per project and section, as the project overview (/coord/overview.php) reports
- * them. UnreadTotals keeps, per account, each project's badge total from the latest overview, and
- * answers the row badge and the list of known projects. UnreadStore holds the per-section counts of
- * the projects a live notice touched (RefreshLive copies them from the fresh overview entry), and
- * BadgeText writes a count as a badge. Both are cleared on sign-out, so one account's counts are
- * never shown to another.
+ * Unread counts per project, as the project overview (/coord/overview.php) reports them per
+ * section (ProjectOverviewStore keeps those). UnreadTotals keeps, per account, each project's badge
+ * total from the latest overview and answers the row badge and the list of known projects.
+ * UnreadStore names the sections read, writes a count as a badge, takes a project's total again
+ * when a live notice touches it, and drops the cached counts. Both are cleared on an account
+ * switch, so one account's counts are never shown to another.
  */
 using System;
 using System.Collections.Generic;
@@ -17,11 +17,6 @@ namespace GalsaTra
         /// <summary>The unread_sections keys read from the overview, in tab order.</summary>
         internal static readonly string[] Sections = new string[] { "planning", "environment", "syndication", "activity" };
 
-        private sealed class Counts { public Dictionary<string, int> Unread, Badges; public bool Capped; public DateTime ReceivedUtc; }
-
-        private static readonly object _lk = new object();
-        private static readonly Dictionary<string, Counts> _m = new Dictionary<string, Counts>(StringComparer.OrdinalIgnoreCase);
-
         /// <summary>"" for no unread; the count, with "+" when the server capped it; "99+" past 99.</summary>
         internal static string BadgeText(int count, bool capped)
         {
@@ -31,41 +26,20 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Takes the site's section counts from its fresh overview entry, and its row total with
-        /// them. With no fresh entry the site's counts are dropped, so stale numbers are not shown.
+        /// A live notice touched the site: its row total is taken again from the site's fresh
+        /// overview entry (which visits and live marks rewrite between overview rounds).
         /// </summary>
         internal static void RefreshLive(string site)
         {
             if (string.IsNullOrEmpty(site)) return;
             var info = ProjectOverviewStore.Get(site, DateTime.UtcNow);
-            lock (_lk)
-            {
-                if (info == null || info.Sections == null) { _m.Remove(site); return; }
-                _m[site] = new Counts
-                {
-                    Unread = new Dictionary<string, int>(info.Sections, StringComparer.Ordinal),
-                    Badges = info.Badges != null ? new Dictionary<string, int>(info.Badges, StringComparer.Ordinal) : new Dictionary<string, int>(StringComparer.Ordinal),
-                    Capped = info.SectionsCapped,
-                    ReceivedUtc = info.ReceivedUtc,
-                };
-            }
-            UnreadTotals.NoteSite(site, info);
+            if (info != null) UnreadTotals.NoteSite(site, info);
         }
 
-        /// <summary>The unread count of one section of a site; -1 when not known.</summary>
-        internal static int Count(string site, string section)
-        {
-            if (string.IsNullOrEmpty(site) || string.IsNullOrEmpty(section)) return -1;
-            lock (_lk)
-            {
-                Counts c; int n;
-                return _m.TryGetValue(site, out c) && c.Unread.TryGetValue(section, out n) ? n : -1;
-            }
-        }
-
+        /// <summary>Drops the per-section counts the tabs read (the cached overview).</summary>
         internal static void Clear()
         {
-            lock (_lk) { _m.Clear(); }
+            ProjectOverviewStore.Clear();
         }
     }
 

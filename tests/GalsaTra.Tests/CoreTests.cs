@@ -299,4 +299,20 @@ public class CoreTests
         // The same event again is no change.
         Assert.Equal(0, CoreRowsBridge.ApplySummary(raw, rx.AddSeconds(60)));
     }
+    [Fact]
+    public void UnreadTotals_AddTheOverviewsSectionBadges_AndForgetThemOnAnAccountSwitch()
+    {
+        string site = "u-" + Guid.NewGuid().ToString("N")[..8] + ".example";
+        string raw = "{\"ok\":true,\"data\":{\"projects\":[{\"site_name\":\"" + site + "\",\"unread_sections\":{"
+            + "\"planning\":{\"unread\":4,\"badge\":9},\"syndication\":{\"unread\":2},\"activity\":{\"unread\":1,\"badge\":1,\"badge_capped\":true},"
+            + "\"other\":{\"unread\":50}}}]}}";
+        var parsed = ProjectOverviewStore.Parse(raw, DateTime.UtcNow)!;
+        UnreadTotals.NoteOverview("acct-1", parsed);
+        Assert.Equal(7, UnreadTotals.OfProject(site, out bool capped));   // 4 (badge cut to unread) + 2 + 1; "other" is no section
+        Assert.True(capped);
+        Assert.Contains(site, UnreadTotals.Sites(null));
+        Assert.Empty(UnreadTotals.Sites("acct-2"));
+        UnreadTotals.Clear();
+        Assert.Equal(0, UnreadTotals.OfProject(site, out capped));
+    }
 }
