@@ -8,13 +8,13 @@ namespace GalsaTra
 {
     /// <summary>
     /// Esito della detection: il provider rilevato (se c'e') + i testi pronti per l'avviso.
-    /// Quando nessun client e' attivo, Provider resta Unknown e IsDetected e' false.
+    /// Quando nessun client e' attivo, Provider resta None e IsDetected e' false.
     /// </summary>
     public class CloudDriveDetection
     {
         public CloudDriveProvider Provider = CloudDriveProvider.None;
         /// <summary>
-        /// Derived from Provider, so setting Provider to any value other than Unknown is enough to
+        /// Derived from Provider, so setting Provider to any value other than None is enough to
         /// mark a detection.
         /// </summary>
         public bool IsDetected => Provider != CloudDriveProvider.None;
