@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using GalsaTra;
+using Xunit;
+
+namespace GalsaTra.Tests;
+
+// One class, so the tests that start the bridge and set the discovery variables run one at a time.
+public class McpTests
+{
+    static Dictionary<string, object> Parse(string json)
+    {
+        var o = MiniJson.ParseObject(json);
+        Assert.NotNull(o);
+        return o!;
+    }
+
+    static string FirstText(string rpc)
+    {
+        var content = MiniJson.Arr(MiniJson.Obj(Parse(rpc), "result"), "content");
+        Assert.NotNull(content);
+        return MiniJson.Str((Dictionary<string, object>)content![0], "text");
+    }
+
+    [Fact]
+    public void JsonRpc_InitializeListAndUnknownMethod()
+    {
+        // initialize answers with the protocol version and the same raw id.
+        string init = AgentMcpServer.HandleLineForTest("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"clientInfo\":{\"name\":\"test\"}}}");
+        var r = MiniJson.Obj(Parse(init), "result");
+        Assert.Equal("2024-11-05", MiniJson.Str(r, "protocolVersion"));
+        Assert.Equal(1, MiniJson.Num(Parse(init), "id"));
+
+        // tools/list: every tool has a name and an input schema; list_projects is among them.
+        string list = AgentMcpServer.HandleLineInitializedForTest("{\"jsonrpc\":\"2.0\",\"id\":\"a\",\"method\":\"tools/list\"}");
+        var tools = MiniJson.Arr(MiniJson.Obj(Parse(list), "result"), "tools");
+        Assert.NotNull(tools);
+        Assert.True(tools!.Count > 50);
+        var names = new HashSet<string>();
+        foreach (Dictionary<string, object> t in tools) { names.Add(MiniJson.Str(t, "name")); Assert.NotNull(MiniJson.Obj(t, "inputSchema")); }
+        Assert.Contains("list_projects", names);
+        Assert.Contains("open_project", names);
+
+        // An unknown method is -32601; the same request before initialize is -32600; a
+        // notification gets no reply at all.
+        string unknown = AgentMcpServer.HandleLineInitializedForTest("{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"resources/list\"}");
+        Assert.Equal(-32601, MiniJson.Num(MiniJson.Obj(Parse(unknown), "error"), "code"));
+        string early = AgentMcpServer.HandleLineForTest("{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/list\"}");
+        Assert.Equal(-32600, MiniJson.Num(MiniJson.Obj(Parse(early), "error"), "code"));
+        Assert.Null(AgentMcpServer.HandleLineInitializedForTest("{\"jsonrpc\":\"2.0\",\"method\":\"resources/list\"}"));
+        Assert.Null(AgentMcpServer.HandleLineForTest("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}"));
+    }
+
+    [Fact]
+    public void SelfTest_PrintsOkWithTheToolCount()
+    {
+        var err = new StringWriter();
+        var old = Console.Error;
+        Console.SetError(err);
+        int rc;
+        try { rc = AgentMcpServer.SelfTest(); } finally { Console.SetError(old); }
+        Assert.Equal(0, rc);
+        // McpDiag also logs to stderr: the result is the line that starts with the marker.
+        string line = Array.Find(err.ToString().Split('\n'), l => l.StartsWith("MCP_SELFTEST_OK", StringComparison.Ordinal))?.Trim() ?? "";
+        Assert.StartsWith("MCP_SELFTEST_OK protocol=2024-11-05", line);
+        int n = int.Parse(line.Substring(line.IndexOf("tools=", StringComparison.Ordinal) + 6));
+        Assert.True(n > 50);
+    }
+
+    [Fact]
+    public void ToolCall_UnknownToolIsAToolError_NotAProtocolError()
+    {
+        string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":5,\"method\":\"tools/call\",\"params\":{\"name\":\"no_such_tool\",\"arguments\":{}}}");
+        var o = Parse(r);
+        Assert.Null(MiniJson.Obj(o, "error"));
+        Assert.True((bool)MiniJson.Obj(o, "result")!["isError"]);
+        Assert.Contains("unknown tool: no_such_tool", FirstText(r));
+    }
+
+    [Fact]
+    public void ToolCall_ListProjectsReachesTheLoopbackBridge_WhichRefusesAWrongToken()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "galsatra-mcp-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        AgentControlBridge.McpCtrlPathOverrideForTest = Path.Combine(dir, ".mcp_ctrl.json");
+        // The cloud's membership answer (the network seam of ProjectMembership).
+        ProjectMembership.FetchOverrideForTest = () =>
+            "{\"ok\":true,\"data\":{\"projects\":[{\"project_id\":\"p1\",\"name\":\"www.example.com\",\"site_name\":\"www.example.com\",\"kind\":\"site\",\"role\":\"owner\",\"authority\":\"ftp\",\"caps\":[\"read\",\"write\"]}]}}";
+        try
+        {
+            Assert.True(AgentControlBridge.Start());
+            int port = AgentControlBridge.Port;
+            string token = AgentControlBridge.ControlToken;
+            Assert.True(port > 0);
+            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_PORT", port.ToString());
+            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_TOKEN", token);
+
+            string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"tools/call\",\"params\":{\"name\":\"list_projects\",\"arguments\":{}}}");
+            Assert.False(MiniJson.Obj(Parse(r), "result")!.ContainsKey("isError"));
+            var projects = MiniJson.Arr(Parse(FirstText(r)), "projects");
+            Assert.Single(projects!);
+            Assert.Equal("www.example.com", MiniJson.Str((Dictionary<string, object>)projects![0], "name"));
+
+            using var http = new HttpClient();
+            var bad = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
+            bad.Headers.TryAddWithoutValidation("Authorization", "Bearer wrong" + token);
+            Assert.Equal(HttpStatusCode.Unauthorized, http.Send(bad).StatusCode);
+            var none = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
+            Assert.Equal(HttpStatusCode.Unauthorized, http.Send(none).StatusCode);
+            var good = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
+            good.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+            Assert.Equal(HttpStatusCode.OK, http.Send(good).StatusCode);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_PORT", null);
+            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_TOKEN", null);
+            AgentControlBridge.Stop();
+            AgentControlBridge.McpCtrlPathOverrideForTest = null;
+            ProjectMembership.ResetForTest();
+            try { Directory.Delete(dir, true); } catch { }
+        }
+    }
+}
