@@ -8,9 +8,32 @@ using Xunit;
 
 namespace GalsaTra.Tests;
 
-// One class, so the tests that start the bridge and set the discovery variables run one at a time.
+// The tests that start the bridge or write logs run in a sandboxed data folder, one at a time.
+[Collection("GalsaTra environment")]
 public class McpTests
 {
+    static readonly string[] Vars =
+        { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
+
+    /// <summary>Runs the body with the data folder in a fresh sandbox, then restores the variables.</summary>
+    static void InSandbox(Action<string> body)
+    {
+        var root = Path.Combine(Path.GetTempPath(), "gtm-" + Guid.NewGuid().ToString("N")[..10]);
+        var old = new string?[Vars.Length];
+        for (int i = 0; i < Vars.Length; i++) old[i] = Environment.GetEnvironmentVariable(Vars[i]);
+        try
+        {
+            foreach (var v in Vars) Environment.SetEnvironmentVariable(v, Path.Combine(root, v.ToLowerInvariant()));
+            Directory.CreateDirectory(AppPaths.BaseDir);
+            body(AppPaths.BaseDir);
+        }
+        finally
+        {
+            for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], old[i]);
+            try { Directory.Delete(root, true); } catch { }
+        }
+    }
+
     static Dictionary<string, object> Parse(string json)
     {
         var o = MiniJson.ParseObject(json);
@@ -59,9 +82,12 @@ public class McpTests
     {
         var err = new StringWriter();
         var old = Console.Error;
-        Console.SetError(err);
-        int rc;
-        try { rc = AgentMcpServer.SelfTest(); } finally { Console.SetError(old); }
+        int rc = -1;
+        InSandbox(_ =>
+        {
+            Console.SetError(err);
+            try { rc = AgentMcpServer.SelfTest(); } finally { Console.SetError(old); }
+        });
         Assert.Equal(0, rc);
         // McpDiag also logs to stderr: the result is the line that starts with the marker.
         string line = Array.Find(err.ToString().Split('\n'), l => l.StartsWith("MCP_SELFTEST_OK", StringComparison.Ordinal))?.Trim() ?? "";
@@ -83,45 +109,41 @@ public class McpTests
     [Fact]
     public void ToolCall_ListProjectsReachesTheLoopbackBridge_WhichRefusesAWrongToken()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "galsatra-mcp-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        AgentControlBridge.McpCtrlPathOverrideForTest = Path.Combine(dir, ".mcp_ctrl.json");
         // The cloud's membership answer (the network seam of ProjectMembership).
         ProjectMembership.FetchOverrideForTest = () =>
             "{\"ok\":true,\"data\":{\"projects\":[{\"project_id\":\"p1\",\"name\":\"www.example.com\",\"site_name\":\"www.example.com\",\"kind\":\"site\",\"role\":\"owner\",\"authority\":\"ftp\",\"caps\":[\"read\",\"write\"]}]}}";
         try
         {
-            Assert.True(AgentControlBridge.Start());
-            int port = AgentControlBridge.Port;
-            string token = AgentControlBridge.ControlToken;
-            Assert.True(port > 0);
-            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_PORT", port.ToString());
-            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_TOKEN", token);
+            InSandbox(dataDir =>
+            {
+                try
+                {
+                    Assert.True(AgentControlBridge.Start());
+                    int port = AgentControlBridge.Port;
+                    string token = AgentControlBridge.ControlToken;
+                    // The MCP side finds the bridge through the discovery file in the data folder.
+                    string ctrl = File.ReadAllText(Path.Combine(dataDir, ".mcp_ctrl.json"));
+                    Assert.Equal(port, MiniJson.Num(Parse(ctrl), "port"));
 
-            string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"tools/call\",\"params\":{\"name\":\"list_projects\",\"arguments\":{}}}");
-            Assert.False(MiniJson.Obj(Parse(r), "result")!.ContainsKey("isError"));
-            var projects = MiniJson.Arr(Parse(FirstText(r)), "projects");
-            Assert.Single(projects!);
-            Assert.Equal("www.example.com", MiniJson.Str((Dictionary<string, object>)projects![0], "name"));
+                    string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"tools/call\",\"params\":{\"name\":\"list_projects\",\"arguments\":{}}}");
+                    Assert.False(MiniJson.Obj(Parse(r), "result")!.ContainsKey("isError"));
+                    var projects = MiniJson.Arr(Parse(FirstText(r)), "projects");
+                    Assert.Single(projects!);
+                    Assert.Equal("www.example.com", MiniJson.Str((Dictionary<string, object>)projects![0], "name"));
 
-            using var http = new HttpClient();
-            var bad = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
-            bad.Headers.TryAddWithoutValidation("Authorization", "Bearer wrong" + token);
-            Assert.Equal(HttpStatusCode.Unauthorized, http.Send(bad).StatusCode);
-            var none = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
-            Assert.Equal(HttpStatusCode.Unauthorized, http.Send(none).StatusCode);
-            var good = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
-            good.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
-            Assert.Equal(HttpStatusCode.OK, http.Send(good).StatusCode);
+                    using var http = new HttpClient();
+                    var bad = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
+                    bad.Headers.TryAddWithoutValidation("Authorization", "Bearer wrong" + token);
+                    Assert.Equal(HttpStatusCode.Unauthorized, http.Send(bad).StatusCode);
+                    var none = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
+                    Assert.Equal(HttpStatusCode.Unauthorized, http.Send(none).StatusCode);
+                    var good = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
+                    good.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+                    Assert.Equal(HttpStatusCode.OK, http.Send(good).StatusCode);
+                }
+                finally { AgentControlBridge.Stop(); }
+            });
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_PORT", null);
-            Environment.SetEnvironmentVariable("GALSATRA_MCP_CTRL_TOKEN", null);
-            AgentControlBridge.Stop();
-            AgentControlBridge.McpCtrlPathOverrideForTest = null;
-            ProjectMembership.ResetForTest();
-            try { Directory.Delete(dir, true); } catch { }
-        }
+        finally { ProjectMembership.ResetForTest(); }
     }
 }
