@@ -324,12 +324,14 @@ namespace GalsaTra
             catch (Exception e) { output = e.GetType().Name + ": " + e.Message; return -1; }
         }
 
-        /// <summary>True when GalsaTra had registered there and the entry is gone now: that is
-        /// the user's removal, recorded as declined (stChanged set).</summary>
-        internal static bool UserRemoved(RegState st, string tool, string path, bool entryPresent, ref bool stChanged)
+        /// <summary>Called for a config whose galsatra entry is absent: true when GalsaTra had
+        /// registered there (recorded in RegState, or shown by writtenBefore, such as the backup
+        /// GalsaTra leaves beside a file it edited), so the absence is the user's removal, recorded
+        /// as declined (stChanged set).</summary>
+        internal static bool UserRemoved(RegState st, string tool, string path, bool writtenBefore, ref bool stChanged)
         {
-            if (st == null || entryPresent) return false;
-            if (!st.WasMarked(tool, path)) return false;
+            if (st == null) return false;
+            if (!st.WasMarked(tool, path) && !writtenBefore) return false;
             if (st.Mark(tool, path, true)) stChanged = true;
             return true;
         }
@@ -364,11 +366,7 @@ namespace GalsaTra
             var fa = new FileInfo(a); var fb = new FileInfo(b);
             if (fa.Length != fb.Length) return false;
             using (var sa = fa.OpenRead()) using (var sb = fb.OpenRead())
-            using (var h = System.Security.Cryptography.SHA256.Create())
-            {
-                byte[] x = h.ComputeHash(sa); byte[] y = System.Security.Cryptography.SHA256.Create().ComputeHash(sb);
-                return Convert.ToHexString(x) == Convert.ToHexString(y);
-            }
+                return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(sa)) == Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(sb));
         }
 
         /// <summary>The whole registration: stable copy, Claude Code's default profile, Codex.
