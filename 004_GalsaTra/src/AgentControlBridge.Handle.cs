@@ -3,7 +3,8 @@
  * call and no part held. Handle answers only loopback callers that present this run's control
  * token (Authorization: Bearer <control_token>, the scheme the discovery file announces), reads the
  * body once, then routes: /mcp/ping, /mcp/projects (the account's memberships), /mcp/workload/session
- * (the work-session channel) and /mcp/bridge/<name>, where a name no handler here serves is a 404.
+ * (the work-session channel) and /mcp/bridge/<name>: adopt_session, activity, project_check and
+ * the session-free reads (list_dir, read_batch, stat_batch); a name no handler here serves is a 404.
  * The listener helpers bind 127.0.0.1 on the previous run's port or a free one; the grant helpers
  * keep the cloud's hard deadline per grant and slide a grant's expiry from a heartbeat answer.
  */
@@ -191,10 +192,79 @@ namespace GalsaTra
                     Respond(ctx, code, refused ?? "{\"ok\":true,\"name\":\"" + JEsc(m.Ref) + "\",\"project_id\":\"" + JEsc(m.ProjectId) + "\"}");
                     return;
                 }
+                if (name == "list_dir" || name == "read_batch" || name == "stat_batch")
+                {
+                    ReadRelay(ctx, name, body);
+                    return;
+                }
                 Respond(ctx, 404, "{\"ok\":false,\"error\":\"UNKNOWN_ROUTE\",\"reason\":\"" + JEsc("this GalsaTra has no bridge route '" + name + "'") + "\"}");
                 return;
             }
             Respond(ctx, 404, "{\"ok\":false,\"error\":\"UNKNOWN_PATH\",\"reason\":\"" + JEsc("unknown path " + path) + "\"}");
+        }
+
+        /// <summary>The reads a project answers without a session: list_dir (LIST), read_many
+        /// (RETR_BATCH) and stat_many (STAT_BATCH). The project is the live grant's, else the one
+        /// the body names; every path must stay inside the project; the capability is the
+        /// session's when the grant has one, else the read capability.</summary>
+        static void ReadRelay(HttpListenerContext ctx, string name, string body)
+        {
+            var paths = new List<string>();
+            if (name == "list_dir") paths.Add(JStr(body, "path") == "" ? "/" : JStr(body, "path"));
+            else
+            {
+                var arr = MiniJson.Parse(ExtractJsonArray(body, "paths") ?? "") as List<object>;
+                if (arr != null)
+                    foreach (object o in arr)
+                    {
+                        if (o is string s) paths.Add(s);
+                        else if (o is Dictionary<string, object> d) paths.Add(MiniJson.Str(d, "path"));
+                    }
+                if (paths.Count == 0)
+                {
+                    Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_PATHS\",\"reason\":\"paths[] names no file: nothing was read\"}");
+                    return;
+                }
+            }
+            string proj = ResolveReadProject(ctx, body, "read", paths[0]);
+            if (proj == null) return;
+            foreach (string p in paths)
+                if (AgentAuthorizationCore.ReadPathAllowedRel(p) == null)
+                {
+                    Respond(ctx, 403, "{\"ok\":false,\"error\":\"PATH_DENIED\",\"path\":\"" + JEsc(p) + "\",\"reason\":\"path escapes the project root, or is a .sync / .galsatra control file: nothing was read\"}");
+                    return;
+                }
+            AgentGrant g = ResolveSessionGrant(JStr(body, "grant_id"));
+            AgentCapability.Result cap = g != null && g.IsLive && !string.IsNullOrEmpty(g.CloudGrantId)
+                ? AgentCapability.ForSession(g.ProjectId, g.CloudGrantId)
+                : AgentCapability.ForRead(proj);
+            if (cap == null || !cap.Ok)
+            {
+                int cc;
+                string refused = CapFailJson(cap, proj, out cc);
+                Respond(ctx, cc, refused);
+                return;
+            }
+            if (name == "list_dir")
+            {
+                AgentExecutorClient.ListResult lr = AgentExecutorClient.List(cap.Token, proj, paths[0]);
+                if (!lr.Ok)
+                {
+                    Respond(ctx, lr.Error == "transport" ? SleptStatus : (lr.HttpStatus >= 400 ? lr.HttpStatus : 502), "{\"ok\":false,\"error\":\"" + JEsc(lr.Error) + "\",\"path\":\"" + JEsc(paths[0]) + "\"}");
+                    return;
+                }
+                var sb = new StringBuilder("{\"ok\":true,\"project\":\"" + JEsc(proj) + "\",\"path\":\"" + JEsc(paths[0]) + "\",\"entries\":[");
+                for (int i = 0; i < lr.Entries.Count; i++) sb.Append(i > 0 ? "," : "").Append(MiniJson.Q(lr.Entries[i]));
+                Respond(ctx, 200, sb.Append("]}").ToString());
+                return;
+            }
+            string pathsArr = ExtractJsonArray(body, "paths");
+            AgentExecutorClient.BatchResult r = name == "read_batch"
+                ? AgentExecutorClient.ReadBatch(cap.Token, proj, pathsArr, JStr(body, "encoding"), JInt(body, "max_inline_bytes", 0), 0, JInt(body, "max_line_len", 0))
+                : AgentExecutorClient.StatBatch(cap.Token, proj, pathsArr, JTrue(body, "want_sha256"));
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+            Respond(ctx, code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}");
         }
 
         /// <summary>Constant-time comparison of two header values.</summary>

@@ -107,7 +107,7 @@ public class McpTests
     }
 
     [Fact]
-    public void ToolCall_ListProjectsReachesTheLoopbackBridge_WhichRefusesAWrongToken()
+    public void ToolCall_ReachesTheLoopbackBridge_WhichRefusesAWrongTokenAndAPathOutsideTheProject()
     {
         // The cloud's membership answer (the network seam of ProjectMembership).
         ProjectMembership.FetchOverrideForTest = () =>
@@ -130,6 +130,11 @@ public class McpTests
                     var projects = MiniJson.Arr(Parse(FirstText(r)), "projects");
                     Assert.Single(projects!);
                     Assert.Equal("www.example.com", MiniJson.Str((Dictionary<string, object>)projects![0], "name"));
+
+                    // A read whose paths leave the project is refused by the bridge before any cloud call.
+                    string denied = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":8,\"method\":\"tools/call\",\"params\":{\"name\":\"read_many\",\"arguments\":{\"project_name\":\"www.example.com\",\"paths\":[\"index.php\",\"../../etc/passwd\"]}}}");
+                    Assert.True((bool)MiniJson.Obj(Parse(denied), "result")!["isError"]);
+                    Assert.Equal("PATH_DENIED", MiniJson.Str(Parse(FirstText(denied)), "error"));
 
                     using var http = new HttpClient();
                     var bad = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/mcp/ping");
