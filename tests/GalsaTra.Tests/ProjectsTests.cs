@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using GalsaTra.App.Areas.Projects;
 using Xunit;
 
@@ -29,5 +32,80 @@ public class ProjectsTests
         Assert.True(ProjectsRules.ProjectMatches("shop blog", "My Blog Shop"));
         Assert.False(ProjectsRules.ProjectMatches("shop blog", "My Shop"));
         Assert.True(ProjectsRules.ProjectMatches("  ", "anything"));
+    }
+
+    private static List<string> Names(ProjectList l) => l.Projects.Select(p => p.Name).ToList();
+
+    [Fact]
+    public async Task SampleProjectsPage_FinishesLoading_AndListsTheProjects()
+    {
+        // As PageRegistry binds it in sample mode: no scenario set.
+        IProjectsService svc = new SampleProjectsService();
+        var load = svc.LoadAsync();
+        Assert.Same(load, await Task.WhenAny(load, Task.Delay(5000)));
+        var list = await load;
+        Assert.Contains("www.example.com", Names(list));
+        Assert.Equal(6, list.Projects.Count);
+    }
+
+    [Fact]
+    public async Task SampleProjects_RemoveAndLeave_TakeTheProjectAway()
+    {
+        var svc = new SampleProjectsService { Latency = TimeSpan.Zero };
+        int changed = 0;
+        svc.Changed += () => changed++;
+        Assert.True((await svc.RemoveProjectAsync("blog.example.net", false, null)).Ok);
+        Assert.True((await svc.LeaveProjectAsync("shop.example.org")).Ok);
+        var names = Names(await svc.LoadAsync());
+        Assert.DoesNotContain("blog.example.net", names);
+        Assert.DoesNotContain("shop.example.org", names);
+        Assert.False(svc.ProjectExists("blog.example.net"));
+        Assert.Equal(2, changed);
+    }
+
+    [Fact]
+    public async Task SampleProjects_AcceptOrDeclineAnInvitation()
+    {
+        var svc = new SampleProjectsService { Latency = TimeSpan.Zero, Scenario = SampleScenario.WithInvites };
+        var invite = Assert.Single((await svc.LoadAsync()).Invites);
+        await svc.AcceptInviteAsync(invite.InviteId, invite.SiteName);
+        var after = await svc.LoadAsync();
+        Assert.Empty(after.Invites);
+        Assert.Equal(invite.SiteName, after.Projects[0].Name);
+
+        var other = new SampleProjectsService { Latency = TimeSpan.Zero, Scenario = SampleScenario.WithInvites };
+        await other.DeclineInviteAsync(invite.InviteId);
+        var declined = await other.LoadAsync();
+        Assert.Empty(declined.Invites);
+        Assert.DoesNotContain(invite.SiteName, Names(declined));
+    }
+
+    [Fact]
+    public async Task SampleProjects_RefreshFromCloud_AndSearchAcrossPlanningChatsRules()
+    {
+        var svc = new SampleProjectsService { Latency = TimeSpan.Zero };
+        Assert.Equal(RefreshOutcome.Kind.Reachable, (await svc.RefreshFromCloudAsync()).Result);
+        svc.SignedIn = false;
+        Assert.Equal(RefreshOutcome.Kind.NotSignedIn, (await svc.RefreshFromCloudAsync()).Result);
+
+        var hits = await svc.SearchAsync("php staging");
+        Assert.True(hits.Has("staging.example.com"));
+        Assert.True(hits.Has("www.example.com"));
+        Assert.Equal("Found in rules: W9TP3K Staging runs PHP 8.1", hits.Why("staging.example.com"));
+        Assert.Null(await svc.SearchAsync("ab"));
+    }
+
+    [Fact]
+    public async Task SampleNewProject_TestBrowseAndAdd()
+    {
+        var svc = new SampleProjectsService { Latency = TimeSpan.Zero };
+        var draft = new HostingDraft { Name = "new.example.com", Host = "ftp.example.com", User = "me", Password = "pw" };
+        Assert.Equal("OK", await svc.TestHostingAsync(draft));
+        Assert.StartsWith("ERR|530", await svc.TestHostingAsync(new HostingDraft { Host = "ftp.example.com", User = "wrong" }));
+        var folders = await svc.ListRemoteFoldersAsync(draft, "/www.example.com/");
+        Assert.Equal(new[] { "wp-admin", "wp-content", "wp-includes" }, folders.Folders);
+        Assert.True((await svc.CreateProjectAsync(draft, false)).Ok);
+        Assert.Equal("new.example.com", (await svc.LoadAsync()).Projects[0].Name);
+        Assert.True(svc.ProjectExists("NEW.example.com"));
     }
 }
