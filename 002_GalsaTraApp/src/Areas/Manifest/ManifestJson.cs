@@ -1,9 +1,9 @@
 /*
- * The Manifest area's JSON reader, over the core's MiniJson: parsed objects are
+ * The Manifest area's JSON reader, over the core's MiniJson and WsJson: parsed objects are
  * Dictionary<string, object>, arrays List<object>, numbers double. Each getter reads one key of an
  * object that may be null and falls back to "", a default number, false or null when the key is
  * absent or of another kind. Strs keeps the string elements of an array, NonEmptyStrs only the
- * ones that are not blank, and both answer an empty list rather than null. Q writes a quoted JSON
+ * ones that are not empty, and both answer an empty list rather than null. Q writes a quoted JSON
  * string for the hand-built request bodies.
  */
 using System.Collections.Generic;
@@ -19,8 +19,7 @@ internal static class ManifestJson
     public static long Num(Dictionary<string, object>? d, string key, long def) => MiniJson.Num(d, key, def);
 
     /// <summary>True only for a JSON true; a string "true" or a number reads as false.</summary>
-    public static bool Bool(Dictionary<string, object>? d, string key)
-        => d != null && d.TryGetValue(key, out var o) && o is bool b && b;
+    public static bool Bool(Dictionary<string, object>? d, string key) => WsJson.Bool(d, key);
 
     public static Dictionary<string, object>? Obj(Dictionary<string, object>? d, string key) => MiniJson.Obj(d, key);
 
@@ -34,12 +33,7 @@ internal static class ManifestJson
         return l;
     }
 
-    public static List<string> NonEmptyStrs(Dictionary<string, object>? d, string key)
-    {
-        var l = new List<string>();
-        foreach (var s in Strs(d, key)) if (s.Trim().Length > 0) l.Add(s);
-        return l;
-    }
+    public static List<string> NonEmptyStrs(Dictionary<string, object>? d, string key) => WsJson.Strs(d, key);
 
     public static string Q(string? s) => MiniJson.Q(s);
 }
