@@ -4,7 +4,6 @@
  * reconcile, import and vault delays, each with a default value.
  */
 using System;
-using GalsaTra.App.Services.Secrets;
 
 namespace GalsaTra.App.Services.Background
 {

@@ -1234,7 +1234,7 @@ namespace GalsaTra.App.Services.Background
             try
             {
                 power.Changed += handler;
-                on = power.Start(ref why);
+                on = power.Start(out why);
                 if (!on)
                     power.Changed -= handler;
             }
@@ -1517,7 +1517,7 @@ namespace GalsaTra.App.Services.Background
             {
                 string err = null;
                 bool taken = false;
-                try { taken = hold.Hold(HoldReason, ref err); }
+                try { taken = hold.Hold(HoldReason, out err); }
                 catch (Exception ex) { err = ex.GetType().Name; }
                 if (taken)
                 {

@@ -207,7 +207,7 @@ public static class CapacityBeat {
 					Num(w, gw, "utilization_percent", g.UtilizationPercent is double u ? Math.Round(Math.Max(0, Math.Min(100, u)), 1) : (double?)null, g.UtilizationReason ?? "NOT_OBSERVABLE");
 					// With the clamp below, a used value of 8300 MB against a total of 8192 MB is
 					// reported as 8192.
-					double? total = g.VramTotalBytes is long tb ? Mb(tb) : null, used = g.VramUsedBytes is long ub ? Mb(ub) : null;
+					double? total = g.VramTotalBytes is long tb ? Mb(tb) : null, used = g.VramUsedBytes is double ub ? Mb(ub) : null;
 					if (used != null && total != null && used > total) used = total; // clamp transient overshoot
 					Num(w, gw, "vram_used_mb", used, g.VramUsedReason ?? "NOT_OBSERVABLE");
 					// On unified-memory adapters, a missing dedicated total is not applicable

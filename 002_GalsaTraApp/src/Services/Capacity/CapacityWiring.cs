@@ -10,11 +10,9 @@
  */
 using System;
 using GalsaTra.App.Services.Workload;
-using GalsaTra.App.Services.Secrets;
 using System.Text.Json.Nodes;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Services;
-using GalsaTra.App.Services.Agent;
 using System.Collections.Generic;
 using GalsaTra.App.Services.AgentHost;
 using GalsaTra.App.Shell;

@@ -439,7 +439,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Integer(string k, long? v, string? reasonIfNull)
+    public WoRecord Integer(string k, long? v, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -459,7 +459,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Bool(string k, bool? v, string? reasonIfNull)
+    public WoRecord Bool(string k, bool? v, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -467,7 +467,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Enum(string k, string? v, string[] allowed, string? reasonIfNull)
+    public WoRecord Enum(string k, string? v, string[] allowed, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -487,7 +487,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Time(string k, string? iso, string? reasonIfNull)
+    public WoRecord Time(string k, string? iso, string? reasonIfNull = null)
         => Text(k, iso, Wo.IsoRe, reasonIfNull);
 
     // An array of stable contract identifiers, de-duplicated and bounded,

@@ -16,7 +16,6 @@ using System.Net.Http;
 using System.Security;
 using System.Text;
 using System.Text.Json;
-using GalsaTra.App.Builders;
 
 namespace GalsaTra.App.Services.Workload
 {

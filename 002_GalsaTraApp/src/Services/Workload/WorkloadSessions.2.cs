@@ -9,7 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
-using GalsaTra.Platform;
+using static GalsaTra.Platform;
 
 namespace GalsaTra.App.Services.Workload
 {

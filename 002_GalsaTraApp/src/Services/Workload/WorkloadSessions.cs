@@ -4,7 +4,6 @@
  * values, plus the registration, last-seen and order values.
  */
 using System.Text.Json;
-using GalsaTra.App.Builders;
 
 namespace GalsaTra.App.Services.Workload
 {

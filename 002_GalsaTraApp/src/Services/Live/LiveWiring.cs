@@ -1,0 +1,96 @@
+/*
+ * Joins the core's live feed (Core/LiveFeed.cs, /coord/live.php) to the app. Attach hands the feed
+ * the window state (shown, foreground, minimised, idle time, the project on screen), the signed-in
+ * proof and the UI thread, ticks it on a UI timer, and turns each change it raises into the app's
+ * LiveSignals: every section change goes out as a LiveChange, and an unread change also names the
+ * site whose unread counts moved and tells the project list that its row badges changed. A sign-out
+ * resets the feed, and the shell's exit stops the timer and drops the subscriptions.
+ */
+using System;
+using Avalonia.Threading;
+using GalsaTra.App.Shell;
+
+namespace GalsaTra.App.Services.Live
+{
+    public static class LiveWiring
+    {
+        /// <summary>How often the feed's Tick runs; the feed itself decides when a request is due.</summary>
+        public static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(500);
+
+        internal static void Attach(IServiceHub hub, IShellWindow window)
+        {
+            if (hub == null) throw new ArgumentNullException(nameof(hub));
+            var feed = LiveFeed.App;
+            var nav = hub.TryGet<INavigator>();
+            var fg = hub.TryGet<IShellForeground>();
+            Func<LiveFeed.HostState> host = () => HostOf(window, fg, nav);
+            Action disconnect = Connect(feed, host, () => { var s = CoreBoot.Session; return s != null ? (s.Token ?? "") : ""; },
+                a => Dispatcher.UIThread.Post(a));
+
+            // A sign-out (or a different account) must not keep the old cursor and revisions.
+            EventHandler<CoreSessionChangedEventArgs> onSession = (_, e) => { try { if (e == null || !e.SignedIn) feed.Reset(); } catch { } };
+            CoreBoot.SessionChanged += onSession;
+
+            var timer = new DispatcherTimer { Interval = TickInterval };
+            timer.Tick += (_, _) => { try { feed.Tick(Environment.TickCount64); } catch (Exception ex) { Log("LIVE_TICK " + ex.GetType().Name); } };
+            timer.Start();
+
+            var lc = hub.TryGet<IShellLifecycle>();
+            if (lc != null)
+                lc.Exiting += () =>
+                {
+                    try { timer.Stop(); } catch { }
+                    CoreBoot.SessionChanged -= onSession;
+                    disconnect();
+                };
+        }
+
+        /// <summary>Points the feed at the host, the proof and the UI thread, and forwards its changes
+        /// to LiveSignals. Returns the action that removes the forwarding.</summary>
+        internal static Action Connect(LiveFeed feed, Func<LiveFeed.HostState> host, Func<string> bearer, Action<Action> marshal)
+        {
+            if (feed == null) throw new ArgumentNullException(nameof(feed));
+            feed.Host = host;
+            feed.Bearer = bearer;
+            feed.Marshal = marshal;
+            Action<LiveFeed.Change> onChange = Forward;
+            feed.Changed += onChange;
+            return () => { feed.Changed -= onChange; };
+        }
+
+        /// <summary>One feed change to the app's signals: the section always, and for the unread
+        /// section the site's unread counts and the row badges as well.</summary>
+        internal static void Forward(LiveFeed.Change c)
+        {
+            if (c == null) return;
+            LiveSignals.RaiseSection(new LiveChange
+            {
+                Site = c.Site ?? "",
+                Section = c.Section ?? "",
+                Revision = c.Revision ?? "",
+                Meaningful = c.Meaningful,
+            });
+            if (string.Equals(c.Section, LiveSections.Unread, StringComparison.Ordinal))
+            {
+                LiveSignals.RaiseUnread(c.Site ?? "");
+                LiveSignals.RaiseRowBadges();
+            }
+        }
+
+        // The window state the feed reads each tick; a project page's parameter is the site on screen.
+        static LiveFeed.HostState HostOf(IShellWindow window, IShellForeground fg, INavigator nav)
+        {
+            var h = new LiveFeed.HostState();
+            if (window == null) return h;
+            h.Visible = window.IsShown;
+            h.Foreground = fg == null || fg.IsForeground;
+            var w = window.Current;
+            h.Minimized = w != null && w.WindowState == Avalonia.Controls.WindowState.Minimized;
+            try { h.IdleMs = LiveIdle.Ms(); } catch { h.IdleMs = 0; }
+            h.Site = nav != null ? (nav.CurrentParameter as string ?? "") : "";
+            return h;
+        }
+
+        static void Log(string s) { try { FO.Log(s); } catch { } }
+    }
+}
