@@ -19,6 +19,6 @@ public class TimelineTests
     public void QrFormatBitsFollowTheStandardForEveryLevel(string level, int mask, int word)
     {
         Assert.Equal(word, ActQrCode.FormatBits(System.Enum.Parse<GalsaTra.App.Areas.Timeline.ActQrEcc>(level), mask));
-        Assert.Equal(word, QrCode.FormatBits(System.Enum.Parse<GalsaTra.App.Areas.Syndication.QrEcc>(level), mask));
+        Assert.Equal(word, GalsaTra.App.Areas.Syndication.QrCode.FormatBits(System.Enum.Parse<GalsaTra.App.Areas.Syndication.QrEcc>(level), mask));
     }
 }
