@@ -727,7 +727,7 @@ namespace GalsaTra.App.Services.AgentHost
                         }
                         // A session id reported by the stream replaces the one generated at
                         // launch, and that reported id is the one a parked record keeps.
-                        if (ev.Kind == AgentEventKind.SessionStarted && ev.SessionId != null) o.SessionId = ev.SessionId;
+                        if (ev.Kind == AgentEventKind.Started && ev.SessionId != null) o.SessionId = ev.SessionId;
                         // A later question overwrites an earlier one. Only the last question asked
                         // can become the waiting question.
                         if (ev.Kind == AgentEventKind.Question) { o.Question = ev.Text; o.QuestionVia = ev.Via; }

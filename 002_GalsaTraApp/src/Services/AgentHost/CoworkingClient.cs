@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ProtoLib;
  
 namespace GalsaTra.App.Services.AgentHost;
  

@@ -806,7 +806,7 @@ public sealed class CoworkingRunner : ICoworkingStartBox, ICoworkingReleaseBox, 
             if (ev.FromHost) return;
             // The session id is remembered from SessionStarted, so later reports can name the
             // session even when their event carries none.
-            if (ev.Kind == AgentEventKind.SessionStarted && ev.SessionId is not null) sessionRef = ev.SessionId;
+            if (ev.Kind == AgentEventKind.Started && ev.SessionId is not null) sessionRef = ev.SessionId;
             // Only the first provider event of each delivery reports to the site; delivered is
             // reset before each resume.
             if (delivered) return;

@@ -18,6 +18,13 @@ using GalsaTra.App.Services.Governor;
 
 namespace GalsaTra.App.Services.Coworking506;
 
+/// <summary>One file of a recipe run: its project-relative path and its text.</summary>
+public sealed class RecipeFile
+{
+    public string Path = "";
+    public string Content = "";
+}
+
 /// <summary>
 /// Local recipe engine for the opt-in worker.
 ///

@@ -425,7 +425,7 @@ internal sealed class WoRecord
         _why[k] = reason;
     }
 
-    public WoRecord Number(string k, double? v, int decimals, string? reasonIfNull)
+    public WoRecord Number(string k, double? v, int decimals = 0, string? reasonIfNull = null)
     {
         Key(k);
         // NaN and infinities count as missing, so they need the same reason that a null does.
@@ -477,7 +477,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Text(string k, string? v, Regex re, string? reasonIfNull)
+    public WoRecord Text(string k, string? v, Regex re, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -493,7 +493,7 @@ internal sealed class WoRecord
     // An array of stable contract identifiers, de-duplicated and bounded,
     // emitted as JSON. An item outside the shape the contract allows is a
     // programming error rather than a value to be quietly dropped.
-    public WoRecord List(string k, IEnumerable<string>? items, Regex re, int max, string? reasonIfNull)
+    public WoRecord List(string k, IEnumerable<string>? items, Regex re, int max, string? reasonIfNull = null)
     {
         Key(k);
         if (items == null) { Null(k, reasonIfNull!); return this; }
