@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using GalsaTra.App.Services.Activation;
+using GalsaTra.App.Services.Governor;
+using Xunit;
+
+namespace GalsaTra.Tests;
+
+public class ServicesTests
+{
+    // A second launch with --activate hands its link over the pipe to the first instance's listener,
+    // which parses it and gives the attached handler the target.
+    [Fact]
+    public void SecondInstanceHandsActivateLinkToFirstInstance()
+    {
+        AppToastLaunch.ResetForTests();
+        var got = new List<AppToastLaunch.Target>();
+        using var arrived = new ManualResetEventSlim();
+        AppToastLaunch.Attach(t => { lock (got) got.Add(t); arrived.Set(); });
+        string pipe = "galsatra-test-" + Guid.NewGuid().ToString("N")[..12];
+        var first = new AppToastLaunch.Listener(pipe, AppToastLaunch.Deliver);
+        first.Start();
+        try
+        {
+            string link = AppToastLaunch.Url(new AppToastLaunch.Target { Kind = "project", Site = "shop.example" });
+            string? url = AppToastLaunch.FromArgs(new[] { "--activate", link });
+            int rc = SecondInstance.Handle(url!, true, pipe, (p, u) => AppToastLaunch.Send(p, u, 5000), (_, _) => { });
+
+            Assert.Equal(0, rc);
+            Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal("project", got[0].Kind);
+            Assert.Equal("shop.example", got[0].Site);
+        }
+        finally { first.Stop(1000); AppToastLaunch.ResetForTests(); }
+    }
+
+    // A plain second launch (no link) sends nothing and only tells the user the app is running.
+    [Fact]
+    public void SecondInstanceWithoutLinkOnlyTellsTheUser()
+    {
+        bool sent = false; string? told = null;
+        SecondInstance.Handle(null!, true, "unused", (_, _) => sent = true, (text, _) => told = text);
+        Assert.False(sent);
+        Assert.Equal(SecondInstance.AlreadyRunningText, told);
+    }
+
+    // The machine governor admits while memory (less bookings and the reserve) and CPU shares allow,
+    // refuses past them, frees a booking on Release or expiry, and admits nothing on an unreadable machine.
+    [Fact]
+    public void GovernorAdmitsAndRefusesByLimits()
+    {
+        var now = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
+        var gov = new ResourceGovernor(() => new MachineMemory(16000, 4000), () => now);
+
+        Assert.True(gov.Admit(ResourceNeed.ForTask(2000, 50)).Ok);
+        gov.Started("t1", ResourceNeed.ForTask(2000, 50), now.AddMinutes(30));
+
+        var mem = gov.Admit(ResourceNeed.ForTask(1500, 10));        // 4000 - 2000 - 1024 = 976 MB left
+        Assert.False(mem.Ok);
+        Assert.Equal("RESOURCE_MEMORY", mem.Code);
+
+        var cpu = gov.Admit(ResourceNeed.ForTask(500, 60));         // 50 % + 60 % > 100 %
+        Assert.Equal("RESOURCE_CPU", cpu.Code);
+
+        gov.Release("t1");
+        Assert.True(gov.Admit(ResourceNeed.ForTask(1500, 60)).Ok);
+
+        gov.Started("t2", ResourceNeed.ForTask(2900, 10), now.AddMinutes(1));
+        Assert.False(gov.Admit(ResourceNeed.ForTask(500, 10)).Ok);
+        now = now.AddMinutes(2);                                     // the booking expired
+        Assert.True(gov.Admit(ResourceNeed.ForTask(500, 10)).Ok);
+
+        var blind = new ResourceGovernor(() => null);
+        Assert.Equal("MACHINE_STATE_UNKNOWN", blind.Admit(ResourceNeed.ForTask(1, 1)).Code);
+    }
+
+    // Descendants come children after their own children, so a kill never orphans a grandchild first.
+    [Fact]
+    public void ProcessTreeListsDescendantsDeepestFirst()
+    {
+        var tree = new List<ProcessTree.Entry>
+        {
+            new() { Pid = 10, ParentPid = 1 }, new() { Pid = 11, ParentPid = 10 },
+            new() { Pid = 12, ParentPid = 11 }, new() { Pid = 13, ParentPid = 10 }, new() { Pid = 20, ParentPid = 1 },
+        };
+        Assert.Equal(new[] { 12, 11, 13 }, ProcessTree.DescendantsDeepestFirst(10, 0, tree));
+    }
+
+    // A contained task that starts more processes than its cap raises the process stop code, and
+    // Terminate ends every process the job holds.
+    [Fact]
+    public void ContainmentStopsTaskPastItsProcessCap()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        var containment = TaskContainment.ForThisSystem();
+        Assert.True(containment.Supported);
+        using var job = containment.Create("t-cap", TaskLimits.For(0, 100, TimeSpan.FromMinutes(1), maxProcesses: 1), out _);
+        string? hit = null;
+        job.LimitExceeded += code => hit = code;
+        using var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"sleep 30 & sleep 30 & wait\"") { UseShellExecute = false })!;
+        Assert.True(job.Assign(p.Handle, p.Id));
+
+        for (int i = 0; i < 50 && hit == null; i++) { Thread.Sleep(100); ((WatchedJob)job).Check(); }
+        Assert.Equal(TaskStopCodes.Processes, hit);
+
+        job.Terminate();
+        Assert.True(p.WaitForExit(5000));
+    }
+}
