@@ -232,7 +232,7 @@ namespace GalsaTra.Stubs.CloudStandIn
         {
             int idx = Arr(t, "messages").IndexOf(m);
             foreach (var kv in Obj(t, "read"))
-                if (kv.Key != uid && (kv.Value?.GetValue<int>() ?? 0) > idx) return true;
+                if (kv.Key != uid && Num(Obj(t, "read"), kv.Key) > idx) return true;
             return false;
         }
 
@@ -258,7 +258,7 @@ namespace GalsaTra.Stubs.CloudStandIn
         {
             var msgs = Arr(t, "messages").OfType<JsonObject>().ToList();
             var last = msgs.LastOrDefault();
-            int read = (int)(Obj(t, "read")[r.UserId]?.GetValue<int>() ?? 0);
+            int read = (int)Num(Obj(t, "read"), r.UserId);
             var row = new JsonObject
             {
                 ["id"] = Str(t, "id"),

@@ -174,7 +174,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 int unread = 0;
                 foreach (var kv in Obj(Obj(p, "chat"), "topics"))
                     if (kv.Value is JsonObject t && Str(t, "deleted_utc").Length == 0
-                        && (int)(Obj(t, "read")[r.UserId]?.GetValue<int>() ?? 0) < Arr(t, "messages").Count) unread++;
+                        && (int)Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count) unread++;
                 var revs = new[]
                 {
                     ("syndication", "r" + Num(Obj(p, "chat"), "revision")),

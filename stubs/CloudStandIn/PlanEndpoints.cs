@@ -76,6 +76,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                                 break;
                             case "update":
                                 if (item == null) return Err(404, "ERR_NO_ITEM", "no item with this id");
+                                if (fields.All(kv => kv.Key == "scope" || JsonNode.DeepEquals(item[kv.Key], kv.Value)))
+                                    return Err(400, "ERR_INVALID_FIELD", "nothing changes: the item already has these values");
                                 foreach (var kv in fields) if (kv.Key != "scope") item[kv.Key] = kv.Value?.DeepClone();
                                 item["updated_utc"] = Now();
                                 break;
@@ -92,7 +94,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                             (op == "add" ? "Added " : op == "update" ? "Changed " : "Removed ") + (target == "planning" ? "the plan " : "the rule ") + Str(item, "title"), r.S("reason"), id);
                         g["program_revision"] = Num(g, "program_revision") + 1;
                         g[target + "_revision"] = Num(g, target + "_revision") + 1;
-                        return Get(h, r, g);
+                        var after = Get(h, r, g);
+                        ((JsonObject)after.Json!["data"]!)["program_revision_after"] = Num(g, "program_revision");
+                        return after;
                     }
                     case "vote":
                     {

@@ -46,11 +46,11 @@ namespace GalsaTra.Stubs.CloudStandIn
         public int NextCounter(string name)
         {
             var c = Section("counters");
-            int n = (int)(c[name]?.GetValue<int>() ?? 0) + 1;
+            int n = (int)Num(c, name) + 1;
             c[name] = n;
             return n;
         }
-        public int Counter(string name) => (int)(Section("counters")[name]?.GetValue<int>() ?? 0);
+        public int Counter(string name) => (int)Num(Section("counters"), name);
 
         public JsonObject UserForToken(string token)
         {
@@ -112,10 +112,13 @@ namespace GalsaTra.Stubs.CloudStandIn
         public static long Num(JsonObject o, string key, long dflt = 0)
         {
             if (o == null || o[key] is not JsonValue v) return dflt;
-            if (v.TryGetValue<long>(out var l)) return l;
-            if (v.TryGetValue<double>(out var d)) return (long)d;
-            if (v.TryGetValue<string>(out var s) && long.TryParse(s, out l)) return l;
-            return dflt;
+            // Values made here hold an int or a long, values read from the file a JsonElement:
+            // the JSON text of the number reads the same for all of them.
+            if (v.TryGetValue<string>(out var s)) return long.TryParse(s, out var ls) ? ls : dflt;
+            if (v.GetValueKind() != System.Text.Json.JsonValueKind.Number) return dflt;
+            string t = v.ToJsonString();
+            if (long.TryParse(t, out var l)) return l;
+            return double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? (long)d : dflt;
         }
 
         public static JsonNode Copy(JsonNode n) => n?.DeepClone();

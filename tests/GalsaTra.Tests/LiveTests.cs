@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using GalsaTra;
+using GalsaTra.Stubs.CloudStandIn;
+using Xunit;
+
+namespace GalsaTra.Tests;
+
+// The program's own cloud clients, through RemoteApi over HTTP, against the cloud stand-in
+// (stubs/CloudStandIn) started in-process on a free 127.0.0.1 port. One test per job.
+[Collection("GalsaTra environment")]
+public class LiveTests : IAsyncLifetime
+{
+    static readonly string[] Vars =
+        { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
+    const string CloudDefault = "https://www.galsatra.example/api";
+
+    StandInHost _cloud = null!;
+    readonly Dictionary<string, string> _codes = new(StringComparer.OrdinalIgnoreCase);
+    readonly string?[] _oldVars = new string?[Vars.Length];
+    string _oldBase = CloudDefault;
+
+    public async ValueTask InitializeAsync()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "gtl-" + Guid.NewGuid().ToString("N")[..10]);
+        for (int i = 0; i < Vars.Length; i++)
+        {
+            _oldVars[i] = Environment.GetEnvironmentVariable(Vars[i]);
+            Environment.SetEnvironmentVariable(Vars[i], Path.Combine(root, Vars[i].ToLowerInvariant()));
+        }
+        Directory.CreateDirectory(AppPaths.BaseDir);
+        _cloud = new StandInHost(null, TextWriter.Null);
+        _cloud.CodeIssued += (email, code) => { lock (_codes) _codes[email] = code; };
+        string url = await _cloud.StartAsync(0);
+        _oldBase = RemoteApi.BaseUrl;
+        RemoteApi.TestTransport = null;
+        RemoteApi.TestTransportStatus = null;
+        Assert.True(RemoteApi.SetBaseUrl(url));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        RemoteApi.SetBaseUrl(_oldBase);
+        await _cloud.DisposeAsync();
+        for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], _oldVars[i]);
+    }
+
+    string Code(string email) { lock (_codes) return _codes[email]; }
+
+    /// <summary>Registers an account and signs it in with the code the stand-in printed.</summary>
+    AuthState SignUp(string email, string first)
+    {
+        var reg = AuthClient.Register(new AuthClient.RegisterArgs { FirstName = first, LastName = "Test", Phone = "", Email = email, Gender = "" });
+        Assert.True(reg.Ok, reg.Describe());
+        var ok = AuthClient.VerifyRegistrationOtp(email, Code(email), false, "test-pc", out AuthState st);
+        Assert.True(ok.Ok, ok.Describe());
+        Assert.NotNull(st);
+        return st;
+    }
+
+    [Fact]
+    public void SignIn_WithThePrintedCode_OpensASessionThatLogoutEnds()
+    {
+        var first = SignUp("ada@example.org", "Ada");
+        Assert.Equal("Ada", first.FirstName);
+
+        // Later sign-in: a wrong code is refused, the printed one gives a fresh token.
+        Assert.True(AuthClient.RequestLoginOtp("ada@example.org", false).Ok);
+        string code = Code("ada@example.org");
+        string wrong = code == "000000" ? "111111" : "000000";
+        var refused = AuthClient.LoginOtp("ada@example.org", wrong, false, "test-pc", out AuthState none);
+        Assert.False(refused.Ok);
+        Assert.Null(none);
+        var ok = AuthClient.LoginOtp("ada@example.org", code, false, "test-pc", out AuthState st);
+        Assert.True(ok.Ok, ok.Describe());
+        Assert.Equal(first.UserId, st.UserId);
+        Assert.NotEqual(first.Token, st.Token);
+
+        Assert.True(AuthClient.Me(st.Token).Ok);
+        Assert.Equal("ERR_UNAUTHORIZED", AuthClient.Me(null).Code);
+        AuthClient.Logout(st.Token);
+        var after = AuthClient.Me(st.Token);
+        Assert.False(after.Ok);
+        Assert.True(AuthClient.IsSessionEndingResponse(after));
+    }
+
+    [Fact]
+    public void AddedProject_IsListedAndAnnouncedAsAnEvent()
+    {
+        var st = SignUp("bo@example.org", "Bo");
+        var add = AuthClient.ProjectsAdd(st.Token, "alpha", "", "Alpha site", "127.0.0.1", "FTP", "/www", "ws-1");
+        Assert.True(add.Ok, add.Describe());
+        string pid = add.DataString("project_id");
+        Assert.StartsWith("prj_", pid);
+
+        var list = AuthClient.ProjectsList(st.Token);
+        Assert.True(list.Ok);
+        Assert.Equal(1, list.DataInt("active_count"));
+        var active = new Dictionary<string, ProjectRegistryStore.ProjectEntry>();
+        var deleted = new Dictionary<string, string>();
+        CloudProjectRegistryHydrator.ParseProjectsBlockForTest(list.RawBody, active, deleted);
+        Assert.Equal(pid, active["alpha"].ProjectId);
+        Assert.Equal("/www", active["alpha"].RemoteRoot);
+
+        var ev = ProjectRegistryPoller._TestParseEventsArray(AuthClient.ProjectsEvents(st.Token, 0).RawBody);
+        Assert.Contains(ev, e => e.Type == "project_added" && e.SiteName == "alpha" && e.ProjectId == pid);
+
+        // Deleted, the same name is not re-added silently: the app gets 410 and asks to restore.
+        Assert.True(AuthClient.ProjectsDelete(st.Token, "alpha", pid, "ws-1").Ok);
+        Assert.Equal(410, AuthClient.ProjectsAdd(st.Token, "alpha", "", "Alpha site", "127.0.0.1", "FTP", "/www", "ws-1").HttpStatus);
+        Assert.True(AuthClient.ProjectsRestore(st.Token, "alpha", pid, "ws-1").Ok);
+        Assert.Equal(1, AuthClient.ProjectsList(st.Token).DataInt("active_count"));
+    }
+
+    [Fact]
+    public void ChatMessage_PostedIsReadBackByAnInvitedMember()
+    {
+        var owner = SignUp("cy@example.org", "Cy");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "shop", "", "Shop", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = SignUp("di@example.org", "Di");
+
+        // Invitation: the guest sees it, accepts, and the project is in the guest's list.
+        Assert.True(AuthClient.InviteSend(owner.Token, "di@example.org", "shop", "", "FTP", null, "127.0.0.1", 21, "web", "/").Ok);
+        var listed = MiniJson.Obj(MiniJson.ParseObject(AuthClient.InviteList(guest.Token).RawBody), "data");
+        var inv = Assert.IsType<Dictionary<string, object>>(Assert.Single(MiniJson.Arr(listed, "incoming")));
+        Assert.Equal("shop", MiniJson.Str(inv, "site_name"));
+        Assert.Equal("cy@example.org", MiniJson.Str(inv, "inviter_email"));
+        Assert.True(AuthClient.InviteAcceptApi(guest.Token, MiniJson.Str(inv, "invite_id")).Ok);
+        Assert.Contains("\"shop\":{", AuthClient.ProjectsList(guest.Token).RawBody);
+
+        var opened = ChatClient.Post(owner.Token, ChatClient.OpenBody("shop", null, "Hosting", "Can we move the site on Friday?", ChatClient.NewRequestId()));
+        Assert.True(opened.Ok, opened.Error);
+        string topic = opened.Topic.Id;
+
+        var list = ChatClient.List(guest.Token, "shop", new ChatClient.Query());
+        var row = Assert.Single(list.Topics);
+        Assert.True(row.Unread);
+        var read = ChatClient.Open(guest.Token, "shop", topic);
+        Assert.Equal("Can we move the site on Friday?", Assert.Single(read.Messages).Body);
+        Assert.Equal("Cy Test", read.Messages[0].By.Label);
+
+        var reply = ChatClient.Post(guest.Token, ChatClient.PostBody("shop", topic, "Yes, Friday works.", ChatClient.NewRequestId()));
+        Assert.True(reply.Ok, reply.Error);
+        var back = ChatClient.Open(owner.Token, "shop", topic);
+        Assert.Equal(new[] { "Can we move the site on Friday?", "Yes, Friday works." }, back.Messages.Select(m => m.Body));
+        Assert.True(back.Messages[0].ReadByOthers);
+        // Read by the guest, the first message can no longer be edited.
+        var edit = ChatClient.Post(owner.Token, ChatClient.EditBody("shop", topic, back.Messages[0].Id, "changed"));
+        Assert.Equal("ERR_ALREADY_READ", edit.Code);
+
+        // Someone outside the project reads nothing.
+        var stranger = SignUp("ed@example.org", "Ed");
+        Assert.False(ChatClient.List(stranger.Token, "shop", new ChatClient.Query()).Ok);
+    }
+
+    [Fact]
+    public void PlanItem_AddedAgainstTheReadRevision_IsListedAndVoted_AndAStaleWriteIsRefused()
+    {
+        var st = SignUp("fa@example.org", "Fa");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "blog", "", "Blog", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var before = ProjectPlanClient.List(st.Token, "blog", PlanKind.Planning);
+        Assert.True(before.Ok, before.Error);
+        Assert.Empty(before.Items);
+
+        var input = new ProjectPlanClient.PlanInput { Title = "New checkout", Objective = "Pay with one click", Status = "PLANNED" };
+        string id = ProjectPlanClient.NewId(PlanKind.Planning, DateTime.UtcNow, 1234);
+        var w = ProjectPlanClient.Write(st.Token, ProjectPlanClient.PlanAddBody("blog", id, input, 1, before.Revision));
+        Assert.True(w.Ok, w.Error);
+        Assert.Equal(before.Revision + 1, w.Revision);
+
+        var after = ProjectPlanClient.List(st.Token, "blog", PlanKind.Planning);
+        var item = Assert.Single(after.Items);
+        Assert.Equal("New checkout", item.Title);
+        Assert.Equal("PLANNED", item.Status);
+
+        var stale = ProjectPlanClient.Write(st.Token, ProjectPlanClient.PlanAddBody("blog", id + "X", input, 2, before.Revision));
+        Assert.False(stale.Ok);
+        Assert.True(stale.Moved);
+
+        var vote = ProjectPlanClient.Vote(st.Token, ProjectPlanClient.VoteBody("blog", id, true));
+        Assert.True(vote.Ok, vote.Error);
+        Assert.Equal(1, ProjectPlanClient.VoteCount(ProjectPlanClient.List(st.Token, "blog", PlanKind.Planning).Items[0]));
+    }
+}
