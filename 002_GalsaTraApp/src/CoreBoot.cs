@@ -6,7 +6,8 @@
  * bounded time for it. A read that is late or unreadable is finished later by CompleteLateRestore
  * or RetryRestoreSessionAsync. Every path that adopts a session applies account isolation first
  * and then raises SessionChanged. A boot generation and a session epoch let stale background
- * results be dropped.
+ * results be dropped. Also defines the core boot options, the boot result value, and
+ * session-change arguments that compare accounts by UserId.
  */
 using System;
 using System.Collections.Generic;
@@ -947,5 +948,82 @@ namespace GalsaTra.App
         public int OrphanTmpDeleted;
         public int ListHelperDeleted;
         public string TempSkipped = "";
+    }
+
+    /// <summary>Options for one boot pass of the core.</summary>
+    public sealed class CoreBootOptions
+    {
+        /// <summary>Use the sandbox API. Default false: the app defaults to live.</summary>
+        public bool RequireSandbox = false;
+        public string? ApiBaseOverride = null;
+        public bool StartTelemetry = true;
+        public bool AcquireSingleInstance = true;
+        public bool PersistConfigChanges = true;
+        public string? CleanupTempRoot = null;
+        public bool StartupCleanup = true;
+        /// <summary>How long the shell may wait on the core's session restore
+        /// (-1: unbounded), bounded to 4 s on macOS.</summary>
+        public int RestoreWaitMs = OperatingSystem.IsMacOS() ? 4000 : -1;
+    }
+
+    /// <summary>The outcome of one boot pass over the core's startup, exposed as a
+    /// value so the shell and its tests read one outcome instead of inferring it.</summary>
+    public sealed class CoreBootResult
+    {
+        /// <summary>Why the engine did or didn't start.</summary>
+        public CoreBootStatus Status { get; internal set; }
+        public string? Error { get; internal set; }
+        public bool SandboxMode { get; internal set; }
+        public string? DataDir { get; internal set; }
+        public string? ConfigFile { get; internal set; }
+        public string? ConfigSetAside { get; internal set; }
+        public bool ConfigUnreadable { get; internal set; }
+        public bool SessionRestored { get; internal set; }
+        public bool SessionClearedForSchema { get; internal set; }
+        public bool RestoreUnreadable { get; internal set; }
+        public bool RestorePending { get; internal set; }
+        public bool SessionRestoredLate { get; internal set; }
+        public string? InstanceMechanism { get; internal set; }
+        public long ElapsedMs { get; internal set; }
+        public StartupCleanupResult? Cleanup { get; internal set; }
+    }
+
+    /// <summary>A session verdict with enough context for a subscriber to decide
+    /// whether it is an account change or a name refresh of the same signed-in
+    /// account. Immutable.</summary>
+    public sealed class CoreSessionChangedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// A null origin is stored as an empty string, so Origin is never null.
+        /// </summary>
+        internal CoreSessionChangedEventArgs(AuthState? previous, AuthState? current, string? origin)
+        {
+            Previous = previous;
+            Current = current;
+            Origin = origin ?? "";
+        }
+
+        public AuthState? Previous { get; }
+        public AuthState? Current { get; }
+
+        /// <summary>True when the verdict is signed-in (a token is present).</summary>
+        public bool SignedIn => Current is not null && !string.IsNullOrEmpty(Current.Token);
+
+        public string Origin { get; }
+
+        /// <summary>Compares UserId (not display name), so a name refresh on the
+        /// same account is never an account switch.</summary>
+        public bool AccountChanged
+        {
+            get
+            {
+                // Example: Previous UserId "u1" and Current null give "u1" and "", so the account
+                // changed. Two null states give "" and "", so it did not. The comparison is ordinal,
+                // so IDs that differ only in case count as a change.
+                var before = Previous == null ? "" : Previous.UserId ?? "";
+                var after = Current == null ? "" : Current.UserId ?? "";
+                return !string.Equals(before, after, StringComparison.Ordinal);
+            }
+        }
     }
 }
