@@ -44,6 +44,12 @@ public class TimelineTests
         t.SetType("deployments");
         Assert.InRange(t.Shown.Count, 1, all - 1);
         Assert.All(t.Shown, it => Assert.Equal("deployments", it.Type));
+
+        var (p, _) = Opened();
+        p.SetPeriod(1); // today, from local midnight in the service's zone
+        var midnight = ActivityFeed.PeriodStart(1, p.UtcNow, p.Zone);
+        Assert.InRange(p.Shown.Count, 1, all - 1);
+        Assert.All(p.Shown, it => Assert.True(it.TsUtc >= midnight));
     }
 
     [Fact]
