@@ -2421,7 +2421,7 @@ namespace GalsaTra.App.Services.Background
             string ws = Ws;
             try
             {
-                SnLog.Emit("auth", "projects_import_confirmed", EventClass.UserAction, EventLevel.Info, null, null,
+                SnLog.Emit("auth", "projects_import_confirmed", EventClass.Decided, EventLevel.Info, null, null,
                     "user_confirmed", null, 0L, new Dictionary<string, object> { { "count", sites.Count } });
             }
             catch { }
@@ -2486,7 +2486,7 @@ namespace GalsaTra.App.Services.Background
                     try
                     {
                         SnLog.Emit("auth", "projects_import_result",
-                            res.Listed.Count > 0 ? EventClass.Success : EventClass.Unknown, EventLevel.Info, null, null,
+                            res.Listed.Count > 0 ? EventClass.Verified : EventClass.Observed, EventLevel.Info, null, null,
                             "import_read_back", null, 0L, new Dictionary<string, object>
                             {
                                 { "requested", res.Requested },
@@ -2536,7 +2536,7 @@ namespace GalsaTra.App.Services.Background
         {
             try
             {
-                SnLog.Emit("auth", "projects_import_declined", EventClass.UserAction, EventLevel.Info, null, null,
+                SnLog.Emit("auth", "projects_import_declined", EventClass.Decided, EventLevel.Info, null, null,
                     "user_declined", null, 0L, new Dictionary<string, object> { { "hidden_count", localCount } });
             }
             catch { }
