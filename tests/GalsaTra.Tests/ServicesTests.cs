@@ -4,12 +4,54 @@ using System.Diagnostics;
 using System.Threading;
 using GalsaTra.App.Services.Activation;
 using GalsaTra.App.Services.Governor;
+using GalsaTra.App.Services.Live;
 using Xunit;
 
 namespace GalsaTra.Tests;
 
+[Collection("GalsaTra environment")]
 public class ServicesTests
 {
+    // A live.php reply naming changed sections becomes the app's signals: every section goes out,
+    // and the unread one also moves that site's unread badge and the project rows' badges.
+    [Fact]
+    public void LiveFeedReplyBecomesBadgeSignals()
+    {
+        var sections = new List<LiveChange>();
+        var unread = new List<string>();
+        int rows = 0;
+        Action<LiveChange> onSection = c => sections.Add(c);
+        Action<string> onUnread = s => unread.Add(s);
+        Action onRows = () => rows++;
+        LiveSignals.SectionChanged += onSection; LiveSignals.UnreadChanged += onUnread; LiveSignals.RowBadgesChanged += onRows;
+        string? asked = null;
+        RemoteApi.TestTransport = (method, path, body) =>
+        {
+            asked = path;
+            return "{\"ok\":true,\"data\":{\"cursor\":\"c1\",\"changed\":[\"planning\",\"unread\"]," +
+                   "\"sections\":{\"planning\":{\"rev\":\"9\",\"meaningful\":false},\"unread\":{\"rev\":\"5\"}}}}";
+        };
+        try
+        {
+            var feed = new LiveFeed { Background = false };
+            LiveWiring.Connect(feed, () => new LiveFeed.HostState { Visible = true, Foreground = true, Site = "shop.example" },
+                () => "token", a => a());
+            feed.Tick(1000);
+
+            Assert.Equal("/coord/live.php", asked);
+            Assert.Equal(new[] { "planning", "unread" }, sections.ConvertAll(c => c.Section));
+            Assert.False(sections[0].Meaningful);
+            Assert.Equal("5", sections[1].Revision);
+            Assert.Equal(new[] { "shop.example" }, unread);
+            Assert.Equal(1, rows);
+        }
+        finally
+        {
+            RemoteApi.TestTransport = null;
+            LiveSignals.SectionChanged -= onSection; LiveSignals.UnreadChanged -= onUnread; LiveSignals.RowBadgesChanged -= onRows;
+        }
+    }
+
     // A second launch with --activate hands its link over the pipe to the first instance's listener,
     // which parses it and gives the attached handler the target.
     [Fact]

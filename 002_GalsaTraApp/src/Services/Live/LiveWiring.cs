@@ -4,7 +4,8 @@
  * proof and the UI thread, ticks it on a UI timer, and turns each change it raises into the app's
  * LiveSignals: every section change goes out as a LiveChange, and an unread change also names the
  * site whose unread counts moved and tells the project list that its row badges changed. A sign-out
- * resets the feed, and the shell's exit stops the timer and drops the subscriptions.
+ * resets the feed, and the shell's exit stops the timer and drops the subscriptions. The forwarding
+ * of the feed's changes to LiveSignals is in LiveWiring.Feed.cs.
  */
 using System;
 using Avalonia.Threading;
@@ -12,7 +13,7 @@ using GalsaTra.App.Shell;
 
 namespace GalsaTra.App.Services.Live
 {
-    public static class LiveWiring
+    public static partial class LiveWiring
     {
         /// <summary>How often the feed's Tick runs; the feed itself decides when a request is due.</summary>
         public static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(500);
@@ -43,38 +44,6 @@ namespace GalsaTra.App.Services.Live
                     CoreBoot.SessionChanged -= onSession;
                     disconnect();
                 };
-        }
-
-        /// <summary>Points the feed at the host, the proof and the UI thread, and forwards its changes
-        /// to LiveSignals. Returns the action that removes the forwarding.</summary>
-        internal static Action Connect(LiveFeed feed, Func<LiveFeed.HostState> host, Func<string> bearer, Action<Action> marshal)
-        {
-            if (feed == null) throw new ArgumentNullException(nameof(feed));
-            feed.Host = host;
-            feed.Bearer = bearer;
-            feed.Marshal = marshal;
-            Action<LiveFeed.Change> onChange = Forward;
-            feed.Changed += onChange;
-            return () => { feed.Changed -= onChange; };
-        }
-
-        /// <summary>One feed change to the app's signals: the section always, and for the unread
-        /// section the site's unread counts and the row badges as well.</summary>
-        internal static void Forward(LiveFeed.Change c)
-        {
-            if (c == null) return;
-            LiveSignals.RaiseSection(new LiveChange
-            {
-                Site = c.Site ?? "",
-                Section = c.Section ?? "",
-                Revision = c.Revision ?? "",
-                Meaningful = c.Meaningful,
-            });
-            if (string.Equals(c.Section, LiveSections.Unread, StringComparison.Ordinal))
-            {
-                LiveSignals.RaiseUnread(c.Site ?? "");
-                LiveSignals.RaiseRowBadges();
-            }
         }
 
         // The window state the feed reads each tick; a project page's parameter is the site on screen.
