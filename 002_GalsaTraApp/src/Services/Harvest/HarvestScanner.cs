@@ -104,7 +104,8 @@ public sealed class HarvestScanner
             while (dirs.Count > 0)
             {
                 if (Stop() || _o.UtcNow() > until) return;
-                while (_o.Paused() && !Stop()) _o.Throttle();
+                // While paused the walk waits in steps of half a second, seeing a stop at once.
+                while (_o.Paused() && !Stop()) System.Threading.Thread.Sleep(500);
                 string dir = dirs.Pop();
                 if (!seen.Add(dir)) { found(DirError(dir, HarvestPolicy.ReparseLoop)); continue; }
                 List<HarvestEntry> entries;
