@@ -235,32 +235,78 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             }
 
-            // ---- agent memories (memories page) ----
-            h.Route("*", "/coord/context/agent-memory.php", r =>
+            // ---- agents' memory (Memory page: list, get, edit / hide / restore, bulk by names) ----
+            h.Route("POST", "/coord/context/agent-memory.php", r =>
             {
-                string site = r.Arg("site_name");
-                if (site.Length == 0) site = r.Arg("project");
-                var p = ProjectEndpoints.Find(h, r.UserId, site);
-                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
-                var mem = Arr(p, "memories");
-                string action = r.Arg("action");
-                if (r.Method == "POST" && (action == "add" || action == "save"))
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (p == null) return Err(404, "ERR_NOT_FOUND", "no such project for this account");
+                var mem = Obj(p, "agent_memory");
+                bool canCorrect = ProjectEndpoints.RoleOf(p, r.UserId) is ProjectEndpoints.Owner or ProjectEndpoints.Manager;
+                string action = r.S("action");
+                if (action == "list")
                 {
-                    string text = r.S("text").Trim();
-                    if (text.Length == 0) text = r.S("body").Trim();
-                    if (text.Length == 0) return Err(400, "ERR_INVALID_FIELD", "text is required", new JsonObject { ["field"] = "text" });
-                    var m = new JsonObject { ["id"] = "mem-" + RandomHex(5), ["text"] = text, ["kind"] = r.S("kind"), ["by"] = AuthEndpoints.Label(r.User), ["created_utc"] = Now() };
-                    mem.Add(m);
-                    return Ok(new JsonObject { ["memory"] = m.DeepClone(), ["revision"] = mem.Count });
+                    bool light = Bool(r.Body, "light"), hidden = Bool(r.Body, "hidden");
+                    string q = r.S("q").ToLowerInvariant();
+                    var entries = new JsonArray();
+                    foreach (var kv in mem)
+                    {
+                        var e = kv.Value as JsonObject;
+                        if (e == null || (Bool(e, "hidden") && !hidden)) continue;
+                        string content = Str(e, "content");
+                        if (q.Length > 0 && !(kv.Key + " " + content).ToLowerInvariant().Contains(q)) continue;
+                        var row = new JsonObject
+                        {
+                            ["name"] = kv.Key, ["author"] = Str(e, "author"), ["source"] = Str(e, "source"),
+                            ["updated_utc"] = Str(e, "updated_utc"), ["first_line"] = content.Split('\n')[0],
+                            ["edited_by"] = Str(e, "edited_by"), ["hidden"] = Bool(e, "hidden"),
+                        };
+                        if (!light) row["content"] = content;
+                        entries.Add(row);
+                    }
+                    return Ok(new JsonObject { ["light"] = light, ["can_correct"] = canCorrect, ["entries"] = entries });
                 }
-                if (r.Method == "POST" && action == "delete")
+                if (action == "get")
                 {
-                    var m = mem.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == r.S("id"));
-                    if (m == null) return Err(404, "ERR_NOT_FOUND", "no such memory");
-                    mem.Remove(m);
-                    return Ok(new JsonObject { ["deleted"] = r.S("id") });
+                    var e = mem[r.S("name")] as JsonObject;
+                    if (e == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                    return Ok(new JsonObject { ["entry"] = new JsonObject { ["name"] = r.S("name"), ["content"] = Str(e, "content") } });
                 }
-                return Ok(new JsonObject { ["memories"] = mem.DeepClone(), ["items"] = mem.DeepClone(), ["revision"] = mem.Count });
+                if (action == "write")
+                {
+                    // What an agent writes into the project's memory (stand-in entry point).
+                    string name = r.S("name").Trim();
+                    if (name.Length == 0) return Err(400, "ERR_INVALID_FIELD", "name is required", new JsonObject { ["field"] = "name" });
+                    var e = Obj(mem, name);
+                    e["content"] = r.S("content"); e["author"] = AuthEndpoints.Label(r.User); e["source"] = r.S("source"); e["updated_utc"] = Now();
+                    if (Str(e, "edited_by").Length > 0) e["agent_changed_since_edit"] = true;
+                    return Ok(new JsonObject { ["name"] = name });
+                }
+                if (!canCorrect) return Err(403, "ERR_CAPABILITY", "only the owner and managers can correct the memory");
+                var names = r.Body["names"] is JsonArray arr ? arr.Select(n => n?.GetValue<string>() ?? "").ToList() : new List<string> { r.S("name") };
+                int changed = 0, unchanged = 0, notFound = 0;
+                foreach (var name in names)
+                {
+                    var e = mem[name] as JsonObject;
+                    if (e == null) { notFound++; continue; }
+                    switch (action)
+                    {
+                        case "edit":
+                            if (Str(e, "original").Length == 0) e["original"] = Str(e, "content");
+                            e["content"] = r.S("content"); e["edited_by"] = AuthEndpoints.Label(r.User); e["updated_utc"] = Now(); changed++; break;
+                        case "hide":
+                            if (Bool(e, "hidden")) unchanged++; else { e["hidden"] = true; changed++; }
+                            break;
+                        case "restore":
+                            if (!Bool(e, "hidden") && Str(e, "original").Length == 0) { unchanged++; break; }
+                            e["hidden"] = false;
+                            if (Str(e, "original").Length > 0) { e["content"] = Str(e, "original"); e.Remove("original"); e.Remove("edited_by"); }
+                            changed++; break;
+                        default:
+                            return Err(400, "ERR_INVALID_FIELD", "action " + action + " is not known", new JsonObject { ["field"] = "action" });
+                    }
+                }
+                if (names.Count == 1 && notFound == 1) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                return Ok(new JsonObject { ["changed"] = changed, ["unchanged"] = unchanged, ["not_found_count"] = notFound });
             });
 
             // ---- harvest (sharing of this computer's spare capacity) ----
