@@ -1,8 +1,12 @@
 /*
- * STAND-IN, not the real service. The agent plane's bookkeeping calls: capacity and agent-session
- * heartbeats are stored per account and workstation and read back by the capacity contributors
- * list. Server-side FTP and database work (/agent/ftp/*, /agent/db-exec.php, credentials db-test)
- * is not carried out by this stand-in: those calls get 501 ERR_NOT_IMPLEMENTED_IN_STANDIN.
+ * STAND-IN, not the real service. The agent plane: capacity and agent-session heartbeats are
+ * stored per account and workstation and read back by the capacity contributors list. The FTP
+ * credentials a project's owner stores (/projects/credentials/store.php, password_b64) stay here
+ * and are never handed back (fetch answers 404 server_managed, as CredentialVaultClient expects);
+ * /agent/ftp/exec.php then does the FTP work itself, with FluentFTP, on the host, port, user and
+ * root those credentials name: LIST (entries = names), RETR (content_b64), STOR, STAT, DELE, RMD,
+ * MKD, RENAME (dest), and RETR_BATCH / STOR_BATCH / STAT_BATCH (one "results" row per path).
+ * Database work (/agent/db-exec.php, credentials db-test, store-db) is not carried out: 501.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -48,7 +52,65 @@ namespace GalsaTra.Stubs.CloudStandIn
                 return Ok(new JsonObject { ["contributors"] = list });
             });
 
-            foreach (var path in new[] { "/agent/ftp/exec.php", "/agent/ftp/delete.php", "/agent/ftp/observe.php", "/agent/ftp/write-status.php", "/agent/db-exec.php", "/projects/credentials/db-test.php" })
+            h.Route("POST", "/projects/credentials/store.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("project_id"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                if (ProjectEndpoints.RoleOf(p, r.UserId) != ProjectEndpoints.Owner) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner stores the project's FTP credentials");
+                string pw;
+                try { pw = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(r.S("password_b64"))); }
+                catch { return Err(400, "ERR_INVALID_FIELD", "password_b64 is not base64", new JsonObject { ["field"] = "password_b64" }); }
+                var old = p["ftp_credential"] as JsonObject;
+                var c = new JsonObject
+                {
+                    ["credential_id"] = "cred_" + RandomHex(8),
+                    ["credential_version"] = Num(old, "credential_version") + 1,
+                    ["encryption_version"] = 0,
+                    ["host"] = r.S("ftp_host"), ["user"] = r.S("ftp_user"), ["port"] = Num(r.Body, "ftp_port", 21),
+                    ["root"] = r.S("ftp_root").Length > 0 ? r.S("ftp_root") : "/", ["password"] = pw, ["stored_utc"] = Now(),
+                };
+                p["ftp_credential"] = c;
+                return Ok(new JsonObject { ["credential_id"] = Str(c, "credential_id"), ["credential_version"] = Num(c, "credential_version"), ["encryption_version"] = 0 });
+            });
+
+            h.Route("GET", "/projects/credentials/fetch.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("project_id"));
+                if (p == null || p["ftp_credential"] == null) return Err(404, "ERR_NOT_FOUND", "no credential stored for this project");
+                return Err(404, "ERR_SERVER_MANAGED", "the credential stays on the server", new JsonObject { ["server_managed"] = true });
+            });
+
+            h.Route("POST", "/projects/credentials/revoke.php", r =>
+            {
+                foreach (var kv in h.Store.Projects)
+                    if (kv.Value is JsonObject p && p["ftp_credential"] is JsonObject c && Str(c, "credential_id") == r.S("credential_id")
+                        && ProjectEndpoints.RoleOf(p, r.UserId) == ProjectEndpoints.Owner)
+                    {
+                        p.Remove("ftp_credential");
+                        return Ok(new JsonObject { ["credential_id"] = Str(c, "credential_id"), ["credential_version"] = Num(c, "credential_version") });
+                    }
+                return Err(404, "ERR_NOT_FOUND", "no such credential");
+            });
+
+            h.Route("POST", "/agent/ftp/exec.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("project_id"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var c = p["ftp_credential"] as JsonObject;
+                if (c == null) return Err(409, "ERR_NO_CREDENTIAL", "the project's owner has not stored the FTP credentials yet");
+                string op = r.S("op").ToUpperInvariant();
+                if (op != "LIST" && op != "RETR" && op != "STAT" && op != "RETR_BATCH" && op != "STAT_BATCH")
+                {
+                    string role = ProjectEndpoints.RoleOf(p, r.UserId);
+                    if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_CAPABILITY", "your role does not allow writing");
+                }
+                var result = FtpWork.Run(c, op, r.Body);
+                if (op is "STOR" or "DELE" or "RMD" or "MKD" or "RENAME" or "STOR_BATCH")
+                    MiscEndpoints.Activity(h, p, r.User, "code", op + " " + (r.S("path").Length > 0 ? r.S("path") : "(batch)"), result.Status == 200 ? "done" : Str(result.Json as JsonObject, "message"), "");
+                return result;
+            });
+
+            foreach (var path in new[] { "/agent/ftp/delete.php", "/agent/ftp/observe.php", "/agent/ftp/write-status.php", "/agent/db-exec.php", "/projects/credentials/db-test.php", "/projects/credentials/store-db.php" })
                 h.Route("POST", path, r => Err(501, "ERR_NOT_IMPLEMENTED_IN_STANDIN", "the local stand-in does not carry out server-side FTP or database work"));
         }
     }
