@@ -184,4 +184,34 @@ public class LiveTests : IAsyncLifetime
         Assert.True(vote.Ok, vote.Error);
         Assert.Equal(1, ProjectPlanClient.VoteCount(ProjectPlanClient.List(st.Token, "blog", PlanKind.Planning).Items[0]));
     }
+
+    [Fact]
+    public void FtpFile_WrittenThroughTheCloud_IsOnTheProjectsFtpServer_AndReadBack()
+    {
+        // GALSATRA_TEST_FTP=host:port:user:password names a real FTP server (.ci/run starts one
+        // with stubs/ftp/start-ftp.sh); without it this job cannot run here.
+        string ftp = Environment.GetEnvironmentVariable("GALSATRA_TEST_FTP") ?? "";
+        var f = ftp.Split(':', 4);
+        if (f.Length < 4) Assert.Skip("GALSATRA_TEST_FTP is not set: no FTP server to run the job against");
+
+        var st = SignUp("gi@example.org", "Gi");
+        var add = AuthClient.ProjectsAdd(st.Token, "ftpsite", "", "FTP site", f[0], "FTP", "/", "ws-1");
+        string pid = add.DataString("project_id");
+        // Before the owner stores the credentials, the cloud has nothing to log in with.
+        Assert.False(AgentExecutorClient.List(st.Token, pid, "/").Ok);
+        var stored = CredentialVaultClient.Store(st.Token, pid, f[0], f[2], int.Parse(f[1]), "/", f[3]);
+        Assert.True(stored.Ok, stored.Error);
+
+        string dir = "live-" + Guid.NewGuid().ToString("N")[..8];
+        var bytes = System.Text.Encoding.UTF8.GetBytes("<?php echo 'hello';");
+        Assert.True(AgentExecutorClient.Mkd(st.Token, pid, dir).Ok);
+        var put = AgentExecutorClient.Stor(st.Token, pid, dir + "/index.php", bytes);
+        Assert.True(put.Ok, put.Error);
+        Assert.Contains("index.php", AgentExecutorClient.List(st.Token, pid, dir).Entries);
+        Assert.Equal(bytes, AgentExecutorClient.Retr(st.Token, pid, dir + "/index.php").Content);
+
+        Assert.True(AgentExecutorClient.Delete(st.Token, pid, dir + "/index.php").Ok);
+        Assert.Empty(AgentExecutorClient.List(st.Token, pid, dir).Entries);
+        Assert.False(AgentExecutorClient.Retr(st.Token, pid, "../" + dir).Ok);
+    }
 }
