@@ -343,19 +343,40 @@ namespace GalsaTra.Stubs.CloudStandIn
 
             h.Route("GET", "/iam/projects.php", r =>
             {
+                // The membership list ProjectMembership.Parse reads: one row per active project
+                // with its role and capabilities, plus the caller's chat counters when asked for.
+                bool syn = r.Q("syndication") == "1";
                 var list = new JsonArray();
                 foreach (var kv in h.Store.Projects)
                 {
                     var p = kv.Value as JsonObject;
                     if (p == null || Str(p, "status") != "active" || Member(p, r.UserId) == null) continue;
-                    list.Add(new JsonObject
+                    string role = RoleOf(p, r.UserId);
+                    var caps = new JsonArray("project.view", "source.read", "knowledge.read", "knowledge.write", "session.open", "syndication.read", "db.read");
+                    if (role == Owner || role == Manager) { caps.Add("source.write"); caps.Add("deploy.run"); caps.Add("db.write"); }
+                    var row = new JsonObject
                     {
                         ["project_id"] = Str(p, "project_id"),
+                        ["name"] = Str(p, "site_name"),
                         ["site_name"] = Str(p, "site_name"),
-                        ["display_name"] = Str(p, "display_name"),
-                        ["role"] = RoleOf(p, r.UserId),
-                        ["members"] = Obj(p, "members").Count,
-                    });
+                        ["kind"] = "site",
+                        ["authority"] = "galsatra",
+                        ["role"] = role,
+                        ["caps"] = caps,
+                    };
+                    if (syn)
+                    {
+                        int unread = 0, needs = 0;
+                        foreach (var t in Obj(Obj(p, "chat"), "topics").Select(x => x.Value as JsonObject))
+                        {
+                            if (t == null || Str(t, "deleted_utc").Length > 0) continue;
+                            var msgs = Arr(t, "messages");
+                            if (Num(Obj(t, "read"), r.UserId) < msgs.Count) unread++;
+                            if (msgs.LastOrDefault() is JsonObject last && Str(last, "by") != r.UserId) needs++;
+                        }
+                        row["syndication"] = new JsonObject { ["needs_reply"] = needs, ["unread"] = unread };
+                    }
+                    list.Add(row);
                 }
                 return Ok(new JsonObject { ["projects"] = list });
             });

@@ -77,6 +77,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             PlanEndpoints.Map(this);
             MiscEndpoints.Map(this);
             AgentEndpoints.Map(this);
+            ConnectionsEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
