@@ -5,6 +5,7 @@
  * been written.
  */
 using System.Text.Json;
+using GalsaTra.App.Services;
 
 namespace GalsaTra.App.Areas.Account;
 

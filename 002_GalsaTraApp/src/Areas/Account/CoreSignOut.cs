@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using GalsaTra;
 using GalsaTra.Core.McpBridge;
+using GalsaTra.App.Services;
 using GalsaTra.App.Services.Background;
 
 namespace GalsaTra.App.Areas.Account
