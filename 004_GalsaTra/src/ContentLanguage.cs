@@ -43,6 +43,12 @@ namespace GalsaTra
             return Call(bearer, "{\"action\":\"get\"}");
         }
 
+        /// <summary>The account's choice of language (action set); the answer is the new state.</summary>
+        internal static State Set(string bearer, string code)
+        {
+            return Call(bearer, "{\"action\":\"set\",\"language\":" + MiniJson.Q(code ?? "") + "}");
+        }
+
         /// <summary>
         /// Once per bearer and process: reads the language and, when the account never chose one,
         /// proposes this computer's language. A failed read is retried on the next call.

@@ -3,8 +3,8 @@
  * answer carries (ProjectOverviewStore), refreshes them from /coord/overview.php, and keeps the
  * items this user has opened since, so a plan or rule item reads as read at once. Roles reads the
  * cached project roles and the member-list refusals, NewProject the wording and reconciling rules
- * of ServerProject84, Account the account rules of AuthClient, the agent bridge and the content
- * language, Vault the reveal window's ticket, ConfigSync the sites a config save sends, and
+ * of ServerProject84, Account the account rules of AuthClient, the agent bridge and
+ * ContentLanguage, Vault the reveal window's ticket, ConfigSync the sites a config save sends, and
  * AuthClient the one account call the app names through the seam.
  */
 using System;
@@ -72,6 +72,7 @@ namespace CoreSeamBridge
             {
                 ProjectOverviewStore.Set(kv.Key, kv.Value);
                 ConversationsGate.NoteServer(kv.Key, kv.Value.Solo);
+                UnreadStore.RefreshLive(kv.Key);
                 // Fresh counts from the server: what was opened before them is already counted.
                 string prefix = Key(kv.Key, "");
                 lock (_lk) foreach (string k in new List<string>(_read.Keys)) if (k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) _read.Remove(k);
@@ -110,6 +111,8 @@ namespace CoreSeamBridge
                     if (i != null && i.Sections != null && i.Sections.ContainsKey(s)) i.Sections[s] = 0;
                     if (i != null && i.Badges != null && i.Badges.ContainsKey(s)) i.Badges[s] = 0;
                 }
+            // The row badge follows the zeroed sections.
+            UnreadStore.RefreshLive(project);
             string bearer = Now(Bearer);
             if (bearer.Length == 0 || string.IsNullOrEmpty(project) || sections.Length == 0) return;
             var list = new List<string>();
@@ -143,6 +146,7 @@ namespace CoreSeamBridge
                 if (i != null && i.Sections != null && i.Sections.TryGetValue(section, out n) && n > 0) i.Sections[section] = n - 1;
                 if (i != null && i.Badges != null && i.Badges.TryGetValue(section, out n) && n > 0) i.Badges[section] = n - 1;
             }
+            UnreadStore.RefreshLive(project);
             return true;
         }
     }
@@ -186,39 +190,15 @@ namespace CoreSeamBridge
         internal static string AgentIoRoot() { return AgentIo.Root(); }
         internal static string McpCtrlPath() { return CoreMcpPlatform.McpCtrlFile(); }
 
-        internal const string LanguagePath = "/account/language.php";
-
         internal sealed class LanguageState
         {
             public bool Ok, OldServer, Chosen;
             public string Language = "en", Source = "", Error = "", Code = "";
         }
 
-        internal static LanguageState LanguageGet(string bearer) { return Language(bearer, "{\"action\":\"get\"}"); }
-        internal static LanguageState LanguageSet(string bearer, string code) { return Language(bearer, "{\"action\":\"set\",\"language\":" + MiniJson.Q(code ?? "") + "}"); }
-
-        // The content language the account writes for people in: the chosen one, or the one the
-        // server derived (source says from what). A 404 is a server without the setting.
-        private static LanguageState Language(string bearer, string body)
-        {
-            var st = new LanguageState();
-            if (string.IsNullOrEmpty(bearer)) { st.Error = "not signed in to GalsaTra"; st.Code = "NOT_SIGNED_IN"; return st; }
-            ApiResponse r = RemoteApi.PostJson(LanguagePath, body, bearer, 15000);
-            string error, code;
-            Dictionary<string, object> d = WsJson.Data(r, out error, out code);
-            if (d == null)
-            {
-                st.OldServer = r != null && !r.TransportError && r.HttpStatus == 404;
-                st.Error = error; st.Code = code;
-                return st;
-            }
-            st.Ok = true;
-            string lang = MiniJson.Str(d, "language").Trim();
-            st.Language = lang.Length > 0 ? lang : "en";
-            st.Chosen = WsJson.Bool(d, "chosen");
-            st.Source = MiniJson.Str(d, "source");
-            return st;
-        }
+        // The account's content language, read or chosen through the core's ContentLanguage.
+        internal static LanguageState LanguageGet(string bearer) { return SeamCopy.Of<LanguageState>(ContentLanguage.Get(bearer)); }
+        internal static LanguageState LanguageSet(string bearer, string code) { return SeamCopy.Of<LanguageState>(ContentLanguage.Set(bearer, code)); }
     }
 
     internal static class Vault

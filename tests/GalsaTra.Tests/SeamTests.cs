@@ -1,9 +1,13 @@
 using System.Collections.Generic;
+using System.Linq;
+using GalsaTra;
 using Xunit;
 
 namespace GalsaTra.Tests;
 
-// The seam between the app and the core (CoreSeamBridge).
+// The seam between the app and the core (CoreSeamBridge). Cloud calls go through RemoteApi's test
+// transport, which is process-wide: hence the shared, serial collection.
+[Collection("GalsaTra environment")]
 public class SeamTests
 {
     [Fact]
@@ -18,5 +22,33 @@ public class SeamTests
         Assert.Equal("", CoreSeamBridge.Json.Str(data, "missing"));
         Assert.Null(CoreSeamBridge.Json.ParseObject("[1,2]"));
         Assert.Equal("\"a \\\"b\\\"\"", CoreSeamBridge.Json.Q("a \"b\""));
+    }
+
+    // Members come from the cloud through the seam; a refused list marks the project as denied,
+    // which is how the app tells a collaborator from a manager (Roles.MembersDenied).
+    [Fact]
+    public void Members_AreReadFromTheCloud_AndARefusalMarksTheProjectDenied()
+    {
+        RemoteApi.TestTransportStatus = (method, path, body) => path.Contains("project=shop")
+            ? new KeyValuePair<int, string>(200, "{\"ok\":true,\"data\":{\"members\":[" +
+                "{\"user_id\":\"u2\",\"display_name\":\"zed\",\"role\":\"MAINTAINER\",\"online\":true}," +
+                "{\"user_id\":\"u1\",\"display_name\":\"ann\",\"role\":\"OWNER\"}]," +
+                "\"pending_invites\":[{\"invite_id\":\"i1\",\"email\":\"x@y.z\"}]}}")
+            : new KeyValuePair<int, string>(403, "{\"ok\":false,\"code\":\"ERR_CAPABILITY\",\"message\":\"not yours\"}");
+        try
+        {
+            var shop = CoreSeamBridge.Workspace.GetMembers("tok", "shop");
+            Assert.True(shop.Ok);
+            Assert.Equal(new[] { "u1", "u2" }, shop.List.Select(m => m.UserId));
+            Assert.Equal(MembersClient.PresOnline, shop.List[1].Presence);
+            Assert.Equal("x@y.z", Assert.Single(shop.PendingInvites).Email);
+            Assert.False(CoreSeamBridge.Roles.MembersDenied("shop"));
+
+            var blog = CoreSeamBridge.Workspace.GetMembers("tok", "blog");
+            Assert.False(blog.Ok);
+            Assert.Equal("not yours", blog.Error);
+            Assert.True(CoreSeamBridge.Roles.MembersDenied("blog"));
+        }
+        finally { RemoteApi.TestTransportStatus = null; }
     }
 }
