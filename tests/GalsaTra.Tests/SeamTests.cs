@@ -51,4 +51,30 @@ public class SeamTests
         }
         finally { RemoteApi.TestTransportStatus = null; }
     }
+
+    // Unread badges: the overview's per-section counts come through the seam; opening an item marks
+    // it read and lowers its section at once.
+    [Fact]
+    public void Unread_CountsFromTheOverview_AndAnOpenedItemIsRead()
+    {
+        string overview = "{\"ok\":true,\"data\":{\"projects\":[{\"site_name\":\"shop\"," +
+            "\"unread_sections\":{\"planning\":{\"unread\":2,\"badge\":1}}}]}}";
+        RemoteApi.TestTransportStatus = (method, path, body) => new KeyValuePair<int, string>(200, overview);
+        CoreSeamBridge.Unread.Bearer = () => "tok";
+        try
+        {
+            CoreSeamBridge.Unread.RefreshNow("shop", true);
+            bool capped = false;
+            Assert.Equal(2, CoreSeamBridge.Unread.Count("shop", "planning"));
+            Assert.Equal(1, CoreSeamBridge.Unread.TabBadgeCount("shop", "planning", ref capped));
+            Assert.Equal(-1, CoreSeamBridge.Unread.Count("shop", "activity"));
+
+            Assert.True(CoreSeamBridge.Unread.IsUnread("shop", "planning", "P1"));
+            Assert.True(CoreSeamBridge.Unread.MarkRead("shop", "planning", "P1"));
+            Assert.False(CoreSeamBridge.Unread.IsUnread("shop", "planning", "P1"));
+            Assert.False(CoreSeamBridge.Unread.MarkRead("shop", "planning", "P1"));
+            Assert.Equal(1, CoreSeamBridge.Unread.Count("shop", "planning"));
+        }
+        finally { RemoteApi.TestTransportStatus = null; CoreSeamBridge.Unread.Bearer = null; ProjectOverviewStore.Clear(); }
+    }
 }
