@@ -5,7 +5,7 @@
  * feed (/coord/activity/feed.php, built from what happened here: chats, plans, projects, and
  * events appended through /coord/events/append.php), the live feed (/coord/live.php: per-section
  * revisions and a cursor), bug reports (multipart /bug-report.php, kept with their files), log and
- * telemetry uploads, OTA reports, agent memories and the harvest endpoints. Nothing here is about
+ * telemetry uploads, OTA reports and the agents' memory. Nothing here is about
  * licences or payment; any such call gets the stand-in's 404.
  */
 using System.Text;
@@ -227,9 +227,15 @@ namespace GalsaTra.Stubs.CloudStandIn
             foreach (var path in new[] { "/logs/ingest.php", "/logs/push.php", "/ota/report.php", "/agent/feedback.php" })
             {
                 string pth = path;
+                // Log uploads may come before sign-in or without a token (the log queue sends
+                // only its gate header): they are kept under the account when one is known,
+                // otherwise under the gate id.
+                if (pth.StartsWith("/logs/", StringComparison.Ordinal)) h.Open(pth);
                 h.Route("POST", pth, r =>
                 {
-                    var list = Arr(Obj(h.Store.Section("uploads"), pth), r.UserId);
+                    var user = r.User ?? h.Store.UserForToken(r.Token);
+                    string who = user != null ? Str(user, "user_id") : "gate:" + r.Headers["X-GalsaTra-Gate"].ToString();
+                    var list = Arr(Obj(h.Store.Section("uploads"), pth), who);
                     list.Add(new JsonObject { ["received_utc"] = Now(), ["body"] = r.Body.Count > 0 ? r.Body.DeepClone() : JsonValue.Create(r.RawBody) });
                     return Ok(new JsonObject { ["accepted"] = true, ["stored"] = list.Count });
                 });
@@ -309,39 +315,6 @@ namespace GalsaTra.Stubs.CloudStandIn
                 return Ok(new JsonObject { ["changed"] = changed, ["unchanged"] = unchanged, ["not_found_count"] = notFound });
             });
 
-            // ---- harvest (sharing of this computer's spare capacity) ----
-            h.Route("POST", "/harvest/presence.php", r =>
-            {
-                var pres = Obj(h.Store.Section("harvest_presence"), r.UserId);
-                foreach (var kv in r.Body) pres[kv.Key] = kv.Value?.DeepClone();
-                pres["seen_utc"] = Now();
-                return Ok(new JsonObject { ["seen_utc"] = Str(pres, "seen_utc") });
-            });
-            h.Route("*", "/harvest/consent.php", r =>
-            {
-                var c = Obj(h.Store.Section("harvest_consent"), r.UserId);
-                if (r.Method == "POST")
-                {
-                    foreach (var kv in r.Body) c[kv.Key] = kv.Value?.DeepClone();
-                    c["updated_utc"] = Now();
-                }
-                return Ok(new JsonObject { ["consent"] = c.DeepClone() });
-            });
-            h.Route("*", "/harvest/share.php", r =>
-            {
-                var list = Arr(h.Store.Section("harvest_shares"), r.UserId);
-                if (r.Method == "POST") list.Add(new JsonObject { ["received_utc"] = Now(), ["share"] = r.Body.DeepClone() });
-                return Ok(new JsonObject { ["shares"] = list.DeepClone() });
-            });
-            h.Route("GET", "/harvest/mine.php", r =>
-            {
-                return Ok(new JsonObject
-                {
-                    ["consent"] = h.Store.Section("harvest_consent")[r.UserId]?.DeepClone() ?? new JsonObject(),
-                    ["shares"] = h.Store.Section("harvest_shares")[r.UserId]?.DeepClone() ?? new JsonArray(),
-                    ["presence"] = h.Store.Section("harvest_presence")[r.UserId]?.DeepClone() ?? new JsonObject(),
-                });
-            });
         }
 
         static void Touch(JsonObject s, Req r)

@@ -78,6 +78,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             MiscEndpoints.Map(this);
             AgentEndpoints.Map(this);
             ConnectionsEndpoints.Map(this);
+            HarvestEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
