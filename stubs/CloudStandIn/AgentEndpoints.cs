@@ -6,7 +6,8 @@
  * /agent/ftp/exec.php then does the FTP work itself, with FluentFTP, on the host, port, user and
  * root those credentials name: LIST (entries = names), RETR (content_b64), STOR, STAT, DELE, RMD,
  * MKD, RENAME (dest), and RETR_BATCH / STOR_BATCH / STAT_BATCH (one "results" row per path).
- * Database work (/agent/db-exec.php, credentials db-test, store-db) is not carried out: 501.
+ * Database work (/agent/db-exec.php, credentials db-test, store-db) is in DbWork. The other
+ * /agent/ftp/* calls (delete, observe, write-status) are not carried out: 501.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -110,7 +111,48 @@ namespace GalsaTra.Stubs.CloudStandIn
                 return result;
             });
 
-            foreach (var path in new[] { "/agent/ftp/delete.php", "/agent/ftp/observe.php", "/agent/ftp/write-status.php", "/agent/db-exec.php", "/projects/credentials/db-test.php", "/projects/credentials/store-db.php" })
+            h.Route("POST", "/projects/credentials/db-test.php", r => DbWork.Test(r.Body));
+
+            h.Route("POST", "/projects/credentials/store-db.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("project_id"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                string role = ProjectEndpoints.RoleOf(p, r.UserId);
+                if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner and managers store database credentials");
+                var conn = Obj(p, "connections");
+                var my = Obj(conn, "mysql");
+                string id = r.S("connection").Length > 0 ? r.S("connection") : "main";
+                if (Bool(r.Body, "revoke"))
+                {
+                    if (my[id] is JsonObject had) { had.Remove("password"); conn["revision"] = Num(conn, "revision") + 1; }
+                    return Ok(new JsonObject { ["connection"] = id, ["revoked"] = true });
+                }
+                var test = DbWork.Test(new JsonObject { ["db_host"] = r.S("db_host"), ["db_user"] = r.S("db_user"), ["db_port"] = Num(r.Body, "db_port", 3306), ["db_name"] = r.S("db_default"), ["password_b64"] = r.S("password_b64") });
+                var row = my[id] as JsonObject ?? new JsonObject { ["connection_id"] = id };
+                row["label"] = r.S("connection_label").Length > 0 ? r.S("connection_label") : id;
+                row["host"] = r.S("db_host"); row["user"] = r.S("db_user"); row["port"] = Num(r.Body, "db_port", 3306);
+                row["db_default"] = r.S("db_default"); row["db_names"] = r.Body["db_names"]?.DeepClone() ?? new JsonArray();
+                try { row["password"] = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(r.S("password_b64"))); } catch { }
+                row["revision"] = Num(row, "revision") + 1;
+                row["updated_at_utc"] = Now();
+                my[id] = row;
+                conn["revision"] = Num(conn, "revision") + 1;
+                return Ok(new JsonObject
+                {
+                    ["credential_id"] = "dbcred_" + id, ["credential_version"] = Num(row, "revision"),
+                    ["verified"] = test.Status == 200, ["via_gateway"] = false,
+                });
+            });
+
+            h.Route("POST", "/agent/db-exec.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("project_id"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                string role = ProjectEndpoints.RoleOf(p, r.UserId);
+                return DbWork.Exec(p, r.Body, role == ProjectEndpoints.Owner || role == ProjectEndpoints.Manager);
+            });
+
+            foreach (var path in new[] { "/agent/ftp/delete.php", "/agent/ftp/observe.php", "/agent/ftp/write-status.php" })
                 h.Route("POST", path, r => Err(501, "ERR_NOT_IMPLEMENTED_IN_STANDIN", "the local stand-in does not carry out server-side FTP or database work"));
         }
     }

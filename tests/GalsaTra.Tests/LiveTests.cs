@@ -214,4 +214,41 @@ public class LiveTests : IAsyncLifetime
         Assert.Empty(AgentExecutorClient.List(st.Token, pid, dir).Entries);
         Assert.False(AgentExecutorClient.Retr(st.Token, pid, "../" + dir).Ok);
     }
+
+    [Fact]
+    public void DatabaseConnection_SavedInTheSettings_RunsWritesAndQueriesOnThatDatabase()
+    {
+        // GALSATRA_TEST_DB=host:port:user:password:database names a real MySQL/MariaDB server
+        // (.ci/run starts one with stubs/db/start-db.sh); without it this job cannot run here.
+        var d = (Environment.GetEnvironmentVariable("GALSATRA_TEST_DB") ?? "").Split(':', 5);
+        if (d.Length < 5) Assert.Skip("GALSATRA_TEST_DB is not set: no database to run the job against");
+
+        var st = SignUp("ho@example.org", "Ho");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "dbsite", "", "DB site", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var test = CredentialVaultClient.TestDb(st.Token, d[0], d[2], int.Parse(d[1]), d[4], d[3], "dbsite");
+        Assert.True(test.Ok, test.Error);
+        Assert.False(CredentialVaultClient.TestDb(st.Token, d[0], d[2], int.Parse(d[1]), d[4], d[3] + "-wrong", "dbsite").Ok);
+
+        var read = ProjectConnectionsClient.Get(st.Token, "dbsite");
+        var row = new ProjectConnectionsClient.MySql { ConnectionId = "main", Label = "Main", Host = d[0], Port = int.Parse(d[1]), User = d[2], DbDefault = d[4] };
+        row.DbNames.Add(d[4]);
+        var saved = ProjectConnectionsClient.UpsertMySql(st.Token, "dbsite", row, d[3], read.State.Revision);
+        Assert.True(saved.Ok, saved.Message);
+        // A write against the old revision is refused as a conflict.
+        Assert.True(ProjectConnectionsClient.UpsertMySql(st.Token, "dbsite", row, d[3], read.State.Revision).Conflict);
+
+        string table = "live_" + Guid.NewGuid().ToString("N")[..8];
+        string Body(string op, string sql, string extra = "") =>
+            "{\"project_id\":\"dbsite\",\"op\":\"" + op + "\",\"sql\":" + MiniJson.Q(sql) + extra + "}";
+        Assert.True(AgentExecutorClient.DbExec(st.Token, Body("EXEC", "CREATE TABLE " + table + " (id INT PRIMARY KEY, name VARCHAR(40))")).Ok);
+        Assert.True(AgentExecutorClient.DbExec(st.Token, Body("EXEC", "INSERT INTO " + table + " VALUES (?, ?)", ",\"params\":[1,\"Ada\"]")).Ok);
+        var q = AgentExecutorClient.DbExec(st.Token, Body("QUERY", "SELECT name FROM " + table + " WHERE id = ?", ",\"params\":[1]"));
+        Assert.True(q.Ok, q.Error);
+        Assert.Contains("\"rows\":[{\"name\":\"Ada\"}]", q.RawData);
+        // Writes are not taken as queries, and a destructive statement needs its confirmation.
+        Assert.Equal("ERR_NOT_READ_ONLY", AgentExecutorClient.DbExec(st.Token, Body("QUERY", "DELETE FROM " + table)).Error);
+        Assert.Equal("ERR_DESTRUCTIVE", AgentExecutorClient.DbExec(st.Token, Body("EXEC", "DROP TABLE " + table)).Error);
+        Assert.True(AgentExecutorClient.DbExec(st.Token, Body("EXEC", "DROP TABLE " + table, ",\"confirm_destructive\":true")).Ok);
+    }
 }
+
