@@ -21,11 +21,12 @@ fi
 mkdir -p "$RUN" "$DATA"
 chown mysql:mysql "$RUN" "$DATA"
 if [ ! -d "$DATA/mysql" ]; then
-  mariadb-install-db --user=mysql --datadir="$DATA" --auth-root-authentication-method=socket >/dev/null
+  mariadb-install-db --user=mysql --datadir="$DATA" --auth-root-authentication-method=socket >/dev/null 2>&1
 fi
-if [ -f "$RUN/pid" ] && kill -0 "$(cat "$RUN/pid")" 2>/dev/null; then
-  kill "$(cat "$RUN/pid")" || true
-  for _ in $(seq 1 30); do kill -0 "$(cat "$RUN/pid")" 2>/dev/null || break; sleep 1; done
+OLD="$(cat "$RUN/pid" 2>/dev/null || true)"
+if [ -n "$OLD" ] && kill -0 "$OLD" 2>/dev/null; then
+  kill "$OLD" || true
+  for _ in $(seq 1 30); do kill -0 "$OLD" 2>/dev/null || break; sleep 1; done
 fi
 nohup mariadbd --user=mysql --datadir="$DATA" --bind-address=127.0.0.1 --port="$PORT" \
   --socket="$SOCK" --pid-file="$RUN/pid" --skip-name-resolve >"$RUN/mariadb.log" 2>&1 &

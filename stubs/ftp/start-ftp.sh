@@ -49,8 +49,9 @@ xferlog_enable=YES
 vsftpd_log_file=$RUN/vsftpd.log
 CONF
 
-if [ -f "$RUN/pid" ] && kill -0 "$(cat "$RUN/pid")" 2>/dev/null; then
-  kill "$(cat "$RUN/pid")" || true
+OLD="$(cat "$RUN/pid" 2>/dev/null || true)"
+if [ -n "$OLD" ] && kill -0 "$OLD" 2>/dev/null; then
+  kill "$OLD" || true
   sleep 1
 fi
 vsftpd "$RUN/vsftpd.conf"
