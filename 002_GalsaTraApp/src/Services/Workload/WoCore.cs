@@ -425,7 +425,7 @@ internal sealed class WoRecord
         _why[k] = reason;
     }
 
-    public WoRecord Number(string k, double? v, int decimals, string? reasonIfNull)
+    public WoRecord Number(string k, double? v, int decimals = 0, string? reasonIfNull = null)
     {
         Key(k);
         // NaN and infinities count as missing, so they need the same reason that a null does.
@@ -439,7 +439,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Integer(string k, long? v, string? reasonIfNull)
+    public WoRecord Integer(string k, long? v, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -459,7 +459,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Bool(string k, bool? v, string? reasonIfNull)
+    public WoRecord Bool(string k, bool? v, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -467,7 +467,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Enum(string k, string? v, string[] allowed, string? reasonIfNull)
+    public WoRecord Enum(string k, string? v, string[] allowed, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -477,7 +477,7 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Text(string k, string? v, Regex re, string? reasonIfNull)
+    public WoRecord Text(string k, string? v, Regex re, string? reasonIfNull = null)
     {
         Key(k);
         if (v == null) { Null(k, reasonIfNull!); return this; }
@@ -487,13 +487,13 @@ internal sealed class WoRecord
         return this;
     }
 
-    public WoRecord Time(string k, string? iso, string? reasonIfNull)
+    public WoRecord Time(string k, string? iso, string? reasonIfNull = null)
         => Text(k, iso, Wo.IsoRe, reasonIfNull);
 
     // An array of stable contract identifiers, de-duplicated and bounded,
     // emitted as JSON. An item outside the shape the contract allows is a
     // programming error rather than a value to be quietly dropped.
-    public WoRecord List(string k, IEnumerable<string>? items, Regex re, int max, string? reasonIfNull)
+    public WoRecord List(string k, IEnumerable<string>? items, Regex re, int max, string? reasonIfNull = null)
     {
         Key(k);
         if (items == null) { Null(k, reasonIfNull!); return this; }
