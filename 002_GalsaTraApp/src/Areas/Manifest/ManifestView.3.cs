@@ -367,6 +367,8 @@ internal sealed partial class ManifestView : Grid
             return;
         }
 
+        // The chips go to the wrapping line instead: a control has one parent.
+        chips.Children.Clear();
         var wrap = new WrapPanel
         {
             Orientation = Orientation.Horizontal,
