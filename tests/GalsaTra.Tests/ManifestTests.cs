@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
 using GalsaTra.App.Areas.Manifest;
+using GalsaTra.App.Services;
 using Xunit;
 
 namespace GalsaTra.Tests;
@@ -171,5 +173,65 @@ public class ManifestTests
         Assert.Contains("\"action\":\"ai\",\"enabled\":false", wire.Sent[0].Body);
         wire.Answer = (p, b) => new ManifestHttpResponse { HttpStatus = 429, RawBody = "{\"ok\":false,\"code\":\"ERR_RATE\",\"message\":\"Updated a moment ago.\"}" };
         Assert.Equal("Updated a moment ago.", await svc.RefreshAsync(Site));
+    }
+    sealed class Unread : IManifestUnread
+    {
+        public readonly HashSet<string> Ids = new();
+        public bool IsUnread(string project, PlanKind kind, string id) => Ids.Contains(id);
+        public bool MarkRead(string project, PlanKind kind, string id) => Ids.Remove(id);
+    }
+
+    static ManifestView Page(PlanKind kind, IManifestService svc, IManifestUnread? unread = null)
+    {
+        var hub = new ServiceHub(true);
+        if (unread != null) hub.Register<IManifestUnread>(unread);
+        return new ManifestView(kind, hub, svc, Site, new ManifestRequests(), new SampleAgentMemoryService(), new SampleMemoryCloudService(), null);
+    }
+
+    [AvaloniaFact]
+    public async Task PlanningPage_AddWithAnEmptyTitleShowsThePagesOwnError()
+    {
+        var view = Page(PlanKind.Planning, new SampleManifestService());
+        await view.FirstLoad;
+        Assert.Equal("content", view.StateName);
+        view.PrimaryButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        await view.LastEditor!.Save();
+        Assert.Equal("Write a title.", view.LastEditor.BannerText);
+    }
+
+    [AvaloniaFact]
+    public async Task PlanningPage_VoteAndDismissChangeWhatItShows_AndOpeningAnItemMarksItRead()
+    {
+        var unread = new Unread();
+        var svc = new SampleManifestService();
+        var view = Page(PlanKind.Planning, svc, unread);
+        await view.FirstLoad;
+        var plan = view.Items.First(i => i.Votes is { CanVote: true, YouVoted: false } && ManifestText.PlanInProgress(i.Status));
+        var n = plan.Votes.Count;
+        await view.ToggleVote(plan);
+        Assert.Equal(n + 1, view.Items.Single(i => i.Id == plan.Id).Votes.Count);
+        var sugs = view.DismissedMenuCount;
+        view.ToggleSuggestions();
+        await view.DismissSuggestion((await svc.SuggestionsAsync(Site, "planning", false)).Items[0], null);
+        Assert.Equal(sugs + 1, view.DismissedMenuCount);
+        unread.Ids.Add(plan.Id);
+        view.OpenItem(plan);
+        Assert.Empty(unread.Ids);
+    }
+
+    [AvaloniaFact]
+    public async Task ContextPage_ShowsRulesAndMemories_TheTypeFilterNarrowsThem_AndHidingTakesOneAway()
+    {
+        var view = Page(PlanKind.Environment, new SampleManifestService());
+        await view.FirstLoad;
+        await view.Memory!.Loaded;
+        Assert.Contains(view.ContextEntries, e => e.IsRule);
+        Assert.Contains(view.ContextEntries, e => e.IsMemory);
+        view.PickContextType(ContextEntry.MemoryType);
+        Assert.All(view.ContextShown, e => Assert.True(e.IsMemory));
+        Assert.NotNull(view.ContextChips);
+        var first = view.ContextShown[0].Memory!;
+        await view.Memory.Correct(first, "hide");
+        Assert.DoesNotContain(view.ContextEntries, e => e.IsMemory && e.Memory!.Name == first.Name);
     }
 }
