@@ -611,6 +611,14 @@ public sealed class CoworkingClient
         return (string)(o["task"] as JsonObject)?["state"];
     }
     
+    /// <summary>The task as GalsaTra persisted it (the status answer's task object), for its Detail.</summary>
+    public JsonObject Task(string site, string taskId)
+    {
+        var b = B(site, "status");
+        b["task_id"] = taskId;
+        return Call(TasksPath, b, withInstallation: false)["task"] as JsonObject;
+    }
+
     /// <summary>CX-09: the owner cancels a task on the computer that runs it.</summary>
     public void CancelAsOwner(string site, string taskId)
     {

@@ -82,6 +82,7 @@ public static class CoworkingWiring
         hub.Register<ICoworkingRunningBox>(runner);
         hub.Register(runner);
         hub.Register(host);
+        GalsaTra.App.Areas.Dispatch.AgentTaskWiring.Attach(hub, client);
 
         var recipes = new RecipeWorkerLoop(new RecipeEngine { WorkRoot = Path.Combine(data, "coworking", "recipes") },
             (path, body, bearer, timeoutMs) => Post(path, body, bearer, timeoutMs), Bearer, () => CoreBoot.InstallIdValue);
