@@ -1,7 +1,10 @@
 // Tests of the Activity (Timeline), agent-task audit (Dispatch) and Chats (Syndication) parts,
 // through the services PageRegistry binds in sample mode.
 using System.Linq;
+using GalsaTra.App.Areas.Dispatch;
 using GalsaTra.App.Areas.Syndication;
+using GalsaTra.App.Services;
+using GalsaTra.App.Services.AgentHost;
 using GalsaTra.App.Areas.Timeline;
 using Xunit;
 
@@ -86,6 +89,138 @@ public class TimelineTests
         var perf = PerformanceModel.From(answer, osSupported: true, measuringOn: true);
         Assert.Equal("data", perf.State);
         Assert.Equal(2, perf.UnitsTotal);
+    }
+
+    // ---- Agent-task audit (Dispatch), over a coworking client whose transport answers here ----
+
+    private static (AgentTaskStore store, System.Collections.Generic.List<string> sent) Audit(string postAnswer, string getAnswer, int status = 200)
+    {
+        var sent = new System.Collections.Generic.List<string>();
+        var client = new CoworkingClient((path, body, bearer, ms) => { sent.Add(body); return new CoworkingHttpResult { Status = status, Body = postAnswer }; },
+                                         () => "token", () => "inst-1")
+        { Get = (pq, bearer, ms) => { sent.Add(pq); return new CoworkingHttpResult { Status = status, Body = getAnswer }; } };
+        return (AgentTaskWiring.Attach(new ServiceHub(false), client), sent);
+    }
+
+    [Fact]
+    public void Audit_ViewExactPrompt_ReadsTheRecordedPromptOrSaysWhyNot()
+    {
+        var (store, sent) = Audit("{}", "{\"ok\":true,\"data\":{\"prompt\":{\"rendered_prompt\":\"Fix the cart total\",\"task_envelope\":\"{}\"}}}");
+        var r = store.Prompt("www.example.com", "tsk_01HZX3K9Q2W8E7R6T5Y4U3I2O1", "pr_7");
+        Assert.Equal("Fix the cart total", r[0]);
+        Assert.Null(r[2]);
+        Assert.Contains("action=prompt&prompt_record_id=pr_7", sent[0]);
+
+        var (denied, _) = Audit("{}", "{\"ok\":false,\"code\":\"ERR_CAPABILITY\",\"message\":\"no\"}", 403);
+        var d = denied.Prompt("www.example.com", "tsk_01HZX3K9Q2W8E7R6T5Y4U3I2O1", "pr_7");
+        Assert.Null(d[0]);
+        Assert.Contains("task.audit.prompt.read", d[2]);
+    }
+
+    [Fact]
+    public void Audit_ApproveOrDeny_IsRecordedWithItsReason_AndASecondAnswerIsRefused()
+    {
+        var (_, sent) = Audit("{\"ok\":true,\"data\":{\"decision\":\"DENY\"}}", "{}");
+        var r = AgentTaskAuditView.PermissionDecider!("www.example.com", "tsk_1", "ins_4", "DENY", "not on production");
+        Assert.Null(r[1]);
+        Assert.Contains("DENY", r[0]);
+        Assert.Contains("\"decision\":\"DENY\"", sent[0]);
+        Assert.Contains("\"reason\":\"not on production\"", sent[0]);
+
+        Audit("{\"ok\":false,\"code\":\"ERR_DXI_ALREADY_DECIDED\",\"message\":\"x\"}", "{}", 409);
+        var again = AgentTaskAuditView.PermissionDecider!("www.example.com", "tsk_1", "ins_4", "APPROVE", "go ahead");
+        Assert.Equal("This request was already decided.", again[1]);
+    }
+
+    // ---- Chats (Syndication), over the sample services PageRegistry binds in sample mode ----
+
+    private const string ChatSite = "www.example.com";
+
+    [Fact]
+    public void Chats_ListSearchAndFilter_NarrowTheTopics()
+    {
+        var svc = new SampleSyndicationService();
+        int all = svc.List(ChatSite, new ChatModel.Query()).Topics.Count;
+        var unread = svc.List(ChatSite, new ChatModel.Query { Filter = "unread" });
+        Assert.InRange(unread.Topics.Count, 1, all - 1);
+        Assert.All(unread.Topics, t => Assert.True(t.Unread));
+        var found = svc.List(ChatSite, new ChatModel.Query { Q = "robots blog" });
+        Assert.Equal("T-1017", Assert.Single(found.Topics).Id);
+    }
+
+    [Fact]
+    public void Chats_PostEditDelete_ChangeTheChat()
+    {
+        var svc = new SampleSyndicationService();
+        var posted = svc.Post(ChatSite, "T-1042", "Yes, apply it on staging.", svc.NewRequestId(), null);
+        var mine = posted.Messages[^1];
+        Assert.Equal("Yes, apply it on staging.", mine.Body);
+        Assert.Equal("Yes, apply it on staging.", svc.List(ChatSite, new ChatModel.Query()).Topics.First(t => t.Id == "T-1042").Preview);
+        var edited = svc.Edit(ChatSite, "T-1042", mine.Id, "Yes, staging first.");
+        Assert.Equal("Yes, staging first.", edited.Messages.First(m => m.Id == mine.Id).Body);
+        var deleted = svc.DeleteMessage(ChatSite, "T-1042", mine.Id);
+        Assert.DoesNotContain(deleted.Messages, m => m.Id == mine.Id);
+    }
+
+    [Fact]
+    public void Chats_AttachAndDownload_TheFileTravelsWithTheMessage()
+    {
+        var svc = new SampleSyndicationService();
+        var picks = new System.Collections.Generic.List<ChatModel.Pick> { new() { Path = "/tmp/log.txt", Name = "log.txt", Size = 10 } };
+        Assert.Equal("", svc.Upload(ChatSite, "T-1042", picks, null, null, out var ids));
+        var d = svc.Post(ChatSite, "T-1042", "The log.", svc.NewRequestId(), ids);
+        var att = Assert.Single(d.Messages[^1].Attachments);
+        Assert.True(svc.Download(ChatSite, "T-1042", att.Id).Ok);
+        Assert.False(svc.Download(ChatSite, "T-1042", "F-none").Ok);
+    }
+
+    [Fact]
+    public void Chats_AskAQuestion_OpensANewChatWaitingForItsAnswer()
+    {
+        var svc = new SampleSyndicationService();
+        var d = svc.OpenTopic(ChatSite, new ChatModel.Target { Type = "USER_AGENT", Label = "Salvatore" },
+                              "Cache headers", "Which cache headers does the CDN honour?", svc.NewRequestId(), null);
+        Assert.Equal("Cache headers", d.Topic.Title);
+        Assert.Equal("person", d.DeliveryToType);
+        Assert.Contains(svc.List(ChatSite, new ChatModel.Query()).Topics, t => t.Id == d.Topic.Id);
+    }
+
+    [Fact]
+    public void Chats_DeleteRestorePurge_MoveTheChatBetweenTheLists()
+    {
+        var svc = new SampleSyndicationService();
+        Assert.True(svc.Manage(ChatSite, "delete", "T-1039", svc.NewRequestId()).Ok);
+        Assert.DoesNotContain(svc.List(ChatSite, new ChatModel.Query()).Topics, t => t.Id == "T-1039");
+        Assert.Contains(svc.Deleted(ChatSite).Items, t => t.Id == "T-1039");
+        Assert.True(svc.Manage(ChatSite, "restore", "T-1039", svc.NewRequestId()).Ok);
+        Assert.Contains(svc.List(ChatSite, new ChatModel.Query()).Topics, t => t.Id == "T-1039");
+        Assert.True(svc.Manage(ChatSite, "purge", "T-0985", svc.NewRequestId()).Ok);
+        Assert.DoesNotContain(svc.Deleted(ChatSite).Items, t => t.Id == "T-0985");
+    }
+
+    [Fact]
+    public void Chats_SuggestedQuestions_DismissMovesOneToTheDismissedList()
+    {
+        var sug = new SampleSuggestionsService();
+        var first = sug.List(ChatSite).Items[0];
+        Assert.True(first.HasAsk);
+        sug.Dismiss(ChatSite, first.Id, "Not now");
+        Assert.DoesNotContain(sug.List(ChatSite).Items, s => s.Id == first.Id);
+        Assert.Contains(sug.Dismissed(ChatSite, "syndication").Items, d => d.Id == first.Id);
+    }
+
+    // A #CODE is four or six characters from the unambiguous set (no 0, 1, I, L, O, U), with an
+    // optional '#', and never part of a longer word; resolved codes become links to their chat.
+    [Fact]
+    public void Chats_CodeLinks_FindOnlyRealCodesAndResolveThemToTheirChat()
+    {
+        var spans = ConversationCodeText.Find("See #K7P2XY and M3QX7D, not K7P2XY9, v1.2.3, B8WZ or LOUD.");
+        Assert.Equal(new[] { "K7P2XY", "M3QX7D", "B8WZ" }, spans.Select(s => s.Code).ToArray());
+        Assert.Equal(5, spans[0].Start);
+
+        var codes = new SampleConversationCodes(new SampleSyndicationService(), ChatSite);
+        var map = codes.Resolve(new[] { "K7P2XY", "ZZZZ" });
+        Assert.Equal("T-1042", Assert.Single(map).Value.Id);
     }
 
     // The 15-bit format words of ISO/IEC 18004 (table C.1) for mask 0 and mask 5: the level's two
