@@ -238,3 +238,46 @@ public class TimelineTests
         Assert.Equal(word, GalsaTra.App.Areas.Syndication.QrCode.FormatBits(System.Enum.Parse<GalsaTra.App.Areas.Syndication.QrEcc>(level), mask));
     }
 }
+
+// The live Activity path (CoreActivityService over the core's RemoteApi, with its test transport),
+// in the data-folder sandbox the core tests use.
+[Collection("GalsaTra environment")]
+public class TimelineLiveTests
+{
+    static readonly string[] Vars =
+        { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
+
+    [Fact]
+    public void CoreActivity_FeedComesFromFeedPhp_AndTheSeenMarkerIsKept()
+    {
+        var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gtl-" + System.Guid.NewGuid().ToString("N")[..10]);
+        var old = Vars.Select(System.Environment.GetEnvironmentVariable).ToArray();
+        var asked = new System.Collections.Generic.List<string>();
+        try
+        {
+            foreach (var v in Vars) System.Environment.SetEnvironmentVariable(v, System.IO.Path.Combine(root, v.ToLowerInvariant()));
+            GalsaTra.RemoteApi.TestTransport = (method, path, body) =>
+            {
+                asked.Add(method + " " + path);
+                return "{\"ok\":true,\"code\":\"OK\",\"data\":{\"items\":[{\"id\":\"ev:1\",\"ts\":\"2026-11-13T09:00:00Z\",\"type\":\"code\","
+                     + "\"title\":\"Cart total fixed\",\"actor\":\"Alex Rivera\"}],\"has_more\":false,\"next_before_utc\":\"\",\"view\":\"meaningful\"}}";
+            };
+            var svc = new CoreActivityService();
+            var page = svc.Feed("www.example.com", new ActivityFeed.Query { Search = "cart" });
+            Assert.True(page.Ok);
+            Assert.Equal("Cart total fixed", Assert.Single(page.Items).Title);
+            Assert.StartsWith("GET /coord/activity/feed.php?site_name=www.example.com", Assert.Single(asked));
+            Assert.Contains("&q=cart", asked[0]);
+
+            var timeline = new CoreTimelineService();
+            Assert.Equal(System.DateTime.MinValue, timeline.GetLastSeen("www.example.com"));
+            svc.MarkSeen("www.example.com");
+            Assert.True(timeline.GetLastSeen("www.example.com") > System.DateTime.UtcNow.AddMinutes(-1));
+        }
+        finally
+        {
+            GalsaTra.RemoteApi.TestTransport = null;
+            for (int i = 0; i < Vars.Length; i++) System.Environment.SetEnvironmentVariable(Vars[i], old[i]);
+        }
+    }
+}
