@@ -1,6 +1,7 @@
 /*
- * STAND-IN, not the real service. The agent plane: capacity and agent-session heartbeats are
- * stored per account and workstation and read back by the capacity contributors list. The FTP
+ * STAND-IN, not the real service. The agent plane: capacity heartbeats are stored per account
+ * and workstation and read back by the capacity contributors list (agent sessions are in
+ * SessionEndpoints). The FTP
  * credentials a project's owner stores (/projects/credentials/store.php, password_b64) stay here
  * and are never handed back (fetch answers 404 server_managed, as CredentialVaultClient expects);
  * /agent/ftp/exec.php then does the FTP work itself, with FluentFTP, on the host, port, user and
@@ -19,7 +20,7 @@ namespace GalsaTra.Stubs.CloudStandIn
     {
         internal static void Map(StandInHost h)
         {
-            foreach (var path in new[] { "/agent/capacity/heartbeat.php", "/agent/sessions/heartbeat.php" })
+            foreach (var path in new[] { "/agent/capacity/heartbeat.php" })
             {
                 string pth = path;
                 h.Route("POST", pth, r =>
@@ -100,7 +101,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var c = p["ftp_credential"] as JsonObject;
                 if (c == null) return Err(409, "ERR_NO_CREDENTIAL", "the project's owner has not stored the FTP credentials yet");
                 string op = r.S("op").ToUpperInvariant();
-                if (op != "LIST" && op != "RETR" && op != "STAT" && op != "RETR_BATCH" && op != "STAT_BATCH")
+                bool read = op == "LIST" || op == "RETR" || op == "STAT" || op == "RETR_BATCH" || op == "STAT_BATCH";
+                if (!r.Can(read ? "source.read" : "source.write")) return Err(403, "ERR_CAPABILITY", "this capability does not allow " + (read ? "reading" : "writing") + " the site's files");
+                if (!read)
                 {
                     string role = ProjectEndpoints.RoleOf(p, r.UserId);
                     if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_CAPABILITY", "your role does not allow writing");
@@ -149,6 +152,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var p = ProjectEndpoints.Find(h, r.UserId, r.S("project_id"));
                 if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
                 string role = ProjectEndpoints.RoleOf(p, r.UserId);
+                bool write = r.S("op").ToUpperInvariant() == "EXEC";
+                if (!r.Can(write ? "db.write" : "db.read")) return Err(403, "ERR_CAPABILITY", "this capability does not allow " + (write ? "writing to" : "reading") + " the database");
                 return DbWork.Exec(p, r.Body, role == ProjectEndpoints.Owner || role == ProjectEndpoints.Manager);
             });
 

@@ -33,7 +33,11 @@ namespace GalsaTra.Stubs.CloudStandIn
         public IFormCollection Form;
         public string Token = "";
         public JsonObject User;   // the signed-in user's row, null on open endpoints
+        public JsonObject Capability;   // the capability record when the bearer is a capability token
         public string UserId => User == null ? "" : (string)User["user_id"];
+
+        /// <summary>True for a user session, or for a capability token that carries this cap.</summary>
+        public bool Can(string cap) => Capability == null || (Capability["caps"] is JsonArray a && a.Any(n => n?.GetValue<string>() == cap));
 
         public string Q(string key) { var v = Query?[key].ToString(); return v ?? ""; }
         public string S(string key) { return StandInStore.Str(Body, key); }
@@ -79,6 +83,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             AgentEndpoints.Map(this);
             ConnectionsEndpoints.Map(this);
             HarvestEndpoints.Map(this);
+            SessionEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
@@ -168,7 +173,25 @@ namespace GalsaTra.Stubs.CloudStandIn
                 Say("no such endpoint: " + r.Method + " " + r.Path);
                 return Err(404, "ERR_NOT_FOUND", "the stand-in has no endpoint " + r.Method + " " + r.Path);
             }
-            if (!_open.Contains(r.Path))
+            if (!_open.Contains(r.Path) && r.Token.StartsWith("snc1.", StringComparison.Ordinal))
+            {
+                // A capability token stands for its user on its one project, until it expires or
+                // its session ends.
+                var cap = Store.Section("capabilities")[r.Token] as JsonObject;
+                bool live = cap != null && StandInStore.Str(cap, "revoked_utc").Length == 0
+                    && DateTime.TryParse(StandInStore.Str(cap, "expires_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var until) && until > DateTime.UtcNow;
+                if (!live) return Err(401, "ERR_CAPABILITY_INVALID", "this capability token is not valid any more: mint a new one");
+                r.Capability = cap;
+                r.User = Store.Users[StandInStore.Str(cap, "user_id")] as JsonObject;
+                if (r.User == null) return Err(401, "ERR_CAPABILITY_INVALID", "the capability's account no longer exists");
+                string named = r.Arg("project_id");
+                if (named.Length == 0) named = r.Arg("site_name");
+                if (named.Length == 0) named = r.Arg("project");
+                var scoped = named.Length == 0 ? null : ProjectEndpoints.Find(this, r.UserId, named);
+                if (scoped != null && StandInStore.Str(scoped, "project_id") != StandInStore.Str(cap, "project_id"))
+                    return Err(403, "ERR_CAPABILITY", "this capability is for another project");
+            }
+            else if (!_open.Contains(r.Path))
             {
                 r.User = Store.UserForToken(r.Token);
                 if (r.User == null)

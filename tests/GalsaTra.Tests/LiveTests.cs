@@ -250,5 +250,26 @@ public class LiveTests : IAsyncLifetime
         Assert.Equal("ERR_DESTRUCTIVE", AgentExecutorClient.DbExec(st.Token, Body("EXEC", "DROP TABLE " + table)).Error);
         Assert.True(AgentExecutorClient.DbExec(st.Token, Body("EXEC", "DROP TABLE " + table, ",\"confirm_destructive\":true")).Ok);
     }
+
+    [Fact]
+    public void AgentSession_OpenedBeatAndFinished_IsHandedToTheNextSessionAndShownInActivity()
+    {
+        var st = SignUp("iv@example.org", "Iv");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "agentsite", "", "Agent site", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+
+        var first = AgentExecutorClient.RequestSession(st.Token, "agentsite", "Fix the contact form", "claude", 3600);
+        Assert.True(first.Ok, first.Error);
+        Assert.StartsWith("agt_", first.GrantId);
+        Assert.True(AgentExecutorClient.HeartbeatSession(st.Token, "agentsite", first.GrantId).Ok);
+        Assert.True(AgentExecutorClient.FinishSession(st.Token, "agentsite", first.GrantId, "Form validated server-side", "[\"contact.php\"]", "[]").Ok);
+        // An ended session takes no more beats.
+        Assert.False(AgentExecutorClient.HeartbeatSession(st.Token, "agentsite", first.GrantId).Ok);
+
+        var next = AgentExecutorClient.RequestSession(st.Token, "agentsite", "Style the form", "codex", 3600);
+        Assert.True(next.Ok, next.Error);
+        Assert.Contains("Form validated server-side", next.PreviousWorkJson);
+        var feed = ActivityClient.Feed(st.Token, "agentsite", null, 10);
+        Assert.Contains(feed.Items, i => i.Detail == "Form validated server-side");
+    }
 }
 
