@@ -84,6 +84,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             ConnectionsEndpoints.Map(this);
             HarvestEndpoints.Map(this);
             SessionEndpoints.Map(this);
+            RevealEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }

@@ -271,5 +271,25 @@ public class LiveTests : IAsyncLifetime
         var feed = ActivityClient.Feed(st.Token, "agentsite", null, 10);
         Assert.Contains(feed.Items, i => i.Detail == "Form validated server-side");
     }
+
+    [Fact]
+    public void StoredFtpPassword_IsShownAgainOnlyWithTheEmailedCode()
+    {
+        var st = SignUp("jo@example.org", "Jo");
+        string pid = AuthClient.ProjectsAdd(st.Token, "vault", "", "Vault", "127.0.0.1", "FTP", "/", "ws-1").DataString("project_id");
+        Assert.True(CredentialVaultClient.Store(st.Token, pid, "127.0.0.1", "web", 21, "/", "s3cret-Pass").Ok);
+        var info = CredentialVaultClient.Info(st.Token, "vault");
+        Assert.True(info.FtpStored);
+        Assert.Equal(11, info.FtpLength);
+
+        CredentialVaultClient.RevealWindow.Clear();
+        Assert.True(CredentialVaultClient.RequestRevealCode(st.Token, "vault", "ftp", "").Ok);
+        string code = Code("jo@example.org");
+        Assert.False(CredentialVaultClient.Reveal(st.Token, "vault", "ftp", "", code == "000000" ? "111111" : "000000").Ok);
+        var shown = CredentialVaultClient.Reveal(st.Token, "vault", "ftp", "", code);
+        Assert.True(shown.Ok, shown.Message);
+        Assert.Equal("s3cret-Pass", shown.Password);
+        CredentialVaultClient.RevealWindow.Clear();
+    }
 }
 
