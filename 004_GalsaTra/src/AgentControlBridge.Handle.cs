@@ -4,7 +4,8 @@
  * token (Authorization: Bearer <control_token>, the scheme the discovery file announces), reads the
  * body once, then routes: /mcp/ping, /mcp/projects (the account's memberships), /mcp/workload/session
  * (the work-session channel) and /mcp/bridge/<name>: adopt_session, activity, project_check and
- * the session-free reads (list_dir, read_batch, stat_batch); a name no handler here serves is a 404.
+ * the session-free reads (list_dir, read_batch, stat_batch), then the relay routes of
+ * AgentControlBridge.Routes.cs; a name no handler serves is a 404.
  * The listener helpers bind 127.0.0.1 on the previous run's port or a free one; the grant helpers
  * keep the cloud's hard deadline per grant and slide a grant's expiry from a heartbeat answer.
  */
@@ -197,6 +198,7 @@ namespace GalsaTra
                     ReadRelay(ctx, name, body);
                     return;
                 }
+                if (HandleRelayRoute(ctx, name, body)) return;
                 Respond(ctx, 404, "{\"ok\":false,\"error\":\"UNKNOWN_ROUTE\",\"reason\":\"" + JEsc("this GalsaTra has no bridge route '" + name + "'") + "\"}");
                 return;
             }

@@ -5,7 +5,8 @@
  * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
  * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
  * /mcp/projects (compact:true rebuilt here), every other tool posts its arguments to
- * /mcp/bridge/<route>. A bridge answer that says ok comes back as the tool's text, any other
+ * /mcp/bridge/<route>. A bridge answer that says ok comes back as the tool's text (an opened
+ * session is remembered for this conversation, a finished one forgotten), any other
  * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
  */
 using System;
@@ -107,7 +108,13 @@ namespace GalsaTra
                 McpDiag.Ex("tools/call " + tool, e);
                 return ToolErr(id, tool + ": GalsaTra is not running or not signed in on this PC (" + e.Message + "). Start GalsaTra and sign in, then call " + tool + " again. Nothing was done.");
             }
-            if (ok && TopLevelOk(fwd) != false) return ToolText(id, fwd ?? "");
+            if (ok && TopLevelOk(fwd) != false)
+            {
+                // The sessions of this conversation: an open is remembered, a finish forgets it.
+                if (tool == "open_project") RememberSession(JStr(args, "project_name"), fwd);
+                else if (tool == "finish_session") ForgetSession(JStr(args, "grant_id"));
+                return ToolText(id, fwd ?? "");
+            }
             string expired = SessionExpiredText(tool, fwd);
             return ToolErr(id, expired ?? fwd ?? (tool + ": no answer"));
         }

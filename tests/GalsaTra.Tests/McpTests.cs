@@ -151,4 +151,134 @@ public class McpTests
         }
         finally { ProjectMembership.ResetForTest(); }
     }
+
+    const string OneProject = "{\"ok\":true,\"data\":{\"projects\":[{\"project_id\":\"p1\",\"name\":\"www.example.com\",\"site_name\":\"www.example.com\",\"kind\":\"site\",\"role\":\"owner\",\"authority\":\"ftp\",\"caps\":[\"read\",\"write\"]}]}}";
+
+    /// <summary>Runs the body against a started bridge whose cloud is the given answerer
+    /// (path, body) -> JSON; every cloud call is recorded as "path body".</summary>
+    static void WithBridgeAndCloud(Func<string, string, string> cloud, Action<List<string>> body)
+    {
+        var sent = new List<string>();
+        ProjectMembership.FetchOverrideForTest = () => OneProject;
+        AgentControlBridge.BearerProvider = () => "user-jwt";
+        RemoteApi.TestTransportStatus = (method, path, b) =>
+        {
+            lock (sent) sent.Add(path + " " + b);
+            if (path == "/iam/capability.php") return new KeyValuePair<int, string>(200, "{\"ok\":true,\"data\":{\"token\":\"snc1.cap\",\"project_id\":\"p1\"}}");
+            return new KeyValuePair<int, string>(200, cloud(path, b ?? "") ?? "{\"ok\":true,\"data\":{}}");
+        };
+        try
+        {
+            InSandbox(_ =>
+            {
+                try { Assert.True(AgentControlBridge.Start()); body(sent); }
+                finally { AgentControlBridge.Stop(); }
+            });
+        }
+        finally
+        {
+            RemoteApi.TestTransportStatus = null;
+            AgentControlBridge.BearerProvider = null;
+            AgentCapability.ResetForTest();
+            ProjectMembership.ResetForTest();
+        }
+    }
+
+    /// <summary>One tools/call through the MCP side: whether it is a tool error, and its text as JSON.</summary>
+    static (bool isError, Dictionary<string, object> text) Call(string tool, string args)
+    {
+        string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/call\",\"params\":{\"name\":\"" + tool + "\",\"arguments\":" + args + "}}");
+        var result = MiniJson.Obj(Parse(r), "result")!;
+        return (result.ContainsKey("isError") && (bool)result["isError"], MiniJson.ParseObject(FirstText(r)) ?? new Dictionary<string, object>());
+    }
+
+    static int Count(List<string> sent, string path) { lock (sent) return sent.FindAll(s => s.StartsWith(path + " ", StringComparison.Ordinal)).Count; }
+
+    [Fact]
+    public void OpenProject_GivesTheSessionAWriteNeeds_AWriteOutsideTheProjectIsRefused_AndFinishWaitsForReplies()
+    {
+        string sid = "agt_" + new string('5', 32);
+        int pending = 1;
+        WithBridgeAndCloud((path, b) => path switch
+        {
+            "/agent/sessions/request.php" => "{\"ok\":true,\"data\":{\"grant_id\":\"" + sid + "\",\"expires_at_utc\":\"" + DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "\"}}",
+            "/agent/ftp/exec.php" => "{\"ok\":true,\"data\":{\"results\":[{\"path\":\"index.php\",\"ok\":true}]}}",
+            "/agent/sessions/needs_reply.php" => "{\"ok\":true,\"data\":{\"needs_reply_pending\":" + pending + ",\"conversations\":[{\"code\":\"Q1\"}]}}",
+            "/agent/sessions/finish.php" => "{\"ok\":true,\"data\":{\"cloud_session_closed\":true,\"handoff_recorded\":true,\"handoff_durably_stored\":true,\"status\":\"completed\"}}",
+            _ => null,
+        }, sent =>
+        {
+            // No session: a write is refused before the exec plane is called.
+            var noGrant = Call("write_file", "{\"path\":\"index.php\",\"content\":\"x\"}");
+            Assert.True(noGrant.isError);
+            Assert.Equal("SESSION_REQUIRED", MiniJson.Str(noGrant.text, "error"));
+
+            var open = Call("open_project", "{\"project_name\":\"www.example.com\",\"changelog\":\"fix the footer\",\"policy_ack\":true}");
+            Assert.False(open.isError);
+            var bridgeGrant = MiniJson.Obj(open.text, "grant")!;
+            string gid = MiniJson.Str(MiniJson.Obj(bridgeGrant, "grant"), "grant_id");
+            Assert.Matches("^agt_[0-9a-f]{32}$", gid);
+            Assert.NotEqual(sid, gid);                       // the local grant is not the server's id
+            Assert.Equal(sid, MiniJson.Str(bridgeGrant, "server_session_id"));
+            string req = sent.Find(s => s.StartsWith("/agent/sessions/request.php ", StringComparison.Ordinal))!;
+            Assert.Contains("\"objective\":\"fix the footer\"", req);
+
+            var write = Call("write_file", "{\"grant_id\":\"" + gid + "\",\"path\":\"index.php\",\"content\":\"<?php echo 1;\"}");
+            Assert.False(write.isError);
+            var exec = MiniJson.ParseObject(sent.FindLast(s => s.StartsWith("/agent/ftp/exec.php ", StringComparison.Ordinal))!.Substring("/agent/ftp/exec.php ".Length))!;
+            Assert.Equal("STOR_BATCH", MiniJson.Str(exec, "op"));
+            var file = (Dictionary<string, object>)MiniJson.Arr(exec, "files")![0];
+            Assert.Equal("index.php", MiniJson.Str(file, "path"));
+            Assert.Equal(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<?php echo 1;")), MiniJson.Str(file, "content_b64"));
+
+            int execs = Count(sent, "/agent/ftp/exec.php");
+            var outside = Call("write_file", "{\"grant_id\":\"" + gid + "\",\"path\":\"../../etc/passwd\",\"content\":\"x\"}");
+            Assert.True(outside.isError);
+            Assert.Equal("PATH_OUTSIDE_ROOT", MiniJson.Str(outside.text, "error"));
+            Assert.Equal(execs, Count(sent, "/agent/ftp/exec.php"));
+
+            // A conversation waits for this side: the session is not closed.
+            var early = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\"}");
+            Assert.True(early.isError);
+            Assert.Equal("NEEDS_REPLY_PENDING", MiniJson.Str(early.text, "error"));
+            Assert.Equal(0, Count(sent, "/agent/sessions/finish.php"));
+            pending = 0;
+            var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\"}");
+            Assert.False(done.isError);
+            Assert.Equal("SUCCESS", MiniJson.Str(done.text, "outcome"));
+            Assert.True(Call("write_file", "{\"grant_id\":\"" + gid + "\",\"path\":\"index.php\",\"content\":\"y\"}").isError);
+        });
+    }
+
+    [Fact]
+    public void ChatsAndProgram_ReadWithTheProjectName_ButChangeOnlyInASession()
+    {
+        WithBridgeAndCloud((path, b) => path switch
+        {
+            "/agent/syndication/list.php" => "{\"ok\":true,\"data\":{\"items\":[{\"code\":\"Q7\"}]}}",
+            "/coord/program.php" => "{\"ok\":true,\"data\":{\"section\":\"planning\",\"items\":[]}}",
+            _ => null,
+        }, sent =>
+        {
+            var list = Call("syndication_list", "{\"project_name\":\"www.example.com\"}");
+            Assert.False(list.isError);
+            Assert.Contains("\"site_name\":\"www.example.com\"", sent.Find(s => s.StartsWith("/agent/syndication/list.php ", StringComparison.Ordinal)));
+
+            var post = Call("syndication_post", "{\"project_name\":\"www.example.com\",\"code\":\"Q7\",\"body\":\"hello\"}");
+            Assert.True(post.isError);
+            Assert.Equal("SESSION_REQUIRED", MiniJson.Str(post.text, "error"));
+            Assert.Equal(0, Count(sent, "/agent/syndication/post.php"));
+
+            var plan = Call("get_planning", "{\"project_name\":\"www.example.com\"}");
+            Assert.False(plan.isError);
+            var pb = MiniJson.ParseObject(sent.Find(s => s.StartsWith("/coord/program.php ", StringComparison.Ordinal))!.Substring("/coord/program.php ".Length))!;
+            Assert.Equal("get", MiniJson.Str(pb, "action"));
+            Assert.Equal("planning", MiniJson.Str(pb, "section"));
+            Assert.Equal("www.example.com", MiniJson.Str(pb, "project"));
+
+            var amend = Call("project_program", "{\"project_name\":\"www.example.com\",\"action\":\"amend\"}");
+            Assert.True(amend.isError);
+            Assert.Equal("SESSION_REQUIRED", MiniJson.Str(amend.text, "error"));
+        });
+    }
 }

@@ -1,0 +1,492 @@
+/*
+ * The relay routes of the loopback bridge: each /mcp/bridge/<name> a tool posts its arguments to,
+ * done through the core's own clients. request_grant (open_project) opens a cloud session with the
+ * project's open capability and binds it to a new local grant; finish_session closes it with its
+ * handoff; keep_session_alive beats it. The writes (write_file, write_files, edit_file, edit_files)
+ * need the live grant of a session, pass every path through the bridge's authorization and go to
+ * the FTP exec plane with the session's capability; the single reads (read_file, stat) ride the
+ * batch reads. syndication_* go to the agent plane's Syndication endpoints, program
+ * (project_program) to the project's program, db to the database plane. A name no route here
+ * serves answers false, and the dispatcher gives its 404.
+ */
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+
+namespace GalsaTra
+{
+    internal static partial class AgentControlBridge
+    {
+        /// <summary>Serves one /mcp/bridge/ route; false when no route here has that name.</summary>
+        static bool HandleRelayRoute(HttpListenerContext ctx, string name, string body)
+        {
+            switch (name)
+            {
+                case "request_grant": RequestGrantRoute(ctx, body); return true;
+                case "finish_session": FinishSessionRoute(ctx, body); return true;
+                case "keep_session_alive": KeepAliveRoute(ctx, body); return true;
+                case "read_file":
+                case "stat":
+                    {
+                        // One path as the batch read it stands for; the line slice rides in the path object.
+                        string p = JStr(body, "path");
+                        var item = new StringBuilder("{\"path\":").Append(MiniJson.Q(p));
+                        foreach (string k in new[] { "start_line", "end_line", "max_line_len" })
+                        {
+                            string raw = AgentMcpServer.TopLevelRaw(body, k);
+                            if (raw != null && name == "read_file") item.Append(",\"").Append(k).Append("\":").Append(raw);
+                        }
+                        string one = name == "read_file" ? "[" + item.Append("}") + "]" : "[" + MiniJson.Q(p) + "]";
+                        ReadRelay(ctx, name == "read_file" ? "read_batch" : "stat_batch", WithRawLast(WithoutTopKeys(body, "paths"), "paths", one));
+                        return true;
+                    }
+                case "write_file":
+                case "write_files":
+                case "write_batch":
+                    WriteRoute(ctx, name, body); return true;
+                case "edit_file":
+                case "edit_files":
+                case "patch":
+                case "patch_batch":
+                    PatchRoute(ctx, name, body); return true;
+                case "program": ProgramRoute(ctx, body); return true;
+                case "db": DbRoute(ctx, body); return true;
+            }
+            if (name.StartsWith("syndication_", StringComparison.Ordinal) && SyndicationCloudPath("/" + name) != null)
+            {
+                SyndicationRoute(ctx, name, body);
+                return true;
+            }
+            return false;
+        }
+
+        // ---- sessions -----------------------------------------------------------------------
+
+        /// <summary>open_project: a cloud session on the named project, bound to a new local grant.
+        /// The answer is the cloud's, with the grant (local grant_id, expiry, server_session_id)
+        /// first; a cloud answer without a grant (the operating policy) passes through.</summary>
+        static void RequestGrantRoute(HttpListenerContext ctx, string body)
+        {
+            string project = HintFromBody(body);
+            if (project == "")
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_PROJECT\",\"reason\":\"open_project needs project_name (list_projects names them)\"}");
+                return;
+            }
+            MembershipEntry m = ResolveMember(ctx, project);
+            if (m == null) return;
+            string objective = JStr(body, "changelog");
+            if (objective == "") objective = JStr(body, "objective");
+            string label = JStr(body, "agent_label");
+            string runtime = JStr(body, "agent_runtime");
+            string mode = JStr(body, "mode");
+
+            // continue_session continues the caller's own live session of this project.
+            string continueId = null;
+            if (JTrue(body, "continue_session"))
+            {
+                AgentGrant held = ResolveSessionGrant(JStr(body, "grant_id"));
+                if (held != null && held.IsLive && ProjectContextMatches(m.Ref, held)) continueId = held.CloudGrantId;
+            }
+
+            AgentCapability.Result cap = AgentCapability.ForOpen(m.Ref);
+            if (cap == null || !cap.Ok)
+            {
+                int cc;
+                string refused = CapFailJson(cap, m.Ref, out cc);
+                Respond(ctx, cc, refused);
+                return;
+            }
+            string key = OpenKey96For(JStr(body, "open_key"), m.Ref, label, runtime, objective, mode, DateTime.UtcNow);
+            AgentExecutorClient.SessionMode = mode;
+            AgentExecutorClient.SessionContextMinimal = JStr(body, "context") == "minimal";
+            AgentExecutorClient.SessionTasksJson = TopLevelArray(body, "tasks");
+            AgentExecutorClient.SessionOpenKey = key;
+            AgentExecutorClient.SessionResult r = AgentExecutorClient.RequestSession(cap.Token, m.Ref, objective, label, 0,
+                JTrue(body, "policy_ack"), TopLevelArray(body, "planned_paths"), continueId, JStr(body, "context") == "full",
+                runtime, JStr(body, "environment"));
+            if (!r.Ok)
+            {
+                // A 2xx answer without a grant (the operating policy) is the cloud's own answer.
+                if (r.Error == "no_grant_id") { OpenKey96Done(key); Respond(ctx, 200, r.RawData); return; }
+                if (r.Error == "transport" || r.HttpStatus == 429 || r.HttpStatus == SleptStatus)
+                {
+                    Respond(ctx, SleptStatus, TransientOpenJson96(r.HttpStatus, true));
+                    return;
+                }
+                OpenKey96Done(key);
+                if (LooksJson(r.RawData) && AgentMcpServer.TopLevelOk(r.RawData) == false && JStr(r.RawData, "reason") != "")
+                {
+                    Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 409, r.RawData);
+                    return;
+                }
+                Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 502, BuildReserveFailed(r.Error, r.HttpStatus, m.Ref, r.ServerMessage, r.ServerField));
+                return;
+            }
+            OpenKey96Done(key);
+
+            string localId = "agt_" + Guid.NewGuid().ToString("N");
+            AgentGrant g = AgentGrantStore.RecreateFromPersisted(localId, r.GrantId, m.Ref, string.IsNullOrEmpty(label) ? "agent" : label,
+                "write", objective, GetUserId() ?? "", true, true, new List<string>(), new List<string>(),
+                SessionIdleLimitSeconds, 500, 50L * 1024 * 1024, r.ExpiresAtUtc);
+            if (g == null)
+            {
+                // The cloud session is open but this PC holds no room for it: close it again.
+                try { AgentExecutorClient.RevokeSession(cap.Token, m.Ref, r.GrantId, "local_grant_limit"); } catch { }
+                Respond(ctx, 429, "{\"ok\":false,\"error\":\"TOO_MANY_LIVE_SESSIONS\",\"reason\":\"" + JEsc("this PC already holds " + AgentGrantStore.MaxLiveGrants + " live agent sessions: finish one, then open_project again") + "\"}");
+                return;
+            }
+            g.CanonicalProjectId = cap.ProjectId ?? "";
+            DateTime now = DateTime.UtcNow;
+            NoteSessionConfirmedByServer(g, now);
+            NoteHardDeadline(g.GrantId, r.RawData);
+            try { AgentGrantPersistence.Upsert(g); } catch { }
+            try { FO.Log("AGENTBRIDGE SESSION_OPENED grant=" + g.GrantId + " project=" + m.Ref); } catch { }
+            RecordSessionStart(m.Ref, g.AgentLabel, objective, r.GrantId);
+            SegnaTraffico(g);
+
+            string grant = "{\"grant\":" + g.ToClientJson(null) + ",\"server_session_id\":\"" + JEsc(r.GrantId) + "\",\"project\":\"" + JEsc(m.Ref) + "\"}";
+            string raw = LooksJson(r.RawData) ? r.RawData : "{\"ok\":true}";
+            Respond(ctx, 200, WithRawFirst(raw, "grant", grant));
+        }
+
+        /// <summary>finish_session: the cloud close with the handoff, then the local grant ends.</summary>
+        static void FinishSessionRoute(HttpListenerContext ctx, string body)
+        {
+            string gid = JStr(body, "grant_id");
+            if (gid == "") { Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_GRANT_ID\",\"reason\":\"finish_session needs the grant_id open_project returned\"}"); return; }
+            AgentGrant g = ResolveLiveGrant(ctx, gid, AgentGrantStore.Get(gid), "Nothing is left to close.");
+            if (g == null) return;
+            string field, marker;
+            if (AgentCallMarkup(body, out field, out marker)) { Respond(ctx, 400, AgentCallMarkupJson(field, marker)); return; }
+            string overrideReason = JStr(body, "needs_reply_override");
+            if (overrideReason.Trim() == "")
+            {
+                string waiting = NeedsReplyRefusal(g.GrantId, g.ProjectId, g.CloudGrantId);
+                if (waiting != null) { Respond(ctx, 409, waiting); return; }
+            }
+            string changelog = JStr(body, "changelog");
+            string changed = TopLevelArray(body, "changed_paths");
+            string risks = TopLevelArray(body, "risks_noted");
+            string feedback = JStr(body, "feedback");
+            string extra = EndContributionsJson(body) + FeedbackForEndJson(feedback) + NeedsReplyFinishJson(true, overrideReason);
+            string via; AgentCapability.Result capFail;
+            AgentExecutorClient.BatchResult cloud = SendEnd(g.ProjectId, g.CloudGrantId,
+                tok => AgentExecutorClient.FinishSession(tok, g.ProjectId, g.CloudGrantId, changelog, changed, risks,
+                    JStr(body, "no_durable_knowledge"), JStr(body, "next_action"), extra),
+                out via, out capFail);
+            if (cloud == null)
+            {
+                int cc;
+                string refused = CapFailJson(capFail, g.ProjectId, out cc);
+                Respond(ctx, cc, refused);
+                return;
+            }
+            if (NotYourSessionEnd(cloud.RawData, false))
+            {
+                int nc;
+                string nj = NotYourSessionJson(cloud.HttpStatus, cloud.RawData, false, changelog, changed, risks,
+                    JStr(body, "next_action"), JStr(body, "no_durable_knowledge"), feedback, out nc);
+                EndLocally(g, changelog);
+                Respond(ctx, nc, nj);
+                return;
+            }
+            if (cloud.Ok)
+            {
+                EndLocally(g, changelog);
+                RecordSessionEnd(g.ProjectId, g.AgentLabel, changelog, g.CloudGrantId);
+            }
+            int http;
+            string truth = EndTruth(false, cloud.HttpStatus, cloud.RawData, cloud.Ok ? "" : cloud.Error, false,
+                !string.IsNullOrEmpty(changed) || !string.IsNullOrEmpty(risks), feedback.Trim() != "", out http);
+            string cut = FeedbackTruncatedJson503(feedback, cloud.RawData, true) + FeedbackRepeatJson503(feedback, cloud.RawData, false);
+            if (cut.Length > 0 && truth.StartsWith("{", StringComparison.Ordinal)) truth = "{" + cut + truth.Substring(1);
+            Respond(ctx, http, truth);
+        }
+
+        /// <summary>Ends a grant on this PC: finished, recorded, its proxy and capability dropped.</summary>
+        static void EndLocally(AgentGrant g, string summary)
+        {
+            try { AgentGrantStore.Finish(g.GrantId, summary ?? ""); } catch { }
+            try { AgentGrantPersistence.RecordFinished(g.GrantId, g.CloudGrantId, g.ProjectId, g.AgentLabel, DateTime.UtcNow); } catch { }
+            try { AgentGrantPersistence.Remove(g.GrantId); } catch { }
+            try { StopProxy(g.GrantId); } catch { }
+            try { AgentCapability.DropSession(g.CloudGrantId); } catch { }
+        }
+
+        /// <summary>keep_session_alive: one heartbeat, with a declared long wait when minutes are given.</summary>
+        static void KeepAliveRoute(HttpListenerContext ctx, string body)
+        {
+            string gid = JStr(body, "grant_id");
+            AgentGrant g = ResolveLiveGrant(ctx, gid, AgentGrantStore.Get(gid));
+            if (g == null) return;
+            int kmin = JIntS(body, "minutes", 0);
+            string kwhy = JStr(body, "reason");
+            string bad = KeepAliveWaitError86(body, kmin, kwhy);
+            if (bad != null) { Respond(ctx, 400, "{\"ok\":false,\"error\":\"BAD_WAIT\",\"reason\":\"" + JEsc(bad) + "\"}"); return; }
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.HeartbeatSession(tok, g.ProjectId, g.CloudGrantId, 0, kmin, kwhy);
+            string beat = r.Ok ? ((r.RawData ?? "").IndexOf("\"extended\":false", StringComparison.Ordinal) >= 0 ? "not_extended" : "extended") : (r.Error ?? "refused");
+            if (beat == "extended")
+            {
+                g.ExpiresUtc = SlidExpiry(r.RawData, g.TtlSeconds, DateTime.UtcNow);
+                if (HardDeadlineOf(g.GrantId) != DateTime.MinValue && g.ExpiresUtc > HardDeadlineOf(g.GrantId)) g.ExpiresUtc = HardDeadlineOf(g.GrantId);
+                NoteHardDeadline(g.GrantId, r.RawData);
+                NoteServerCheck(g.GrantId, "verified", DateTime.UtcNow);
+                try { AgentGrantPersistence.Upsert(g); } catch { }
+            }
+            else if (!r.Ok && kmin <= 0)
+            {
+                Respond(ctx, r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502),
+                    LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}");
+                return;
+            }
+            string json = "{\"ok\":true,\"beat\":\"" + beat + "\",\"grant\":" + g.ToClientJson(null)
+                + (AtHardCap(g.ExpiresUtc, HardDeadlineOf(g.GrantId)) ? ",\"hard_cap_note\":\"" + JEsc(HardCapNote) + "\"" : "") + "}";
+            Respond(ctx, 200, KeepAliveWaitAnswer86(json, kmin, beat, r.RawData));
+        }
+
+        // ---- writes ---------------------------------------------------------------------------
+
+        /// <summary>The live grant a change runs under, after the project check; answers and
+        /// returns null when there is none.</summary>
+        static AgentGrant ChangeGrant(HttpListenerContext ctx, string body)
+        {
+            string gid = JStr(body, "grant_id");
+            if (gid == "") { Respond(ctx, 403, SessionRequiredJson(HintFromBody(body))); return null; }
+            AgentGrant g = ResolveLiveGrant(ctx, gid, AgentGrantStore.Get(gid), "Writes need a live session: open_project, then send the change again with the new grant_id.");
+            if (g == null) return null;
+            if (!ProjectContextOk(ctx, body)) return null;
+            return g;
+        }
+
+        /// <summary>The top-level flags of a change call that travel to the exec plane as they are.</summary>
+        static string ChangeFlags(string body, params string[] keys)
+        {
+            var sb = new StringBuilder();
+            foreach (string k in keys)
+            {
+                string raw = AgentMcpServer.TopLevelRaw(body, k);
+                if (raw != null) sb.Append(",\"").Append(k).Append("\":").Append(raw);
+            }
+            return sb.ToString();
+        }
+
+        static readonly string[] WriteFlags = { "dry_run", "lint", "keep_all_versions", "over_change", "hold_override", "ack_findings", "summary_only" };
+
+        /// <summary>write_file / write_files: STOR_BATCH of the files, text sent as content_b64.</summary>
+        static void WriteRoute(HttpListenerContext ctx, string name, string body)
+        {
+            var items = new List<Dictionary<string, object>>();
+            if (name == "write_file")
+            {
+                var one = MiniJson.ParseObject(body);
+                if (one != null) items.Add(one);
+            }
+            else if (MiniJson.Parse(TopLevelArray(body, "files") ?? "") is List<object> arr)
+                foreach (object o in arr) if (o is Dictionary<string, object> d) items.Add(d);
+            if (items.Count == 0 || items.Exists(d => MiniJson.Str(d, "path") == ""))
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_FILES\",\"reason\":\"every file needs a path (write_files: files:[{path, content | content_b64}]): nothing was written\"}");
+                return;
+            }
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            foreach (var d in items) if (!BridgeAuthorize(ctx, g, "STOR", MiniJson.Str(d, "path"))) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+
+            var files = new StringBuilder("[");
+            for (int i = 0; i < items.Count; i++)
+            {
+                var d = items[i];
+                string b64 = MiniJson.Str(d, "content_b64");
+                if (b64 == "" && !(name == "write_file" && JTrue(body, "truncate"))) b64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(MiniJson.Str(d, "content")));
+                files.Append(i > 0 ? "," : "").Append("{\"path\":").Append(MiniJson.Q(MiniJson.Str(d, "path")))
+                     .Append(",\"content_b64\":").Append(MiniJson.Q(b64));
+                string ifMatch = MiniJson.Str(d, "if_match");
+                if (ifMatch != "") files.Append(",\"if_match\":").Append(MiniJson.Q(ifMatch));
+                files.Append("}");
+            }
+            files.Append("]");
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.StorBatch(tok, g.ProjectId, files.ToString(), ChangeFlags(body, WriteFlags));
+            RelayExec(ctx, r, "WRITE_FAILED", true);
+        }
+
+        /// <summary>edit_file / edit_files: server-side edits (PATCH, or PATCH_BATCH for files[]).</summary>
+        static void PatchRoute(HttpListenerContext ctx, string name, string body)
+        {
+            bool batch = name == "edit_files" || name == "patch_batch";
+            var paths = new List<string>();
+            string files = null, edits = null;
+            if (batch)
+            {
+                files = TopLevelArray(body, "files");
+                if (MiniJson.Parse(files ?? "") is List<object> arr)
+                    foreach (object o in arr) if (o is Dictionary<string, object> d) paths.Add(MiniJson.Str(d, "path"));
+            }
+            else
+            {
+                edits = TopLevelArray(body, "edits");
+                if (!string.IsNullOrEmpty(edits)) paths.Add(JStr(body, "path"));
+            }
+            if (paths.Count == 0 || paths.Contains(""))
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_EDITS\",\"reason\":\"" + (batch ? "files:[{path, edits}]" : "path and edits[]") + " are required: nothing was written\"}");
+                return;
+            }
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            foreach (string p in paths) if (!BridgeAuthorize(ctx, g, "STOR", p)) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            string flags = ChangeFlags(body, "if_match", "expect_final_sha256", "dry_run", "all_findings", "echo_context", "over_change", "hold_override", "ack_findings", "lint");
+            AgentExecutorClient.BatchResult r = batch
+                ? AgentExecutorClient.PatchBatch(tok, g.ProjectId, files, flags)
+                : AgentExecutorClient.Patch(tok, g.ProjectId, paths[0], edits, flags);
+            RelayExec(ctx, r, "EDIT_FAILED", true);
+        }
+
+        /// <summary>An exec-plane answer relayed: the write-safety refusals as they are, the rest
+        /// through ExecRelay (the control plane's verdict verbatim, else one fail-closed shape).</summary>
+        static void RelayExec(HttpListenerContext ctx, AgentExecutorClient.BatchResult r, string failCode, bool writes)
+        {
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            if (RelayWriteSafety(ctx, r.HttpStatus, r.RawData)) return;
+            var resp = new ApiResponse
+            {
+                HttpStatus = r.HttpStatus, RawBody = r.RawData ?? "", TransportError = r.Error == "transport",
+                TransportKind = r.TransportKind ?? "", HostHttpStatus = r.HostHttpStatus, HostServer = r.HostServer ?? "",
+            };
+            int code;
+            string json = ExecRelay(resp, failCode, writes, out code);
+            Respond(ctx, code, json);
+        }
+
+        // ---- project, conversations, database ----------------------------------------------------
+
+        /// <summary>The project of a call that may run in a session or name its project: the
+        /// live grant's when grant_id is given (else its refusal), or the named membership.
+        /// g is the grant, null without one. Null after answering.</summary>
+        static string CallProject(HttpListenerContext ctx, string body, out AgentGrant g)
+        {
+            g = null;
+            string gid = JStr(body, "grant_id");
+            if (gid != "")
+            {
+                g = ResolveLiveGrant(ctx, gid, AgentGrantStore.Get(gid));
+                if (g == null) return null;
+                if (!ProjectContextOk(ctx, body)) return null;
+                return g.ProjectId;
+            }
+            string name = HintFromBody(body);
+            if (name == "")
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_PROJECT\",\"reason\":\"pass grant_id, or project_name for a read\"}");
+                return null;
+            }
+            MembershipEntry m = ResolveMember(ctx, name);
+            return m == null ? null : m.Ref;
+        }
+
+        /// <summary>syndication_*: the agent plane's Syndication endpoint of the action. Changes
+        /// run in a session; reads also with project_name alone.</summary>
+        static void SyndicationRoute(HttpListenerContext ctx, string name, string body)
+        {
+            string bridgePath = "/" + name;
+            bool changes = SyndicationRouteChanges(bridgePath);
+            if (changes && JStr(body, "grant_id") == "") { Respond(ctx, 403, SessionRequiredJson(HintFromBody(body))); return; }
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, changes);
+            if (tok == null) return;
+            string payload = WithoutTopKeys(body, "grant_id", "project_name", "site_name", "out_file");
+            string requestId = JStr(body, "request_id");
+            if (changes && requestId == "") { requestId = SyndicationClient.NewRequestId(); payload = WithKeyLast(payload, "request_id", requestId); }
+            string wire = ProjectRef.Wire(project);
+            string cloudBody = g != null && !string.IsNullOrEmpty(g.CloudGrantId)
+                ? MergeSessionBody(payload, wire, g.CloudGrantId)
+                : WithKeyLast(payload, "site_name", wire);
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, SyndicationCloudPath(bridgePath), cloudBody, 60000);
+            int code;
+            string answer = SyndicationCloudAnswer(r.Error == "transport" ? 0 : r.HttpStatus, r.RawData, r.Error, bridgePath, requestId,
+                r.TransportKind, r.HostHttpStatus, r.HostServer, out code);
+            if (!changes && code == 404 && g == null && answer == SyndicationUnavailableJson && r.Error != "transport" && name == "syndication_get")
+                answer = SynGetNoSessionOldServerJson95;
+            Respond(ctx, code, answer);
+        }
+
+        /// <summary>project_program: the project's program (planning, environment, journal) through
+        /// the cloud's program handler; the changing actions need a session.</summary>
+        static void ProgramRoute(HttpListenerContext ctx, string body)
+        {
+            string action = JStr(body, "action");
+            if (action == "") action = "get";
+            if (!ProgramActionAllowed(action))
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"UNKNOWN_ACTION\",\"reason\":\"" + JEsc("project_program has no action '" + action + "' (brief, get, search, impact, resolve, journal_append, amend, copy)") + "\"}");
+                return;
+            }
+            bool needsSession = ProgramActionNeedsSession(action);
+            if (needsSession && JStr(body, "grant_id") == "") { Respond(ctx, 403, SessionRequiredJson(HintFromBody(body))); return; }
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, needsSession);
+            if (tok == null) return;
+            string payload = WithKeyLast(WithoutTopKeys(body, "project_name", "site_name", "environment", "out_file", "action"), "action", action);
+            string cloudBody = ProgramCloudBody(payload, ProjectRef.Wire(project), g != null ? g.CloudGrantId : null);
+            string env = EnvRelay501(body);
+            if (env.Length > 0) cloudBody = cloudBody.Substring(0, cloudBody.Length - 1) + env + "}";
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/program.php", cloudBody, 60000);
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "project_program"));
+        }
+
+        /// <summary>db_*: the database plane; exec needs a session, the reads the project's read
+        /// capability. A call without a clean answer becomes the resend verdict.</summary>
+        static void DbRoute(HttpListenerContext ctx, string body)
+        {
+            string op = TopLevelStr(body, "op");
+            bool writes = op == "exec";
+            if (writes && JStr(body, "grant_id") == "") { Respond(ctx, 403, SessionRequiredJson(HintFromBody(body))); return; }
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, writes);
+            if (tok == null) return;
+            string payload = WithoutTopKeys(body, "grant_id", "project_name", "site_name", "out_file");
+            string cloudBody = "{\"project_id\":\"" + JEsc(ProjectRef.Wire(project)) + "\"" + (payload.Trim().Length > 2 ? "," + payload.Trim().Substring(1) : "}");
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.DbExec(tok, cloudBody);
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            if (r.Error == "transport" || !LooksJson(r.RawData))
+            {
+                Respond(ctx, r.Error == "transport" ? SleptStatus : 502, DbNoAnswerJson(op, r.TransportKind, r.HttpStatus, r.RawData, r.Error));
+                return;
+            }
+            Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 502, r.RawData);
+        }
+
+        // ---- JSON ----------------------------------------------------------------------------
+
+        /// <summary>The object with one raw member put first.</summary>
+        static string WithRawFirst(string obj, string key, string rawValue)
+        {
+            string o = (obj ?? "").Trim();
+            string inner = o.Length >= 2 && o[0] == '{' && o[o.Length - 1] == '}' ? o.Substring(1, o.Length - 2).Trim() : "";
+            return "{\"" + JEsc(key) + "\":" + rawValue + (inner.Length > 0 ? "," + inner : "") + "}";
+        }
+
+        /// <summary>The object with one raw member put last.</summary>
+        static string WithRawLast(string obj, string key, string rawValue)
+        {
+            string o = (obj ?? "").Trim();
+            string inner = o.Length >= 2 && o[0] == '{' && o[o.Length - 1] == '}' ? o.Substring(1, o.Length - 2).Trim() : "";
+            return "{" + (inner.Length > 0 ? inner + "," : "") + "\"" + JEsc(key) + "\":" + rawValue + "}";
+        }
+    }
+}
