@@ -2,12 +2,14 @@
  * The relay routes of the loopback bridge: each /mcp/bridge/<name> a tool posts its arguments to,
  * done through the core's own clients. request_grant (open_project) opens a cloud session with the
  * project's open capability and binds it to a new local grant; finish_session closes it with its
- * handoff; keep_session_alive beats it. The writes (write_file, write_files, edit_file, edit_files)
- * need the live grant of a session, pass every path through the bridge's authorization and go to
- * the FTP exec plane with the session's capability; the single reads (read_file, stat) ride the
- * batch reads. syndication_* go to the agent plane's Syndication endpoints, program
- * (project_program) to the project's program, db to the database plane. A name no route here
- * serves answers false, and the dispatcher gives its 404.
+ * handoff; keep_session_alive beats it. The changes (write_file, write_files, edit_file,
+ * edit_files, append_file, copy_file, move_files, delete_path, team_update) need the live grant of
+ * a session, pass every path through the bridge's authorization and go to the FTP exec plane (or
+ * the delete walk) with the session's capability; the single reads (read_file, stat) ride the
+ * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
+ * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
+ * suggestions to the suggestion lists, db to the database plane. A name no route here serves
+ * answers false, and the dispatcher gives its 404.
  */
 using System;
 using System.Collections.Generic;
@@ -50,7 +52,17 @@ namespace GalsaTra
                 case "patch":
                 case "patch_batch":
                     PatchRoute(ctx, name, body); return true;
+                case "append_file": AppendRoute(ctx, body); return true;
+                case "copy_file": CopyRoute(ctx, body); return true;
+                case "move_files":
+                case "move_batch":
+                    MoveRoute(ctx, body); return true;
+                case "delete_path": DeleteRoute(ctx, body); return true;
+                case "recent_changes": RecentChangesRoute(ctx, body); return true;
                 case "program": ProgramRoute(ctx, body); return true;
+                case "suggestions": SuggestionsRoute(ctx, body); return true;
+                case "team_update": TeamUpdateRoute(ctx, body); return true;
+                case "write_status": WriteStatusRoute(ctx, body); return true;
                 case "db": DbRoute(ctx, body); return true;
             }
             if (name.StartsWith("syndication_", StringComparison.Ordinal) && SyndicationCloudPath("/" + name) != null)
@@ -349,6 +361,187 @@ namespace GalsaTra
             RelayExec(ctx, r, "EDIT_FAILED", true);
         }
 
+        /// <summary>append_file: the text added at the end of the file, as a server-side edit.</summary>
+        static void AppendRoute(HttpListenerContext ctx, string body)
+        {
+            string path = JStr(body, "path");
+            if (path == "") { Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_PATH\",\"reason\":\"append_file needs path and text: nothing was written\"}"); return; }
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            if (!BridgeAuthorize(ctx, g, "STOR", path)) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            string edits = "[{\"insert_at\":\"end\",\"text\":" + MiniJson.Q(JStr(body, "text")) + "}]";
+            RelayExec(ctx, AgentExecutorClient.Patch(tok, g.ProjectId, path, edits, ChangeFlags(body, "over_change", "hold_override", "ack_findings")), "EDIT_FAILED", true);
+        }
+
+        /// <summary>copy_file: each source read from the hosting (RETR) and written to its
+        /// destination in one STOR_BATCH.</summary>
+        static void CopyRoute(HttpListenerContext ctx, string body)
+        {
+            var pairs = new List<string[]>();
+            if (JStr(body, "from") != "") pairs.Add(new[] { JStr(body, "from"), JStr(body, "to"), JStr(body, "if_match") });
+            if (MiniJson.Parse(TopLevelArray(body, "files") ?? "") is List<object> arr)
+                foreach (object o in arr) if (o is Dictionary<string, object> d) pairs.Add(new[] { MiniJson.Str(d, "from"), MiniJson.Str(d, "to"), MiniJson.Str(d, "if_match") });
+            if (pairs.Count == 0 || pairs.Exists(x => x[0] == "" || x[1] == ""))
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_FILES\",\"reason\":\"copy_file needs from and to (or files:[{from, to}]): nothing was copied\"}");
+                return;
+            }
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            foreach (var x in pairs)
+            {
+                if (!BridgeAuthorize(ctx, g, "RETR", x[0])) return;
+                if (!BridgeAuthorize(ctx, g, "STOR", x[1])) return;
+            }
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            var files = new StringBuilder("[");
+            for (int i = 0; i < pairs.Count; i++)
+            {
+                AgentExecutorClient.RetrResult rr = AgentExecutorClient.Retr(tok, g.ProjectId, pairs[i][0]);
+                if (!rr.Ok)
+                {
+                    Respond(ctx, rr.Error == "transport" ? SleptStatus : (rr.HttpStatus >= 400 ? rr.HttpStatus : 502),
+                        "{\"ok\":false,\"error\":\"" + JEsc(rr.Error) + "\",\"path\":\"" + JEsc(pairs[i][0]) + "\",\"reason\":\"the source could not be read: nothing was copied\"}");
+                    return;
+                }
+                files.Append(i > 0 ? "," : "").Append("{\"path\":").Append(MiniJson.Q(pairs[i][1]))
+                     .Append(",\"content_b64\":").Append(MiniJson.Q(Convert.ToBase64String(rr.Content ?? new byte[0])));
+                if (pairs[i][2] != "") files.Append(",\"if_match\":").Append(MiniJson.Q(pairs[i][2]));
+                files.Append("}");
+            }
+            files.Append("]");
+            RelayExec(ctx, AgentExecutorClient.StorBatch(tok, g.ProjectId, files.ToString(), ChangeFlags(body, "lint", "over_change", "hold_override", "ack_findings")), "WRITE_FAILED", true);
+        }
+
+        /// <summary>move_files: MOVE_BATCH of moves [{from, to, if_match?}] in one login.</summary>
+        static void MoveRoute(HttpListenerContext ctx, string body)
+        {
+            string moves = TopLevelArray(body, "moves");
+            var list = MiniJson.Parse(moves ?? "") as List<object>;
+            if (list == null || list.Count == 0 || list.Exists(o => !(o is Dictionary<string, object> d) || MiniJson.Str(d, "from") == "" || MiniJson.Str(d, "to") == ""))
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_MOVES\",\"reason\":\"moves:[{from, to}] is required: nothing was moved\"}");
+                return;
+            }
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            foreach (Dictionary<string, object> d in list)
+            {
+                if (!BridgeAuthorize(ctx, g, "RNFR", MiniJson.Str(d, "from"))) return;
+                if (!BridgeAuthorize(ctx, g, "RNTO", MiniJson.Str(d, "to"))) return;
+            }
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            RelayExec(ctx, AgentExecutorClient.MoveBatch(tok, g.ProjectId, moves, ChangeFlags(body, "over_change", "hold_override", "ack_findings")), "MOVE_FAILED", true);
+        }
+
+        /// <summary>delete_path: the whole trees in one walk of the delete endpoint; the walk id
+        /// is the same for the same paths, so a repeated call resumes the walk.</summary>
+        static void DeleteRoute(HttpListenerContext ctx, string body)
+        {
+            var paths = JArr(body, "paths");
+            string single = JStr(body, "path");
+            if (single != "") paths.Insert(0, single);
+            if (paths.Count == 0) { Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_PATHS\",\"reason\":\"delete_path needs path or paths[]: nothing was deleted\"}"); return; }
+            string ifMatch = AgentMcpServer.DeleteIfMatchJson(body, single, paths.Count > 1 ? ExtractJsonArray(body, "paths") : null);
+            if (ifMatch == "!") { Respond(ctx, 400, "{\"ok\":false,\"error\":\"BAD_IF_MATCH\",\"reason\":\"with several paths if_match is an object {path: sha256}: nothing was deleted\"}"); return; }
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            bool dryRun = JTrue(body, "dry_run");
+            AgentDecision bulk = AgentAuthorizationCore.AuthorizeBulk("delete", paths.Count, dryRun, false, g, AgentProjectState.BuildServerOnly(g.ProjectId));
+            if (!bulk.Proceed)
+            {
+                Respond(ctx, 400, "{\"ok\":false,\"error\":\"" + JEsc(bulk.Code) + "\",\"reason\":\"" + JEsc(bulk.Reason) + "\",\"hint\":\"" + JEsc(bulk.Hint) + "\"}");
+                return;
+            }
+            foreach (string p in paths) if (!BridgeAuthorize(ctx, g, "DELE", p)) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            AgentExecutorClient.DeleteResult r = AgentExecutorClient.DeleteTree(tok, g.ProjectId, paths, dryRun,
+                DeleteWalkId(g.ProjectId, paths, dryRun), ifMatch == "" ? null : ifMatch, ChangeFlags(body, "keep_version", "if_match_own_writes"));
+            if (r.Ok) { Respond(ctx, 200, r.RawBody); return; }
+            if (r.Error == "transport")
+            {
+                Respond(ctx, SleptStatus, "{\"ok\":false,\"error\":\"DELETE_FAILED\",\"outcome\":\"UNKNOWN\",\"transient\":true,\"reason\":\"no answer from the GalsaTra cloud: it is NOT known what was deleted. Check with stat_many or list_dir, then call delete_path again with the SAME paths (the walk resumes).\"}");
+                return;
+            }
+            Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 502, LooksJson(r.RawBody) ? r.RawBody : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}");
+        }
+
+        /// <summary>recent_changes: the project's change log (ACTIVITY) through the exec plane;
+        /// with grant_id the session's own changes are marked.</summary>
+        static void RecentChangesRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string path = JStr(body, "path");
+            if (path != "" && AgentAuthorizationCore.ReadPathAllowedRel(path) == null)
+            {
+                Respond(ctx, 403, "{\"ok\":false,\"error\":\"PATH_DENIED\",\"reason\":\"path escapes the project root, or is a .sync / .galsatra control file\"}");
+                return;
+            }
+            string tok = AgentToken(ctx, g, project, false);
+            if (tok == null) return;
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.Activity(tok, project, path, Math.Min(14, JInt(body, "days", 0)), JInt(body, "limit", 0),
+                JInt(body, "hours", 0), JTrue(body, "summary_only"), g != null ? g.CloudGrantId : "", JTrue(body, "by_session"), g != null && JTrue(body, "not_mine"));
+            RelayExec(ctx, r, "ACTIVITY_FAILED", false);
+        }
+
+        /// <summary>list_suggestions: the project's suggestions per section (suggest.php list).</summary>
+        static void SuggestionsRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, false);
+            if (tok == null) return;
+            string section = JStr(body, "section");
+            string[] sections = section == "" || section == "all" ? new[] { "planning", "environment" } : new[] { section };
+            var sb = new StringBuilder("{\"ok\":true,\"project\":").Append(MiniJson.Q(project)).Append(",\"sections\":{");
+            for (int i = 0; i < sections.Length; i++)
+            {
+                string req = "{\"project\":" + MiniJson.Q(ProjectRef.Wire(project)) + ",\"section\":" + MiniJson.Q(sections[i]) + ",\"action\":\"list\"}";
+                AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/suggest.php", ContentLanguage.WithLang(req), 60000);
+                if (!r.Ok)
+                {
+                    int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+                    Respond(ctx, code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}");
+                    return;
+                }
+                sb.Append(i > 0 ? "," : "").Append(MiniJson.Q(sections[i])).Append(":").Append(AgentExecutorClient.JsonObjAfter(r.RawData, "data") ?? "{}");
+            }
+            Respond(ctx, 200, sb.Append("}}").ToString());
+        }
+
+        /// <summary>team_update: a note for the team, recorded in the session.</summary>
+        static void TeamUpdateRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            string cloudBody = MergeSessionBody(WithoutTopKeys(body, "grant_id", "project_name", "site_name"), ProjectRef.Wire(g.ProjectId), g.CloudGrantId);
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/agent/team/update.php", cloudBody, 30000);
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "team_update"));
+        }
+
+        /// <summary>write_status: the project's write pacing as the exec plane keeps it.</summary>
+        static void WriteStatusRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, false);
+            if (tok == null) return;
+            RelayExec(ctx, AgentExecutorClient.CoordPost(tok, "/agent/ftp/write-status.php", "{\"project_id\":" + MiniJson.Q(ProjectRef.Wire(project)) + "}", 15000), "WRITE_STATUS_FAILED", false);
+        }
+
         /// <summary>An exec-plane answer relayed: the write-safety refusals as they are, the rest
         /// through ExecRelay (the control plane's verdict verbatim, else one fail-closed shape).</summary>
         static void RelayExec(HttpListenerContext ctx, AgentExecutorClient.BatchResult r, string failCode, bool writes)
@@ -451,8 +644,8 @@ namespace GalsaTra
         /// capability. A call without a clean answer becomes the resend verdict.</summary>
         static void DbRoute(HttpListenerContext ctx, string body)
         {
-            string op = TopLevelStr(body, "op");
-            bool writes = op == "exec";
+            string op = TopLevelStr(body, "op").ToUpperInvariant();
+            bool writes = !RemoteApi.IsReadOnlyDbOp(op);
             if (writes && JStr(body, "grant_id") == "") { Respond(ctx, 403, SessionRequiredJson(HintFromBody(body))); return; }
             AgentGrant g;
             string project = CallProject(ctx, body, out g);

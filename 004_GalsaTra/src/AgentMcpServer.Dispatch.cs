@@ -1,6 +1,6 @@
 /*
  * The tools/call dispatcher of the agent server. HandleToolCall reads the tool name, refuses a name
- * the catalog does not hold, rewrites the planning/environment tools into the project_program call
+ * the catalog does not hold, rewrites the planning/environment tools and resolve_code into the project_program call
  * they stand for, refuses a grant_id that is not this conversation's, splits a long
  * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
  * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
@@ -61,6 +61,8 @@ namespace GalsaTra
 
             // The standalone planning/environment tools are project_program calls.
             if (IsPlanEnvTool(tool)) { line = PlanEnvAsProgram(tool, line); tool = "project_program"; }
+            // resolve_code is the program's resolve action on the code.
+            if (tool == "resolve_code") { line = ResolveCodeAsProgram(line, JStr(_argOnly(line) ?? "", "code")); tool = "project_program"; }
 
             string refused = GrantNonDiQuestoAgente(tool, line, id);
             if (refused != null) return refused;
@@ -99,7 +101,7 @@ namespace GalsaTra
                     string route;
                     if (!_bridgeRouteOf.TryGetValue(tool, out route)) route = tool;
                     string body = args;
-                    if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3));
+                    if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3).ToUpperInvariant());
                     fwd = Forward("POST", "/mcp/bridge/" + route, body, out ok);
                 }
             }
