@@ -60,6 +60,7 @@ namespace GalsaTra
                 case "delete_path": DeleteRoute(ctx, body); return true;
                 case "recent_changes": RecentChangesRoute(ctx, body); return true;
                 case "program": ProgramRoute(ctx, body); return true;
+                case "planning_preflight": ProgramRoute(ctx, WithKeyLast(WithoutTopKeys(body, "action"), "action", "planning_preflight")); return true;
                 case "suggestions": SuggestionsRoute(ctx, body); return true;
                 case "team_update": TeamUpdateRoute(ctx, body); return true;
                 case "write_status": WriteStatusRoute(ctx, body); return true;
@@ -274,7 +275,8 @@ namespace GalsaTra
             return g;
         }
 
-        /// <summary>The top-level flags of a change call that travel to the exec plane as they are.</summary>
+        /// <summary>The top-level flags of a change call that travel to the exec plane as they are,
+        /// then its acknowledgements (over_change, hold_override) as WriteAckOf shapes them.</summary>
         static string ChangeFlags(string body, params string[] keys)
         {
             var sb = new StringBuilder();
@@ -283,10 +285,17 @@ namespace GalsaTra
                 string raw = AgentMcpServer.TopLevelRaw(body, k);
                 if (raw != null) sb.Append(",\"").Append(k).Append("\":").Append(raw);
             }
-            return sb.ToString();
+            return sb.Append(WriteAckOf(body)).ToString();
         }
 
-        static readonly string[] WriteFlags = { "dry_run", "lint", "keep_all_versions", "over_change", "hold_override", "ack_findings", "summary_only" };
+        /// <summary>A change the exec plane carried out, in the grant audit (local ledger and project event).</summary>
+        static void AuditChange(AgentGrant g, string operation, List<string> paths, AgentExecutorClient.BatchResult r)
+        {
+            if (r == null || !r.Ok || JTrue(r.RawData, "dry_run")) return;
+            try { RecordDecision(g.ProjectId, g.AgentLabel, operation, paths, "authorized", null, g.CloudGrantId); } catch { }
+        }
+
+        static readonly string[] WriteFlags = { "dry_run", "lint", "keep_all_versions", "ack_findings", "summary_only" };
 
         /// <summary>write_file / write_files: STOR_BATCH of the files, text sent as content_b64.</summary>
         static void WriteRoute(HttpListenerContext ctx, string name, string body)
@@ -324,6 +333,7 @@ namespace GalsaTra
             }
             files.Append("]");
             AgentExecutorClient.BatchResult r = AgentExecutorClient.StorBatch(tok, g.ProjectId, files.ToString(), ChangeFlags(body, WriteFlags));
+            AuditChange(g, "STOR", items.ConvertAll(d => MiniJson.Str(d, "path")), r);
             RelayExec(ctx, r, "WRITE_FAILED", true);
         }
 
@@ -354,10 +364,11 @@ namespace GalsaTra
             foreach (string p in paths) if (!BridgeAuthorize(ctx, g, "STOR", p)) return;
             string tok = AgentToken(ctx, g, g.ProjectId, true);
             if (tok == null) return;
-            string flags = ChangeFlags(body, "if_match", "expect_final_sha256", "dry_run", "all_findings", "echo_context", "over_change", "hold_override", "ack_findings", "lint");
+            string flags = ChangeFlags(body, "if_match", "expect_final_sha256", "dry_run", "all_findings", "echo_context", "ack_findings", "lint");
             AgentExecutorClient.BatchResult r = batch
                 ? AgentExecutorClient.PatchBatch(tok, g.ProjectId, files, flags)
                 : AgentExecutorClient.Patch(tok, g.ProjectId, paths[0], edits, flags);
+            AuditChange(g, "PATCH", paths, r);
             RelayExec(ctx, r, "EDIT_FAILED", true);
         }
 
@@ -372,7 +383,7 @@ namespace GalsaTra
             string tok = AgentToken(ctx, g, g.ProjectId, true);
             if (tok == null) return;
             string edits = "[{\"insert_at\":\"end\",\"text\":" + MiniJson.Q(JStr(body, "text")) + "}]";
-            RelayExec(ctx, AgentExecutorClient.Patch(tok, g.ProjectId, path, edits, ChangeFlags(body, "over_change", "hold_override", "ack_findings")), "EDIT_FAILED", true);
+            RelayExec(ctx, AgentExecutorClient.Patch(tok, g.ProjectId, path, edits, ChangeFlags(body, "ack_findings")), "EDIT_FAILED", true);
         }
 
         /// <summary>copy_file: each source read from the hosting (RETR) and written to its
@@ -413,7 +424,7 @@ namespace GalsaTra
                 files.Append("}");
             }
             files.Append("]");
-            RelayExec(ctx, AgentExecutorClient.StorBatch(tok, g.ProjectId, files.ToString(), ChangeFlags(body, "lint", "over_change", "hold_override", "ack_findings")), "WRITE_FAILED", true);
+            RelayExec(ctx, AgentExecutorClient.StorBatch(tok, g.ProjectId, files.ToString(), ChangeFlags(body, "lint", "ack_findings")), "WRITE_FAILED", true);
         }
 
         /// <summary>move_files: MOVE_BATCH of moves [{from, to, if_match?}] in one login.</summary>
@@ -435,7 +446,7 @@ namespace GalsaTra
             }
             string tok = AgentToken(ctx, g, g.ProjectId, true);
             if (tok == null) return;
-            RelayExec(ctx, AgentExecutorClient.MoveBatch(tok, g.ProjectId, moves, ChangeFlags(body, "over_change", "hold_override", "ack_findings")), "MOVE_FAILED", true);
+            RelayExec(ctx, AgentExecutorClient.MoveBatch(tok, g.ProjectId, moves, ChangeFlags(body, "ack_findings")), "MOVE_FAILED", true);
         }
 
         /// <summary>delete_path: the whole trees in one walk of the delete endpoint; the walk id

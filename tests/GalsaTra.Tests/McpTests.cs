@@ -251,12 +251,13 @@ public class McpTests
     }
 
     [Fact]
-    public void ChatsAndProgram_ReadWithTheProjectName_ButChangeOnlyInASession()
+    public void ChatsProgramAndDatabase_ReadWithTheProjectName_ButChangeOnlyInASession()
     {
         WithBridgeAndCloud((path, b) => path switch
         {
             "/agent/syndication/list.php" => "{\"ok\":true,\"data\":{\"items\":[{\"code\":\"Q7\"}]}}",
             "/coord/program.php" => "{\"ok\":true,\"data\":{\"section\":\"planning\",\"items\":[]}}",
+            "/agent/db-exec.php" => "{\"ok\":true,\"data\":{\"rows\":[[1]]}}",
             _ => null,
         }, sent =>
         {
@@ -279,6 +280,16 @@ public class McpTests
             var amend = Call("project_program", "{\"project_name\":\"www.example.com\",\"action\":\"amend\"}");
             Assert.True(amend.isError);
             Assert.Equal("SESSION_REQUIRED", MiniJson.Str(amend.text, "error"));
+
+            var query = Call("db_query", "{\"project_name\":\"www.example.com\",\"sql\":\"SELECT 1\"}");
+            Assert.False(query.isError);
+            var db = MiniJson.ParseObject(sent.Find(s => s.StartsWith("/agent/db-exec.php ", StringComparison.Ordinal))!.Substring("/agent/db-exec.php ".Length))!;
+            Assert.Equal("QUERY", MiniJson.Str(db, "op"));
+            Assert.Equal("www.example.com", MiniJson.Str(db, "project_id"));
+            var exec = Call("db_exec", "{\"project_name\":\"www.example.com\",\"sql\":\"DELETE FROM t\"}");
+            Assert.True(exec.isError);
+            Assert.Equal("SESSION_REQUIRED", MiniJson.Str(exec.text, "error"));
+            Assert.Equal(1, Count(sent, "/agent/db-exec.php"));
         });
     }
 }
