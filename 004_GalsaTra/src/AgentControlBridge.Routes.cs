@@ -8,7 +8,8 @@
  * the delete walk) with the session's capability; the single reads (read_file, stat) ride the
  * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
  * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
- * suggestions to the suggestion lists, db to the database plane. A name no route here serves
+ * suggestions to the suggestion lists, coworking_* to the signed order exchange and the
+ * assignments boundary, db to the database plane. A name no route here serves
  * answers false, and the dispatcher gives its 404.
  */
 using System;
@@ -63,6 +64,10 @@ namespace GalsaTra
                 case "planning_preflight": ProgramRoute(ctx, WithKeyLast(WithoutTopKeys(body, "action"), "action", "planning_preflight")); return true;
                 case "suggestions": SuggestionsRoute(ctx, body); return true;
                 case "team_update": TeamUpdateRoute(ctx, body); return true;
+                case "coworking_propose_task": CoworkingProposeRoute(ctx, body); return true;
+                case "coworking_task_status":
+                case "coworking_task_update":
+                    CoworkingAssignmentRoute(ctx, name, body); return true;
                 case "write_status": WriteStatusRoute(ctx, body); return true;
                 case "db": DbRoute(ctx, body); return true;
             }
@@ -540,6 +545,62 @@ namespace GalsaTra
             if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
             int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
             Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "team_update"));
+        }
+
+        /// <summary>coworking_propose_task: the signed order exchange (prepare, check, sign,
+        /// commit) in the session; without this computer's signing hooks nothing is sent.</summary>
+        static void CoworkingProposeRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            string installation = null;
+            try { installation = InstallId.GetOrCreate(); } catch { installation = null; }
+            var poster = new CoordPoster { Bearer = tok };
+            string raw;
+            int code = DispatchSigning.ProposeSigned(poster.Post, ProjectRef.Wire(g.ProjectId), g.CloudGrantId,
+                WithoutTopKeys(body, "grant_id", "project_name"), installation, AsmVersion86(), out raw);
+            Respond(ctx, code, raw);
+        }
+
+        /// <summary>coworking_task_status (the board, or one assignment) and coworking_task_update
+        /// (a step of an assignment, in the session) through the assignments boundary.</summary>
+        static void CoworkingAssignmentRoute(HttpListenerContext ctx, string name, string body)
+        {
+            bool update = name == "coworking_task_update";
+            AgentGrant g;
+            string project;
+            if (update)
+            {
+                g = ChangeGrant(ctx, body);
+                project = g != null ? g.ProjectId : null;
+            }
+            else project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, update);
+            if (tok == null) return;
+            var sb = new StringBuilder("{\"site_name\":").Append(MiniJson.Q(ProjectRef.Wire(project)));
+            if (update)
+            {
+                sb.Append(",\"action\":\"update\",\"id\":").Append(MiniJson.Q(JStr(body, "assignment_id")))
+                  .Append(",\"step\":").Append(MiniJson.Q(JStr(body, "action")));
+                if (JStr(body, "note") != "") sb.Append(",\"note\":").Append(MiniJson.Q(JStr(body, "note")));
+                string result = AgentMcpServer.TopLevelRaw(body, "result");
+                if (result != null && JStr(body, "action") == "deliver") sb.Append(",\"result\":").Append(result);
+            }
+            else
+            {
+                sb.Append(",\"action\":\"board\"");
+                string installation = null;
+                try { installation = InstallId.GetOrCreate(); } catch { installation = null; }
+                if (!string.IsNullOrEmpty(installation)) sb.Append(",\"installation_id\":").Append(MiniJson.Q(installation));
+                if (JStr(body, "task_id") != "") sb.Append(",\"id\":").Append(MiniJson.Q(JStr(body, "task_id")));
+            }
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/coworking/assignments.php", sb.Append("}").ToString(), 30000);
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", name));
         }
 
         /// <summary>write_status: the project's write pacing as the exec plane keeps it.</summary>

@@ -237,6 +237,12 @@ public class McpTests
             Assert.Equal("PATH_OUTSIDE_ROOT", MiniJson.Str(outside.text, "error"));
             Assert.Equal(execs, Count(sent, "/agent/ftp/exec.php"));
 
+            // A coworking order is never sent unsigned: without this computer's signing hooks nothing leaves.
+            var propose = Call("coworking_propose_task", "{\"grant_id\":\"" + gid + "\",\"to\":\"anyone\",\"title\":\"t\",\"objective\":\"o\"}");
+            Assert.True(propose.isError);
+            Assert.Equal(DispatchSigning.NotSignableCode, MiniJson.Str(propose.text, "error"));
+            Assert.Equal(0, Count(sent, DispatchSigning.Route));
+
             // A conversation waits for this side: the session is not closed.
             var early = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\"}");
             Assert.True(early.isError);
