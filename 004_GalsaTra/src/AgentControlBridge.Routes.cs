@@ -188,7 +188,8 @@ namespace GalsaTra
             string changed = TopLevelArray(body, "changed_paths");
             string risks = TopLevelArray(body, "risks_noted");
             string feedback = JStr(body, "feedback");
-            string extra = EndContributionsJson(body) + FeedbackForEndJson(feedback) + NeedsReplyFinishJson(true, overrideReason);
+            string extra = EndContributionsJson(body) + FeedbackForEndJson(feedback) + NeedsReplyFinishJson(true, overrideReason)
+                + RawMembers(body, "token_usage", "token_usage_status");
             string via; AgentCapability.Result capFail;
             AgentExecutorClient.BatchResult cloud = SendEnd(g.ProjectId, g.CloudGrantId,
                 tok => AgentExecutorClient.FinishSession(tok, g.ProjectId, g.CloudGrantId, changelog, changed, risks,
@@ -284,13 +285,19 @@ namespace GalsaTra
         /// then its acknowledgements (over_change, hold_override) as WriteAckOf shapes them.</summary>
         static string ChangeFlags(string body, params string[] keys)
         {
+            return RawMembers(body, keys) + WriteAckOf(body);
+        }
+
+        /// <summary>The named top-level members of the body as they are, each with a leading comma.</summary>
+        static string RawMembers(string body, params string[] keys)
+        {
             var sb = new StringBuilder();
             foreach (string k in keys)
             {
                 string raw = AgentMcpServer.TopLevelRaw(body, k);
                 if (raw != null) sb.Append(",\"").Append(k).Append("\":").Append(raw);
             }
-            return sb.Append(WriteAckOf(body)).ToString();
+            return sb.ToString();
         }
 
         /// <summary>A change the exec plane carried out, in the grant audit (local ledger and project event).</summary>

@@ -5,7 +5,7 @@
  * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
  * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
  * /mcp/projects (compact:true rebuilt here), every other tool posts its arguments to
- * /mcp/bridge/<route>. A bridge answer that says ok comes back as the tool's text (an opened
+ * /mcp/bridge/<route> (finish_session first takes its token_usage step). A bridge answer that says ok comes back as the tool's text (an opened
  * session is remembered for this conversation, a finished one forgotten), any other
  * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
  */
@@ -101,6 +101,15 @@ namespace GalsaTra
                     string route;
                     if (!_bridgeRouteOf.TryGetValue(tool, out route)) route = tool;
                     string body = args;
+                    if (tool == "finish_session")
+                    {
+                        // token_usage as the client reports it: asked for once, validated, kept for the session.
+                        string frag, msg, sentStatus;
+                        if (AgentMcp82Token.FinishStep(JStr(args, "grant_id"), args, out frag, out msg, out sentStatus) != AgentMcp82Token.StepSend)
+                            return ToolErr(id, msg);
+                        body = AgentControlBridge.WithoutTopKeys(args, "token_usage").Trim();
+                        if (frag != "") body = body == "{}" ? "{" + frag.Substring(1) + "}" : body.Substring(0, body.Length - 1) + frag + "}";
+                    }
                     if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3).ToUpperInvariant());
                     fwd = Forward("POST", "/mcp/bridge/" + route, body, out ok);
                 }

@@ -244,14 +244,15 @@ public class McpTests
             Assert.Equal(0, Count(sent, DispatchSigning.Route));
 
             // A conversation waits for this side: the session is not closed.
-            var early = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\"}");
+            var early = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\",\"token_usage\":{\"total\":null,\"source\":\"test\",\"unknown_reason\":\"not reported\"}}");
             Assert.True(early.isError);
             Assert.Equal("NEEDS_REPLY_PENDING", MiniJson.Str(early.text, "error"));
             Assert.Equal(0, Count(sent, "/agent/sessions/finish.php"));
             pending = 0;
-            var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\"}");
+            var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\",\"token_usage\":{\"total\":null,\"source\":\"test\",\"unknown_reason\":\"not reported\"}}");
             Assert.False(done.isError);
             Assert.Equal("SUCCESS", MiniJson.Str(done.text, "outcome"));
+            Assert.Contains("\"token_usage\":{", sent.Find(s => s.StartsWith("/agent/sessions/finish.php ", StringComparison.Ordinal)));
             Assert.True(Call("write_file", "{\"grant_id\":\"" + gid + "\",\"path\":\"index.php\",\"content\":\"y\"}").isError);
         });
     }
