@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using GalsaTra.App.Services.Activation;
 using GalsaTra.App.Services.Governor;
+using GalsaTra.App.Services.Harvest;
 using GalsaTra.App.Services.Live;
 using Xunit;
 
@@ -149,5 +153,71 @@ public class ServicesTests
 
         job.Terminate();
         Assert.True(p.WaitForExit(5000));
+    }
+
+    // The system file system, with one temporary folder as the only volume.
+    sealed class FolderFs : IHarvestFs
+    {
+        readonly SystemHarvestFs _fs = new();
+        readonly string _root;
+        public FolderFs(string root) { _root = root; }
+        public IReadOnlyList<HarvestVolume> Volumes() => new[] { new HarvestVolume { Root = _root, DriveType = "FIXED" } };
+        public IEnumerable<HarvestEntry> Enumerate(string dir) => _fs.Enumerate(dir);
+        public Stream OpenRead(string path) => _fs.OpenRead(path);
+        public HarvestEntry Stat(string path) => _fs.Stat(path);
+        public string FileId(Stream open) => _fs.FileId(open);
+    }
+
+    // The harvest reads only while the user has opted in; then it sends the Markdown files of the
+    // folder tree (and no other file) in the inventory and uploads the ones the server asks for.
+    [Fact]
+    public void HarvestSendsMarkdownFilesOnlyWhenOptedIn()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "gt-harvest-" + Guid.NewGuid().ToString("N")[..10]);
+        Directory.CreateDirectory(Path.Combine(root, "docs"));
+        File.WriteAllText(Path.Combine(root, "README.md"), "# Site\n");
+        File.WriteAllText(Path.Combine(root, "docs", "deploy.markdown"), "FTPS only.\n");
+        File.WriteAllText(Path.Combine(root, "notes.txt"), "not markdown");
+        var calls = new List<JsonObject>();
+        var transport = new RecordingTransport(calls);
+        bool optedIn = false;
+        try
+        {
+            var svc = new HarvestService(() => optedIn, () => true, () => new FolderFs(root), () => transport, root);
+            Assert.False(svc.Check());
+            Assert.Empty(calls);
+
+            optedIn = true;
+            Assert.True(svc.Check());
+            var actions = calls.Select(c => c["action"]!.ToString()).ToList();
+            Assert.Equal("open", actions[0]);
+            Assert.Equal("close", actions[^1]);
+            var paths = calls.Where(c => c["action"]!.ToString() == "inventory")
+                .SelectMany(c => c["items"]!.AsArray()).Select(i => Path.GetFileName(i!["path"]!.ToString())).OrderBy(x => x, StringComparer.Ordinal).ToList();
+            Assert.Equal(new[] { "README.md", "deploy.markdown" }, paths);
+            Assert.Equal(2, actions.Count(a => a == "chunk"));
+        }
+        finally { try { Directory.Delete(root, true); } catch { } }
+    }
+
+    // A stand-in for the harvest endpoint: asks for every file it is told about and stores each chunk.
+    sealed class RecordingTransport : IHarvestTransport
+    {
+        readonly List<JsonObject> _calls;
+        public RecordingTransport(List<JsonObject> calls) { _calls = calls; }
+        public HarvestHttp Post(string jsonBody, int timeoutMs)
+        {
+            var req = (JsonObject)JsonNode.Parse(jsonBody)!;
+            _calls.Add(req);
+            JsonObject data = req["action"]!.ToString() switch
+            {
+                "open" => new JsonObject { ["snapshot_id"] = "snap1", ["batches"] = new JsonArray() },
+                "inventory" => new JsonObject { ["need"] = new JsonArray(req["items"]!.AsArray()
+                    .Select(i => (JsonNode)new JsonObject { ["sha256"] = i!["sha256"]?.ToString() }).ToArray()) },
+                "chunk" => new JsonObject { ["status"] = "COMPLETE" },
+                _ => new JsonObject { ["result"] = "COMPLETE" },
+            };
+            return new HarvestHttp { Status = 200, Body = new JsonObject { ["ok"] = true, ["data"] = data }.ToJsonString() };
+        }
     }
 }
