@@ -6,6 +6,8 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using GalsaTra.App.Services.Activation;
+using GalsaTra.App.Services.AgentHost;
+using GalsaTra.App.Services.Coworking506;
 using GalsaTra.App.Services.Governor;
 using GalsaTra.App.Services.Harvest;
 using GalsaTra.App.Services.Live;
@@ -219,5 +221,35 @@ public class ServicesTests
             };
             return new HarvestHttp { Status = 200, Body = new JsonObject { ["ok"] = true, ["data"] = data }.ToJsonString() };
         }
+    }
+
+    // The recipe worker claims a run, checks its files and posts the result of each one back.
+    [Fact]
+    public void RecipeWorkerClaimsRunsAndPostsResults()
+    {
+        var posted = new List<JsonObject>();
+        CoworkingHttpResult Post(string path, string body, string bearer, int timeoutMs)
+        {
+            var req = (JsonObject)JsonNode.Parse(body)!;
+            posted.Add(req);
+            if (req["action"]!.ToString() != "claim") return new CoworkingHttpResult { Status = 200, Body = "{\"ok\":true}" };
+            var run = new JsonObject
+            {
+                ["project_id"] = "prj_1", ["recipe_run_id"] = "rr_1", ["claim_id"] = "cl_1", ["recipe"] = "JSON_VALIDATE",
+                ["files"] = new JsonArray(new JsonObject { ["path"] = "a.json", ["content"] = "{\"x\":1}" },
+                                          new JsonObject { ["path"] = "b.json", ["content"] = "{\"x\":" }),
+            };
+            return new CoworkingHttpResult { Status = 200, Body = new JsonObject { ["ok"] = true, ["data"] = new JsonObject { ["run"] = run } }.ToJsonString() };
+        }
+        var loop = new RecipeWorkerLoop(new RecipeEngine { WorkRoot = Path.Combine(Path.GetTempPath(), "gt-rcp-" + Guid.NewGuid().ToString("N")[..8]) },
+            Post, () => "token", () => "inst_1");
+
+        Assert.True(loop.Tick(DateTime.UtcNow));
+        var result = posted[1];
+        Assert.Equal("result", result["action"]!.ToString());
+        Assert.Equal("rr_1", result["recipe_run_id"]!.ToString());
+        var items = result["result"]!["items"]!.AsArray();
+        Assert.True(items[0]!["ok"]!.GetValue<bool>());
+        Assert.False(items[1]!["ok"]!.GetValue<bool>());
     }
 }
