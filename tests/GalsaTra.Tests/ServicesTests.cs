@@ -11,6 +11,7 @@ using GalsaTra.App.Services.Coworking506;
 using GalsaTra.App.Services.Governor;
 using GalsaTra.App.Services.Harvest;
 using GalsaTra.App.Services.Live;
+using GalsaTra.App.Services.Workload;
 using Xunit;
 
 namespace GalsaTra.Tests;
@@ -251,5 +252,32 @@ public class ServicesTests
         var items = result["result"]!["items"]!.AsArray();
         Assert.True(items[0]!["ok"]!.GetValue<bool>());
         Assert.False(items[1]!["ok"]!.GetValue<bool>());
+    }
+
+    // The workload capacity upload backs off on a busy server (30 s, then 60 s), waits out the
+    // backoff, and a missing endpoint parks it for an hour.
+    [Fact]
+    public void WorkloadCapacityUploadBacksOff()
+    {
+        var now = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
+        string dir = Path.Combine(Path.GetTempPath(), "gt-wl-" + Guid.NewGuid().ToString("N")[..8]);
+        var q = new WorkloadQueue(new PlainFileQueueStore(dir), () => now);
+        q.AddSample("2026-12-01T09:59:00Z", "{\"cpu\":1}");
+        int status = 503, posts = 0;
+        var s = new WorkloadSender(q, (p, b, br, t) => { posts++; return new WorkloadHttpResult { Status = status }; },
+            () => "token", () => "inst_123456", () => now);
+
+        Assert.True(s.SendCapacity(true));
+        Assert.Equal(now.AddSeconds(30), s.CapacityRetryAt);
+        Assert.False(s.SendCapacity(true));
+        Assert.Equal(1, posts);
+
+        now = s.CapacityRetryAt;
+        Assert.True(s.SendCapacity(true));
+        Assert.Equal(now.AddSeconds(60), s.CapacityRetryAt);
+
+        now = s.CapacityRetryAt; status = 404;
+        Assert.True(s.SendCapacity(true));
+        Assert.Equal(now.AddHours(1), s.CapacityRetryAt);
     }
 }
