@@ -35,23 +35,17 @@ public sealed class AgentPerson
 /// <summary>What may happen to a task that failed or whose lease expired.</summary>
 public sealed class AgentRetryPolicy
 {
-    /// <summary>The values on_lease_expired may take.</summary>
-    public static readonly string[] OnExpired = { "REASSIGN", "FAIL", "WAIT" };
+    /// <summary>The values on_lease_expired may take: a new assignment, a retry, or the task fails.</summary>
+    public static readonly string[] OnExpired = { "REASSIGN", "RETRY", "FAIL" };
 
     public bool Automatic;
     public List<string> ManualRetryBy = new();
     public bool SamePrompt;
     public string? OnLeaseExpired;
 
-    /// <summary>The policy of an envelope that names none: no automatic retry, the requester may
-    /// retry by hand with the same prompt, and an expired lease is reassigned.</summary>
-    public static AgentRetryPolicy Default() => new()
-    {
-        Automatic = false,
-        ManualRetryBy = new List<string> { "REQUESTER" },
-        SamePrompt = true,
-        OnLeaseExpired = "REASSIGN",
-    };
+    /// <summary>The policy of an envelope that names none: every field unset, which the prompt
+    /// reads as no automatic retry, nobody retrying by hand and an expired lease reassigned.</summary>
+    public static AgentRetryPolicy Default() => new();
 }
 
 /// <summary>An envelope that failed validation, with its stable ERR_DX_ code.</summary>
