@@ -55,7 +55,8 @@ namespace GalsaTra.App.Services.Live
             h.Foreground = fg == null || fg.IsForeground;
             var w = window.Current;
             h.Minimized = w != null && w.WindowState == Avalonia.Controls.WindowState.Minimized;
-            try { h.IdleMs = LiveIdle.Ms(); } catch { h.IdleMs = 0; }
+            // The idle clock reads user32; elsewhere 0 reads as active, as LiveFeed expects.
+            try { h.IdleMs = OperatingSystem.IsWindows() ? LiveIdle.Ms() : 0; } catch { h.IdleMs = 0; }
             h.Site = nav != null ? (nav.CurrentParameter as string ?? "") : "";
             return h;
         }
