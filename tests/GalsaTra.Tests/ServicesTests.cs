@@ -1,10 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using GalsaTra.App.Services.Activation;
+using GalsaTra.App.Services.AgentHost;
+using GalsaTra.App.Services.Coworking506;
 using GalsaTra.App.Services.Governor;
+using GalsaTra.App.Services.Harvest;
 using GalsaTra.App.Services.Live;
+using GalsaTra.App.Services.Workload;
 using Xunit;
 
 namespace GalsaTra.Tests;
@@ -149,5 +156,128 @@ public class ServicesTests
 
         job.Terminate();
         Assert.True(p.WaitForExit(5000));
+    }
+
+    // The system file system, with one temporary folder as the only volume.
+    sealed class FolderFs : IHarvestFs
+    {
+        readonly SystemHarvestFs _fs = new();
+        readonly string _root;
+        public FolderFs(string root) { _root = root; }
+        public IReadOnlyList<HarvestVolume> Volumes() => new[] { new HarvestVolume { Root = _root, DriveType = "FIXED" } };
+        public IEnumerable<HarvestEntry> Enumerate(string dir) => _fs.Enumerate(dir);
+        public Stream OpenRead(string path) => _fs.OpenRead(path);
+        public HarvestEntry Stat(string path) => _fs.Stat(path);
+        public string FileId(Stream open) => _fs.FileId(open);
+    }
+
+    // The harvest reads only while the user has opted in; then it sends the Markdown files of the
+    // folder tree (and no other file) in the inventory and uploads the ones the server asks for.
+    [Fact]
+    public void HarvestSendsMarkdownFilesOnlyWhenOptedIn()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "gt-harvest-" + Guid.NewGuid().ToString("N")[..10]);
+        Directory.CreateDirectory(Path.Combine(root, "docs"));
+        File.WriteAllText(Path.Combine(root, "README.md"), "# Site\n");
+        File.WriteAllText(Path.Combine(root, "docs", "deploy.markdown"), "FTPS only.\n");
+        File.WriteAllText(Path.Combine(root, "notes.txt"), "not markdown");
+        var calls = new List<JsonObject>();
+        var transport = new RecordingTransport(calls);
+        bool optedIn = false;
+        try
+        {
+            var svc = new HarvestService(() => optedIn, () => true, () => new FolderFs(root), () => transport, root);
+            Assert.False(svc.Check());
+            Assert.Empty(calls);
+
+            optedIn = true;
+            Assert.True(svc.Check());
+            var actions = calls.Select(c => c["action"]!.ToString()).ToList();
+            Assert.Equal("open", actions[0]);
+            Assert.Equal("close", actions[^1]);
+            var paths = calls.Where(c => c["action"]!.ToString() == "inventory")
+                .SelectMany(c => c["items"]!.AsArray()).Select(i => Path.GetFileName(i!["path"]!.ToString())).OrderBy(x => x, StringComparer.Ordinal).ToList();
+            Assert.Equal(new[] { "README.md", "deploy.markdown" }, paths);
+            Assert.Equal(2, actions.Count(a => a == "chunk"));
+        }
+        finally { try { Directory.Delete(root, true); } catch { } }
+    }
+
+    // A stand-in for the harvest endpoint: asks for every file it is told about and stores each chunk.
+    sealed class RecordingTransport : IHarvestTransport
+    {
+        readonly List<JsonObject> _calls;
+        public RecordingTransport(List<JsonObject> calls) { _calls = calls; }
+        public HarvestHttp Post(string jsonBody, int timeoutMs)
+        {
+            var req = (JsonObject)JsonNode.Parse(jsonBody)!;
+            _calls.Add(req);
+            JsonObject data = req["action"]!.ToString() switch
+            {
+                "open" => new JsonObject { ["snapshot_id"] = "snap1", ["batches"] = new JsonArray() },
+                "inventory" => new JsonObject { ["need"] = new JsonArray(req["items"]!.AsArray()
+                    .Select(i => (JsonNode)new JsonObject { ["sha256"] = i!["sha256"]?.ToString() }).ToArray()) },
+                "chunk" => new JsonObject { ["status"] = "COMPLETE" },
+                _ => new JsonObject { ["result"] = "COMPLETE" },
+            };
+            return new HarvestHttp { Status = 200, Body = new JsonObject { ["ok"] = true, ["data"] = data }.ToJsonString() };
+        }
+    }
+
+    // The recipe worker claims a run, checks its files and posts the result of each one back.
+    [Fact]
+    public void RecipeWorkerClaimsRunsAndPostsResults()
+    {
+        var posted = new List<JsonObject>();
+        CoworkingHttpResult Post(string path, string body, string bearer, int timeoutMs)
+        {
+            var req = (JsonObject)JsonNode.Parse(body)!;
+            posted.Add(req);
+            if (req["action"]!.ToString() != "claim") return new CoworkingHttpResult { Status = 200, Body = "{\"ok\":true}" };
+            var run = new JsonObject
+            {
+                ["project_id"] = "prj_1", ["recipe_run_id"] = "rr_1", ["claim_id"] = "cl_1", ["recipe"] = "JSON_VALIDATE",
+                ["files"] = new JsonArray(new JsonObject { ["path"] = "a.json", ["content"] = "{\"x\":1}" },
+                                          new JsonObject { ["path"] = "b.json", ["content"] = "{\"x\":" }),
+            };
+            return new CoworkingHttpResult { Status = 200, Body = new JsonObject { ["ok"] = true, ["data"] = new JsonObject { ["run"] = run } }.ToJsonString() };
+        }
+        var loop = new RecipeWorkerLoop(new RecipeEngine { WorkRoot = Path.Combine(Path.GetTempPath(), "gt-rcp-" + Guid.NewGuid().ToString("N")[..8]) },
+            Post, () => "token", () => "inst_1");
+
+        Assert.True(loop.Tick(DateTime.UtcNow));
+        var result = posted[1];
+        Assert.Equal("result", result["action"]!.ToString());
+        Assert.Equal("rr_1", result["recipe_run_id"]!.ToString());
+        var items = result["result"]!["items"]!.AsArray();
+        Assert.True(items[0]!["ok"]!.GetValue<bool>());
+        Assert.False(items[1]!["ok"]!.GetValue<bool>());
+    }
+
+    // The workload capacity upload backs off on a busy server (30 s, then 60 s), waits out the
+    // backoff, and a missing endpoint parks it for an hour.
+    [Fact]
+    public void WorkloadCapacityUploadBacksOff()
+    {
+        var now = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
+        string dir = Path.Combine(Path.GetTempPath(), "gt-wl-" + Guid.NewGuid().ToString("N")[..8]);
+        var q = new WorkloadQueue(new PlainFileQueueStore(dir), () => now);
+        q.AddSample("2026-12-01T09:59:00Z", "{\"cpu\":1}");
+        int status = 503, posts = 0;
+        var s = new WorkloadSender(q, (p, b, br, t) => { posts++; return new WorkloadHttpResult { Status = status }; },
+            () => "token", () => "inst_123456", () => now);
+
+        Assert.True(s.SendCapacity(true));
+        Assert.Equal(now.AddSeconds(30), s.CapacityRetryAt);
+        Assert.False(s.SendCapacity(true));
+        Assert.Equal(1, posts);
+
+        now = s.CapacityRetryAt;
+        Assert.True(s.SendCapacity(true));
+        Assert.Equal(now.AddSeconds(60), s.CapacityRetryAt);
+
+        now = s.CapacityRetryAt; status = 404;
+        Assert.True(s.SendCapacity(true));
+        Assert.Equal(now.AddHours(1), s.CapacityRetryAt);
     }
 }
