@@ -5,7 +5,7 @@
  * feed (/coord/activity/feed.php, built from what happened here: chats, plans, projects, and
  * events appended through /coord/events/append.php), the live feed (/coord/live.php: per-section
  * revisions and a cursor), bug reports (multipart /bug-report.php, kept with their files), log and
- * telemetry uploads, OTA reports, agent memories and the harvest endpoints. Nothing here is about
+ * telemetry uploads, OTA reports and the agents' memory. Nothing here is about
  * licences or payment; any such call gets the stand-in's 404.
  */
 using System.Text;
@@ -174,7 +174,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 int unread = 0;
                 foreach (var kv in Obj(Obj(p, "chat"), "topics"))
                     if (kv.Value is JsonObject t && Str(t, "deleted_utc").Length == 0
-                        && (int)(Obj(t, "read")[r.UserId]?.GetValue<int>() ?? 0) < Arr(t, "messages").Count) unread++;
+                        && (int)Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count) unread++;
                 var revs = new[]
                 {
                     ("syndication", "r" + Num(Obj(p, "chat"), "revision")),
@@ -227,75 +227,94 @@ namespace GalsaTra.Stubs.CloudStandIn
             foreach (var path in new[] { "/logs/ingest.php", "/logs/push.php", "/ota/report.php", "/agent/feedback.php" })
             {
                 string pth = path;
+                // Log uploads may come before sign-in or without a token (the log queue sends
+                // only its gate header): they are kept under the account when one is known,
+                // otherwise under the gate id.
+                if (pth.StartsWith("/logs/", StringComparison.Ordinal)) h.Open(pth);
                 h.Route("POST", pth, r =>
                 {
-                    var list = Arr(Obj(h.Store.Section("uploads"), pth), r.UserId);
+                    var user = r.User ?? h.Store.UserForToken(r.Token);
+                    string who = user != null ? Str(user, "user_id") : "gate:" + r.Headers["X-GalsaTra-Gate"].ToString();
+                    var list = Arr(Obj(h.Store.Section("uploads"), pth), who);
                     list.Add(new JsonObject { ["received_utc"] = Now(), ["body"] = r.Body.Count > 0 ? r.Body.DeepClone() : JsonValue.Create(r.RawBody) });
                     return Ok(new JsonObject { ["accepted"] = true, ["stored"] = list.Count });
                 });
             }
 
-            // ---- agent memories (memories page) ----
-            h.Route("*", "/coord/context/agent-memory.php", r =>
+            // ---- agents' memory (Memory page: list, get, edit / hide / restore, bulk by names) ----
+            h.Route("POST", "/coord/context/agent-memory.php", r =>
             {
-                string site = r.Arg("site_name");
-                if (site.Length == 0) site = r.Arg("project");
-                var p = ProjectEndpoints.Find(h, r.UserId, site);
-                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
-                var mem = Arr(p, "memories");
-                string action = r.Arg("action");
-                if (r.Method == "POST" && (action == "add" || action == "save"))
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (p == null) return Err(404, "ERR_NOT_FOUND", "no such project for this account");
+                var mem = Obj(p, "agent_memory");
+                bool canCorrect = ProjectEndpoints.RoleOf(p, r.UserId) is ProjectEndpoints.Owner or ProjectEndpoints.Manager;
+                string action = r.S("action");
+                if (action == "list")
                 {
-                    string text = r.S("text").Trim();
-                    if (text.Length == 0) text = r.S("body").Trim();
-                    if (text.Length == 0) return Err(400, "ERR_INVALID_FIELD", "text is required", new JsonObject { ["field"] = "text" });
-                    var m = new JsonObject { ["id"] = "mem-" + RandomHex(5), ["text"] = text, ["kind"] = r.S("kind"), ["by"] = AuthEndpoints.Label(r.User), ["created_utc"] = Now() };
-                    mem.Add(m);
-                    return Ok(new JsonObject { ["memory"] = m.DeepClone(), ["revision"] = mem.Count });
+                    bool light = Bool(r.Body, "light"), hidden = Bool(r.Body, "hidden");
+                    string q = r.S("q").ToLowerInvariant();
+                    var entries = new JsonArray();
+                    foreach (var kv in mem)
+                    {
+                        var e = kv.Value as JsonObject;
+                        if (e == null || (Bool(e, "hidden") && !hidden)) continue;
+                        string content = Str(e, "content");
+                        if (q.Length > 0 && !(kv.Key + " " + content).ToLowerInvariant().Contains(q)) continue;
+                        var row = new JsonObject
+                        {
+                            ["name"] = kv.Key, ["author"] = Str(e, "author"), ["source"] = Str(e, "source"),
+                            ["updated_utc"] = Str(e, "updated_utc"), ["first_line"] = content.Split('\n')[0],
+                            ["edited_by"] = Str(e, "edited_by"), ["hidden"] = Bool(e, "hidden"),
+                        };
+                        if (!light) row["content"] = content;
+                        entries.Add(row);
+                    }
+                    return Ok(new JsonObject { ["light"] = light, ["can_correct"] = canCorrect, ["entries"] = entries });
                 }
-                if (r.Method == "POST" && action == "delete")
+                if (action == "get")
                 {
-                    var m = mem.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == r.S("id"));
-                    if (m == null) return Err(404, "ERR_NOT_FOUND", "no such memory");
-                    mem.Remove(m);
-                    return Ok(new JsonObject { ["deleted"] = r.S("id") });
+                    var e = mem[r.S("name")] as JsonObject;
+                    if (e == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                    return Ok(new JsonObject { ["entry"] = new JsonObject { ["name"] = r.S("name"), ["content"] = Str(e, "content") } });
                 }
-                return Ok(new JsonObject { ["memories"] = mem.DeepClone(), ["items"] = mem.DeepClone(), ["revision"] = mem.Count });
+                if (action == "write")
+                {
+                    // What an agent writes into the project's memory (stand-in entry point).
+                    string name = r.S("name").Trim();
+                    if (name.Length == 0) return Err(400, "ERR_INVALID_FIELD", "name is required", new JsonObject { ["field"] = "name" });
+                    var e = Obj(mem, name);
+                    e["content"] = r.S("content"); e["author"] = AuthEndpoints.Label(r.User); e["source"] = r.S("source"); e["updated_utc"] = Now();
+                    if (Str(e, "edited_by").Length > 0) e["agent_changed_since_edit"] = true;
+                    return Ok(new JsonObject { ["name"] = name });
+                }
+                if (!canCorrect) return Err(403, "ERR_CAPABILITY", "only the owner and managers can correct the memory");
+                var names = r.Body["names"] is JsonArray arr ? arr.Select(n => n?.GetValue<string>() ?? "").ToList() : new List<string> { r.S("name") };
+                int changed = 0, unchanged = 0, notFound = 0;
+                foreach (var name in names)
+                {
+                    var e = mem[name] as JsonObject;
+                    if (e == null) { notFound++; continue; }
+                    switch (action)
+                    {
+                        case "edit":
+                            if (Str(e, "original").Length == 0) e["original"] = Str(e, "content");
+                            e["content"] = r.S("content"); e["edited_by"] = AuthEndpoints.Label(r.User); e["updated_utc"] = Now(); changed++; break;
+                        case "hide":
+                            if (Bool(e, "hidden")) unchanged++; else { e["hidden"] = true; changed++; }
+                            break;
+                        case "restore":
+                            if (!Bool(e, "hidden") && Str(e, "original").Length == 0) { unchanged++; break; }
+                            e["hidden"] = false;
+                            if (Str(e, "original").Length > 0) { e["content"] = Str(e, "original"); e.Remove("original"); e.Remove("edited_by"); }
+                            changed++; break;
+                        default:
+                            return Err(400, "ERR_INVALID_FIELD", "action " + action + " is not known", new JsonObject { ["field"] = "action" });
+                    }
+                }
+                if (names.Count == 1 && notFound == 1) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                return Ok(new JsonObject { ["changed"] = changed, ["unchanged"] = unchanged, ["not_found_count"] = notFound });
             });
 
-            // ---- harvest (sharing of this computer's spare capacity) ----
-            h.Route("POST", "/harvest/presence.php", r =>
-            {
-                var pres = Obj(h.Store.Section("harvest_presence"), r.UserId);
-                foreach (var kv in r.Body) pres[kv.Key] = kv.Value?.DeepClone();
-                pres["seen_utc"] = Now();
-                return Ok(new JsonObject { ["seen_utc"] = Str(pres, "seen_utc") });
-            });
-            h.Route("*", "/harvest/consent.php", r =>
-            {
-                var c = Obj(h.Store.Section("harvest_consent"), r.UserId);
-                if (r.Method == "POST")
-                {
-                    foreach (var kv in r.Body) c[kv.Key] = kv.Value?.DeepClone();
-                    c["updated_utc"] = Now();
-                }
-                return Ok(new JsonObject { ["consent"] = c.DeepClone() });
-            });
-            h.Route("*", "/harvest/share.php", r =>
-            {
-                var list = Arr(h.Store.Section("harvest_shares"), r.UserId);
-                if (r.Method == "POST") list.Add(new JsonObject { ["received_utc"] = Now(), ["share"] = r.Body.DeepClone() });
-                return Ok(new JsonObject { ["shares"] = list.DeepClone() });
-            });
-            h.Route("GET", "/harvest/mine.php", r =>
-            {
-                return Ok(new JsonObject
-                {
-                    ["consent"] = h.Store.Section("harvest_consent")[r.UserId]?.DeepClone() ?? new JsonObject(),
-                    ["shares"] = h.Store.Section("harvest_shares")[r.UserId]?.DeepClone() ?? new JsonArray(),
-                    ["presence"] = h.Store.Section("harvest_presence")[r.UserId]?.DeepClone() ?? new JsonObject(),
-                });
-            });
         }
 
         static void Touch(JsonObject s, Req r)
