@@ -165,6 +165,56 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             });
 
+            // ---- insights: figures counted from what this project stored here ----
+            h.Route("GET", "/coord/activity/stats.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                int tz = int.TryParse(r.Q("tz_offset_min"), out var t) ? t : 0;
+                var now = DateTime.UtcNow;
+                var acts = Arr(p, "activity").OfType<JsonObject>()
+                    .Select(a => (a, ts: DateTime.TryParse(Str(a, "ts"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d : DateTime.MinValue))
+                    .Where(x => x.ts > now.AddDays(-30)).ToList();
+                string Day(DateTime d) => d.AddMinutes(tz).ToString("yyyy-MM-dd");
+                var perDay = new JsonArray(acts.GroupBy(x => Day(x.ts)).OrderBy(g => g.Key)
+                    .Select(g => (JsonNode)new JsonObject { ["date"] = g.Key, ["count"] = g.Count() }).ToArray());
+                var people = new JsonArray(acts.GroupBy(x => Str(x.a, "actor")).OrderByDescending(g => g.Count())
+                    .Select(g => (JsonNode)new JsonObject { ["name"] = g.Key, ["count"] = g.Count() }).ToArray());
+                var sessions = h.Store.Section("agent_sessions").Select(kv => kv.Value as JsonObject)
+                    .Where(x => x != null && Str(x, "project_id") == Str(p, "project_id")
+                        && DateTime.TryParse(Str(x, "started_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var st) && st > now.AddDays(-30)).Count();
+                var items = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>().ToList();
+                int Status(string st) => items.Count(i => Str(i, "status") == st);
+                var scopes = Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope");
+                int rules = scopes.Sum(kv => (kv.Value as JsonArray)?.Count ?? 0);
+                var code = acts.Where(x => Str(x.a, "type") == "code").ToList();
+                return Ok(new JsonObject
+                {
+                    ["generated_utc"] = Now(),
+                    ["refreshing"] = false,
+                    ["activity"] = new JsonObject
+                    {
+                        ["changes_7d"] = acts.Count(x => x.ts > now.AddDays(-7)), ["changes_30d"] = acts.Count,
+                        ["active_days_30d"] = perDay.Count, ["per_day_30d"] = perDay,
+                    },
+                    ["collaboration"] = new JsonObject
+                    {
+                        ["contributors_30d"] = people.Count, ["agent_sessions_30d"] = sessions,
+                        ["team_updates_30d"] = acts.Count(x => Str(x.a, "type") == "collaboration"), ["contributors"] = people,
+                    },
+                    ["development"] = new JsonObject
+                    {
+                        ["files_changed_30d"] = code.Select(x => Str(x.a, "title")).Distinct().Count(), ["source_updates_30d"] = code.Count, ["stale_writes_rejected_30d"] = 0,
+                    },
+                    ["planning"] = new JsonObject
+                    {
+                        ["active"] = Status("ACTIVE"), ["planned"] = Status("PLANNED"), ["ideas"] = Status("IDEA"),
+                        ["blocked"] = Status("BLOCKED"), ["completed"] = Status("COMPLETED"),
+                    },
+                    ["environment"] = new JsonObject { ["known"] = rules, ["declared"] = rules, ["unknown"] = 0, ["measured"] = 0, ["inferred"] = 0, ["not_available"] = 0 },
+                });
+            });
+
             // ---- live feed ----
             h.Route("POST", "/coord/live.php", r =>
             {

@@ -291,5 +291,21 @@ public class LiveTests : IAsyncLifetime
         Assert.Equal("s3cret-Pass", shown.Password);
         CredentialVaultClient.RevealWindow.Clear();
     }
+
+    [Fact]
+    public void Insights_CountWhatHappenedInTheProject()
+    {
+        var st = SignUp("ka@example.org", "Ka");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "stats", "", "Stats", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        Assert.True(ChatClient.Post(st.Token, ChatClient.OpenBody("stats", null, "Hello", "First note", ChatClient.NewRequestId())).Ok);
+        var input = new ProjectPlanClient.PlanInput { Title = "Faster pages", Objective = "Cache images", Status = "PLANNED" };
+        Assert.True(ProjectPlanClient.Write(st.Token, ProjectPlanClient.PlanAddBody("stats", ProjectPlanClient.NewId(PlanKind.Planning, DateTime.UtcNow, 7), input, 1, 0)).Ok);
+
+        var s = StatsClient.Get(st.Token, "stats");
+        Assert.True(s.Ok, s.Error);
+        Assert.Equal(3, s.Changes30);
+        Assert.Equal(1, s.PlanPlanned);
+        Assert.Equal("Ka Test", Assert.Single(s.Contributors).Key);
+    }
 }
 
