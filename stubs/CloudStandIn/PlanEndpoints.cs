@@ -6,6 +6,10 @@
  * expected_program_revision is not the current one) and "vote" (cast or withdraw the caller's vote
  * on a plan). /coord/rule-check.php has no AI here: it compares the text literally with the stored
  * items of the section and answers "duplicate" for the same text, otherwise "new".
+ * Suggestions (/coord/suggest.php, /coord/suggest-dismissed.php) are kept per project and
+ * section: list, dismiss, accept, and the dismissed list with restore and delete. Making new
+ * suggestions needs an AI, which the stand-in does not have: "refresh" answers
+ * ERR_AI_NOT_CONFIGURED.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -114,6 +118,76 @@ namespace GalsaTra.Stubs.CloudStandIn
                     }
                     default:
                         return Err(400, "ERR_INVALID_FIELD", "action must be get, amend or vote", new JsonObject { ["field"] = "action" });
+                }
+            });
+
+            h.Route("POST", "/coord/suggest.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("project"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                string section = r.S("section");
+                var all = Arr(Obj(p, "suggestions"), section.Length > 0 ? section : "planning");
+                string role = ProjectEndpoints.RoleOf(p, r.UserId);
+                bool canAct = role == ProjectEndpoints.Owner || role == ProjectEndpoints.Manager;
+                JsonObject Find() => all.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == r.S("id"));
+                switch (r.S("action"))
+                {
+                    case "list": break;
+                    case "refresh":
+                        return Err(503, "ERR_AI_NOT_CONFIGURED", "the local stand-in has no AI to make suggestions");
+                    case "dismiss":
+                    {
+                        if (!canAct) return Err(403, "ERR_CAPABILITY", "your role does not allow acting on suggestions");
+                        var x = Find();
+                        if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such suggestion");
+                        x["state"] = "dismissed"; x["reason_dismissed"] = r.S("reason"); x["dismissed_utc"] = Now();
+                        x["dismissed_by"] = new JsonObject { ["label"] = AuthEndpoints.Label(r.User) };
+                        break;
+                    }
+                    case "accept":
+                    {
+                        if (!canAct) return Err(403, "ERR_CAPABILITY", "your role does not allow acting on suggestions");
+                        var x = Find();
+                        if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such suggestion");
+                        x["state"] = "accepted"; x["created_item_id"] = r.S("created_item_id"); x["accepted_utc"] = Now();
+                        break;
+                    }
+                    default:
+                        return Err(400, "ERR_INVALID_FIELD", "action must be list, refresh, dismiss or accept", new JsonObject { ["field"] = "action" });
+                }
+                var open = all.OfType<JsonObject>().Where(x => Str(x, "state").Length == 0).Select(x => x.DeepClone()).ToArray();
+                return Ok(new JsonObject { ["suggestions"] = new JsonArray(open), ["dismissed_count"] = all.OfType<JsonObject>().Count(x => Str(x, "state") == "dismissed") });
+            });
+
+            h.Route("POST", "/coord/suggest-dismissed.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("project"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var all = Arr(Obj(p, "suggestions"), r.S("section").Length > 0 ? r.S("section") : "planning");
+                var x = all.OfType<JsonObject>().FirstOrDefault(y => Str(y, "id") == r.S("id") && Str(y, "state") == "dismissed");
+                switch (r.S("action"))
+                {
+                    case "list":
+                        return Ok(new JsonObject
+                        {
+                            ["items"] = new JsonArray(all.OfType<JsonObject>().Where(y => Str(y, "state") == "dismissed").Select(y => (JsonNode)new JsonObject
+                            {
+                                ["id"] = Str(y, "id"), ["section"] = r.S("section"), ["title"] = Str(y, "title"), ["kind_label"] = Str(y, "kind_label"),
+                                ["reason"] = Str(y, "reason_dismissed"), ["dismissed_utc"] = Str(y, "dismissed_utc"),
+                                ["dismissed_by"] = y["dismissed_by"]?.DeepClone(),
+                                ["removes_utc"] = DateTime.TryParse(Str(y, "dismissed_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d.AddDays(30).ToString("yyyy-MM-ddTHH:mm:ssZ") : "",
+                            }).ToArray()),
+                        });
+                    case "restore":
+                        if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
+                        x.Remove("state"); x.Remove("dismissed_utc"); x.Remove("dismissed_by"); x.Remove("reason_dismissed");
+                        return Ok(new JsonObject { ["id"] = r.S("id"), ["restored"] = true });
+                    case "delete":
+                        if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
+                        all.Remove(x);
+                        return Ok(new JsonObject { ["id"] = r.S("id"), ["deleted"] = true });
+                    default:
+                        return Err(400, "ERR_INVALID_FIELD", "action must be list, restore or delete", new JsonObject { ["field"] = "action" });
                 }
             });
 
