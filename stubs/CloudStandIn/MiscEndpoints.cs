@@ -291,6 +291,38 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             }
 
+            // ---- memory cloud (files the agents copied into the project's collective memory) ----
+            h.Route("POST", "/coord/context/memory-cloud.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (p == null) return Err(404, "ERR_NOT_FOUND", "no such project for this account");
+                var files = Arr(p, "memory_cloud");
+                var x = files.OfType<JsonObject>().FirstOrDefault(f => Str(f, "id") == r.S("id"));
+                switch (r.S("action"))
+                {
+                    case "list":
+                    {
+                        string q = r.S("q").ToLowerInvariant(), kind = r.S("kind"), author = r.S("author");
+                        var rows = files.OfType<JsonObject>()
+                            .Where(f => kind.Length == 0 || Str(f, "kind") == kind)
+                            .Where(f => author.Length == 0 || Str(f, "author_user_id") == author)
+                            .Where(f => q.Length == 0 || (Str(f, "name") + " " + Str(f, "content")).ToLowerInvariant().Contains(q))
+                            .Select(f => { var c = (JsonObject)f.DeepClone(); c.Remove("content"); return (JsonNode)c; }).ToArray();
+                        return Ok(new JsonObject { ["state"] = "OK", ["entries"] = new JsonArray(rows) });
+                    }
+                    case "get":
+                        if (x == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                        return Ok(new JsonObject { ["entry"] = x.DeepClone() });
+                    case "delete":
+                        if (x == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                        if (Str(x, "author_user_id") != r.UserId) return Err(403, "ERR_CAPABILITY", "only the author can remove this entry");
+                        files.Remove(x);
+                        return Ok(new JsonObject { ["deleted"] = r.S("id") });
+                    default:
+                        return Err(400, "ERR_INVALID_FIELD", "action must be list, get or delete", new JsonObject { ["field"] = "action" });
+                }
+            });
+
             // ---- agents' memory (Memory page: list, get, edit / hide / restore, bulk by names) ----
             h.Route("POST", "/coord/context/agent-memory.php", r =>
             {
