@@ -215,6 +215,57 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             });
 
+            // ---- overview counters and visits ----
+            h.Route("POST", "/coord/visit.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var v = Obj(Obj(p, "visits"), r.UserId);
+                v[r.S("section").Length > 0 ? r.S("section") : "project"] = Now();
+                return Ok(new JsonObject { ["visited_utc"] = Now() });
+            });
+
+            h.Route("POST", "/coord/overview.php", r =>
+            {
+                var rows = new JsonArray();
+                foreach (var kv in h.Store.Projects)
+                {
+                    var p = kv.Value as JsonObject;
+                    if (p == null || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                    var v = Obj(Obj(p, "visits"), r.UserId);
+                    var acts = Arr(p, "activity").OfType<JsonObject>().Where(a => Str(a, "actor_id") != r.UserId).ToList();
+                    int After(string key, Func<JsonObject, bool> which) =>
+                        acts.Count(a => which(a) && string.CompareOrdinal(Str(a, "ts"), Str(v, key)) > 0);
+                    int chats = Obj(Obj(p, "chat"), "topics").Select(t => t.Value as JsonObject)
+                        .Count(t => t != null && Str(t, "deleted_utc").Length == 0 && Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count);
+                    var sections = new JsonObject
+                    {
+                        ["planning"] = new JsonObject { ["unread"] = After("planning", a => Str(a, "type") == "planning") },
+                        ["environment"] = new JsonObject { ["unread"] = After("environment", a => Str(a, "type") == "environment") },
+                        ["syndication"] = new JsonObject { ["unread"] = chats },
+                        ["activity"] = new JsonObject { ["unread"] = After("activity", a => true) },
+                    };
+                    var all = Arr(p, "activity").OfType<JsonObject>().ToList();
+                    rows.Add(new JsonObject
+                    {
+                        ["site_name"] = Str(p, "site_name"),
+                        ["updates"] = After("project", a => true),
+                        ["updates_basis"] = "unread",
+                        ["since_visit"] = true,
+                        ["questions_waiting"] = 0,
+                        ["latest_update_utc"] = acts.Count > 0 ? Str(acts[^1], "ts") : "",
+                        ["last_activity_utc"] = all.Count > 0 ? Str(all[^1], "ts") : "",
+                        ["unread_sections"] = sections,
+                    });
+                }
+                return Ok(new JsonObject { ["projects"] = rows, ["now_utc"] = Now() });
+            });
+
+            // Answered questions and clarification requests: the stand-in runs no question
+            // answering, so nothing is ever waiting here.
+            foreach (var path in new[] { "/coord/notifications.php", "/coord/syndication/notifications.php" })
+                h.Route("GET", path, r => Ok(new JsonObject { ["items"] = new JsonArray(), ["now_utc"] = Now() }));
+
             // ---- live feed ----
             h.Route("POST", "/coord/live.php", r =>
             {
