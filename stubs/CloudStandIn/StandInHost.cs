@@ -6,7 +6,7 @@
  * this stand-in issued at login-otp (401 ERR_UNAUTHORIZED otherwise). One lock serialises all
  * handlers; the store is saved after every non-GET request when a data file was given.
  *
- * Start:  dotnet run --project stubs/CloudStandIn -- --port 8787 [--data FILE]
+ * Start:  dotnet run --project stubs/CloudStandIn -- --port 8787 [--data FILE] [--verbose]
  * Then:   GALSATRA_API_BASE=http://127.0.0.1:8787
  */
 using System.Net;
@@ -70,6 +70,8 @@ namespace GalsaTra.Stubs.CloudStandIn
         readonly object _lk = new object();
         WebApplication _app;
         readonly TextWriter _console;
+        /// <summary>When true, every request is printed with its answer's status and code.</summary>
+        public bool Verbose { get; set; }
 
         public StandInHost(string dataFile = null, TextWriter console = null)
         {
@@ -155,6 +157,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 rep = Dispatch(r);
                 if (r.Method != "GET") Store.Save();
             }
+            if (Verbose)
+                Say(r.Method + " " + r.Path + " -> " + rep.Status + (rep.Json is JsonObject jo ? " " + StandInStore.Str(jo, "code") : ""));
             ctx.Response.StatusCode = rep.Status;
             if (rep.Bytes != null)
             {
@@ -226,12 +230,14 @@ namespace GalsaTra.Stubs.CloudStandIn
         {
             int port = 8787;
             string data = null;
+            bool verbose = false;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i]);
                 else if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
+                else if (args[i] == "--verbose") verbose = true;
             }
-            await using var host = new StandInHost(data);
+            await using var host = new StandInHost(data) { Verbose = verbose };
             string url = await host.StartAsync(port);
             host.Say("GalsaTra cloud STAND-IN listening on " + url + (data != null ? " (data file " + data + ")" : " (in memory)"));
             host.Say("point the program at it: GALSATRA_API_BASE=" + url);
