@@ -176,7 +176,9 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (!_routes.TryGetValue(r.Method + " " + r.Path, out h) && !_routes.TryGetValue("* " + r.Path, out h))
             {
                 Say("no such endpoint: " + r.Method + " " + r.Path);
-                return Err(404, "ERR_NOT_FOUND", "the stand-in has no endpoint " + r.Method + " " + r.Path);
+                // No code: the clients read a code-less 404 as "this server does not offer this
+                // yet" and degrade as they would against an older server.
+                return Err(404, "", "the stand-in has no endpoint " + r.Method + " " + r.Path);
             }
             if (!_open.Contains(r.Path) && r.Token.StartsWith("snc1.", StringComparison.Ordinal))
             {
