@@ -266,6 +266,43 @@ namespace GalsaTra.Stubs.CloudStandIn
             foreach (var path in new[] { "/coord/notifications.php", "/coord/syndication/notifications.php" })
                 h.Route("GET", path, r => Ok(new JsonObject { ["items"] = new JsonArray(), ["now_utc"] = Now() }));
 
+            // ---- search across the caller's projects: chats, plans, rules and activity ----
+            h.Route("POST", "/coord/project-search.php", r =>
+            {
+                string q = r.S("q").Trim().ToLowerInvariant();
+                if (q.Length < 3) return Err(400, "ERR_INVALID_FIELD", "the search needs at least 3 characters", new JsonObject { ["field"] = "q" });
+                bool Has(params string[] texts) => texts.Any(t => (t ?? "").ToLowerInvariant().Contains(q));
+                var rows = new JsonArray();
+                foreach (var kv in h.Store.Projects)
+                {
+                    var p = kv.Value as JsonObject;
+                    if (p == null || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                    var hits = new List<JsonObject>();
+                    foreach (var t in Obj(Obj(p, "chat"), "topics").Select(x => x.Value as JsonObject))
+                        if (t != null && Str(t, "deleted_utc").Length == 0
+                            && (Has(Str(t, "title")) || Arr(t, "messages").OfType<JsonObject>().Any(m => Has(Str(m, "body")))))
+                            hits.Add(new JsonObject { ["section"] = "syndication", ["kind"] = "chat", ["code"] = Str(t, "code"), ["id"] = Str(t, "id"), ["title"] = Str(t, "title") });
+                    foreach (var it in Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>())
+                        if (Has(Str(it, "title"), Str(it, "objective"), Str(it, "description")))
+                            hits.Add(new JsonObject { ["section"] = "planning", ["kind"] = "plan", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
+                    foreach (var sc in Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope"))
+                        foreach (var it in (sc.Value as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                            if (Has(Str(it, "title"), Str(it, "text")))
+                                hits.Add(new JsonObject { ["section"] = "environment", ["kind"] = "rule", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
+                    foreach (var a in Arr(p, "activity").OfType<JsonObject>())
+                        if (Has(Str(a, "title"), Str(a, "detail")))
+                            hits.Add(new JsonObject { ["section"] = "activity", ["kind"] = Str(a, "type"), ["code"] = "", ["id"] = Str(a, "id"), ["title"] = Str(a, "title") });
+                    if (hits.Count == 0) continue;
+                    rows.Add(new JsonObject
+                    {
+                        ["site_name"] = Str(p, "site_name"),
+                        ["matches"] = new JsonArray(hits.Take(10).Select(x => (JsonNode)x).ToArray()),
+                        ["total"] = hits.Count,
+                    });
+                }
+                return Ok(new JsonObject { ["projects"] = rows, ["partial"] = false });
+            });
+
             // ---- live feed ----
             h.Route("POST", "/coord/live.php", r =>
             {
