@@ -303,6 +303,46 @@ namespace GalsaTra.Stubs.CloudStandIn
                 return Ok(new JsonObject { ["projects"] = rows, ["partial"] = false });
             });
 
+            // ---- overview brief: what changed since the caller's last visit, what is waiting ----
+            h.Route("GET", "/coord/overview-brief.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var v = Obj(Obj(p, "visits"), r.UserId);
+                string since = Str(v, "project");
+                var changes = Arr(p, "activity").OfType<JsonObject>()
+                    .Where(a => since.Length == 0 || string.CompareOrdinal(Str(a, "ts"), since) > 0)
+                    .Reverse().Take(20)
+                    .Select(a => (JsonNode)new JsonObject
+                    {
+                        ["utc"] = Str(a, "ts"), ["kind"] = Str(a, "type"), ["headline"] = Str(a, "title"), ["detail"] = Str(a, "detail"),
+                        ["by_label"] = Str(a, "actor"), ["target"] = new JsonObject { ["tab"] = "activity", ["id"] = Str(a, "id") },
+                    }).ToArray();
+                var items = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>().ToList();
+                int active = items.Count(i => Str(i, "status") == "ACTIVE"), blocked = items.Count(i => Str(i, "status") == "BLOCKED");
+                int unread = Obj(Obj(p, "chat"), "topics").Select(t => t.Value as JsonObject)
+                    .Count(t => t != null && Str(t, "deleted_utc").Length == 0 && Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count);
+                var attention = new JsonArray();
+                if (unread > 0) attention.Add(new JsonObject { ["kind"] = "unread_chats", ["text"] = unread + " chat" + (unread == 1 ? "" : "s") + " with unread messages", ["count"] = unread, ["target"] = new JsonObject { ["tab"] = "chats", ["filter"] = "unread" } });
+                if (blocked > 0) attention.Add(new JsonObject { ["kind"] = "blocked_plans", ["text"] = blocked + " blocked plan" + (blocked == 1 ? "" : "s"), ["count"] = blocked, ["target"] = new JsonObject { ["tab"] = "planning", ["filter"] = "BLOCKED" } });
+                var focus = new JsonArray(items.Where(i => Str(i, "status") == "ACTIVE").Take(2).Select(i => (JsonNode)new JsonObject
+                {
+                    ["code"] = Str(i, "short_code"), ["title"] = Str(i, "title"), ["line"] = Str(i, "objective"),
+                    ["target"] = new JsonObject { ["tab"] = "planning", ["id"] = Str(i, "id") },
+                }).ToArray());
+                return Ok(new JsonObject
+                {
+                    ["since_utc"] = since.Length > 0 ? since : Str(p, "created_utc"),
+                    ["now_utc"] = Now(),
+                    ["since_label_hint"] = since.Length == 0 ? "first_visit" : "",
+                    ["attention"] = attention,
+                    ["changes"] = new JsonArray(changes),
+                    ["focus"] = focus,
+                    ["meaningful_count"] = changes.Length,
+                    ["plans_summary"] = new JsonObject { ["in_progress"] = active, ["blocked"] = blocked },
+                });
+            });
+
             // ---- live feed ----
             h.Route("POST", "/coord/live.php", r =>
             {
