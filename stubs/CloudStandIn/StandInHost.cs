@@ -87,6 +87,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             HarvestEndpoints.Map(this);
             SessionEndpoints.Map(this);
             RevealEndpoints.Map(this);
+            WorkUnitEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
