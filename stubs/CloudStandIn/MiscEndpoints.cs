@@ -343,6 +343,73 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             });
 
+            // ---- coworking switch: the caller's preference per project and the project's state ----
+            h.Route("POST", "/coord/coworking.php", r =>
+            {
+                string action = r.S("action");
+                var prefs = Obj(h.Store.Section("coworking_prefs"), r.UserId);
+                JsonObject State(JsonObject p) => Obj(p, "coworking");
+                bool ProjectActive(JsonObject p) => Str(State(p), "state").Length == 0 || Str(State(p), "state") == "ACTIVE";
+                if (action == "summary" || action == "suspend_unset")
+                {
+                    bool any = false;
+                    foreach (var kv in h.Store.Projects)
+                    {
+                        var p = kv.Value as JsonObject;
+                        if (p == null || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                        var mine = Obj(prefs, Str(p, "project_id"));
+                        // A person who never chose keeps coworking on, unless this call opts out.
+                        if (action == "suspend_unset" && !Bool(mine, "set")) { mine["coworking"] = false; mine["set"] = true; mine["changed_utc"] = Now(); }
+                        bool on = !Bool(mine, "set") || Bool(mine, "coworking");
+                        if (on && ProjectActive(p)) any = true;
+                    }
+                    return Ok(new JsonObject { ["active_anywhere"] = any });
+                }
+                var pr = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (pr == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var pref = Obj(prefs, Str(pr, "project_id"));
+                string role = ProjectEndpoints.RoleOf(pr, r.UserId);
+                bool changed = false;
+                switch (action)
+                {
+                    case "get": break;
+                    case "set":
+                        if (r.Body["coworking"] is JsonValue cv && cv.TryGetValue<bool>(out bool on))
+                        { changed = !Bool(pref, "set") || Bool(pref, "coworking") != on; pref["coworking"] = on; pref["set"] = true; pref["changed_utc"] = Now(); }
+                        if (Bool(r.Body, "explained")) pref["explained"] = true;
+                        break;
+                    case "set_state":
+                    {
+                        if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner and managers can suspend or resume coworking");
+                        string st = r.S("state");
+                        if (st != "ACTIVE" && st != "SUSPENDED") return Err(400, "ERR_INVALID_FIELD", "state must be ACTIVE or SUSPENDED", new JsonObject { ["field"] = "state" });
+                        changed = Str(State(pr), "state") != st;
+                        State(pr)["state"] = st; State(pr)["changed_by"] = AuthEndpoints.Label(r.User); State(pr)["changed_utc"] = Now();
+                        if (changed) Activity(h, pr, r.User, "collaboration", st == "ACTIVE" ? "Resumed coworking" : "Suspended coworking", "", "");
+                        break;
+                    }
+                    default:
+                        return Err(400, "ERR_INVALID_FIELD", "action must be get, set, set_state, summary or suspend_unset", new JsonObject { ["field"] = "action" });
+                }
+                return Ok(new JsonObject
+                {
+                    ["coworking"] = !Bool(pref, "set") || Bool(pref, "coworking"),
+                    ["set"] = Bool(pref, "set"),
+                    ["explained"] = Bool(pref, "explained"),
+                    ["changed"] = changed,
+                    // Remote execution needs the dispatch service, which the stand-in does not run.
+                    ["remote_execution_ready"] = false,
+                    ["project"] = new JsonObject
+                    {
+                        ["state"] = ProjectActive(pr) ? "ACTIVE" : Str(State(pr), "state"),
+                        ["can_change"] = role == ProjectEndpoints.Owner || role == ProjectEndpoints.Manager,
+                        ["changed_by"] = Str(State(pr), "changed_by"),
+                        ["changed_utc"] = Str(State(pr), "changed_utc"),
+                        ["collaborators"] = Math.Max(0, Obj(pr, "members").Count - 1),
+                    },
+                });
+            });
+
             // ---- live feed ----
             h.Route("POST", "/coord/live.php", r =>
             {
