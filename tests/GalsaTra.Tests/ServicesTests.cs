@@ -280,4 +280,28 @@ public class ServicesTests
         Assert.True(s.SendCapacity(true));
         Assert.Equal(now.AddHours(1), s.CapacityRetryAt);
     }
+
+    // The capacity heartbeat backs off while the server is busy (30 s, then 60 s), sends nothing
+    // during the wait, and returns to the window's cadence once answered.
+    [Fact]
+    public void CapacityHeartbeatBacksOffAndRecovers()
+    {
+        long mono = 0; int status = 503, posts = 0;
+        using var svc = new GalsaTra.App.Services.Capacity.CapacityHeartbeatService(new GalsaTra.App.Services.Capacity.CapacityHeartbeatOptions
+        {
+            Sharing = () => true, Bearer = () => "token", InstallationId = () => "inst_123456", WindowVisible = () => true,
+            Transport = (p, b, br, t) => { posts++; return new WorkloadHttpResult { Status = status, Body = "{\"ok\":true}" }; },
+            MonoMs = () => mono, StartThread = false,
+        });
+        Assert.Equal(30, svc.Step());
+        Assert.Equal(1, posts);
+        mono += 10_000;
+        Assert.Equal(20, svc.Step());
+        Assert.Equal(1, posts);
+        mono += 20_000;
+        Assert.Equal(60, svc.Step());
+        mono += 60_000; status = 200;
+        Assert.Equal(GalsaTra.App.Services.Capacity.CapacityHeartbeatService.VisibleS, svc.Step());
+        Assert.Equal(3, posts);
+    }
 }
