@@ -3,8 +3,9 @@
  * ProjectPlanClient reads them from /coord/program.php: "get" (program_revision, planning_revision,
  * environment_revision, planning.items, environment.items_by_scope.STAGING/PRODUCTION), "amend"
  * (add / update / retire one item, refused with 409 ERR_PROGRAM_MOVED when
- * expected_program_revision is not the current one) and "vote" (cast or withdraw the caller's vote
- * on a plan). /coord/rule-check.php has no AI here: it compares the text literally with the stored
+ * expected_program_revision is not the current one; a rule added without a scope applies in every
+ * scope and is listed under each) and "vote" (cast or withdraw the caller's vote on a plan); "get"
+ * with "retired":true adds retired_rules (removed rules with who removed them, when and why). /coord/rule-check.php has no AI here: it compares the text literally with the stored
  * items of the section and answers "duplicate" for the same text, otherwise "new".
  * Suggestions (/coord/suggest.php, /coord/suggest-dismissed.php) are kept per project and
  * section: list, dismiss, accept, and the dismissed list with restore and delete. Making new
@@ -58,10 +59,13 @@ namespace GalsaTra.Stubs.CloudStandIn
                             var byScope = Obj(Obj(g, "environment"), "items_by_scope");
                             list = null;
                             foreach (var s in Scopes) if (Arr(byScope, s).OfType<JsonObject>().Any(x => Str(x, "id") == id)) list = Arr(byScope, s);
+                            if (list == null && Everywhere(g).OfType<JsonObject>().Any(x => Str(x, "id") == id)) list = Everywhere(g);
                             if (list == null)
                             {
-                                if (!Scopes.Contains(scope)) return Err(400, "ERR_INVALID_FIELD", "scope must be STAGING or PRODUCTION", new JsonObject { ["field"] = "scope" });
-                                list = Arr(byScope, scope);
+                                // A rule added without a scope (the Rules page) applies in every scope.
+                                if (scope.Length == 0) list = Everywhere(g);
+                                else if (!Scopes.Contains(scope)) return Err(400, "ERR_INVALID_FIELD", "scope must be STAGING or PRODUCTION", new JsonObject { ["field"] = "scope" });
+                                else list = Arr(byScope, scope);
                             }
                         }
                         item = list.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == id);
@@ -88,6 +92,10 @@ namespace GalsaTra.Stubs.CloudStandIn
                             case "retire":
                                 if (item == null) return Err(404, "ERR_NO_ITEM", "no item with this id");
                                 list.Remove(item);
+                                item["removed_utc"] = Now();
+                                item["removed_by"] = new JsonObject { ["type"] = "PERSON", ["label"] = AuthEndpoints.Label(r.User), ["agent"] = false };
+                                item["why"] = r.S("reason");
+                                item["was"] = target == "planning" ? "plan" : "rule";
                                 Arr(g, "retired").Add(item);
                                 break;
                             default:
@@ -174,18 +182,21 @@ namespace GalsaTra.Stubs.CloudStandIn
                             {
                                 ["id"] = Str(y, "id"), ["section"] = r.S("section"), ["title"] = Str(y, "title"), ["kind_label"] = Str(y, "kind_label"),
                                 ["reason"] = Str(y, "reason_dismissed"), ["dismissed_utc"] = Str(y, "dismissed_utc"),
-                                ["dismissed_by"] = y["dismissed_by"]?.DeepClone(),
+                                ["dismissed_by"] = y["dismissed_by"]?.DeepClone(), ["by_label"] = Str(y["dismissed_by"] as JsonObject, "label"),
                                 ["removes_utc"] = DateTime.TryParse(Str(y, "dismissed_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d.AddDays(30).ToString("yyyy-MM-ddTHH:mm:ssZ") : "",
                             }).ToArray()),
+                            ["deleted_count"] = (int)Num(Obj(p, "suggestions_deleted"), r.S("section").Length > 0 ? r.S("section") : "planning"),
                         });
                     case "restore":
                         if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
                         x.Remove("state"); x.Remove("dismissed_utc"); x.Remove("dismissed_by"); x.Remove("reason_dismissed");
-                        return Ok(new JsonObject { ["id"] = r.S("id"), ["restored"] = true });
+                        return Ok(new JsonObject { ["id"] = r.S("id"), ["restored"] = true, ["visible"] = true, ["dismissed_count"] = Dismissed(all) });
                     case "delete":
                         if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
                         all.Remove(x);
-                        return Ok(new JsonObject { ["id"] = r.S("id"), ["deleted"] = true });
+                        string sec = r.S("section").Length > 0 ? r.S("section") : "planning";
+                        Obj(p, "suggestions_deleted")[sec] = Num(Obj(p, "suggestions_deleted"), sec) + 1;
+                        return Ok(new JsonObject { ["id"] = r.S("id"), ["deleted"] = true, ["visible"] = false, ["dismissed_count"] = Dismissed(all) });
                     default:
                         return Err(400, "ERR_INVALID_FIELD", "action must be list, restore or delete", new JsonObject { ["field"] = "action" });
                 }
@@ -200,7 +211,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var related = new JsonArray();
                 IEnumerable<JsonObject> items = r.S("section") == "planning"
                     ? Arr(Obj(g, "planning"), "items").OfType<JsonObject>()
-                    : Scopes.SelectMany(s => Arr(Obj(Obj(g, "environment"), "items_by_scope"), s).OfType<JsonObject>());
+                    : Scopes.SelectMany(s => Arr(Obj(Obj(g, "environment"), "items_by_scope"), s).OfType<JsonObject>()).Concat(Everywhere(g).OfType<JsonObject>());
                 foreach (var it in items)
                 {
                     if (Str(it, "id") == r.S("exclude_id")) continue;
@@ -218,6 +229,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             });
         }
+
+        static int Dismissed(JsonArray all) => all.OfType<JsonObject>().Count(x => Str(x, "state") == "dismissed");
 
         static string Norm(string s) => string.Join(" ", (s ?? "").ToLowerInvariant().Split(new[] { ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries));
 
@@ -246,17 +259,48 @@ namespace GalsaTra.Stubs.CloudStandIn
                 c["votes"] = Votes(it, r.UserId);
                 planning.Add(c);
             }
+            var env = (JsonObject)Obj(g, "environment").DeepClone();
+            var everywhere = env["items_everywhere"] as JsonArray;
+            env.Remove("items_everywhere");
+            if (everywhere != null)
+                foreach (var s in Scopes)
+                    foreach (var it in everywhere) Arr(Obj(env, "items_by_scope"), s).Add(it?.DeepClone());
+            var retiredRules = Arr(g, "retired").OfType<JsonObject>().Where(x => Str(x, "was") != "plan").ToList();
+            env["retired_total"] = retiredRules.Count;
             var planningObj = new JsonObject { ["items"] = planning };
             if (Obj(g, "planning")["target_state"] is JsonObject ts) planningObj["target_state"] = ts.DeepClone();
-            return Ok(new JsonObject
+            var data = new JsonObject
             {
                 ["exists"] = Num(g, "program_revision") > 0,
                 ["program_revision"] = Num(g, "program_revision"),
                 ["planning_revision"] = Num(g, "planning_revision"),
                 ["environment_revision"] = Num(g, "environment_revision"),
                 ["planning"] = planningObj,
-                ["environment"] = Obj(g, "environment").DeepClone(),
-            });
+                ["environment"] = env,
+            };
+            if (Bool(r.Body, "retired"))
+            {
+                // Removed rules, newest first, as the Rules page's "removed rules" list reads them.
+                int limit = (int)Num(r.Body, "limit", 500);
+                var items = new JsonArray();
+                foreach (var it in Enumerable.Reverse(retiredRules).Take(limit))
+                    items.Add(new JsonObject
+                    {
+                        ["id"] = Str(it, "id"), ["short_code"] = Str(it, "short_code"), ["title"] = Str(it, "title"), ["text"] = Str(it, "text"),
+                        ["was"] = Str(it, "was"), ["removed_utc"] = Str(it, "removed_utc"), ["removed_by"] = it["removed_by"]?.DeepClone(), ["why"] = Str(it, "why"),
+                    });
+                var retired = new JsonObject
+                {
+                    ["total"] = retiredRules.Count,
+                    ["rules_in_force"] = Scopes.Sum(s => Arr(Obj(Obj(g, "environment"), "items_by_scope"), s).Count) + Everywhere(g).Count,
+                    ["items"] = items,
+                };
+                if (retiredRules.Count > limit) retired["next_offset"] = limit;
+                data["retired_rules"] = retired;
+            }
+            return Ok(data);
         }
+
+        static JsonArray Everywhere(JsonObject g) => Arr(Obj(g, "environment"), "items_everywhere");
     }
 }
