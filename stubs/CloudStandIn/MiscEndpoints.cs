@@ -261,10 +261,37 @@ namespace GalsaTra.Stubs.CloudStandIn
                 return Ok(new JsonObject { ["projects"] = rows, ["now_utc"] = Now() });
             });
 
-            // Answered questions and clarification requests: the stand-in runs no question
-            // answering, so nothing is ever waiting here.
-            foreach (var path in new[] { "/coord/notifications.php", "/coord/syndication/notifications.php" })
-                h.Route("GET", path, r => Ok(new JsonObject { ["items"] = new JsonArray(), ["now_utc"] = Now() }));
+            // Project updates for the shell's balloons: what others did in the caller's projects
+            // since the time asked for, from the stored activity, by section (planning, rules,
+            // conversations, the rest as activity), with each project's count in totals.
+            // /coord/syndication/notifications.php is SyndicationEndpoints'.
+            h.Route("GET", "/coord/notifications.php", r =>
+            {
+                DateTime since = DateTime.TryParse(r.Q("since"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var s) ? s : DateTime.UtcNow.AddDays(-1);
+                var items = new JsonArray();
+                var totals = new JsonObject();
+                foreach (var kv in h.Store.Projects)
+                {
+                    if (kv.Value is not JsonObject p || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                    int n = 0;
+                    foreach (var a in Arr(p, "activity").OfType<JsonObject>())
+                    {
+                        if (Str(a, "actor_id") == r.UserId) continue;
+                        if (!DateTime.TryParse(Str(a, "ts"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var at) || at <= since) continue;
+                        string type = Str(a, "type");
+                        string section = type == "planning" ? "planning" : type == "environment" ? "environment" : type == "collaboration" ? "syndication" : "activity";
+                        n++;
+                        items.Add(new JsonObject
+                        {
+                            ["key"] = Str(p, "site_name") + ":" + Str(a, "id"), ["id"] = Str(a, "id"), ["section"] = section, ["category"] = type,
+                            ["site_name"] = Str(p, "site_name"), ["item_id"] = Str(a, "ref"), ["code"] = "",
+                            ["title"] = Str(a, "title"), ["by"] = Str(a, "actor"), ["by_type"] = Str(a, "actor_type"), ["utc"] = Str(a, "ts"),
+                        });
+                    }
+                    if (n > 0) totals[Str(p, "site_name")] = n;
+                }
+                return Ok(new JsonObject { ["items"] = items, ["totals"] = totals, ["now_utc"] = Now() });
+            });
 
             // ---- search across the caller's projects: chats, plans, rules and activity ----
             h.Route("POST", "/coord/project-search.php", r =>

@@ -88,6 +88,8 @@ namespace GalsaTra.Stubs.CloudStandIn
             SessionEndpoints.Map(this);
             RevealEndpoints.Map(this);
             WorkUnitEndpoints.Map(this);
+            SyndicationEndpoints.Map(this);
+            ActivitySummaryEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }

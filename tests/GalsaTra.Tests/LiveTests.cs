@@ -307,5 +307,52 @@ public class LiveTests : IAsyncLifetime
         Assert.Equal(1, s.PlanPlanned);
         Assert.Equal("Ka Test", Assert.Single(s.Contributors).Key);
     }
-}
 
+    /// <summary>A second account invited into the owner's project, invitation accepted.</summary>
+    AuthState Member(AuthState owner, string site, string email, string first)
+    {
+        var m = SignUp(email, first);
+        Assert.True(AuthClient.InviteSend(owner.Token, email, site, "", "FTP", null, "127.0.0.1", 21, "web", "/").Ok);
+        var inv = (Dictionary<string, object>)MiniJson.Arr(MiniJson.Obj(MiniJson.ParseObject(AuthClient.InviteList(m.Token).RawBody), "data"), "incoming")[0];
+        Assert.True(AuthClient.InviteAcceptApi(m.Token, MiniJson.Str(inv, "invite_id")).Ok);
+        return m;
+    }
+
+    [Fact]
+    public void Question_AskedIsReceivedAnsweredAndNotified_AndAWithdrawnOneCanBeRestored()
+    {
+        var owner = SignUp("la@example.org", "La");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "qa", "", "QA", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "qa", "mo@example.org", "Mo");
+        DateTime before = DateTime.UtcNow.AddSeconds(-5);
+
+        var asked = SyndicationClient.Post(owner.Token, SyndicationClient.AskPath,
+            SyndicationClient.AskBody("qa", "PHP version", "Which PHP version runs on the host?", null, SyndicationClient.NewRequestId()));
+        Assert.True(asked.Ok, asked.Error);
+        string qid = asked.Question.Id;
+
+        var received = SyndicationClient.List(guest.Token, "qa", new SyndicationClient.Query { View = "received" });
+        Assert.True(received.Ok, received.Error);
+        Assert.Equal(qid, Assert.Single(received.Questions).Id);
+        Assert.Empty(SyndicationClient.List(owner.Token, "qa", new SyndicationClient.Query { View = "received" }).Questions);
+
+        Assert.True(SyndicationClient.Post(guest.Token, SyndicationClient.ReplyPath,
+            SyndicationClient.ReplyBody("qa", qid, "PHP 8.2", SyndicationClient.NewRequestId())).Ok);
+        var thread = SyndicationClient.Get(owner.Token, "qa", qid);
+        Assert.True(thread.Ok, thread.Error);
+        var q = Assert.Single(thread.Questions);
+        Assert.Equal("ANSWERED", q.Status);
+        Assert.Equal("PHP 8.2", Assert.Single(q.Answers).Body);
+        var notes = SyndicationNotices.Parse(RemoteApi.GetJson(SyndicationNotices.Endpoint + "?since=" + Uri.EscapeDataString(before.ToString("o")), owner.Token, 15000));
+        var note = Assert.Single(notes.Items);
+        Assert.Equal((qid, SyndicationNotices.KindAnswered, "Mo Test"), (note.QuestionId, note.Kind, note.ByLabel));
+
+        // Only the asker withdraws; the withdrawn question is in the trash and comes back.
+        Assert.False(SyndicationClient.Post(guest.Token, SyndicationClient.CancelPath, SyndicationClient.CancelBody("qa", qid, "", SyndicationClient.NewRequestId())).Ok);
+        Assert.True(SyndicationClient.Post(owner.Token, SyndicationClient.CancelPath, SyndicationClient.CancelBody("qa", qid, "asked twice", SyndicationClient.NewRequestId())).Ok);
+        var trash = SyndicationClient.List(owner.Token, "qa", new SyndicationClient.Query { View = SyndicationClient.DeletedView });
+        Assert.True(Assert.Single(trash.Questions).CanRestore);
+        Assert.True(SyndicationClient.Act(owner.Token, SyndicationClient.RestoreBody("qa", qid, SyndicationClient.NewRequestId())).Ok);
+        Assert.Equal("ANSWERED", SyndicationClient.Get(owner.Token, "qa", qid).Questions[0].Status);
+    }
+}
