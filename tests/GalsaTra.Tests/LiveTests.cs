@@ -355,4 +355,31 @@ public class LiveTests : IAsyncLifetime
         Assert.True(SyndicationClient.Act(owner.Token, SyndicationClient.RestoreBody("qa", qid, SyndicationClient.NewRequestId())).Ok);
         Assert.Equal("ANSWERED", SyndicationClient.Get(owner.Token, "qa", qid).Questions[0].Status);
     }
+
+    [Fact]
+    public async Task Rule_AddedOnTheRulesPageAppliesEverywhere_AndOnceRemovedIsListedWithWhoAndWhy()
+    {
+        var st = SignUp("ni@example.org", "Ni");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "rules", "", "Rules", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var svc = new GalsaTra.App.Areas.Manifest.ManifestService(new GalsaTra.App.Areas.Manifest.CoreManifestTransport(() => st.Token));
+        var empty = await svc.ListAsync("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules);
+        Assert.True(empty.Ok, empty.Error);
+
+        // The Rules page sends no scope: the rule holds in every scope and is listed once.
+        var rule = new ProjectPlanClient.RuleInput { Title = "No uploads at night", Text = "Deploy between 8:00 and 20:00 only." };
+        string id = GalsaTra.App.Areas.Manifest.ManifestProtocol.NewId(GalsaTra.App.Areas.Manifest.PlanKind.Rules, DateTime.UtcNow, 5);
+        var added = await svc.WriteAsync(GalsaTra.App.Areas.Manifest.ManifestProtocol.RuleAddBody("rules", id, rule, empty.Revision));
+        Assert.True(added.Ok, added.Error);
+        var list = await svc.ListAsync("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules);
+        var item = Assert.Single(list.Items);
+        Assert.Equal("No uploads at night", item.Title);
+
+        var removed = await svc.WriteAsync(GalsaTra.App.Areas.Manifest.ManifestProtocol.RetireBody("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules, item, list.Revision));
+        Assert.True(removed.Ok, removed.Error);
+        Assert.Empty((await svc.ListAsync("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules)).Items);
+        var retired = await svc.RetiredRulesAsync("rules");
+        Assert.True(retired.Ok, retired.Error);
+        var gone = Assert.Single(retired.Items);
+        Assert.Equal((id, "Ni Test", "Removed on the Rules page of the GalsaTra client"), (gone.Id, gone.RemovedByLabel, gone.Why));
+    }
 }
