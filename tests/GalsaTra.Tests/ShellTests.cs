@@ -1,6 +1,8 @@
 /*
- * The start of the program and its sign-in: the sign-in page's six-digit code rule, and the code
- * flow through CoreAuthService against the cloud as RemoteApi's test transport plays it.
+ * The start of the program and its sign-in: sample start reaches the main window with its nav bar
+ * and each tile's page, sample mode's switch, the navigator's sign-in gate in live mode, the
+ * sign-in page's six-digit code rule, and the code flow through CoreAuthService against the cloud
+ * as RemoteApi's test transport plays it.
  */
 using System;
 using System.Collections.Generic;
@@ -9,7 +11,9 @@ using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using GalsaTra.App;
 using GalsaTra.App.Areas.Auth;
+using GalsaTra.App.Shell;
 using GalsaTra;
 using Xunit;
 
@@ -26,6 +30,74 @@ public class ShellTests
             Thread.Sleep(10);
         }
         Dispatcher.UIThread.RunJobs();
+    }
+
+    static string PageTag(MainWindow w) => w.CurrentPage?.Tag as string ?? "";
+
+    [AvaloniaFact]
+    public void SampleStart_OpensProjects_AndEveryNavTileOpensItsPage()
+    {
+        var boot = ShellBootstrap.CreateForApp(sampleMode: true);
+        Assert.Empty(boot.Pages.Errors);
+        var w = new MainWindow(boot);
+        w.Show();
+
+        Assert.True(w.Nav.IsVisible);
+        Assert.Equal("Projects", boot.Hub.Get<INavigator>().CurrentArea);
+        Assert.Same(NavBar.Projects, w.Nav.Selected);
+
+        foreach (NavItem item in NavBar.AllItems)
+        {
+            w.Nav.Activate(item);
+            var nav = boot.Hub.Get<INavigator>();
+            Assert.Equal(item.Area, nav.CurrentArea);
+            Assert.Same(item, w.Nav.Selected);
+            Assert.NotNull(w.CurrentPage);
+            Assert.DoesNotContain("error:", PageTag(w));
+            Assert.DoesNotContain("placeholder:", PageTag(w));
+        }
+        w.Close();
+    }
+
+    [Theory]
+    [InlineData(null, new string[0], false)]
+    [InlineData("1", new string[0], true)]
+    [InlineData("true", new string[0], false)]
+    [InlineData(null, new[] { "--SAMPLE" }, true)]
+    [InlineData("0", new[] { "--other" }, false)]
+    public void SampleMode_IsTheArgumentOrExactlyOne(string? env, string[] args, bool sample)
+        => Assert.Equal(sample, Program.IsSample(args, env));
+
+    [AvaloniaFact]
+    public void LiveMode_KeepsEveryAreaButAuthBehindSignIn()
+    {
+        bool signedIn = false;
+        var boot = ShellBootstrap.Create(sampleMode: false);
+        boot.Navigator.SignInGate = () => signedIn;
+        var w = new MainWindow(boot);
+        w.Show();
+        var nav = boot.Hub.Get<INavigator>();
+
+        // Locked: the window opens on the sign-in page, without the nav bar, and no tile gets past.
+        Assert.Equal("Auth", nav.CurrentArea);
+        Assert.Equal(SignInPage.PageTitle, nav.CurrentTitle);
+        Assert.False(w.Nav.IsVisible);
+        w.Nav.Activate(NavBar.Projects);
+        Assert.Equal("Auth", nav.CurrentArea);
+        Assert.Equal(1, boot.Navigator.Refused);
+
+        // Signed in: Projects opens, the nav bar shows, and Back cannot return to the sign-in page.
+        signedIn = true;
+        nav.Open("Projects");
+        Assert.Equal("Projects", nav.CurrentArea);
+        Assert.True(w.Nav.IsVisible);
+        Assert.False(nav.Back());
+
+        // Signed out again: only Auth opens.
+        signedIn = false;
+        nav.Open("Account", "Account");
+        Assert.Equal("Projects", nav.CurrentArea);
+        w.Close();
     }
 
     [AvaloniaFact]
