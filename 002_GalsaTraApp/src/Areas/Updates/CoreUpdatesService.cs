@@ -93,7 +93,7 @@ namespace GalsaTra.App.Areas.Updates
             // Captured once here, unlike the config, which is fetched through the delegate each
             // time.
             _configLock = configLock ?? CoreBoot.ConfigLock;
-            _open = open ?? Platform.Launcher.OpenUrl;
+            _open = open ?? (url => Platform.Launcher.OpenUrl(url));
             _ota = ota ?? WinOtaConfig.ForThisProcess(false);
             _engine = engine ?? new WinOtaEngine();
             // Both defaults read the running assembly; tests pass fixed delegates instead.
