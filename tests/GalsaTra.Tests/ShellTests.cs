@@ -35,7 +35,7 @@ public class ShellTests
     static string PageTag(MainWindow w) => w.CurrentPage?.Tag as string ?? "";
 
     [AvaloniaFact]
-    public void SampleStart_OpensProjects_AndEveryNavTileOpensItsPage()
+    public void SampleStart_OpensProjects_AndEveryNavTileAndProjectTabOpensItsPage()
     {
         var boot = ShellBootstrap.CreateForApp(sampleMode: true);
         Assert.Empty(boot.Pages.Errors);
@@ -56,6 +56,20 @@ public class ShellTests
             Assert.DoesNotContain("error:", PageTag(w));
             Assert.DoesNotContain("placeholder:", PageTag(w));
         }
+
+        // Each project tab opens for a sample project, keeps the Projects tile, and Back walks the stack.
+        var navigator = boot.Hub.Get<INavigator>();
+        foreach (ProjectTab tab in ProjectPages.Tabs)
+        {
+            ProjectPages.Open(navigator, tab, "www.example.com");
+            Assert.Equal(tab.Area, navigator.CurrentArea);
+            Assert.Equal("www.example.com", navigator.CurrentParameter);
+            Assert.Same(NavBar.Projects, w.Nav.Selected);
+            Assert.DoesNotContain("error:", PageTag(w));
+            Assert.DoesNotContain("placeholder:", PageTag(w));
+        }
+        Assert.True(navigator.Back());
+        Assert.Equal(ProjectPages.Tabs[^2].Label, navigator.CurrentTitle);
         w.Close();
     }
 
