@@ -7,8 +7,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using GalsaTra.App;
@@ -71,6 +74,48 @@ public class ShellTests
         Assert.True(navigator.Back());
         Assert.Equal(ProjectPages.Tabs[^2].Label, navigator.CurrentTitle);
         w.Close();
+    }
+
+    static void Choose(MainWindow w, string text)
+    {
+        Button? b = null;
+        Pump(() => (b = w.OverlayLayer.GetVisualDescendants().OfType<Button>()
+            .FirstOrDefault(x => x.Content as string == text)) != null);
+        Assert.NotNull(b);
+        b!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Pump(() => !w.OverlayLayer.HasLayers);
+    }
+
+    [AvaloniaFact]
+    public void ClosingTheWindow_AsksToMinimizeCloseOrStay()
+    {
+        MainWindow.AfterEventForTests = a => a();
+        try
+        {
+            var boot = ShellBootstrap.CreateForApp(sampleMode: true);
+            var w = new MainWindow(boot) { TrayFactory = _ => null! };
+            bool exited = false;
+            boot.Hub.Get<IShellLifecycle>().Exiting += () => exited = true;
+            w.Show();
+
+            w.Close();
+            Choose(w, "Cancel");
+            Assert.True(w.IsVisible);
+            Assert.Equal(WindowState.Normal, w.WindowState);
+
+            // Without a tray item the window only minimizes, so it can always be reached again.
+            w.Close();
+            Choose(w, "Minimize");
+            Assert.Equal(WindowState.Minimized, w.WindowState);
+            Assert.False(exited);
+
+            w.RestoreFromTray();
+            w.Close();
+            Choose(w, "Close");
+            Assert.True(exited);
+            Assert.False(w.IsVisible);
+        }
+        finally { MainWindow.AfterEventForTests = null; }
     }
 
     [Theory]
