@@ -189,7 +189,7 @@ public class ShellTests
     }
 }
 
-/// <summary>CoreAuthService over the core's AuthClient; RemoteApi's test transport plays the cloud.</summary>
+/// <summary>CoreAuthService and the vault sources over the core's clients; RemoteApi's test transport plays the cloud.</summary>
 [Collection("GalsaTra environment")]
 public class ShellCoreAuthTests
 {
@@ -259,6 +259,58 @@ public class ShellCoreAuthTests
             for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], old[i]);
             try { Directory.Delete(root, true); } catch { }
         }
+    }
+
+    [Fact]
+    public void Vault_RevealsAStoredPassword_OnlyWithTheEmailedCode()
+    {
+        const string code = "730215";
+        var codes = new Queue<string>(new[] { "111111", code });
+        var prompts = new List<string>();
+        try
+        {
+            RemoteApi.TestTransport = (method, path, body) =>
+            {
+                if (path != "/projects/credentials/reveal.php") return null;
+                var o = MiniJson.ParseObject(body)!;
+                switch (MiniJson.Str(o, "action"))
+                {
+                    case "info": return "{\"ok\":true,\"data\":{\"ftp_stored\":true,\"can_reveal\":true,\"ftp_length\":9}}";
+                    case "request": return "{\"ok\":true,\"data\":{\"sent\":true,\"to\":\"a***@example.com\"}}";
+                    case "reveal":
+                        return MiniJson.Str(o, "code") == code
+                            ? "{\"ok\":true,\"data\":{\"password_b64\":\"" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("s3cret-pw")) + "\"}}"
+                            : "{\"ok\":false,\"code\":\"ERR_OTP_INVALID\",\"message\":\"wrong\",\"data\":{\"attempts_left\":2}}";
+                    default: return null;
+                }
+            };
+            var box = new PasswordText();
+            var model = new VaultPasswordModel(box)
+            {
+                RunOnUi = a => a(),
+                RunInBackground = a => a(),
+                AskCode = prompt => { prompts.Add(prompt); return System.Threading.Tasks.Task.FromResult<string?>(codes.Dequeue()); },
+            };
+            model.BeginCheck(new CoreVaultSourceFactory(() => "tok-vault").For("www.example.com", "ftp", ""));
+            Assert.Equal(PasswordFieldState.InVault, model.Where);
+            Assert.True(model.Masked);
+            Assert.Equal(9, box.Text.Length);
+
+            // The eye asks for the emailed code; a wrong one is asked again with the attempts left.
+            Assert.True(model.OnEye());
+            Assert.Equal(2, prompts.Count);
+            Assert.Contains("2 attempts left", prompts[1]);
+            Assert.Equal("s3cret-pw", box.Text);
+            Assert.False(box.Hidden);
+        }
+        finally { RemoteApi.TestTransport = null; }
+    }
+
+    sealed class PasswordText : IPasswordTextHost
+    {
+        public string Text { get; set; } = "";
+        public bool Hidden { get; set; }
+        public event Action? TextChangedByUser { add { } remove { } }
     }
 
     /// <summary>A reversible stand-in for the OS keychain.</summary>
