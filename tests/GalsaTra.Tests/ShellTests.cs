@@ -1,8 +1,8 @@
 /*
  * The start of the program and its sign-in: sample start reaches the main window with its nav bar
  * and each tile's page, sample mode's switch, the navigator's sign-in gate in live mode, the
- * sign-in page's six-digit code rule, and the code flow through CoreAuthService against the cloud
- * as RemoteApi's test transport plays it.
+ * sign-in page's six-digit code rule, the close prompt, and, against the cloud as RemoteApi's test
+ * transport plays it, the code flow through CoreAuthService and a password reveal with a code.
  */
 using System;
 using System.Collections.Generic;
