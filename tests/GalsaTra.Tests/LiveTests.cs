@@ -250,5 +250,62 @@ public class LiveTests : IAsyncLifetime
         Assert.Equal("ERR_DESTRUCTIVE", AgentExecutorClient.DbExec(st.Token, Body("EXEC", "DROP TABLE " + table)).Error);
         Assert.True(AgentExecutorClient.DbExec(st.Token, Body("EXEC", "DROP TABLE " + table, ",\"confirm_destructive\":true")).Ok);
     }
+
+    [Fact]
+    public void AgentSession_OpenedBeatAndFinished_IsHandedToTheNextSessionAndShownInActivity()
+    {
+        var st = SignUp("iv@example.org", "Iv");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "agentsite", "", "Agent site", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+
+        var first = AgentExecutorClient.RequestSession(st.Token, "agentsite", "Fix the contact form", "claude", 3600);
+        Assert.True(first.Ok, first.Error);
+        Assert.StartsWith("agt_", first.GrantId);
+        Assert.True(AgentExecutorClient.HeartbeatSession(st.Token, "agentsite", first.GrantId).Ok);
+        Assert.True(AgentExecutorClient.FinishSession(st.Token, "agentsite", first.GrantId, "Form validated server-side", "[\"contact.php\"]", "[]").Ok);
+        // An ended session takes no more beats.
+        Assert.False(AgentExecutorClient.HeartbeatSession(st.Token, "agentsite", first.GrantId).Ok);
+
+        var next = AgentExecutorClient.RequestSession(st.Token, "agentsite", "Style the form", "codex", 3600);
+        Assert.True(next.Ok, next.Error);
+        Assert.Contains("Form validated server-side", next.PreviousWorkJson);
+        var feed = ActivityClient.Feed(st.Token, "agentsite", null, 10);
+        Assert.Contains(feed.Items, i => i.Detail == "Form validated server-side");
+    }
+
+    [Fact]
+    public void StoredFtpPassword_IsShownAgainOnlyWithTheEmailedCode()
+    {
+        var st = SignUp("jo@example.org", "Jo");
+        string pid = AuthClient.ProjectsAdd(st.Token, "vault", "", "Vault", "127.0.0.1", "FTP", "/", "ws-1").DataString("project_id");
+        Assert.True(CredentialVaultClient.Store(st.Token, pid, "127.0.0.1", "web", 21, "/", "s3cret-Pass").Ok);
+        var info = CredentialVaultClient.Info(st.Token, "vault");
+        Assert.True(info.FtpStored);
+        Assert.Equal(11, info.FtpLength);
+
+        CredentialVaultClient.RevealWindow.Clear();
+        Assert.True(CredentialVaultClient.RequestRevealCode(st.Token, "vault", "ftp", "").Ok);
+        string code = Code("jo@example.org");
+        Assert.False(CredentialVaultClient.Reveal(st.Token, "vault", "ftp", "", code == "000000" ? "111111" : "000000").Ok);
+        var shown = CredentialVaultClient.Reveal(st.Token, "vault", "ftp", "", code);
+        Assert.True(shown.Ok, shown.Message);
+        Assert.Equal("s3cret-Pass", shown.Password);
+        CredentialVaultClient.RevealWindow.Clear();
+    }
+
+    [Fact]
+    public void Insights_CountWhatHappenedInTheProject()
+    {
+        var st = SignUp("ka@example.org", "Ka");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "stats", "", "Stats", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        Assert.True(ChatClient.Post(st.Token, ChatClient.OpenBody("stats", null, "Hello", "First note", ChatClient.NewRequestId())).Ok);
+        var input = new ProjectPlanClient.PlanInput { Title = "Faster pages", Objective = "Cache images", Status = "PLANNED" };
+        Assert.True(ProjectPlanClient.Write(st.Token, ProjectPlanClient.PlanAddBody("stats", ProjectPlanClient.NewId(PlanKind.Planning, DateTime.UtcNow, 7), input, 1, 0)).Ok);
+
+        var s = StatsClient.Get(st.Token, "stats");
+        Assert.True(s.Ok, s.Error);
+        Assert.Equal(3, s.Changes30);
+        Assert.Equal(1, s.PlanPlanned);
+        Assert.Equal("Ka Test", Assert.Single(s.Contributors).Key);
+    }
 }
 
