@@ -4,6 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using GalsaTra.App.Areas.Projects;
 using GalsaTra.App.Areas.Workspace;
+using GalsaTra.App.Services;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Xunit;
 
 namespace GalsaTra.Tests;
@@ -215,5 +220,80 @@ public class ProjectsTests
         s = await svc.GetSettingsAsync(Main);
         Assert.False(s.NotificationsOn);
         Assert.All(SettingsData.NotifyCategories, c => Assert.False(s.Notify[c]));
+    }
+
+    // ---- the pages themselves, headless ----
+
+    private static IServiceHub SampleHub(IProjectsService svc)
+    {
+        var hub = new ServiceHub(true);
+        hub.Register<IProjectsService>(svc);
+        return hub;
+    }
+
+    private static void Pump(int ms = 50)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        do { Dispatcher.UIThread.RunJobs(); } while (DateTime.UtcNow < until);
+    }
+
+    [AvaloniaFact]
+    public void ProjectsPage_LoadsAndTheSearchBoxFiltersTheRows()
+    {
+        var view = new ProjectsView(SampleHub(new SampleProjectsService { Latency = TimeSpan.Zero }));
+        var w = new Window { Content = view, Width = 900, Height = 700 };
+        w.Show();
+        Pump();
+        Assert.Equal(ProjectsViewState.Full, view.State);
+        Assert.Equal(6, view.Rows.Count);
+        view.SearchBox.Text = "shop";
+        Pump();
+        Assert.Equal(new[] { "shop.example.org" }, view.Rows.Where(r => r.IsVisible).Select(r => r.Item.Name));
+        view.SearchBox.Text = "nothing-like-this";
+        view.SearchTick();               // what Enter (or the debounce timer) does
+        view.LastSearch.Wait(2000);
+        Pump();
+        Assert.NotNull(view.NoMatchText);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void NewProjectForm_EmptyHostShowsTheFormsOwnError()
+    {
+        var view = new NewProjectView(SampleHub(new SampleProjectsService { Latency = TimeSpan.Zero }));
+        var w = new Window { Content = view, Width = 900, Height = 800 };
+        w.Show();
+        view.SiteBox.Text = "www.brand-new.com";
+        view.UserBox.Text = "me";
+        view.PasswordBox.Text = "pw";
+        view.HostBox.Text = "";
+        Pump();
+        Assert.Equal("Still needed: FTP server.", view.MissingText);
+        view.HostBox.Text = "ftp.brand-new.com";
+        Pump();
+        Assert.Equal("", view.MissingText);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void InsightsHeatmap_ClickADayOrAMonthHead()
+    {
+        var today = new DateTime(2026, 11, 11);
+        var days = new List<InsightsDay> { new() { Date = today.AddDays(-3), Count = 4, Score = 4 }, new() { Date = today, Count = 1, Score = 1 } };
+        var map = new DayHeatmap(days, today, today.AddDays(-40));
+        map.Measure(new Size(600, 200));
+        map.Arrange(new Rect(0, 0, 600, 200));
+        Assert.Equal(4, map.Level(today.AddDays(-3)));
+        Assert.Equal(1, map.Level(today));
+        Assert.Equal(0, map.Level(today.AddDays(-1)));
+        DateTime? day = null, month = null;
+        map.DayClicked += d => day = d;
+        map.MonthClicked += m => month = m;
+        var cell = map.Cells.First(c => c.Key == today.AddDays(-3)).Value;
+        Assert.True(map.Activate(cell.Center));
+        Assert.Equal(today.AddDays(-3), day);
+        var head = map.Heads.Last();
+        Assert.True(map.Activate(head.Value.Center));
+        Assert.Equal(new DateTime(2026, 11, 1), month);
     }
 }
