@@ -1,11 +1,12 @@
 /*
  * The tools/call dispatcher of the agent server. HandleToolCall reads the tool name, refuses a name
- * the catalog does not hold, rewrites the planning/environment tools into the project_program call
+ * the catalog does not hold, rewrites the planning/environment tools and resolve_code into the project_program call
  * they stand for, refuses a grant_id that is not this conversation's, splits a long
  * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
  * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
  * /mcp/projects (compact:true rebuilt here), every other tool posts its arguments to
- * /mcp/bridge/<route>. A bridge answer that says ok comes back as the tool's text, any other
+ * /mcp/bridge/<route> (finish_session first takes its token_usage step). A bridge answer that says ok comes back as the tool's text (an opened
+ * session is remembered for this conversation, a finished one forgotten), any other
  * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
  */
 using System;
@@ -60,6 +61,8 @@ namespace GalsaTra
 
             // The standalone planning/environment tools are project_program calls.
             if (IsPlanEnvTool(tool)) { line = PlanEnvAsProgram(tool, line); tool = "project_program"; }
+            // resolve_code is the program's resolve action on the code.
+            if (tool == "resolve_code") { line = ResolveCodeAsProgram(line, JStr(_argOnly(line) ?? "", "code")); tool = "project_program"; }
 
             string refused = GrantNonDiQuestoAgente(tool, line, id);
             if (refused != null) return refused;
@@ -98,7 +101,16 @@ namespace GalsaTra
                     string route;
                     if (!_bridgeRouteOf.TryGetValue(tool, out route)) route = tool;
                     string body = args;
-                    if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3));
+                    if (tool == "finish_session")
+                    {
+                        // token_usage as the client reports it: asked for once, validated, kept for the session.
+                        string frag, msg, sentStatus;
+                        if (AgentMcp82Token.FinishStep(JStr(args, "grant_id"), args, out frag, out msg, out sentStatus) != AgentMcp82Token.StepSend)
+                            return ToolErr(id, msg);
+                        body = AgentControlBridge.WithoutTopKeys(args, "token_usage").Trim();
+                        if (frag != "") body = body == "{}" ? "{" + frag.Substring(1) + "}" : body.Substring(0, body.Length - 1) + frag + "}";
+                    }
+                    if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3).ToUpperInvariant());
                     fwd = Forward("POST", "/mcp/bridge/" + route, body, out ok);
                 }
             }
@@ -107,7 +119,13 @@ namespace GalsaTra
                 McpDiag.Ex("tools/call " + tool, e);
                 return ToolErr(id, tool + ": GalsaTra is not running or not signed in on this PC (" + e.Message + "). Start GalsaTra and sign in, then call " + tool + " again. Nothing was done.");
             }
-            if (ok && TopLevelOk(fwd) != false) return ToolText(id, fwd ?? "");
+            if (ok && TopLevelOk(fwd) != false)
+            {
+                // The sessions of this conversation: an open is remembered, a finish forgets it.
+                if (tool == "open_project") RememberSession(JStr(args, "project_name"), fwd);
+                else if (tool == "finish_session") ForgetSession(JStr(args, "grant_id"));
+                return ToolText(id, fwd ?? "");
+            }
             string expired = SessionExpiredText(tool, fwd);
             return ToolErr(id, expired ?? fwd ?? (tool + ": no answer"));
         }
