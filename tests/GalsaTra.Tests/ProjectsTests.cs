@@ -296,4 +296,23 @@ public class ProjectsTests
         Assert.True(map.Activate(head.Value.Center));
         Assert.Equal(new DateTime(2026, 11, 1), month);
     }
+
+    [AvaloniaFact]
+    public void SampleMode_EveryProjectsAndWorkspacePageOpens()
+    {
+        var hub = new ServiceHub(true);
+        var table = GalsaTra.App.Shell.PageRegistry.Build(hub);
+        Assert.DoesNotContain(table.Errors, e => e.Contains("Projects") || e.Contains("Workspace"));
+        var pages = table.PagesOf("Projects").Concat(table.PagesOf("Workspace")).ToList();
+        Assert.Equal(new[] { "Projects", "New project" }, table.PagesOf("Projects").Select(p => p.Title));
+        Assert.Equal(5, table.PagesOf("Workspace").Count);
+        foreach (var page in pages)
+        {
+            var w = new Window { Content = page.Build(hub), Width = 1000, Height = 800 };
+            w.Show();
+            Pump();
+            Assert.NotNull(w.Content);
+            w.Close();
+        }
+    }
 }
