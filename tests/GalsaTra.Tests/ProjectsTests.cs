@@ -9,6 +9,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace GalsaTra.Tests;
@@ -314,5 +315,29 @@ public class ProjectsTests
             Assert.NotNull(w.Content);
             w.Close();
         }
+    }
+
+    [AvaloniaFact]
+    public void CoworkingTab_ShowsTheLiveMonitorWithTheAssignmentsBoard()
+    {
+        var hub = new ServiceHub(true);
+        var table = GalsaTra.App.Shell.PageRegistry.Build(hub);
+        var page = table.PagesOf("Workspace").First(p => p is CoworkingTabPage);
+        var w = new Window { Content = page.Build(hub), Width = 1000, Height = 800 };
+        w.Show();
+        Pump(200);
+        var tab = w.GetVisualDescendants().OfType<CoworkingTabView>().Single();
+        var monitor = tab.Monitor;
+        Assert.NotNull(monitor);
+        Assert.Contains(monitor!, w.GetVisualDescendants());
+        monitor.Ready.Wait(2000);
+        Pump(100);
+        Assert.True(monitor.Board!.Ok);
+        Assert.NotNull(monitor.Model);
+        var card = monitor.Board.Activities.First(a => a.Can("accept"));
+        monitor.Act(card.Id, "accept").Wait(2000);
+        Pump(100);
+        Assert.Equal("ACCEPTED", monitor.Board.Activities.First(a => a.Id == card.Id).State);
+        w.Close();
     }
 }

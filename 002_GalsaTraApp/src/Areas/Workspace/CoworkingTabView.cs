@@ -116,10 +116,11 @@ internal sealed class CoworkingTabView : StackPanel
             Owner = owner;
             _running = running ?? CoworkingRunner.Shared;
             _assignmentsSvc = assignments ?? new CoreCoworkingAssignmentsService();
-            _run.Children.Add(_monitorHost);
 
             Children.Add(_state);
             Children.Add(_run);
+            // Beside the running list, not inside it: RenderRunning clears that list on every redraw.
+            Children.Add(_monitorHost);
             // If _cw is not null, Load yields at its first await and the constructor returns
             // before anything is rendered. Otherwise Load renders synchronously right here.
             CoworkingSaved = Load();
