@@ -340,4 +340,21 @@ public class ProjectsTests
         Assert.Equal("ACCEPTED", monitor.Board.Activities.First(a => a.Id == card.Id).State);
         w.Close();
     }
+
+    [Fact]
+    public async Task NewProject_TestConnection_DirectFtpThroughTheCore()
+    {
+        // GALSATRA_TEST_FTP=host:port:user:password names a real FTP server (stubs/ftp/start-ftp.sh).
+        var f = (Environment.GetEnvironmentVariable("GALSATRA_TEST_FTP") ?? "").Split(':', 4);
+        if (f.Length < 4) Assert.Skip("GALSATRA_TEST_FTP is not set: no FTP server to run the job against");
+        var svc = new CoreProjectsService();
+        try
+        {
+            var draft = new HostingDraft { Name = "ftp-test.example.com", Host = f[0], Port = int.Parse(f[1]), User = f[2], Password = f[3] };
+            Assert.StartsWith("OK", await svc.TestHostingAsync(draft));
+            draft.Password = f[3] + "-wrong";
+            Assert.StartsWith("ERR", await svc.TestHostingAsync(draft));
+        }
+        finally { svc.Dispose(); }
+    }
 }
