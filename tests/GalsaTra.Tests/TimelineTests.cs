@@ -281,3 +281,63 @@ public class TimelineLiveTests
         }
     }
 }
+
+// The Chats and Activity pages as PageRegistry builds them in sample mode, on the headless platform.
+public class TimelineUiTests
+{
+    private static GalsaTra.App.Services.ServiceHub SampleChatsHub()
+    {
+        // The sample branch of PageRegistry.RegisterSyndication.
+        var hub = new GalsaTra.App.Services.ServiceHub(true);
+        var syndication = new SampleSyndicationService(SampleScenario.Full);
+        hub.Register<ISyndicationService>(syndication);
+        hub.Register<IConversationCodes>(new SampleConversationCodes(syndication, "www.example.com"));
+        hub.Register<ISuggestionsService>(new SampleSuggestionsService());
+        hub.Register<ISyndicationFiles>(new SampleSyndicationFiles());
+        hub.Register(new ConversationDrafts());
+        return hub;
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Chats_AnEmptyMessageIsRefusedByTheComposer_AndAPostedOneShowsInItsChat()
+    {
+        var view = (ConversationsView)new ConversationsPage().Build(SampleChatsHub());
+        var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        view.OpenTopic("T-1042");
+        int before = view.ShownDetail.Messages.Count;
+
+        view.Composer.SetDraft("   ");
+        view.Composer.Send();
+        Assert.Equal(before, view.ShownDetail.Messages.Count);
+
+        view.Composer.SetDraft("Apply it on staging first.");
+        view.Composer.Send();
+        Assert.Equal(before + 1, view.ShownDetail.Messages.Count);
+        Assert.Equal("Apply it on staging first.", view.ShownDetail.Messages[^1].Body);
+        Assert.Contains(view.Bubbles, b => b.Message.Body == "Apply it on staging first.");
+        win.Close();
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Activity_PageOpensTheSampleProjectsFeed()
+    {
+        // The sample branch of PageRegistry.RegisterTimeline.
+        var hub = new GalsaTra.App.Services.ServiceHub(true);
+        IActivityService activity = new SampleActivityService(SampleActivityScenario.Full);
+        hub.Register(activity);
+        hub.Register(new ActivityModels(activity));
+        hub.Register<GalsaTra.App.Shell.IActivityRequests>(new ActivityRequests());
+        IWorkUnitsService units = new SampleWorkUnitsService();
+        hub.Register(units);
+        hub.Register(new PerformanceStore(units));
+        var view = new ActivityPage().Build(hub);
+        var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        var model = hub.Get<ActivityModels>().Model;
+        Assert.Equal(SampleActivityService.SampleProject, model.Site);
+        Assert.True(model.Loaded);
+        Assert.NotEmpty(model.Shown);
+        win.Close();
+    }
+}
