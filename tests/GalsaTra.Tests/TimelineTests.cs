@@ -285,23 +285,18 @@ public class TimelineLiveTests
 // The Chats and Activity pages as PageRegistry builds them in sample mode, on the headless platform.
 public class TimelineUiTests
 {
-    private static GalsaTra.App.Services.ServiceHub SampleChatsHub()
+    private static (Avalonia.Controls.Control view, GalsaTra.App.Services.ServiceHub hub) Page(string area)
     {
-        // The sample branch of PageRegistry.RegisterSyndication.
         var hub = new GalsaTra.App.Services.ServiceHub(true);
-        var syndication = new SampleSyndicationService(SampleScenario.Full);
-        hub.Register<ISyndicationService>(syndication);
-        hub.Register<IConversationCodes>(new SampleConversationCodes(syndication, "www.example.com"));
-        hub.Register<ISuggestionsService>(new SampleSuggestionsService());
-        hub.Register<ISyndicationFiles>(new SampleSyndicationFiles());
-        hub.Register(new ConversationDrafts());
-        return hub;
+        var table = GalsaTra.App.Shell.PageRegistry.Build(hub);
+        return (table.PagesOf(area)[0].Build(hub), hub);
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void Chats_AnEmptyMessageIsRefusedByTheComposer_AndAPostedOneShowsInItsChat()
     {
-        var view = (ConversationsView)new ConversationsPage().Build(SampleChatsHub());
+        var (page, _) = Page("Syndication");
+        var view = Assert.IsType<ConversationsView>(page);
         var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
         win.Show();
         view.OpenTopic("T-1042");
@@ -322,16 +317,7 @@ public class TimelineUiTests
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void Activity_PageOpensTheSampleProjectsFeed()
     {
-        // The sample branch of PageRegistry.RegisterTimeline.
-        var hub = new GalsaTra.App.Services.ServiceHub(true);
-        IActivityService activity = new SampleActivityService(SampleActivityScenario.Full);
-        hub.Register(activity);
-        hub.Register(new ActivityModels(activity));
-        hub.Register<GalsaTra.App.Shell.IActivityRequests>(new ActivityRequests());
-        IWorkUnitsService units = new SampleWorkUnitsService();
-        hub.Register(units);
-        hub.Register(new PerformanceStore(units));
-        var view = new ActivityPage().Build(hub);
+        var (view, hub) = Page("Timeline");
         var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
         win.Show();
         var model = hub.Get<ActivityModels>().Model;
