@@ -315,6 +315,25 @@ public class TimelineUiTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Chats_ACodeInAMessageIsALinkThatOpensItsChat()
+    {
+        var (page, _) = Page("Syndication");
+        var view = Assert.IsType<ConversationsView>(page);
+        var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        view.OpenTopic("T-1042");
+        view.Composer.SetDraft("Same cause as #M3QX7D");
+        view.Composer.Send();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var link = view.Bubbles.Last().CodeBlocks.Select(c => c.LinkOf("M3QX7D")).First(l => l != null)!;
+        Assert.Equal("Which PHP version runs on staging?", link.Target.Title);
+        link.Open();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("T-1039", view.OpenTopicId);
+        win.Close();
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void Activity_PageOpensTheSampleProjectsFeed()
     {
         var (view, hub) = Page("Timeline");

@@ -52,6 +52,9 @@ internal sealed class ChatDrawer : Panel
     private Func<double, Control>? _build;
     private bool _open;
     private string _key = "";
+    /// <summary>Set by an open that starts at the end, until that first scroll has run, so a
+    /// refresh that lands before it keeps the end too.</summary>
+    private bool _stickBottom;
 
     /// <summary>Runs before Escape closes the drawer; true means it handled the key itself.</summary>
     public Func<bool>? BeforeEscape;
@@ -162,6 +165,7 @@ internal sealed class ChatDrawer : Panel
         if (!ReferenceEquals(_footer.Content, footer)) _footer.Content = footer;
         _footer.IsVisible = footer != null;
         IsVisible = true;
+        if (!refresh) _stickBottom = atBottom;
         Fill(refresh);
         if (atBottom && !refresh) ScrollToBottom();
     }
@@ -197,7 +201,7 @@ internal sealed class ChatDrawer : Panel
     public void ScrollToBottom()
     {
         try { _body.ScrollToEnd(); } catch { }
-        Dispatcher.UIThread.Post(() => { try { _body.ScrollToEnd(); } catch { } }, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(() => { try { _body.ScrollToEnd(); } catch { } _stickBottom = false; }, DispatcherPriority.Background);
     }
 
     /// <summary>Brings a control inside the body into view with margin pixels above it; one
@@ -224,9 +228,15 @@ internal sealed class ChatDrawer : Panel
     private void Fill(bool keep)
     {
         var offset = _body.Offset;
+        // A reader at the end of the body stays at the end when it is rebuilt, as a chat does
+        // when a message arrives; anyone else keeps the place they were reading.
+        bool atEnd = _stickBottom || (_body.Extent.Height > _body.Viewport.Height
+                                      && offset.Y >= _body.Extent.Height - _body.Viewport.Height - 2);
         var inner = _build?.Invoke(ContentWidth);
         _body.Content = new Border { Padding = new Thickness(Pad, Pad, Pad, 30), Child = inner };
-        if (keep)
+        if (keep && atEnd)
+            Dispatcher.UIThread.Post(() => { try { _body.ScrollToEnd(); } catch { } }, DispatcherPriority.Background);
+        else if (keep)
             Dispatcher.UIThread.Post(() => { try { _body.Offset = offset; } catch { } }, DispatcherPriority.Background);
         else
             _body.Offset = new Vector(0, 0);

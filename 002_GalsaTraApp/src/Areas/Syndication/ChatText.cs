@@ -75,17 +75,18 @@ internal static class ChatText
         return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), zone ?? TimeZoneInfo.Local);
     }
 
-    /// <summary>"10:42" for today, "Yesterday", "7 May" this year, "7 May 2026" before; the full
-    /// form adds the clock after the day ("Yesterday 10:42"), the compact one does not.</summary>
+    /// <summary>"10:42" for today; before that the day, "Yesterday", "7 May" this year or
+    /// "7 May 2026", which the compact one-line form follows with the clock ("Yesterday 10:42")
+    /// and the other form leaves alone.</summary>
     internal static string When(DateTime utc, DateTime nowUtc, bool compact, TimeZoneInfo zone)
     {
         if (utc == DateTime.MinValue) return "";
         DateTime when = Local(utc, zone), now = Local(nowUtc, zone);
         string clock = when.ToString("HH:mm", CultureInfo.InvariantCulture);
         if (when.Date == now.Date) return clock;
-        if (when.Date == now.Date.AddDays(-1)) return compact ? "Yesterday" : "Yesterday " + clock;
+        if (when.Date == now.Date.AddDays(-1)) return compact ? "Yesterday " + clock : "Yesterday";
         string date = when.Year == now.Year ? when.ToString("d MMM", En) : when.ToString("d MMM yyyy", En);
-        return compact ? date : date + " " + clock;
+        return compact ? date + " " + clock : date;
     }
 
     /// <summary>The date a divider names: "Today", "Yesterday", or the date.</summary>
@@ -100,7 +101,7 @@ internal static class ChatText
     /// <summary>"Edited · Yesterday 09:40", or just "Edited" when the time is unknown.</summary>
     internal static string EditedAt(DateTime utc, DateTime nowUtc, TimeZoneInfo zone)
     {
-        string w = When(utc, nowUtc, false, zone);
+        string w = When(utc, nowUtc, true, zone);
         return w.Length > 0 ? EditedText + " · " + w : EditedText;
     }
 
@@ -159,7 +160,7 @@ internal static class ChatText
         ChatModel.Session s = r.Sessions.Count > 0 ? r.Sessions[0] : null;
         string runtime = s != null ? (s.UserLabel ?? "").Trim() : "";
         if (runtime.Length == 0 || LooksTechnical(runtime)) return "An agent is working on this project";
-        string since = s.SinceUtc != DateTime.MinValue ? " · since " + When(s.SinceUtc, nowUtc, false, zone) : "";
+        string since = s.SinceUtc != DateTime.MinValue ? " · since " + When(s.SinceUtc, nowUtc, true, zone) : "";
         return runtime + " (agent) is working now" + since;
     }
 

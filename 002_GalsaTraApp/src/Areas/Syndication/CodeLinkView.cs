@@ -2,7 +2,8 @@
  * One conversation code shown as a link inside a message's text. CodeLinks puts it in an
  * InlineUIContainer at the code's position; it takes the host block's font so the line keeps its
  * rhythm, draws the code in the code colour (the primary colour, underlined, on hover), and opens
- * its target on a left click or on Enter/Space when focused. The target's title is the tooltip and
+ * its target on a left click (taking the press, so a selectable host does not start a selection)
+ * or on Enter/Space when focused. The target's title is the tooltip and
  * part of the accessible name.
  */
 using System;
@@ -40,6 +41,12 @@ public sealed class CodeLinkView : TextBlock
         AutomationProperties.SetName(this, "Link to chat " + Code + (title.Length > 0 ? ": " + title : ""));
         PointerEntered += (_, _) => { Foreground = SynUi.B(Tokens.Primary); TextDecorations = Avalonia.Media.TextDecorations.Underline; };
         PointerExited += (_, _) => { Foreground = SynUi.B(Tokens.CodeText); TextDecorations = null; };
+        // The press is taken here, so a selectable host text does not capture the pointer for a
+        // selection and the release comes back to the link.
+        PointerPressed += (_, e) =>
+        {
+            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) e.Handled = true;
+        };
         // Only a left-button release opens, and it is marked handled so the message under it does
         // not take the click as well.
         PointerReleased += (_, e) =>
