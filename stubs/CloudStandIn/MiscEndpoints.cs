@@ -165,6 +165,251 @@ namespace GalsaTra.Stubs.CloudStandIn
                 });
             });
 
+            // ---- insights: figures counted from what this project stored here ----
+            h.Route("GET", "/coord/activity/stats.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                int tz = int.TryParse(r.Q("tz_offset_min"), out var t) ? t : 0;
+                var now = DateTime.UtcNow;
+                var acts = Arr(p, "activity").OfType<JsonObject>()
+                    .Select(a => (a, ts: DateTime.TryParse(Str(a, "ts"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) ? d : DateTime.MinValue))
+                    .Where(x => x.ts > now.AddDays(-30)).ToList();
+                string Day(DateTime d) => d.AddMinutes(tz).ToString("yyyy-MM-dd");
+                var perDay = new JsonArray(acts.GroupBy(x => Day(x.ts)).OrderBy(g => g.Key)
+                    .Select(g => (JsonNode)new JsonObject { ["date"] = g.Key, ["count"] = g.Count() }).ToArray());
+                var people = new JsonArray(acts.GroupBy(x => Str(x.a, "actor")).OrderByDescending(g => g.Count())
+                    .Select(g => (JsonNode)new JsonObject { ["name"] = g.Key, ["count"] = g.Count() }).ToArray());
+                var sessions = h.Store.Section("agent_sessions").Select(kv => kv.Value as JsonObject)
+                    .Where(x => x != null && Str(x, "project_id") == Str(p, "project_id")
+                        && DateTime.TryParse(Str(x, "started_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var st) && st > now.AddDays(-30)).Count();
+                var items = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>().ToList();
+                int Status(string st) => items.Count(i => Str(i, "status") == st);
+                var scopes = Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope");
+                int rules = scopes.Sum(kv => (kv.Value as JsonArray)?.Count ?? 0);
+                var code = acts.Where(x => Str(x.a, "type") == "code").ToList();
+                return Ok(new JsonObject
+                {
+                    ["generated_utc"] = Now(),
+                    ["refreshing"] = false,
+                    ["activity"] = new JsonObject
+                    {
+                        ["changes_7d"] = acts.Count(x => x.ts > now.AddDays(-7)), ["changes_30d"] = acts.Count,
+                        ["active_days_30d"] = perDay.Count, ["per_day_30d"] = perDay,
+                    },
+                    ["collaboration"] = new JsonObject
+                    {
+                        ["contributors_30d"] = people.Count, ["agent_sessions_30d"] = sessions,
+                        ["team_updates_30d"] = acts.Count(x => Str(x.a, "type") == "collaboration"), ["contributors"] = people,
+                    },
+                    ["development"] = new JsonObject
+                    {
+                        ["files_changed_30d"] = code.Select(x => Str(x.a, "title")).Distinct().Count(), ["source_updates_30d"] = code.Count, ["stale_writes_rejected_30d"] = 0,
+                    },
+                    ["planning"] = new JsonObject
+                    {
+                        ["active"] = Status("ACTIVE"), ["planned"] = Status("PLANNED"), ["ideas"] = Status("IDEA"),
+                        ["blocked"] = Status("BLOCKED"), ["completed"] = Status("COMPLETED"),
+                    },
+                    ["environment"] = new JsonObject { ["known"] = rules, ["declared"] = rules, ["unknown"] = 0, ["measured"] = 0, ["inferred"] = 0, ["not_available"] = 0 },
+                });
+            });
+
+            // ---- overview counters and visits ----
+            h.Route("POST", "/coord/visit.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var v = Obj(Obj(p, "visits"), r.UserId);
+                v[r.S("section").Length > 0 ? r.S("section") : "project"] = Now();
+                return Ok(new JsonObject { ["visited_utc"] = Now() });
+            });
+
+            h.Route("POST", "/coord/overview.php", r =>
+            {
+                var rows = new JsonArray();
+                foreach (var kv in h.Store.Projects)
+                {
+                    var p = kv.Value as JsonObject;
+                    if (p == null || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                    var v = Obj(Obj(p, "visits"), r.UserId);
+                    var acts = Arr(p, "activity").OfType<JsonObject>().Where(a => Str(a, "actor_id") != r.UserId).ToList();
+                    int After(string key, Func<JsonObject, bool> which) =>
+                        acts.Count(a => which(a) && string.CompareOrdinal(Str(a, "ts"), Str(v, key)) > 0);
+                    int chats = Obj(Obj(p, "chat"), "topics").Select(t => t.Value as JsonObject)
+                        .Count(t => t != null && Str(t, "deleted_utc").Length == 0 && Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count);
+                    var sections = new JsonObject
+                    {
+                        ["planning"] = new JsonObject { ["unread"] = After("planning", a => Str(a, "type") == "planning") },
+                        ["environment"] = new JsonObject { ["unread"] = After("environment", a => Str(a, "type") == "environment") },
+                        ["syndication"] = new JsonObject { ["unread"] = chats },
+                        ["activity"] = new JsonObject { ["unread"] = After("activity", a => true) },
+                    };
+                    var all = Arr(p, "activity").OfType<JsonObject>().ToList();
+                    rows.Add(new JsonObject
+                    {
+                        ["site_name"] = Str(p, "site_name"),
+                        ["updates"] = After("project", a => true),
+                        ["updates_basis"] = "unread",
+                        ["since_visit"] = true,
+                        ["questions_waiting"] = 0,
+                        ["latest_update_utc"] = acts.Count > 0 ? Str(acts[^1], "ts") : "",
+                        ["last_activity_utc"] = all.Count > 0 ? Str(all[^1], "ts") : "",
+                        ["unread_sections"] = sections,
+                    });
+                }
+                return Ok(new JsonObject { ["projects"] = rows, ["now_utc"] = Now() });
+            });
+
+            // Answered questions and clarification requests: the stand-in runs no question
+            // answering, so nothing is ever waiting here.
+            foreach (var path in new[] { "/coord/notifications.php", "/coord/syndication/notifications.php" })
+                h.Route("GET", path, r => Ok(new JsonObject { ["items"] = new JsonArray(), ["now_utc"] = Now() }));
+
+            // ---- search across the caller's projects: chats, plans, rules and activity ----
+            h.Route("POST", "/coord/project-search.php", r =>
+            {
+                string q = r.S("q").Trim().ToLowerInvariant();
+                if (q.Length < 3) return Err(400, "ERR_INVALID_FIELD", "the search needs at least 3 characters", new JsonObject { ["field"] = "q" });
+                bool Has(params string[] texts) => texts.Any(t => (t ?? "").ToLowerInvariant().Contains(q));
+                var rows = new JsonArray();
+                foreach (var kv in h.Store.Projects)
+                {
+                    var p = kv.Value as JsonObject;
+                    if (p == null || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                    var hits = new List<JsonObject>();
+                    foreach (var t in Obj(Obj(p, "chat"), "topics").Select(x => x.Value as JsonObject))
+                        if (t != null && Str(t, "deleted_utc").Length == 0
+                            && (Has(Str(t, "title")) || Arr(t, "messages").OfType<JsonObject>().Any(m => Has(Str(m, "body")))))
+                            hits.Add(new JsonObject { ["section"] = "syndication", ["kind"] = "chat", ["code"] = Str(t, "code"), ["id"] = Str(t, "id"), ["title"] = Str(t, "title") });
+                    foreach (var it in Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>())
+                        if (Has(Str(it, "title"), Str(it, "objective"), Str(it, "description")))
+                            hits.Add(new JsonObject { ["section"] = "planning", ["kind"] = "plan", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
+                    foreach (var sc in Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope"))
+                        foreach (var it in (sc.Value as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                            if (Has(Str(it, "title"), Str(it, "text")))
+                                hits.Add(new JsonObject { ["section"] = "environment", ["kind"] = "rule", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
+                    foreach (var a in Arr(p, "activity").OfType<JsonObject>())
+                        if (Has(Str(a, "title"), Str(a, "detail")))
+                            hits.Add(new JsonObject { ["section"] = "activity", ["kind"] = Str(a, "type"), ["code"] = "", ["id"] = Str(a, "id"), ["title"] = Str(a, "title") });
+                    if (hits.Count == 0) continue;
+                    rows.Add(new JsonObject
+                    {
+                        ["site_name"] = Str(p, "site_name"),
+                        ["matches"] = new JsonArray(hits.Take(10).Select(x => (JsonNode)x).ToArray()),
+                        ["total"] = hits.Count,
+                    });
+                }
+                return Ok(new JsonObject { ["projects"] = rows, ["partial"] = false });
+            });
+
+            // ---- overview brief: what changed since the caller's last visit, what is waiting ----
+            h.Route("GET", "/coord/overview-brief.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var v = Obj(Obj(p, "visits"), r.UserId);
+                string since = Str(v, "project");
+                var changes = Arr(p, "activity").OfType<JsonObject>()
+                    .Where(a => since.Length == 0 || string.CompareOrdinal(Str(a, "ts"), since) > 0)
+                    .Reverse().Take(20)
+                    .Select(a => (JsonNode)new JsonObject
+                    {
+                        ["utc"] = Str(a, "ts"), ["kind"] = Str(a, "type"), ["headline"] = Str(a, "title"), ["detail"] = Str(a, "detail"),
+                        ["by_label"] = Str(a, "actor"), ["target"] = new JsonObject { ["tab"] = "activity", ["id"] = Str(a, "id") },
+                    }).ToArray();
+                var items = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>().ToList();
+                int active = items.Count(i => Str(i, "status") == "ACTIVE"), blocked = items.Count(i => Str(i, "status") == "BLOCKED");
+                int unread = Obj(Obj(p, "chat"), "topics").Select(t => t.Value as JsonObject)
+                    .Count(t => t != null && Str(t, "deleted_utc").Length == 0 && Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count);
+                var attention = new JsonArray();
+                if (unread > 0) attention.Add(new JsonObject { ["kind"] = "unread_chats", ["text"] = unread + " chat" + (unread == 1 ? "" : "s") + " with unread messages", ["count"] = unread, ["target"] = new JsonObject { ["tab"] = "chats", ["filter"] = "unread" } });
+                if (blocked > 0) attention.Add(new JsonObject { ["kind"] = "blocked_plans", ["text"] = blocked + " blocked plan" + (blocked == 1 ? "" : "s"), ["count"] = blocked, ["target"] = new JsonObject { ["tab"] = "planning", ["filter"] = "BLOCKED" } });
+                var focus = new JsonArray(items.Where(i => Str(i, "status") == "ACTIVE").Take(2).Select(i => (JsonNode)new JsonObject
+                {
+                    ["code"] = Str(i, "short_code"), ["title"] = Str(i, "title"), ["line"] = Str(i, "objective"),
+                    ["target"] = new JsonObject { ["tab"] = "planning", ["id"] = Str(i, "id") },
+                }).ToArray());
+                return Ok(new JsonObject
+                {
+                    ["since_utc"] = since.Length > 0 ? since : Str(p, "created_utc"),
+                    ["now_utc"] = Now(),
+                    ["since_label_hint"] = since.Length == 0 ? "first_visit" : "",
+                    ["attention"] = attention,
+                    ["changes"] = new JsonArray(changes),
+                    ["focus"] = focus,
+                    ["meaningful_count"] = changes.Length,
+                    ["plans_summary"] = new JsonObject { ["in_progress"] = active, ["blocked"] = blocked },
+                });
+            });
+
+            // ---- coworking switch: the caller's preference per project and the project's state ----
+            h.Route("POST", "/coord/coworking.php", r =>
+            {
+                string action = r.S("action");
+                var prefs = Obj(h.Store.Section("coworking_prefs"), r.UserId);
+                JsonObject State(JsonObject p) => Obj(p, "coworking");
+                bool ProjectActive(JsonObject p) => Str(State(p), "state").Length == 0 || Str(State(p), "state") == "ACTIVE";
+                if (action == "summary" || action == "suspend_unset")
+                {
+                    bool any = false;
+                    foreach (var kv in h.Store.Projects)
+                    {
+                        var p = kv.Value as JsonObject;
+                        if (p == null || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                        var mine = Obj(prefs, Str(p, "project_id"));
+                        // A person who never chose keeps coworking on, unless this call opts out.
+                        if (action == "suspend_unset" && !Bool(mine, "set")) { mine["coworking"] = false; mine["set"] = true; mine["changed_utc"] = Now(); }
+                        bool on = !Bool(mine, "set") || Bool(mine, "coworking");
+                        if (on && ProjectActive(p)) any = true;
+                    }
+                    return Ok(new JsonObject { ["active_anywhere"] = any });
+                }
+                var pr = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (pr == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                var pref = Obj(prefs, Str(pr, "project_id"));
+                string role = ProjectEndpoints.RoleOf(pr, r.UserId);
+                bool changed = false;
+                switch (action)
+                {
+                    case "get": break;
+                    case "set":
+                        if (r.Body["coworking"] is JsonValue cv && cv.TryGetValue<bool>(out bool on))
+                        { changed = !Bool(pref, "set") || Bool(pref, "coworking") != on; pref["coworking"] = on; pref["set"] = true; pref["changed_utc"] = Now(); }
+                        if (Bool(r.Body, "explained")) pref["explained"] = true;
+                        break;
+                    case "set_state":
+                    {
+                        if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner and managers can suspend or resume coworking");
+                        string st = r.S("state");
+                        if (st != "ACTIVE" && st != "SUSPENDED") return Err(400, "ERR_INVALID_FIELD", "state must be ACTIVE or SUSPENDED", new JsonObject { ["field"] = "state" });
+                        changed = Str(State(pr), "state") != st;
+                        State(pr)["state"] = st; State(pr)["changed_by"] = AuthEndpoints.Label(r.User); State(pr)["changed_utc"] = Now();
+                        if (changed) Activity(h, pr, r.User, "collaboration", st == "ACTIVE" ? "Resumed coworking" : "Suspended coworking", "", "");
+                        break;
+                    }
+                    default:
+                        return Err(400, "ERR_INVALID_FIELD", "action must be get, set, set_state, summary or suspend_unset", new JsonObject { ["field"] = "action" });
+                }
+                return Ok(new JsonObject
+                {
+                    ["coworking"] = !Bool(pref, "set") || Bool(pref, "coworking"),
+                    ["set"] = Bool(pref, "set"),
+                    ["explained"] = Bool(pref, "explained"),
+                    ["changed"] = changed,
+                    // Remote execution needs the dispatch service, which the stand-in does not run.
+                    ["remote_execution_ready"] = false,
+                    ["project"] = new JsonObject
+                    {
+                        ["state"] = ProjectActive(pr) ? "ACTIVE" : Str(State(pr), "state"),
+                        ["can_change"] = role == ProjectEndpoints.Owner || role == ProjectEndpoints.Manager,
+                        ["changed_by"] = Str(State(pr), "changed_by"),
+                        ["changed_utc"] = Str(State(pr), "changed_utc"),
+                        ["collaborators"] = Math.Max(0, Obj(pr, "members").Count - 1),
+                    },
+                });
+            });
+
             // ---- live feed ----
             h.Route("POST", "/coord/live.php", r =>
             {
@@ -240,6 +485,38 @@ namespace GalsaTra.Stubs.CloudStandIn
                     return Ok(new JsonObject { ["accepted"] = true, ["stored"] = list.Count });
                 });
             }
+
+            // ---- memory cloud (files the agents copied into the project's collective memory) ----
+            h.Route("POST", "/coord/context/memory-cloud.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
+                if (p == null) return Err(404, "ERR_NOT_FOUND", "no such project for this account");
+                var files = Arr(p, "memory_cloud");
+                var x = files.OfType<JsonObject>().FirstOrDefault(f => Str(f, "id") == r.S("id"));
+                switch (r.S("action"))
+                {
+                    case "list":
+                    {
+                        string q = r.S("q").ToLowerInvariant(), kind = r.S("kind"), author = r.S("author");
+                        var rows = files.OfType<JsonObject>()
+                            .Where(f => kind.Length == 0 || Str(f, "kind") == kind)
+                            .Where(f => author.Length == 0 || Str(f, "author_user_id") == author)
+                            .Where(f => q.Length == 0 || (Str(f, "name") + " " + Str(f, "content")).ToLowerInvariant().Contains(q))
+                            .Select(f => { var c = (JsonObject)f.DeepClone(); c.Remove("content"); return (JsonNode)c; }).ToArray();
+                        return Ok(new JsonObject { ["state"] = "OK", ["entries"] = new JsonArray(rows) });
+                    }
+                    case "get":
+                        if (x == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                        return Ok(new JsonObject { ["entry"] = x.DeepClone() });
+                    case "delete":
+                        if (x == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
+                        if (Str(x, "author_user_id") != r.UserId) return Err(403, "ERR_CAPABILITY", "only the author can remove this entry");
+                        files.Remove(x);
+                        return Ok(new JsonObject { ["deleted"] = r.S("id") });
+                    default:
+                        return Err(400, "ERR_INVALID_FIELD", "action must be list, get or delete", new JsonObject { ["field"] = "action" });
+                }
+            });
 
             // ---- agents' memory (Memory page: list, get, edit / hide / restore, bulk by names) ----
             h.Route("POST", "/coord/context/agent-memory.php", r =>
