@@ -5,7 +5,8 @@
  * retry sends only the rest. Read marks go to the unread ledger (section "syndication"), the
  * needs-reply count to the cached membership entry, and live changes come from the core's live
  * feed. Suggested questions use the core's SuggestClient on the "syndication" section, and the
- * dismissed ones the suggest-dismissed route, both read into ChatModel types here. TryGet is the
+ * dismissed ones the suggest-dismissed route through the Planning drawer's ManifestDismissed, both
+ * read into ChatModel types here. TryGet is the
  * only way to get one, and gives null with the reason while the core is not loaded.
  */
 using System;
@@ -16,7 +17,6 @@ namespace GalsaTra.App.Areas.Syndication;
 public sealed class CoreSyndicationBridge
 {
     internal const string Section = "syndication";
-    private const string DismissedPath = "/coord/suggest-dismissed.php";
 
     private CoreSyndicationBridge() { }
 
@@ -140,55 +140,38 @@ public sealed class CoreSyndicationBridge
         return c;
     }
 
-    // ---- dismissed suggestions -----------------------------------------------------------------
+    // ---- dismissed suggestions: the same route, bodies and reading as the Planning drawer's ------
 
     internal ChatModel.DismissedList DismissedList(string bearer, string site, string section)
     {
-        var res = new ChatModel.DismissedList();
-        string err, code;
-        var r = Send(bearer, site, section, "list", null);
-        var d = WsJson.Data(r, out err, out code);
-        res.HttpStatus = r != null ? r.HttpStatus : 0;
-        if (d == null) { res.Error = ChatCopy.Words(err); res.Code = code; return res; }
-        var arr = MiniJson.Arr(d, "items");
-        if (arr != null)
-            foreach (var o in arr)
+        var r = Manifest.ManifestDismissed.Parse(Send(bearer, Manifest.ManifestDismissed.ListRequestBody(site ?? "", section ?? Section)));
+        var res = new ChatModel.DismissedList { Ok = r.Ok, OldServer = r.OldServer, HttpStatus = r.HttpStatus,
+                                                DeletedCount = r.DeletedCount, Error = ChatCopy.Words(r.Error), Code = r.Code };
+        foreach (var x in r.Items)
+            res.Items.Add(new ChatModel.DismissedItem
             {
-                var x = o as Dictionary<string, object>;
-                if (x == null || MiniJson.Str(x, "id").Length == 0) continue;
-                res.Items.Add(new ChatModel.DismissedItem
-                {
-                    Id = MiniJson.Str(x, "id"), Section = MiniJson.Str(x, "section"), Title = MiniJson.Str(x, "title"),
-                    KindLabel = MiniJson.Str(x, "kind_label"), Reason = MiniJson.Str(x, "reason"),
-                    DismissedUtc = MiniJson.Str(x, "dismissed_utc"), ByLabel = MiniJson.Str(x, "by_label"),
-                    RemovesUtc = MiniJson.Str(x, "removes_utc"),
-                });
-            }
-        res.DeletedCount = (int)MiniJson.Num(d, "deleted_count", 0);
-        res.Ok = true;
+                Id = x.Id, Section = x.Section, Title = x.Title, KindLabel = x.KindLabel, Reason = x.Reason,
+                DismissedUtc = x.DismissedUtc, ByLabel = x.ByLabel, RemovesUtc = x.RemovesUtc,
+            });
         return res;
     }
 
-    internal ChatModel.WriteResult DismissedRestore(string bearer, string site, string section, string id) => DismissedWrite(Send(bearer, site, section, "restore", id));
-    internal ChatModel.WriteResult DismissedDelete(string bearer, string site, string section, string id) => DismissedWrite(Send(bearer, site, section, "delete", id));
+    internal ChatModel.WriteResult DismissedRestore(string bearer, string site, string section, string id)
+        => WriteOf(Manifest.ManifestDismissed.ParseWrite(Send(bearer, Manifest.ManifestDismissed.RestoreBody(site ?? "", section ?? Section, id))));
+    internal ChatModel.WriteResult DismissedDelete(string bearer, string site, string section, string id)
+        => WriteOf(Manifest.ManifestDismissed.ParseWrite(Send(bearer, Manifest.ManifestDismissed.DeleteBody(site ?? "", section ?? Section, id))));
 
-    private static ChatModel.WriteResult DismissedWrite(ApiResponse r)
+    private static ChatModel.WriteResult WriteOf(Manifest.DismissedWrite w)
     {
-        var res = new ChatModel.WriteResult { HttpStatus = r != null ? r.HttpStatus : 0 };
-        string err, code;
-        var d = WsJson.Data(r, out err, out code);
-        if (d == null) { res.Error = ChatCopy.Words(err); res.Code = code; return res; }
-        res.DismissedCount = (int)MiniJson.Num(d, "dismissed_count", -1);
-        res.Visible = WsJson.Bool(d, "visible");
-        res.Ok = true;
-        return res;
+        return new ChatModel.WriteResult { Ok = w.Ok, HttpStatus = w.HttpStatus, Error = ChatCopy.Words(w.Error), Code = w.Code,
+                                           Visible = w.Visible, DismissedCount = w.DismissedCount };
     }
 
-    private static ApiResponse Send(string bearer, string site, string section, string action, string id)
+    private static Manifest.ManifestHttpResponse Send(string bearer, string body)
     {
-        string body = "{\"project\":" + MiniJson.Q(site ?? "") + ",\"section\":" + MiniJson.Q(section ?? Section)
-            + ",\"action\":" + MiniJson.Q(action) + (id != null ? ",\"id\":" + MiniJson.Q(id) : "") + "}";
-        try { return RemoteApi.PostJson(DismissedPath, body, bearer, 20000); }
-        catch { return null; }
+        ApiResponse r = null;
+        try { r = RemoteApi.PostJson(Manifest.ManifestDismissed.Path, body, bearer, 20000); }
+        catch { }
+        return Manifest.CoreManifestTransport.From(r);
     }
 }
