@@ -102,10 +102,12 @@ namespace GalsaTra
 
             // continue_session continues the caller's own live session of this project.
             string continueId = null;
+            AgentGrant held = null;
             if (JTrue(body, "continue_session"))
             {
-                AgentGrant held = ResolveSessionGrant(JStr(body, "grant_id"));
+                held = ResolveSessionGrant(JStr(body, "grant_id"));
                 if (held != null && held.IsLive && ProjectContextMatches(m.Ref, held)) continueId = held.CloudGrantId;
+                else held = null;
             }
 
             AgentCapability.Result cap = AgentCapability.ForOpen(m.Ref);
@@ -143,6 +145,22 @@ namespace GalsaTra
                 return;
             }
             OpenKey96Done(key);
+
+            // The cloud continued the session this PC already holds: the same local grant carries on.
+            if (held != null && held.IsLive && string.Equals(held.CloudGrantId, r.GrantId, StringComparison.Ordinal))
+            {
+                DateTime exp;
+                if (DateTime.TryParse(r.ExpiresAtUtc, System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out exp))
+                    held.ExpiresUtc = DateTime.SpecifyKind(exp, DateTimeKind.Utc);
+                NoteSessionConfirmedByServer(held, DateTime.UtcNow);
+                NoteHardDeadline(held.GrantId, r.RawData);
+                try { AgentGrantPersistence.Upsert(held); } catch { }
+                SegnaTraffico(held);
+                string same = "{\"grant\":" + held.ToClientJson(null) + ",\"server_session_id\":\"" + JEsc(r.GrantId) + "\",\"project\":\"" + JEsc(m.Ref) + "\",\"note\":\"" + JEsc(SameGrantNote96) + "\"}";
+                Respond(ctx, 200, WithRawFirst(LooksJson(r.RawData) ? r.RawData : "{\"ok\":true}", "grant", same));
+                return;
+            }
 
             string localId = "agt_" + Guid.NewGuid().ToString("N");
             AgentGrant g = AgentGrantStore.RecreateFromPersisted(localId, r.GrantId, m.Ref, string.IsNullOrEmpty(label) ? "agent" : label,
