@@ -8,7 +8,7 @@
  * the delete walk) with the session's capability; the single reads (read_file, stat) ride the
  * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
  * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
- * suggestions to the suggestion lists, coworking_* to the signed order exchange and the
+ * suggestions to the suggestion lists, project_memory to the context memory, coworking_* to the signed order exchange and the
  * assignments boundary, db to the database plane. A name no route here serves
  * answers false, and the dispatcher gives its 404.
  */
@@ -64,6 +64,7 @@ namespace GalsaTra
                 case "planning_preflight": ProgramRoute(ctx, WithKeyLast(WithoutTopKeys(body, "action"), "action", "planning_preflight")); return true;
                 case "suggestions": SuggestionsRoute(ctx, body); return true;
                 case "team_update": TeamUpdateRoute(ctx, body); return true;
+                case "project_memory": ProjectMemoryRoute(ctx, body); return true;
                 case "coworking_propose_task": CoworkingProposeRoute(ctx, body); return true;
                 case "coworking_task_status":
                 case "coworking_task_update":
@@ -558,6 +559,24 @@ namespace GalsaTra
             Respond(ctx, 200, sb.Append("}}").ToString());
         }
 
+        /// <summary>project_memory: the project's memory entries, listed (with q) or one read in
+        /// full by name, through the context memory boundary.</summary>
+        static void ProjectMemoryRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, false);
+            if (tok == null) return;
+            string name = JStr(body, "name");
+            string req = "{\"site_name\":" + MiniJson.Q(ProjectRef.Wire(project))
+                + (name == "" ? ",\"action\":\"list\"" + (JStr(body, "q") != "" ? ",\"q\":" + MiniJson.Q(JStr(body, "q")) : "")
+                              : ",\"action\":\"get\",\"name\":" + MiniJson.Q(name) + RawMembers(body, "q", "section", "offset", "limit"))
+                + "}";
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/context/agent-memory.php", req, 30000);
+            RelayCoord(ctx, r, "project_memory");
+        }
+
         /// <summary>team_update: a note for the team, recorded in the session.</summary>
         static void TeamUpdateRoute(HttpListenerContext ctx, string body)
         {
@@ -567,9 +586,7 @@ namespace GalsaTra
             if (tok == null) return;
             string cloudBody = MergeSessionBody(WithoutTopKeys(body, "grant_id", "project_name", "site_name"), ProjectRef.Wire(g.ProjectId), g.CloudGrantId);
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/agent/team/update.php", cloudBody, 30000);
-            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
-            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "team_update"));
+            RelayCoord(ctx, r, "team_update");
         }
 
         /// <summary>coworking_propose_task: the signed order exchange (prepare, check, sign,
@@ -623,9 +640,7 @@ namespace GalsaTra
                 if (JStr(body, "task_id") != "") sb.Append(",\"id\":").Append(MiniJson.Q(JStr(body, "task_id")));
             }
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/coworking/assignments.php", sb.Append("}").ToString(), 30000);
-            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
-            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", name));
+            RelayCoord(ctx, r, name);
         }
 
         /// <summary>write_status: the project's write pacing as the exec plane keeps it.</summary>
@@ -637,6 +652,15 @@ namespace GalsaTra
             string tok = AgentToken(ctx, g, project, false);
             if (tok == null) return;
             RelayExec(ctx, AgentExecutorClient.CoordPost(tok, "/agent/ftp/write-status.php", "{\"project_id\":" + MiniJson.Q(ProjectRef.Wire(project)) + "}", 15000), "WRITE_STATUS_FAILED", false);
+        }
+
+        /// <summary>A coordination answer relayed: the cloud's own JSON with its status, a page
+        /// that is not the control plane's turned into a structured error.</summary>
+        static void RelayCoord(HttpListenerContext ctx, AgentExecutorClient.BatchResult r, string where)
+        {
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", where));
         }
 
         /// <summary>An exec-plane answer relayed: the write-safety refusals as they are, the rest
@@ -732,9 +756,7 @@ namespace GalsaTra
             string env = EnvRelay501(body);
             if (env.Length > 0) cloudBody = cloudBody.Substring(0, cloudBody.Length - 1) + env + "}";
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/program.php", cloudBody, 60000);
-            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
-            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "project_program"));
+            RelayCoord(ctx, r, "project_program");
         }
 
         /// <summary>db_*: the database plane; exec needs a session, the reads the project's read
