@@ -188,17 +188,36 @@ namespace GalsaTra
             Respond(ctx, 200, WithRawFirst(raw, "grant", grant));
         }
 
-        /// <summary>finish_session: the cloud close with the handoff, then the local grant ends.</summary>
+        /// <summary>finish_session: the cloud close with the handoff; the local grant ends whatever
+        /// the cloud said (EndTruth words the outcome). A grant this PC already ended by an
+        /// earlier finish_session sends the END again (repeat), so an END whose answer was lost or
+        /// left the close unconfirmed is completed that way; an expired one still gets its END.</summary>
         static void FinishSessionRoute(HttpListenerContext ctx, string body)
         {
             string gid = JStr(body, "grant_id");
             if (gid == "") { Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_GRANT_ID\",\"reason\":\"finish_session needs the grant_id open_project returned\"}"); return; }
-            AgentGrant g = ResolveLiveGrant(ctx, gid, AgentGrantStore.Get(gid), "Nothing is left to close.");
-            if (g == null) return;
+            AgentGrant g = AgentGrantStore.Get(gid);
+            bool repeat = g != null && !g.IsLive && g.Status == "completed";
+            // An expired session still gets its END (SendEnd falls back to the opening capability).
+            bool ended = repeat || ExpiredNotEnded86(g);
+            if (g == null)
+            {
+                string fc, fp, fl; DateTime fat;
+                if (AgentGrantPersistence.TryGetFinished(gid, out fc, out fp, out fl, out fat) && fc != "" && fp != "")
+                {
+                    g = new AgentGrant { GrantId = gid, CloudGrantId = fc, ProjectId = fp, AgentLabel = fl, Status = "completed" };
+                    repeat = ended = true;
+                }
+            }
+            if (!ended)
+            {
+                g = ResolveLiveGrant(ctx, gid, g, "Nothing is left to close.");
+                if (g == null) return;
+            }
             string field, marker;
             if (AgentCallMarkup(body, out field, out marker)) { Respond(ctx, 400, AgentCallMarkupJson(field, marker)); return; }
             string overrideReason = JStr(body, "needs_reply_override");
-            if (overrideReason.Trim() == "")
+            if (!ended && overrideReason.Trim() == "")
             {
                 string waiting = NeedsReplyRefusal(g.GrantId, g.ProjectId, g.CloudGrantId);
                 if (waiting != null) { Respond(ctx, 409, waiting); return; }
@@ -221,25 +240,23 @@ namespace GalsaTra
                 Respond(ctx, cc, refused);
                 return;
             }
+            EndLocally(g, changelog);
             if (NotYourSessionEnd(cloud.RawData, false))
             {
                 int nc;
                 string nj = NotYourSessionJson(cloud.HttpStatus, cloud.RawData, false, changelog, changed, risks,
                     JStr(body, "next_action"), JStr(body, "no_durable_knowledge"), feedback, out nc);
-                EndLocally(g, changelog);
                 Respond(ctx, nc, nj);
                 return;
             }
-            if (cloud.Ok)
-            {
-                EndLocally(g, changelog);
-                RecordSessionEnd(g.ProjectId, g.AgentLabel, changelog, g.CloudGrantId);
-            }
+            if (cloud.Ok && !repeat) RecordSessionEnd(g.ProjectId, g.AgentLabel, changelog, g.CloudGrantId);
             int http;
-            string truth = EndTruth(false, cloud.HttpStatus, cloud.RawData, cloud.Ok ? "" : cloud.Error, false,
+            string truth = EndTruth(repeat, cloud.HttpStatus, cloud.RawData, cloud.Ok ? "" : cloud.Error, false,
                 !string.IsNullOrEmpty(changed) || !string.IsNullOrEmpty(risks), feedback.Trim() != "", out http);
-            string cut = FeedbackTruncatedJson503(feedback, cloud.RawData, true) + FeedbackRepeatJson503(feedback, cloud.RawData, false);
+            string cut = FeedbackTruncatedJson503(feedback, cloud.RawData, true) + FeedbackRepeatJson503(feedback, cloud.RawData, repeat);
             if (cut.Length > 0 && truth.StartsWith("{", StringComparison.Ordinal)) truth = "{" + cut + truth.Substring(1);
+            if (via != EndViaSession && truth.EndsWith("}", StringComparison.Ordinal))
+                truth = truth.Substring(0, truth.Length - 1) + ",\"end_via\":\"" + JEsc(via) + "\",\"end_note\":\"" + JEsc(EndResentNote) + "\"}";
             Respond(ctx, http, truth);
         }
 
