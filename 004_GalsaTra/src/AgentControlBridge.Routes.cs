@@ -8,9 +8,9 @@
  * the delete walk) with the session's capability; the single reads (read_file, stat) ride the
  * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
  * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
- * suggestions to the suggestion lists, project_memory to the context memory, coworking_* to the signed order exchange and the
- * assignments boundary, db to the database plane. A name no route here serves
- * answers false, and the dispatcher gives its 404.
+ * suggestions to the suggestion lists, project_memory to the context memory, coworking_* to the
+ * signed order exchange and the assignments boundary, db to the database plane. A name no route
+ * here serves answers false, and the dispatcher gives its 404.
  */
 using System;
 using System.Collections.Generic;
@@ -137,11 +137,6 @@ namespace GalsaTra
                     return;
                 }
                 OpenKey96Done(key);
-                if (LooksJson(r.RawData) && AgentMcpServer.TopLevelOk(r.RawData) == false && JStr(r.RawData, "reason") != "")
-                {
-                    Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 409, r.RawData);
-                    return;
-                }
                 Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 502, BuildReserveFailed(r.Error, r.HttpStatus, m.Ref, r.ServerMessage, r.ServerField));
                 return;
             }
