@@ -6,7 +6,7 @@
  * this stand-in issued at login-otp (401 ERR_UNAUTHORIZED otherwise). One lock serialises all
  * handlers; the store is saved after every non-GET request when a data file was given.
  *
- * Start:  dotnet run --project stubs/CloudStandIn -- --port 8787 [--data FILE]
+ * Start:  dotnet run --project stubs/CloudStandIn -- --port 8787 [--data FILE] [--verbose]
  * Then:   GALSATRA_API_BASE=http://127.0.0.1:8787
  */
 using System.Net;
@@ -33,7 +33,11 @@ namespace GalsaTra.Stubs.CloudStandIn
         public IFormCollection Form;
         public string Token = "";
         public JsonObject User;   // the signed-in user's row, null on open endpoints
+        public JsonObject Capability;   // the capability record when the bearer is a capability token
         public string UserId => User == null ? "" : (string)User["user_id"];
+
+        /// <summary>True for a user session, or for a capability token that carries this cap.</summary>
+        public bool Can(string cap) => Capability == null || (Capability["caps"] is JsonArray a && a.Any(n => n?.GetValue<string>() == cap));
 
         public string Q(string key) { var v = Query?[key].ToString(); return v ?? ""; }
         public string S(string key) { return StandInStore.Str(Body, key); }
@@ -66,6 +70,8 @@ namespace GalsaTra.Stubs.CloudStandIn
         readonly object _lk = new object();
         WebApplication _app;
         readonly TextWriter _console;
+        /// <summary>When true, every request is printed with its answer's status and code.</summary>
+        public bool Verbose { get; set; }
 
         public StandInHost(string dataFile = null, TextWriter console = null)
         {
@@ -79,6 +85,9 @@ namespace GalsaTra.Stubs.CloudStandIn
             AgentEndpoints.Map(this);
             ConnectionsEndpoints.Map(this);
             HarvestEndpoints.Map(this);
+            SessionEndpoints.Map(this);
+            RevealEndpoints.Map(this);
+            WorkUnitEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
@@ -149,6 +158,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 rep = Dispatch(r);
                 if (r.Method != "GET") Store.Save();
             }
+            if (Verbose)
+                Say(r.Method + " " + r.Path + " -> " + rep.Status + (rep.Json is JsonObject jo ? " " + StandInStore.Str(jo, "code") : ""));
             ctx.Response.StatusCode = rep.Status;
             if (rep.Bytes != null)
             {
@@ -166,9 +177,29 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (!_routes.TryGetValue(r.Method + " " + r.Path, out h) && !_routes.TryGetValue("* " + r.Path, out h))
             {
                 Say("no such endpoint: " + r.Method + " " + r.Path);
-                return Err(404, "ERR_NOT_FOUND", "the stand-in has no endpoint " + r.Method + " " + r.Path);
+                // No code: the clients read a code-less 404 as "this server does not offer this
+                // yet" and degrade as they would against an older server.
+                return Err(404, "", "the stand-in has no endpoint " + r.Method + " " + r.Path);
             }
-            if (!_open.Contains(r.Path))
+            if (!_open.Contains(r.Path) && r.Token.StartsWith("snc1.", StringComparison.Ordinal))
+            {
+                // A capability token stands for its user on its one project, until it expires or
+                // its session ends.
+                var cap = Store.Section("capabilities")[r.Token] as JsonObject;
+                bool live = cap != null && StandInStore.Str(cap, "revoked_utc").Length == 0
+                    && DateTime.TryParse(StandInStore.Str(cap, "expires_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var until) && until > DateTime.UtcNow;
+                if (!live) return Err(401, "ERR_CAPABILITY_INVALID", "this capability token is not valid any more: mint a new one");
+                r.Capability = cap;
+                r.User = Store.Users[StandInStore.Str(cap, "user_id")] as JsonObject;
+                if (r.User == null) return Err(401, "ERR_CAPABILITY_INVALID", "the capability's account no longer exists");
+                string named = r.Arg("project_id");
+                if (named.Length == 0) named = r.Arg("site_name");
+                if (named.Length == 0) named = r.Arg("project");
+                var scoped = named.Length == 0 ? null : ProjectEndpoints.Find(this, r.UserId, named);
+                if (scoped != null && StandInStore.Str(scoped, "project_id") != StandInStore.Str(cap, "project_id"))
+                    return Err(403, "ERR_CAPABILITY", "this capability is for another project");
+            }
+            else if (!_open.Contains(r.Path))
             {
                 r.User = Store.UserForToken(r.Token);
                 if (r.User == null)
@@ -202,12 +233,14 @@ namespace GalsaTra.Stubs.CloudStandIn
         {
             int port = 8787;
             string data = null;
+            bool verbose = false;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i]);
                 else if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
+                else if (args[i] == "--verbose") verbose = true;
             }
-            await using var host = new StandInHost(data);
+            await using var host = new StandInHost(data) { Verbose = verbose };
             string url = await host.StartAsync(port);
             host.Say("GalsaTra cloud STAND-IN listening on " + url + (data != null ? " (data file " + data + ")" : " (in memory)"));
             host.Say("point the program at it: GALSATRA_API_BASE=" + url);
