@@ -299,4 +299,44 @@ public class McpTests
             Assert.Equal(1, Count(sent, "/agent/db-exec.php"));
         });
     }
+
+    [Fact]
+    public async System.Threading.Tasks.Task Live_OpenProjectOnTheCloudStandIn_NeedsAnObjective_AndFinishEndsTheSession()
+    {
+        var codes = new Dictionary<string, string>();
+        var cloud = new GalsaTra.Stubs.CloudStandIn.StandInHost(null, TextWriter.Null);
+        cloud.CodeIssued += (e, c) => { lock (codes) codes[e] = c; };
+        string url = await cloud.StartAsync(0);
+        string oldBase = RemoteApi.BaseUrl;
+        try
+        {
+            InSandbox(_ =>
+            {
+                Assert.True(RemoteApi.SetBaseUrl(url));
+                Assert.True(AuthClient.Register(new AuthClient.RegisterArgs { FirstName = "Ed", LastName = "T", Phone = "", Email = "ed@example.org", Gender = "" }).Ok);
+                Assert.True(AuthClient.VerifyRegistrationOtp("ed@example.org", codes["ed@example.org"], false, "pc", out AuthState st).Ok);
+                Assert.True(AuthClient.ProjectsAdd(st.Token, "shop", "", "Shop", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+                AgentControlBridge.BearerProvider = () => st.Token;
+                try
+                {
+                    Assert.True(AgentControlBridge.Start());
+                    var noObjective = Call("open_project", "{\"project_name\":\"shop\",\"policy_ack\":true}");
+                    Assert.True(noObjective.isError);
+                    Assert.Equal("CLOUD_SESSION_RESERVE_FAILED", MiniJson.Str(noObjective.text, "error"));
+                    Assert.Equal("objective", MiniJson.Str(noObjective.text, "field"));
+
+                    var open = Call("open_project", "{\"project_name\":\"shop\",\"changelog\":\"tidy the footer\",\"policy_ack\":true}");
+                    Assert.False(open.isError);
+                    string gid = MiniJson.Str(MiniJson.Obj(MiniJson.Obj(open.text, "grant"), "grant"), "grant_id");
+                    Assert.Equal("extended", MiniJson.Str(Call("keep_session_alive", "{\"grant_id\":\"" + gid + "\"}").text, "beat"));
+
+                    var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\",\"token_usage\":{\"total\":null,\"source\":\"test\",\"unknown_reason\":\"not reported\"}}");
+                    Assert.True((bool)done.text["local_session_closed"]);
+                    Assert.True(Call("keep_session_alive", "{\"grant_id\":\"" + gid + "\"}").isError);
+                }
+                finally { AgentControlBridge.Stop(); AgentControlBridge.BearerProvider = null; AgentCapability.ResetForTest(); ProjectMembership.ResetForTest(); }
+            });
+        }
+        finally { RemoteApi.SetBaseUrl(oldBase); await cloud.DisposeAsync(); }
+    }
 }
