@@ -8,9 +8,9 @@
  * the delete walk) with the session's capability; the single reads (read_file, stat) ride the
  * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
  * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
- * suggestions to the suggestion lists, coworking_* to the signed order exchange and the
- * assignments boundary, db to the database plane. A name no route here serves
- * answers false, and the dispatcher gives its 404.
+ * suggestions to the suggestion lists, project_memory to the context memory, coworking_* to the
+ * signed order exchange and the assignments boundary, db to the database plane. A name no route
+ * here serves answers false, and the dispatcher gives its 404.
  */
 using System;
 using System.Collections.Generic;
@@ -64,6 +64,7 @@ namespace GalsaTra
                 case "planning_preflight": ProgramRoute(ctx, WithKeyLast(WithoutTopKeys(body, "action"), "action", "planning_preflight")); return true;
                 case "suggestions": SuggestionsRoute(ctx, body); return true;
                 case "team_update": TeamUpdateRoute(ctx, body); return true;
+                case "project_memory": ProjectMemoryRoute(ctx, body); return true;
                 case "coworking_propose_task": CoworkingProposeRoute(ctx, body); return true;
                 case "coworking_task_status":
                 case "coworking_task_update":
@@ -102,10 +103,12 @@ namespace GalsaTra
 
             // continue_session continues the caller's own live session of this project.
             string continueId = null;
+            AgentGrant held = null;
             if (JTrue(body, "continue_session"))
             {
-                AgentGrant held = ResolveSessionGrant(JStr(body, "grant_id"));
+                held = ResolveSessionGrant(JStr(body, "grant_id"));
                 if (held != null && held.IsLive && ProjectContextMatches(m.Ref, held)) continueId = held.CloudGrantId;
+                else held = null;
             }
 
             AgentCapability.Result cap = AgentCapability.ForOpen(m.Ref);
@@ -134,15 +137,26 @@ namespace GalsaTra
                     return;
                 }
                 OpenKey96Done(key);
-                if (LooksJson(r.RawData) && AgentMcpServer.TopLevelOk(r.RawData) == false && JStr(r.RawData, "reason") != "")
-                {
-                    Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 409, r.RawData);
-                    return;
-                }
                 Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 502, BuildReserveFailed(r.Error, r.HttpStatus, m.Ref, r.ServerMessage, r.ServerField));
                 return;
             }
             OpenKey96Done(key);
+
+            // The cloud continued the session this PC already holds: the same local grant carries on.
+            if (held != null && held.IsLive && string.Equals(held.CloudGrantId, r.GrantId, StringComparison.Ordinal))
+            {
+                DateTime exp;
+                if (DateTime.TryParse(r.ExpiresAtUtc, System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out exp))
+                    held.ExpiresUtc = DateTime.SpecifyKind(exp, DateTimeKind.Utc);
+                NoteSessionConfirmedByServer(held, DateTime.UtcNow);
+                NoteHardDeadline(held.GrantId, r.RawData);
+                try { AgentGrantPersistence.Upsert(held); } catch { }
+                SegnaTraffico(held);
+                string same = "{\"grant\":" + held.ToClientJson(null) + ",\"server_session_id\":\"" + JEsc(r.GrantId) + "\",\"project\":\"" + JEsc(m.Ref) + "\",\"note\":\"" + JEsc(SameGrantNote96) + "\"}";
+                Respond(ctx, 200, WithRawFirst(LooksJson(r.RawData) ? r.RawData : "{\"ok\":true}", "grant", same));
+                return;
+            }
 
             string localId = "agt_" + Guid.NewGuid().ToString("N");
             AgentGrant g = AgentGrantStore.RecreateFromPersisted(localId, r.GrantId, m.Ref, string.IsNullOrEmpty(label) ? "agent" : label,
@@ -169,17 +183,36 @@ namespace GalsaTra
             Respond(ctx, 200, WithRawFirst(raw, "grant", grant));
         }
 
-        /// <summary>finish_session: the cloud close with the handoff, then the local grant ends.</summary>
+        /// <summary>finish_session: the cloud close with the handoff; the local grant ends whatever
+        /// the cloud said (EndTruth words the outcome). A grant this PC already ended by an
+        /// earlier finish_session sends the END again (repeat), so an END whose answer was lost or
+        /// left the close unconfirmed is completed that way; an expired one still gets its END.</summary>
         static void FinishSessionRoute(HttpListenerContext ctx, string body)
         {
             string gid = JStr(body, "grant_id");
             if (gid == "") { Respond(ctx, 400, "{\"ok\":false,\"error\":\"NO_GRANT_ID\",\"reason\":\"finish_session needs the grant_id open_project returned\"}"); return; }
-            AgentGrant g = ResolveLiveGrant(ctx, gid, AgentGrantStore.Get(gid), "Nothing is left to close.");
-            if (g == null) return;
+            AgentGrant g = AgentGrantStore.Get(gid);
+            bool repeat = g != null && !g.IsLive && g.Status == "completed";
+            // An expired session still gets its END (SendEnd falls back to the opening capability).
+            bool ended = repeat || ExpiredNotEnded86(g);
+            if (g == null)
+            {
+                string fc, fp, fl; DateTime fat;
+                if (AgentGrantPersistence.TryGetFinished(gid, out fc, out fp, out fl, out fat) && fc != "" && fp != "")
+                {
+                    g = new AgentGrant { GrantId = gid, CloudGrantId = fc, ProjectId = fp, AgentLabel = fl, Status = "completed" };
+                    repeat = ended = true;
+                }
+            }
+            if (!ended)
+            {
+                g = ResolveLiveGrant(ctx, gid, g, "Nothing is left to close.");
+                if (g == null) return;
+            }
             string field, marker;
             if (AgentCallMarkup(body, out field, out marker)) { Respond(ctx, 400, AgentCallMarkupJson(field, marker)); return; }
             string overrideReason = JStr(body, "needs_reply_override");
-            if (overrideReason.Trim() == "")
+            if (!ended && overrideReason.Trim() == "")
             {
                 string waiting = NeedsReplyRefusal(g.GrantId, g.ProjectId, g.CloudGrantId);
                 if (waiting != null) { Respond(ctx, 409, waiting); return; }
@@ -202,25 +235,23 @@ namespace GalsaTra
                 Respond(ctx, cc, refused);
                 return;
             }
+            EndLocally(g, changelog);
             if (NotYourSessionEnd(cloud.RawData, false))
             {
                 int nc;
                 string nj = NotYourSessionJson(cloud.HttpStatus, cloud.RawData, false, changelog, changed, risks,
                     JStr(body, "next_action"), JStr(body, "no_durable_knowledge"), feedback, out nc);
-                EndLocally(g, changelog);
                 Respond(ctx, nc, nj);
                 return;
             }
-            if (cloud.Ok)
-            {
-                EndLocally(g, changelog);
-                RecordSessionEnd(g.ProjectId, g.AgentLabel, changelog, g.CloudGrantId);
-            }
+            if (cloud.Ok && !repeat) RecordSessionEnd(g.ProjectId, g.AgentLabel, changelog, g.CloudGrantId);
             int http;
-            string truth = EndTruth(false, cloud.HttpStatus, cloud.RawData, cloud.Ok ? "" : cloud.Error, false,
+            string truth = EndTruth(repeat, cloud.HttpStatus, cloud.RawData, cloud.Ok ? "" : cloud.Error, false,
                 !string.IsNullOrEmpty(changed) || !string.IsNullOrEmpty(risks), feedback.Trim() != "", out http);
-            string cut = FeedbackTruncatedJson503(feedback, cloud.RawData, true) + FeedbackRepeatJson503(feedback, cloud.RawData, false);
+            string cut = FeedbackTruncatedJson503(feedback, cloud.RawData, true) + FeedbackRepeatJson503(feedback, cloud.RawData, repeat);
             if (cut.Length > 0 && truth.StartsWith("{", StringComparison.Ordinal)) truth = "{" + cut + truth.Substring(1);
+            if (via != EndViaSession && truth.EndsWith("}", StringComparison.Ordinal))
+                truth = truth.Substring(0, truth.Length - 1) + ",\"end_via\":\"" + JEsc(via) + "\",\"end_note\":\"" + JEsc(EndResentNote) + "\"}";
             Respond(ctx, http, truth);
         }
 
@@ -540,6 +571,24 @@ namespace GalsaTra
             Respond(ctx, 200, sb.Append("}}").ToString());
         }
 
+        /// <summary>project_memory: the project's memory entries, listed (with q) or one read in
+        /// full by name, through the context memory boundary.</summary>
+        static void ProjectMemoryRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g;
+            string project = CallProject(ctx, body, out g);
+            if (project == null) return;
+            string tok = AgentToken(ctx, g, project, false);
+            if (tok == null) return;
+            string name = JStr(body, "name");
+            string req = "{\"site_name\":" + MiniJson.Q(ProjectRef.Wire(project))
+                + (name == "" ? ",\"action\":\"list\"" + (JStr(body, "q") != "" ? ",\"q\":" + MiniJson.Q(JStr(body, "q")) : "")
+                              : ",\"action\":\"get\",\"name\":" + MiniJson.Q(name) + RawMembers(body, "q", "section", "offset", "limit"))
+                + "}";
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/context/agent-memory.php", req, 30000);
+            RelayCoord(ctx, r, "project_memory");
+        }
+
         /// <summary>team_update: a note for the team, recorded in the session.</summary>
         static void TeamUpdateRoute(HttpListenerContext ctx, string body)
         {
@@ -549,9 +598,7 @@ namespace GalsaTra
             if (tok == null) return;
             string cloudBody = MergeSessionBody(WithoutTopKeys(body, "grant_id", "project_name", "site_name"), ProjectRef.Wire(g.ProjectId), g.CloudGrantId);
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/agent/team/update.php", cloudBody, 30000);
-            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
-            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "team_update"));
+            RelayCoord(ctx, r, "team_update");
         }
 
         /// <summary>coworking_propose_task: the signed order exchange (prepare, check, sign,
@@ -605,9 +652,7 @@ namespace GalsaTra
                 if (JStr(body, "task_id") != "") sb.Append(",\"id\":").Append(MiniJson.Q(JStr(body, "task_id")));
             }
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/coworking/assignments.php", sb.Append("}").ToString(), 30000);
-            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
-            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", name));
+            RelayCoord(ctx, r, name);
         }
 
         /// <summary>write_status: the project's write pacing as the exec plane keeps it.</summary>
@@ -619,6 +664,15 @@ namespace GalsaTra
             string tok = AgentToken(ctx, g, project, false);
             if (tok == null) return;
             RelayExec(ctx, AgentExecutorClient.CoordPost(tok, "/agent/ftp/write-status.php", "{\"project_id\":" + MiniJson.Q(ProjectRef.Wire(project)) + "}", 15000), "WRITE_STATUS_FAILED", false);
+        }
+
+        /// <summary>A coordination answer relayed: the cloud's own JSON with its status, a page
+        /// that is not the control plane's turned into a structured error.</summary>
+        static void RelayCoord(HttpListenerContext ctx, AgentExecutorClient.BatchResult r, string where)
+        {
+            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
+            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
+            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", where));
         }
 
         /// <summary>An exec-plane answer relayed: the write-safety refusals as they are, the rest
@@ -714,9 +768,7 @@ namespace GalsaTra
             string env = EnvRelay501(body);
             if (env.Length > 0) cloudBody = cloudBody.Substring(0, cloudBody.Length - 1) + env + "}";
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/program.php", cloudBody, 60000);
-            if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
-            int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", "project_program"));
+            RelayCoord(ctx, r, "project_program");
         }
 
         /// <summary>db_*: the database plane; exec needs a session, the reads the project's read

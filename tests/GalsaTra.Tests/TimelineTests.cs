@@ -281,3 +281,68 @@ public class TimelineLiveTests
         }
     }
 }
+
+// The Chats and Activity pages as PageRegistry builds them in sample mode, on the headless platform.
+public class TimelineUiTests
+{
+    private static (Avalonia.Controls.Control view, GalsaTra.App.Services.ServiceHub hub) Page(string area)
+    {
+        var hub = new GalsaTra.App.Services.ServiceHub(true);
+        var table = GalsaTra.App.Shell.PageRegistry.Build(hub);
+        return (table.PagesOf(area)[0].Build(hub), hub);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Chats_AnEmptyMessageIsRefusedByTheComposer_AndAPostedOneShowsInItsChat()
+    {
+        var (page, _) = Page("Syndication");
+        var view = Assert.IsType<ConversationsView>(page);
+        var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        view.OpenTopic("T-1042");
+        int before = view.ShownDetail.Messages.Count;
+
+        view.Composer.SetDraft("   ");
+        view.Composer.Send();
+        Assert.Equal(before, view.ShownDetail.Messages.Count);
+
+        view.Composer.SetDraft("Apply it on staging first.");
+        view.Composer.Send();
+        Assert.Equal(before + 1, view.ShownDetail.Messages.Count);
+        Assert.Equal("Apply it on staging first.", view.ShownDetail.Messages[^1].Body);
+        Assert.Contains(view.Bubbles, b => b.Message.Body == "Apply it on staging first.");
+        win.Close();
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Chats_ACodeInAMessageIsALinkThatOpensItsChat()
+    {
+        var (page, _) = Page("Syndication");
+        var view = Assert.IsType<ConversationsView>(page);
+        var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        view.OpenTopic("T-1042");
+        view.Composer.SetDraft("Same cause as #M3QX7D");
+        view.Composer.Send();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var link = view.Bubbles.Last().CodeBlocks.Select(c => c.LinkOf("M3QX7D")).First(l => l != null)!;
+        Assert.Equal("Which PHP version runs on staging?", link.Target.Title);
+        link.Open();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("T-1039", view.OpenTopicId);
+        win.Close();
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void Activity_PageOpensTheSampleProjectsFeed()
+    {
+        var (view, hub) = Page("Timeline");
+        var win = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        var model = hub.Get<ActivityModels>().Model;
+        Assert.Equal(SampleActivityService.SampleProject, model.Site);
+        Assert.True(model.Loaded);
+        Assert.NotEmpty(model.Shown);
+        win.Close();
+    }
+}
