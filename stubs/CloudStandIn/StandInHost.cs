@@ -90,6 +90,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             WorkUnitEndpoints.Map(this);
             SyndicationEndpoints.Map(this);
             ActivitySummaryEndpoints.Map(this);
+            ChronicleEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
