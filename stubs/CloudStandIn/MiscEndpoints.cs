@@ -279,7 +279,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         if (Str(a, "actor_id") == r.UserId) continue;
                         if (!DateTime.TryParse(Str(a, "ts"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var at) || at <= since) continue;
                         string type = Str(a, "type");
-                        string section = type == "planning" ? "planning" : type == "environment" ? "environment" : type == "collaboration" ? "syndication" : "activity";
+                        string section = type == "planning" ? "planning" : type == "environment" ? "environment" : type == "collaboration" && (Str(a, "ref").StartsWith("T-") || Str(a, "ref").StartsWith("Q-")) ? "syndication" : "activity";
                         n++;
                         items.Add(new JsonObject
                         {

@@ -382,4 +382,23 @@ public class LiveTests : IAsyncLifetime
         var gone = Assert.Single(retired.Items);
         Assert.Equal((id, "Ni Test", "Removed on the Rules page of the GalsaTra client"), (gone.Id, gone.RemovedByLabel, gone.Why));
     }
+
+    [Fact]
+    public void ProjectNotices_NameWhatAnotherMemberDid_NotWhatYouDid()
+    {
+        var owner = SignUp("ol@example.org", "Ol");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "news", "", "News", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "news", "pe@example.org", "Pe");
+        string since = DateTime.UtcNow.AddSeconds(-5).ToString("o");
+        Assert.True(ChatClient.Post(owner.Token, ChatClient.OpenBody("news", null, "Mine", "My own note", ChatClient.NewRequestId())).Ok);
+        Assert.True(ChatClient.Post(guest.Token, ChatClient.OpenBody("news", null, "Logo", "New logo uploaded", ChatClient.NewRequestId())).Ok);
+
+        var feed = ProjectNotices.Parse(RemoteApi.GetJson(ProjectNotices.Endpoint + "?since=" + Uri.EscapeDataString(since), owner.Token, 15000));
+        Assert.Equal(SyndicationNotices.Outcome.Ok, feed.Outcome);
+        // Pe's joining is news too; of the chats, only Pe's is.
+        Assert.All(feed.Items, i => Assert.Equal("Pe Test", i.ByLabel));
+        var item = Assert.Single(feed.Items, i => i.Section == ProjectNotices.Conversations);
+        Assert.Equal(("news", feed.Items.Count), (item.Site, item.ProjectTotal));
+        Assert.Contains("Logo", item.Headline);
+    }
 }
