@@ -129,7 +129,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 int v = Event(h, "project_added", p, r, "created_by_workstation");
                 MiscEndpoints.Activity(h, p, r.User, "system", "Created the project " + site, "", pid);
                 h.Say("project added: " + site + " (" + pid + ")");
-                return Ok(new JsonObject { ["project_id"] = pid, ["site_name"] = site, ["registry_version"] = v }, "PROJECT_ADDED");
+                return Ok(new JsonObject { ["project_id"] = pid, ["server_project_id"] = pid, ["site_name"] = site, ["registry_version"] = v }, "PROJECT_ADDED");
             });
 
             h.Route("POST", "/projects/delete.php", r =>

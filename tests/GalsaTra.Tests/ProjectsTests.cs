@@ -358,3 +358,80 @@ public class ProjectsTests
         finally { svc.Dispose(); }
     }
 }
+
+// Adding and removing a project live: CoreProjectsService as PageRegistry binds it in live mode,
+// the core loaded over a temporary data folder, against the cloud stand-in (stubs/CloudStandIn).
+[Collection("GalsaTra environment")]
+public class ProjectsLiveTests : IAsyncLifetime
+{
+    static readonly string[] Vars =
+        { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
+    GalsaTra.Stubs.CloudStandIn.StandInHost _cloud = null!;
+    readonly Dictionary<string, string> _codes = new(StringComparer.OrdinalIgnoreCase);
+    readonly string?[] _old = new string?[Vars.Length];
+    string _oldBase = "";
+
+    public async ValueTask InitializeAsync()
+    {
+        var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gtp-" + Guid.NewGuid().ToString("N")[..10]);
+        for (int i = 0; i < Vars.Length; i++)
+        {
+            _old[i] = Environment.GetEnvironmentVariable(Vars[i]);
+            Environment.SetEnvironmentVariable(Vars[i], System.IO.Path.Combine(root, Vars[i].ToLowerInvariant()));
+        }
+        System.IO.Directory.CreateDirectory(GalsaTra.AppPaths.BaseDir);
+        _cloud = new GalsaTra.Stubs.CloudStandIn.StandInHost(null, System.IO.TextWriter.Null);
+        _cloud.CodeIssued += (email, code) => { lock (_codes) _codes[email] = code; };
+        string url = await _cloud.StartAsync(0);
+        _oldBase = GalsaTra.RemoteApi.BaseUrl;
+        Assert.True(GalsaTra.RemoteApi.SetBaseUrl(url));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        try { GalsaTra.App.CoreBoot.ClearSession("test"); } catch { }
+        GalsaTra.App.CoreBoot.ResetForTests();
+        GalsaTra.RemoteApi.SetBaseUrl(_oldBase);
+        await _cloud.DisposeAsync();
+        for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], _old[i]);
+    }
+
+    static void Boot(GalsaTra.AuthState st)
+    {
+        GalsaTra.App.CoreBoot.ResetForTests();
+        Assert.True(GalsaTra.App.CoreBoot.EnsureLoaded().Status == GalsaTra.App.CoreBootStatus.Loaded);
+        GalsaTra.App.CoreBoot.SetSession(st, "test");
+    }
+
+    [Fact]
+    public async Task AddedProject_IsListedAfterARestart_AndRemovingTakesItAway()
+    {
+        var f = (Environment.GetEnvironmentVariable("GALSATRA_TEST_FTP") ?? "").Split(':', 4);
+        if (f.Length < 4) Assert.Skip("GALSATRA_TEST_FTP is not set: no FTP server to run the job against");
+        var reg = GalsaTra.AuthClient.Register(new GalsaTra.AuthClient.RegisterArgs { FirstName = "Pat", LastName = "Test", Phone = "", Email = "pat@example.org", Gender = "" });
+        Assert.True(reg.Ok, reg.Describe());
+        string code; lock (_codes) code = _codes["pat@example.org"];
+        Assert.True(GalsaTra.AuthClient.VerifyRegistrationOtp("pat@example.org", code, false, "test-pc", out GalsaTra.AuthState st).Ok);
+
+        Boot(st);
+        var svc = new CoreProjectsService();
+        const string site = "live.example.com";
+        var draft = new HostingDraft { Name = site, Host = f[0], Port = int.Parse(f[1]), User = f[2], Password = f[3], RemoteRoot = "/" };
+        draft.LocalFolder = ProjectsRules.LocalFolderFor(svc.BaseDir, site);
+        var made = await svc.CreateProjectAsync(draft, false);
+        for (int i = 0; made.Ask != null && i < 5; i++) made = await made.Ask.Next();   // the user answers yes
+        Assert.True(made.Ok, made.ErrorTitle + " " + made.ErrorText + (made.Ask != null ? made.Ask.Title + ": " + made.Ask.Text : ""));
+        svc.Dispose();
+
+        Boot(st);   // a restart: the core loads config.txt again
+        var again = new CoreProjectsService();
+        try
+        {
+            Assert.Contains(site, (await again.LoadAsync()).Projects.Select(p => p.Name));
+            var removed = await again.RemoveProjectAsync(site, false, null);
+            Assert.True(removed.Ok, removed.Message);
+            Assert.DoesNotContain(site, (await again.LoadAsync()).Projects.Select(p => p.Name));
+        }
+        finally { again.Dispose(); }
+    }
+}
