@@ -116,6 +116,42 @@ public class ProjectsTests
         Assert.True(svc.ProjectExists("NEW.example.com"));
     }
 
+    [Fact]
+    public void RowMenu_OwnerRemoves_CollaboratorLeaves()
+    {
+        Assert.Equal(new List<string> { "Activity", "Connections", "Project settings", "-", "Remove project…" },
+            ProjectsRules.RowMenu(false, ProjectExit.Remove));
+        Assert.Equal(new List<string> { "Activity", "Project settings", "-", "Leave project…" },
+            ProjectsRules.RowMenu(true, ProjectExit.Leave));
+    }
+
+    [Fact]
+    public void ExportCodeMap_WritesCodemapMd_FromEveryPage()
+    {
+        var pages = new Queue<string>(new[]
+        {
+            "{\"ok\":true,\"data\":{\"complete\":true,\"indexed_at\":\"2026-11-10T08:00:00Z\",\"next_cursor\":\"c2\",\"files\":[{\"path\":\"index.php\",\"symbols\":[]}]}}",
+            "{\"ok\":true,\"data\":{\"files\":[{\"path\":\"lib/cart.php\",\"symbols\":[]}]}}",
+        });
+        var bodies = new List<string>();
+        string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "codemap-" + Guid.NewGuid().ToString("N") + ".md");
+        try
+        {
+            var r = CoreCodeMapExport.Run("www.example.com", path, "tok", (p, body, tok, ms) =>
+            {
+                bodies.Add(body);
+                return new GalsaTra.ApiResponse { Ok = true, HttpStatus = 200, RawBody = pages.Dequeue() };
+            }, new DateTime(2026, 11, 11, 12, 0, 0, DateTimeKind.Utc));
+            Assert.True(r.Ok, r.Body);
+            Assert.Contains("\"cursor\":\"c2\"", bodies[1]);
+            string md = System.IO.File.ReadAllText(path);
+            Assert.StartsWith("# CODEMAP - www.example.com", md);
+            Assert.Contains("lib/cart.php", md);
+            Assert.False(CoreCodeMapExport.Run("www.example.com", path + ".x", "", null, DateTime.UtcNow).Ok);
+        }
+        finally { System.IO.File.Delete(path); }
+    }
+
     // ---- the project workspace, on the sample services PageRegistry binds in sample mode ----
 
     private const string Main = "www.example.com";
