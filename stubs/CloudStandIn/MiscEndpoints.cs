@@ -185,8 +185,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         && DateTime.TryParse(Str(x, "started_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var st) && st > now.AddDays(-30)).Count();
                 var items = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>().ToList();
                 int Status(string st) => items.Count(i => Str(i, "status") == st);
-                var scopes = Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope");
-                int rules = scopes.Sum(kv => (kv.Value as JsonArray)?.Count ?? 0);
+                int rules = PlanEndpoints.Rules(p).Count;
                 var code = acts.Where(x => Str(x.a, "type") == "code").ToList();
                 return Ok(new JsonObject
                 {
@@ -312,8 +311,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     foreach (var it in Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>())
                         if (Has(Str(it, "title"), Str(it, "objective"), Str(it, "description")))
                             hits.Add(new JsonObject { ["section"] = "planning", ["kind"] = "plan", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
-                    foreach (var sc in Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope"))
-                        foreach (var it in (sc.Value as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    foreach (var it in PlanEndpoints.Rules(p))
                             if (Has(Str(it, "title"), Str(it, "text")))
                                 hits.Add(new JsonObject { ["section"] = "environment", ["kind"] = "rule", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
                     foreach (var a in Arr(p, "activity").OfType<JsonObject>())

@@ -302,5 +302,12 @@ namespace GalsaTra.Stubs.CloudStandIn
         }
 
         static JsonArray Everywhere(JsonObject g) => Arr(Obj(g, "environment"), "items_everywhere");
+
+        /// <summary>Every rule in force in the project: per scope, then those that apply everywhere.</summary>
+        internal static List<JsonObject> Rules(JsonObject p)
+        {
+            var g = Program(p);
+            return Scopes.SelectMany(s => Arr(Obj(Obj(g, "environment"), "items_by_scope"), s).OfType<JsonObject>()).Concat(Everywhere(g).OfType<JsonObject>()).ToList();
+        }
     }
 }
