@@ -91,6 +91,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             SyndicationEndpoints.Map(this);
             ActivitySummaryEndpoints.Map(this);
             ChronicleEndpoints.Map(this);
+            AssignmentEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }

@@ -401,4 +401,28 @@ public class LiveTests : IAsyncLifetime
         Assert.Equal(("news", feed.Items.Count), (item.Site, item.ProjectTotal));
         Assert.Contains("Logo", item.Headline);
     }
+
+    [Fact]
+    public async Task Assignment_OpenToAnyone_IsTakenDeliveredAndClosed_OnlyThroughTheStepsOffered()
+    {
+        var owner = SignUp("qu@example.org", "Qu");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "team", "", "Team", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "team", "ro@example.org", "Ro");
+        GalsaTra.App.Areas.Workspace.CoreCoworkingAssignmentsService As(AuthState who) =>
+            new() { PostHookForTest = (path, body, _, ms) => RemoteApi.PostJson(path, body, who.Token, ms) };
+
+        var made = await As(owner).CreateAsync("team", "Compress the images", "Pages load in under 2 s", "", "", "");
+        Assert.True(made.Ok, made.Error);
+        string id = made.Assignment.Id;
+        var open = Assert.Single((await As(guest).BoardAsync("team")).OpenToAnyone);
+        Assert.Equal(new[] { "accept" }, open.YouCan);
+
+        Assert.True((await As(guest).ActAsync("team", id, "accept", null)).Ok);
+        Assert.True((await As(guest).ActAsync("team", id, "start", null)).Ok);
+        var delivered = await As(guest).ActAsync("team", id, "deliver", null, "DONE", "All images are WebP now");
+        Assert.Equal(("DELIVERED", "All images are WebP now"), (delivered.Assignment.State, delivered.Assignment.ResultSummary));
+        // Closing is the requester's step, not the assignee's.
+        Assert.False((await As(guest).ActAsync("team", id, "close", null)).Ok);
+        Assert.Equal("CLOSED", (await As(owner).ActAsync("team", id, "close", null)).Assignment.State);
+    }
 }
