@@ -3,7 +3,8 @@
  * call: project settings (/coord/settings.php get / set / list / migrate with revisions and the
  * 409 ERR_SETTINGS_CHANGED conflict), account preferences and content language, the activity
  * feed (/coord/activity/feed.php, built from what happened here: chats, plans, projects, and
- * events appended through /coord/events/append.php), the live feed (/coord/live.php: per-section
+ * events appended through /coord/events/append.php, which the Timeline reads back numbered from
+ * /coord/events/since.php), the live feed (/coord/live.php: per-section
  * revisions and a cursor), bug reports (multipart /bug-report.php, kept with their files), log and
  * telemetry uploads, OTA reports and the agents' memory. Nothing here is about
  * licences or payment; any such call gets the stand-in's 404.
@@ -136,9 +137,31 @@ namespace GalsaTra.Stubs.CloudStandIn
                     string cat = Str(e, "category");
                     string type = cat == "ftp" || cat == "code" ? "code" : cat == "deploy" ? "deployments" : cat == "planning" ? "planning" : "system";
                     Activity(h, p, r.User, type, Str(e, "event_type").Replace('_', ' '), Str(e, "decision"), Str(e, "event_id"));
+                    // The event itself, numbered per project, for the Timeline (events/since.php).
+                    var kept = (JsonObject)e.DeepClone();
+                    kept["seq"] = Num(p, "event_seq") + 1;
+                    p["event_seq"] = Num(p, "event_seq") + 1;
+                    kept["received_at"] = Now();
+                    kept["user_id"] = r.UserId;
+                    kept["user_label"] = AuthEndpoints.Label(r.User);
+                    Arr(p, "events").Add(kept);
                     n++;
                 }
                 return Ok(new JsonObject { ["appended"] = n });
+            });
+
+            // The Timeline: the project's appended events, newest first, after since_seq or before
+            // before_seq, at most limit; every event is kept, so the window starts at 0.
+            h.Route("GET", "/coord/events/since.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                long since = long.TryParse(r.Q("since_seq"), out var sq) ? sq : 0, before = long.TryParse(r.Q("before_seq"), out var bq) ? bq : 0;
+                int limit = int.TryParse(r.Q("limit"), out var l) ? Math.Max(1, Math.Min(500, l)) : 50;
+                var rows = Arr(p, "events").OfType<JsonObject>()
+                    .Where(e => before > 0 ? Num(e, "seq") < before : Num(e, "seq") > since)
+                    .OrderByDescending(e => Num(e, "seq")).Take(limit).Select(e => (JsonNode)e.DeepClone()).ToArray();
+                return Ok(new JsonObject { ["events"] = new JsonArray(rows), ["window_start_seq"] = 0, ["latest_seq"] = Num(p, "event_seq") });
             });
 
             h.Route("GET", "/coord/activity/feed.php", r =>

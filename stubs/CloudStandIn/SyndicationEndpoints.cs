@@ -3,7 +3,7 @@
  * SyndicationClient (the app) and the agent bridge's syndication_* tools (AgentControlBridge) call
  * it. One store per project ("questions"): a question (Q-n) with its subject, body, target and tags,
  * and its messages (answers A-n, clarification requests and clarifications, comments Q-n:C-m).
- * The people's side: /coord/syndication/list|get (GET), ask|reply|cancel (POST),
+ * The people's side: /coord/syndication/list|get (GET), ask|reply|cancel|link (POST),
  * conversation.php (GET action=similar by shared words; POST restore / purge / accept) and
  * notifications.php (answers and clarification requests on the caller's questions since a time).
  * The agents' side, /agent/syndication/*.php (POST, the bridge adds site_name and grant_id):
@@ -45,6 +45,20 @@ namespace GalsaTra.Stubs.CloudStandIn
                 else q["claimed_by"] = Actor(h, r);
                 q["updated_utc"] = Now();
                 return Ok(new JsonObject { ["question"] = Row(h, r, q, true) });
+            }));
+            // An answer promoted into a plan or a rule names the item it became.
+            h.Route("POST", "/coord/syndication/link.php", r => WithProject(h, r, (p, qs) =>
+            {
+                foreach (var q in All(qs))
+                {
+                    var a = Answers(q).FirstOrDefault(x => Str(x, "id") == r.S("answer_id"));
+                    if (a == null) continue;
+                    if (r.S("item_id").Length == 0) return Err(400, "ERR_INVALID_FIELD", "item_id is required", new JsonObject { ["field"] = "item_id" });
+                    Arr(a, "linked_items").Add(r.S("item_id"));
+                    q["updated_utc"] = Now();
+                    return Ok(new JsonObject { ["question"] = Row(h, r, q, true), ["answer_id"] = Str(a, "id"), ["item_id"] = r.S("item_id") });
+                }
+                return Err(404, "ERR_NOT_FOUND", "no such answer in this project");
             }));
             h.Route("POST", "/agent/syndication/edit.php", r => WithProject(h, r, (p, qs) => EditMessage(h, r, p, qs, false)));
             h.Route("POST", "/agent/syndication/delete_message.php", r => WithProject(h, r, (p, qs) => EditMessage(h, r, p, qs, true)));
