@@ -5,7 +5,8 @@
  * live sessions ('|'-joined, parallel by position); conn_* the project's members with the time
  * their sign-in was last used (online within the last two minutes); latest_* the newest activity
  * event, latest_other_* the newest one by someone else, last_session_other_* the newest live
- * session of someone else.
+ * session of someone else. /coord/activity/agent.php is an agent's narrowed window on the
+ * project's stored activity.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -20,6 +21,44 @@ namespace GalsaTra.Stubs.CloudStandIn
 
         internal static void Map(StandInHost h)
         {
+            // An agent's window on the project's history (project_activity): the stored activity,
+            // newest first, narrowed by type, time (period like 24h / 7d, since_utc, until_utc,
+            // before_utc), person, path and words, at most limit rows.
+            h.Route("GET", "/coord/activity/agent.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                int limit = int.TryParse(r.Q("limit"), out var l) && l > 0 ? Math.Min(400, l) : 50;
+                DateTime from = Utc(r.Q("since_utc"));
+                string period = r.Q("period").Trim().ToLowerInvariant();
+                if (period.Length > 1 && int.TryParse(period[..^1], out var pn) && pn > 0)
+                {
+                    var start = period[^1] switch { 'h' => DateTime.UtcNow.AddHours(-pn), 'd' => DateTime.UtcNow.AddDays(-pn), 'w' => DateTime.UtcNow.AddDays(-7 * pn), _ => DateTime.MinValue };
+                    if (start > from) from = start;
+                }
+                DateTime until = r.Q("until_utc").Length > 0 ? Utc(r.Q("until_utc")) : DateTime.MaxValue;
+                DateTime before = r.Q("before_utc").Length > 0 ? Utc(r.Q("before_utc")) : DateTime.MaxValue;
+                string type = r.Q("type"), person = r.Q("person").ToLowerInvariant(), q = r.Q("q").ToLowerInvariant(), path = r.Q("path").ToLowerInvariant();
+                bool compact = r.Q("compact") == "1";
+                var rows = Arr(p, "activity").OfType<JsonObject>().Reverse().Where(a =>
+                {
+                    var at = Utc(Str(a, "ts"));
+                    string text = (Str(a, "title") + " " + Str(a, "detail")).ToLowerInvariant();
+                    return at >= from && at <= until && at < before
+                        && (type.Length == 0 || Str(a, "type") == type)
+                        && (person.Length == 0 || Str(a, "actor").ToLowerInvariant().Contains(person) || Str(a, "person_ref") == r.Q("person"))
+                        && (q.Length == 0 || text.Contains(q)) && (path.Length == 0 || text.Contains(path));
+                }).ToList();
+                var items = new JsonArray();
+                foreach (var a in rows.Take(limit))
+                    items.Add(compact
+                        ? new JsonObject { ["utc"] = Str(a, "ts"), ["type"] = Str(a, "type"), ["who"] = Str(a, "actor"), ["what"] = Str(a, "title") }
+                        : new JsonObject { ["id"] = Str(a, "id"), ["utc"] = Str(a, "ts"), ["type"] = Str(a, "type"), ["who"] = Str(a, "actor"), ["person_ref"] = Str(a, "person_ref"), ["title"] = Str(a, "title"), ["detail"] = Str(a, "detail"), ["ref"] = Str(a, "ref") });
+                var data = new JsonObject { ["items"] = items, ["total"] = rows.Count, ["now_utc"] = Now() };
+                if (rows.Count > limit) data["next_before_utc"] = Str(rows[limit - 1], "ts");
+                return Ok(data);
+            });
+
             h.Route("POST", "/coord/activity/summary.php", r =>
             {
                 var rows = new JsonArray();
