@@ -1,7 +1,7 @@
 /*
  * The dismissed suggestions of a project section, as /coord/suggest-dismissed.php keeps them:
- * the rows of a listing, the listing itself, and the answer to a restore or a permanent delete.
- * ManifestDismissed builds the three request bodies ("list", "restore", "delete") and reads the
+ * the rows of a listing, the listing itself, and the answer to a restore or a permanent delete
+ * are the Chats page's ChatModel types (aliased in ManifestTypes.cs). ManifestDismissed builds the three request bodies ("list", "restore", "delete") and reads the
  * envelope answers through ManifestProtocol.WsData, so the error texts match the suggestion calls.
  * A restore or delete of a suggestion the server no longer holds (ERR_NO_SUGGESTION) is not a
  * failure: the row is gone either way, and the answer keeps the code so the page can tell.
@@ -9,45 +9,6 @@
 using System.Collections.Generic;
 
 namespace GalsaTra.App.Areas.Manifest;
-
-/// <summary>One dismissed suggestion. Every string starts empty, so the texts need no null checks.</summary>
-internal sealed class DismissedSuggestion
-{
-    public string Id = "";
-    public string Section = "";
-    public string Title = "";
-    public string KindLabel = "";
-    public string Reason = "";
-    public string DismissedUtc = "";
-    public string ByLabel = "";
-    /// <summary>When the server removes it for good (thirty days after the dismissal).</summary>
-    public string RemovesUtc = "";
-}
-
-internal sealed class DismissedList
-{
-    public bool Ok;
-    /// <summary>The server has no dismissed-suggestions page (404 without a code).</summary>
-    public bool OldServer;
-    public int HttpStatus;
-    /// <summary>How many dismissed suggestions were deleted permanently.</summary>
-    public int DeletedCount;
-    public string Error = "";
-    public string Code = "";
-    public List<DismissedSuggestion> Items = new List<DismissedSuggestion>();
-}
-
-internal sealed class DismissedWrite
-{
-    public bool Ok;
-    public int HttpStatus;
-    public string Error = "";
-    public string Code = "";
-    /// <summary>After a restore: whether the suggestion is among the live suggestions again.</summary>
-    public bool Visible;
-    /// <summary>Dismissed suggestions left; -1 when the answer did not say.</summary>
-    public int DismissedCount = -1;
-}
 
 internal static class ManifestDismissed
 {

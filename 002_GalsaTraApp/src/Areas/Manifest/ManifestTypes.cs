@@ -17,6 +17,9 @@ global using RuleInput = GalsaTra.ProjectPlanClient.RuleInput;
 global using PlanSuggestion = GalsaTra.SuggestClient.Suggestion;
 global using SuggestionEvidence = GalsaTra.SuggestClient.Evidence;
 global using SuggestionList = GalsaTra.SuggestClient.ListResult;
+global using DismissedSuggestion = GalsaTra.App.Areas.Syndication.ChatModel.DismissedItem;
+global using DismissedList = GalsaTra.App.Areas.Syndication.ChatModel.DismissedList;
+global using DismissedWrite = GalsaTra.App.Areas.Syndication.ChatModel.WriteResult;
 
 namespace GalsaTra.App.Areas.Manifest
 {

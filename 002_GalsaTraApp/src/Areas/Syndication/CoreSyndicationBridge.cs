@@ -161,7 +161,7 @@ public sealed class CoreSyndicationBridge
     internal ChatModel.WriteResult DismissedDelete(string bearer, string site, string section, string id)
         => WriteOf(Manifest.ManifestDismissed.ParseWrite(Send(bearer, Manifest.ManifestDismissed.DeleteBody(site ?? "", section ?? Section, id))));
 
-    private static ChatModel.WriteResult WriteOf(Manifest.DismissedWrite w)
+    private static ChatModel.WriteResult WriteOf(ChatModel.WriteResult w)
     {
         return new ChatModel.WriteResult { Ok = w.Ok, HttpStatus = w.HttpStatus, Error = ChatCopy.Words(w.Error), Code = w.Code,
                                            Visible = w.Visible, DismissedCount = w.DismissedCount };
