@@ -3,7 +3,8 @@
  * call: project settings (/coord/settings.php get / set / list / migrate with revisions and the
  * 409 ERR_SETTINGS_CHANGED conflict), account preferences and content language, the activity
  * feed (/coord/activity/feed.php, built from what happened here: chats, plans, projects, and
- * events appended through /coord/events/append.php), the live feed (/coord/live.php: per-section
+ * events appended through /coord/events/append.php, which the Timeline reads back numbered from
+ * /coord/events/since.php), the live feed (/coord/live.php: per-section
  * revisions and a cursor), bug reports (multipart /bug-report.php, kept with their files), log and
  * telemetry uploads, OTA reports and the agents' memory. Nothing here is about
  * licences or payment; any such call gets the stand-in's 404.
@@ -136,9 +137,31 @@ namespace GalsaTra.Stubs.CloudStandIn
                     string cat = Str(e, "category");
                     string type = cat == "ftp" || cat == "code" ? "code" : cat == "deploy" ? "deployments" : cat == "planning" ? "planning" : "system";
                     Activity(h, p, r.User, type, Str(e, "event_type").Replace('_', ' '), Str(e, "decision"), Str(e, "event_id"));
+                    // The event itself, numbered per project, for the Timeline (events/since.php).
+                    var kept = (JsonObject)e.DeepClone();
+                    kept["seq"] = Num(p, "event_seq") + 1;
+                    p["event_seq"] = Num(p, "event_seq") + 1;
+                    kept["received_at"] = Now();
+                    kept["user_id"] = r.UserId;
+                    kept["user_label"] = AuthEndpoints.Label(r.User);
+                    Arr(p, "events").Add(kept);
                     n++;
                 }
                 return Ok(new JsonObject { ["appended"] = n });
+            });
+
+            // The Timeline: the project's appended events, newest first, after since_seq or before
+            // before_seq, at most limit; every event is kept, so the window starts at 0.
+            h.Route("GET", "/coord/events/since.php", r =>
+            {
+                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
+                if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
+                long since = long.TryParse(r.Q("since_seq"), out var sq) ? sq : 0, before = long.TryParse(r.Q("before_seq"), out var bq) ? bq : 0;
+                int limit = int.TryParse(r.Q("limit"), out var l) ? Math.Max(1, Math.Min(500, l)) : 50;
+                var rows = Arr(p, "events").OfType<JsonObject>()
+                    .Where(e => before > 0 ? Num(e, "seq") < before : Num(e, "seq") > since)
+                    .OrderByDescending(e => Num(e, "seq")).Take(limit).Select(e => (JsonNode)e.DeepClone()).ToArray();
+                return Ok(new JsonObject { ["events"] = new JsonArray(rows), ["window_start_seq"] = 0, ["latest_seq"] = Num(p, "event_seq") });
             });
 
             h.Route("GET", "/coord/activity/feed.php", r =>
@@ -185,8 +208,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         && DateTime.TryParse(Str(x, "started_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var st) && st > now.AddDays(-30)).Count();
                 var items = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>().ToList();
                 int Status(string st) => items.Count(i => Str(i, "status") == st);
-                var scopes = Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope");
-                int rules = scopes.Sum(kv => (kv.Value as JsonArray)?.Count ?? 0);
+                int rules = PlanEndpoints.Rules(p).Count;
                 var code = acts.Where(x => Str(x.a, "type") == "code").ToList();
                 return Ok(new JsonObject
                 {
@@ -261,10 +283,37 @@ namespace GalsaTra.Stubs.CloudStandIn
                 return Ok(new JsonObject { ["projects"] = rows, ["now_utc"] = Now() });
             });
 
-            // Answered questions and clarification requests: the stand-in runs no question
-            // answering, so nothing is ever waiting here.
-            foreach (var path in new[] { "/coord/notifications.php", "/coord/syndication/notifications.php" })
-                h.Route("GET", path, r => Ok(new JsonObject { ["items"] = new JsonArray(), ["now_utc"] = Now() }));
+            // Project updates for the shell's balloons: what others did in the caller's projects
+            // since the time asked for, from the stored activity, by section (planning, rules,
+            // conversations, the rest as activity), with each project's count in totals.
+            // /coord/syndication/notifications.php is SyndicationEndpoints'.
+            h.Route("GET", "/coord/notifications.php", r =>
+            {
+                DateTime since = DateTime.TryParse(r.Q("since"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var s) ? s : DateTime.UtcNow.AddDays(-1);
+                var items = new JsonArray();
+                var totals = new JsonObject();
+                foreach (var kv in h.Store.Projects)
+                {
+                    if (kv.Value is not JsonObject p || Str(p, "status") != "active" || ProjectEndpoints.Member(p, r.UserId) == null) continue;
+                    int n = 0;
+                    foreach (var a in Arr(p, "activity").OfType<JsonObject>())
+                    {
+                        if (Str(a, "actor_id") == r.UserId) continue;
+                        if (!DateTime.TryParse(Str(a, "ts"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var at) || at <= since) continue;
+                        string type = Str(a, "type");
+                        string section = type == "planning" ? "planning" : type == "environment" ? "environment" : type == "collaboration" && (Str(a, "ref").StartsWith("T-") || Str(a, "ref").StartsWith("Q-")) ? "syndication" : "activity";
+                        n++;
+                        items.Add(new JsonObject
+                        {
+                            ["key"] = Str(p, "site_name") + ":" + Str(a, "id"), ["id"] = Str(a, "id"), ["section"] = section, ["category"] = type,
+                            ["site_name"] = Str(p, "site_name"), ["item_id"] = Str(a, "ref"), ["code"] = "",
+                            ["title"] = Str(a, "title"), ["by"] = Str(a, "actor"), ["by_type"] = Str(a, "actor_type"), ["utc"] = Str(a, "ts"),
+                        });
+                    }
+                    if (n > 0) totals[Str(p, "site_name")] = n;
+                }
+                return Ok(new JsonObject { ["items"] = items, ["totals"] = totals, ["now_utc"] = Now() });
+            });
 
             // ---- search across the caller's projects: chats, plans, rules and activity ----
             h.Route("POST", "/coord/project-search.php", r =>
@@ -285,8 +334,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     foreach (var it in Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>())
                         if (Has(Str(it, "title"), Str(it, "objective"), Str(it, "description")))
                             hits.Add(new JsonObject { ["section"] = "planning", ["kind"] = "plan", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
-                    foreach (var sc in Obj(Obj(Obj(p, "program"), "environment"), "items_by_scope"))
-                        foreach (var it in (sc.Value as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                    foreach (var it in PlanEndpoints.Rules(p))
                             if (Has(Str(it, "title"), Str(it, "text")))
                                 hits.Add(new JsonObject { ["section"] = "environment", ["kind"] = "rule", ["code"] = Str(it, "short_code"), ["id"] = Str(it, "id"), ["title"] = Str(it, "title") });
                     foreach (var a in Arr(p, "activity").OfType<JsonObject>())

@@ -307,5 +307,122 @@ public class LiveTests : IAsyncLifetime
         Assert.Equal(1, s.PlanPlanned);
         Assert.Equal("Ka Test", Assert.Single(s.Contributors).Key);
     }
-}
 
+    /// <summary>A second account invited into the owner's project, invitation accepted.</summary>
+    AuthState Member(AuthState owner, string site, string email, string first)
+    {
+        var m = SignUp(email, first);
+        Assert.True(AuthClient.InviteSend(owner.Token, email, site, "", "FTP", null, "127.0.0.1", 21, "web", "/").Ok);
+        var inv = (Dictionary<string, object>)MiniJson.Arr(MiniJson.Obj(MiniJson.ParseObject(AuthClient.InviteList(m.Token).RawBody), "data"), "incoming")[0];
+        Assert.True(AuthClient.InviteAcceptApi(m.Token, MiniJson.Str(inv, "invite_id")).Ok);
+        return m;
+    }
+
+    [Fact]
+    public void Question_AskedIsReceivedAnsweredAndNotified_AndAWithdrawnOneCanBeRestored()
+    {
+        var owner = SignUp("la@example.org", "La");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "qa", "", "QA", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "qa", "mo@example.org", "Mo");
+        DateTime before = DateTime.UtcNow.AddSeconds(-5);
+
+        var asked = SyndicationClient.Post(owner.Token, SyndicationClient.AskPath,
+            SyndicationClient.AskBody("qa", "PHP version", "Which PHP version runs on the host?", null, SyndicationClient.NewRequestId()));
+        Assert.True(asked.Ok, asked.Error);
+        string qid = asked.Question.Id;
+
+        var received = SyndicationClient.List(guest.Token, "qa", new SyndicationClient.Query { View = "received" });
+        Assert.True(received.Ok, received.Error);
+        Assert.Equal(qid, Assert.Single(received.Questions).Id);
+        Assert.Empty(SyndicationClient.List(owner.Token, "qa", new SyndicationClient.Query { View = "received" }).Questions);
+
+        Assert.True(SyndicationClient.Post(guest.Token, SyndicationClient.ReplyPath,
+            SyndicationClient.ReplyBody("qa", qid, "PHP 8.2", SyndicationClient.NewRequestId())).Ok);
+        var thread = SyndicationClient.Get(owner.Token, "qa", qid);
+        Assert.True(thread.Ok, thread.Error);
+        var q = Assert.Single(thread.Questions);
+        Assert.Equal("ANSWERED", q.Status);
+        Assert.Equal("PHP 8.2", Assert.Single(q.Answers).Body);
+        var notes = SyndicationNotices.Parse(RemoteApi.GetJson(SyndicationNotices.Endpoint + "?since=" + Uri.EscapeDataString(before.ToString("o")), owner.Token, 15000));
+        var note = Assert.Single(notes.Items);
+        Assert.Equal((qid, SyndicationNotices.KindAnswered, "Mo Test"), (note.QuestionId, note.Kind, note.ByLabel));
+
+        // Only the asker withdraws; the withdrawn question is in the trash and comes back.
+        Assert.False(SyndicationClient.Post(guest.Token, SyndicationClient.CancelPath, SyndicationClient.CancelBody("qa", qid, "", SyndicationClient.NewRequestId())).Ok);
+        Assert.True(SyndicationClient.Post(owner.Token, SyndicationClient.CancelPath, SyndicationClient.CancelBody("qa", qid, "asked twice", SyndicationClient.NewRequestId())).Ok);
+        var trash = SyndicationClient.List(owner.Token, "qa", new SyndicationClient.Query { View = SyndicationClient.DeletedView });
+        Assert.True(Assert.Single(trash.Questions).CanRestore);
+        Assert.True(SyndicationClient.Act(owner.Token, SyndicationClient.RestoreBody("qa", qid, SyndicationClient.NewRequestId())).Ok);
+        Assert.Equal("ANSWERED", SyndicationClient.Get(owner.Token, "qa", qid).Questions[0].Status);
+    }
+
+    [Fact]
+    public async Task Rule_AddedOnTheRulesPageAppliesEverywhere_AndOnceRemovedIsListedWithWhoAndWhy()
+    {
+        var st = SignUp("ni@example.org", "Ni");
+        Assert.True(AuthClient.ProjectsAdd(st.Token, "rules", "", "Rules", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var svc = new GalsaTra.App.Areas.Manifest.ManifestService(new GalsaTra.App.Areas.Manifest.CoreManifestTransport(() => st.Token));
+        var empty = await svc.ListAsync("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules);
+        Assert.True(empty.Ok, empty.Error);
+
+        // The Rules page sends no scope: the rule holds in every scope and is listed once.
+        var rule = new ProjectPlanClient.RuleInput { Title = "No uploads at night", Text = "Deploy between 8:00 and 20:00 only." };
+        string id = GalsaTra.App.Areas.Manifest.ManifestProtocol.NewId(GalsaTra.App.Areas.Manifest.PlanKind.Rules, DateTime.UtcNow, 5);
+        var added = await svc.WriteAsync(GalsaTra.App.Areas.Manifest.ManifestProtocol.RuleAddBody("rules", id, rule, empty.Revision));
+        Assert.True(added.Ok, added.Error);
+        var list = await svc.ListAsync("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules);
+        var item = Assert.Single(list.Items);
+        Assert.Equal("No uploads at night", item.Title);
+
+        var removed = await svc.WriteAsync(GalsaTra.App.Areas.Manifest.ManifestProtocol.RetireBody("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules, item, list.Revision));
+        Assert.True(removed.Ok, removed.Error);
+        Assert.Empty((await svc.ListAsync("rules", GalsaTra.App.Areas.Manifest.PlanKind.Rules)).Items);
+        var retired = await svc.RetiredRulesAsync("rules");
+        Assert.True(retired.Ok, retired.Error);
+        var gone = Assert.Single(retired.Items);
+        Assert.Equal((id, "Ni Test", "Removed on the Rules page of the GalsaTra client"), (gone.Id, gone.RemovedByLabel, gone.Why));
+    }
+
+    [Fact]
+    public void ProjectNotices_NameWhatAnotherMemberDid_NotWhatYouDid()
+    {
+        var owner = SignUp("ol@example.org", "Ol");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "news", "", "News", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "news", "pe@example.org", "Pe");
+        string since = DateTime.UtcNow.AddSeconds(-5).ToString("o");
+        Assert.True(ChatClient.Post(owner.Token, ChatClient.OpenBody("news", null, "Mine", "My own note", ChatClient.NewRequestId())).Ok);
+        Assert.True(ChatClient.Post(guest.Token, ChatClient.OpenBody("news", null, "Logo", "New logo uploaded", ChatClient.NewRequestId())).Ok);
+
+        var feed = ProjectNotices.Parse(RemoteApi.GetJson(ProjectNotices.Endpoint + "?since=" + Uri.EscapeDataString(since), owner.Token, 15000));
+        Assert.Equal(SyndicationNotices.Outcome.Ok, feed.Outcome);
+        // Pe's joining is news too; of the chats, only Pe's is.
+        Assert.All(feed.Items, i => Assert.Equal("Pe Test", i.ByLabel));
+        var item = Assert.Single(feed.Items, i => i.Section == ProjectNotices.Conversations);
+        Assert.Equal(("news", feed.Items.Count), (item.Site, item.ProjectTotal));
+        Assert.Contains("Logo", item.Headline);
+    }
+
+    [Fact]
+    public async Task Assignment_OpenToAnyone_IsTakenDeliveredAndClosed_OnlyThroughTheStepsOffered()
+    {
+        var owner = SignUp("qu@example.org", "Qu");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "team", "", "Team", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "team", "ro@example.org", "Ro");
+        GalsaTra.App.Areas.Workspace.CoreCoworkingAssignmentsService As(AuthState who) =>
+            new() { PostHookForTest = (path, body, _, ms) => RemoteApi.PostJson(path, body, who.Token, ms) };
+
+        var made = await As(owner).CreateAsync("team", "Compress the images", "Pages load in under 2 s", "", "", "");
+        Assert.True(made.Ok, made.Error);
+        string id = made.Assignment.Id;
+        var open = Assert.Single((await As(guest).BoardAsync("team")).OpenToAnyone);
+        Assert.Equal(new[] { "accept" }, open.YouCan);
+
+        Assert.True((await As(guest).ActAsync("team", id, "accept", null)).Ok);
+        Assert.True((await As(guest).ActAsync("team", id, "start", null)).Ok);
+        var delivered = await As(guest).ActAsync("team", id, "deliver", null, "DONE", "All images are WebP now");
+        Assert.Equal(("DELIVERED", "All images are WebP now"), (delivered.Assignment.State, delivered.Assignment.ResultSummary));
+        // Closing is the requester's step, not the assignee's.
+        Assert.False((await As(guest).ActAsync("team", id, "close", null)).Ok);
+        Assert.Equal("CLOSED", (await As(owner).ActAsync("team", id, "close", null)).Assignment.State);
+    }
+}
