@@ -132,7 +132,7 @@ namespace GalsaTra.App.Areas.Workspace
             string code, message;
             // A null data object is the failure path, and code and message then carry what the
             // failure is reported with.
-            var data = CoreSeamBridge.Json.Data(r, out code, out message);
+            var data = CoreSeamBridge.Json.Data(r, out message, out code);
             // A missing response counts as status 0, which sets neither Forbidden nor NotOffered.
             int http = r != null ? r.HttpStatus : 0;
             if (data == null)
