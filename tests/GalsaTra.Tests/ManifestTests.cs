@@ -181,11 +181,17 @@ public class ManifestTests
         public bool MarkRead(string project, PlanKind kind, string id) => Ids.Remove(id);
     }
 
+    // The pages as a project's tabs open them, over the services bound as PageRegistry binds them in sample mode.
     static ManifestView Page(PlanKind kind, IManifestService svc, IManifestUnread? unread = null)
     {
         var hub = new ServiceHub(true);
+        hub.Register<IManifestService>(svc);
+        hub.Register<IManifestRequests>(new ManifestRequests());
+        hub.Register<IAgentMemoryService>(new SampleAgentMemoryService());
+        hub.Register<IMemoryCloudService>(new SampleMemoryCloudService());
         if (unread != null) hub.Register<IManifestUnread>(unread);
-        return new ManifestView(kind, hub, svc, Site, new ManifestRequests(), new SampleAgentMemoryService(), new SampleMemoryCloudService(), null);
+        GalsaTra.App.Shell.IPage page = kind == PlanKind.Planning ? new PlanningPage() : new RulesPage();
+        return Assert.IsType<ManifestView>(page.Build(hub));
     }
 
     [AvaloniaFact]
