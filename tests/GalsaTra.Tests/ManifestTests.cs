@@ -114,7 +114,7 @@ public class ManifestTests
             Answer = (path, body) => path == "/coord/program.php"
                 ? Ok("{\"program_revision\":12,\"planning\":{\"items\":[{\"id\":\"RDM-U20261111090000-0001\",\"title\":\"Move sessions\",\"status\":\"ACTIVE\"}]}}")
                 : body.Contains("\"list\"")
-                    ? Ok("{\"items\":[{\"id\":\"SUG-1\",\"title\":\"Old idea\",\"dismissed_by\":{\"label\":\"Dana\"}}],\"deleted_count\":2}")
+                    ? Ok("{\"items\":[{\"id\":\"SUG-1\",\"title\":\"Old idea\",\"by_label\":\"Dana\"}],\"deleted_count\":2}")
                     : new ManifestHttpResponse { HttpStatus = 404, RawBody = "{\"ok\":false,\"code\":\"ERR_NO_SUGGESTION\"}" },
         };
         var svc = new ManifestService(wire);

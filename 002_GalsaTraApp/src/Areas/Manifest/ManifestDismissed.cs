@@ -1,6 +1,7 @@
 /*
- * The dismissed suggestions of a project section, as /coord/suggest-dismissed.php keeps them:
- * the rows of a listing, the listing itself, and the answer to a restore or a permanent delete.
+ * The dismissed suggestions of a project section, as /coord/suggest-dismissed.php keeps them. The
+ * rows, the listing and the answer to a restore or a permanent delete are the Chats page's
+ * ChatModel types (the same route, another section), under the names ManifestTypes.cs gives them.
  * ManifestDismissed builds the three request bodies ("list", "restore", "delete") and reads the
  * envelope answers through ManifestProtocol.WsData, so the error texts match the suggestion calls.
  * A restore or delete of a suggestion the server no longer holds (ERR_NO_SUGGESTION) is not a
@@ -9,45 +10,6 @@
 using System.Collections.Generic;
 
 namespace GalsaTra.App.Areas.Manifest;
-
-/// <summary>One dismissed suggestion. Every string starts empty, so the texts need no null checks.</summary>
-internal sealed class DismissedSuggestion
-{
-    public string Id = "";
-    public string Section = "";
-    public string Title = "";
-    public string KindLabel = "";
-    public string Reason = "";
-    public string DismissedUtc = "";
-    public string ByLabel = "";
-    /// <summary>When the server removes it for good (thirty days after the dismissal).</summary>
-    public string RemovesUtc = "";
-}
-
-internal sealed class DismissedList
-{
-    public bool Ok;
-    /// <summary>The server has no dismissed-suggestions page (404 without a code).</summary>
-    public bool OldServer;
-    public int HttpStatus;
-    /// <summary>How many dismissed suggestions were deleted permanently.</summary>
-    public int DeletedCount;
-    public string Error = "";
-    public string Code = "";
-    public List<DismissedSuggestion> Items = new List<DismissedSuggestion>();
-}
-
-internal sealed class DismissedWrite
-{
-    public bool Ok;
-    public int HttpStatus;
-    public string Error = "";
-    public string Code = "";
-    /// <summary>After a restore: whether the suggestion is among the live suggestions again.</summary>
-    public bool Visible;
-    /// <summary>Dismissed suggestions left; -1 when the answer did not say.</summary>
-    public int DismissedCount = -1;
-}
 
 internal static class ManifestDismissed
 {
@@ -63,8 +25,8 @@ internal static class ManifestDismissed
 
     public static string DeleteBody(string project, string section, string id) => Body(project, section, "delete", id ?? "");
 
-    /// <summary>data{items[{id, section, title, kind_label, reason, dismissed_utc,
-    /// dismissed_by{label}, removes_utc}], deleted_count}.</summary>
+    /// <summary>data{items[{id, section, title, kind_label, reason, dismissed_utc, by_label,
+    /// removes_utc}], deleted_count}.</summary>
     public static DismissedList Parse(ManifestHttpResponse resp)
     {
         var r = new DismissedList { HttpStatus = resp?.HttpStatus ?? 0 };
@@ -90,7 +52,7 @@ internal static class ManifestDismissed
                     KindLabel = ManifestJson.Str(x, "kind_label").Trim(),
                     Reason = ManifestJson.Str(x, "reason").Trim(),
                     DismissedUtc = ManifestJson.Str(x, "dismissed_utc"),
-                    ByLabel = ManifestText.OneLine(ManifestJson.Str(ManifestJson.Obj(x, "dismissed_by"), "label")),
+                    ByLabel = ManifestText.OneLine(ManifestJson.Str(x, "by_label")),
                     RemovesUtc = ManifestJson.Str(x, "removes_utc"),
                 };
                 if (it.Id.Length == 0) continue;

@@ -1,8 +1,9 @@
 /*
  * Names the Manifest area uses for the core's plan and suggestion types. The plan items, lists,
  * write, vote and check results and the edit inputs are the nested types of ProjectPlanClient; a
- * suggestion, its evidence and the suggestion list those of SuggestClient. The app reads and
- * builds them under its own names, which these aliases give.
+ * suggestion, its evidence and the suggestion list those of SuggestClient; a dismissed suggestion,
+ * their list and the answer to restoring or deleting one are the Chats page's ChatModel types. The
+ * area reads and builds them under its own names, which these aliases give.
  */
 global using PlanItem = GalsaTra.ProjectPlanClient.Item;
 global using PlanListResult = GalsaTra.ProjectPlanClient.ListResult;
@@ -17,6 +18,9 @@ global using RuleInput = GalsaTra.ProjectPlanClient.RuleInput;
 global using PlanSuggestion = GalsaTra.SuggestClient.Suggestion;
 global using SuggestionEvidence = GalsaTra.SuggestClient.Evidence;
 global using SuggestionList = GalsaTra.SuggestClient.ListResult;
+global using DismissedSuggestion = GalsaTra.App.Areas.Syndication.ChatModel.DismissedItem;
+global using DismissedList = GalsaTra.App.Areas.Syndication.ChatModel.DismissedList;
+global using DismissedWrite = GalsaTra.App.Areas.Syndication.ChatModel.WriteResult;
 
 namespace GalsaTra.App.Areas.Manifest
 {
