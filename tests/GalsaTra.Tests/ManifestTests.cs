@@ -114,7 +114,7 @@ public class ManifestTests
             Answer = (path, body) => path == "/coord/program.php"
                 ? Ok("{\"program_revision\":12,\"planning\":{\"items\":[{\"id\":\"RDM-U20261111090000-0001\",\"title\":\"Move sessions\",\"status\":\"ACTIVE\"}]}}")
                 : body.Contains("\"list\"")
-                    ? Ok("{\"items\":[{\"id\":\"SUG-1\",\"title\":\"Old idea\",\"dismissed_by\":{\"label\":\"Dana\"}}],\"deleted_count\":2}")
+                    ? Ok("{\"items\":[{\"id\":\"SUG-1\",\"title\":\"Old idea\",\"by_label\":\"Dana\"}],\"deleted_count\":2}")
                     : new ManifestHttpResponse { HttpStatus = 404, RawBody = "{\"ok\":false,\"code\":\"ERR_NO_SUGGESTION\"}" },
         };
         var svc = new ManifestService(wire);
@@ -181,11 +181,17 @@ public class ManifestTests
         public bool MarkRead(string project, PlanKind kind, string id) => Ids.Remove(id);
     }
 
+    // The pages as a project's tabs open them, over the services bound as PageRegistry binds them in sample mode.
     static ManifestView Page(PlanKind kind, IManifestService svc, IManifestUnread? unread = null)
     {
         var hub = new ServiceHub(true);
+        hub.Register<IManifestService>(svc);
+        hub.Register<IManifestRequests>(new ManifestRequests());
+        hub.Register<IAgentMemoryService>(new SampleAgentMemoryService());
+        hub.Register<IMemoryCloudService>(new SampleMemoryCloudService());
         if (unread != null) hub.Register<IManifestUnread>(unread);
-        return new ManifestView(kind, hub, svc, Site, new ManifestRequests(), new SampleAgentMemoryService(), new SampleMemoryCloudService(), null);
+        GalsaTra.App.Shell.IPage page = kind == PlanKind.Planning ? new PlanningPage() : new RulesPage();
+        return Assert.IsType<ManifestView>(page.Build(hub));
     }
 
     [AvaloniaFact]

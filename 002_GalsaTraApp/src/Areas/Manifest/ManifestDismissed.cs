@@ -1,7 +1,8 @@
 /*
- * The dismissed suggestions of a project section, as /coord/suggest-dismissed.php keeps them:
- * the rows of a listing, the listing itself, and the answer to a restore or a permanent delete
- * are the Chats page's ChatModel types (aliased in ManifestTypes.cs). ManifestDismissed builds the three request bodies ("list", "restore", "delete") and reads the
+ * The dismissed suggestions of a project section, as /coord/suggest-dismissed.php keeps them. The
+ * rows, the listing and the answer to a restore or a permanent delete are the Chats page's
+ * ChatModel types (the same route, another section), under the names ManifestTypes.cs gives them.
+ * ManifestDismissed builds the three request bodies ("list", "restore", "delete") and reads the
  * envelope answers through ManifestProtocol.WsData, so the error texts match the suggestion calls.
  * A restore or delete of a suggestion the server no longer holds (ERR_NO_SUGGESTION) is not a
  * failure: the row is gone either way, and the answer keeps the code so the page can tell.
@@ -24,8 +25,8 @@ internal static class ManifestDismissed
 
     public static string DeleteBody(string project, string section, string id) => Body(project, section, "delete", id ?? "");
 
-    /// <summary>data{items[{id, section, title, kind_label, reason, dismissed_utc,
-    /// dismissed_by{label}, removes_utc}], deleted_count}.</summary>
+    /// <summary>data{items[{id, section, title, kind_label, reason, dismissed_utc, by_label,
+    /// removes_utc}], deleted_count}.</summary>
     public static DismissedList Parse(ManifestHttpResponse resp)
     {
         var r = new DismissedList { HttpStatus = resp?.HttpStatus ?? 0 };
@@ -51,7 +52,7 @@ internal static class ManifestDismissed
                     KindLabel = ManifestJson.Str(x, "kind_label").Trim(),
                     Reason = ManifestJson.Str(x, "reason").Trim(),
                     DismissedUtc = ManifestJson.Str(x, "dismissed_utc"),
-                    ByLabel = ManifestText.OneLine(ManifestJson.Str(ManifestJson.Obj(x, "dismissed_by"), "label")),
+                    ByLabel = ManifestText.OneLine(ManifestJson.Str(x, "by_label")),
                     RemovesUtc = ManifestJson.Str(x, "removes_utc"),
                 };
                 if (it.Id.Length == 0) continue;
