@@ -391,21 +391,7 @@ internal sealed partial class ManifestView : Grid
         PrimaryButton.VerticalAlignment = VerticalAlignment.Center;
         double need = Mx.TextWidth(ManifestText.PrimaryText(_kind), 14, Tokens.MediumWeight) + 50
             + (_loaded ? 24 + Mx.TextWidth(sugText, 14, Tokens.MediumWeight) : 0);
-        if (Mx.TextWidth(ManifestText.PlanHeading, 22, FontWeight.Bold) + 24 + need <= w)
-        {
-            var hg = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            hg.Children.Add(HeadingBlock);
-            Grid.SetColumn(btns, 1);
-            hg.Children.Add(btns);
-            _content.Children.Add(hg);
-        }
-        else
-        {
-            _content.Children.Add(HeadingBlock);
-            btns.Margin = new Thickness(0, 16, 0, 0);
-            btns.HorizontalAlignment = HorizontalAlignment.Left;
-            _content.Children.Add(btns);
-        }
+        PlaceHeading(btns, Mx.TextWidth(ManifestText.PlanHeading, 22, FontWeight.Bold) + 24 + need <= w);
         SubtitleBlock = null;
         if (!_loaded) return;
         SubtitleBlock = MutedLine(ManifestText.PlanSubtitle, w);

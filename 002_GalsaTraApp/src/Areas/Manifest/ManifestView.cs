@@ -542,6 +542,31 @@ internal sealed partial class ManifestView : Grid
         return m;
     }
 
+    /// <summary>Puts the heading and its buttons on one row when wide, else on two lines.</summary>
+    private void PlaceHeading(StackPanel btns, bool wide)
+    {
+        if (wide)
+        {
+            // Wide: heading and buttons split the row the way the window did
+            // (star and auto columns size in layout, not in a measure-time form).
+            var hg = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            hg.Children.Add(HeadingBlock);
+            Grid.SetColumn(btns, 1);
+            hg.Children.Add(btns);
+            _content.Children.Add(hg);
+        }
+        else
+        {
+            // Narrow: heading first, then the actions on a line of their own at
+            // the left. Rebuilt per width: once this surface is wide enough the
+            // heading and buttons split the row again.
+            _content.Children.Add(HeadingBlock);
+            btns.Margin = new Thickness(0, 16, 0, 0);
+            btns.HorizontalAlignment = HorizontalAlignment.Left;
+            _content.Children.Add(btns);
+        }
+    }
+
     private void LayoutContextHeader(double w)
     {
         // A new heading block is made on every call and replaces the public reference.
@@ -562,26 +587,7 @@ internal sealed partial class ManifestView : Grid
         double h1 = Mx.TextWidth(ManifestText.ContextHeading, 22, FontWeight.Bold);
         double need = Mx.TextWidth(ManifestText.PrimaryText(_kind), 14, Tokens.MediumWeight) + 50
             + (rulesShown ? 24 + Mx.TextWidth("Copy rules", 14, Tokens.MediumWeight) : 0);
-        if (h1 + 24 + need <= w)
-        {
-            // Wide: heading and buttons split the row the way the window did
-            // (star and auto columns size in layout, not in a measure-time form).
-            var hg = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            hg.Children.Add(HeadingBlock);
-            Grid.SetColumn(btns, 1);
-            hg.Children.Add(btns);
-            _content.Children.Add(hg);
-        }
-        else
-        {
-            // Narrow: heading first, then the actions on a line of their own at
-            // the left. Rebuilt per width: once this surface is wide enough the
-            // heading and buttons split the row again.
-            _content.Children.Add(HeadingBlock);
-            btns.Margin = new Thickness(0, 16, 0, 0);
-            btns.HorizontalAlignment = HorizontalAlignment.Left;
-            _content.Children.Add(btns);
-        }
+        PlaceHeading(btns, h1 + 24 + need <= w);
         // Reset before the loaded check, so the load screen never keeps a subtitle from an earlier
         // pass.
         SubtitleBlock = null;
