@@ -54,29 +54,9 @@ namespace GalsaTra
         internal static List<object>? Arr(Dictionary<string, object>? d, string key)
             => d != null && d.TryGetValue(key, out var o) ? o as List<object> : null;
 
-        /// <summary>A JSON string literal, quotes included; null writes as "".</summary>
-        internal static string Q(string? s)
-        {
-            var sb = new StringBuilder((s?.Length ?? 0) + 2).Append('"');
-            foreach (char c in s ?? "")
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    case '\b': sb.Append("\\b"); break;
-                    case '\f': sb.Append("\\f"); break;
-                    default:
-                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
-        }
+        /// <summary>A JSON string literal, quotes included; null writes as "". The escaping is the
+        /// executor client's.</summary>
+        internal static string Q(string? s) => "\"" + AgentExecutorClient.Esc(s) + "\"";
 
         private static void SkipWs(string s, ref int i)
         {
