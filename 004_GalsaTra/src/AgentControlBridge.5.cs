@@ -274,12 +274,11 @@ namespace GalsaTra
         }
 
         // The body relayed to the cloud's program handlers: the project goes last, and
-        // without a server session the payload's own grant_id and server_session_id
-        // are dropped.
+        // the payload's own grant_id and server_session_id are dropped (with a server
+        // session MergeSessionBody adds the session's grant_id).
         internal static string ProgramCloudBody(string payloadObj, string projectRef, string serverSessionId)
         {
-            if (string.IsNullOrEmpty(serverSessionId))
-                payloadObj = WithoutTopKeys(payloadObj, "grant_id", "server_session_id");
+            payloadObj = WithoutTopKeys(payloadObj, "grant_id", "server_session_id");
             string body = WithKeyLast(payloadObj, "project", projectRef ?? "");
             // With a session id, the body with project last is passed on to MergeSessionBody.
             return string.IsNullOrEmpty(serverSessionId) ? body : MergeSessionBody(body, projectRef, serverSessionId);

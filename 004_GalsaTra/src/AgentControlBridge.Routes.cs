@@ -672,7 +672,8 @@ namespace GalsaTra
         {
             if (r.Ok) { Respond(ctx, 200, r.RawData); return; }
             int code = r.Error == "transport" ? SleptStatus : (r.HttpStatus >= 400 ? r.HttpStatus : 502);
-            Respond(ctx, code, GuardServerPage(code, LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}", where));
+            string json = LooksJson(r.RawData) ? r.RawData : "{\"ok\":false,\"error\":\"" + JEsc(r.Error) + "\"}";
+            Respond(ctx, code, GuardServerPage(code, json, where) ?? json);
         }
 
         /// <summary>An exec-plane answer relayed: the write-safety refusals as they are, the rest
