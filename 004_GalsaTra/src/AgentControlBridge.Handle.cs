@@ -3,7 +3,7 @@
  * call and no part held. Handle answers only loopback callers that present this run's control
  * token (Authorization: Bearer <control_token>, the scheme the discovery file announces), reads the
  * body once, then routes: /mcp/ping, /mcp/projects (the account's memberships), /mcp/workload/session
- * (the work-session channel) and /mcp/bridge/<name>: adopt_session, activity, project_check and
+ * (the work-session channel) and /mcp/bridge/<name>: adopt_session, detach, activity, project_check and
  * the session-free reads (list_dir, read_batch, stat_batch), then the relay routes of
  * AgentControlBridge.Routes.cs; a name no handler serves is a 404.
  * The listener helpers bind 127.0.0.1 on the previous run's port or a free one; the grant helpers
@@ -174,6 +174,15 @@ namespace GalsaTra
                     int code;
                     string ans = AdoptForMcp(JStr(body, "grant_id"), HintFromBody(body), out code);
                     Respond(ctx, code, ans);
+                    return;
+                }
+                if (name == "detach")
+                {
+                    // The MCP process of the conversation that opened the grant is ending: the grant
+                    // is released, so the conversation's next process may take it again (adopt_session).
+                    AgentGrant g = AgentGrantStore.Get(JStr(body, "grant_id"));
+                    if (g != null) g.Adopted = true;
+                    Respond(ctx, 200, "{\"ok\":true,\"detached\":" + (g != null ? "true" : "false") + "}");
                     return;
                 }
                 if (name == "activity")
