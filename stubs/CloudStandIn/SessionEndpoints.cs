@@ -3,7 +3,9 @@
  * AgentExecutorClient and AgentCapability call them: /agent/sessions/request.php opens a session
  * on a project for the signed-in user (grant_id agt_ + 32 hex, expires_at_utc, coordination with
  * the other live sessions, previous_work from finished ones), heartbeat.php extends it, finish.php
- * closes it with its summary (and records it in the project's activity), revoke.php ends it,
+ * closes it with its summary (and records it in the project's activity) and answers the close as
+ * stored (cloud_session_closed, status, handoff_recorded / handoff_durably_stored; a finish sent
+ * again answers the same), revoke.php ends it,
  * list.php shows a project's live sessions. /iam/capability.php mints a capability token
  * ("snc1." + base64url payload naming sid, project and caps + "." + random) for one project, used
  * as a bearer by the agent bridge; StandInHost accepts it for the project and caps it names.
@@ -20,6 +22,22 @@ namespace GalsaTra.Stubs.CloudStandIn
         static bool Live(JsonObject s) =>
             Str(s, "ended_utc").Length == 0
             && DateTime.TryParse(Str(s, "expires_at_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var e) && e > DateTime.UtcNow;
+
+        /// <summary>The close as the bridge's EndTruth reads it, from the stored session: closed
+        /// once ended_utc is set; the handoff recorded when a summary, changed paths or risks were
+        /// left, and stored where the next session reads it (previous_work) when a summary was.</summary>
+        static JsonObject Closed(string id, JsonObject s)
+        {
+            bool recorded = Str(s, "summary").Length > 0 || s["changed_paths"] != null || s["risks_noted"] != null;
+            var o = new JsonObject
+            {
+                ["grant_id"] = id, ["ended_utc"] = Str(s, "ended_utc"), ["cloud_session_closed"] = !Live(s),
+                ["status"] = Str(s, "end") == "revoked" ? "revoked" : "completed",
+                ["handoff_recorded"] = recorded, ["handoff_durably_stored"] = Str(s, "summary").Length > 0,
+            };
+            if (Str(s, "no_durable_knowledge").Length > 0) o["handoff_status"] = "EXPLICIT_NO_KNOWLEDGE";
+            return o;
+        }
 
         static string Until(int seconds) => DateTime.UtcNow.AddSeconds(seconds).ToString("yyyy-MM-ddTHH:mm:ssZ");
 
@@ -76,6 +94,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 {
                     var s = sessions[r.S("grant_id")] as JsonObject;
                     if (s == null || Str(s, "user_id") != r.UserId) return Err(404, "ERR_SESSION_ID", "no such session");
+                    // A finish sent again for a finished session answers its stored close.
+                    if (!Live(s) && finish && Str(s, "end") == "finished") return Ok(Closed(r.S("grant_id"), s));
                     if (!Live(s)) return Err(409, "ERR_SESSION_NOT_ACTIVE", "the session has already ended");
                     s["ended_utc"] = Now();
                     s["end"] = finish ? "finished" : "revoked";
@@ -89,7 +109,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     // Capability tokens of the session end with it.
                     foreach (var kv in h.Store.Section("capabilities"))
                         if (kv.Value is JsonObject c && Str(c, "sid") == r.S("grant_id")) c["revoked_utc"] = Now();
-                    return Ok(new JsonObject { ["grant_id"] = r.S("grant_id"), ["ended_utc"] = Str(s, "ended_utc") });
+                    return Ok(Closed(r.S("grant_id"), s));
                 });
             }
 
