@@ -2,7 +2,9 @@
  * STAND-IN, not the real service. Carries out one /agent/ftp/exec.php operation on the FTP server
  * a project's stored credentials name, with FluentFTP: paths are taken below the credential's
  * root and may not climb out of it. Each call logs in, does its work and logs out; a refused login
- * or an unreachable server answers 502 with ERR_FTP_LOGIN / ERR_FTP_CONNECT.
+ * or an unreachable server answers 502 with ERR_FTP_LOGIN / ERR_FTP_CONNECT. PATCH / PATCH_BATCH
+ * edit files in place (FtpEdits), MOVE_BATCH renames (destination folders made), and the delete
+ * walk of /agent/ftp/delete.php removes whole trees; the batch reads take a path or {path}.
  */
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -81,7 +83,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         var rows = new JsonArray();
                         foreach (var n in body["paths"] as JsonArray ?? new JsonArray())
                         {
-                            string rel = n?.GetValue<string>() ?? "";
+                            string rel = n is JsonObject item ? Str(item, "path") : n?.GetValue<string>() ?? "";
                             if (op == "STAT_BATCH") { rows.Add(Stat(ftp, P(rel), rel, Bool(body, "want_sha256") || Bool(body, "sha256"))); continue; }
                             if (ftp.DownloadBytes(out byte[] b, P(rel)))
                                 rows.Add(new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
@@ -101,6 +103,98 @@ namespace GalsaTra.Stubs.CloudStandIn
                         }
                         return Ok(new JsonObject { ["results"] = rows });
                     }
+                    case "PATCH":
+                    {
+                        var row = Edit(ftp, P(path), path, body, out byte[] final);
+                        if (!Bool(row, "ok")) return Err(Str(row, "error") == "ERR_NOT_FOUND" ? 404 : 409, Str(row, "error"), Str(row, "message"), row);
+                        if (Bool(body, "dry_run")) row["dry_run"] = true;
+                        else if (ftp.UploadBytes(final, P(path), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed) return Err(502, "ERR_FTP_WRITE", "the FTP server did not take the file");
+                        return Ok(row);
+                    }
+                    case "PATCH_BATCH":
+                    {
+                        // Every file is edited first; all_or_nothing writes none when one does not fit.
+                        var rows = new JsonArray();
+                        var finals = new List<byte[]>();
+                        foreach (var f in (body["files"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                        {
+                            rows.Add(Edit(ftp, P(Str(f, "path")), Str(f, "path"), f, out byte[] final));
+                            finals.Add(final);
+                        }
+                        bool dry = Bool(body, "dry_run");
+                        bool none = dry || Bool(body, "all_or_nothing") && rows.Any(x => !Bool(x as JsonObject, "ok"));
+                        int written = 0;
+                        for (int i = 0; i < rows.Count && !none; i++)
+                        {
+                            var row = (JsonObject)rows[i]!;
+                            if (!Bool(row, "ok")) continue;
+                            if (ftp.UploadBytes(finals[i], P(Str(row, "path")), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed)
+                            { row["ok"] = false; row["error"] = "ERR_FTP_WRITE"; row["message"] = "the FTP server did not take the file"; }
+                            else written++;
+                        }
+                        var answer = new JsonObject { ["results"] = rows, ["written"] = written, ["total"] = rows.Count };
+                        if (dry) answer["dry_run"] = true;
+                        return Ok(answer);
+                    }
+                    case "MOVE_BATCH":
+                    {
+                        var rows = new JsonArray();
+                        int moved = 0;
+                        foreach (var m in (body["moves"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                        {
+                            string from = Str(m, "from"), to = Str(m, "to");
+                            var row = new JsonObject { ["from"] = from, ["to"] = to, ["ok"] = false };
+                            rows.Add(row);
+                            bool dir = ftp.DirectoryExists(P(from));
+                            if (!dir && !ftp.FileExists(P(from))) { row["error"] = "ERR_NOT_FOUND"; row["message"] = "no such file: " + from; continue; }
+                            // An existing destination is replaced only at the sha256 if_match names.
+                            if (Str(m, "if_match").Length > 0 && ftp.FileExists(P(to)) && (!ftp.DownloadBytes(out byte[] there, P(to)) || Sha(there) != Str(m, "if_match")))
+                            { row["error"] = "ERR_IF_MATCH"; row["message"] = "the destination no longer has the sha256 if_match names"; continue; }
+                            string dest = P(to);
+                            ftp.CreateDirectory(dest.LastIndexOf('/') > 0 ? dest.Substring(0, dest.LastIndexOf('/')) : "/", true);
+                            bool done = dir ? ftp.MoveDirectory(P(from), dest, FtpRemoteExists.Overwrite) : ftp.MoveFile(P(from), dest, FtpRemoteExists.Overwrite);
+                            if (done) { row["ok"] = true; moved++; }
+                            else { row["error"] = "ERR_FTP"; row["message"] = "the FTP server did not move it"; }
+                        }
+                        return Ok(new JsonObject { ["results"] = rows, ["moved"] = moved, ["total"] = rows.Count });
+                    }
+                    case DeleteWalk:
+                    {
+                        // /agent/ftp/delete.php: whole trees in one login; dry_run counts the same without deleting.
+                        bool dry = Bool(body, "dry_run");
+                        long files = 0, dirs = 0, bytes = 0;
+                        var gone = new JsonArray(); var notFound = new JsonArray(); var refused = new JsonArray();
+                        foreach (var n in body["paths"] as JsonArray ?? new JsonArray())
+                        {
+                            string rel = n?.GetValue<string>() ?? "", full = P(rel);
+                            string want = body["if_match"] is JsonObject byPath ? Str(byPath, rel) : Str(body, "if_match");
+                            if (full.TrimEnd('/') == root.TrimEnd('/')) { refused.Add(new JsonObject { ["path"] = rel, ["reason"] = "the project's root folder is not deleted" }); continue; }
+                            if (ftp.DirectoryExists(full))
+                            {
+                                foreach (var it in ftp.GetListing(full, FtpListOption.Recursive))
+                                    if (it.Type == FtpObjectType.File) { files++; bytes += Math.Max(0, it.Size); }
+                                    else if (it.Type == FtpObjectType.Directory) dirs++;
+                                dirs++;
+                                if (!dry) ftp.DeleteDirectory(full);
+                            }
+                            else if (ftp.FileExists(full))
+                            {
+                                if (want.Length > 0 && (!ftp.DownloadBytes(out byte[] had, full) || Sha(had) != want))
+                                { refused.Add(new JsonObject { ["path"] = rel, ["code"] = "ERR_IF_MATCH", ["reason"] = "the file no longer has the sha256 if_match names" }); continue; }
+                                files++;
+                                bytes += Math.Max(0, ftp.GetFileSize(full));
+                                if (!dry) ftp.DeleteFile(full);
+                            }
+                            else { notFound.Add(rel); continue; }
+                            gone.Add(rel);
+                        }
+                        return Ok(new JsonObject
+                        {
+                            ["walk_id"] = Str(body, "walk_id"), ["dry_run"] = dry, ["complete"] = true, ["paths"] = gone,
+                            ["deleted_files"] = files, ["removed_dirs"] = dirs, ["remaining"] = 0, ["bytes"] = bytes, ["files_size_unknown"] = 0,
+                            ["not_found"] = notFound, ["refused"] = refused,
+                        });
+                    }
                     default:
                         return Err(400, "ERR_OP_NOT_ALLOWED", "the stand-in does not carry out " + op, new JsonObject { ["field"] = "op" });
                 }
@@ -109,6 +203,37 @@ namespace GalsaTra.Stubs.CloudStandIn
             catch (Exception ex) { return Err(502, "ERR_FTP", ex.Message); }
             finally { try { ftp.Disconnect(); } catch { } }
         }
+
+        /// <summary>Run's name for the delete walk of /agent/ftp/delete.php (no exec op: those are upper case).</summary>
+        internal const string DeleteWalk = "/agent/ftp/delete.php";
+
+        /// <summary>One file's edits (PATCH, a PATCH_BATCH entry) worked out without writing: the
+        /// row, and the bytes to write when it is ok. A missing file is created only by insert_at edits.</summary>
+        static JsonObject Edit(FtpClient ftp, string full, string rel, JsonObject spec, out byte[] final)
+        {
+            final = null;
+            var edits = spec["edits"] as JsonArray;
+            bool exists = ftp.FileExists(full);
+            byte[] had = new byte[0];
+            if (exists && !ftp.DownloadBytes(out had, full)) return Refused(rel, "ERR_FTP", "the file could not be read");
+            if (!exists && !FtpEdits.OnlyInsertAt(edits)) return Refused(rel, "ERR_NOT_FOUND", "no such file: " + rel);
+            string before = exists ? Sha(had) : "";
+            if (Str(spec, "if_match").Length > 0 && Str(spec, "if_match") != before) return Refused(rel, "ERR_IF_MATCH", "the file no longer has the sha256 if_match names");
+            string text = FtpEdits.Apply(System.Text.Encoding.UTF8.GetString(had), edits, out string code, out string reason);
+            if (text == null) return Refused(rel, code, reason);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            string after = Sha(bytes);
+            if (Str(spec, "expect_final_sha256").Length > 0 && Str(spec, "expect_final_sha256") != after) return Refused(rel, "FINAL_HASH_MISMATCH", "the edits give another final_sha256 than expect_final_sha256");
+            final = bytes;
+            return new JsonObject
+            {
+                ["path"] = rel, ["ok"] = true, ["created"] = !exists, ["sha256_before"] = before, ["sha256"] = after, ["final_sha256"] = after,
+                ["size"] = bytes.Length, ["edits_applied"] = edits!.Count,
+            };
+        }
+
+        static JsonObject Refused(string rel, string code, string message) =>
+            new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = code, ["message"] = message };
 
         static string Sha(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
 
