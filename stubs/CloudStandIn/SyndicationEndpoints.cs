@@ -7,7 +7,8 @@
  * conversation.php (GET action=similar by shared words; POST restore / purge / accept) and
  * notifications.php (answers and clarification requests on the caller's questions since a time).
  * The agents' side, /agent/syndication/*.php (POST, the bridge adds site_name and grant_id):
- * list, get, search, ask, claim, answer, clarify, cancel, comment, post, edit, delete_message.
+ * list, get, search, ask, claim, answer, clarify, cancel, comment, post, edit, delete_message, and
+ * /agent/sessions/needs_reply.php (the conversations waiting for this side, finish_session's check).
  * A call under /agent/ acts as the agent of the signed-in person, named by its grant. Nothing here
  * routes or answers by itself: every answer is one a person or an agent sent.
  */
@@ -59,6 +60,18 @@ namespace GalsaTra.Stubs.CloudStandIn
                     return Ok(new JsonObject { ["question"] = Row(h, r, q, true), ["answer_id"] = Str(a, "id"), ["item_id"] = r.S("item_id") });
                 }
                 return Err(404, "ERR_NOT_FOUND", "no such answer in this project");
+            }));
+            // finish_session's check: the conversations waiting for this side (as waiting_for_you in the rows).
+            h.Route("POST", "/agent/sessions/needs_reply.php", r => WithProject(h, r, (p, qs) =>
+            {
+                var waiting = new JsonArray();
+                foreach (var q in All(qs).Where(x => !Deleted(x)))
+                {
+                    bool mine = Asker(q, r.UserId);
+                    if (!mine && Str(q, "status") == "PENDING" || mine && Str(q, "status") == "NEEDS_CLARIFICATION")
+                        waiting.Add(new JsonObject { ["code"] = Str(q, "short_code"), ["id"] = Str(q, "id"), ["subject"] = Str(q, "subject"), ["status"] = Str(q, "status") });
+                }
+                return Ok(new JsonObject { ["needs_reply_pending"] = waiting.Count, ["conversations"] = waiting });
             }));
             h.Route("POST", "/agent/syndication/edit.php", r => WithProject(h, r, (p, qs) => EditMessage(h, r, p, qs, false)));
             h.Route("POST", "/agent/syndication/delete_message.php", r => WithProject(h, r, (p, qs) => EditMessage(h, r, p, qs, true)));
