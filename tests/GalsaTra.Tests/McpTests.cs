@@ -16,7 +16,7 @@ public class McpTests
         { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
 
     /// <summary>Runs the body with the data folder in a fresh sandbox, then restores the variables.</summary>
-    static void InSandbox(Action<string> body)
+    internal static void InSandbox(Action<string> body)
     {
         var root = Path.Combine(Path.GetTempPath(), "gtm-" + Guid.NewGuid().ToString("N")[..10]);
         var old = new string?[Vars.Length];
@@ -185,7 +185,7 @@ public class McpTests
     }
 
     /// <summary>One tools/call through the MCP side: whether it is a tool error, and its text as JSON.</summary>
-    static (bool isError, Dictionary<string, object> text) Call(string tool, string args)
+    internal static (bool isError, Dictionary<string, object> text) Call(string tool, string args)
     {
         string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/call\",\"params\":{\"name\":\"" + tool + "\",\"arguments\":" + args + "}}");
         var result = MiniJson.Obj(Parse(r), "result")!;
