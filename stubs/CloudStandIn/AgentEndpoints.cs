@@ -1,7 +1,7 @@
 /*
  * STAND-IN, not the real service. The agent plane: capacity heartbeats are stored per account
- * and workstation and read back by the capacity contributors list (agent sessions are in
- * SessionEndpoints). The FTP
+ * and workstation and read back by the capacity contributors list (WorkloadEndpoints; agent
+ * sessions are in SessionEndpoints). The FTP
  * credentials a project's owner stores (/projects/credentials/store.php, password_b64) stay here
  * and are never handed back (fetch answers 404 server_managed, as CredentialVaultClient expects);
  * /agent/ftp/exec.php then does the FTP work itself, with FluentFTP, on the host, port, user and
@@ -33,26 +33,6 @@ namespace GalsaTra.Stubs.CloudStandIn
                     return Ok(new JsonObject { ["received_utc"] = Str(row, "received_utc") });
                 });
             }
-
-            h.Route("GET", "/coord/capacity/contributors.php", r =>
-            {
-                var list = new JsonArray();
-                var byUser = Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php");
-                var p = ProjectEndpoints.Find(h, r.UserId, r.Q("site_name"));
-                foreach (var u in byUser)
-                {
-                    if (p != null && ProjectEndpoints.Member(p, u.Key) == null) continue;
-                    if (p == null && u.Key != r.UserId) continue;
-                    foreach (var ws in u.Value as JsonObject ?? new JsonObject())
-                    {
-                        var c = (JsonObject)ws.Value!.DeepClone();
-                        c["user_id"] = u.Key;
-                        c["workstation_id"] = ws.Key;
-                        list.Add(c);
-                    }
-                }
-                return Ok(new JsonObject { ["contributors"] = list });
-            });
 
             h.Route("POST", "/projects/credentials/store.php", r =>
             {

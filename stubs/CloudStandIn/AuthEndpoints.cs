@@ -2,9 +2,10 @@
  * STAND-IN, not the real service. Accounts and sign-in as AuthClient calls them: register and
  * verify-registration-otp, request-login-otp and login-otp (a random 6-digit code, printed on the
  * stand-in's console and kept until used; a random bearer token on success), logout, me, the
- * privacy notice, profile actions, device sessions, the auth heartbeat, account deletion and the
- * per-account config blob (config-save / config-load). Answers carry the keys AuthClient reads:
- * data.bearer_token, data.user_id, data.expires_utc, data.telemetry_consent and a "profile" object.
+ * privacy notice, profile actions, device sessions, the auth heartbeat, the account's stats (member
+ * since), account deletion and the per-account config blob (config-save / config-load). Answers
+ * carry the keys AuthClient reads: data.bearer_token, data.user_id, data.expires_utc,
+ * data.telemetry_consent and a "profile" object.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -125,14 +126,17 @@ namespace GalsaTra.Stubs.CloudStandIn
                     list.Add(new JsonObject
                     {
                         ["session_id"] = Str(s, "session_id"),
-                        ["machine_label"] = Str(s, "machine_label"),
+                        ["install_id"] = Str(s, "install_id"),
+                        ["workstation_label"] = Str(s, "machine_label"),
                         ["workstation_id"] = Str(s, "workstation_id"),
+                        ["app_version"] = Str(s, "app_version"),
                         ["created_utc"] = Str(s, "created_utc"),
                         ["last_seen_utc"] = Str(s, "last_seen_utc"),
-                        ["current"] = kv.Key == r.Token,
+                        ["is_current"] = kv.Key == r.Token,
                     });
                 }
-                return Ok(new JsonObject { ["sessions"] = list });
+                var mine = h.Store.Sessions[r.Token] as JsonObject;
+                return Ok(new JsonObject { ["current_session_id"] = Str(mine, "session_id"), ["current_install_id"] = Str(mine, "install_id"), ["sessions"] = list });
             });
 
             h.Route("POST", "/auth/sessions.php", r =>
@@ -153,8 +157,12 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var hb = Obj(h.Store.Section("heartbeats"), r.UserId);
                 foreach (var kv in r.Body) hb[kv.Key] = kv.Value?.DeepClone();
                 hb["received_utc"] = Now();
+                // The sessions list shows each computer's version as its last heartbeat gave it.
+                if (h.Store.Sessions[r.Token] is JsonObject session) session["app_version"] = r.S("app_version");
                 return Ok(new JsonObject { ["received_utc"] = Str(hb, "received_utc") });
             });
+
+            h.Route("GET", "/account/stats.php", r => Ok(new JsonObject { ["member_since"] = Str(r.User, "created_utc") }));
 
             h.Route("POST", "/delete-me-code.php", r =>
             {

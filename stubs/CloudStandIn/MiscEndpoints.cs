@@ -180,7 +180,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var page = all.Take(limit).ToList();
                 return Ok(new JsonObject
                 {
-                    ["items"] = new JsonArray(page.Select(x => x.DeepClone()).ToArray()),
+                    ["items"] = new JsonArray(page.Select(x => (JsonNode)SessionEndpoints.FeedRow(h, x)).ToArray()),
                     ["has_more"] = all.Count > page.Count,
                     ["next_before_utc"] = page.Count > 0 && all.Count > page.Count ? Str(page[^1], "ts") : "",
                     ["admin"] = ProjectEndpoints.RoleOf(p, r.UserId) == ProjectEndpoints.Owner,
@@ -234,6 +234,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         ["blocked"] = Status("BLOCKED"), ["completed"] = Status("COMPLETED"),
                     },
                     ["environment"] = new JsonObject { ["known"] = rules, ["declared"] = rules, ["unknown"] = 0, ["measured"] = 0, ["inferred"] = 0, ["not_available"] = 0 },
+                    ["usage"] = UsageFigures.Build(h, p, tz),
                 });
             });
 
@@ -243,7 +244,18 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
                 if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
                 var v = Obj(Obj(p, "visits"), r.UserId);
-                v[r.S("section").Length > 0 ? r.S("section") : "project"] = Now();
+                // One section, or "sections":[...] when several are marked as read at once; a
+                // chat section read also reads every chat, whose unread count is kept per chat.
+                var sections = r.Body["sections"] is JsonArray named
+                    ? named.Select(n => n?.ToString() ?? "").Where(x => x.Length > 0).ToList()
+                    : new List<string> { r.S("section").Length > 0 ? r.S("section") : "project" };
+                foreach (string section in sections)
+                {
+                    v[section] = Now();
+                    if (section == "syndication")
+                        foreach (var t in Obj(Obj(p, "chat"), "topics").Select(x => x.Value).OfType<JsonObject>())
+                            Obj(t, "read")[r.UserId] = Arr(t, "messages").Count;
+                }
                 return Ok(new JsonObject { ["visited_utc"] = Now() });
             });
 

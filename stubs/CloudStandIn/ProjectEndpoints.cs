@@ -206,7 +206,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                     ["project_id"] = Str(p, "project_id"),
                     ["site_name"] = Str(p, "site_name"),
                     ["email"] = email,
-                    ["role"] = r.S("role").Length > 0 ? r.S("role").ToUpperInvariant() : Manager,
+                    // MANAGER is the manager role's name; its code here is MAINTAINER.
+                    ["role"] = r.S("role").Length == 0 || r.S("role").ToUpperInvariant() == "MANAGER" ? Manager : r.S("role").ToUpperInvariant(),
                     ["inviter_user_id"] = r.UserId,
                     ["inviter_email"] = Str(r.User, "email"),
                     ["inviter_name"] = AuthEndpoints.Label(r.User),
@@ -317,6 +318,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     var u = h.Store.Users[kv.Key] as JsonObject;
                     var m = kv.Value as JsonObject;
                     var hb = h.Store.Section("heartbeats")[kv.Key] as JsonObject;
+                    var last = Arr(p, "activity").OfType<JsonObject>().LastOrDefault(a => Str(a, "actor_id") == kv.Key);
                     members.Add(new JsonObject
                     {
                         ["user_id"] = kv.Key,
@@ -328,6 +330,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         ["label"] = AuthEndpoints.Label(u),
                         ["person_ref"] = Str(u, "person_ref"),
                         ["last_seen_utc"] = Str(hb, "received_utc"),
+                        ["last_activity_utc"] = Str(last, "ts"),
                     });
                 }
                 var pending = new JsonArray();

@@ -4,7 +4,8 @@
  * on a project for the signed-in user (grant_id agt_ + 32 hex, expires_at_utc, coordination with
  * the other live sessions, previous_work from finished ones), heartbeat.php extends it, finish.php
  * closes it with its summary (and records it in the project's activity), revoke.php ends it,
- * list.php shows a project's live sessions. /iam/capability.php mints a capability token
+ * list.php shows a project's live sessions; the activity feed shows a session's entry as the
+ * session's row (FeedRow). /iam/capability.php mints a capability token
  * ("snc1." + base64url payload naming sid, project and caps + "." + random) for one project, used
  * as a bearer by the agent bridge; StandInHost accepts it for the project and caps it names.
  */
@@ -22,6 +23,26 @@ namespace GalsaTra.Stubs.CloudStandIn
             && DateTime.TryParse(Str(s, "expires_at_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var e) && e > DateTime.UtcNow;
 
         static string Until(int seconds) => DateTime.UtcNow.AddSeconds(seconds).ToString("yyyy-MM-ddTHH:mm:ssZ");
+
+        /// <summary>
+        /// A copy of one activity entry for the feed. An entry about an agent session (its ref is
+        /// the session's grant id) becomes that session's row: kind "session", the session's id and
+        /// state, its objective, agent, start and end, and the paths it said it changed.
+        /// </summary>
+        internal static JsonObject FeedRow(StandInHost h, JsonObject entry)
+        {
+            var row = (JsonObject)entry.DeepClone();
+            if (h.Store.Section("agent_sessions")[Str(entry, "ref")] is not JsonObject s) return row;
+            string status = Str(s, "ended_utc").Length > 0 ? (Str(s, "end") == "revoked" ? "revoked" : "closed") : Live(s) ? "open" : "abandoned";
+            row["kind"] = "session";
+            row["session"] = new JsonObject { ["id"] = Str(entry, "ref"), ["status"] = status };
+            row["objective"] = Str(s, "objective");
+            row["agent"] = Str(s, "actor_label");
+            row["ts_start"] = Str(s, "started_utc");
+            row["ts_end"] = Str(s, "ended_utc");
+            row["files"] = s["changed_paths"]?.DeepClone() ?? new JsonArray();
+            return row;
+        }
 
         internal static void Map(StandInHost h)
         {
