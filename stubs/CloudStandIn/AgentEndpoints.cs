@@ -101,7 +101,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var c = p["ftp_credential"] as JsonObject;
                 if (c == null) return Err(409, "ERR_NO_CREDENTIAL", "the project's owner has not stored the FTP credentials yet");
                 string op = r.S("op").ToUpperInvariant();
-                bool read = op == "LIST" || op == "RETR" || op == "STAT" || op == "RETR_BATCH" || op == "STAT_BATCH";
+                bool read = op == "LIST" || op == "RETR" || op == "STAT" || op == "RETR_BATCH" || op == "STAT_BATCH" || FtpExecOps.IsRead(op);
                 if (!r.Can(read ? "source.read" : "source.write")) return Err(403, "ERR_CAPABILITY", "this capability does not allow " + (read ? "reading" : "writing") + " the site's files");
                 if (!read)
                 {

@@ -55,6 +55,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "STOR":
                     {
                         byte[] bytes = Convert.FromBase64String(Str(body, "content_b64"));
+                        FtpExecOps.Keep(ftp, cred, P(path), path, "overwrite");
                         var st = ftp.UploadBytes(bytes, P(path), FtpRemoteExists.Overwrite, true);
                         if (st == FtpStatus.Failed) return Err(502, "ERR_FTP_WRITE", "the FTP server did not take the file");
                         return Ok(new JsonObject { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = Sha(bytes) });
@@ -62,6 +63,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "STAT": return Ok(Stat(ftp, P(path), path, false));
                     case "DELE":
                         if (!ftp.FileExists(P(path))) return Err(404, "ERR_NOT_FOUND", "no such file: " + path);
+                        FtpExecOps.Keep(ftp, cred, P(path), path, "delete");
                         ftp.DeleteFile(P(path));
                         return Ok(new JsonObject { ["path"] = path, ["deleted"] = true });
                     case "RMD":
@@ -96,13 +98,14 @@ namespace GalsaTra.Stubs.CloudStandIn
                         {
                             string rel = Str(f, "path");
                             byte[] b = f["content_b64"] != null ? Convert.FromBase64String(Str(f, "content_b64")) : System.Text.Encoding.UTF8.GetBytes(Str(f, "content"));
+                            FtpExecOps.Keep(ftp, cred, P(rel), rel, "overwrite");
                             var st = ftp.UploadBytes(b, P(rel), FtpRemoteExists.Overwrite, true);
                             rows.Add(new JsonObject { ["path"] = rel, ["ok"] = st != FtpStatus.Failed, ["size"] = b.Length, ["sha256"] = Sha(b) });
                         }
                         return Ok(new JsonObject { ["results"] = rows });
                     }
                     default:
-                        return Err(400, "ERR_OP_NOT_ALLOWED", "the stand-in does not carry out " + op, new JsonObject { ["field"] = "op" });
+                        return FtpExecOps.Run(ftp, cred, P, op, body) ?? Err(400, "ERR_OP_NOT_ALLOWED", "the stand-in does not carry out " + op, new JsonObject { ["field"] = "op" });
                 }
             }
             catch (ArgumentException ex) { return Err(400, "ERR_INVALID_FIELD", ex.Message, new JsonObject { ["field"] = "path" }); }
