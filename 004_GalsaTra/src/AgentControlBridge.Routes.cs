@@ -9,8 +9,9 @@
  * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
  * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
  * suggestions to the suggestion lists, project_memory to the context memory, coworking_* to the
- * signed order exchange and the assignments boundary, db to the database plane. A name no route
- * here serves answers false, and the dispatcher gives its 404.
+ * signed order exchange and the assignments boundary, db to the database plane; the scans and
+ * code_map are in AgentControlBridge.Scan.cs. A name no route here serves answers false, and the
+ * dispatcher gives its 404.
  */
 using System;
 using System.Collections.Generic;
@@ -71,7 +72,9 @@ namespace GalsaTra
                     CoworkingAssignmentRoute(ctx, name, body); return true;
                 case "write_status": WriteStatusRoute(ctx, body); return true;
                 case "db": DbRoute(ctx, body); return true;
+                case "code_map": CodeMapRoute(ctx, body); return true;
             }
+            if (_scanOpOf.TryGetValue(name, out string scanOp)) { ScanRoute(ctx, scanOp, body); return true; }
             if (name.StartsWith("syndication_", StringComparison.Ordinal) && SyndicationCloudPath("/" + name) != null)
             {
                 SyndicationRoute(ctx, name, body);

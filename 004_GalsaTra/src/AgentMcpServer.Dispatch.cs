@@ -5,7 +5,9 @@
  * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
  * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
  * /mcp/projects (compact:true rebuilt here), every other tool posts its arguments to
- * /mcp/bridge/<route> (finish_session first takes its token_usage step). A bridge answer that says ok comes back as the tool's text (an opened
+ * /mcp/bridge/<route> (finish_session first takes its token_usage step; code_map goes through
+ * AgentMcp82CodeMap's body and rendering; download_path, upload_path, compare_file and
+ * file_versions' saves through AgentMcpServer.Transfer.cs). A bridge answer that says ok comes back as the tool's text (an opened
  * session is remembered for this conversation, a finished one forgotten), any other
  * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
  */
@@ -24,6 +26,7 @@ namespace GalsaTra
             { "list_suggestions", "suggestions" },
             { "project_activity", "activity" },
             { "update_intent", "intent" },
+            { "grep_files", "grep_batch" }, { "read_error_log", "error_log" }, { "find_leftovers", "leftovers" },
             { "read_many", "read_batch" },
             { "stat_many", "stat_batch" },
             { "db_query", "db" }, { "db_exec", "db" }, { "db_ping", "db" }, { "db_tables", "db" },
@@ -68,6 +71,11 @@ namespace GalsaTra
             if (refused != null) return refused;
             line = NormalizzaGrantDellAgente(line);
 
+            // files_from: the list in the transfer folder becomes the call's files (or moves).
+            string filesFromErr;
+            line = AgentMcp83Wr.ExpandFilesFrom(tool, line, out filesFromErr);
+            if (line == null) return ToolErr(id, filesFromErr);
+
             if (tool == "syndication_post")
             {
                 string split = SplitPost97(line, id);
@@ -95,6 +103,17 @@ namespace GalsaTra
                         string compact = AgentMcp96Synd.CompactProjects(fwd);
                         if (compact != null) fwd = KeepCoworking393(fwd, compact);
                     }
+                }
+                else if (tool == "download_path" || tool == "upload_path" || tool == "compare_file") fwd = TransferCall(tool, args, out ok);
+                else if (tool == "file_versions" && (JStr(args, "local_path") != "" || TopLevelRaw(args, "saves") != null)) fwd = VersionSaves(args, out ok);
+                else if (tool == "code_map")
+                {
+                    string err, note;
+                    string mapBody = AgentMcp82CodeMap.BridgeBody(args, out err, out note);
+                    if (mapBody == null) return ToolErr(id, err);
+                    fwd = Forward("POST", AgentMcp82CodeMap.Route, mapBody, out ok);
+                    string label = JStr(args, "project_name") != "" ? JStr(args, "project_name") : JStr(args, "grant_id");
+                    fwd = AgentMcp82CodeMap.Render(fwd, _lastForwardStatus, label, note, JInt(mapBody, "max_bytes", 0), out ok);
                 }
                 else
                 {
