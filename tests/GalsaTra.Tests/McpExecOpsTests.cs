@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using GalsaTra;
+using Xunit;
+
+namespace GalsaTra.Tests;
+
+// The scan tools of the MCP server (GREP and the other exec ops) through the loopback bridge and
+// the cloud stand-in, on the FTP server GALSATRA_TEST_FTP names.
+[Collection("GalsaTra environment")]
+public class McpExecOpsTests
+{
+    static readonly string[] Vars =
+        { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
+
+    [Fact]
+    public async System.Threading.Tasks.Task GrepFiles_FindsAWordWrittenToTheSite_WithItsLine()
+    {
+        var f = (Environment.GetEnvironmentVariable("GALSATRA_TEST_FTP") ?? "").Split(':', 4);
+        if (f.Length < 4) Assert.Skip("GALSATRA_TEST_FTP is not set: no FTP server to run the job against");
+
+        var codes = new Dictionary<string, string>();
+        var cloud = new GalsaTra.Stubs.CloudStandIn.StandInHost(null, TextWriter.Null);
+        cloud.CodeIssued += (e, c) => { lock (codes) codes[e] = c; };
+        string url = await cloud.StartAsync(0);
+        string oldBase = RemoteApi.BaseUrl;
+        var root = Path.Combine(Path.GetTempPath(), "gtx-" + Guid.NewGuid().ToString("N")[..10]);
+        var old = new string?[Vars.Length];
+        for (int i = 0; i < Vars.Length; i++) { old[i] = Environment.GetEnvironmentVariable(Vars[i]); Environment.SetEnvironmentVariable(Vars[i], Path.Combine(root, Vars[i].ToLowerInvariant())); }
+        string dir = "grep-" + Guid.NewGuid().ToString("N")[..8];
+        string pid = "", token = "";
+        try
+        {
+            Directory.CreateDirectory(AppPaths.BaseDir);
+            Assert.True(RemoteApi.SetBaseUrl(url));
+            Assert.True(AuthClient.Register(new AuthClient.RegisterArgs { FirstName = "Gu", LastName = "T", Phone = "", Email = "gu@example.org", Gender = "" }).Ok);
+            Assert.True(AuthClient.VerifyRegistrationOtp("gu@example.org", codes["gu@example.org"], false, "pc", out AuthState st).Ok);
+            token = st.Token;
+            pid = AuthClient.ProjectsAdd(token, "grepsite", "", "Grep site", f[0], "FTP", "/", "ws-1").DataString("project_id");
+            Assert.True(CredentialVaultClient.Store(token, pid, f[0], f[2], int.Parse(f[1]), "/", f[3]).Ok);
+            Assert.True(AgentExecutorClient.Mkd(token, pid, dir).Ok);
+            Assert.True(AgentExecutorClient.Stor(token, pid, dir + "/shop.php", System.Text.Encoding.UTF8.GetBytes("<?php\n// cart\n$total = 'zinnia42';\n")).Ok);
+
+            AgentControlBridge.BearerProvider = () => token;
+            try
+            {
+                Assert.True(AgentControlBridge.Start());
+                string rpc = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/call\",\"params\":{\"name\":\"grep_files\",\"arguments\":{\"project_name\":\"grepsite\",\"paths\":[\"" + dir + "\"],\"pattern\":\"zinnia42\"}}}");
+                var result = MiniJson.Obj(MiniJson.ParseObject(rpc), "result")!;
+                Assert.False(result.ContainsKey("isError") && (bool)result["isError"]);
+                string text = MiniJson.Str((Dictionary<string, object>)MiniJson.Arr(result, "content")![0], "text");
+                var match = (Dictionary<string, object>)MiniJson.Arr(MiniJson.Obj(MiniJson.ParseObject(text), "data"), "matches")![0];
+                Assert.Equal("/" + dir + "/shop.php", MiniJson.Str(match, "path"));
+                Assert.Equal(3, MiniJson.Num(match, "line_no", 0));
+            }
+            finally { AgentControlBridge.Stop(); AgentControlBridge.BearerProvider = null; AgentCapability.ResetForTest(); ProjectMembership.ResetForTest(); }
+        }
+        finally
+        {
+            if (pid != "") { AgentExecutorClient.Delete(token, pid, dir + "/shop.php"); AgentExecutorClient.Rmdir(token, pid, dir); }
+            RemoteApi.SetBaseUrl(oldBase);
+            await cloud.DisposeAsync();
+            for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], old[i]);
+            try { Directory.Delete(root, true); } catch { }
+        }
+    }
+}
