@@ -43,9 +43,7 @@ namespace GalsaTra
         /// <summary>read_batch of the remote paths of the pairs, as the bridge answers it.</summary>
         private static string TransferRead(string args, List<string[]> pairs, out bool ok)
         {
-            var paths = new StringBuilder("[");
-            for (int i = 0; i < pairs.Count; i++) paths.Append(i > 0 ? "," : "").Append(MiniJson.Q(pairs[i][0]));
-            return Forward("POST", "/mcp/bridge/read_batch", "{" + TransferProjectKeys(args) + "\"paths\":" + paths.Append("]") + "}", out ok);
+            return Forward("POST", "/mcp/bridge/read_batch", AgentMcp84L1.DownloadBatchBody95(JStr(args, "grant_id"), JStr(args, "project_name"), pairs.ConvertAll(p => p[0])), out ok);
         }
 
         /// <summary>download_path, upload_path and compare_file: the answer to give, ok when it is no error.</summary>
