@@ -87,7 +87,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         {
                             string rel = n is JsonObject item ? Str(item, "path") : n?.GetValue<string>() ?? "";
                             if (op == "STAT_BATCH") { rows.Add(Stat(ftp, P(rel), rel, Bool(body, "want_sha256") || Bool(body, "sha256"))); continue; }
-                            if (ftp.DownloadBytes(out byte[] b, P(rel)))
+                            if (ftp.FileExists(P(rel)) && ftp.DownloadBytes(out byte[] b, P(rel)))
                                 rows.Add(new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
                             else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "ERR_NOT_FOUND" });
                         }
@@ -111,7 +111,11 @@ namespace GalsaTra.Stubs.CloudStandIn
                         var row = Edit(ftp, P(path), path, body, out byte[] final);
                         if (!Bool(row, "ok")) return Err(Str(row, "error") == "ERR_NOT_FOUND" ? 404 : 409, Str(row, "error"), Str(row, "message"), row);
                         if (Bool(body, "dry_run")) row["dry_run"] = true;
-                        else if (ftp.UploadBytes(final, P(path), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed) return Err(502, "ERR_FTP_WRITE", "the FTP server did not take the file");
+                        else
+                        {
+                            FtpExecOps.Keep(ftp, cred, P(path), path, "overwrite");
+                            if (ftp.UploadBytes(final, P(path), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed) return Err(502, "ERR_FTP_WRITE", "the FTP server did not take the file");
+                        }
                         return Ok(row);
                     }
                     case "PATCH_BATCH":
@@ -131,6 +135,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         {
                             var row = (JsonObject)rows[i]!;
                             if (!Bool(row, "ok")) continue;
+                            FtpExecOps.Keep(ftp, cred, P(Str(row, "path")), Str(row, "path"), "overwrite");
                             if (ftp.UploadBytes(finals[i], P(Str(row, "path")), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed)
                             { row["ok"] = false; row["error"] = "ERR_FTP_WRITE"; row["message"] = "the FTP server did not take the file"; }
                             else written++;
@@ -186,7 +191,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                                 { refused.Add(new JsonObject { ["path"] = rel, ["code"] = "ERR_IF_MATCH", ["reason"] = "the file no longer has the sha256 if_match names" }); continue; }
                                 files++;
                                 bytes += Math.Max(0, ftp.GetFileSize(full));
-                                if (!dry) ftp.DeleteFile(full);
+                                if (!dry) { FtpExecOps.Keep(ftp, cred, full, rel, "delete"); ftp.DeleteFile(full); }
                             }
                             else { notFound.Add(rel); continue; }
                             gone.Add(rel);
