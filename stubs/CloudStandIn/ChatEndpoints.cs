@@ -82,12 +82,11 @@ namespace GalsaTra.Stubs.CloudStandIn
                         string body = r.S("body").Trim();
                         if (body.Length == 0) return Err(400, "ERR_INVALID_FIELD", "body is required", new JsonObject { ["field"] = "body" });
                         string id = "T-" + RandomHex(6);
-                        int n = h.Store.NextCounter("chat_topics");
                         string subject = r.S("subject").Trim();
                         t = new JsonObject
                         {
                             ["id"] = id,
-                            ["code"] = "N" + n.ToString("00000"),
+                            ["code"] = NewCode(h),
                             ["title"] = subject.Length > 0 ? subject : Preview(body),
                             ["created_utc"] = Now(),
                             ["started_by"] = r.UserId,
@@ -247,6 +246,35 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["full_name"] = (Str(u, "first_name") + " " + Str(u, "last_name")).Trim(),
                 ["is_you"] = uid == r.UserId,
             };
+        }
+
+        /// <summary>A chat's short code: six characters of the alphabet the client links
+        /// (no 0, 1, I, L, O, U), unused by any other chat on this stand-in.</summary>
+        static string NewCode(StandInHost h)
+        {
+            const string Alphabet = "23456789ABCDEFGHJKMNPQRSTVWXYZ";
+            var used = Topics(h).Select(x => Str(x.Topic, "code")).ToHashSet();
+            string code;
+            do code = new string(Enumerable.Range(0, 6).Select(_ => Alphabet[RandomNumberGenerator.GetInt32(Alphabet.Length)]).ToArray());
+            while (used.Contains(code));
+            return code;
+        }
+
+        static IEnumerable<(JsonObject Project, JsonObject Topic)> Topics(StandInHost h) =>
+            h.Store.Projects.Select(kv => kv.Value as JsonObject).Where(p => p != null)
+                .SelectMany(p => Obj(Obj(p, "chat"), "topics").Select(kv => (p, kv.Value as JsonObject))).Where(x => x.Item2 != null);
+
+        /// <summary>/coord/project-search.php action "codes": each asked code of a chat the caller
+        /// can read, with its site, id and title (the chats of active projects the caller is a
+        /// member of, deleted chats left out).</summary>
+        internal static Reply Codes(StandInHost h, Req r)
+        {
+            var asked = (r.Body["codes"] as JsonArray ?? new JsonArray()).Select(n => n?.GetValue<string>() ?? "").ToHashSet();
+            var codes = new JsonObject();
+            foreach (var (p, t) in Topics(h))
+                if (asked.Contains(Str(t, "code")) && Str(t, "deleted_utc").Length == 0 && Str(p, "status") == "active" && ProjectEndpoints.Member(p, r.UserId) != null)
+                    codes[Str(t, "code")] = new JsonObject { ["site_name"] = Str(p, "site_name"), ["id"] = Str(t, "id"), ["code"] = Str(t, "code"), ["title"] = Str(t, "title") };
+            return Ok(new JsonObject { ["codes"] = codes });
         }
 
         static JsonObject Attachment(string id, JsonObject f) => new JsonObject

@@ -318,6 +318,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             // ---- search across the caller's projects: chats, plans, rules and activity ----
             h.Route("POST", "/coord/project-search.php", r =>
             {
+                if (r.S("action") == "codes") return ChatEndpoints.Codes(h, r);
                 string q = r.S("q").Trim().ToLowerInvariant();
                 if (q.Length < 3) return Err(400, "ERR_INVALID_FIELD", "the search needs at least 3 characters", new JsonObject { ["field"] = "q" });
                 bool Has(params string[] texts) => texts.Any(t => (t ?? "").ToLowerInvariant().Contains(q));
