@@ -1,12 +1,14 @@
 /*
  * STAND-IN, not the real service. /coord/context/chronicle.php as ChronicleService calls it: the
- * project's manual, written by an AI from the project's files. The stand-in has no AI, so the
- * manual itself is never written ("view" says NOT_GENERATED, or NO_SOURCES without files, with
- * the AI switch off and the reason; "refresh" and "ai" answer ERR_AI_NOT_CONFIGURED). What it does
- * keep is the part without AI: the files the manual would be built from, which here are the
- * project's memory-cloud entries stored on this stand-in ("sources", "source" with the full text),
- * their passages cut at the markdown headings ("entries"), and which files and passages are left
- * out ("select", "select_entries", owner and managers only).
+ * project's manual. The real one is written by an AI from the project's files; the stand-in has
+ * no AI and gives a plain stand-in instead. The files are the project's memory-cloud entries
+ * stored on this stand-in ("sources", "source" with the full text), their passages cut at the
+ * markdown headings ("entries"), and which files and passages are left out ("select",
+ * "select_entries", owner and managers only). The owner switches the synthesis on and off ("ai",
+ * stored with the project); while it is on, "refresh" (Update now, owner and managers) records its
+ * time and rebuilds the manual from the passages of the files and passages left in: one section
+ * per file, the heading of each passage and its text as written, each cited to its lines. "view"
+ * gives that manual with its coverage, or NOT_GENERATED / NO_SOURCES before the first update.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -29,20 +31,28 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var excludedFiles = Obj(sel, "excluded_files");
                 var excludedEntries = Obj(sel, "excluded_entries");
                 bool canSelect = ProjectEndpoints.RoleOf(p, r.UserId) is ProjectEndpoints.Owner or ProjectEndpoints.Manager;
+                var manual = Obj(p, "chronicle");
+                bool aiOn = Bool(manual, "ai_on");
+                var processed = Obj(manual, "processed");
                 JsonObject File(string id) => files.FirstOrDefault(f => Str(f, "id") == id);
                 switch (r.S("action"))
                 {
                     case "view":
                     {
                         int excluded = files.Count(f => Bool(excludedFiles, Str(f, "id")));
+                        bool built = Str(manual, "updated_utc").Length > 0;
+                        int done = files.Count(f => !Bool(excludedFiles, Str(f, "id")) && Str(processed, Str(f, "id")) == Version(f));
+                        int waiting = aiOn ? files.Count - excluded - done : 0;
                         return Ok(new JsonObject
                         {
-                            ["state"] = files.Count == 0 ? "NO_SOURCES" : "NOT_GENERATED",
-                            ["why_not_updating"] = NoAi, ["automatic"] = false, ["can_refresh"] = false,
+                            ["state"] = files.Count == 0 ? "NO_SOURCES" : built ? "DONE" : "NOT_GENERATED",
+                            ["updated_utc"] = Str(manual, "updated_utc"),
+                            ["why_not_updating"] = aiOn ? "" : NoAi, ["automatic"] = aiOn, ["can_refresh"] = canSelect,
                             ["can_select"] = canSelect, ["consult"] = files.Count > 0, ["sources_available"] = files.Count,
-                            ["ai"] = new JsonObject { ["on"] = false, ["server_ready"] = false, ["can_switch"] = false, ["reason"] = NoAi },
-                            ["coverage"] = new JsonObject { ["available"] = files.Count, ["processed"] = 0, ["waiting"] = 0, ["failed"] = 0, ["not_authorized"] = 0, ["complete"] = false, ["excluded"] = excluded },
-                            ["sections"] = new JsonArray(), ["references"] = new JsonArray(),
+                            ["ai"] = new JsonObject { ["on"] = aiOn, ["server_ready"] = true, ["can_switch"] = ProjectEndpoints.RoleOf(p, r.UserId) == ProjectEndpoints.Owner, ["reason"] = aiOn ? "" : NoAi },
+                            ["coverage"] = new JsonObject { ["available"] = files.Count, ["processed"] = done, ["waiting"] = waiting, ["failed"] = 0, ["not_authorized"] = 0, ["complete"] = built && waiting == 0, ["excluded"] = excluded },
+                            ["sections"] = manual["sections"]?.DeepClone() ?? new JsonArray(),
+                            ["references"] = manual["references"]?.DeepClone() ?? new JsonArray(),
                         });
                     }
                     case "sources":
@@ -52,7 +62,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             rows.Add(new JsonObject
                             {
                                 ["source_document_id"] = Str(f, "id"), ["name"] = Str(f, "name"), ["author"] = Str(f, "author"),
-                                ["document_date"] = Str(f, "updated_utc"), ["source_version_id"] = Version(f), ["state"] = Bool(excludedFiles, Str(f, "id")) ? "EXCLUDED" : "AI_OFF",
+                                ["document_date"] = Str(f, "updated_utc"), ["source_version_id"] = Version(f), ["state"] = Bool(excludedFiles, Str(f, "id")) ? "EXCLUDED" : !aiOn ? "AI_OFF" : Str(processed, Str(f, "id")) == Version(f) ? "DONE" : "WAITING",
                                 ["kind"] = Str(f, "kind"), ["versions"] = 1, ["included"] = !Bool(excludedFiles, Str(f, "id")),
                                 ["entries_excluded"] = (Obj(excludedEntries, Str(f, "id"))).Count(kv => Bool(Obj(excludedEntries, Str(f, "id")), kv.Key)),
                             });
@@ -105,13 +115,56 @@ namespace GalsaTra.Stubs.CloudStandIn
                         }
                         return Ok(new JsonObject { ["included"] = include, ["count"] = ids.Count });
                     }
-                    case "refresh":
                     case "ai":
-                        return Err(503, "ERR_AI_NOT_CONFIGURED", NoAi);
+                        if (ProjectEndpoints.RoleOf(p, r.UserId) != ProjectEndpoints.Owner) return Err(403, "ERR_CAPABILITY", "only the project owner turns the synthesis on or off");
+                        manual["ai_on"] = Bool(r.Body, "enabled");
+                        return Ok(new JsonObject { ["on"] = Bool(manual, "ai_on") });
+                    case "refresh":
+                        if (!canSelect) return Err(403, "ERR_CAPABILITY", "only the owner and managers update the manual");
+                        if (!aiOn) return Err(409, "ERR_AI_OFF", "the synthesis is off for this project: the owner turns it on first");
+                        Rebuild(manual, files.Where(f => !Bool(excludedFiles, Str(f, "id"))), excludedEntries);
+                        return Ok(new JsonObject { ["updated_utc"] = Str(manual, "updated_utc") });
                     default:
                         return Err(400, "ERR_INVALID_FIELD", "action " + r.S("action") + " is not known", new JsonObject { ["field"] = "action" });
                 }
             });
+        }
+
+        /// <summary>The manual from the passages left in: one section per file, each passage's
+        /// heading and its text as written, cited to its lines.</summary>
+        static void Rebuild(JsonObject manual, IEnumerable<JsonObject> files, JsonObject excludedEntries)
+        {
+            var sections = new JsonArray();
+            var references = new JsonArray();
+            var processed = new JsonObject();
+            foreach (var f in files)
+            {
+                var lines = Str(f, "content").Replace("\r\n", "\n").Split('\n');
+                var ex = Obj(excludedEntries, Str(f, "id"));
+                var blocks = new JsonArray();
+                foreach (var e in Passages(Str(f, "content")))
+                {
+                    if (Bool(ex, Str(e, "entry_id"))) continue;
+                    int from = (int)Num(e, "line_start"), to = (int)Num(e, "line_end");
+                    bool titled = Str(e, "title") != "(start)";
+                    string text = string.Join(" ", lines.Skip(from - 1 + (titled ? 1 : 0)).Take(to - from + (titled ? 0 : 1)).Select(l => l.Trim()).Where(l => l.Length > 0));
+                    if (text.Length == 0) continue;
+                    int n = references.Count + 1;
+                    references.Add(new JsonObject
+                    {
+                        ["n"] = n, ["line_start"] = from, ["line_end"] = to, ["source_document_id"] = Str(f, "id"),
+                        ["source_version_id"] = Version(f), ["heading_path"] = Str(e, "heading"), ["name"] = Str(f, "name"), ["current_version"] = true,
+                    });
+                    if (titled) blocks.Add(new JsonObject { ["type"] = "label", ["text"] = Str(e, "title") });
+                    blocks.Add(new JsonObject { ["type"] = "p", ["sentences"] = new JsonArray(new JsonObject { ["text"] = text, ["refs"] = new JsonArray(n) }) });
+                }
+                processed[Str(f, "id")] = Version(f);
+                if (blocks.Count > 0) sections.Add(new JsonObject { ["id"] = Str(f, "id"), ["title"] = Str(f, "name"), ["blocks"] = blocks });
+            }
+            manual["sections"] = sections;
+            manual["references"] = references;
+            manual["processed"] = processed;
+            manual["updated_utc"] = Now();
         }
 
         static string Version(JsonObject f) => Str(f, "id") + "@" + Str(f, "updated_utc");

@@ -8,9 +8,8 @@
  * with "retired":true adds retired_rules (removed rules with who removed them, when and why). /coord/rule-check.php has no AI here: it compares the text literally with the stored
  * items of the section and answers "duplicate" for the same text, otherwise "new".
  * Suggestions (/coord/suggest.php, /coord/suggest-dismissed.php) are kept per project and
- * section: list, dismiss, accept, and the dismissed list with restore and delete. Making new
- * suggestions needs an AI, which the stand-in does not have: "refresh" answers
- * ERR_AI_NOT_CONFIGURED.
+ * section: list, dismiss, accept, and the dismissed list with restore and delete. There is no
+ * AI: "refresh" makes suggestions the plain way SuggestionRefresh says.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -142,7 +141,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 {
                     case "list": break;
                     case "refresh":
-                        return Err(503, "ERR_AI_NOT_CONFIGURED", "the local stand-in has no AI to make suggestions");
+                        SuggestionRefresh.Refresh(p, all, section);
+                        break;
                     case "dismiss":
                     {
                         if (!canAct) return Err(403, "ERR_CAPABILITY", "your role does not allow acting on suggestions");

@@ -1,0 +1,45 @@
+/*
+ * STAND-IN, not the real service. What /coord/suggest.php "refresh" does here instead of an AI:
+ * it turns what the project holds into suggestions in the plainest way. For the planning section,
+ * every chat (not deleted) whose opening message asks a question ("?") and that no plan item
+ * covers (no plan's title, objective or description names the chat's code or title) becomes one
+ * suggested plan item: the chat's title, the question as its objective and as evidence. A chat
+ * that already gave a suggestion (open, accepted or dismissed) gives none again. Other sections
+ * get no new suggestions. The list, dismiss, accept, restore and delete steps in PlanEndpoints
+ * then work on what refresh stored.
+ */
+using System.Text.Json.Nodes;
+using static GalsaTra.Stubs.CloudStandIn.StandInStore;
+
+namespace GalsaTra.Stubs.CloudStandIn
+{
+    internal static class SuggestionRefresh
+    {
+        internal static void Refresh(JsonObject p, JsonArray all, string section)
+        {
+            if (section.Length > 0 && section != "planning") return;
+            var plans = Arr(Obj(Obj(p, "program"), "planning"), "items").OfType<JsonObject>()
+                .Select(it => (Str(it, "title") + "\n" + Str(it, "objective") + "\n" + Str(it, "description")).ToLowerInvariant()).ToList();
+            foreach (var t in Obj(Obj(p, "chat"), "topics").Select(kv => kv.Value as JsonObject))
+            {
+                if (t == null || Str(t, "deleted_utc").Length > 0) continue;
+                string question = Str(Arr(t, "messages").OfType<JsonObject>().FirstOrDefault(), "body").Trim();
+                string code = Str(t, "code"), title = Str(t, "title");
+                if (!question.Contains('?')) continue;
+                if (plans.Any(x => x.Contains(code.ToLowerInvariant()) || x.Contains(title.ToLowerInvariant()))) continue;
+                if (all.OfType<JsonObject>().Any(s => Str(s, "from_topic") == Str(t, "id"))) continue;
+                all.Add(new JsonObject
+                {
+                    ["id"] = "SUG-" + RandomHex(6), ["section"] = "planning", ["label"] = "SUGGESTED", ["relevance"] = "medium",
+                    ["title"] = title,
+                    ["reason"] = "Asked in the chat " + code + " and no plan item covers it yet.",
+                    ["proposer"] = new JsonObject { ["label"] = "GalsaTra", ["type"] = "GALSATRA" },
+                    ["suggested_utc"] = Now(),
+                    ["evidence"] = new JsonArray(new JsonObject { ["ref"] = "chat " + code, ["text"] = question }),
+                    ["proposal"] = new JsonObject { ["title"] = title, ["objective"] = question },
+                    ["from_topic"] = Str(t, "id"),
+                });
+            }
+        }
+    }
+}
