@@ -8,7 +8,8 @@
  * the delete walk) with the session's capability; the single reads (read_file, stat) ride the
  * batch reads, recent_changes and write_status read with the project name alone. syndication_* go
  * to the agent plane's Syndication endpoints, program (project_program) to the project's program,
- * suggestions to the suggestion lists, project_memory to the context memory, coworking_* to the
+ * suggestions to the suggestion lists, project_memory to the context memory, agent_memory (the
+ * agent's memory files, at finish_session) to the memory cloud, coworking_* to the
  * signed order exchange and the assignments boundary, db to the database plane. A name no route
  * here serves answers false, and the dispatcher gives its 404.
  */
@@ -65,6 +66,7 @@ namespace GalsaTra
                 case "suggestions": SuggestionsRoute(ctx, body); return true;
                 case "team_update": TeamUpdateRoute(ctx, body); return true;
                 case "project_memory": ProjectMemoryRoute(ctx, body); return true;
+                case "agent_memory": AgentMemoryRoute(ctx, body); return true;
                 case "coworking_propose_task": CoworkingProposeRoute(ctx, body); return true;
                 case "coworking_task_status":
                 case "coworking_task_update":
@@ -587,6 +589,19 @@ namespace GalsaTra
                 + "}";
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/context/agent-memory.php", req, 30000);
             RelayCoord(ctx, r, "project_memory");
+        }
+
+        /// <summary>agent_memory (at finish_session): the agent's memory files about the session's
+        /// project, copied to the project's memory cloud in the session.</summary>
+        static void AgentMemoryRoute(HttpListenerContext ctx, string body)
+        {
+            AgentGrant g = ChangeGrant(ctx, body);
+            if (g == null) return;
+            string tok = AgentToken(ctx, g, g.ProjectId, true);
+            if (tok == null) return;
+            string req = "{\"site_name\":" + MiniJson.Q(ProjectRef.Wire(g.ProjectId)) + ",\"action\":\"share\"" + RawMembers(body, "source", "scope", "runtime", "files") + "}";
+            AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/context/memory-cloud.php", req, 30000);
+            RelayCoord(ctx, r, "agent_memory");
         }
 
         /// <summary>team_update: a note for the team, recorded in the session.</summary>

@@ -6,7 +6,8 @@
  * events appended through /coord/events/append.php, which the Timeline reads back numbered from
  * /coord/events/since.php), the live feed (/coord/live.php: per-section
  * revisions and a cursor), bug reports (multipart /bug-report.php, kept with their files), log and
- * telemetry uploads, OTA reports and the agents' memory. Nothing here is about
+ * telemetry uploads, OTA reports, the agents' memory and the memory cloud (list, get, delete, and
+ * "share", the agents' memory files finish_session sends). Nothing here is about
  * licences or payment; any such call gets the stand-in's 404.
  */
 using System.Text;
@@ -557,13 +558,37 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "get":
                         if (x == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
                         return Ok(new JsonObject { ["entry"] = x.DeepClone() });
+                    case "share":
+                    {
+                        // An agent's memory files about the project, sent at finish_session: one
+                        // entry per file name and author, its text replaced when sent again.
+                        int stored = 0;
+                        foreach (var f in (r.Body["files"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                        {
+                            string name = Str(f, "name");
+                            if (name.Length == 0) continue;
+                            var e = files.OfType<JsonObject>().FirstOrDefault(y => Str(y, "kind") == "agent_memory" && Str(y, "author_user_id") == r.UserId && Str(y, "name") == name);
+                            if (e == null)
+                            {
+                                e = new JsonObject { ["id"] = "mc-" + RandomHex(6), ["name"] = name, ["kind"] = "agent_memory", ["author_user_id"] = r.UserId, ["first_seen_utc"] = Now() };
+                                files.Add(e);
+                            }
+                            e["path"] = r.S("scope") + "/memory/" + name;
+                            e["author"] = AuthEndpoints.Label(r.User) + (r.S("runtime").Length > 0 ? " (" + r.S("runtime") + ")" : "");
+                            e["content"] = Str(f, "content");
+                            e["bytes"] = System.Text.Encoding.UTF8.GetByteCount(Str(f, "content"));
+                            e["updated_utc"] = Str(f, "mtime_utc").Length > 0 ? Str(f, "mtime_utc") : Now();
+                            stored++;
+                        }
+                        return Ok(new JsonObject { ["stored"] = stored });
+                    }
                     case "delete":
                         if (x == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
                         if (Str(x, "author_user_id") != r.UserId) return Err(403, "ERR_CAPABILITY", "only the author can remove this entry");
                         files.Remove(x);
                         return Ok(new JsonObject { ["deleted"] = r.S("id") });
                     default:
-                        return Err(400, "ERR_INVALID_FIELD", "action must be list, get or delete", new JsonObject { ["field"] = "action" });
+                        return Err(400, "ERR_INVALID_FIELD", "action must be list, get, share or delete", new JsonObject { ["field"] = "action" });
                 }
             });
 

@@ -339,4 +339,43 @@ public class McpTests
         }
         finally { RemoteApi.SetBaseUrl(oldBase); await cloud.DisposeAsync(); }
     }
+
+    [Fact]
+    public void FinishSession_CopiesTheAgentsMemoryFileAboutTheProject_ToItsMemoryCloud()
+    {
+        string config = Path.Combine(Path.GetTempPath(), "gtm-claude-" + Guid.NewGuid().ToString("N")[..10]);
+        string memory = AgentMemoryShare.MemoryDir("claude-code", Environment.CurrentDirectory, config, null);
+        Directory.CreateDirectory(memory);
+        File.WriteAllText(Path.Combine(memory, "deploy-notes.md"), "---\nname: deploy\nprojects: [www.example.com]\n---\nDeploy with the staging key.\n");
+        File.WriteAllText(Path.Combine(memory, "other.md"), "---\nprojects: [shop.test]\n---\nNot about it.\n");
+        string oldConfig = Environment.GetEnvironmentVariable("CLAUDE_CONFIG_DIR");
+        string oldClient = AgentMcpServer.SwapClientNameForTest("claude-code");
+        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", config);
+        try
+        {
+            WithBridgeAndCloud((path, b) => path switch
+            {
+                "/agent/sessions/request.php" => "{\"ok\":true,\"data\":{\"grant_id\":\"agt_" + new string('6', 32) + "\",\"expires_at_utc\":\"" + DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "\"}}",
+                "/agent/sessions/finish.php" => "{\"ok\":true,\"data\":{\"cloud_session_closed\":true,\"handoff_recorded\":true,\"handoff_durably_stored\":true,\"status\":\"completed\"}}",
+                _ => null,
+            }, sent =>
+            {
+                var open = Call("open_project", "{\"project_name\":\"www.example.com\",\"changelog\":\"deploy\",\"policy_ack\":true}");
+                string gid = MiniJson.Str(MiniJson.Obj(MiniJson.Obj(open.text, "grant"), "grant"), "grant_id");
+                var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\",\"token_usage\":{\"total\":null,\"source\":\"test\",\"unknown_reason\":\"not reported\"}}");
+                Assert.False(done.isError);
+                string share = sent.Find(s => s.StartsWith("/coord/context/memory-cloud.php ", StringComparison.Ordinal))!;
+                Assert.Contains("\"action\":\"share\"", share);
+                Assert.Contains("Deploy with the staging key.", share);
+                Assert.DoesNotContain("other.md", share);
+                Assert.StartsWith("AGENT MEMORY: 1 memory file about this project copied", MiniJson.Str(done.text, "agent_memory"));
+            });
+        }
+        finally
+        {
+            AgentMcpServer.SwapClientNameForTest(oldClient);
+            Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", oldConfig);
+            try { Directory.Delete(config, true); } catch { }
+        }
+    }
 }
