@@ -193,7 +193,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                         return Ok(new JsonObject { ["id"] = r.S("id"), ["restored"] = true, ["visible"] = true, ["dismissed_count"] = Dismissed(all) });
                     case "delete":
                         if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
-                        all.Remove(x);
+                        // Only the fingerprint stays (what it was made from), so refresh never makes it again.
+                        foreach (var key in x.Select(kv => kv.Key).Where(k => k != "id" && k != "from_topic").ToList()) x.Remove(key);
+                        x["state"] = "deleted";
                         string sec = r.S("section").Length > 0 ? r.S("section") : "planning";
                         Obj(p, "suggestions_deleted")[sec] = Num(Obj(p, "suggestions_deleted"), sec) + 1;
                         return Ok(new JsonObject { ["id"] = r.S("id"), ["deleted"] = true, ["visible"] = false, ["dismissed_count"] = Dismissed(all) });

@@ -4,7 +4,8 @@
  * every chat (not deleted) whose opening message asks a question ("?") and that no plan item
  * covers (no plan's title, objective or description names the chat's code or title) becomes one
  * suggested plan item: the chat's title, the question as its objective and as evidence. A chat
- * that already gave a suggestion (open, accepted or dismissed) gives none again. Other sections
+ * that already gave a suggestion (open, accepted, dismissed, or deleted: its fingerprint stays)
+ * gives none again. Other sections
  * get no new suggestions. The list, dismiss, accept, restore and delete steps in PlanEndpoints
  * then work on what refresh stored.
  */
