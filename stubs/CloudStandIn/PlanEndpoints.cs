@@ -8,9 +8,8 @@
  * with "retired":true adds retired_rules (removed rules with who removed them, when and why). /coord/rule-check.php has no AI here: it compares the text literally with the stored
  * items of the section and answers "duplicate" for the same text, otherwise "new".
  * Suggestions (/coord/suggest.php, /coord/suggest-dismissed.php) are kept per project and
- * section: list, dismiss, accept, and the dismissed list with restore and delete. Making new
- * suggestions needs an AI, which the stand-in does not have: "refresh" answers
- * ERR_AI_NOT_CONFIGURED.
+ * section: list, dismiss, accept, and the dismissed list with restore and delete. There is no
+ * AI: "refresh" makes suggestions the plain way SuggestionRefresh says.
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -142,7 +141,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 {
                     case "list": break;
                     case "refresh":
-                        return Err(503, "ERR_AI_NOT_CONFIGURED", "the local stand-in has no AI to make suggestions");
+                        SuggestionRefresh.Refresh(p, all, section);
+                        break;
                     case "dismiss":
                     {
                         if (!canAct) return Err(403, "ERR_CAPABILITY", "your role does not allow acting on suggestions");
@@ -193,7 +193,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                         return Ok(new JsonObject { ["id"] = r.S("id"), ["restored"] = true, ["visible"] = true, ["dismissed_count"] = Dismissed(all) });
                     case "delete":
                         if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
-                        all.Remove(x);
+                        // Only the fingerprint stays (what it was made from), so refresh never makes it again.
+                        foreach (var key in x.Select(kv => kv.Key).Where(k => k != "id" && k != "from_topic").ToList()) x.Remove(key);
+                        x["state"] = "deleted";
                         string sec = r.S("section").Length > 0 ? r.S("section") : "planning";
                         Obj(p, "suggestions_deleted")[sec] = Num(Obj(p, "suggestions_deleted"), sec) + 1;
                         return Ok(new JsonObject { ["id"] = r.S("id"), ["deleted"] = true, ["visible"] = false, ["dismissed_count"] = Dismissed(all) });

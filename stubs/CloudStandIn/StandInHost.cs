@@ -93,6 +93,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             ChronicleEndpoints.Map(this);
             AssignmentEndpoints.Map(this);
             WorkloadEndpoints.Map(this);
+            CodeMapEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
