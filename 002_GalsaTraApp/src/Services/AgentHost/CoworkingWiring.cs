@@ -6,7 +6,8 @@
  * to start them, runs them through the host and posts the outcome back; it is registered as the
  * start, release and running boxes the Coworking page uses. The recipe worker claims small recipe
  * runs (lint, hashes) and posts their results. Both tick on background timers that stop at shell
- * exit. Signing of deliveries goes through the core's dispatch signing hooks when they are set.
+ * exit. The core's dispatch signing hooks are set here from this computer's device key, so orders
+ * and deliveries are signed with it.
  */
 using System;
 using System.Collections.Generic;
@@ -14,6 +15,7 @@ using System.IO;
 using System.Threading;
 using GalsaTra.App.Areas.Account;
 using GalsaTra.App.Services.AgentHost.Isolation;
+using GalsaTra.App.Services.DeviceIdentity;
 using GalsaTra.App.Services.Governor;
 using GalsaTra.App.Services.Observation;
 using GalsaTra.App.Shell;
@@ -60,6 +62,14 @@ public static class CoworkingWiring
             Get = (pathAndQuery, bearer, timeoutMs) => Result(() => RemoteApi.GetJson(pathAndQuery, bearer, timeoutMs)),
         };
 
+        // This computer's device key signs the orders proposed here and the runner's answers,
+        // under the certificate the cloud gives its public key.
+        string os = OperatingSystem.IsMacOS() ? "macos" : OperatingSystem.IsWindows() ? "windows" : "linux";
+        var device = DeviceKey.Load(Path.Combine(data, "coworking"));
+        DispatchSigning.Signer = bytes => new[] { device.CertificateId, device.Sign(bytes) };
+        DispatchSigning.DevcertId = () => device.CertificateId;
+        DispatchSigning.Register = site => device.Certified(client.Device(site, device.PublicKeySpki, Environment.MachineName, os));
+
         var runner = new CoworkingRunner(new CoworkingRunnerOptions
         {
             Client = client,
@@ -71,7 +81,7 @@ public static class CoworkingWiring
             Providers = () => AgentProviders.Detect(locator, null),
             InstallationId = () => CoreBoot.InstallIdValue,
             UserRef = () => CoreBoot.IsSignedIn ? PersonRef(CoreBoot.UserId) : null,
-            Os = OperatingSystem.IsMacOS() ? "macos" : OperatingSystem.IsWindows() ? "windows" : "linux",
+            Os = os,
             Log = s => { try { FO.Log("COWORKING " + s); } catch { } },
             Sign = bytes => { var f = DispatchSigning.Signer; var r = f?.Invoke(bytes); return r != null && r.Length > 1 ? r[1] : null; },
             DevcertId = () => DispatchSigning.DevcertId?.Invoke(),
