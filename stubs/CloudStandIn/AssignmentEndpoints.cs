@@ -160,12 +160,13 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["requested_by_you"] = Str(a, "requester_uid") == r.UserId,
                 ["you_can"] = new JsonArray(Steps(a, r.UserId).Select(s => (JsonNode)s).ToArray()),
                 ["executor"] = new JsonObject { ["label"] = asg == null ? "" : AuthEndpoints.Label(asg), ["via"] = "PERSON", ["acceptance_mode"] = "MANUAL" },
-                ["dispatch_status"] = new JsonObject { ["status"] = "NOT_DISPATCHED", ["reason"] = "remote execution is off" },
+                ["dispatch_status"] = a["dispatch_status"]?.DeepClone() ?? new JsonObject { ["status"] = "NOT_DISPATCHED", ["reason"] = "remote execution is off" },
                 ["created_at"] = Str(a, "created_at"), ["updated_at"] = Str(a, "updated_at"), ["accepted_at"] = Str(a, "accepted_at"),
                 ["started_at"] = Str(a, "started_at"), ["delivered_at"] = Str(a, "delivered_at"),
                 ["progress"] = Obj(a, "progress").DeepClone(),
             };
             if (a["result"] is JsonObject res) row["result"] = res.DeepClone();
+            if (a["impediment"] is JsonObject imp) row["impediment"] = imp.DeepClone();
             return row;
         }
     }

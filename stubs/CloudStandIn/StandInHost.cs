@@ -92,6 +92,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             ActivitySummaryEndpoints.Map(this);
             ChronicleEndpoints.Map(this);
             AssignmentEndpoints.Map(this);
+            DispatchEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
