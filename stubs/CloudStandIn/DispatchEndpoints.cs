@@ -126,7 +126,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             {
                                 ["task_id"] = Str(t, "task_id"), ["lease"] = t["lease"].DeepClone(), ["envelope_json"] = Str(t, "envelope_json"), ["kid"] = Str(t, "lease_kid"),
                                 ["owner_start_required"] = true, ["owner_started"] = Bool(t, "owner_started"), ["start_deadline"] = Str(t, "lease_expires_at"),
-                                ["ask"] = new JsonObject { ["title"] = Str(t, "title"), ["requested_by"] = Str(t, "requested_by"), ["requested_via"] = "AGENT", ["mode"] = Str(t, "mode"), ["provider"] = Str(t, "provider"), ["quota_owner"] = "EXECUTOR_SUBSCRIPTION" },
+                                ["ask"] = new JsonObject { ["title"] = Str(t, "title"), ["requested_by"] = Str(t, "requested_by"), ["requested_via"] = "AGENT", ["mode"] = Str(t, "mode"), ["provider"] = Str(t, "provider"), ["quota_owner"] = Str(t, "assigned_to") },
                                 ["audit"] = new JsonObject { ["accountable"] = Str(t, "requested_by"), ["assigning_agent"] = Str(t, "assigning_agent"), ["assigning_agent_runtime"] = Str(t, "assigning_agent_runtime"), ["sending_computer"] = Str(t, "sending_computer"), ["origin_type"] = "AGENT", ["prompt_record_id"] = Str(t, "prompt_record_id"), ["dispatch_id"] = Str(t, "dispatch_id") },
                             });
                         }
@@ -455,7 +455,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["task_id"] = Str(t, "task_id"), ["objective"] = Str(t, "objective"), ["state"] = Str(t, "state"), ["step"] = Str(t, "step"),
                 ["requested_by"] = Str(t, "requested_by"), ["requested_via"] = "AGENT", ["responsible"] = Str(t, "responsible"),
                 ["executed_by"] = Str(t, "assigned_to"), ["executed_on"] = ExecutingComputer(h, t), ["executed_on_this_account"] = Str(t, "assignee_uid") == uid,
-                ["provider"] = Str(t, "provider"), ["billing_owner"] = "EXECUTOR_SUBSCRIPTION", ["quota_owner"] = "EXECUTOR_SUBSCRIPTION", ["mode"] = Str(t, "mode"),
+                ["provider"] = Str(t, "provider"), ["billing_owner"] = "EXECUTOR_SUBSCRIPTION", ["quota_owner"] = Str(t, "assigned_to"), ["mode"] = Str(t, "mode"),
                 ["limits"] = new JsonObject { ["max_wall_seconds"] = Num(t, "limits_wall"), ["max_turns"] = Num(t, "limits_turns"), ["max_cpu_percent"] = 50, ["max_ram_mb"] = 512, ["max_cost_usd"] = null },
                 ["task"] = new JsonObject { ["title"] = Str(t, "title") },
                 ["history"] = Arr(t, "history").DeepClone(),
