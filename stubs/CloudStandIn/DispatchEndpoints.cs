@@ -12,6 +12,8 @@
  *     coworking board and an Activity entry carrying the task id. An order for a remote agent waits
  *     for a person's permission (the assigning agent asks to run it on the assignee's computer);
  *     once granted it is offered as a lease signed with the project's lease key (ES256, alx.v3).
+ *   - /coord/coworking/recipes.php: an order for a recipe (a deterministic check, no agent) is
+ *     claimed by the first GalsaTra worker of a member that asks, and its result recorded.
  *   - /coord/dispatch/lease-key.php, tasks.php (status, cancel), audit.php (record, exact prompt,
  *     views, permission reason), instructions.php (decide: owners and managers, once), run.php
  *     (heartbeat, delivery, question, answers, instructions, instruction_delivery, result).
@@ -47,7 +49,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     JsonObject args = null;
                     try { args = JsonNode.Parse(directive ?? Array.Empty<byte>()) as JsonObject; } catch { }
                     if (args == null) return Err(400, "ERR_INVALID_FIELD", "source_directive_b64 is not a JSON object", new JsonObject { ["field"] = "source_directive_b64" });
-                    if (Assignee(h, p, Str(args, "to")) == null) return Err(400, "ERR_INVALID_FIELD", "no member of this project is " + Str(args, "to"), new JsonObject { ["field"] = "to" });
+                    if (Str(args, "delivery") != "recipe" && Assignee(h, p, Str(args, "to")) == null) return Err(400, "ERR_INVALID_FIELD", "no member of this project is " + Str(args, "to"), new JsonObject { ["field"] = "to" });
                     string dsp = Id("dsp_");
                     var payload = new JsonObject
                     {
@@ -163,6 +165,39 @@ namespace GalsaTra.Stubs.CloudStandIn
                         return Ok(new JsonObject());
                 }
                 return Err(400, "ERR_INVALID_FIELD", "unknown action", new JsonObject { ["field"] = "action" });
+            });
+
+            h.Route("POST", "/coord/coworking/recipes.php", r =>
+            {
+                var mine = h.Store.Projects.Select(kv => kv.Value as JsonObject).Where(p => p != null && ProjectEndpoints.RoleOf(p, r.UserId).Length > 0 && Str(p, "status") == "active");
+                if (r.S("action") == "claim")
+                {
+                    var offered = Strings(r.Body["recipes"]);
+                    foreach (var p in mine)
+                        foreach (var t in Obj(Obj(p, "dispatch"), "tasks").Select(kv => kv.Value as JsonObject))
+                        {
+                            if (Str(t, "delivery") != "recipe" || Str(t, "state") != "TASK_CREATED" || !offered.Contains(Str(t, "recipe"))) continue;
+                            t["claim_id"] = Id("clm_");
+                            t["target_installation"] = r.S("installation_id");
+                            t["assignee_uid"] = r.UserId;
+                            Move(h, p, t, r.User, "RUNNING", "claimed by a GalsaTra worker");
+                            return Ok(new JsonObject { ["run"] = new JsonObject
+                            {
+                                ["project_id"] = Str(p, "project_id"), ["recipe_run_id"] = Str(t, "task_id"), ["claim_id"] = Str(t, "claim_id"), ["recipe"] = Str(t, "recipe"),
+                                ["files"] = Arr(t, "files").DeepClone(), ["limits"] = new JsonObject { ["wall_seconds"] = 120, ["memory_mb"] = 256, ["max_processes"] = 4, ["cpu_percent"] = 50 },
+                            } });
+                        }
+                    return Ok(new JsonObject { ["run"] = null });
+                }
+                if (r.S("action") != "result") return Err(400, "ERR_INVALID_FIELD", "action must be claim or result", new JsonObject { ["field"] = "action" });
+                var project = mine.FirstOrDefault(p => Str(p, "project_id") == r.S("project_id"));
+                var run = Obj(Obj(project ?? new JsonObject(), "dispatch"), "tasks")[r.S("recipe_run_id")] as JsonObject;
+                if (run == null || Str(run, "claim_id") != r.S("claim_id") || Str(run, "state") != "RUNNING") return Err(404, "ERR_NOT_FOUND", "no such claimed recipe run");
+                var outcome = r.Body["result"] as JsonObject ?? new JsonObject();
+                run["result"] = new JsonObject { ["outcome"] = Str(outcome, "status"), ["error_code"] = Str(outcome, "error_code"), ["summary"] = Str(run, "recipe") + ": " + Str(outcome, "status") + string.Concat((outcome["items"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                    .Where(i => !Bool(i, "ok")).Select(i => " · " + Str(i, "path") + ": " + Str(i, "message"))), ["items"] = outcome["items"]?.DeepClone(), ["wall_ms"] = Num(r.Body, "wall_ms") };
+                Move(h, project, run, r.User, Str(outcome, "status") == "OK" ? "COMPLETED" : "FAILED", Str(outcome, "error_code"));
+                return Ok(new JsonObject());
             });
 
             h.Route("POST", "/coord/dispatch/lease-key.php", r =>
@@ -289,11 +324,11 @@ namespace GalsaTra.Stubs.CloudStandIn
         static JsonObject NewTask(StandInHost h, JsonObject p, Req r, JsonObject order, JsonObject args)
         {
             string taskId = Id("tsk_"), uid = Assignee(h, p, Str(args, "to"));
-            var assignee = h.Store.Users[uid] as JsonObject;
+            var assignee = uid == null ? null : h.Store.Users[uid] as JsonObject;
             var owner = h.Store.Users[Str(p, "owner_user_id")] as JsonObject;
             var session = h.Store.Section("agent_sessions")[Str(order, "session_id")] as JsonObject;
             var cert = h.Store.Section("devices")[Str(order, "devcert_id")] as JsonObject;
-            bool remote = Str(args, "delivery") == "remote_agent";
+            bool remote = Str(args, "delivery") == "remote_agent", recipe = Str(args, "delivery") == "recipe";
             string mode = Str(args, "mode") == "PROPOSE_CHANGES" ? "PROPOSE_CHANGES" : "ANALYZE_ONLY";
             string provider = Str(args, "provider") == "CODEX" ? "CODEX" : "CLAUDE_CODE";
             var paths = Strings(args["paths"]);
@@ -322,15 +357,22 @@ namespace GalsaTra.Stubs.CloudStandIn
             var task = new JsonObject
             {
                 ["task_id"] = taskId, ["dispatch_id"] = Str(order, "dispatch_id"), ["title"] = Str(args, "title").Trim(), ["objective"] = Str(args, "objective").Trim(),
-                ["delivery"] = remote ? "remote_agent" : "colleague", ["mode"] = mode, ["provider"] = provider, ["limits_wall"] = wall, ["limits_turns"] = turns,
+                ["delivery"] = remote ? "remote_agent" : recipe ? "recipe" : "colleague", ["mode"] = mode, ["provider"] = provider, ["limits_wall"] = wall, ["limits_turns"] = turns,
                 ["requester_uid"] = r.UserId, ["requested_by"] = AuthEndpoints.Label(r.User), ["responsible"] = AuthEndpoints.Label(owner),
-                ["assignee_uid"] = uid, ["assigned_to"] = AuthEndpoints.Label(assignee),
+                ["assignee_uid"] = uid ?? "", ["assigned_to"] = assignee == null ? "a GalsaTra worker" : AuthEndpoints.Label(assignee),
                 ["assigning_agent"] = Str(session, "actor_label").Length > 0 ? Str(session, "actor_label") : "agent", ["assigning_agent_runtime"] = Str(session, "agent_runtime"),
                 ["sending_computer"] = Str(cert, "label"), ["sending_platform"] = Str(cert, "platform"), ["devcert_id"] = Str(order, "devcert_id"), ["devcert_fingerprint"] = Fingerprint(Str(cert, "public_key")),
                 ["record_sha256"] = Sha256Hex(B64uDec(Str(order, "signing_payload"))),
                 ["envelope_json"] = envelope.ToJsonString(), ["prompt_record_id"] = Id("prm_"), ["rendered_prompt"] = prompt, ["prompt_sha256"] = Sha256Hex(Encoding.UTF8.GetBytes(prompt)),
                 ["state"] = "TASK_CREATED", ["created_at"] = created, ["history"] = new JsonArray(),
             };
+            if (recipe)
+            {
+                // A deterministic check, no agent: the first GalsaTra worker of a member that claims it runs it.
+                task["recipe"] = Str(args, "recipe");
+                task["files"] = new JsonArray((args["files"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                    .Select(f => (JsonNode)new JsonObject { ["path"] = Str(f, "path"), ["content"] = Str(f, "content") }).ToArray());
+            }
             if (remote)
             {
                 // An agent's order for another computer waits until a person allows it.
@@ -348,11 +390,11 @@ namespace GalsaTra.Stubs.CloudStandIn
             {
                 ["assignment_id"] = taskId, ["state"] = "PROPOSED", ["title"] = Str(task, "title"), ["objective"] = Str(task, "objective"),
                 ["task_class"] = Str(args, "task_class").Length > 0 ? Str(args, "task_class") : "OTHER", ["priority"] = Str(args, "priority").Length > 0 ? Str(args, "priority") : "NORMAL",
-                ["requester_uid"] = r.UserId, ["assignee_uid"] = uid, ["open_to_anyone"] = false, ["requested_via"] = "AGENT", ["created_at"] = created, ["updated_at"] = created,
+                ["requester_uid"] = r.UserId, ["assignee_uid"] = uid ?? "", ["open_to_anyone"] = false, ["requested_via"] = "AGENT", ["created_at"] = created, ["updated_at"] = created,
                 ["progress"] = new JsonObject { ["updates"] = 0 }, ["log"] = new JsonArray(),
             };
             if (remote) Move(h, p, task, r.User, "WAITING_PERMISSION", "the assigning agent asks to run it on " + Str(task, "assigned_to") + "'s computer");
-            MiscEndpoints.Activity(h, p, r.User, "coworking", "Proposed " + Str(task, "title") + " to " + Str(task, "assigned_to") + (remote ? "'s agent" : ""), Str(task, "objective"), taskId);
+            MiscEndpoints.Activity(h, p, r.User, "coworking", "Proposed " + Str(task, "title") + " to " + Str(task, "assigned_to") + (remote ? "'s agent" : recipe ? " (" + Str(task, "recipe") + ")" : ""), Str(task, "objective"), taskId);
             return task;
         }
 
@@ -368,6 +410,8 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (state == "LEASE_ACCEPTED") { row["state"] = "ACCEPTED"; row["accepted_at"] = Now(); }
             if (state == "RUNNING") { row["state"] = "IN_PROGRESS"; row["started_at"] = Now(); }
             if (state == "COMPLETED") { row["state"] = "DELIVERED"; row["delivered_at"] = Now(); }
+            if (task["result"] is JsonObject res && state is "COMPLETED" or "FAILED")
+                row["result"] = new JsonObject { ["outcome"] = state == "COMPLETED" ? "DONE" : "BLOCKED", ["summary"] = Str(res, "summary"), ["files"] = new JsonArray(), ["open_questions"] = new JsonArray() };
             if (state == "CANCELLED") row["state"] = "CANCELLED";
             if (state == "FAILED" || state == "BLOCKED_PERMISSION_DENIED")
             {
