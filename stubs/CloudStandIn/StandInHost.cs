@@ -94,6 +94,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             AssignmentEndpoints.Map(this);
             WorkloadEndpoints.Map(this);
             CodeMapEndpoints.Map(this);
+            DispatchEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }
