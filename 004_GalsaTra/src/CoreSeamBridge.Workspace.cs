@@ -319,6 +319,8 @@ namespace CoreSeamBridge
         internal static string PrefsBearerNow() { return ProjectPrefs.BearerNowForHost(); }
         internal static void PrefsSet(string site, string key, bool on) { ProjectPrefs.Set(site, key, on); }
         internal static void PrefsSetNotify(string site, string key, bool on) { ProjectPrefs.SetNotify(site, key, on); }
+        // The settings key (notify_chats, …) of a notification category (chats, …).
+        internal static string PrefsNotifyKeyOf(string category) { return ProjectPrefs.NotifyKeyOf(category); }
         internal static bool PrefsOffline { get { return ProjectPrefs.Offline; } }
         internal static void AddPrefsChanged(Action<string> h) { ProjectPrefs.Changed += h; }
         internal static void RemovePrefsChanged(Action<string> h) { ProjectPrefs.Changed -= h; }

@@ -582,11 +582,13 @@ internal sealed class CoreWorkspaceService : IWorkspaceService
             try
             {
                 CoreSeamBridge.Workspace.RefreshPrefsNow(project);
+                var notify = CoreSeamBridge.Workspace.PrefsNotifyValues(project ?? "");
                 return new SettingsData
                 {
                     Ok = true,
                     NotificationsOn = CoreSeamBridge.Workspace.PrefsNotificationsOn(project ?? ""),
-                    Notify = CoreSeamBridge.Workspace.PrefsNotifyValues(project ?? ""),
+                    // The page reads each box by its category (chats, …), the core keys it notify_chats, ….
+                    Notify = SettingsData.NotifyCategories.ToDictionary(c => c, c => notify[CoreSeamBridge.Workspace.PrefsNotifyKeyOf(c)]),
                     Editable = CoreSeamBridge.Workspace.PrefsEditable(project ?? ""),
                     WindowsOffLine = ""
                 };
@@ -632,12 +634,12 @@ internal sealed class CoreWorkspaceService : IWorkspaceService
             CoreSeamBridge.Workspace.AddPrefsChanged(h);
             try
             {
-                CoreSeamBridge.Workspace.PrefsSetNotify(project ?? "", category ?? "", on);
+                CoreSeamBridge.Workspace.PrefsSetNotify(project ?? "", CoreSeamBridge.Workspace.PrefsNotifyKeyOf(category), on);
                 await System.Threading.Tasks.Task.WhenAny(tcs.Task, System.Threading.Tasks.Task.Delay(45000)).ConfigureAwait(false);
             }
             catch (Exception ex) { return OpResult.Fail(Why(ex)); }
             finally { CoreSeamBridge.Workspace.RemovePrefsChanged(h); }
-            bool v; CoreSeamBridge.Workspace.PrefsNotifyValues(project ?? "").TryGetValue(category ?? "", out v);
+            bool v; CoreSeamBridge.Workspace.PrefsNotifyValues(project ?? "").TryGetValue(CoreSeamBridge.Workspace.PrefsNotifyKeyOf(category), out v);
             if (v == on) return OpResult.Done();
             return OpResult.Fail(CoreSeamBridge.Workspace.PrefsOffline
                 ? "Offline: this choice is shared by everyone who manages the project, so changing it needs the GalsaTra server."
