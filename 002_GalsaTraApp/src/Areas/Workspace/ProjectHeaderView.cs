@@ -423,12 +423,12 @@ internal sealed class ProjectHeaderView : StackPanel
         // Sends exactly the sections MarkAllSections reports, even when no summary has arrived
         // yet.
         var res = await _svc.MarkAllReadAsync(_project, secs);
-        // Only on success are the sections dropped from the stored summary's Unread and Capped.
-        // Apply then repaints from that edited summary without refetching; a failed result leaves
-        // the badges as they were.
+        // Only on success are the sections dropped from the stored summary's Unread, Capped and
+        // the tab badges BadgeOf reads first. Apply then repaints from that edited summary without
+        // refetching; a failed result leaves the badges as they were.
         if (res is { Ok: true } && _info is not null)
         {
-            foreach (var s in secs) { _info.Unread.Remove(s); _info.Capped.Remove(s); }
+            foreach (var s in secs) { _info.Unread.Remove(s); _info.Capped.Remove(s); _info.Badges.Remove(s); _info.BadgeCapped.Remove(s); }
             Apply(_info);
         }
     }
