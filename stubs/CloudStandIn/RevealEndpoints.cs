@@ -85,7 +85,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             {
                                 c["tries"] = Num(c, "tries") + 1;
                                 if (Num(c, "tries") >= 5) h.Store.Section("reveal_codes").Remove(r.UserId);
-                                return Err(400, "ERR_CODE", "the code is not right");
+                                return Err(400, "ERR_OTP_INVALID", "the code is not right", new JsonObject { ["attempts_left"] = 5 - Num(c, "tries") });
                             }
                             h.Store.Section("reveal_codes").Remove(r.UserId);
                         }

@@ -25,7 +25,7 @@ namespace GalsaTra.App.Areas.Workspace
             // Runs only after the registration check passes, so an unregistered project is counted
             // under NotRegisteredRedirects and never under Redirects.
             if (!svc.ManagesProject(p)) { Redirects++; return OverviewPage.Content(hub, p); }
-            return ProjectPageFrame.Build(hub, p, Title, new ConnectionsView(svc, p, hub.TryGet<IStatusBar>(), hub.TryGet<INavigator>()), 24);
+            return ProjectPageFrame.Build(hub, p, Title, new ConnectionsView(svc, p, hub.TryGet<IStatusBar>(), hub.TryGet<INavigator>()) { Vaults = hub.TryGet<GalsaTra.App.Areas.Auth.IVaultSourceFactory>() }, 24);
         }
     }
 }

@@ -17,6 +17,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using GalsaTra.App.Areas.Auth;
 using GalsaTra.App.Controls;
 using GalsaTra.App.Shell;
 using GalsaTra.App.Theme;
@@ -83,7 +84,17 @@ internal sealed class ConnectionsView : StackPanel
     internal TextBox PortBox { get; private set; }
     internal TextBox UserBox { get; private set; }
     internal TextBox PasswordBox { get; private set; }
+    /// <summary>
+    /// The hosting password box with its eye: PasswordBox is its text box, and what the user typed
+    /// (never the vault's placeholder characters) is read through its model.
+    /// </summary>
+    internal VaultPasswordBox PasswordVault { get; private set; }
     internal TextBox FolderBox { get; private set; }
+    /// <summary>
+    /// The reveal of a stored password (hosting and databases); without it the eye only shows what
+    /// was typed.
+    /// </summary>
+    internal IVaultSourceFactory Vaults { get; init; }
     /// <summary>
     /// Survives redraws because it is stored here rather than in the control; HostingForm paints it
     /// with _testColor.
@@ -211,7 +222,7 @@ internal sealed class ConnectionsView : StackPanel
         if (_editing && _draft != null && HostBox != null)
         {
             ReadForm();
-            var pass = PasswordBox == null ? null : PasswordBox.Text;
+            var pass = PasswordVault == null ? null : PasswordVault.Model.Typed;
             Render();
             if (PasswordBox != null && pass != null) PasswordBox.Text = pass;
         }
@@ -703,7 +714,7 @@ internal sealed class ConnectionsView : StackPanel
         {
             if (await Blocked(owner)) return;
             // A new editor is created for each open, so nothing typed earlier carries over.
-            var ed = new DatabaseEditor(_svc, _project, existing);
+            var ed = new DatabaseEditor(_svc, _project, existing) { Vaults = Vaults };
             LastEditor = ed;
             var ch = await ed.ShowOver(owner);
             // A null change means the editor was closed without a change, and nothing is saved.
@@ -779,7 +790,7 @@ internal sealed class ConnectionsView : StackPanel
         if (_editing && _draft != null && HostBox != null)
         {
             ReadForm();
-            var pass = PasswordBox == null ? null : PasswordBox.Text;
+            var pass = PasswordVault == null ? null : PasswordVault.Model.Typed;
             Render();
             if (PasswordBox != null && pass != null) PasswordBox.Text = pass;
             if (live != null) Merge(live);
@@ -935,9 +946,13 @@ internal sealed class ConnectionsView : StackPanel
         // ReadForm.
         PortBox = new TextBox { Classes = { "sn" }, Text = d.Port.ToString(), MaxLength = 5 };
         UserBox = new TextBox { Classes = { "sn" }, Text = d.User, MaxLength = 256 };
-        // The password box always starts empty; a stored password shows only as the placeholder.
-        PasswordBox = new TextBox { Classes = { "sn" }, PasswordChar = '•', MaxLength = 256,
-            PlaceholderText = d.PasswordStored ? "Stored securely" : "" };
+        // The password box always starts empty; a stored password shows as the placeholder, or as
+        // the vault's placeholder characters its eye reveals with an e-mailed code.
+        PasswordVault = new VaultPasswordBox("FTP");
+        PasswordBox = PasswordVault.TextBox;
+        PasswordBox.MaxLength = 256;
+        PasswordBox.PlaceholderText = d.PasswordStored ? "Stored securely" : "";
+        if (d.PasswordStored && Vaults != null) PasswordVault.Model.BeginCheck(Vaults.For(_project, "ftp", ""));
         FolderBox = new TextBox { Classes = { "sn" }, Text = d.Folder };
         // SFTP suggests port 22; leaving SFTP puts 22 back to 21.
         ProtocolBox.SelectionChanged += (_, __) =>
@@ -976,7 +991,7 @@ internal sealed class ConnectionsView : StackPanel
             Grid.SetColumn(p, 2); server.Children.Add(p);
             Put(grid, server, 2, 0, span: 3);
             Put(grid, Labeled(L[4], UserBox), 4, 0);
-            Put(grid, Labeled(L[5], PasswordBox), 4, 2);
+            Put(grid, Labeled(L[5], PasswordVault), 4, 2);
             Put(grid, Labeled(L[6], FolderBox), 6, 0, span: 3);
         }
         else
@@ -984,7 +999,7 @@ internal sealed class ConnectionsView : StackPanel
             grid.RowDefinitions = new RowDefinitions("Auto,20,Auto,20,Auto,20,Auto,20,Auto,20,Auto,20,Auto");
             var fields = new Control[] { Labeled(L[0], ProtocolBox), Labeled(L[1], EncryptionBox),
                 Labeled(L[2], HostBox), Labeled(L[3], PortBox), Labeled(L[4], UserBox),
-                Labeled(L[5], PasswordBox), Labeled(L[6], FolderBox) };
+                Labeled(L[5], PasswordVault), Labeled(L[6], FolderBox) };
             // Stacked layout: the seven fields sit on even rows 0 to 12, each separated by a 20px
             // row.
             for (int i = 0; i < fields.Length; i++) Put(grid, fields[i], i * 2, 0);
@@ -1046,7 +1061,7 @@ internal sealed class ConnectionsView : StackPanel
     {
         // Validation works on the trimmed draft plus the raw password text.
         ReadForm();
-        var pass = PasswordBox == null ? "" : PasswordBox.Text ?? "";
+        var pass = PasswordVault == null ? "" : PasswordVault.Model.Typed;
         // Server and user are required before any service call; the message goes on the test line
         // in danger colour.
         if (_draft.Host.Length == 0 || _draft.User.Length == 0)
@@ -1071,7 +1086,7 @@ internal sealed class ConnectionsView : StackPanel
     /// </summary>
     private void SetTest(string t, Color c)
     {
-        var pass = PasswordBox == null ? null : PasswordBox.Text; // the redraw keeps the typed password
+        var pass = PasswordVault == null ? null : PasswordVault.Model.Typed; // the redraw keeps the typed password
         _testLine = t ?? "";
         _testColor = c;
         Render();
@@ -1092,7 +1107,7 @@ internal sealed class ConnectionsView : StackPanel
         OpResult r;
         // The finally clears _saving before the outcome is handled, so a retry is possible right
         // after a failure.
-        try { r = await _svc.SaveHostingAsync(_project, _draft, PasswordBox == null ? "" : PasswordBox.Text); }
+        try { r = await _svc.SaveHostingAsync(_project, _draft, PasswordVault == null ? "" : PasswordVault.Model.Typed); }
         catch (Exception e) { r = OpResult.Fail(e.Message); }
         finally { _saving = false; }
         // Success closes the editor and reloads everything, so the facts show the saved state.
@@ -1219,7 +1234,7 @@ internal sealed class ConnectionsView : StackPanel
         // undo typed values.
         if (st.Revision <= _baseRev) return;
         // The password is kept aside because the final Render rebuilds the box empty.
-        var pass = PasswordBox == null ? null : PasswordBox.Text;
+        var pass = PasswordVault == null ? null : PasswordVault.Model.Typed;
         var raw = HostRaw(st);
         var shown = HostShown();
         var typed = new bool[6];

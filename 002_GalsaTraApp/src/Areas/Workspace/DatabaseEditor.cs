@@ -18,6 +18,7 @@ using Avalonia.Threading;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using GalsaTra.App.Areas.Auth;
 using GalsaTra.App.Controls;
 
 namespace GalsaTra.App.Areas.Workspace;
@@ -75,6 +76,13 @@ internal sealed class DatabaseEditor
     internal TextBox HostBox { get; private set; }
     internal TextBox UserBox { get; private set; }
     internal TextBox PasswordBox { get; private set; }
+    /// <summary>
+    /// The password box with its eye; PasswordBox is its text box. On an Edit with a stored
+    /// password the eye reveals it with an e-mailed code.
+    /// </summary>
+    internal VaultPasswordBox PasswordVault { get; private set; }
+    /// <summary>The reveal of a stored password; without it the eye only shows what was typed.</summary>
+    internal IVaultSourceFactory Vaults { get; init; }
     internal TextBlock StatusLine { get; private set; }
     internal Button TestButton { get; private set; }
     internal Button CancelButton { get; private set; }
@@ -147,8 +155,10 @@ internal sealed class DatabaseEditor
         var body = new StackPanel { Margin = new Thickness(30, 30, 30, 10) };
         // Four identical boxes from Field, each capped at 256 characters; only the password box
         // masks its characters.
-        NameBox = Field(); HostBox = Field(); UserBox = Field(); PasswordBox = Field();
-        PasswordBox.PasswordChar = '•';
+        NameBox = Field(); HostBox = Field(); UserBox = Field();
+        PasswordVault = new VaultPasswordBox("MySQL");
+        PasswordBox = PasswordVault.TextBox;
+        PasswordBox.MaxLength = 256;
 
         body.Children.Add(Labeled("Name (how you and the agents refer to this database)",
                                   NameBox, true));
@@ -158,7 +168,7 @@ internal sealed class DatabaseEditor
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,15,*"),
                              Margin = new Thickness(0, 0, 0, 10) };
         row.Children.Add(Labeled("MySQL user", UserBox, false));
-        var pc = Labeled("Password", PasswordBox, false);
+        var pc = Labeled("Password", PasswordVault, false);
         Grid.SetColumn(pc, 2);
         row.Children.Add(pc);
         body.Children.Add(row);
@@ -248,12 +258,13 @@ internal sealed class DatabaseEditor
         // Any change to host or user invalidates an earlier verification.
         HostBox.TextChanged += delegate { _testedForSave = false; };
         UserBox.TextChanged += delegate { _testedForSave = false; };
-        // Any change invalidates the verification, but only non-empty text marks the field as
-        // touched, so filling the box programmatically with empty text keeps the masked state.
+        // Any change invalidates the verification, but only a typed or revealed password marks the
+        // field as touched, so empty text or the vault's placeholder characters keep the masked
+        // state.
         PasswordBox.TextChanged += delegate
         {
             _testedForSave = false;
-            if (!string.IsNullOrEmpty(PasswordBox.Text)) _touched = true;
+            if (PasswordVault.Model.Typed != "") _touched = true;
         };
 
         // On an Edit the name is shown through DisplayName, read-only and muted; Commit never
@@ -388,7 +399,12 @@ internal sealed class DatabaseEditor
         // An edited connection with a stored password asks the vault where
         // that password is; otherwise the field starts empty.
         if (_isEdit && _existing.PasswordStored)
+        {
             VaultChecked = CheckVault();
+            if (Vaults != null)
+                PasswordVault.Model.BeginCheck(Vaults.For(_project, "mysql",
+                    string.IsNullOrEmpty(_existing.OrigLabel) ? (_existing.Name ?? "") : _existing.OrigLabel));
+        }
         else
             ApplyVault(new DbVaultField());
         // The same task Result returns; it completes when Finish runs.
@@ -458,7 +474,7 @@ internal sealed class DatabaseEditor
     /// While Masked the box has never held text, so this is empty either way; otherwise it is the
     /// raw, untrimmed text.
     /// </summary>
-    private string Typed { get { return Masked ? "" : (PasswordBox.Text ?? ""); } }
+    private string Typed { get { return Masked ? "" : PasswordVault.Model.Typed; } }
     // The password to use when touching MySQL: what's typed, else "".
     private string EffectivePassword()
     {
