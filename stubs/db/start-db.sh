@@ -3,11 +3,12 @@
 # Debian's packages) on 127.0.0.1 only, for the program's database jobs against the cloud
 # stand-in. It makes one database and one user for the site and prints the values to give the
 # project's MySQL connection (host, port, user, password, database). Run as root.
-#   stubs/db/start-db.sh [PORT] [DATA_DIR]     (defaults: 3307, /var/lib/galsatra-db)
+#   stubs/db/start-db.sh [PORT] [DATA_DIR]     (defaults: 3306, the port the database dialog uses;
+#                                             /var/lib/galsatra-db)
 # Environment: GALSATRA_DB_USER (default galsatra), GALSATRA_DB_NAME (default galsatra_site),
 # GALSATRA_DB_PASSWORD (default: random).
 set -euo pipefail
-PORT="${1:-3307}"
+PORT="${1:-3306}"
 DATA="${2:-/var/lib/galsatra-db}"
 DB_USER="${GALSATRA_DB_USER:-galsatra}"
 DB_NAME="${GALSATRA_DB_NAME:-galsatra_site}"
