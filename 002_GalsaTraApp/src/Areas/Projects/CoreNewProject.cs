@@ -878,6 +878,23 @@ namespace GalsaTra.App.Areas.Projects
                         {
                         }
                     }
+                    // The role of the added or accepted project (remove/leave, Settings) is read
+                    // from the cloud list into the role maps, as the sign-in hydration reads every
+                    // other project's role.
+                    try
+                    {
+                        var roles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        var iamRoles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        CloudProjectRegistryHydrator.ExtractRoles(AuthClient.ProjectsList(token).RawBody, roles, iamRoles);
+                        lock (CloudProjectRegistryHydrator.ProjectRoles)
+                        {
+                            if (roles.TryGetValue(site, out string role)) CloudProjectRegistryHydrator.ProjectRoles[site] = role;
+                            if (iamRoles.TryGetValue(site, out string iamRole)) CloudProjectRegistryHydrator.ProjectIamRoles[site] = iamRole;
+                        }
+                    }
+                    catch
+                    {
+                    }
                     try
                     {
                         ProjectRegistryPoller.TriggerBurst("project_add:" + site);
