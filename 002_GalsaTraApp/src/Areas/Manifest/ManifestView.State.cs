@@ -339,6 +339,10 @@ internal sealed partial class ManifestView : Grid
         try
         {
             Renders++;
+            // Taking the search box out of its panel drops its keyboard focus: a render while the
+            // user types in it (each keystroke with few items) gives the focus and caret back below.
+            bool typing = _searchBox.Box.IsFocused;
+            int caret = _searchBox.Box.CaretIndex;
             _content.Children.Clear();
             // The shared search box and primary button sit in last pass's panels: a control has one parent.
             foreach (var c in new Control[] { _searchBox, PrimaryButton })
@@ -368,6 +372,7 @@ internal sealed partial class ManifestView : Grid
             if (!_loaded) RenderState(w);
             else if (IsPlan) RenderPlanning(w);
             else RenderContext(w);
+            if (typing && _searchBox.Parent != null) { _searchBox.Box.Focus(); _searchBox.Box.CaretIndex = caret; }
         }
         finally { _inRender = false; }
     }
