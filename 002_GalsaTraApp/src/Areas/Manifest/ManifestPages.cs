@@ -1,7 +1,7 @@
 /*
  * Builds the shared control behind both plan pages: each IPage below passes its PlanKind to
  * ManifestPages.Build, which resolves the project and services from the hub and hands them all to
- * a new ManifestView.
+ * a new ManifestView, under the project header when one is registered.
  */
 using System;
 using Avalonia.Controls;
@@ -35,7 +35,17 @@ internal static class ManifestPages
         // Null when the service is absent or is not this concrete type.
         var requests = hub.TryGet<IManifestRequests>() as ManifestRequests;
 
-        return new ManifestView(kind, hub, service, project, requests);
+        var view = new ManifestView(kind, hub, service, project, requests);
+        // The project header and its tab bar above the page, as Chats and Activity have them; the
+        // page alone when no IProjectHeader is registered.
+        var header = hub.TryGet<IProjectHeader>()?.Build(hub, project ?? "",
+            kind == PlanKind.Planning ? ProjectPages.Planning.Label : ProjectPages.Rules.Label);
+        if (header == null) return view;
+        var frame = new DockPanel { LastChildFill = true };
+        DockPanel.SetDock(header, Dock.Top);
+        frame.Children.Add(header);
+        frame.Children.Add(view);
+        return frame;
     }
 }
 
