@@ -278,6 +278,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                         ["latest_update_utc"] = acts.Count > 0 ? Str(acts[^1], "ts") : "",
                         ["last_activity_utc"] = all.Count > 0 ? Str(all[^1], "ts") : "",
                         ["unread_sections"] = sections,
+                        // The caller is the project's only member: the client hides its chats.
+                        ["solo_project"] = Obj(p, "members").Count == 1,
                     });
                 }
                 return Ok(new JsonObject { ["projects"] = rows, ["now_utc"] = Now() });
