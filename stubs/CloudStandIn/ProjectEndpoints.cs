@@ -67,7 +67,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["host"] = Str(p, "host"),
                 ["protocol"] = Str(p, "protocol"),
                 ["remote_root"] = Str(p, "remote_root"),
-                ["owner_user_id"] = Str(p, "owner_user_id"),
+                // The row is the caller's own registry entry: CloudProjectRegistryHydrator drops a
+                // row another user holds, so a member's row names the member; role says who owns it.
+                ["owner_user_id"] = userId,
                 ["role"] = role == Owner ? "owner" : "collaborator",
                 ["iam_role"] = role,
                 ["access"] = "member",
