@@ -95,6 +95,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             WorkloadEndpoints.Map(this);
             CodeMapEndpoints.Map(this);
             DispatchEndpoints.Map(this);
+            CoworkingActivityEndpoints.Map(this);
         }
 
         internal void Route(string method, string path, Func<Req, Reply> h) { _routes[method + " " + path] = h; }

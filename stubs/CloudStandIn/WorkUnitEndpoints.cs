@@ -1,7 +1,7 @@
 /*
  * STAND-IN, not the real service. Work units (what an agent's run cost this PC) as the app's
  * WorkloadSender reports them and the Activity drawer reads them: /agent/work-units/report.php
- * keeps each unit of a project by work_unit_id and answers one result per unit (ACCEPTED for a
+ * keeps each unit of a project by work_unit_id, with when it arrived, and answers one result per unit (ACCEPTED for a
  * newer report_seq, ALREADY_APPLIED for the same one, STALE_REPORT for an older one), plus the
  * buckets; /agent/work-units/capacity.php keeps the PC's capacity samples; and
  * /coord/workload/units.php lists the units of one agent session (agent_session_id), marking
@@ -36,6 +36,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         var keep = (JsonObject)u.DeepClone();
                         keep["installation_id"] = r.S("installation_id");
                         keep["reported_by"] = r.UserId;
+                        keep["received_utc"] = Now();
                         units[id] = keep;
                         outcome = "ACCEPTED";
                     }
