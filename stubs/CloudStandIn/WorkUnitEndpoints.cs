@@ -1,10 +1,10 @@
 /*
  * STAND-IN, not the real service. Work units (what an agent's run cost this PC) as the app's
  * WorkloadSender reports them and the Activity drawer reads them: /agent/work-units/report.php
- * keeps each unit of a project by work_unit_id, with when it arrived, and answers one result per unit (ACCEPTED for a
- * newer report_seq, ALREADY_APPLIED for the same one, STALE_REPORT for an older one), plus the
- * buckets; /agent/work-units/capacity.php keeps the PC's capacity samples; and
- * /coord/workload/units.php lists the units of one agent session (agent_session_id), marking
+ * keeps each unit of a project by work_unit_id, with when it arrived, and answers one result per
+ * unit (ACCEPTED for a newer report_seq, ALREADY_APPLIED for the same one, STALE_REPORT for an
+ * older one), plus the buckets; /agent/work-units/capacity.php keeps the PC's capacity samples;
+ * and /coord/workload/units.php lists the units of one agent session (agent_session_id), marking
  * those measured on the caller's installation.
  */
 using System.Text.Json.Nodes;
