@@ -31,6 +31,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 {
                     case "board":
                     {
+                        var computers = WorkloadEndpoints.Workstations(h, p, r.UserId, r.S("installation_id"));
                         var rows = all.Select(kv => kv.Value as JsonObject).Where(a => a != null && (r.S("id").Length == 0 || Str(a, "assignment_id") == r.S("id"))).ToList();
                         JsonArray Of(Func<JsonObject, bool> f) => new JsonArray(rows.Where(f).Select(a => (JsonNode)Row(h, r, a)).ToArray());
                         return Ok(new JsonObject
@@ -41,8 +42,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                             ["sent_by_you"] = Of(a => Str(a, "requester_uid") == r.UserId),
                             ["open_to_anyone"] = Of(a => Bool(a, "open_to_anyone") && Str(a, "state") == "PROPOSED" && Str(a, "requester_uid") != r.UserId),
                             ["activities"] = Of(a => true),
-                            ["workstations"] = new JsonArray(),
-                            ["this_device_known"] = false,
+                            ["workstations"] = computers,
+                            ["this_device_known"] = computers.Any(w => Bool(w as JsonObject, "this_device")),
                         });
                     }
                     case "create":

@@ -44,6 +44,32 @@ namespace GalsaTra.Stubs.CloudStandIn
             return sorted[Math.Max(0, (int)Math.Ceiling(pct / 100.0 * sorted.Count) - 1)];
         }
 
+        /// <summary>The assignments board's computers: each member's installations whose capacity
+        /// heartbeats arrived, the caller's installation marked this_device.</summary>
+        internal static JsonArray Workstations(StandInHost h, JsonObject p, string userId, string installationId)
+        {
+            var rows = new JsonArray();
+            var byUser = Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php");
+            foreach (var m in Obj(p, "members"))
+                foreach (var ws in byUser[m.Key] as JsonObject ?? new JsonObject())
+                {
+                    if (ws.Value is not JsonObject beat) continue;
+                    var u = h.Store.Users[m.Key] as JsonObject;
+                    string installation = Str(beat, "installation_id").Length > 0 ? Str(beat, "installation_id") : ws.Key;
+                    var row = new JsonObject
+                    {
+                        ["person"] = AuthEndpoints.Label(u), ["person_ref"] = Str(u, "person_ref"), ["name"] = Str(beat, "workstation_name"),
+                        ["workstation"] = installation, ["state"] = (DateTime.UtcNow - Utc(Str(beat, "received_utc"))).TotalSeconds <= OnlineWindowS ? "ONLINE" : "OFFLINE",
+                        ["os_family"] = Str(beat, "os_family"), ["is_you"] = m.Key == userId,
+                        ["this_device"] = m.Key == userId && installation == installationId, ["last_seen_utc"] = Str(beat, "received_utc"),
+                    };
+                    foreach (string f in new[] { "cpu_percent", "agent_sessions_open" })
+                        if (beat[f] != null) row[f] = beat[f]!.DeepClone();
+                    rows.Add(row);
+                }
+            return rows;
+        }
+
         internal static void Map(StandInHost h)
         {
             h.Route("GET", "/coord/capacity/contributors.php", r =>
