@@ -4,7 +4,8 @@
  * root and may not climb out of it. Each call logs in, does its work and logs out; a refused login
  * or an unreachable server answers 502 with ERR_FTP_LOGIN / ERR_FTP_CONNECT. PATCH / PATCH_BATCH
  * edit files in place (FtpEdits), MOVE_BATCH renames (destination folders made), and the delete
- * walk of /agent/ftp/delete.php removes whole trees; the batch reads take a path or {path}.
+ * walk of /agent/ftp/delete.php removes whole trees; the batch reads take a path or {path}, and
+ * RETR_BATCH reads a folder (a path ending in "/") as every file below it.
  */
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -87,6 +88,15 @@ namespace GalsaTra.Stubs.CloudStandIn
                         {
                             string rel = n is JsonObject item ? Str(item, "path") : n?.GetValue<string>() ?? "";
                             if (op == "STAT_BATCH") { rows.Add(Stat(ftp, P(rel), rel, Bool(body, "want_sha256") || Bool(body, "sha256"))); continue; }
+                            if (rel.EndsWith('/') && ftp.DirectoryExists(P(rel)))
+                            {
+                                // A folder (its path ends in "/"): every file below it, by its project path.
+                                string folder = "/" + rel.Trim('/');
+                                foreach (var it in ftp.GetListing(P(rel), FtpListOption.Recursive).Where(x => x.Type == FtpObjectType.File))
+                                    if (ftp.DownloadBytes(out byte[] fb, it.FullName))
+                                        rows.Add(new JsonObject { ["path"] = folder.TrimEnd('/') + "/" + it.FullName.Substring(P(rel).Length).TrimStart('/'), ["ok"] = true, ["size"] = fb.Length, ["sha256"] = Sha(fb), ["content_b64"] = Convert.ToBase64String(fb) });
+                                continue;
+                            }
                             if (ftp.FileExists(P(rel)) && ftp.DownloadBytes(out byte[] b, P(rel)))
                                 rows.Add(new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
                             else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "ERR_NOT_FOUND" });

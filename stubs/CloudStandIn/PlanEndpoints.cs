@@ -4,7 +4,8 @@
  * environment_revision, planning.items, environment.items_by_scope.STAGING/PRODUCTION), "amend"
  * (add / update / retire one item, refused with 409 ERR_PROGRAM_MOVED when
  * expected_program_revision is not the current one; a rule added without a scope applies in every
- * scope and is listed under each) and "vote" (cast or withdraw the caller's vote on a plan); "get"
+ * scope and is listed under each) and "vote" (cast or withdraw the caller's vote on a plan), the
+ * agent's other actions in ProgramActions; "get"
  * with "retired":true adds retired_rules (removed rules with who removed them, when and why). /coord/rule-check.php has no AI here: it compares the text literally with the stored
  * items of the section and answers "duplicate" for the same text, otherwise "new".
  * Suggestions (/coord/suggest.php, /coord/suggest-dismissed.php) are kept per project and
@@ -124,7 +125,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                         return Ok(new JsonObject { ["votes"] = Votes(item, r.UserId) });
                     }
                     default:
-                        return Err(400, "ERR_INVALID_FIELD", "action must be get, amend or vote", new JsonObject { ["field"] = "action" });
+                        return ProgramActions.Answer(h, r, p, g, r.S("action"))
+                            ?? Err(400, "ERR_INVALID_FIELD", "action must be get, amend, vote, search, impact, resolve, journal_append, copy or planning_preflight", new JsonObject { ["field"] = "action" });
                 }
             });
 
@@ -280,6 +282,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["planning"] = planningObj,
                 ["environment"] = env,
             };
+            if (r.S("section") == "journal" || r.S("section") == "all") data["journal"] = ProgramActions.Journal(r, g);
             if (Bool(r.Body, "retired"))
             {
                 // Removed rules, newest first, as the Rules page's "removed rules" list reads them.

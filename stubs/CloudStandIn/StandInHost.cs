@@ -152,7 +152,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 r.RawBody = await sr.ReadToEndAsync();
                 if (r.RawBody.Length > 0)
                 {
-                    try { r.Body = JsonNode.Parse(r.RawBody) as JsonObject ?? new JsonObject(); }
+                    try { r.Body = LastWins(JsonDocument.Parse(r.RawBody).RootElement) as JsonObject ?? new JsonObject(); }
                     catch { r.Body = new JsonObject(); }
                 }
             }
@@ -223,6 +223,16 @@ namespace GalsaTra.Stubs.CloudStandIn
         }
 
         // ---- envelope helpers ----
+
+        /// <summary>A JSON value as a node; a member named twice keeps its last value, as the core
+        /// means it when it puts a key last over the caller's (WithKeyLast).</summary>
+        static JsonNode LastWins(JsonElement e) => e.ValueKind switch
+        {
+            JsonValueKind.Object => e.EnumerateObject().Aggregate(new JsonObject(), (o, m) => { o[m.Name] = LastWins(m.Value); return o; }),
+            JsonValueKind.Array => new JsonArray(e.EnumerateArray().Select(LastWins).ToArray()),
+            JsonValueKind.Null => null,
+            _ => JsonValue.Create(e.Clone()),
+        };
 
         internal static Reply Ok(JsonObject data, string code = "OK", string message = "")
         {
