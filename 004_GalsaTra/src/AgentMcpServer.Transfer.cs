@@ -1,8 +1,8 @@
 /*
  * The tools that move files between the project and the transfer sandbox (AgentIo, agent_io)
  * without their bytes passing through the agent's context, joined to the batches the bridge
- * already relays. download_path reads the named files with read_batch and em writes them into the
- * sandbox; upload_path reads the local files and sends them with write_batch; compare_file reads
+ * already relays. download_path reads the named files (or a folder, through AgentMcp84L1's folder
+ * body and pairs) with read_batch and em writes them into the sandbox; upload_path reads the local files and sends them with write_batch; compare_file reads
  * the remote files with read_batch for AgentMcp83Wr.CompareFilesReport, or compares the live file
  * with a kept version (file_versions) through AgentMcp82Confronto; file_versions with local_path
  * or saves[] saves kept versions into the sandbox. files_from lists are expanded before
@@ -54,6 +54,7 @@ namespace GalsaTra
             List<string[]> pairs = TransferPairs(args);
             if (tool == "compare_file" && pairs.Count == 0 && JStr(args, "version") + JStr(args, "version_id") != "" && JStr(args, "remote_path") != "")
                 pairs.Add(new[] { JStr(args, "remote_path"), "", "" });
+            if (tool == "download_path" && pairs.Count == 0 && JStr(args, "folder") != "") return DownloadFolder(args, gid, out ok);
             if (pairs.Count == 0)
                 return "{\"ok\":false,\"error\":\"NO_FILES\",\"reason\":" + MiniJson.Q(tool + " needs files:[{remote_path, local_path}] or remote_path. Nothing was done.") + "}";
             if (tool == "upload_path") return Upload(args, gid, pairs, out ok);
@@ -99,8 +100,39 @@ namespace GalsaTra
             ok = writer.okN > 0 || writer.bad95.Count == 0;
             if (pairs.Count == 1 && TopLevelRaw(args, "remote_path") != null && writer.okN == 1)
                 return DownloadSavedToFirst82(writer.okSb.ToString(), writer.byPath[pairs[0][0]], SandboxGrantId(gid), keep, null);
-            var sb = new StringBuilder("{\"ok\":").Append(writer.bad95.Count == 0 ? "true" : "false").Append(",\"op\":\"DOWNLOAD\",\"saved\":").Append(writer.okN)
-                .Append(",\"files\":[").Append(writer.okSb).Append("],\"not_saved\":[");
+            return DownloadAnswer(writer, null);
+        }
+
+        /// <summary>download_path's folder form: the folder read with read_batch (FolderReadBody), its
+        /// files picked by FolderPairs (prefix, depth, name_glob) and saved like named files.</summary>
+        private static string DownloadFolder(string args, string gid, out bool ok)
+        {
+            ok = false;
+            string glob = JStr(args, "name_glob"), err, info;
+            bool recursive = TopLevelRaw(args, "recursive") == "true", keep = TopLevelRaw(args, "keep") == "true";
+            string folder = AgentMcp84L1.NormFolder(JStr(args, "folder"), glob, out err);
+            if (folder == null) return "{\"ok\":false,\"error\":\"BAD_FOLDER\",\"reason\":" + MiniJson.Q(err) + "}";
+            string localBase = JStr(args, "local_path") != "" ? JStr(args, "local_path") : folder == "/" ? AgentMcp84L1.RootFolderLocalDefault : folder.TrimStart('/');
+            string fwd = Forward("POST", "/mcp/bridge/read_batch", AgentMcp84L1.FolderReadBody(gid, JStr(args, "project_name"), folder, glob, recursive, JStr(args, "continue_from"), TopLevelRaw(args, "exclude_globs")), out ok);
+            if (!ok) return fwd;
+            List<string[]> refused;
+            List<string[]> found = AgentMcp84L1.FolderPairs(fwd, folder, localBase, glob, recursive, SandboxGrantId(gid), keep, out refused, out info);
+            if (found == null) { ok = false; return fwd; }
+            var writer = new em { dlKeep82 = keep };
+            foreach (string[] p in found) writer.byPath[p[0]] = p[1];
+            foreach (string[] p in refused) writer.bad95.Add(new[] { p[0], p[1], "" });
+            writer.va(ExtractJsonArray(fwd, "results") ?? "[]", "", "");
+            foreach (string[] p in found) if (!writer.served.Contains(p[0])) writer.bad95.Add(new[] { p[0], "the server returned no result for this path", "" });
+            ok = writer.okN > 0 || writer.bad95.Count == 0;
+            return DownloadAnswer(writer, info);
+        }
+
+        /// <summary>The batch answer of download_path: what was saved and what was not (with the folder_info of a folder).</summary>
+        private static string DownloadAnswer(em writer, string folderInfo)
+        {
+            var sb = new StringBuilder("{\"ok\":").Append(writer.bad95.Count == 0 ? "true" : "false").Append(",\"op\":\"DOWNLOAD\",\"saved\":").Append(writer.okN);
+            if (folderInfo != null) sb.Append(",\"folder_info\":").Append(folderInfo);
+            sb.Append(",\"files\":[").Append(writer.okSb).Append("],\"not_saved\":[");
             for (int i = 0; i < writer.bad95.Count; i++)
                 sb.Append(i > 0 ? "," : "").Append("{\"remote_path\":").Append(MiniJson.Q(writer.bad95[i][0])).Append(",\"reason\":").Append(MiniJson.Q(writer.bad95[i][1])).Append("}");
             return sb.Append("]}").ToString();

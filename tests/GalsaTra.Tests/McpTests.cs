@@ -156,7 +156,7 @@ public class McpTests
 
     /// <summary>Runs the body against a started bridge whose cloud is the given answerer
     /// (path, body) -> JSON; every cloud call is recorded as "path body".</summary>
-    static void WithBridgeAndCloud(Func<string, string, string> cloud, Action<List<string>> body)
+    internal static void WithBridgeAndCloud(Func<string, string, string> cloud, Action<List<string>> body)
     {
         var sent = new List<string>();
         ProjectMembership.FetchOverrideForTest = () => OneProject;
