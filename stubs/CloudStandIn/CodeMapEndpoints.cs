@@ -56,10 +56,7 @@ namespace GalsaTra.Stubs.CloudStandIn
         static Reply Build(JsonObject cred, JsonObject body)
         {
             string root = "/" + Str(cred, "root").Trim('/');
-            using var ftp = new FtpClient(Str(cred, "host"), Str(cred, "user"), Str(cred, "password"), (int)Num(cred, "port", 21));
-            ftp.Config.ConnectTimeout = 10000;
-            ftp.Config.ReadTimeout = 30000;
-            ftp.Config.DataConnectionType = FtpDataConnectionType.AutoPassive;
+            using var ftp = FtpWork.Client(cred);
             try { ftp.Connect(); }
             catch (FluentFTP.Exceptions.FtpAuthenticationException ex) { return Stalled("ftp_login", "the FTP server refused the login: " + ex.Message); }
             catch (Exception ex) { return Stalled("ftp_connect", "could not reach the FTP server: " + ex.Message); }

@@ -17,13 +17,20 @@ namespace GalsaTra.Stubs.CloudStandIn
 {
     internal static class FtpWork
     {
-        internal static Reply Run(JsonObject cred, string op, JsonObject body)
+        /// <summary>An FTP client for the project's stored credential, not yet connected.</summary>
+        internal static FtpClient Client(JsonObject cred)
         {
-            string root = "/" + Str(cred, "root").Trim('/');
-            using var ftp = new FtpClient(Str(cred, "host"), Str(cred, "user"), Str(cred, "password"), (int)Num(cred, "port", 21));
+            var ftp = new FtpClient(Str(cred, "host"), Str(cred, "user"), Str(cred, "password"), (int)Num(cred, "port", 21));
             ftp.Config.ConnectTimeout = 10000;
             ftp.Config.ReadTimeout = 30000;
             ftp.Config.DataConnectionType = FtpDataConnectionType.AutoPassive;
+            return ftp;
+        }
+
+        internal static Reply Run(JsonObject cred, string op, JsonObject body)
+        {
+            string root = "/" + Str(cred, "root").Trim('/');
+            using var ftp = Client(cred);
             try { ftp.Connect(); }
             catch (FluentFTP.Exceptions.FtpAuthenticationException ex) { return Err(502, "ERR_FTP_LOGIN", "the FTP server refused the login: " + ex.Message); }
             catch (Exception ex) { return Err(502, "ERR_FTP_CONNECT", "could not reach the FTP server: " + ex.Message); }
