@@ -180,9 +180,8 @@ namespace GalsaTra {
             McpDiag.Log("selftest initialize OK len=" + r1.Length);
             string r2 = HandleLine("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}", ref init);
             if (string.IsNullOrEmpty(r2) || r2.IndexOf("\"tools\"", StringComparison.Ordinal) < 0) { throw new Exception("tools/list produced no tools array (resp=" + (r2 ?? "null") + ")"); }
-            // This counts every "name": key in the whole response text, nested ones included,
-            // stepping 7 characters past each hit.
-            int tools = 0, scan = 0; while ((scan = r2.IndexOf("\"name\":", scan, StringComparison.Ordinal)) >= 0) { tools++; scan += 7; }
+            // The tools are the entries of result.tools, not every "name": key in the text.
+            int tools = System.Text.Json.JsonDocument.Parse(r2).RootElement.GetProperty("result").GetProperty("tools").GetArrayLength();
             McpDiag.Log("selftest tools/list OK tools=" + tools + " len=" + r2.Length);
             string ok = "MCP_SELFTEST_OK protocol=" + "2024-11-05" + " version=" + AsmVersion() + " tools=" + tools;
             McpDiag.Log(ok);

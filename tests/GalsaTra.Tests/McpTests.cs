@@ -93,7 +93,8 @@ public class McpTests
         string line = Array.Find(err.ToString().Split('\n'), l => l.StartsWith("MCP_SELFTEST_OK", StringComparison.Ordinal))?.Trim() ?? "";
         Assert.StartsWith("MCP_SELFTEST_OK protocol=2024-11-05", line);
         int n = int.Parse(line.Substring(line.IndexOf("tools=", StringComparison.Ordinal) + 6));
-        Assert.True(n > 50);
+        string list = AgentMcpServer.HandleLineInitializedForTest("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\"}");
+        Assert.Equal(System.Text.Json.JsonDocument.Parse(list).RootElement.GetProperty("result").GetProperty("tools").GetArrayLength(), n);
     }
 
     [Fact]
