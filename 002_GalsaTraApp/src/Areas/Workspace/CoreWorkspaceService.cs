@@ -575,13 +575,24 @@ internal sealed class CoreWorkspaceService : IWorkspaceService
         });
     }
 
+    // Settings: ask the server, wait for its change notice, then read.
     public Task<SettingsData> GetSettingsAsync(string project)
     {
-        return Task.Run(() =>
+        return Task.Run(async () =>
         {
             try
             {
-                CoreSeamBridge.Workspace.RefreshPrefsNow(project);
+                var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+                Action<string> h = s => { if (string.Equals(s, project, StringComparison.OrdinalIgnoreCase)) tcs.TrySetResult(true); };
+                CoreSeamBridge.Workspace.AddPrefsChanged(h);
+                try
+                {
+                    CoreSeamBridge.Workspace.RefreshPrefsNow(project);
+                    // Without an account or a project the refresh asks nothing and sends no notice.
+                    if (!string.IsNullOrEmpty(CoreSeamBridge.Workspace.PrefsBearerNow()) && !string.IsNullOrEmpty(project))
+                        await System.Threading.Tasks.Task.WhenAny(tcs.Task, System.Threading.Tasks.Task.Delay(15000)).ConfigureAwait(false);
+                }
+                finally { CoreSeamBridge.Workspace.RemovePrefsChanged(h); }
                 var notify = CoreSeamBridge.Workspace.PrefsNotifyValues(project ?? "");
                 return new SettingsData
                 {
