@@ -60,6 +60,7 @@ public class SeamTests
         string overview = "{\"ok\":true,\"data\":{\"projects\":[{\"site_name\":\"shop\"," +
             "\"unread_sections\":{\"planning\":{\"unread\":2,\"badge\":1}}}]}}";
         RemoteApi.TestTransportStatus = (method, path, body) => new KeyValuePair<int, string>(200, overview);
+        var bearerWas = CoreSeamBridge.Unread.Bearer;
         CoreSeamBridge.Unread.Bearer = () => "tok";
         try
         {
@@ -75,6 +76,6 @@ public class SeamTests
             Assert.False(CoreSeamBridge.Unread.MarkRead("shop", "planning", "P1"));
             Assert.Equal(1, CoreSeamBridge.Unread.Count("shop", "planning"));
         }
-        finally { RemoteApi.TestTransportStatus = null; CoreSeamBridge.Unread.Bearer = null; ProjectOverviewStore.Clear(); }
+        finally { RemoteApi.TestTransportStatus = null; CoreSeamBridge.Unread.Bearer = bearerWas; ProjectOverviewStore.Clear(); }
     }
 }
