@@ -301,8 +301,9 @@ public class McpTests
         });
     }
 
-    [Fact]
-    public async System.Threading.Tasks.Task Live_OpenProjectOnTheCloudStandIn_NeedsAnObjective_AndFinishEndsTheSession()
+    /// <summary>Ed, signed up on an in-process cloud stand-in with his project "shop", and the bridge
+    /// started with his token; everything is undone afterwards.</summary>
+    internal static async System.Threading.Tasks.Task OnStandInWithShop(Action body)
     {
         var codes = new Dictionary<string, string>();
         var cloud = new GalsaTra.Stubs.CloudStandIn.StandInHost(null, TextWriter.Null);
@@ -321,25 +322,31 @@ public class McpTests
                 try
                 {
                     Assert.True(AgentControlBridge.Start());
-                    var noObjective = Call("open_project", "{\"project_name\":\"shop\",\"policy_ack\":true}");
-                    Assert.True(noObjective.isError);
-                    Assert.Equal("CLOUD_SESSION_RESERVE_FAILED", MiniJson.Str(noObjective.text, "error"));
-                    Assert.Equal("objective", MiniJson.Str(noObjective.text, "field"));
-
-                    var open = Call("open_project", "{\"project_name\":\"shop\",\"changelog\":\"tidy the footer\",\"policy_ack\":true}");
-                    Assert.False(open.isError);
-                    string gid = MiniJson.Str(MiniJson.Obj(MiniJson.Obj(open.text, "grant"), "grant"), "grant_id");
-                    Assert.Equal("extended", MiniJson.Str(Call("keep_session_alive", "{\"grant_id\":\"" + gid + "\"}").text, "beat"));
-
-                    var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\",\"token_usage\":{\"total\":null,\"source\":\"test\",\"unknown_reason\":\"not reported\"}}");
-                    Assert.True((bool)done.text["local_session_closed"]);
-                    Assert.True(Call("keep_session_alive", "{\"grant_id\":\"" + gid + "\"}").isError);
+                    body();
                 }
                 finally { AgentControlBridge.Stop(); AgentControlBridge.BearerProvider = null; AgentCapability.ResetForTest(); ProjectMembership.ResetForTest(); }
             });
         }
         finally { RemoteApi.SetBaseUrl(oldBase); await cloud.DisposeAsync(); }
     }
+
+    [Fact]
+    public System.Threading.Tasks.Task Live_OpenProjectOnTheCloudStandIn_NeedsAnObjective_AndFinishEndsTheSession() => OnStandInWithShop(() =>
+    {
+        var noObjective = Call("open_project", "{\"project_name\":\"shop\",\"policy_ack\":true}");
+        Assert.True(noObjective.isError);
+        Assert.Equal("CLOUD_SESSION_RESERVE_FAILED", MiniJson.Str(noObjective.text, "error"));
+        Assert.Equal("objective", MiniJson.Str(noObjective.text, "field"));
+
+        var open = Call("open_project", "{\"project_name\":\"shop\",\"changelog\":\"tidy the footer\",\"policy_ack\":true}");
+        Assert.False(open.isError);
+        string gid = MiniJson.Str(MiniJson.Obj(MiniJson.Obj(open.text, "grant"), "grant"), "grant_id");
+        Assert.Equal("extended", MiniJson.Str(Call("keep_session_alive", "{\"grant_id\":\"" + gid + "\"}").text, "beat"));
+
+        var done = Call("finish_session", "{\"grant_id\":\"" + gid + "\",\"feedback\":\"none\",\"changelog\":\"done\",\"token_usage\":{\"total\":null,\"source\":\"test\",\"unknown_reason\":\"not reported\"}}");
+        Assert.True((bool)done.text["local_session_closed"]);
+        Assert.True(Call("keep_session_alive", "{\"grant_id\":\"" + gid + "\"}").isError);
+    });
 
     [Fact]
     public void FinishSession_CopiesTheAgentsMemoryFileAboutTheProject_ToItsMemoryCloud()
