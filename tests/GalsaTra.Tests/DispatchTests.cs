@@ -5,6 +5,7 @@ using GalsaTra.App.Areas.Dispatch;
 using GalsaTra.App.Services;
 using GalsaTra.App.Services.AgentHost;
 using Xunit;
+using static GalsaTra.Tests.AccountPagesTests;
 
 namespace GalsaTra.Tests;
 
@@ -13,17 +14,6 @@ namespace GalsaTra.Tests;
 [Collection("GalsaTra environment")]
 public class DispatchTests
 {
-    static void Pump(Func<bool> until, int ms = 8000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!until() && DateTime.UtcNow < end)
-        {
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            System.Threading.Thread.Sleep(10);
-        }
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-    }
-
     static Dictionary<string, object> Call(string tool, string args)
     {
         string r = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/call\",\"params\":{\"name\":\"" + tool + "\",\"arguments\":" + args + "}}");

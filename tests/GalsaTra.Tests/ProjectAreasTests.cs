@@ -18,16 +18,7 @@ namespace GalsaTra.Tests;
 [Collection("GalsaTra environment")]
 public class ProjectAreasTests
 {
-    static void Pump(Func<bool> until, int ms = 15000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!until() && DateTime.UtcNow < end)
-        {
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            System.Threading.Thread.Sleep(10);
-        }
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-    }
+    static void Pump(Func<bool> until) => AccountPagesTests.Pump(until, 15000);
 
     /// <summary>A second account, signed in with the code the stand-in printed.</summary>
     static AuthState SignUp(Func<string> code, string email, string first)
