@@ -248,12 +248,14 @@ namespace GalsaTra.Stubs.CloudStandIn
             };
         }
 
-        /// <summary>A chat's short code: six characters of the alphabet the client links
-        /// (no 0, 1, I, L, O, U), unused by any other chat on this stand-in.</summary>
-        static string NewCode(StandInHost h)
+        /// <summary>A chat's short code, unused by any other chat on this stand-in.</summary>
+        static string NewCode(StandInHost h) => NewCode(Topics(h).Select(x => Str(x.Topic, "code")).ToHashSet());
+
+        /// <summary>A short code of six characters of the alphabet the client links (no 0, 1, I, L,
+        /// O, U), not among the used ones.</summary>
+        internal static string NewCode(ISet<string> used)
         {
             const string Alphabet = "23456789ABCDEFGHJKMNPQRSTVWXYZ";
-            var used = Topics(h).Select(x => Str(x.Topic, "code")).ToHashSet();
             string code;
             do code = new string(Enumerable.Range(0, 6).Select(_ => Alphabet[RandomNumberGenerator.GetInt32(Alphabet.Length)]).ToArray());
             while (used.Contains(code));

@@ -31,6 +31,15 @@ namespace GalsaTra.Stubs.CloudStandIn
             return g;
         }
 
+        /// <summary>A plan's or rule's short code in the client's alphabet, unused by any plan or rule.</summary>
+        internal static string NewShortCode(StandInHost h) =>
+            ChatEndpoints.NewCode(h.Store.Projects.Select(kv => (kv.Value as JsonObject)?["program"]).Where(n => n != null)
+                .SelectMany(n => Codes(n!)).ToHashSet());
+
+        static IEnumerable<string> Codes(JsonNode n) =>
+            n is JsonObject o ? o.SelectMany(kv => kv.Key == "short_code" ? new[] { kv.Value?.ToString() ?? "" } : kv.Value == null ? Array.Empty<string>() : Codes(kv.Value))
+            : n is JsonArray a ? a.Where(x => x != null).SelectMany(x => Codes(x!)) : Array.Empty<string>();
+
         internal static void Map(StandInHost h)
         {
             h.Route("POST", "/coord/program.php", r =>
@@ -75,7 +84,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                                 if (item != null) return Err(409, "ERR_DUPLICATE_ID", "an item with this id already exists");
                                 item = new JsonObject { ["id"] = id };
                                 foreach (var kv in fields) if (kv.Key != "scope") item[kv.Key] = kv.Value?.DeepClone();
-                                item["short_code"] = (target == "planning" ? "P" : "R") + h.Store.NextCounter("plan_codes").ToString("000");
+                                item["short_code"] = NewShortCode(h);
                                 item["proposed_by"] = new JsonObject { ["type"] = "PERSON", ["label"] = AuthEndpoints.Label(r.User), ["person_ref"] = Str(r.User, "person_ref"), ["agent"] = false };
                                 item["published_utc"] = Now();
                                 item["updated_utc"] = Now();

@@ -199,7 +199,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (allOrNothing && rejected > 0) toAdd.Clear();
             foreach (var copy in toAdd)
             {
-                copy["short_code"] = "P" + h.Store.NextCounter("plan_codes").ToString("000");
+                copy["short_code"] = PlanEndpoints.NewShortCode(h);
                 copy["published_utc"] = Now();
                 copy["updated_utc"] = Now();
                 items.Add(copy);
