@@ -31,8 +31,8 @@ if [ -n "$OLD" ] && kill -0 "$OLD" 2>/dev/null; then
 fi
 nohup mariadbd --user=mysql --datadir="$DATA" --bind-address=127.0.0.1 --port="$PORT" \
   --socket="$SOCK" --pid-file="$RUN/pid" --skip-name-resolve >"$RUN/mariadb.log" 2>&1 &
-for _ in $(seq 1 30); do [ -S "$SOCK" ] && break; sleep 1; done
-[ -S "$SOCK" ] || { echo "MariaDB did not start, see $RUN/mariadb.log" >&2; exit 1; }
+for _ in $(seq 1 30); do mariadb-admin -S "$SOCK" -u root ping >/dev/null 2>&1 && break; sleep 1; done
+mariadb-admin -S "$SOCK" -u root ping >/dev/null 2>&1 || { echo "MariaDB did not start, see $RUN/mariadb.log" >&2; exit 1; }
 mariadb -S "$SOCK" -u root <<SQL
 CREATE DATABASE IF NOT EXISTS \`$DB_NAME\`;
 CREATE USER IF NOT EXISTS '$DB_USER'@'127.0.0.1' IDENTIFIED BY '$PASS';
