@@ -106,7 +106,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             }
                             if (ftp.FileExists(P(rel)) && ftp.DownloadBytes(out byte[] b, P(rel)))
                                 rows.Add(new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
-                            else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "ERR_NOT_FOUND" });
+                            else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "not_found" });
                         }
                         return Ok(new JsonObject { ["results"] = rows });
                     }
