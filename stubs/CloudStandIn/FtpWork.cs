@@ -5,7 +5,8 @@
  * or an unreachable server answers 502 with ERR_FTP_LOGIN / ERR_FTP_CONNECT. PATCH / PATCH_BATCH
  * edit files in place (FtpEdits), MOVE_BATCH renames (destination folders made), and the delete
  * walk of /agent/ftp/delete.php removes whole trees; the batch reads take a path or {path}, and
- * RETR_BATCH reads a folder (a path ending in "/") as every file below it.
+ * RETR_BATCH reads a folder (a path ending in "/") as every file below it, and a {path, start_line,
+ * end_line} by lines (Slice).
  */
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -105,10 +106,14 @@ namespace GalsaTra.Stubs.CloudStandIn
                                 continue;
                             }
                             if (ftp.FileExists(P(rel)) && ftp.DownloadBytes(out byte[] b, P(rel)))
-                                rows.Add(new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
-                            else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "ERR_NOT_FOUND" });
+                                rows.Add(n is JsonObject want && (want["start_line"] != null || want["end_line"] != null)
+                                    ? Slice(rel, b, want, body)
+                                    : new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
+                            else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "not_found" });
                         }
-                        return Ok(new JsonObject { ["results"] = rows });
+                        var read = new JsonObject { ["results"] = rows };
+                        if ((body["paths"] as JsonArray)?.OfType<JsonObject>().Any(x => x["start_line"] != null || x["end_line"] != null) == true) read["slice_mode"] = "lf";
+                        return Ok(read);
                     }
                     case "STOR_BATCH":
                     {
@@ -255,6 +260,37 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["path"] = rel, ["ok"] = true, ["created"] = !exists, ["sha256_before"] = before, ["sha256"] = after, ["final_sha256"] = after,
                 ["size"] = bytes.Length, ["edits_applied"] = edits!.Count,
             };
+        }
+
+        /// <summary>One RETR_BATCH path read by lines: start_line to end_line (from 1, inclusive; a line ends at
+        /// LF), each line cut at max_line_len (the item's, else the request's) and marked; sha256 is the
+        /// slice's, file_sha256 the whole file's. The text comes as content with encoding utf8, else as content_b64.</summary>
+        static JsonObject Slice(string rel, byte[] bytes, JsonObject want, JsonObject body)
+        {
+            string text = System.Text.Encoding.UTF8.GetString(bytes);
+            var lines = text.Split('\n').ToList();
+            if (text.EndsWith('\n')) lines.RemoveAt(lines.Count - 1);
+            int total = lines.Count;
+            int from = Math.Max(1, (int)Num(want, "start_line", 1)), to = Math.Min(total, (int)Num(want, "end_line", total));
+            int max = (int)Num(want, "max_line_len", Num(body, "max_line_len", 0)), cut = 0;
+            var slice = new System.Text.StringBuilder();
+            for (int i = from; i <= to; i++)
+            {
+                string line = lines[i - 1];
+                if (max > 0 && line.Length > max) { line = line.Substring(0, max) + "...[+" + (line.Length - max) + " chars]"; cut++; }
+                slice.Append(line).Append(i < total || text.EndsWith('\n') ? "\n" : "");
+            }
+            byte[] part = System.Text.Encoding.UTF8.GetBytes(slice.ToString());
+            var row = new JsonObject
+            {
+                ["path"] = rel, ["ok"] = true, ["is_slice"] = true, ["size"] = part.Length, ["sha256"] = Sha(part),
+                ["file_size"] = bytes.Length, ["file_sha256"] = Sha(bytes), ["lines_truncated"] = cut,
+                ["range_applied"] = new JsonObject { ["start_line"] = from, ["end_line"] = to, ["total_lines"] = total },
+            };
+            if (Str(body, "encoding") == "utf8") { row["encoding"] = "utf8"; row["content"] = slice.ToString(); }
+            else { row["encoding"] = "base64"; row["content_b64"] = Convert.ToBase64String(part); }
+            if (from > total) row["range_note"] = "start_line " + from + " is past the end: the file has " + total + " lines";
+            return row;
         }
 
         static JsonObject Refused(string rel, string code, string message) =>
