@@ -5,7 +5,8 @@
  * syndication_post, and hands the call to HandleToolCallCore, then adds the stale-tools notice.
  * HandleToolCallCore forwards the call to the running app's control bridge: list_projects reads
  * /mcp/projects (compact:true rebuilt here), every other tool posts its arguments to
- * /mcp/bridge/<route> (finish_session first takes its token_usage step and copies the agent's memory files about
+ * /mcp/bridge/<route> (a read_file line range goes as a read_many slice, ReadFileLines;
+ * finish_session first takes its token_usage step and copies the agent's memory files about
  * the project, whose outcome line its answer carries as agent_memory; code_map goes through
  * AgentMcp82CodeMap's body and rendering; download_path, upload_path, compare_file and
  * file_versions' saves through AgentMcpServer.Transfer.cs). A bridge answer that says ok comes back as the tool's text (an opened
@@ -85,6 +86,18 @@ namespace GalsaTra
             return WithStaleTools(tool, HandleToolCallCore(line, id));
         }
 
+        /// <summary>read_file with a line range: the one-path read_many slice, turned back into a read_file
+        /// answer (AgentMcp81Dati); a file the slice path does not fit is read by the bridge's read_file.</summary>
+        private static string ReadFileLines(string args, out bool ok)
+        {
+            string path = JStr(args, "path");
+            string fwd = Forward("POST", "/mcp/bridge/read_batch", AgentMcp81Dati.ReadFileSliceBody(JStr(args, "grant_id"), JStr(args, "project_name"), path,
+                JInt(args, "start_line", -1), JInt(args, "end_line", -1), JInt(args, "max_line_len", 0), TopLevelRaw(args, "want_sha256") == "false"), out ok);
+            bool readAnotherWay;
+            string answer = AgentMcp81Dati.ReadFileFromSlice(fwd, path, out ok, out readAnotherWay);
+            return readAnotherWay ? Forward("POST", "/mcp/bridge/read_file", args, out ok) : answer;
+        }
+
         /// <summary>Forwards one tool call to the app's control bridge and wraps its answer.</summary>
         private static string HandleToolCallCore(string line, string id)
         {
@@ -108,6 +121,8 @@ namespace GalsaTra
                 }
                 else if (tool == "download_path" || tool == "upload_path" || tool == "compare_file") fwd = TransferCall(tool, args, out ok);
                 else if (tool == "file_versions" && (JStr(args, "local_path") != "" || TopLevelRaw(args, "saves") != null)) fwd = VersionSaves(args, out ok);
+                else if (tool == "read_file" && (TopLevelRaw(args, "start_line") != null || TopLevelRaw(args, "end_line") != null)
+                    && TopLevelRaw(args, "offset") == null && TopLevelRaw(args, "limit") == null) fwd = ReadFileLines(args, out ok);
                 else if (tool == "code_map")
                 {
                     string err, note;
