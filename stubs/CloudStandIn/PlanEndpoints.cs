@@ -2,9 +2,9 @@
  * STAND-IN, not the real service. A project's roadmap plans and deployment rules as
  * ProjectPlanClient reads them from /coord/program.php: "get" (program_revision, planning_revision,
  * environment_revision, planning.items, environment.items_by_scope.STAGING/PRODUCTION), "amend"
- * (add / update / retire one item, refused with 409 ERR_PROGRAM_MOVED when
- * expected_program_revision is not the current one; a rule added without a scope applies in every
- * scope and is listed under each) and "vote" (cast or withdraw the caller's vote on a plan), the
+ * (add / update / retire one item, or a list of them in "operations" made in order, all or nothing
+ * when asked; refused with 409 ERR_PROGRAM_MOVED when expected_program_revision is not the current
+ * one; a rule added without a scope applies in every scope and is listed under each) and "vote" (cast or withdraw the caller's vote on a plan), the
  * agent's other actions in ProgramActions; "get"
  * with "retired":true adds retired_rules (removed rules with who removed them, when and why). /coord/rule-check.php has no AI here: it compares the text literally with the stored
  * items of the section and answers "duplicate" for the same text, otherwise "new".
@@ -56,65 +56,11 @@ namespace GalsaTra.Stubs.CloudStandIn
                         if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner and managers can change the plan");
                         if (Num(r.Body, "expected_program_revision", -1) != Num(g, "program_revision"))
                             return Err(409, "ERR_PROGRAM_MOVED", "the project changed since you read it");
+                        if (r.Body["operations"] is JsonArray operations) return Batch(h, r, p, operations);
                         string target = r.S("target"), op = r.S("op"), id = r.S("item_id");
-                        var fields = r.Body["fields"] as JsonObject ?? new JsonObject();
-                        if (target != "planning" && target != "environment") return Err(400, "ERR_INVALID_FIELD", "target must be planning or environment", new JsonObject { ["field"] = "target" });
-                        if (id.Length == 0) return Err(400, "ERR_INVALID_FIELD", "item_id is required", new JsonObject { ["field"] = "item_id" });
-                        JsonArray list; JsonObject item;
-                        if (target == "planning") list = Arr(Obj(g, "planning"), "items");
-                        else
-                        {
-                            string scope = Str(fields, "scope");
-                            var byScope = Obj(Obj(g, "environment"), "items_by_scope");
-                            list = null;
-                            foreach (var s in Scopes) if (Arr(byScope, s).OfType<JsonObject>().Any(x => Str(x, "id") == id)) list = Arr(byScope, s);
-                            if (list == null && Everywhere(g).OfType<JsonObject>().Any(x => Str(x, "id") == id)) list = Everywhere(g);
-                            if (list == null)
-                            {
-                                // A rule added without a scope (the Rules page) applies in every scope.
-                                if (scope.Length == 0) list = Everywhere(g);
-                                else if (!Scopes.Contains(scope)) return Err(400, "ERR_INVALID_FIELD", "scope must be STAGING or PRODUCTION", new JsonObject { ["field"] = "scope" });
-                                else list = Arr(byScope, scope);
-                            }
-                        }
-                        item = list.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == id);
-                        switch (op)
-                        {
-                            case "add":
-                                if (item != null) return Err(409, "ERR_DUPLICATE_ID", "an item with this id already exists");
-                                item = new JsonObject { ["id"] = id };
-                                foreach (var kv in fields) if (kv.Key != "scope") item[kv.Key] = kv.Value?.DeepClone();
-                                item["short_code"] = NewShortCode(h);
-                                item["proposed_by"] = new JsonObject { ["type"] = "PERSON", ["label"] = AuthEndpoints.Label(r.User), ["person_ref"] = Str(r.User, "person_ref"), ["agent"] = false };
-                                item["published_utc"] = Now();
-                                item["updated_utc"] = Now();
-                                if (target == "planning") item["votes"] = new JsonObject { ["voters"] = new JsonArray() };
-                                list.Add(item);
-                                break;
-                            case "update":
-                                if (item == null) return Err(404, "ERR_NO_ITEM", "no item with this id");
-                                if (fields.All(kv => kv.Key == "scope" || JsonNode.DeepEquals(item[kv.Key], kv.Value)))
-                                    return Err(400, "ERR_INVALID_FIELD", "nothing changes: the item already has these values");
-                                foreach (var kv in fields) if (kv.Key != "scope") item[kv.Key] = kv.Value?.DeepClone();
-                                item["updated_utc"] = Now();
-                                break;
-                            case "retire":
-                                if (item == null) return Err(404, "ERR_NO_ITEM", "no item with this id");
-                                list.Remove(item);
-                                item["removed_utc"] = Now();
-                                item["removed_by"] = new JsonObject { ["type"] = "PERSON", ["label"] = AuthEndpoints.Label(r.User), ["agent"] = false };
-                                item["why"] = r.S("reason");
-                                item["was"] = target == "planning" ? "plan" : "rule";
-                                Arr(g, "retired").Add(item);
-                                break;
-                            default:
-                                return Err(400, "ERR_INVALID_FIELD", "op must be add, update or retire", new JsonObject { ["field"] = "op" });
-                        }
-                        Arr(g, "history").Add(new JsonObject { ["utc"] = Now(), ["by"] = r.UserId, ["target"] = target, ["op"] = op, ["item_id"] = id, ["reason"] = r.S("reason") });
-                        MiscEndpoints.Activity(h, p, r.User, target == "planning" ? "planning" : "environment",
-                            (op == "add" ? "Added " : op == "update" ? "Changed " : "Removed ") + (target == "planning" ? "the plan " : "the rule ") + Str(item, "title"), r.S("reason"), id);
-                        g["program_revision"] = Num(g, "program_revision") + 1;
-                        g[target + "_revision"] = Num(g, target + "_revision") + 1;
+                        var refused = Amend(h, r, g, target, op, id, r.Body["fields"] as JsonObject ?? new JsonObject(), r.S("reason"), out JsonObject item);
+                        if (refused != null) return refused;
+                        Record(h, r, p, g, target, op, id, item, r.S("reason"));
                         var after = Get(h, r, g);
                         ((JsonObject)after.Json!["data"]!)["program_revision_after"] = Num(g, "program_revision");
                         return after;
@@ -261,6 +207,115 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["last_modified_utc"] = Str(Obj(item, "votes"), "last_modified_utc"),
                 ["voters"] = people,
             };
+        }
+
+        /// <summary>One change of "amend" made on the program: add, update or retire the item of the
+        /// target; the refusal, or null with the item.</summary>
+        static Reply Amend(StandInHost h, Req r, JsonObject g, string target, string op, string id, JsonObject fields, string reason, out JsonObject item)
+        {
+            item = null;
+            if (target != "planning" && target != "environment") return Err(400, "ERR_INVALID_FIELD", "target must be planning or environment", new JsonObject { ["field"] = "target" });
+            if (id.Length == 0) return Err(400, "ERR_INVALID_FIELD", "item_id is required", new JsonObject { ["field"] = "item_id" });
+            JsonArray list;
+            if (target == "planning") list = Arr(Obj(g, "planning"), "items");
+            else
+            {
+                string scope = Str(fields, "scope");
+                var byScope = Obj(Obj(g, "environment"), "items_by_scope");
+                list = null;
+                foreach (var s in Scopes) if (Arr(byScope, s).OfType<JsonObject>().Any(x => Str(x, "id") == id)) list = Arr(byScope, s);
+                if (list == null && Everywhere(g).OfType<JsonObject>().Any(x => Str(x, "id") == id)) list = Everywhere(g);
+                if (list == null)
+                {
+                    // A rule added without a scope (the Rules page) applies in every scope.
+                    if (scope.Length == 0) list = Everywhere(g);
+                    else if (!Scopes.Contains(scope)) return Err(400, "ERR_INVALID_FIELD", "scope must be STAGING or PRODUCTION", new JsonObject { ["field"] = "scope" });
+                    else list = Arr(byScope, scope);
+                }
+            }
+            item = list.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == id);
+            switch (op)
+            {
+                case "add":
+                    if (item != null) return Err(409, "ERR_DUPLICATE_ID", "an item with this id already exists");
+                    item = new JsonObject { ["id"] = id };
+                    foreach (var kv in fields) if (kv.Key != "scope") item[kv.Key] = kv.Value?.DeepClone();
+                    item["short_code"] = NewShortCode(h);
+                    item["proposed_by"] = new JsonObject { ["type"] = "PERSON", ["label"] = AuthEndpoints.Label(r.User), ["person_ref"] = Str(r.User, "person_ref"), ["agent"] = false };
+                    item["published_utc"] = Now();
+                    item["updated_utc"] = Now();
+                    if (target == "planning") item["votes"] = new JsonObject { ["voters"] = new JsonArray() };
+                    list.Add(item);
+                    break;
+                case "update":
+                    if (item == null) return Err(404, "ERR_NO_ITEM", "no item with this id");
+                    var had = item;
+                    if (fields.All(kv => kv.Key == "scope" || JsonNode.DeepEquals(had[kv.Key], kv.Value)))
+                        return Err(400, "ERR_INVALID_FIELD", "nothing changes: the item already has these values");
+                    foreach (var kv in fields) if (kv.Key != "scope") item[kv.Key] = kv.Value?.DeepClone();
+                    item["updated_utc"] = Now();
+                    break;
+                case "retire":
+                    if (item == null) return Err(404, "ERR_NO_ITEM", "no item with this id");
+                    list.Remove(item);
+                    item["removed_utc"] = Now();
+                    item["removed_by"] = new JsonObject { ["type"] = "PERSON", ["label"] = AuthEndpoints.Label(r.User), ["agent"] = false };
+                    item["why"] = reason;
+                    item["was"] = target == "planning" ? "plan" : "rule";
+                    Arr(g, "retired").Add(item);
+                    break;
+                default:
+                    return Err(400, "ERR_INVALID_FIELD", "op must be add, update or retire", new JsonObject { ["field"] = "op" });
+            }
+            return null;
+        }
+
+        /// <summary>A made change written down: history, the project's activity, the revisions.</summary>
+        static void Record(StandInHost h, Req r, JsonObject p, JsonObject g, string target, string op, string id, JsonObject item, string reason)
+        {
+            Arr(g, "history").Add(new JsonObject { ["utc"] = Now(), ["by"] = r.UserId, ["target"] = target, ["op"] = op, ["item_id"] = id, ["reason"] = reason });
+            MiscEndpoints.Activity(h, p, r.User, target == "planning" ? "planning" : "environment",
+                (op == "add" ? "Added " : op == "update" ? "Changed " : "Removed ") + (target == "planning" ? "the plan " : "the rule ") + Str(item, "title"), reason, id);
+            g["program_revision"] = Num(g, "program_revision") + 1;
+            g[target + "_revision"] = Num(g, target + "_revision") + 1;
+        }
+
+        /// <summary>"amend" with operations: each {target, op, item_id, fields, reason} made in order (the
+        /// request's reason for one without its own), a refused one left out; with all_or_nothing one
+        /// refusal leaves the program as it was (409 ERR_BATCH_REJECTED). Each row says ok, or its code and message.</summary>
+        static Reply Batch(StandInHost h, Req r, JsonObject p, JsonArray operations)
+        {
+            var g = Program(p);
+            var before = g.DeepClone();
+            var results = new JsonArray();
+            var made = new List<(string Target, string Op, string Id, JsonObject Item, string Reason)>();
+            foreach (var o in operations.Select(x => x as JsonObject ?? new JsonObject()))
+            {
+                string target = Str(o, "target"), op = Str(o, "op"), id = Str(o, "item_id");
+                string reason = Str(o, "reason").Length > 0 ? Str(o, "reason") : r.S("reason");
+                var refused = Amend(h, r, g, target, op, id, o["fields"] as JsonObject ?? new JsonObject(), reason, out JsonObject item);
+                var row = new JsonObject { ["index"] = results.Count, ["target"] = target, ["op"] = op, ["item_id"] = id, ["ok"] = refused == null };
+                if (refused != null) { row["code"] = Str((JsonObject)refused.Json, "code"); row["message"] = Str((JsonObject)refused.Json, "message"); }
+                else made.Add((target, op, id, item, reason));
+                results.Add(row);
+            }
+            bool allOrNothing = Bool(r.Body, "all_or_nothing");
+            int total = results.Count, rejected = total - made.Count;
+            JsonObject Counted(JsonObject data, int applied)
+            {
+                data["batch"] = true; data["all_or_nothing"] = allOrNothing; data["results"] = results;
+                data["total"] = total; data["applied"] = applied; data["rejected"] = rejected;
+                return data;
+            }
+            if (allOrNothing && rejected > 0)
+            {
+                p["program"] = before;
+                return Err(409, "ERR_BATCH_REJECTED", rejected + " of the " + total + " operations were refused, so none was made", Counted(new JsonObject(), 0));
+            }
+            foreach (var m in made) Record(h, r, p, g, m.Target, m.Op, m.Id, m.Item, m.Reason);
+            var after = Get(h, r, g);
+            Counted((JsonObject)after.Json!["data"]!, made.Count)["program_revision_after"] = Num(g, "program_revision");
+            return after;
         }
 
         static Reply Get(StandInHost h, Req r, JsonObject g)
