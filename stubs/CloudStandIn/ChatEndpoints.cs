@@ -334,12 +334,17 @@ namespace GalsaTra.Stubs.CloudStandIn
             rows.Sort((a, b) => string.CompareOrdinal(LastUtc(b), LastUtc(a)));
             var people = new JsonArray();
             foreach (var kv in Obj(p, "members")) people.Add(Person(h, r, kv.Key));
+            // Who a new chat can ask: the project's members, as the ask list reads them.
+            var answerers = new JsonArray();
+            foreach (var x in people.OfType<JsonObject>())
+                answerers.Add(new JsonObject { ["user_label"] = Str(x, "label"), ["user_ref"] = Str(x, "person_ref"), ["full_name"] = Str(x, "full_name"), ["is_you"] = Bool(x, "is_you") });
             return Ok(new JsonObject
             {
                 ["topics"] = new JsonArray(rows.Take(limit).Select(x => (JsonNode)x).ToArray()),
                 ["total"] = rows.Count,
                 ["counts"] = new JsonObject { ["all"] = all, ["unread"] = unread, ["needs_reply"] = needs, ["deleted"] = deleted },
                 ["people"] = people,
+                ["answerers"] = answerers,
                 ["caps"] = new JsonObject { ["read"] = true, ["ask"] = true, ["answer"] = true },
                 ["revision"] = Rev(chat),
                 ["limits"] = Limits(chat),
