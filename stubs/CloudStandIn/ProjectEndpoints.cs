@@ -195,7 +195,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var p = Find(h, r.UserId, r.S("project_id")) ?? Find(h, r.UserId, r.S("site_name"));
                 if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project");
                 string role = RoleOf(p, r.UserId);
-                if (role != Owner && role != Manager) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner and managers can invite");
+                if (role != Owner) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner can invite managers");
                 string email = r.S("email").Trim().ToLowerInvariant();
                 if (email.IndexOf('@') < 1) return Err(400, "ERR_INVALID_FIELD", "a valid email is required", new JsonObject { ["field"] = "email" });
                 if (string.Equals(email, Str(r.User, "email"), StringComparison.OrdinalIgnoreCase)) return Err(400, "ERR_SELF_INVITE", "you cannot invite yourself");
