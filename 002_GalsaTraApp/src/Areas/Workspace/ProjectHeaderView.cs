@@ -27,6 +27,7 @@ using GalsaTra.App.Controls;
 using GalsaTra.App.Services;
 using GalsaTra.App.Services.Background;
 using GalsaTra.App.Services.Live;
+using GalsaTra.App.Services.Observation;
 using GalsaTra.App.Shell;
 using GalsaTra.App.Theme;
 
@@ -171,14 +172,20 @@ internal sealed class ProjectHeaderView : StackPanel
         DetachedFromVisualTree += (_, _) => ShellBackgroundSignals.RegistryChanged -= OnRegistryChanged;
 
         // This project's unread counters changed -- re-fetch so the badges and the
-        // ⋯ menu's mark-all row move without a navigation (design 07). Same attach
-        // hygiene as RegistryChanged.
+        // ⋯ menu's mark-all row move without a navigation (design 07). The overview round
+        // brings every project's fresh counts. Same attach hygiene as RegistryChanged.
         AttachedToVisualTree += (_, _) =>
         {
             LiveSignals.UnreadChanged -= OnUnreadChanged;
             LiveSignals.UnreadChanged += OnUnreadChanged;
+            ObservationSignals.OverviewApplied -= OnOverviewApplied;
+            ObservationSignals.OverviewApplied += OnOverviewApplied;
         };
-        DetachedFromVisualTree += (_, _) => LiveSignals.UnreadChanged -= OnUnreadChanged;
+        DetachedFromVisualTree += (_, _) =>
+        {
+            LiveSignals.UnreadChanged -= OnUnreadChanged;
+            ObservationSignals.OverviewApplied -= OnOverviewApplied;
+        };
     }
 
     /// <summary>
@@ -214,6 +221,8 @@ internal sealed class ProjectHeaderView : StackPanel
         UnreadReloads++;
         Dispatcher.UIThread.Post(() => Ready = Load());
     }
+
+    private void OnOverviewApplied() => OnUnreadChanged(_project);
 
     /// <summary>Re-fetches for a changed unread counter (diagnostics).</summary>
     internal int UnreadReloads { get; private set; }
