@@ -7,8 +7,8 @@
  * steps follow one state machine, and each row's you_can lists exactly the steps it allows the
  * caller: the assignee accepts or declines a PROPOSED one (anyone may accept an open one), starts
  * it, notes progress, gives it back or delivers it with a result; the requester closes or reopens
- * a delivered one and cancels an unfinished one; both comment. Nothing is dispatched to a
- * computer here: remote execution is off, so every assignment is done by a person's own session.
+ * a delivered one and cancels an unfinished one; both comment. The board's remote_execution and
+ * level1 come from the project's coworking state and the caller's coworking choice (coworking.php).
  */
 using System.Text.Json.Nodes;
 using static GalsaTra.Stubs.CloudStandIn.StandInHost;
@@ -32,12 +32,16 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "board":
                     {
                         var computers = WorkloadEndpoints.Workstations(h, p, r.UserId, r.S("installation_id"));
+                        var state = Obj(p, "coworking");
+                        bool active = Str(state, "state").Length == 0 || Str(state, "state") == "ACTIVE";
+                        var pref = (h.Store.Section("coworking_prefs")[r.UserId] as JsonObject)?[Str(p, "project_id")] as JsonObject;
+                        bool on = !Bool(pref, "set") || Bool(pref, "coworking");
                         var rows = all.Select(kv => kv.Value as JsonObject).Where(a => a != null && (r.S("id").Length == 0 || Str(a, "assignment_id") == r.S("id"))).ToList();
                         JsonArray Of(Func<JsonObject, bool> f) => new JsonArray(rows.Where(f).Select(a => (JsonNode)Row(h, r, a)).ToArray());
                         return Ok(new JsonObject
                         {
-                            ["remote_execution"] = "OFF",
-                            ["level1"] = new JsonObject { ["enabled"] = false, ["your_coworking_on"] = false, ["why"] = "the local stand-in dispatches no work to computers" },
+                            ["remote_execution"] = active && on ? "ACTIVE" : "NOT_ACTIVE",
+                            ["level1"] = new JsonObject { ["enabled"] = active, ["your_coworking_on"] = on, ["why"] = active ? "" : Str(state, "state") + " by " + Str(state, "changed_by") },
                             ["assigned_to_you"] = Of(a => Str(a, "assignee_uid") == r.UserId),
                             ["sent_by_you"] = Of(a => Str(a, "requester_uid") == r.UserId),
                             ["open_to_anyone"] = Of(a => Bool(a, "open_to_anyone") && Str(a, "state") == "PROPOSED" && Str(a, "requester_uid") != r.UserId),
