@@ -7,7 +7,8 @@
  * /agent/ftp/exec.php then does the FTP work itself, with FluentFTP, on the host, port, user and
  * root those credentials name: LIST (entries = names), RETR (content_b64), STOR, STAT, DELE, RMD,
  * MKD, RENAME (dest), RETR_BATCH / STOR_BATCH / STAT_BATCH (one "results" row per path), PATCH /
- * PATCH_BATCH (edits) and MOVE_BATCH; /agent/ftp/delete.php walks whole trees. Each write is kept
+ * PATCH_BATCH (edits) and MOVE_BATCH; /agent/ftp/delete.php walks whole trees. In an agent session
+ * (the capability's sid) the session's baselines go with the work (FtpWork.Unsafe). Each write is kept
  * in the project's change log ("ftp_writes": who, session, op, paths), which ACTIVITY
  * (recent_changes) reads back and /agent/ftp/write-status.php answers from (no pacing here).
  * /agent/team/update.php keeps an agent's team notes (TU-n) per project. Database work
@@ -93,7 +94,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_CAPABILITY", "your role does not allow writing");
                 }
                 if (op == "ACTIVITY") return Changes(p, r);
-                var result = FtpWork.Run(c, op, r.Body);
+                var result = FtpWork.Run(c, op, r.Body, Baselines(h, r));
                 if (op is "STOR" or "DELE" or "RMD" or "MKD" or "RENAME" or "STOR_BATCH" or "PATCH" or "PATCH_BATCH" or "MOVE_BATCH")
                 {
                     MiscEndpoints.Activity(h, p, r.User, "code", op + " " + (r.S("path").Length > 0 ? r.S("path") : "(batch)"), result.Status == 200 ? "done" : Str(result.Json as JsonObject, "message"), "");
@@ -109,7 +110,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 if (p["ftp_credential"] is not JsonObject c) return Err(409, "ERR_NO_CREDENTIAL", "the project's owner has not stored the FTP credentials yet");
                 string role = ProjectEndpoints.RoleOf(p, r.UserId);
                 if (!r.Can("source.write") || role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_CAPABILITY", "this capability or role does not allow deleting the site's files");
-                var result = FtpWork.Run(c, FtpWork.DeleteWalk, r.Body);
+                var result = FtpWork.Run(c, FtpWork.DeleteWalk, r.Body, Baselines(h, r));
                 MiscEndpoints.Activity(h, p, r.User, "code", "DELETE " + string.Join(", ", (r.Body["paths"] as JsonArray ?? new JsonArray()).Select(n => n?.ToString())), result.Status == 200 ? "done" : Str(result.Json as JsonObject, "message"), "");
                 Wrote(p, r, "DELETE", result);
                 return result;
@@ -205,6 +206,10 @@ namespace GalsaTra.Stubs.CloudStandIn
 
             h.Route("POST", "/agent/ftp/observe.php", r => Err(501, "ERR_NOT_IMPLEMENTED_IN_STANDIN", "the local stand-in does not carry out server-side FTP or database work"));
         }
+
+        /// <summary>The baselines (path: sha256) of the agent session the capability carries, null without one.</summary>
+        static JsonObject Baselines(StandInHost h, Req r) =>
+            r.Capability != null && h.Store.Section("agent_sessions")[Str(r.Capability, "sid")] is JsonObject session ? Obj(session, "baselines") : null;
 
         /// <summary>A write through the exec plane (or the delete walk) in the project's change
         /// log: who, which session, the op and the paths it changed; dry runs change nothing.</summary>

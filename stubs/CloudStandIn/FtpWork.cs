@@ -6,7 +6,10 @@
  * edit files in place (FtpEdits), MOVE_BATCH renames (destination folders made), and the delete
  * walk of /agent/ftp/delete.php removes whole trees; the batch reads take a path or {path}, and
  * RETR_BATCH reads a folder (a path ending in "/") as every file below it, and a {path, start_line,
- * end_line} by lines (Slice).
+ * end_line} by lines (Slice). In an agent session (its baselines: the sha256 of each file it read
+ * whole or by lines, stat'ed with sha256, or wrote) a write that replaces, moves over or deletes an
+ * existing file needs that file's baseline or an if_match, at the sha256 the file has now (Unsafe:
+ * BASELINE_REQUIRED, STALE_CONTEXT); a new file needs nothing.
  */
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -28,7 +31,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             return ftp;
         }
 
-        internal static Reply Run(JsonObject cred, string op, JsonObject body)
+        internal static Reply Run(JsonObject cred, string op, JsonObject body, JsonObject baselines = null)
         {
             string root = "/" + Str(cred, "root").Trim('/');
             using var ftp = Client(cred);
@@ -61,19 +64,23 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "RETR":
                     {
                         if (!ftp.DownloadBytes(out byte[] bytes, P(path))) return Err(404, "ERR_NOT_FOUND", "no such file: " + path);
+                        Known(baselines, path, Sha(bytes));
                         return Ok(new JsonObject { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = Sha(bytes), ["content_b64"] = Convert.ToBase64String(bytes) });
                     }
                     case "STOR":
                     {
                         byte[] bytes = Convert.FromBase64String(Str(body, "content_b64"));
+                        if (Unsafe(ftp, P(path), path, Str(body, "if_match"), baselines) is JsonObject refused) return Err(409, Str(refused, "error"), Str(refused, "message"), refused);
                         FtpExecOps.Keep(ftp, cred, P(path), path, "overwrite");
                         var st = ftp.UploadBytes(bytes, P(path), FtpRemoteExists.Overwrite, true);
                         if (st == FtpStatus.Failed) return Err(502, "ERR_FTP_WRITE", "the FTP server did not take the file");
+                        Known(baselines, path, Sha(bytes));
                         return Ok(new JsonObject { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = Sha(bytes) });
                     }
                     case "STAT": return Ok(Stat(ftp, P(path), path, false));
                     case "DELE":
                         if (!ftp.FileExists(P(path))) return Err(404, "ERR_NOT_FOUND", "no such file: " + path);
+                        if (Unsafe(ftp, P(path), path, Str(body, "if_match"), baselines) is JsonObject notRead) return Err(409, Str(notRead, "error"), Str(notRead, "message"), notRead);
                         FtpExecOps.Keep(ftp, cred, P(path), path, "delete");
                         ftp.DeleteFile(P(path));
                         return Ok(new JsonObject { ["path"] = path, ["deleted"] = true });
@@ -111,6 +118,12 @@ namespace GalsaTra.Stubs.CloudStandIn
                                     : new JsonObject { ["path"] = rel, ["ok"] = true, ["size"] = b.Length, ["sha256"] = Sha(b), ["content_b64"] = Convert.ToBase64String(b) });
                             else rows.Add(new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = "not_found" });
                         }
+                        // In a session a file read whole or by lines (file_sha256 is the whole file's), or stat'ed with its sha256, is its baseline.
+                        foreach (var row in rows.OfType<JsonObject>().Where(x => baselines != null && Str(x, Bool(x, "is_slice") ? "file_sha256" : "sha256").Length > 0))
+                        {
+                            Known(baselines, Str(row, "path"), Str(row, Bool(row, "is_slice") ? "file_sha256" : "sha256"));
+                            if (op == "RETR_BATCH") row["session_observation"] = "recorded: this read is the session's baseline for the whole file";
+                        }
                         var read = new JsonObject { ["results"] = rows };
                         if ((body["paths"] as JsonArray)?.OfType<JsonObject>().Any(x => x["start_line"] != null || x["end_line"] != null) == true) read["slice_mode"] = "lf";
                         return Ok(read);
@@ -122,21 +135,24 @@ namespace GalsaTra.Stubs.CloudStandIn
                         {
                             string rel = Str(f, "path");
                             byte[] b = f["content_b64"] != null ? Convert.FromBase64String(Str(f, "content_b64")) : System.Text.Encoding.UTF8.GetBytes(Str(f, "content"));
+                            if (Unsafe(ftp, P(rel), rel, Str(f, "if_match"), baselines) is JsonObject refused) { rows.Add(refused); continue; }
                             FtpExecOps.Keep(ftp, cred, P(rel), rel, "overwrite");
                             var st = ftp.UploadBytes(b, P(rel), FtpRemoteExists.Overwrite, true);
                             rows.Add(new JsonObject { ["path"] = rel, ["ok"] = st != FtpStatus.Failed, ["size"] = b.Length, ["sha256"] = Sha(b) });
+                            if (st != FtpStatus.Failed) Known(baselines, rel, Sha(b));
                         }
-                        return Ok(new JsonObject { ["results"] = rows });
+                        return Ok(new JsonObject { ["results"] = rows, ["written"] = rows.Count(x => Bool(x as JsonObject, "ok")), ["total"] = rows.Count });
                     }
                     case "PATCH":
                     {
-                        var row = Edit(ftp, P(path), path, body, out byte[] final);
+                        var row = Edit(ftp, P(path), path, body, baselines, out byte[] final);
                         if (!Bool(row, "ok")) return Err(Str(row, "error") == "ERR_NOT_FOUND" ? 404 : 409, Str(row, "error"), Str(row, "message"), row);
                         if (Bool(body, "dry_run")) row["dry_run"] = true;
                         else
                         {
                             FtpExecOps.Keep(ftp, cred, P(path), path, "overwrite");
                             if (ftp.UploadBytes(final, P(path), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed) return Err(502, "ERR_FTP_WRITE", "the FTP server did not take the file");
+                            Known(baselines, path, Str(row, "sha256"));
                         }
                         return Ok(row);
                     }
@@ -147,7 +163,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         var finals = new List<byte[]>();
                         foreach (var f in (body["files"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
                         {
-                            rows.Add(Edit(ftp, P(Str(f, "path")), Str(f, "path"), f, out byte[] final));
+                            rows.Add(Edit(ftp, P(Str(f, "path")), Str(f, "path"), f, baselines, out byte[] final));
                             finals.Add(final);
                         }
                         bool dry = Bool(body, "dry_run");
@@ -160,7 +176,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             FtpExecOps.Keep(ftp, cred, P(Str(row, "path")), Str(row, "path"), "overwrite");
                             if (ftp.UploadBytes(finals[i], P(Str(row, "path")), FtpRemoteExists.Overwrite, true) == FtpStatus.Failed)
                             { row["ok"] = false; row["error"] = "ERR_FTP_WRITE"; row["message"] = "the FTP server did not take the file"; }
-                            else written++;
+                            else { written++; Known(baselines, Str(row, "path"), Str(row, "sha256")); }
                         }
                         var answer = new JsonObject { ["results"] = rows, ["written"] = written, ["total"] = rows.Count };
                         if (dry) answer["dry_run"] = true;
@@ -177,9 +193,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                             rows.Add(row);
                             bool dir = ftp.DirectoryExists(P(from));
                             if (!dir && !ftp.FileExists(P(from))) { row["error"] = "ERR_NOT_FOUND"; row["message"] = "no such file: " + from; continue; }
-                            // An existing destination is replaced only at the sha256 if_match names.
-                            if (Str(m, "if_match").Length > 0 && ftp.FileExists(P(to)) && (!ftp.DownloadBytes(out byte[] there, P(to)) || Sha(there) != Str(m, "if_match")))
-                            { row["error"] = "ERR_IF_MATCH"; row["message"] = "the destination no longer has the sha256 if_match names"; continue; }
+                            // Only an existing destination needs its baseline (or if_match).
+                            if (Unsafe(ftp, P(to), to, Str(m, "if_match"), baselines) is JsonObject refused)
+                            { row["error"] = Str(refused, "error"); row["message"] = Str(refused, "message"); continue; }
                             string dest = P(to);
                             ftp.CreateDirectory(dest.LastIndexOf('/') > 0 ? dest.Substring(0, dest.LastIndexOf('/')) : "/", true);
                             bool done = dir ? ftp.MoveDirectory(P(from), dest, FtpRemoteExists.Overwrite) : ftp.MoveFile(P(from), dest, FtpRemoteExists.Overwrite);
@@ -201,6 +217,11 @@ namespace GalsaTra.Stubs.CloudStandIn
                             if (full.TrimEnd('/') == root.TrimEnd('/')) { refused.Add(new JsonObject { ["path"] = rel, ["reason"] = "the project's root folder is not deleted" }); continue; }
                             if (ftp.DirectoryExists(full))
                             {
+                                // Each file below needs its baseline: without all of them the folder stays.
+                                var unreadBelow = ftp.GetListing(full, FtpListOption.Recursive).Where(it => it.Type == FtpObjectType.File)
+                                    .Select(it => rel.TrimEnd('/') + "/" + it.FullName.Substring(full.TrimEnd('/').Length).TrimStart('/'))
+                                    .Select(below => Unsafe(ftp, P(below), below, body["if_match"] is JsonObject each ? Str(each, below) : "", baselines)).OfType<JsonObject>().ToList();
+                                if (unreadBelow.Count > 0) { foreach (var u in unreadBelow) refused.Add(new JsonObject { ["path"] = Str(u, "path"), ["code"] = Str(u, "error"), ["reason"] = Str(u, "message") }); continue; }
                                 foreach (var it in ftp.GetListing(full, FtpListOption.Recursive))
                                     if (it.Type == FtpObjectType.File) { files++; bytes += Math.Max(0, it.Size); }
                                     else if (it.Type == FtpObjectType.Directory) dirs++;
@@ -209,8 +230,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                             }
                             else if (ftp.FileExists(full))
                             {
-                                if (want.Length > 0 && (!ftp.DownloadBytes(out byte[] had, full) || Sha(had) != want))
-                                { refused.Add(new JsonObject { ["path"] = rel, ["code"] = "ERR_IF_MATCH", ["reason"] = "the file no longer has the sha256 if_match names" }); continue; }
+                                if (Unsafe(ftp, full, rel, want, baselines) is JsonObject unread)
+                                { refused.Add(new JsonObject { ["path"] = rel, ["code"] = Str(unread, "error"), ["reason"] = Str(unread, "message") }); continue; }
                                 files++;
                                 bytes += Math.Max(0, ftp.GetFileSize(full));
                                 if (!dry) { FtpExecOps.Keep(ftp, cred, full, rel, "delete"); ftp.DeleteFile(full); }
@@ -239,7 +260,7 @@ namespace GalsaTra.Stubs.CloudStandIn
 
         /// <summary>One file's edits (PATCH, a PATCH_BATCH entry) worked out without writing: the
         /// row, and the bytes to write when it is ok. A missing file is created only by insert_at edits.</summary>
-        static JsonObject Edit(FtpClient ftp, string full, string rel, JsonObject spec, out byte[] final)
+        static JsonObject Edit(FtpClient ftp, string full, string rel, JsonObject spec, JsonObject baselines, out byte[] final)
         {
             final = null;
             var edits = spec["edits"] as JsonArray;
@@ -248,7 +269,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (exists && !ftp.DownloadBytes(out had, full)) return Refused(rel, "ERR_FTP", "the file could not be read");
             if (!exists && !FtpEdits.OnlyInsertAt(edits)) return Refused(rel, "ERR_NOT_FOUND", "no such file: " + rel);
             string before = exists ? Sha(had) : "";
-            if (Str(spec, "if_match").Length > 0 && Str(spec, "if_match") != before) return Refused(rel, "ERR_IF_MATCH", "the file no longer has the sha256 if_match names");
+            if (Unsafe(ftp, full, rel, Str(spec, "if_match"), baselines) is JsonObject unread) return unread;
             string text = FtpEdits.Apply(System.Text.Encoding.UTF8.GetString(had), edits, out string code, out string reason);
             if (text == null) return Refused(rel, code, reason);
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
@@ -292,6 +313,26 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (from > total) row["range_note"] = "start_line " + from + " is past the end: the file has " + total + " lines";
             return row;
         }
+
+        /// <summary>The write-safety rule over a file that exists (a new file needs nothing): an if_match must be
+        /// the file's sha256 now; without one an agent session must hold the file's baseline at that sha256. The
+        /// refused row (BASELINE_REQUIRED, STALE_CONTEXT), or null.</summary>
+        static JsonObject Unsafe(FtpClient ftp, string full, string rel, string ifMatch, JsonObject baselines)
+        {
+            if (ifMatch.Length == 0 && baselines == null || !ftp.FileExists(full)) return null;
+            string known = ifMatch.Length > 0 ? ifMatch : Str(baselines, Key(rel));
+            if (known.Length == 0) return Refused(rel, "BASELINE_REQUIRED", "this session has not read " + rel + " (whole or by lines, with its grant_id) and no if_match was given: nothing was changed");
+            if (!ftp.DownloadBytes(out byte[] live, full)) return Refused(rel, "ERR_FTP", "the file could not be read");
+            return Sha(live) == known ? null : Refused(rel, "STALE_CONTEXT", "the file is no longer the one " + (ifMatch.Length > 0 ? "if_match names" : "this session read") + " (live sha256 " + Sha(live) + "): nothing was changed");
+        }
+
+        /// <summary>Keeps a file's sha256 as the session's baseline (a read, a stat with sha256, a write).</summary>
+        static void Known(JsonObject baselines, string rel, string sha)
+        {
+            if (baselines != null && sha.Length > 0) baselines[Key(rel)] = sha;
+        }
+
+        static string Key(string rel) => rel.Replace('\\', '/').Trim('/');
 
         static JsonObject Refused(string rel, string code, string message) =>
             new JsonObject { ["path"] = rel, ["ok"] = false, ["error"] = code, ["message"] = message };
