@@ -269,7 +269,9 @@ namespace GalsaTra.Stubs.CloudStandIn
             if (exists && !ftp.DownloadBytes(out had, full)) return Refused(rel, "ERR_FTP", "the file could not be read");
             if (!exists && !FtpEdits.OnlyInsertAt(edits)) return Refused(rel, "ERR_NOT_FOUND", "no such file: " + rel);
             string before = exists ? Sha(had) : "";
-            if (Unsafe(ftp, full, rel, Str(spec, "if_match"), baselines) is JsonObject unread) return unread;
+            // An append (append_file: text added at the end) replaces nothing, so it needs no baseline.
+            bool append = FtpEdits.OnlyInsertAt(edits) && edits.OfType<JsonObject>().All(e => Str(e, "insert_at") == "end");
+            if (Unsafe(ftp, full, rel, Str(spec, "if_match"), append ? null : baselines) is JsonObject unread) return unread;
             string text = FtpEdits.Apply(System.Text.Encoding.UTF8.GetString(had), edits, out string code, out string reason);
             if (text == null) return Refused(rel, code, reason);
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
