@@ -461,8 +461,9 @@ namespace GalsaTra.Stubs.CloudStandIn
                     ["set"] = Bool(pref, "set"),
                     ["explained"] = Bool(pref, "explained"),
                     ["changed"] = changed,
-                    // Remote execution needs the dispatch service, which the stand-in does not run.
-                    ["remote_execution_ready"] = false,
+                    // Tasks reach this member's computers through the dispatch plane (DispatchEndpoints.cs)
+                    // while the project's coworking is active and the member's own is on, as on the board.
+                    ["remote_execution_ready"] = ProjectActive(pr) && (!Bool(pref, "set") || Bool(pref, "coworking")),
                     ["project"] = new JsonObject
                     {
                         ["state"] = ProjectActive(pr) ? "ACTIVE" : Str(State(pr), "state"),
