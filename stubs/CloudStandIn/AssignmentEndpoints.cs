@@ -33,9 +33,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     {
                         var computers = WorkloadEndpoints.Workstations(h, p, r.UserId, r.S("installation_id"));
                         var state = Obj(p, "coworking");
-                        bool active = Str(state, "state").Length == 0 || Str(state, "state") == "ACTIVE";
-                        var pref = (h.Store.Section("coworking_prefs")[r.UserId] as JsonObject)?[Str(p, "project_id")] as JsonObject;
-                        bool on = !Bool(pref, "set") || Bool(pref, "coworking");
+                        bool active = MiscEndpoints.CoworkingActive(p), on = MiscEndpoints.CoworkingOn(h, p, r.UserId);
                         var rows = all.Select(kv => kv.Value as JsonObject).Where(a => a != null && (r.S("id").Length == 0 || Str(a, "assignment_id") == r.S("id"))).ToList();
                         JsonArray Of(Func<JsonObject, bool> f) => new JsonArray(rows.Where(f).Select(a => (JsonNode)Row(h, r, a)).ToArray());
                         return Ok(new JsonObject

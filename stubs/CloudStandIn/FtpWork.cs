@@ -218,11 +218,12 @@ namespace GalsaTra.Stubs.CloudStandIn
                             if (ftp.DirectoryExists(full))
                             {
                                 // Each file below needs its baseline: without all of them the folder stays.
-                                var unreadBelow = ftp.GetListing(full, FtpListOption.Recursive).Where(it => it.Type == FtpObjectType.File)
+                                var listing = ftp.GetListing(full, FtpListOption.Recursive);
+                                var unreadBelow = listing.Where(it => it.Type == FtpObjectType.File)
                                     .Select(it => rel.TrimEnd('/') + "/" + it.FullName.Substring(full.TrimEnd('/').Length).TrimStart('/'))
                                     .Select(below => Unsafe(ftp, P(below), below, body["if_match"] is JsonObject each ? Str(each, below) : "", baselines)).OfType<JsonObject>().ToList();
                                 if (unreadBelow.Count > 0) { foreach (var u in unreadBelow) refused.Add(new JsonObject { ["path"] = Str(u, "path"), ["code"] = Str(u, "error"), ["reason"] = Str(u, "message") }); continue; }
-                                foreach (var it in ftp.GetListing(full, FtpListOption.Recursive))
+                                foreach (var it in listing)
                                     if (it.Type == FtpObjectType.File) { files++; bytes += Math.Max(0, it.Size); }
                                     else if (it.Type == FtpObjectType.Directory) dirs++;
                                 dirs++;
@@ -271,7 +272,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             string before = exists ? Sha(had) : "";
             // An append (append_file: text added at the end) replaces nothing, so it needs no baseline.
             bool append = FtpEdits.OnlyInsertAt(edits) && edits.OfType<JsonObject>().All(e => Str(e, "insert_at") == "end");
-            if (Unsafe(ftp, full, rel, Str(spec, "if_match"), append ? null : baselines) is JsonObject unread) return unread;
+            if (exists && Unsafe(ftp, full, rel, Str(spec, "if_match"), append ? null : baselines, before) is JsonObject unread) return unread;
             string text = FtpEdits.Apply(System.Text.Encoding.UTF8.GetString(had), edits, out string code, out string reason);
             if (text == null) return Refused(rel, code, reason);
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
@@ -318,14 +319,19 @@ namespace GalsaTra.Stubs.CloudStandIn
 
         /// <summary>The write-safety rule over a file that exists (a new file needs nothing): an if_match must be
         /// the file's sha256 now; without one an agent session must hold the file's baseline at that sha256. The
-        /// refused row (BASELINE_REQUIRED, STALE_CONTEXT), or null.</summary>
-        static JsonObject Unsafe(FtpClient ftp, string full, string rel, string ifMatch, JsonObject baselines)
+        /// refused row (BASELINE_REQUIRED, STALE_CONTEXT), or null. A caller that has just read the existing
+        /// file gives its sha256 as liveSha, so it is not looked up and read again.</summary>
+        static JsonObject Unsafe(FtpClient ftp, string full, string rel, string ifMatch, JsonObject baselines, string liveSha = null)
         {
-            if (ifMatch.Length == 0 && baselines == null || !ftp.FileExists(full)) return null;
+            if (ifMatch.Length == 0 && baselines == null || liveSha == null && !ftp.FileExists(full)) return null;
             string known = ifMatch.Length > 0 ? ifMatch : Str(baselines, Key(rel));
             if (known.Length == 0) return Refused(rel, "BASELINE_REQUIRED", "this session has not read " + rel + " (whole or by lines, with its grant_id) and no if_match was given: nothing was changed");
-            if (!ftp.DownloadBytes(out byte[] live, full)) return Refused(rel, "ERR_FTP", "the file could not be read");
-            return Sha(live) == known ? null : Refused(rel, "STALE_CONTEXT", "the file is no longer the one " + (ifMatch.Length > 0 ? "if_match names" : "this session read") + " (live sha256 " + Sha(live) + "): nothing was changed");
+            if (liveSha == null)
+            {
+                if (!ftp.DownloadBytes(out byte[] live, full)) return Refused(rel, "ERR_FTP", "the file could not be read");
+                liveSha = Sha(live);
+            }
+            return liveSha == known ? null : Refused(rel, "STALE_CONTEXT", "the file is no longer the one " + (ifMatch.Length > 0 ? "if_match names" : "this session read") + " (live sha256 " + liveSha + "): nothing was changed");
         }
 
         /// <summary>Keeps a file's sha256 as the session's baseline (a read, a stat with sha256, a write).</summary>

@@ -413,7 +413,6 @@ namespace GalsaTra.Stubs.CloudStandIn
                 string action = r.S("action");
                 var prefs = Obj(h.Store.Section("coworking_prefs"), r.UserId);
                 JsonObject State(JsonObject p) => Obj(p, "coworking");
-                bool ProjectActive(JsonObject p) => Str(State(p), "state").Length == 0 || Str(State(p), "state") == "ACTIVE";
                 if (action == "summary" || action == "suspend_unset")
                 {
                     bool any = false;
@@ -424,8 +423,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         var mine = Obj(prefs, Str(p, "project_id"));
                         // A person who never chose keeps coworking on, unless this call opts out.
                         if (action == "suspend_unset" && !Bool(mine, "set")) { mine["coworking"] = false; mine["set"] = true; mine["changed_utc"] = Now(); }
-                        bool on = !Bool(mine, "set") || Bool(mine, "coworking");
-                        if (on && ProjectActive(p)) any = true;
+                        if (CoworkingOn(h, p, r.UserId) && CoworkingActive(p)) any = true;
                     }
                     return Ok(new JsonObject { ["active_anywhere"] = any });
                 }
@@ -457,16 +455,16 @@ namespace GalsaTra.Stubs.CloudStandIn
                 }
                 return Ok(new JsonObject
                 {
-                    ["coworking"] = !Bool(pref, "set") || Bool(pref, "coworking"),
+                    ["coworking"] = CoworkingOn(h, pr, r.UserId),
                     ["set"] = Bool(pref, "set"),
                     ["explained"] = Bool(pref, "explained"),
                     ["changed"] = changed,
                     // Tasks reach this member's computers through the dispatch plane (DispatchEndpoints.cs)
                     // while the project's coworking is active and the member's own is on, as on the board.
-                    ["remote_execution_ready"] = ProjectActive(pr) && (!Bool(pref, "set") || Bool(pref, "coworking")),
+                    ["remote_execution_ready"] = CoworkingActive(pr) && CoworkingOn(h, pr, r.UserId),
                     ["project"] = new JsonObject
                     {
-                        ["state"] = ProjectActive(pr) ? "ACTIVE" : Str(State(pr), "state"),
+                        ["state"] = CoworkingActive(pr) ? "ACTIVE" : Str(State(pr), "state"),
                         ["can_change"] = role == ProjectEndpoints.Owner || role == ProjectEndpoints.Manager,
                         ["changed_by"] = Str(State(pr), "changed_by"),
                         ["changed_utc"] = Str(State(pr), "changed_utc"),
@@ -688,6 +686,20 @@ namespace GalsaTra.Stubs.CloudStandIn
             s["revision"] = Num(s, "revision") + 1;
             s["updated_by"] = AuthEndpoints.Label(r.User);
             s["updated_at_utc"] = Now();
+        }
+
+        /// <summary>The project's coworking runs unless an owner or manager suspended it.</summary>
+        internal static bool CoworkingActive(JsonObject p)
+        {
+            string state = Str(Obj(p, "coworking"), "state");
+            return state.Length == 0 || state == "ACTIVE";
+        }
+
+        /// <summary>A member's own coworking choice on the project: on until they turn it off.</summary>
+        internal static bool CoworkingOn(StandInHost h, JsonObject p, string userId)
+        {
+            var pref = (h.Store.Section("coworking_prefs")[userId] as JsonObject)?[Str(p, "project_id")] as JsonObject;
+            return !Bool(pref, "set") || Bool(pref, "coworking");
         }
 
         static JsonObject SettingsState(StandInHost h, JsonObject p, Req r)

@@ -83,8 +83,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 foreach (string uid in people)
                 {
                     var u = h.Store.Users[uid] as JsonObject;
-                    var pref = p == null ? null : (h.Store.Section("coworking_prefs")[uid] as JsonObject)?[Str(p, "project_id")] as JsonObject;
-                    bool coworking = !Bool(pref, "set") || Bool(pref, "coworking");
+                    bool coworking = p == null || MiscEndpoints.CoworkingOn(h, p, uid);
                     var person = new JsonObject { ["label"] = AuthEndpoints.Label(u), ["person_ref"] = Str(u, "person_ref"), ["full_name"] = (Str(u, "first_name") + " " + Str(u, "last_name")).Trim() };
                     var installations = new JsonArray();
                     foreach (var ws in byUser[uid] as JsonObject ?? new JsonObject())
