@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using GalsaTra;
 using Xunit;
 
@@ -11,11 +12,10 @@ namespace GalsaTra.Tests;
 [Collection("GalsaTra environment")]
 public class McpExecOpsTests
 {
-    static readonly string[] Vars =
-        { "GALSATRA_WORKSPACE_DIR", "GALSATRA_BUILD_DIR", "GALSATRA_RUNTIME_DIR", "GALSATRA_USER_DATA_DIR" };
-
-    [Fact]
-    public async System.Threading.Tasks.Task GrepFiles_FindsAWordWrittenToTheSite_WithItsLine()
+    /// <summary>An account signed up on the in-process stand-in, its project `site` on the FTP server
+    /// GALSATRA_TEST_FTP names, a folder of its own there holding one file, and the loopback bridge
+    /// started; body gets the token, the project id and the folder. The folder is removed after.</summary>
+    internal static async System.Threading.Tasks.Task OnFtpSite(string site, string file, string content, Action<string, string, string> body)
     {
         var f = (Environment.GetEnvironmentVariable("GALSATRA_TEST_FTP") ?? "").Split(':', 4);
         if (f.Length < 4) Assert.Skip("GALSATRA_TEST_FTP is not set: no FTP server to run the job against");
@@ -25,44 +25,50 @@ public class McpExecOpsTests
         cloud.CodeIssued += (e, c) => { lock (codes) codes[e] = c; };
         string url = await cloud.StartAsync(0);
         string oldBase = RemoteApi.BaseUrl;
-        var root = Path.Combine(Path.GetTempPath(), "gtx-" + Guid.NewGuid().ToString("N")[..10]);
-        var old = new string?[Vars.Length];
-        for (int i = 0; i < Vars.Length; i++) { old[i] = Environment.GetEnvironmentVariable(Vars[i]); Environment.SetEnvironmentVariable(Vars[i], Path.Combine(root, Vars[i].ToLowerInvariant())); }
-        string dir = "grep-" + Guid.NewGuid().ToString("N")[..8];
-        string pid = "", token = "";
+        string dir = site + "-" + Guid.NewGuid().ToString("N")[..8];
         try
         {
-            Directory.CreateDirectory(AppPaths.BaseDir);
-            Assert.True(RemoteApi.SetBaseUrl(url));
-            Assert.True(AuthClient.Register(new AuthClient.RegisterArgs { FirstName = "Gu", LastName = "T", Phone = "", Email = "gu@example.org", Gender = "" }).Ok);
-            Assert.True(AuthClient.VerifyRegistrationOtp("gu@example.org", codes["gu@example.org"], false, "pc", out AuthState st).Ok);
-            token = st.Token;
-            pid = AuthClient.ProjectsAdd(token, "grepsite", "", "Grep site", f[0], "FTP", "/", "ws-1").DataString("project_id");
-            Assert.True(CredentialVaultClient.Store(token, pid, f[0], f[2], int.Parse(f[1]), "/", f[3]).Ok);
-            Assert.True(AgentExecutorClient.Mkd(token, pid, dir).Ok);
-            Assert.True(AgentExecutorClient.Stor(token, pid, dir + "/shop.php", System.Text.Encoding.UTF8.GetBytes("<?php\n// cart\n$total = 'zinnia42';\n")).Ok);
-
-            AgentControlBridge.BearerProvider = () => token;
-            try
+            McpTests.InSandbox(_ =>
             {
-                Assert.True(AgentControlBridge.Start());
-                string rpc = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/call\",\"params\":{\"name\":\"grep_files\",\"arguments\":{\"project_name\":\"grepsite\",\"paths\":[\"" + dir + "\"],\"pattern\":\"zinnia42\"}}}");
-                var result = MiniJson.Obj(MiniJson.ParseObject(rpc), "result")!;
-                Assert.False(result.ContainsKey("isError") && (bool)result["isError"]);
-                string text = MiniJson.Str((Dictionary<string, object>)MiniJson.Arr(result, "content")![0], "text");
-                var match = (Dictionary<string, object>)MiniJson.Arr(MiniJson.Obj(MiniJson.ParseObject(text), "data"), "matches")![0];
-                Assert.Equal("/" + dir + "/shop.php", MiniJson.Str(match, "path"));
-                Assert.Equal(3, MiniJson.Num(match, "line_no", 0));
-            }
-            finally { AgentControlBridge.Stop(); AgentControlBridge.BearerProvider = null; AgentCapability.ResetForTest(); ProjectMembership.ResetForTest(); }
+                string pid = "", token = "";
+                try
+                {
+                    Assert.True(RemoteApi.SetBaseUrl(url));
+                    Assert.True(AuthClient.Register(new AuthClient.RegisterArgs { FirstName = "Gu", LastName = "T", Phone = "", Email = "gu@example.org", Gender = "" }).Ok);
+                    Assert.True(AuthClient.VerifyRegistrationOtp("gu@example.org", codes["gu@example.org"], false, "pc", out AuthState st).Ok);
+                    token = st.Token;
+                    pid = AuthClient.ProjectsAdd(token, site, "", site, f[0], "FTP", "/", "ws-1").DataString("project_id");
+                    Assert.True(CredentialVaultClient.Store(token, pid, f[0], f[2], int.Parse(f[1]), "/", f[3]).Ok);
+                    Assert.True(AgentExecutorClient.Mkd(token, pid, dir).Ok);
+                    Assert.True(AgentExecutorClient.Stor(token, pid, dir + "/" + file, Encoding.UTF8.GetBytes(content)).Ok);
+
+                    AgentControlBridge.BearerProvider = () => token;
+                    try
+                    {
+                        Assert.True(AgentControlBridge.Start());
+                        body(token, pid, dir);
+                    }
+                    finally { AgentControlBridge.Stop(); AgentControlBridge.BearerProvider = null; AgentCapability.ResetForTest(); ProjectMembership.ResetForTest(); }
+                }
+                finally
+                {
+                    if (pid != "") { AgentExecutorClient.Delete(token, pid, dir + "/" + file); AgentExecutorClient.Rmdir(token, pid, dir); }
+                }
+            });
         }
-        finally
-        {
-            if (pid != "") { AgentExecutorClient.Delete(token, pid, dir + "/shop.php"); AgentExecutorClient.Rmdir(token, pid, dir); }
-            RemoteApi.SetBaseUrl(oldBase);
-            await cloud.DisposeAsync();
-            for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], old[i]);
-            try { Directory.Delete(root, true); } catch { }
-        }
+        finally { RemoteApi.SetBaseUrl(oldBase); await cloud.DisposeAsync(); }
     }
+
+    [Fact]
+    public System.Threading.Tasks.Task GrepFiles_FindsAWordWrittenToTheSite_WithItsLine() =>
+        OnFtpSite("grepsite", "shop.php", "<?php\n// cart\n$total = 'zinnia42';\n", (token, pid, dir) =>
+        {
+            string rpc = AgentMcpServer.HandleToolCallForTest("{\"jsonrpc\":\"2.0\",\"id\":9,\"method\":\"tools/call\",\"params\":{\"name\":\"grep_files\",\"arguments\":{\"project_name\":\"grepsite\",\"paths\":[\"" + dir + "\"],\"pattern\":\"zinnia42\"}}}");
+            var result = MiniJson.Obj(MiniJson.ParseObject(rpc), "result")!;
+            Assert.False(result.ContainsKey("isError") && (bool)result["isError"]);
+            string text = MiniJson.Str((Dictionary<string, object>)MiniJson.Arr(result, "content")![0], "text");
+            var match = (Dictionary<string, object>)MiniJson.Arr(MiniJson.Obj(MiniJson.ParseObject(text), "data"), "matches")![0];
+            Assert.Equal("/" + dir + "/shop.php", MiniJson.Str(match, "path"));
+            Assert.Equal(3, MiniJson.Num(match, "line_no", 0));
+        });
 }
