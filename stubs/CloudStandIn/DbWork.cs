@@ -2,7 +2,7 @@
  * STAND-IN, not the real service. Server-side database work on the MySQL/MariaDB connection a
  * project's settings name (the mysql rows of /projects/connections.php, or what
  * /projects/credentials/store-db.php stored), with MySqlConnector: /agent/db-exec.php ops PING,
- * CONNECTIONS, DATABASES, TABLES, DESCRIBE, QUERY (one read-only statement, rows as objects,
+ * CONNECTIONS, DATABASES, TABLES, DESCRIBE, SCHEMA (SHOW CREATE TABLE), QUERY (one read-only statement, rows as objects,
  * max_rows) and EXEC (one write; DROP / TRUNCATE / ALTER / RENAME and UPDATE / DELETE without
  * WHERE need confirm_destructive, dry_run runs nothing); values for "?" come from "params".
  * /projects/credentials/db-test.php tries a login with what it is given and reports the server
@@ -89,6 +89,14 @@ namespace GalsaTra.Stubs.CloudStandIn
                         string table = Str(body, "table");
                         if (!Regex.IsMatch(table, "^[A-Za-z0-9_$]+$")) return Err(400, "ERR_INVALID_FIELD", "table is not a plain table name", new JsonObject { ["field"] = "table" });
                         return Ok(new JsonObject { ["op"] = op, ["table"] = table, ["rows"] = Rows(Command(c, "DESCRIBE `" + table + "`", null), 1000, out _) });
+                    }
+                    case "SCHEMA":
+                    {
+                        string table = Str(body, "table");
+                        if (!Regex.IsMatch(table, "^[A-Za-z0-9_$]+$")) return Err(400, "ERR_INVALID_FIELD", "table is not a plain table name", new JsonObject { ["field"] = "table" });
+                        using var rd = Command(c, "SHOW CREATE TABLE `" + table + "`", null).ExecuteReader();
+                        rd.Read();
+                        return Ok(new JsonObject { ["op"] = op, ["table"] = table, ["create_table"] = rd.GetString(1) });
                     }
                     case "QUERY":
                     {
