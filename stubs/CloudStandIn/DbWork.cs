@@ -85,15 +85,11 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "DATABASES": return Ok(new JsonObject { ["op"] = op, ["databases"] = Column(c, "SHOW DATABASES") });
                     case "TABLES": return Ok(new JsonObject { ["op"] = op, ["database"] = c.Database, ["tables"] = Column(c, "SHOW TABLES") });
                     case "DESCRIBE":
-                    {
-                        string table = Str(body, "table");
-                        if (!Regex.IsMatch(table, "^[A-Za-z0-9_$]+$")) return Err(400, "ERR_INVALID_FIELD", "table is not a plain table name", new JsonObject { ["field"] = "table" });
-                        return Ok(new JsonObject { ["op"] = op, ["table"] = table, ["rows"] = Rows(Command(c, "DESCRIBE `" + table + "`", null), 1000, out _) });
-                    }
                     case "SCHEMA":
                     {
                         string table = Str(body, "table");
                         if (!Regex.IsMatch(table, "^[A-Za-z0-9_$]+$")) return Err(400, "ERR_INVALID_FIELD", "table is not a plain table name", new JsonObject { ["field"] = "table" });
+                        if (op == "DESCRIBE") return Ok(new JsonObject { ["op"] = op, ["table"] = table, ["rows"] = Rows(Command(c, "DESCRIBE `" + table + "`", null), 1000, out _) });
                         using var rd = Command(c, "SHOW CREATE TABLE `" + table + "`", null).ExecuteReader();
                         rd.Read();
                         return Ok(new JsonObject { ["op"] = op, ["table"] = table, ["create_table"] = rd.GetString(1) });
