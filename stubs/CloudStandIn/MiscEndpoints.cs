@@ -588,6 +588,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             }
                             e["path"] = r.S("scope") + "/memory/" + name;
                             e["author"] = AuthEndpoints.Label(r.User) + (r.S("runtime").Length > 0 ? " (" + r.S("runtime") + ")" : "");
+                            e["source"] = r.S("source");
                             e["content"] = Str(f, "content");
                             e["bytes"] = System.Text.Encoding.UTF8.GetByteCount(Str(f, "content"));
                             e["updated_utc"] = Str(f, "mtime_utc").Length > 0 ? Str(f, "mtime_utc") : Now();
@@ -605,12 +606,14 @@ namespace GalsaTra.Stubs.CloudStandIn
                 }
             });
 
-            // ---- agents' memory (Memory page: list, get, edit / hide / restore, bulk by names) ----
+            // ---- agents' memory (Memory page: list, get, edit / hide / restore, bulk by names): the
+            // memory files the agents shared (memory-cloud entries of kind agent_memory), by name ----
             h.Route("POST", "/coord/context/agent-memory.php", r =>
             {
                 var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
                 if (p == null) return Err(404, "ERR_NOT_FOUND", "no such project for this account");
-                var mem = Obj(p, "agent_memory");
+                var mem = new Dictionary<string, JsonObject>();
+                foreach (var f in Arr(p, "memory_cloud").OfType<JsonObject>().Where(f => Str(f, "kind") == "agent_memory")) mem.TryAdd(Str(f, "name"), f);
                 bool canCorrect = ProjectEndpoints.RoleOf(p, r.UserId) is ProjectEndpoints.Owner or ProjectEndpoints.Manager;
                 string action = r.S("action");
                 if (action == "list")
@@ -627,7 +630,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                         var row = new JsonObject
                         {
                             ["name"] = kv.Key, ["author"] = Str(e, "author"), ["source"] = Str(e, "source"),
-                            ["updated_utc"] = Str(e, "updated_utc"), ["first_line"] = content.Split('\n')[0],
+                            ["updated_utc"] = Str(e, "updated_utc"), ["first_line"] = System.Text.RegularExpressions.Regex.Replace(content, @"\A---\r?\n[\s\S]*?\n---\r?\n\s*", "").Split('\n')[0].TrimEnd('\r'),
                             ["edited_by"] = Str(e, "edited_by"), ["hidden"] = Bool(e, "hidden"),
                         };
                         if (!light) row["content"] = content;
@@ -637,26 +640,16 @@ namespace GalsaTra.Stubs.CloudStandIn
                 }
                 if (action == "get")
                 {
-                    var e = mem[r.S("name")] as JsonObject;
+                    var e = mem.GetValueOrDefault(r.S("name"));
                     if (e == null) return Err(404, "ERR_NOT_FOUND", "no such entry");
                     return Ok(new JsonObject { ["entry"] = new JsonObject { ["name"] = r.S("name"), ["content"] = Str(e, "content") } });
-                }
-                if (action == "write")
-                {
-                    // What an agent writes into the project's memory (stand-in entry point).
-                    string name = r.S("name").Trim();
-                    if (name.Length == 0) return Err(400, "ERR_INVALID_FIELD", "name is required", new JsonObject { ["field"] = "name" });
-                    var e = Obj(mem, name);
-                    e["content"] = r.S("content"); e["author"] = AuthEndpoints.Label(r.User); e["source"] = r.S("source"); e["updated_utc"] = Now();
-                    if (Str(e, "edited_by").Length > 0) e["agent_changed_since_edit"] = true;
-                    return Ok(new JsonObject { ["name"] = name });
                 }
                 if (!canCorrect) return Err(403, "ERR_CAPABILITY", "only the owner and managers can correct the memory");
                 var names = r.Body["names"] is JsonArray arr ? arr.Select(n => n?.GetValue<string>() ?? "").ToList() : new List<string> { r.S("name") };
                 int changed = 0, unchanged = 0, notFound = 0;
                 foreach (var name in names)
                 {
-                    var e = mem[name] as JsonObject;
+                    var e = mem.GetValueOrDefault(name);
                     if (e == null) { notFound++; continue; }
                     switch (action)
                     {
