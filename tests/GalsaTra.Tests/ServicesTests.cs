@@ -203,10 +203,34 @@ public class ServicesTests
         finally { try { Directory.Delete(root, true); } catch { } }
     }
 
+    // A close the server does not answer COMPLETE is repeated once with the same totals, declared
+    // final, and the run ends with the result of that second close.
+    [Fact]
+    public void HarvestRepeatsAnIncompleteCloseAsFinal()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "gt-harvest-" + Guid.NewGuid().ToString("N")[..10]);
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "README.md"), "# Site\n");
+        var calls = new List<JsonObject>();
+        var transport = new RecordingTransport(calls) { FirstClose = "INCOMPLETE" };
+        try
+        {
+            var svc = new HarvestService(() => true, () => true, () => new FolderFs(root), () => transport, root);
+            Assert.Equal("COMPLETE, 1 Markdown files, 1 sent.", svc.RunOnce());
+            var closes = calls.Where(c => c["action"]!.ToString() == "close").Select(c => c["declared"]!).ToList();
+            Assert.Equal(2, closes.Count);
+            Assert.True((bool)closes[1]["final"]!);
+            Assert.Equal(1, (int)closes[1]["occurrences"]!);
+        }
+        finally { try { Directory.Delete(root, true); } catch { } }
+    }
+
     // A stand-in for the harvest endpoint: asks for every file it is told about and stores each chunk.
+    // A close not declared final is answered FirstClose.
     sealed class RecordingTransport : IHarvestTransport
     {
         readonly List<JsonObject> _calls;
+        public string FirstClose = "COMPLETE";
         public RecordingTransport(List<JsonObject> calls) { _calls = calls; }
         public HarvestHttp Post(string jsonBody, int timeoutMs)
         {
@@ -218,7 +242,7 @@ public class ServicesTests
                 "inventory" => new JsonObject { ["need"] = new JsonArray(req["items"]!.AsArray()
                     .Select(i => (JsonNode)new JsonObject { ["sha256"] = i!["sha256"]?.ToString() }).ToArray()) },
                 "chunk" => new JsonObject { ["status"] = "COMPLETE" },
-                _ => new JsonObject { ["result"] = "COMPLETE" },
+                _ => new JsonObject { ["result"] = (bool)req["declared"]!["final"]! ? "COMPLETE" : FirstClose },
             };
             return new HarvestHttp { Status = 200, Body = new JsonObject { ["ok"] = true, ["data"] = data }.ToJsonString() };
         }

@@ -299,14 +299,14 @@ public sealed class HarvestRun
         // A close that did not come out COMPLETE is repeated once, declared final.
         if (Progress.Result != "COMPLETE" && !quota)
         {
-            // Changes the same declared object, so the second close sends identical totals with
-            // final set to true.
+            // Sends a copy of the declared object (the first request still holds it), so the second
+            // close sends identical totals with final set to true.
             declared["final"] = true;
             var r2 = Call(new JsonObject
             {
                 ["action"] = "close",
                 ["snapshot_id"] = snap,
-                ["declared"] = declared,
+                ["declared"] = declared.DeepClone(),
                 ["manifest_sha256"] = HarvestScanner.ManifestHash(lines),
             }, CloseTimeoutMs);
             // If the second reply has no result, the first one stands.
