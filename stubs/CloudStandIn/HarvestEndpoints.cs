@@ -56,7 +56,20 @@ namespace GalsaTra.Stubs.CloudStandIn
                     snap["declared"] = r.Body["declared"]?.DeepClone();
                     snap["closed_utc"] = Now();
                     h.Store.Section("harvest_latest")[r.UserId] = r.S("snapshot_id");
-                    return Ok(new JsonObject { ["snapshot_id"] = r.S("snapshot_id"), ["batches"] = Obj(snap, "batches").Count });
+                    // COMPLETE when the batches held carry what declared counts (files, their
+                    // states, directory errors, links); otherwise INCOMPLETE, naming the counts.
+                    var declared = r.Body["declared"] as JsonObject ?? new JsonObject();
+                    var items = Obj(snap, "batches").SelectMany(b => (b.Value as JsonArray ?? new JsonArray()).OfType<JsonObject>()).ToList();
+                    long Held(string kind, string state = null) => items.Count(i => Str(i, "kind") == kind && (state == null || Str(i, "state") == state));
+                    var problems = new JsonArray();
+                    if (Num(declared, "occurrences") != Held("FILE")) problems.Add("occurrences");
+                    if (Num(declared, "dir_errors") != Held("DIR_ERROR")) problems.Add("dir_errors");
+                    if (Num(declared, "links_not_followed") != Held("LINK_NOT_FOLLOWED")) problems.Add("links_not_followed");
+                    var byState = Obj(declared, "by_state");
+                    foreach (var kv in byState)
+                        if (Num(byState, kv.Key) != Held("FILE", kv.Key)) problems.Add("by_state." + kv.Key);
+                    return Ok(new JsonObject { ["snapshot_id"] = r.S("snapshot_id"), ["batches"] = Obj(snap, "batches").Count,
+                                               ["result"] = problems.Count == 0 ? "COMPLETE" : "INCOMPLETE", ["problems"] = problems });
                 }
                 return Err(400, "ERR_INVALID_FIELD", "action must be open, inventory or close", new JsonObject { ["field"] = "action" });
             });
