@@ -932,7 +932,7 @@ namespace GalsaTra {
                 }
             }
             // The trailing "--" after the boundary marks that no more parts follow.
-            byte[] endBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+            byte[] endBoundary = Encoding.UTF8.GetBytes("--" + boundary + "--\r\n");
             s.Write(endBoundary, 0, endBoundary.Length);
         }
 
