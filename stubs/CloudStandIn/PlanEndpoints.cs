@@ -54,7 +54,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "amend":
                     {
                         if (role != ProjectEndpoints.Owner && role != ProjectEndpoints.Manager) return Err(403, "ERR_FORBIDDEN_ROLE", "only the owner and managers can change the plan");
-                        if (Num(r.Body, "expected_program_revision", -1) != Num(g, "program_revision"))
+                        if (r.Body["expected_program_revision"] != null && Num(r.Body, "expected_program_revision", -1) != Num(g, "program_revision"))
                             return Err(409, "ERR_PROGRAM_MOVED", "the project changed since you read it");
                         if (r.Body["operations"] is JsonArray operations) return Batch(h, r, p, operations);
                         string target = r.S("target"), op = r.S("op"), id = r.S("item_id");
