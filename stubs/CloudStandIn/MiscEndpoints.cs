@@ -211,6 +211,12 @@ namespace GalsaTra.Stubs.CloudStandIn
                 int Status(string st) => items.Count(i => Str(i, "status") == st);
                 int rules = PlanEndpoints.Rules(p).Count;
                 var code = acts.Where(x => Str(x.a, "type") == "code").ToList();
+                // The chats as the caller's list marks them: waiting for the caller's reply (the last
+                // message another's), those waiting over a day, and the answered ones whose last word
+                // is the caller's.
+                var chats = Obj(Obj(p, "chat"), "topics").Select(kv => kv.Value as JsonObject).Where(c => c != null && Str(c, "deleted_utc").Length == 0)
+                    .Select(c => Arr(c, "messages").OfType<JsonObject>().ToList()).Where(m => m.Count > 0).ToList();
+                var waiting = chats.Where(m => Str(m[^1], "by") != r.UserId).ToList();
                 return Ok(new JsonObject
                 {
                     ["generated_utc"] = Now(),
@@ -236,6 +242,12 @@ namespace GalsaTra.Stubs.CloudStandIn
                     },
                     ["environment"] = new JsonObject { ["known"] = rules, ["declared"] = rules, ["unknown"] = 0, ["measured"] = 0, ["inferred"] = 0, ["not_available"] = 0 },
                     ["usage"] = UsageFigures.Build(h, p, tz),
+                    ["conversations"] = new JsonObject
+                    {
+                        ["need_reply"] = waiting.Count,
+                        ["need_reply_over_24h"] = waiting.Count(m => DateTime.TryParse(Str(m[^1], "created_utc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var d) && d < now.AddHours(-24)),
+                        ["resolved"] = chats.Count(m => Str(m[^1], "by") == r.UserId && m.Any(x => Str(x, "by") != r.UserId)),
+                    },
                 });
             });
 
@@ -387,7 +399,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 int unread = Obj(Obj(p, "chat"), "topics").Select(t => t.Value as JsonObject)
                     .Count(t => t != null && Str(t, "deleted_utc").Length == 0 && Num(Obj(t, "read"), r.UserId) < Arr(t, "messages").Count);
                 var attention = new JsonArray();
-                if (unread > 0) attention.Add(new JsonObject { ["kind"] = "unread_chats", ["text"] = unread + " chat" + (unread == 1 ? "" : "s") + " with unread messages", ["count"] = unread, ["target"] = new JsonObject { ["tab"] = "chats", ["filter"] = "unread" } });
+                if (unread > 0) attention.Add(new JsonObject { ["kind"] = "unread_chats", ["text"] = unread + " chat" + (unread == 1 ? "" : "s") + " with unread messages", ["count"] = unread, ["target"] = new JsonObject { ["tab"] = "conversations", ["filter"] = "unread" } });
                 if (blocked > 0) attention.Add(new JsonObject { ["kind"] = "blocked_plans", ["text"] = blocked + " blocked plan" + (blocked == 1 ? "" : "s"), ["count"] = blocked, ["target"] = new JsonObject { ["tab"] = "planning", ["filter"] = "BLOCKED" } });
                 var focus = new JsonArray(items.Where(i => Str(i, "status") == "ACTIVE").Take(2).Select(i => (JsonNode)new JsonObject
                 {

@@ -96,7 +96,8 @@ namespace GalsaTra.Stubs.CloudStandIn
                 JsonObject Find() => all.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == r.S("id"));
                 switch (r.S("action"))
                 {
-                    case "list": break;
+                    case "list" when section != "syndication": break;
+                    case "list":
                     case "refresh":
                         SuggestionRefresh.Refresh(p, all, section);
                         break;
@@ -151,7 +152,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                     case "delete":
                         if (x == null) return Err(404, "ERR_NO_SUGGESTION", "no such dismissed suggestion");
                         // Only the fingerprint stays (what it was made from), so refresh never makes it again.
-                        foreach (var key in x.Select(kv => kv.Key).Where(k => k != "id" && k != "from_topic").ToList()) x.Remove(key);
+                        foreach (var key in x.Select(kv => kv.Key).Where(k => k != "id" && k != "from_topic" && k != "from_item").ToList()) x.Remove(key);
                         x["state"] = "deleted";
                         string sec = r.S("section").Length > 0 ? r.S("section") : "planning";
                         Obj(p, "suggestions_deleted")[sec] = Num(Obj(p, "suggestions_deleted"), sec) + 1;
