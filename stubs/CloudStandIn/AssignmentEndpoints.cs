@@ -111,7 +111,10 @@ namespace GalsaTra.Stubs.CloudStandIn
                             }
                             case "close": a["state"] = "CLOSED"; break;
                             case "reopen": a["state"] = "IN_PROGRESS"; a.Remove("result"); break;
-                            case "cancel": a["state"] = "CANCELLED"; break;
+                            case "cancel":
+                                a["state"] = "CANCELLED";
+                                if (Obj(Obj(p, "dispatch"), "tasks")[Str(a, "assignment_id")] is JsonObject task) DispatchEndpoints.Move(h, p, task, r.User, "CANCELLED", note);
+                                break;
                             case "comment":
                                 if (note.Length == 0) return Err(400, "ERR_INVALID_FIELD", "a comment needs a note", new JsonObject { ["field"] = "note" });
                                 break;

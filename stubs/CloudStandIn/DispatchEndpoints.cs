@@ -154,7 +154,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             Move(h, p, task, r.User, "FAILED", r.S("code"));
                             Obj(task, "result")["outcome"] = "REFUSED";
                             Obj(task, "result")["error_code"] = r.S("code");
-                            Obj(task, "result")["summary"] = "refused by " + Str(h.Store.Section("devices").Select(kv => kv.Value as JsonObject).FirstOrDefault(d => Str(d, "installation_id") == installation), "label") + ": " + r.S("code");
+                            Obj(task, "result")["summary"] = "refused by " + ComputerName(h, r.User, installation) + ": " + r.S("code");
                             return Ok(new JsonObject());
                         }
                         task["acceptance"] = r.Body["acceptance"]?.DeepClone();
@@ -398,10 +398,19 @@ namespace GalsaTra.Stubs.CloudStandIn
             return task;
         }
 
+        /// <summary>The name a computer gave: its device label, else its capacity heartbeat's workstation name, else its person's name.</summary>
+        static string ComputerName(StandInHost h, JsonObject user, string installation) => new[]
+        {
+            Str(h.Store.Section("devices").Select(kv => kv.Value as JsonObject).FirstOrDefault(d => Str(d, "installation_id") == installation), "label"),
+            Str(Obj(Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php"), Str(user, "user_id")).Select(kv => kv.Value as JsonObject).FirstOrDefault(b => Str(b, "installation_id") == installation), "workstation_name"),
+            AuthEndpoints.Label(user),
+        }.First(s => s.Length > 0);
+
         /// <summary>A new state, in the task's history and on its board row.</summary>
-        static void Move(StandInHost h, JsonObject p, JsonObject task, JsonObject by, string state, string reason)
+        internal static void Move(StandInHost h, JsonObject p, JsonObject task, JsonObject by, string state, string reason)
         {
             task["state"] = state;
+            if (state == "CANCELLED" && task["permission"] is JsonObject perm && Str(perm, "state") == "WAITING") perm["state"] = "CANCELLED";
             Arr(task, "history").Add(new JsonObject { ["to"] = state, ["reason"] = reason, ["at"] = Now(), ["by"] = AuthEndpoints.Label(by) });
             var row = Obj(p, "assignments")[Str(task, "task_id")] as JsonObject;
             if (row == null) return;
