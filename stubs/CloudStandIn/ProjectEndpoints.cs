@@ -40,7 +40,7 @@ namespace GalsaTra.Stubs.CloudStandIn
 
         internal static string RoleOf(JsonObject p, string userId) => Str(Member(p, userId), "role");
 
-        static int Event(StandInHost h, string type, JsonObject p, Req r, string wsKey)
+        static int Event(StandInHost h, string type, JsonObject p, Req r, string wsKey, string only = null)
         {
             int v = h.Store.NextCounter("registry_version");
             Arr(h.Store.Root, "project_events").Add(new JsonObject
@@ -51,7 +51,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 ["site_name"] = Str(p, "site_name"),
                 ["timestamp"] = Now(),
                 ["workstation"] = r.S(wsKey),
-                ["members"] = new JsonArray(Obj(p, "members").Select(m => (JsonNode)JsonValue.Create(m.Key)).ToArray()),
+                ["members"] = only != null ? new JsonArray(only) : new JsonArray(Obj(p, "members").Select(m => (JsonNode)JsonValue.Create(m.Key)).ToArray()),
             });
             return v;
         }
@@ -293,7 +293,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 string uid = who == null ? "" : Str(who, "user_id");
                 if (uid.Length == 0 || Member(p, uid) == null) return Err(404, "ERR_NOT_MEMBER", "this person is not a member");
                 if (uid == r.UserId) return Err(400, "ERR_OWNER_CANNOT_LEAVE", "the owner cannot remove themselves");
-                Event(h, "project_deleted", p, r, "workstation");
+                Event(h, "project_deleted", p, r, "workstation", uid);
                 Obj(p, "members").Remove(uid);
                 return Ok(new JsonObject { ["removed_user_id"] = uid });
             });
@@ -303,7 +303,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var p = Find(h, r.UserId, r.S("site_name"));
                 if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project");
                 if (RoleOf(p, r.UserId) == Owner) return Err(400, "ERR_OWNER_CANNOT_LEAVE", "the owner cannot leave their own project");
-                Event(h, "project_deleted", p, r, "workstation");
+                Event(h, "project_deleted", p, r, "workstation", r.UserId);
                 Obj(p, "members").Remove(r.UserId);
                 return Ok(new JsonObject { ["left"] = Str(p, "site_name") });
             });
