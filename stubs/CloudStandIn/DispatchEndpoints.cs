@@ -154,7 +154,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                             Move(h, p, task, r.User, "FAILED", r.S("code"));
                             Obj(task, "result")["outcome"] = "REFUSED";
                             Obj(task, "result")["error_code"] = r.S("code");
-                            Obj(task, "result")["summary"] = "refused by " + ComputerName(h, r.User, installation) + ": " + r.S("code");
+                            Obj(task, "result")["summary"] = "refused by " + ComputerName(h, r.User, task) + ": " + r.S("code");
                             return Ok(new JsonObject());
                         }
                         task["acceptance"] = r.Body["acceptance"]?.DeepClone();
@@ -398,11 +398,11 @@ namespace GalsaTra.Stubs.CloudStandIn
             return task;
         }
 
-        /// <summary>The name a computer gave: its device label, else its capacity heartbeat's workstation name, else its person's name.</summary>
-        static string ComputerName(StandInHost h, JsonObject user, string installation) => new[]
+        /// <summary>The name the task's computer gave: its device label, else its capacity heartbeat's workstation name, else its person's name.</summary>
+        static string ComputerName(StandInHost h, JsonObject user, JsonObject task) => new[]
         {
-            Str(h.Store.Section("devices").Select(kv => kv.Value as JsonObject).FirstOrDefault(d => Str(d, "installation_id") == installation), "label"),
-            Str(Obj(Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php"), Str(user, "user_id")).Select(kv => kv.Value as JsonObject).FirstOrDefault(b => Str(b, "installation_id") == installation), "workstation_name"),
+            ExecutingComputer(h, task),
+            Str(Obj(Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php"), Str(user, "user_id")).Select(kv => kv.Value as JsonObject).FirstOrDefault(b => Str(b, "installation_id") == Str(task, "target_installation")), "workstation_name"),
             AuthEndpoints.Label(user),
         }.First(s => s.Length > 0);
 
@@ -465,7 +465,7 @@ namespace GalsaTra.Stubs.CloudStandIn
             using var key = LeaseKey(p);
             task["lease"] = new JsonObject { ["kid"] = Kid(key), ["alg"] = "ES256", ["payload"] = body, ["sig"] = B64u(key.SignData(Encoding.ASCII.GetBytes(body), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) };
             task["lease_id"] = leaseId; task["lease_kid"] = Kid(key); task["lease_expires_at"] = Str(payload, "expires_at");
-            Arr(task, "attempts").Add(new JsonObject { ["attempt_no"] = payload["attempt_no"]?.DeepClone(), ["attempt_id"] = Str(payload, "attempt_id"), ["origin"] = "INITIAL", ["executing_user"] = AuthEndpoints.Label(user), ["executing_computer"] = Str(h.Store.Section("devices").Select(kv => kv.Value as JsonObject).FirstOrDefault(d => Str(d, "installation_id") == Str(task, "target_installation")), "label"), ["issued_at"] = Str(payload, "issued_at") });
+            Arr(task, "attempts").Add(new JsonObject { ["attempt_no"] = payload["attempt_no"]?.DeepClone(), ["attempt_id"] = Str(payload, "attempt_id"), ["origin"] = "INITIAL", ["executing_user"] = AuthEndpoints.Label(user), ["executing_computer"] = ExecutingComputer(h, task), ["issued_at"] = Str(payload, "issued_at") });
         }
 
         /// <summary>The apt.v1 prompt of the envelope, as the client renders it.</summary>
