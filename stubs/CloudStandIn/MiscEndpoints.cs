@@ -257,15 +257,16 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var p = ProjectEndpoints.Find(h, r.UserId, r.S("site_name"));
                 if (p == null) return Err(404, "ERR_PROJECT_NOT_FOUND", "no such project for this account");
                 var v = Obj(Obj(p, "visits"), r.UserId);
-                // One section, or "sections":[...] when several are marked as read at once; a
-                // chat section read also reads every chat, whose unread count is kept per chat.
+                // One section (the tab the user has open: presence), or "sections":[...] when
+                // several are marked as read at once; only a marked chat section also reads every
+                // chat, whose unread count is kept per chat (a chat is read when it is opened).
                 var sections = r.Body["sections"] is JsonArray named
                     ? named.Select(n => n?.ToString() ?? "").Where(x => x.Length > 0).ToList()
                     : new List<string> { r.S("section").Length > 0 ? r.S("section") : "project" };
                 foreach (string section in sections)
                 {
                     v[section] = Now();
-                    if (section == "syndication")
+                    if (section == "syndication" && r.Body["sections"] is JsonArray)
                         foreach (var t in Obj(Obj(p, "chat"), "topics").Select(x => x.Value).OfType<JsonObject>())
                             Obj(t, "read")[r.UserId] = Arr(t, "messages").Count;
                 }
