@@ -398,11 +398,10 @@ namespace GalsaTra.Stubs.CloudStandIn
             return task;
         }
 
-        /// <summary>The name the task's computer gave: its device label, else its capacity heartbeat's workstation name, else its person's name.</summary>
+        /// <summary>The name the task's computer gave (ExecutingComputer), else its person's name.</summary>
         static string ComputerName(StandInHost h, JsonObject user, JsonObject task) => new[]
         {
             ExecutingComputer(h, task),
-            Str(Obj(Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php"), Str(user, "user_id")).Select(kv => kv.Value as JsonObject).FirstOrDefault(b => Str(b, "installation_id") == Str(task, "target_installation")), "workstation_name"),
             AuthEndpoints.Label(user),
         }.First(s => s.Length > 0);
 
@@ -517,8 +516,12 @@ namespace GalsaTra.Stubs.CloudStandIn
             return o;
         }
 
-        static string ExecutingComputer(StandInHost h, JsonObject t) =>
-            Str(h.Store.Section("devices").Select(kv => kv.Value as JsonObject).FirstOrDefault(d => Str(d, "installation_id") == Str(t, "target_installation") && Str(t, "target_installation").Length > 0), "label");
+        /// <summary>The task's computer: its device label, else the workstation name of the assignee's capacity heartbeat from that installation; "" while none is bound.</summary>
+        static string ExecutingComputer(StandInHost h, JsonObject t) => new[]
+        {
+            Str(h.Store.Section("devices").Select(kv => kv.Value as JsonObject).FirstOrDefault(d => Str(d, "installation_id") == Str(t, "target_installation") && Str(t, "target_installation").Length > 0), "label"),
+            Str((Obj(h.Store.Section("agent_heartbeats"), "/agent/capacity/heartbeat.php")[Str(t, "assignee_uid")] as JsonObject ?? new JsonObject()).Select(kv => kv.Value as JsonObject).FirstOrDefault(b => Str(b, "installation_id") == Str(t, "target_installation") && Str(t, "target_installation").Length > 0), "workstation_name"),
+        }.FirstOrDefault(s => s.Length > 0) ?? "";
 
         /// <summary>The audit record of a task (audit.php without an action).</summary>
         static JsonObject Audit(StandInHost h, JsonObject p, JsonObject t, string uid)
