@@ -2,7 +2,8 @@
  * STAND-IN, not the real service. The project registry as AuthClient, CloudProjectRegistryHydrator,
  * ProjectRegistryPoller and MembersClient read it: projects/list ("projects" keyed by site name,
  * each row with status, project_id, display_name, host, protocol, remote_root, owner_user_id,
- * role, iam_role; registry_version, active_count, current_user_id), projects/add (410 for a
+ * role, iam_role, access; registry_version, active_count, current_user_id; a member the owner
+ * removed keeps the project's row with access "revoked", uncounted), projects/add (410 for a
  * deleted site, which the app turns into a restore question), delete, restore, remove-for-everyone
  * and events (project_added / project_deleted / project_restored since a version), invitations
  * (send, list incoming and outgoing, accept, decline, revoke), member removal and leaving, and the
@@ -86,11 +87,17 @@ namespace GalsaTra.Stubs.CloudStandIn
                 foreach (var kv in h.Store.Projects)
                 {
                     var p = kv.Value as JsonObject;
-                    if (p == null || Member(p, r.UserId) == null) continue;
+                    if (p == null) continue;
+                    // A member the owner removed still gets the project's row, with access
+                    // "revoked": the hydrator's membership filter then drops it from the active set.
+                    bool removed = Member(p, r.UserId) == null;
+                    if (removed && !(p["removed_members"] is JsonObject gone && gone[r.UserId] != null)) continue;
                     string site = Str(p, "site_name");
-                    // An active row wins over a deleted one of the same name.
-                    if (rows[site] is JsonObject prev && Str(prev, "status") == "active") continue;
+                    // An active row wins over a deleted one of the same name, and a member's row
+                    // over a removed member's.
+                    if (rows[site] is JsonObject prev && (removed || (Str(prev, "status") == "active" && Str(prev, "access") == "member"))) continue;
                     rows[site] = Row(p, r.UserId);
+                    if (removed) { rows[site]["access"] = "revoked"; continue; }
                     if (Str(p, "status") == "active") active++;
                 }
                 return Ok(new JsonObject
@@ -245,6 +252,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 var p = h.Store.Projects[Str(inv, "project_id")] as JsonObject;
                 if (p == null || Str(p, "status") != "active") { inv["status"] = "expired"; return Err(410, "ERR_PROJECT_DELETED", "the project no longer exists"); }
                 Obj(p, "members")[r.UserId] = new JsonObject { ["role"] = Str(inv, "role"), ["joined_utc"] = Now(), ["invited_by"] = Str(inv, "inviter_user_id") };
+                (p["removed_members"] as JsonObject)?.Remove(r.UserId);
                 inv["status"] = "accepted";
                 MiscEndpoints.Activity(h, p, r.User, "collaboration", "Joined the project", "invited by " + Str(inv, "inviter_name"), Str(inv, "invite_id"));
                 inv["answered_utc"] = Now();
@@ -295,6 +303,7 @@ namespace GalsaTra.Stubs.CloudStandIn
                 if (uid == r.UserId) return Err(400, "ERR_OWNER_CANNOT_LEAVE", "the owner cannot remove themselves");
                 Event(h, "project_deleted", p, r, "workstation", uid);
                 Obj(p, "members").Remove(uid);
+                Obj(p, "removed_members")[uid] = new JsonObject { ["removed_utc"] = Now() };
                 return Ok(new JsonObject { ["removed_user_id"] = uid });
             });
 
