@@ -564,8 +564,10 @@ namespace GalsaTra
                 string status = ExtractStringField(entryBlock, "status");
                 string pid = ExtractStringField(entryBlock, "project_id");
                 // Only the statuses active and deleted are kept; entries with any other status are
-                // dropped. A missing project_id becomes an empty string.
-                if (status == "active") cloudActive[key] = pid ?? "";
+                // dropped. A missing project_id becomes an empty string. An active row whose access
+                // is not member (ZeroLocalState.IsNonMemberAccess, as in the hydrator's membership
+                // filter) is dropped too, so a removed member's deleted project stays deleted.
+                if (status == "active" && !ZeroLocalState.IsNonMemberAccess(ExtractStringField(entryBlock, "access"))) cloudActive[key] = pid ?? "";
                 else if (status == "deleted") cloudDeleted[key] = pid ?? "";
                 p = b2 + 1;
             }

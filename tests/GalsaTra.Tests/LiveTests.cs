@@ -319,6 +319,27 @@ public class LiveTests : IAsyncLifetime
     }
 
     [Fact]
+    public void RemovedMember_ProjectTheEventDeleted_StaysDeletedThroughTheStartupRecovery()
+    {
+        var owner = SignUp("sa@example.org", "Sa");
+        Assert.True(AuthClient.ProjectsAdd(owner.Token, "crew", "", "Crew", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        var guest = Member(owner, "crew", "ta@example.org", "Ta");
+        CloudProjectRegistryHydrator.HydrateOnBoot(guest.UserId, guest.Token, "ws-1", "test");
+        Assert.Equal("active", ProjectRegistryStore.StatusOf(guest.UserId, "crew"));
+
+        // The owner removes Ta; Ta's app applies the project_deleted event, then starts again.
+        Assert.True(AuthClient.RevokeCollaborator(owner.Token, "ta@example.org", "crew").Ok);
+        var ev = Assert.Single(ProjectRegistryPoller._TestParseEventsArray(AuthClient.ProjectsEvents(guest.Token, 0).RawBody), e => e.Type == "project_deleted");
+        ProjectRegistryStore.MarkDeleted(guest.UserId, "crew", ev.Version);
+        var rep = StartupRecoveryFromStuckState.Run(guest.UserId, guest.Token, "ws-1", ev.Version, null);
+
+        // The list still gives Ta the row, with access "revoked": not a project to bring back.
+        Assert.True(rep.CloudReachable);
+        Assert.Equal("deleted", ProjectRegistryStore.StatusOf(guest.UserId, "crew"));
+        Assert.True(ProjectRegistryStore.IsTombstoned(guest.UserId, "crew"));
+    }
+
+    [Fact]
     public void Question_AskedIsReceivedAnsweredAndNotified_AndAWithdrawnOneCanBeRestored()
     {
         var owner = SignUp("la@example.org", "La");

@@ -470,4 +470,38 @@ public class ProjectsLiveTests : IAsyncLifetime
         }
         finally { again.Dispose(); }
     }
+
+    [Fact]
+    public void RemovedMember_StartingAgain_IsNotOfferedTheProjectAsNotOnTheServer()
+    {
+        GalsaTra.AuthState Up(string email)
+        {
+            Assert.True(GalsaTra.AuthClient.Register(new GalsaTra.AuthClient.RegisterArgs { FirstName = email[..2], LastName = "Test", Phone = "", Email = email, Gender = "" }).Ok);
+            string code; lock (_codes) code = _codes[email];
+            Assert.True(GalsaTra.AuthClient.VerifyRegistrationOtp(email, code, false, "test-pc", out GalsaTra.AuthState st).Ok);
+            return st;
+        }
+        var owner = Up("ul@example.org");
+        var guest = Up("va@example.org");
+        const string site = "shared.example.com";
+        Assert.True(GalsaTra.AuthClient.ProjectsAdd(owner.Token, site, "", "Shared", "127.0.0.1", "FTP", "/", "ws-1").Ok);
+        Assert.True(GalsaTra.AuthClient.InviteSend(owner.Token, "va@example.org", site, "", "FTP", null, "127.0.0.1", 21, "web", "/").Ok);
+        var inv = (Dictionary<string, object>)GalsaTra.MiniJson.Arr(GalsaTra.MiniJson.Obj(GalsaTra.MiniJson.ParseObject(GalsaTra.AuthClient.InviteList(guest.Token).RawBody), "data"), "incoming")[0];
+        Assert.True(GalsaTra.AuthClient.InviteAcceptApi(guest.Token, GalsaTra.MiniJson.Str(inv, "invite_id")).Ok);
+        Assert.True(GalsaTra.AuthClient.RevokeCollaborator(owner.Token, "va@example.org", site).Ok);
+
+        // Va's app starts again with the site still in its config; the shell's first hydration
+        // finds the list's row with access "revoked" and the cloud otherwise empty.
+        Boot(guest);
+        lock (GalsaTra.App.CoreBoot.ConfigLock) GalsaTra.App.CoreBoot.Config.Sites[site] = new GalsaTra.SC();
+        int asked = -1;
+        using (var bg = new GalsaTra.App.Services.Background.ShellBackgroundService(new GalsaTra.App.Services.Background.ShellBackgroundOptions
+            { Post = a => a(), Background = a => a(), StartCoreLoops = false, ConnectionProbe = false }))
+        {
+            bg.CloudEmptyDetected += (local, _) => asked = local;
+            bg.Start();
+        }
+        Assert.True(GalsaTra.ShellMembership.IsNonMember(site));
+        Assert.Equal(-1, asked);
+    }
 }

@@ -134,7 +134,8 @@ namespace GalsaTra.App.Services.Background
         /// </summary>
         public event Action InviteNoticeClicked;
         /// <summary>
-        /// Arguments are the local site count and the cloud registry version, in that order.
+        /// Arguments are the local site count (without non-member sites) and the cloud registry
+        /// version, in that order.
         /// CloudEmptyDetect raises it at most once per generation, and only while that generation
         /// is alive.
         /// </summary>
@@ -2325,8 +2326,10 @@ namespace GalsaTra.App.Services.Background
         }
 
         /// <summary>
-        /// Acts only when cloud and parsed active counts are both 0 and local sites exist. It only
-        /// logs and asks, hiding nothing. The log uses the first 12 characters of a longer uid.
+        /// Acts only when cloud and parsed active counts are both 0 and local sites exist, not
+        /// counting the sites the server says the user is no longer a member of
+        /// (ShellMembership.IsNonMember), which stay in the config on purpose. It only logs and
+        /// asks, hiding nothing. The log uses the first 12 characters of a longer uid.
         /// </summary>
         private void CloudEmptyDetect(int gen, CloudProjectRegistryHydrator.HydrateReport rpt, string uid, string trigger)
         {
@@ -2336,9 +2339,11 @@ namespace GalsaTra.App.Services.Background
             lock (CoreBoot.ConfigLock)
             {
                 AC cfg = CoreBoot.Config;
-                if (cfg == null || cfg.Sites == null || cfg.Sites.Count == 0 || !Alive(gen))
+                if (cfg == null || cfg.Sites == null || !Alive(gen))
                     return;
-                localSites = cfg.Sites.Count;
+                localSites = cfg.Sites.Keys.Count(site => !ShellMembership.IsNonMember(site));
+                if (localSites == 0)
+                    return;
             }
             string userShort = uid.Length > 12 ? uid.Substring(0, 12) : uid;
             bool ask;
