@@ -145,8 +145,9 @@ public sealed class OtpCodeBoxes : Canvas
             }
         }
 
-        // Bubble handlers: text input goes through Insert, Enter raises EnterPressed.
-        _input.AddHandler(InputElement.TextInputEvent, OnTextInput, RoutingStrategies.Bubble, handledEventsToo: false);
+        // Text input is taken on the tunnel, before the TextBox, and goes through Insert; Enter
+        // raises EnterPressed.
+        _input.AddHandler(InputElement.TextInputEvent, OnTextInput, RoutingStrategies.Tunnel, handledEventsToo: false);
         // Only Enter is handled here, so Backspace, Delete and the arrow keys keep the TextBox's
         // default behaviour and reach OnTextChanged through the text change.
         _input.AddHandler(InputElement.KeyDownEvent, OnKey, RoutingStrategies.Bubble, handledEventsToo: false);
@@ -324,7 +325,7 @@ public sealed class OtpCodeBoxes : Canvas
             // began, for example "12345" with "234" selected and "9" typed becomes "195".
             if (selEnd > selStart && selStart >= 0 && selEnd <= cur.Length)
             {
-                cur = cur.Remove(selStart, selEnd - selStart);
+                cur = cur.Remove(selStart, selEnd - selStart).Insert(selStart, digits);
                 insertAt = selStart;
             }
             else
