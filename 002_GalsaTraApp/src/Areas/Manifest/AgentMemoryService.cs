@@ -189,7 +189,7 @@ internal static class AgentMemoryProtocol
                 ? "This GalsaTra server does not have the agents' memory yet."
                 : code == "ERR_CAPABILITY"
                     ? "Your role on this project does not allow reading its memory."
-                    : message ?? "GalsaTra could not reach the server.";
+                    : string.IsNullOrEmpty(message) ? "GalsaTra could not reach the server." : message;
             // A transport failure or a server error says nothing about the project, so the caller may retry.
             list.Transient = r == null || r.TransportError || r.HttpStatus >= 500;
             return list;
