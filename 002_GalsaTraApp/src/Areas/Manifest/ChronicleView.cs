@@ -603,8 +603,8 @@ internal sealed class ChronicleView : Border
         // direction. Head shows it in place of the update link until Reset.
         Note = err ?? (include ? "Entry included in the manual. It is used from the next update." : "Entry left out of the manual. Its sentences are no longer shown and it is not sent to the AI.");
         if (err != null) { DrawRight(); DrawList(); return; }
-        EntriesLoaded = LoadEntries(did);
         Load();
+        EntriesLoaded = LoadEntries(did);
     }
 
     internal async Task Select(IList<string> ids, bool include)
@@ -963,7 +963,7 @@ internal sealed class ChronicleView : Border
                 int n = s.Refs[k];
                 // Each number is looked up in Doc.Refs for the tooltip and the accessible name. A
                 // click goes through OpenCitation.
-                var q = Doc.Refs[n];
+                var q = Doc != null && Doc.Refs.TryGetValue(n, out var found) ? found : new ChronicleRef();
                 if (k > 0) block.Inlines.Add(new Avalonia.Controls.Documents.Run(", "));
                 // Invariant culture keeps the digits the same in every locale.
                 var link = new TextLink(n.ToString(System.Globalization.CultureInfo.InvariantCulture), () => OpenCitation(n)) { Tag = "chronicle-citation" };
