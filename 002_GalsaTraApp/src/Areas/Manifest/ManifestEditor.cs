@@ -210,14 +210,17 @@ internal sealed class ManifestEditor
         double inner = W - 60;
         if (items.Count > 1 && (inner - ComboGap) / 2d >= ComboMin)
         {
-            var grid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*," + ComboGap.ToString() + ",*") };
-            for (int i = 0; i < items.Count && i < 2; i++)
+            for (int r = 0; r < items.Count; r += 2)
             {
-                var cell = new StackPanel { Children = { items[i].Item1, items[i].Item2 } };
-                Grid.SetColumn(cell, i * 2);
-                grid.Children.Add(cell);
+                var grid = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*," + ComboGap.ToString() + ",*") };
+                for (int i = 0; r + i < items.Count && i < 2; i++)
+                {
+                    var cell = new StackPanel { Children = { items[r + i].Item1, items[r + i].Item2 } };
+                    Grid.SetColumn(cell, i * 2);
+                    grid.Children.Add(cell);
+                }
+                _fields.Children.Add(grid);
             }
-            _fields.Children.Add(grid);
         }
         else
         {
