@@ -265,11 +265,17 @@ namespace GalsaTra.App.Areas.Manifest
             // If _gen moves on while the write is pending, the answer is ignored entirely,
             // including any failure.
             var gen = _gen;
-            var res = await _svc.DismissSuggestionAsync(_project, "planning", sg.Id, reason);
-            if (gen != _gen) return;
-            if (!res.Ok)
+            bool failed; string error;
+            try
             {
-                SetStatus(ManifestText.SuggestionDismissFailed(res.Error), Tone.Danger);
+                var res = await _svc.DismissSuggestionAsync(_project, "planning", sg.Id, reason);
+                failed = !res.Ok; error = res.Error;
+            }
+            catch (Exception e) { failed = true; error = e.Message; }
+            if (gen != _gen) return;
+            if (failed)
+            {
+                SetStatus(ManifestText.SuggestionDismissFailed(error), Tone.Danger);
                 // On failure the card is not reinserted locally; the list is reloaded, which
                 // brings the card back and corrects the dismissed count.
                 await LoadSuggestions(false);
