@@ -692,7 +692,7 @@ public sealed class CoreProjectsService : IProjectsService, IDisposable
                 // Runs whether or not this uid was already hydrated or the shell service owns
                 // hydration, and it never updates _hydratedFor.
                 var report = CloudProjectRegistryHydrator.HydrateOnBoot(
-                    uid, tok, Environment.MachineName, "user_empty_state_refresh", null, null);
+                    uid, tok, WorkstationLabel, "user_empty_state_refresh", null, null);
                 // Always this service's own GET, even when the shell is the invite provider for
                 // this uid.
                 FetchInvites(tok); // ONE GET, inside this already-background task — never sync-over-async
