@@ -64,8 +64,8 @@ namespace GalsaTra.App.Areas.Projects
         /// </summary>
         private bool _siteShowErrors;
         /// <summary>
-        /// Reused by every Submit, so an OverwriteConfirmed set on an earlier attempt stays set and
-        /// the existing-project question is then skipped.
+        /// Reused by every Submit; OverwriteConfirmed is cleared at each attempt, so the
+        /// existing-project question is asked again.
         /// </summary>
         private readonly HostingDraft _result = new();
         /// <summary>
@@ -703,6 +703,7 @@ namespace GalsaTra.App.Areas.Projects
             }
 
             var draft = Fill(_result);
+            draft.OverwriteConfirmed = false;
             // Captures a new generation so Cancel or detaching during the test can be detected
             // afterwards.
             int gen = ++_gen;
