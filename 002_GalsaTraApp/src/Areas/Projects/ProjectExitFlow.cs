@@ -62,11 +62,10 @@ public static class ProjectExitFlow
         });
 
         OperationResult done;
-        // A thrown exception becomes a single failure message. The check below then treats it like
-        // a partial removal: the shell still leaves the project, and the message appears in the
-        // warnings dialog.
+        // A thrown exception becomes the result's Message. The check below then treats it like
+        // the service declining: the user sees the message and stays on the project.
         try { done = await svc.RemoveProjectAsync(site, asManager, progress); }
-        catch (Exception ex) { done = new OperationResult { Failures = { ex.Message } }; }
+        catch (Exception ex) { done = new OperationResult { Message = ex.Message }; }
         finally { overlay.Close(); }
 
         // Not Ok with an empty Failures list is the service declining outright. The user gets its
