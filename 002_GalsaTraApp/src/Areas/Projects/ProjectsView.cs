@@ -302,7 +302,7 @@ namespace GalsaTra.App.Areas.Projects
             // Stopping both timers means no search or timeout tick fires on a removed view, and
             // any pending reorder is cancelled.
             DetachedFromVisualTree += (_, _) => { _detached = true; _searchTimer.Stop(); _searchTimeout.Stop(); _svc.Changed -= OnChanged; _reorder.Cancel(); };
-            AttachedToVisualTree += (_, _) => _detached = false;
+            AttachedToVisualTree += (_, _) => { var was = _detached; _detached = false; _svc.Changed -= OnChanged; _svc.Changed += OnChanged; if (was) Reload(); };
             // The key selector gives each project row its name ("" for null) and every other child
             // null. Sort ignores its argument and copies _wanted. Fallback rebuilds from _data
             // unless the view is detached or nothing has loaded, and a logging failure is
