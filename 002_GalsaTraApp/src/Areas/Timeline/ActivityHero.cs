@@ -134,6 +134,8 @@ internal sealed class ActCopyIcon : Control
         PointerEntered += (s, e) => { _hov = true; InvalidateVisual(); };
         // Leaving the control also turns the check back into the copy icon.
         PointerExited += (s, e) => { _hov = false; _done = false; InvalidateVisual(); };
+        GotFocus += (s, e) => InvalidateVisual();
+        LostFocus += (s, e) => InvalidateVisual();
         PointerReleased += (s, e) =>
         {
             // Unlike ActIconButton, this path has no IsEnabled check.
