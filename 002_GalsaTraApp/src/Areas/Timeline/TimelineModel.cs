@@ -430,11 +430,15 @@ namespace GalsaTra.App.Areas.Timeline
                 // While paging, the since-cursor is sent as 0 so only beforeSeq bounds the
                 // request.
                 TimelineHttpAnswer answer = await _svc.FetchEventsAsync(_site, beforeSeq > 0L ? 0L : maxSeq, beforeSeq, PageSize, CancellationToken.None).ConfigureAwait(false);
-                // A fault answer is only logged; the ok and error fields, the banner and the alert
-                // stay as they were.
+                // A fault answer is a transport failure: it is logged, marks the state failed
+                // and raises the banner or alert.
                 if (answer != null && answer.FaultMessage != null)
                 {
                     Trace("TIMELINE_CLOUD_FETCH_EX", "site=" + _site + " ex=" + answer.FaultMessage);
+                    _cloudFetchOk = false;
+                    _cloudFetchErr = answer.FaultMessage;
+                    _cloudFetchFailUtc = _svc.UtcNow;
+                    InjectSyntheticDiagnosticAlert(_cloudFetchErr);
                     _localEventsCountAtLastFetch = Count;
                     return 0;
                 }
