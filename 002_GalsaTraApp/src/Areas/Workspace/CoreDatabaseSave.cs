@@ -301,9 +301,10 @@ namespace GalsaTra.App.Areas.Workspace
             {
                 case DbChangeKind.Add:
                     // An added row gets an empty OrigLabel, which MysqlOpsFor treats as a fresh
-                    // connection, and Po starts at 3306.
+                    // connection, and a port of zero or below falls back to 3306.
                     working.Add(new MyConn { Label = row.Name ?? "", OrigLabel = "", CredId = "",
-                        Ho = row.Host ?? "", Po = 3306, Us = row.User ?? "", Pa = ch.Password ?? "" });
+                        Ho = row.Host ?? "", Po = row.Port > 0 ? row.Port : 3306, Us = row.User ?? "",
+                        Pa = ch.Password ?? "", Db = row.Db ?? "", DbDef = row.DbDef ?? "" });
                     break;
                 case DbChangeKind.Edit:
                     // An edit of a row not in the list adds it with row.OrigLabel; when that is
