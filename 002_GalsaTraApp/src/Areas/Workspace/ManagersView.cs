@@ -687,17 +687,25 @@ namespace GalsaTra.App.Areas.Workspace
 
         internal async Task Revoke(MemberInfo m)
         {
-            var r = await _svc.RevokeAccessAsync(_project, m.UserId);
-            // On success the page reloads while keeping the list on screen. On failure a danger
-            // toast shows the service message, or an empty one when no answer came back.
-            if (r != null && r.Ok) await Load(); else Toast.Show(this, r != null ? r.Message : "", Tone.Danger);
+            try
+            {
+                var r = await _svc.RevokeAccessAsync(_project, m.UserId);
+                // On success the page reloads while keeping the list on screen. On failure a danger
+                // toast shows the service message, or an empty one when no answer came back.
+                if (r != null && r.Ok) await Load(); else Toast.Show(this, r != null ? r.Message : "", Tone.Danger);
+            }
+            catch (Exception ex) { Toast.Show(this, ex.Message, Tone.Danger); }
         }
 
         internal async Task RevokeInvite(InviteInfo iv)
         {
-            var r = await _svc.RevokeInviteAsync(_project, iv.Id);
-            // Follows the same reload-or-toast rule as Revoke.
-            if (r != null && r.Ok) await Load(); else Toast.Show(this, r != null ? r.Message : "", Tone.Danger);
+            try
+            {
+                var r = await _svc.RevokeInviteAsync(_project, iv.Id);
+                // Follows the same reload-or-toast rule as Revoke.
+                if (r != null && r.Ok) await Load(); else Toast.Show(this, r != null ? r.Message : "", Tone.Danger);
+            }
+            catch (Exception ex) { Toast.Show(this, ex.Message, Tone.Danger); }
         }
 
         private void InviteForm()
