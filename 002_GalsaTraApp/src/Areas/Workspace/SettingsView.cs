@@ -191,7 +191,7 @@ internal sealed class SettingsView : StackPanel
             var box = new WsCheckbox(WsText.NotifyLabel(c), on);
             box.IsEnabled = canEdit;
             // A failed save rolls the box back.
-            box.Changed += async v => { var r = await _svc.SetNotifyAsync(_project, c, v); if (r == null || !r.Ok) box.IsChecked = !v; };
+            box.Changed += async v => { bool ok; try { var r = await _svc.SetNotifyAsync(_project, c, v); ok = r != null && r.Ok; } catch (System.Exception) { ok = false; } if (!ok) box.IsChecked = !v; };
             // NotifyBoxes was cleared above, so after the loop it holds only this render's boxes.
             NotifyBoxes[c] = box;
             Children.Add(box);
