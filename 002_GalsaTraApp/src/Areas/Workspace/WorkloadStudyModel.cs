@@ -410,7 +410,7 @@ internal sealed class WorkloadStudyModel
                 ? WorkloadText.Seconds(i.PressureSecondsRamBelow4Gb.Value) + " below 4 GB free" : "free memory not measured");
             // An empty pseudonym is shown as "Unknown computer" so the row still has a readable
             // label.
-            b.Lines.Add(new StudyLine { Label = i.Installation.Length > 0 ? i.Installation : "Unknown computer",
+            b.Lines.Add(new StudyLine { Label = !string.IsNullOrEmpty(i.Installation) ? i.Installation : "Unknown computer",
                 Value = string.Join(" · ", parts) });
         }
         // As in Top, More counts every computer beyond the first TopN, including those whose work
