@@ -111,7 +111,7 @@ namespace GalsaTra.App.Controls
             // The 14px glyph square is centred vertically on the row; horizontally, x is used as
             // given.
             double left = x, top = row.Y + row.Height / 2 - g / 2;
-            SiteRowCard.DrawTinted(ctx, expanded ? "plus" : "minus", new Rect(left, top, g, g), ToggleInk(hover));
+            SiteRowCard.DrawTinted(ctx, expanded ? "minus" : "plus", new Rect(left, top, g, g), ToggleInk(hover));
         }
     }
 }
