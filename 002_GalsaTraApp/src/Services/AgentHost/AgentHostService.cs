@@ -625,7 +625,17 @@ namespace GalsaTra.App.Services.AgentHost
                 };
             // Registration comes before the start, so Cancel and Interrupt can reach the task
             // while the launcher is still running.
-            _live[e.TaskId] = run;
+            if (!_live.TryAdd(e.TaskId, run))
+            {
+                try { job?.Dispose(); } catch { }
+                run.Cts.Dispose();
+                FinishIsolation(iso, o);
+                o.Status = AgentRunStatus.Refused;
+                o.RefusalCode = "SESSION_LIMIT";
+                o.Reason = "this task is already running or waiting on this computer";
+                o.WorkspaceDeleted = _o.Fs.DeleteTree(c.Workspace);
+                return o;
+            }
             // These flags are set while the stream is read and decide the final status after the
             // process is gone.
             var timedOut = false; var streamFailed = false; var sawResult = false; var resultOk = false; var wasWaiting = false;
