@@ -216,7 +216,7 @@ public static class AgentPromptTemplate
         sb.Append("Read paths: ").Append(e.ReadPaths.Count > 0 ? string.Join(", ", e.ReadPaths) : "(whole project, read only)").Append('\n');
         if (e.WritePaths.Count > 0) sb.Append("Write paths: ").Append(string.Join(", ", e.WritePaths)).Append('\n');
         // Tools without the MCP server prefix.
-        var tools = e.AllowedTools.Select(t => t.StartsWith("mcp__galsatra__", StringComparison.Ordinal) ? t.Substring(14) : t).ToList();
+        var tools = e.AllowedTools.Select(t => t.StartsWith("mcp__galsatra__", StringComparison.Ordinal) ? t.Substring("mcp__galsatra__".Length) : t).ToList();
         // An empty tool list prints (none), so the line never ends blank.
         sb.Append("Allowed tools: ").Append(tools.Count > 0 ? string.Join(", ", tools) : "(none)").Append('\n');
         // A missing network or database policy prints as empty text between the labels.
