@@ -102,10 +102,16 @@ public sealed class BrokerPipeServer : IDisposable
 
             // Serve runs unawaited, so a slow client never blocks accepting the next one; Serve
             // owns the stream and disposes it.
-            _ = Task.Run(() => Serve(server));
-            // When the next instance could not be created, the loop stops after handing off the
-            // current connection.
-            if (next == null) return;
+            var serving = Task.Run(() => Serve(server));
+            // When the next instance could not be created, the loop waits for the current
+            // connection to end, which frees its instance, and tries once more before stopping.
+            if (next == null)
+            {
+                await Task.WhenAny(serving, Task.Delay(Timeout.Infinite, _cts.Token)).ConfigureAwait(false);
+                if (_cts.IsCancellationRequested) return;
+                try { next = NewInstance(first: false); }
+                catch { return; }
+            }
         }
     }
 
