@@ -37,7 +37,7 @@ public sealed class LeaseKeyPin
 
     private JsonObject? Read()
     {
-        // Any read or parse failure becomes null. Accept treats that the same as no pin yet.
+        // Any read or parse failure becomes null. Accept refuses a key when the file exists but gives no pin.
         try { return File.Exists(_file) ? JsonNode.Parse(File.ReadAllText(_file)) as JsonObject : null; }
         catch { return null; }
     }
@@ -78,9 +78,12 @@ public sealed class LeaseKeyPin
             // valid key cannot stand under another key's kid.
             if (AgentLeaseVerifier.KidOf(probe) != k.Kid) { why = "the kid does not match the key"; return null; }
         }
-        // The two values come from two separate reads of the file.
+        // The two values come from two separate reads of the file. Existence is looked at first,
+        // so a pin another call writes meanwhile is read, not taken for an unreadable one.
+        var existed = File.Exists(_file);
         var pinnedKid = PinnedKid; var pinnedPem = PinnedPem;
         // First sight: the presented key is written as the pin and returned, with no human step.
+        if (pinnedKid is null && existed) { why = "the pinned key cannot be read"; return null; }
         if (pinnedKid is null) { Write(k.Kid, k.PublicKeyPem); return k.PublicKeyPem; }   // visto por primera vez
         // Same kid: the stored PEM is returned. The presented PEM was already shown to match this
         // kid.
