@@ -43,6 +43,7 @@ public sealed class WslDedicatedBackend : IIsolationBackend
     private readonly Func<IHostFacts> _facts;
     private readonly ICoworkingCredentialSource _cred;
     private readonly EgressEndpoint? _proxy;
+    private readonly bool _single;
 
     /// <summary>
     /// La guardia di rete, null se assente. Senza guardia la rete non si
@@ -62,7 +63,7 @@ public sealed class WslDedicatedBackend : IIsolationBackend
     public WslDedicatedBackend(
         WslDedicatedConfig? c, IWslCommandRunner run, IHostFacts facts,
         ICoworkingCredentialSource cred, EgressEndpoint? proxy)
-        : this(c, run, () => facts, cred, proxy) { }
+        : this(c, run, () => facts, cred, proxy) { _single = true; }
 
     public WslDedicatedBackend(
         WslDedicatedConfig? c, IWslCommandRunner run, Func<IHostFacts> facts,
@@ -100,9 +101,10 @@ public sealed class WslDedicatedBackend : IIsolationBackend
         try { egress = Egress is not null ? Egress.Ready(_proxy) : EgressNotVerified; }
         catch { egress = EgressNotVerified; }
         if (egress is not null) return egress;
-        // The facts object is disposed when this method returns; it is used here only to read
-        // OwnerSid.
-        using var h = _facts?.Invoke();
+        // A facts object made by a factory is disposed when this method returns; a single shared
+        // instance is left to the session. It is used here only to read OwnerSid.
+        var h = _facts?.Invoke();
+        using var owned = _single ? null : h;
         if (h is null) return "no host facts";
         // An empty runner identity counts the same as the owner's SID, so the account check never
         // passes without a known, different SID.
