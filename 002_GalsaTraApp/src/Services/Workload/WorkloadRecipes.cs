@@ -290,10 +290,11 @@ internal static class WorkloadRecipes
             if (cur is null)
             {
                 var k = w.Key;
-                // A word in command position becomes the command unless it is an unquoted
-                // assignment such as 'FOO=1' (an '=' after the first character, no leading '-', no
-                // slash or backslash). Such assignments fall through and the next word is tried.
-                if (w.Value || k.IndexOf('=') <= 0 || k.StartsWith('-') || k.IndexOf('/') >= 0 || k.IndexOf('\\') >= 0)
+                // A word in command position becomes the command unless it is an assignment such
+                // as 'FOO=1' or 'FOO="1"' (not a quoted script, an '=' after the first character,
+                // no leading '-', no slash or backslash). Such assignments fall through and the
+                // next word is tried.
+                if ((w.Value && LooksLikeLine(k)) || k.IndexOf('=') <= 0 || k.StartsWith('-') || k.IndexOf('/') >= 0 || k.IndexOf('\\') >= 0)
                 {
                     var nm = BaseName(k);
                     if (Prefixes.Contains(StripExt(nm))) continue;              // 'env X=1', 'time', ...
