@@ -486,9 +486,9 @@ public partial class MainWindow : Window
     {
         // With a host, the host handles bringing a window back.
         if (Host != null) return;
-        // Only ActivationKind.Background restores the window; every other activation kind is
-        // ignored here.
-        if (e != null && e.Kind == ActivationKind.Background) ReopenFromDock();
+        // Only ActivationKind.Background and ActivationKind.Reopen restore the window; every other
+        // activation kind is ignored here.
+        if (e != null && (e.Kind == ActivationKind.Background || e.Kind == ActivationKind.Reopen)) ReopenFromDock();
     }
 
     /// <summary>A visible, restored window is left exactly where it is.</summary>
