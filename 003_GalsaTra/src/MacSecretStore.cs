@@ -546,7 +546,9 @@ public sealed class MacSecretStore : ISecretStore, ISecretStoreDiagnostics
         }
         if (!create)
             return null;
-        Directory.CreateDirectory(Path.GetDirectoryName(_fallbackKeyFile));
+        var dir = Path.GetDirectoryName(_fallbackKeyFile);
+        if (!string.IsNullOrEmpty(dir))
+            Directory.CreateDirectory(dir);
         var fresh = RandomNumberGenerator.GetBytes(KeyLen);
         // A random suffix keeps concurrent creators from writing to the same temporary file.
         var tmp = _fallbackKeyFile + ".tmp." + Guid.NewGuid().ToString("N").Substring(0, 8);
