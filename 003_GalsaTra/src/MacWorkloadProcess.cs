@@ -225,7 +225,7 @@ namespace GalsaTra
                     if (b.Status == 5)                   // a zombie still carries its exit status
                     {
                         Xstatus(b);
-                        return MacWorkloadProbe.ExitCodeOf(_xstatus, out code);
+                        return _xKnown && MacWorkloadProbe.ExitCodeOf(_xstatus, out code);
                     }
                     // Reached only when the BSD info just read matches the pinned start and is not
                     // a zombie.
