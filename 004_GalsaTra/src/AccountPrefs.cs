@@ -115,12 +115,18 @@ namespace GalsaTra
 
         private static bool ApplyResponse(ApiResponse r)
         {
+            return ApplyResponse(r, null);
+        }
+
+        // A non-null user keeps the echoed value only while that account is still signed in.
+        private static bool ApplyResponse(ApiResponse r, string user)
+        {
             bool set;
             var v = Parse(r, out set);
             if (v == null) return false;
             // Only the write path uses this, so the cached value becomes whatever the server
             // echoed back.
-            lock (_lk) { Scope(); _auto = v; _fromServer = true; }
+            lock (_lk) { Scope(); if (user == null || _user == user) { _auto = v; _fromServer = true; } }
             return true;
         }
 
@@ -130,9 +136,11 @@ namespace GalsaTra
         {
             if (string.IsNullOrEmpty(bearer)) return;
             long now = MonoClock.NowMs;
+            string u;
             lock (_lk)
             {
                 Scope();
+                u = _user;
                 // Example: after a read at 1,000,000 ms, a Tick at 1,500,000 returns because
                 // 500,000 < 600,000, while one at 1,600,000 fetches. Stamping before the network
                 // call keeps overlapping Ticks from fetching twice.
@@ -175,7 +183,7 @@ namespace GalsaTra
                 else Done();
             }
             // Changed is raised after every successful read, even when the value did not change.
-            lock (_lk) { Scope(); _auto = v; _fromServer = true; }
+            lock (_lk) { Scope(); if (_user != u) return; _auto = v; _fromServer = true; }
             Fire();
         }
 
@@ -212,10 +220,11 @@ namespace GalsaTra
         internal static void SetAutoUpdateChecks(bool v)
         {
             bool? prev;
+            string u;
             string bearer = BearerNow();
             // The prior value is captured so that a failed write can restore it. The local value
             // moves even when no one is signed in.
-            lock (_lk) { Scope(); prev = _auto; _auto = v; }
+            lock (_lk) { Scope(); prev = _auto; _auto = v; u = _user; }
             // A signed-out change stays local and raises no Changed event.
             if (bearer.Length == 0) return;            // not signed in: nothing to write
             Requests++;
@@ -224,8 +233,8 @@ namespace GalsaTra
                 ApiResponse r = Transport(Endpoint, SetBody("set", AutoUpdate, v), bearer);
                 // Success needs both an Ok status and a parseable reply. Anything else, including
                 // an Ok reply with an unreadable body, rolls back.
-                if (r != null && r.Ok && ApplyResponse(r)) return;
-                lock (_lk) { _auto = prev; }
+                if (r != null && r.Ok && ApplyResponse(r, u)) return;
+                lock (_lk) { Scope(); if (_user == u && _auto == v) _auto = prev; }
                 // The log carries the HTTP status, or 0 when Transport returned no reply.
                 try { FO.Log("ACCOUNT_PREFS_NOT_SAVED auto_update_checks http=" + (r != null ? r.HttpStatus : 0)); } catch { }
                 Fire();
