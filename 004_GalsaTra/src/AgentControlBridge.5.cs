@@ -45,8 +45,8 @@ namespace GalsaTra
             // only from the first part.
             long size = -1;
             // At most 200 requests. If all 200 rounds run without reaching a stop condition, the
-            // loop falls through to the success answer with the bytes held so far, and
-            // received_bytes shows how many there are.
+            // download is refused as incomplete and none of the bytes held so far are returned.
+            bool complete = false;
             for (int round = 0; round < 200; round++)
             {
                 long offset = buf.Length;
@@ -108,7 +108,7 @@ namespace GalsaTra
                 // or an empty part arrives.
                 if (haveMarker)
                 {
-                    if ((bool)data["eof"]) break;
+                    if ((bool)data["eof"]) { complete = true; break; }
                     long nextOff = MiniJson.Num(data, "next_offset", buf.Length);
                     if (nextOff != buf.Length || bytes.Length == 0)
                     {
@@ -117,7 +117,13 @@ namespace GalsaTra
                             "The server says the next part of " + file + " starts at byte " + nextOff + ", but " + buf.Length + " bytes have arrived. Nothing was saved: repeat the call later.");
                     }
                 }
-                else if (size < 0 || buf.Length >= size || bytes.Length == 0) break;
+                else if (size < 0 || buf.Length >= size || bytes.Length == 0) { complete = true; break; }
+            }
+            if (!complete)
+            {
+                httpOut = 502;
+                return AttachmentErr("ERR_ATTACHMENT_TOO_LARGE",
+                    "The server did not finish sending " + file + " within 200 parts. Nothing was saved.");
             }
             byte[] whole = buf.ToArray();
             httpOut = 200;
