@@ -977,7 +977,8 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Reads the first "entries" key and takes the text between the next '[' and the next ']'.
+        /// Reads the first "entries" key and takes the text between the next '[' and the next ']'
+        /// that lies outside a quoted string.
         /// Each quoted string in it is decoded. Non-string items are skipped, because the scan
         /// jumps from quote to quote.
         /// </summary>
@@ -989,7 +990,14 @@ namespace GalsaTra
             if (k < 0) return list;
             int lb = json.IndexOf('[', k);
             if (lb < 0) return list;
-            int rb = json.IndexOf(']', lb);
+            int rb = -1; bool inQ = false;
+            for (int j = lb + 1; j < json.Length; j++)
+            {
+                char ch = json[j];
+                if (inQ) { if (ch == '\\') j++; else if (ch == '"') inQ = false; }
+                else if (ch == '"') inQ = true;
+                else if (ch == ']') { rb = j; break; }
+            }
             if (rb < 0) return list;
             string arr = json.Substring(lb + 1, rb - lb - 1);
             int p = 0;
@@ -1002,13 +1010,15 @@ namespace GalsaTra
                 for (; i < arr.Length; i++)
                 {
                     char c = arr[i];
-                    // Handles \n, \r, \t, \" , \\ and \/ explicitly. Any other escaped character
-                    // is kept as the character after the backslash. For example, "b\"c" yields
-                    // b"c.
+                    // Handles \n, \r, \t, \" , \\, \/ and \uXXXX explicitly. Any other escaped
+                    // character is kept as the character after the backslash. For example, "b\"c"
+                    // yields b"c.
                     if (c == '\\' && i + 1 < arr.Length)
                     {
                         char n = arr[i + 1];
-                        if (n == 'n') sb.Append('\n');
+                        int cp;
+                        if (n == 'u' && i + 5 < arr.Length && int.TryParse(arr.Substring(i + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); i += 4; }
+                        else if (n == 'n') sb.Append('\n');
                         else if (n == 'r') sb.Append('\r');
                         else if (n == 't') sb.Append('\t');
                         else if (n == '"') sb.Append('"');
@@ -1032,8 +1042,8 @@ namespace GalsaTra
 
         /// <summary>
         /// Matches the first "key":" with no whitespace after the colon and returns "" when absent.
-        /// Each backslash keeps only the character that follows it, and a missing closing quote
-        /// returns the rest of the text.
+        /// A \uXXXX escape becomes its character; any other backslash keeps only the character
+        /// that follows it, and a missing closing quote returns the rest of the text.
         /// </summary>
         private static string ExtractStr(string json, string key)
         {
@@ -1045,6 +1055,8 @@ namespace GalsaTra
             for (int p = s; p < json.Length; p++)
             {
                 char c = json[p];
+                int cp;
+                if (c == '\\' && p + 5 < json.Length && json[p + 1] == 'u' && int.TryParse(json.Substring(p + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); p += 5; continue; }
                 if (c == '\\' && p + 1 < json.Length) { sb.Append(json[p + 1]); p++; continue; }
                 if (c == '"') break;
                 sb.Append(c);
