@@ -227,7 +227,7 @@ namespace GalsaTra
                                 writer.WriteLine("221 Bye");
                                 try { client.Close(); } catch { }
                                 return;
-                            case "PWD": writer.WriteLine("257 \"/\" is current directory"); break;
+                            case "PWD": writer.WriteLine("257 \"" + cwd + "\" is current directory"); break;
                             case "CWD":
                                 if (grant == null) { writer.WriteLine("530 Not logged in"); break; }
                                 cwd = ResolvePath(cwd, arg);
@@ -443,10 +443,18 @@ namespace GalsaTra
         private static string ParentPath(string cwd) { return ResolvePath(cwd, ".."); }
 
         // NLST returns bare names; LIST returns the raw line. The executor returns full `ls -la`
-        // lines; the NLST reply is the name field (last token).
+        // lines; the NLST reply is the name field (everything after the eighth field).
         private static string NameOnly(string rawListLine)
         {
             if (string.IsNullOrEmpty(rawListLine)) return rawListLine;
+            int i = 0, n = rawListLine.Length;
+            for (int f = 0; f < 8; f++)
+            {
+                while (i < n && rawListLine[i] == ' ') i++;
+                while (i < n && rawListLine[i] != ' ') i++;
+            }
+            while (i < n && rawListLine[i] == ' ') i++;
+            if (i < n) return rawListLine.Substring(i);
             int sp = rawListLine.LastIndexOf(' ');
             if (sp < 0 || sp >= rawListLine.Length - 1) return rawListLine;
             return rawListLine.Substring(sp + 1);
