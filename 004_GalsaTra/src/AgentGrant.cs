@@ -76,6 +76,13 @@ namespace GalsaTra
             // Normalizes the request the same way as each list entry below, except for trailing
             // slashes: \docs\a.txt and /docs/a.txt both become docs/a.txt.
             string rel = relPath.Replace('\\', '/').TrimStart('/');
+            List<string> segs = new List<string>();
+            foreach (string s in rel.Split('/'))
+            {
+                if (s == "..") { if (segs.Count == 0) return false; segs.RemoveAt(segs.Count - 1); }
+                else if (s != ".") segs.Add(s);
+            }
+            rel = string.Join("/", segs.ToArray());
             foreach (string p in AllowedPaths)
             {
                 string pre = (p ?? "").Replace('\\', '/').TrimStart('/').TrimEnd('/');
