@@ -327,7 +327,7 @@ namespace GalsaTra
                 }
                 // Nothing to add means the original string comes back untouched.
                 if (b.Length == 0) return fwd;
-                string head = "\"results\":" + (renamed.Count > 0 ? "[" + string.Join(",", echoRenamed.ToArray()) + "]" : arr);
+                string head = renamed.Count > 0 ? "[" + string.Join(",", echoRenamed.ToArray()) + "]" : arr;
                 return fwd.Substring(0, k) + b.ToString() + fwd.Substring(k, at - k) + head + fwd.Substring(at + arr.Length);
             }
             catch { return fwd; }
