@@ -580,10 +580,10 @@ namespace GalsaTra
                 return fwd;
             // Removes every continue_from whose value starts with "c81.", together with one
             // trailing comma.
-            string alive = Regex.Replace(fwd, "\"continue_from\":\"c81\\.[A-Za-z0-9_\\-]*\",?", "");
+            string alive = Regex.Replace(fwd, "\"continue_from\":\"c81\\.[A-Za-z0-9_\\-]*\",?", "\u0001");
             // Removing a last key leaves a comma before '}', and that comma is removed here as
             // well.
-            alive = Regex.Replace(alive, ",\\s*}", "}");
+            alive = Regex.Replace(alive, ",\\s*\u0001\\s*}", "}").Replace("\u0001", "");
             int braceL = alive.IndexOf('{');
             if (braceL < 0)
                 return alive;
