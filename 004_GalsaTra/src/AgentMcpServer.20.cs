@@ -73,6 +73,7 @@ internal static partial class AgentMcpServer
 
                 if (error == null)
                 {
+                    bool writing = false;
                     try
                     {
                         string contentB64 = JStr(item, "content_b64");
@@ -105,6 +106,7 @@ internal static partial class AgentMcpServer
                                 // Runs before the write so it can still see the file being
                                 // overwritten; null means there was nothing to replace.
                                 string replaced = SostituzioneLocale(localPath, bytes);
+                                writing = true;
                                 File.WriteAllBytes(localPath, bytes);
                                 McpDiag.Log("download_path[batch]: " + remotePath + " -> " + localPath + " (" + bytes.Length.ToString() + " bytes)");
                                 // Entries are comma-joined only after the first, so okSb holds the
@@ -136,12 +138,15 @@ internal static partial class AgentMcpServer
                     catch (Exception ex)
                     {
                         // Any exception in decoding or writing, including invalid Base64, leads
-                        // here. The local file is deleted if possible, and residuo is set when
-                        // even that fails.
+                        // here. Once the write has begun, the local file is deleted if possible,
+                        // and residuo is set when even that fails.
                         bool removed = true;
                         try
                         {
-                            File.Delete(localPath);
+                            if (writing)
+                            {
+                                File.Delete(localPath);
+                            }
                         }
                         catch
                         {
