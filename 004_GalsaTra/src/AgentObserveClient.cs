@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace GalsaTra
@@ -117,13 +118,13 @@ namespace GalsaTra
             while (p < arr.Length)
             {
                 char ch = arr[p];
-                // An object is cut at its first '}', and its "path" value is taken, or "dir" when
-                // path is empty; if neither is present the entry is "(unnamed)". Example:
-                // [{"dir":"logs"},{}] yields "logs" and "(unnamed)".
+                // An object is cut at its first '}' outside a string, and its "path" value is
+                // taken, or "dir" when path is empty; if neither is present the entry is
+                // "(unnamed)". Example: [{"dir":"logs"},{}] yields "logs" and "(unnamed)".
                 if (ch == '{')
                 {
                     // object form, take its "path"/"dir" value.
-                    int closing = arr.IndexOf('}', p);
+                    int closing = FindObjEnd(arr, p);
                     if (closing < 0) break;
                     var obj = arr.Substring(p, closing - p + 1);
                     var v = ExtractStr(obj, "path");
@@ -141,7 +142,9 @@ namespace GalsaTra
                     {
                         char c2 = arr[m];
                         // A backslash keeps only the character after it, so \" becomes a quote and
-                        // \\ a single backslash.
+                        // \\ a single backslash; \uXXXX becomes its character.
+                        int cp;
+                        if (c2 == '\\' && m + 5 < arr.Length && arr[m + 1] == 'u' && int.TryParse(arr.Substring(m + 2, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); m += 6; continue; }
                         if (c2 == '\\' && m + 1 < arr.Length) { sb.Append(arr[m + 1]); m += 2; continue; }
                         if (c2 == '"') break;
                         sb.Append(c2); m++;
@@ -163,22 +166,23 @@ namespace GalsaTra
             if (string.IsNullOrEmpty(json)) return outp;
             int idx = json.IndexOf("\"files\"", StringComparison.Ordinal);
             if (idx < 0) return outp;
-            // The array is the first '[' after the "files" key, and its end is found by plain
-            // bracket counting.
+            // The array is the first '[' after the "files" key, and its end is found by bracket
+            // counting outside strings.
             int lb = json.IndexOf('[', idx);
             if (lb < 0) return outp;
-            int depth = 0; int end = -1;
-            for (int i = lb; i < json.Length; i++) { char c = json[i]; if (c == '[') depth++; else if (c == ']') { depth--; if (depth == 0) { end = i; break; } } }
+            int depth = 0; int end = -1; bool inS = false, es = false;
+            for (int i = lb; i < json.Length; i++) { char c = json[i]; if (inS) { if (es) es = false; else if (c == '\\') es = true; else if (c == '"') inS = false; continue; } if (c == '"') inS = true; else if (c == '[') depth++; else if (c == ']') { depth--; if (depth == 0) { end = i; break; } } }
             if (end < 0) return outp;
             int p = lb + 1;
             while (p < end)
             {
-                // Each file is the text from the next '{' to the following '}', which must lie
-                // inside the array. Objects without a rel are dropped and a missing mtime becomes
-                // 0; for example, {"rel":"a/b.php","mtime":1700} gives Rel a/b.php and Mtime 1700.
+                // Each file is the text from the next '{' to the following '}' outside a string,
+                // which must lie inside the array. Objects without a rel are dropped and a missing
+                // mtime becomes 0; for example, {"rel":"a/b.php","mtime":1700} gives Rel a/b.php
+                // and Mtime 1700.
                 int objStart = json.IndexOf('{', p);
                 if (objStart < 0 || objStart >= end) break;
-                int objEnd = json.IndexOf('}', objStart);
+                int objEnd = FindObjEnd(json, objStart);
                 if (objEnd < 0 || objEnd > end) break;
                 string obj = json.Substring(objStart, objEnd - objStart + 1);
                 string rel = ExtractStr(obj, "rel");
@@ -187,6 +191,20 @@ namespace GalsaTra
                 p = objEnd + 1;
             }
             return outp;
+        }
+
+        // First '}' at or after from that is not inside a string, or -1.
+        private static int FindObjEnd(string s, int from)
+        {
+            bool inS = false, es = false;
+            for (int k = from; k < s.Length; k++)
+            {
+                char c = s[k];
+                if (inS) { if (es) es = false; else if (c == '\\') es = true; else if (c == '"') inS = false; continue; }
+                if (c == '"') inS = true;
+                else if (c == '}') return k;
+            }
+            return -1;
         }
 
         private static string ExtractStr(string json, string key)
@@ -201,6 +219,8 @@ namespace GalsaTra
             for (int k = start; k < json.Length; k++)
             {
                 char c = json[k];
+                int cp;
+                if (c == '\\' && k + 5 < json.Length && json[k + 1] == 'u' && int.TryParse(json.Substring(k + 2, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); k += 5; continue; }
                 if (c == '\\' && k + 1 < json.Length) { sb.Append(json[k + 1]); k++; continue; }
                 if (c == '"') break;
                 sb.Append(c);

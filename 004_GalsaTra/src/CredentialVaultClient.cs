@@ -793,8 +793,8 @@ public static class CredentialVaultClient
 
     /// <summary>
     /// Returns the string value of the first "key":" match, with no space allowed after the colon.
-    /// It reads up to the next unescaped quote, decoding \n, \r, \t, \", \\ and \/, and keeps the
-    /// character after any other backslash. A missing key or a non-string value gives "". For
+    /// It reads up to the next unescaped quote, decoding \n, \r, \t, \", \\, \/ and \uXXXX, and keeps
+    /// the character after any other backslash. A missing key or a non-string value gives "". For
     /// example, "message":"a\"b" gives a"b.
     /// </summary>
     private static string ExtractStr(string json, string key)
@@ -813,7 +813,9 @@ public static class CredentialVaultClient
             if (ch == '\\' && pos + 1 < json.Length)
             {
                 char next = json[pos + 1];
-                if (next == 'n') sb.Append('\n');
+                int cp;
+                if (next == 'u' && pos + 5 < json.Length && int.TryParse(json.Substring(pos + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); pos += 4; }
+                else if (next == 'n') sb.Append('\n');
                 else if (next == 'r') sb.Append('\r');
                 else if (next == 't') sb.Append('\t');
                 else if (next == '"') sb.Append('"');
