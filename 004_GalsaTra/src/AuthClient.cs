@@ -1430,7 +1430,7 @@ namespace GalsaTra
         /// <summary>
         /// Estrae un campo stringa dal blocco "profile":{...} di una risposta
         /// (login/verify/me), SENZA JSON library, stesso escape-handling di
-        /// _JsonExtractString.
+        /// _JsonExtractString, piu' \/ e \uXXXX.
         /// </summary>
         private static string _ExtractProfileField(string raw, string key)
         {
@@ -1447,8 +1447,9 @@ namespace GalsaTra
             if (i < 0) return "";
             int e = i + needle.Length;
             StringBuilder sb = new StringBuilder();
-            // Decodes the same four escapes as _JsonExtractString. A backslash before any other
-            // character is copied as is, so an escaped r stays as a backslash and an r.
+            // Decodes the same four escapes as _JsonExtractString, plus \/ and \uXXXX. A backslash
+            // before any other character is copied as is, so an escaped r stays as a backslash and
+            // an r.
             for (int k = e; k < raw.Length; k++)
             {
                 char c = raw[k];
@@ -1459,6 +1460,8 @@ namespace GalsaTra
                     if (n == '\\') { sb.Append('\\'); k++; continue; }
                     if (n == 'n') { sb.Append('\n'); k++; continue; }
                     if (n == 't') { sb.Append('\t'); k++; continue; }
+                    if (n == '/') { sb.Append('/'); k++; continue; }
+                    if (n == 'u' && k + 5 < raw.Length && int.TryParse(raw.Substring(k + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out int code)) { sb.Append((char)code); k += 5; continue; }
                     sb.Append(c);
                     continue;
                 }

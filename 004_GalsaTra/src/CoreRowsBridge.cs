@@ -1155,7 +1155,8 @@ namespace GalsaTra
         private static string _ActStr(string obj, string key)
         {
             // Takes the first occurrence of the quoted key text and the quoted text after the next
-            // colon. Escape sequences inside the value are returned as written.
+            // colon. Escape sequences inside the value are decoded; text that does not decode is
+            // returned as written.
             string needle = "\"" + key + "\"";
             int k = obj.IndexOf(needle, StringComparison.Ordinal);
             if (k < 0) return "";
@@ -1167,7 +1168,8 @@ namespace GalsaTra
             int q2 = obj.IndexOf('"', q1 + 1);
             while (q2 > 0 && obj[q2 - 1] == '\\') q2 = obj.IndexOf('"', q2 + 1);
             if (q2 < 0) return "";
-            return obj.Substring(q1 + 1, q2 - q1 - 1);
+            string raw = obj.Substring(q1 + 1, q2 - q1 - 1);
+            return raw.IndexOf('\\') < 0 ? raw : (MiniJson.Parse("\"" + raw + "\"") as string ?? raw);
         }
 
         /// <summary>Non-negative integer value of "key" in a flat JSON object (0 when absent).</summary>

@@ -1377,9 +1377,9 @@ namespace GalsaTra
         private static string _ExtractTopString(string raw, string key)
         {
             // Matches the first "key":" anywhere in the text, nested or not, with no space allowed
-            // after the colon. \" \\ \n and \t are decoded; any other escape keeps its backslash
-            // and the following character is appended on the next pass, so \/ stays \/. A missing
-            // key or an unterminated value gives "".
+            // after the colon. \" \\ \n \t \/ and \uXXXX are decoded; any other escape keeps its
+            // backslash and the following character is appended on the next pass. A missing key or
+            // an unterminated value gives "".
             string sig = "\"" + key + "\":\"";
             int start = raw.IndexOf(sig, StringComparison.Ordinal);
             if (start < 0) return "";
@@ -1396,6 +1396,8 @@ namespace GalsaTra
                     if (nx == '\\') { sb.Append('\\'); i++; continue; }
                     if (nx == 'n')  { sb.Append('\n'); i++; continue; }
                     if (nx == 't')  { sb.Append('\t'); i++; continue; }
+                    if (nx == '/')  { sb.Append('/');  i++; continue; }
+                    if (nx == 'u' && i + 5 < raw.Length && int.TryParse(raw.Substring(i + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out int code)) { sb.Append((char)code); i += 5; continue; }
                     sb.Append(ch);
                     continue;
                 }
