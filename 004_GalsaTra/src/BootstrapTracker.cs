@@ -184,6 +184,7 @@ namespace GalsaTra
                         // A run that reaches Blocked also gets a first-stall stamp, so
                         // FirstStallUtc is never empty while Blocked.
                         if (string.IsNullOrEmpty(snap.FirstStallUtc)) snap.FirstStallUtc = now;
+                        snap.FirstBlockedUtc = prev.FirstBlockedUtc;
                         if (string.IsNullOrEmpty(snap.FirstBlockedUtc)) snap.FirstBlockedUtc = now;
                     }
                     else if (snap.StableCycles >= StableCyclesForStalled || noProgressSec >= NoProgressSecondsForStalled)
