@@ -463,8 +463,8 @@ namespace GalsaTra
             {
                 // File.Replace swaps the new content over an existing target with no backup file;
                 // File.Move handles the first write. On IOException the temp file is removed, the
-                // previous plan file stays as it was, and the error is only logged, so the caller
-                // sees no exception. Other exception types propagate.
+                // previous plan file stays as it was, and the error is logged and rethrown to the
+                // caller. Other exception types propagate.
                 if (File.Exists(target))
                     File.Replace(tmp, target, null, false); // atomic NTFS op
                 else
@@ -475,6 +475,7 @@ namespace GalsaTra
                 // Fallback: pulisce tmp
                 FO.Log("CLEANUP_INTENT_STORE: WritePlansAtomic failed: " + ex.Message);
                 try { File.Delete(tmp); } catch { }
+                throw;
             }
         }
 
