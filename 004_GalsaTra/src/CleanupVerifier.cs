@@ -92,18 +92,19 @@ namespace GalsaTra
 
                         // Probe remote existence
                         bool existsRemote = false;
-                        // With no site configuration, or when the probe throws, the path counts as
-                        // absent and is marked Verified. Any probe state other than Exists is
-                        // treated the same way.
+                        // With no site configuration the path counts as absent and is marked
+                        // Verified; when the probe throws or cannot tell (Unknown), the path
+                        // stays Executed for a later call. Only Missing counts as absent.
                         if (siteCfg != null)
                         {
                             try
                             {
                                 string remoteFile = FO.RP(siteCfg.Ro, pp.PathRel);
                                 var state = FO.ProbeExistsStrict(siteCfg, remoteFile);
+                                if (state == FO.RemoteExistenceState.Unknown) continue;
                                 existsRemote = (state == FO.RemoteExistenceState.Exists);
                             }
-                            catch { existsRemote = false; }
+                            catch { continue; }
                         }
                         if (existsRemote)
                         {
