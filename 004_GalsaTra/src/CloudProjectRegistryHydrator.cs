@@ -669,10 +669,18 @@ namespace GalsaTra
             if (p >= body.Length || body[p] != '"') return null;
             int start = p;
             int end = body.IndexOf('"', start + 1);
-            while (end > 0 && body[end - 1] == '\\') end = body.IndexOf('"', end + 1);
+            while (end > 0 && IsEscapedQuote(body, end, start)) end = body.IndexOf('"', end + 1);
             // A value with no closing quote gives null.
             if (end < 0) return null;
             return body.Substring(start + 1, end - start - 1);
+        }
+
+        // A quote after an odd run of backslashes (above floor) is escaped.
+        internal static bool IsEscapedQuote(string s, int pos, int floor)
+        {
+            int n = 0;
+            for (int j = pos - 1; j > floor && s[j] == '\\'; j--) n++;
+            return n % 2 == 1;
         }
     }
 }

@@ -848,7 +848,7 @@ namespace GalsaTra
             if (p >= body.Length || body[p] != '"') return "";
             int q = p;
             int end = body.IndexOf('"', q + 1);
-            while (end > 0 && body[end - 1] == '\\') end = body.IndexOf('"', end + 1);
+            while (end > 0 && CloudProjectRegistryHydrator.IsEscapedQuote(body, end, q)) end = body.IndexOf('"', end + 1);
             if (end < 0) return "";
             // Only the escaped quote and the escaped backslash are undone; other escape sequences
             // stay as written.

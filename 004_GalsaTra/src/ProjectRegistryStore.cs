@@ -1685,9 +1685,9 @@ namespace GalsaTra
             if (vStart >= body.Length || body[vStart] != '"') return null;
             int sStart = vStart;
             int sEnd = body.IndexOf('"', sStart + 1);
-            // A quote with a backslash right before it is taken as escaped, so the search goes on
+            // A quote after an odd run of backslashes is taken as escaped, so the search goes on
             // to the next quote.
-            while (sEnd > 0 && body[sEnd - 1] == '\\')
+            while (sEnd > 0 && CloudProjectRegistryHydrator.IsEscapedQuote(body, sEnd, sStart))
                 sEnd = body.IndexOf('"', sEnd + 1);
             if (sEnd < 0) return null;
             // Turns the escaped quote, backslash and newline sequences back into the characters

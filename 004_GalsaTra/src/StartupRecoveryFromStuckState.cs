@@ -618,9 +618,9 @@ namespace GalsaTra
             if (q >= body.Length || body[q] != '"') return null;
             int start = q;
             int end = body.IndexOf('"', start + 1);
-            // A quote preceded by a backslash is treated as escaped and skipped. The result is not
-            // unescaped, so the backslash stays in the returned text.
-            while (end > 0 && body[end - 1] == '\\')
+            // A quote after an odd run of backslashes is treated as escaped and skipped. The result
+            // is not unescaped, so the backslash stays in the returned text.
+            while (end > 0 && CloudProjectRegistryHydrator.IsEscapedQuote(body, end, start))
                 end = body.IndexOf('"', end + 1);
             if (end < 0) return null;
             return body.Substring(start + 1, end - start - 1);
