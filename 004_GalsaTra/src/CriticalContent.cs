@@ -93,7 +93,7 @@ namespace GalsaTra
         public static bool IsCritical(string relPath)
         {
             if (String.IsNullOrEmpty(relPath)) return false;
-            // The check outside the lock skips locking once loading is done; LoadPolicyIfNeeded
+            // The check outside the lock skips the loading lock once loading is done; LoadPolicyIfNeeded
             // checks the flag again under the lock.
             if (!_policyLoaded)
             {
@@ -106,15 +106,18 @@ namespace GalsaTra
                 norm.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 return true;
             string lower = norm.ToLowerInvariant();
-            for (int i = 0; i < _extraPrefixes.Count; i++)
+            lock (_policyLock)
             {
-                string p = _extraPrefixes[i];
-                string s = _extraSuffixes[i];
-                // An empty prefix or suffix matches anything, so a row with both empty marks every
-                // path critical.
-                bool pOk = String.IsNullOrEmpty(p) || lower.StartsWith(p);
-                bool sOk = String.IsNullOrEmpty(s) || lower.EndsWith(s);
-                if (pOk && sOk) return true;
+                for (int i = 0; i < _extraPrefixes.Count; i++)
+                {
+                    string p = _extraPrefixes[i];
+                    string s = _extraSuffixes[i];
+                    // An empty prefix or suffix matches anything, so a row with both empty marks every
+                    // path critical.
+                    bool pOk = String.IsNullOrEmpty(p) || lower.StartsWith(p);
+                    bool sOk = String.IsNullOrEmpty(s) || lower.EndsWith(s);
+                    if (pOk && sOk) return true;
+                }
             }
             return false;
         }
