@@ -627,6 +627,7 @@ namespace GalsaTra
             long __bytes = 0;
             bool __ok = false;
             string __err = null;
+            string __tmp = null;
             try
             {
                 string dd = Path.GetDirectoryName(lp);
@@ -640,10 +641,11 @@ namespace GalsaTra
                 r.Timeout = 20000;
                 r.ReadWriteTimeout = 30000;
                 r.KeepAlive = false;
-                // FileMode.Create truncates any existing file at lp before the first byte is
-                // written.
+                // FileMode.Create truncates any leftover partial file before the first byte is
+                // written; lp itself is replaced only once the whole body has arrived.
+                __tmp = lp + ".part";
                 using (var rs = r.GetResponse().GetResponseStream())
-                using (var fs = new FileStream(lp, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (var fs = new FileStream(__tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     // Stream the FTP response into the local file in 8KB chunks,
                     // so even multi-GB files use only ~8KB of RAM at a time.
@@ -655,12 +657,14 @@ namespace GalsaTra
                         __bytes += rd;
                     }
                 }
+                if (File.Exists(lp)) File.Replace(__tmp, lp, null); else File.Move(__tmp, lp);
                 // Successful RETR: clear any stale recent-miss entry for this path.
                 ClearRecentMiss(rp);
                 __ok = true;
             }
             catch (Exception ex)
             {
+                try { if (__tmp != null && File.Exists(__tmp)) File.Delete(__tmp); } catch {}
                 // Record the 550 so that a follow-up download of the same path
                 // can short-circuit instead of re-issuing another RETR.
                 string m = ex.Message ?? "";
@@ -825,16 +829,22 @@ namespace GalsaTra
                             // marks a folder.
                             bool isDir = ln.IndexOf("<DIR>", StringComparison.OrdinalIgnoreCase) >= 0;
                             string[] p = ln.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                            // Il nome è l'ultimo token dopo tipo (e dimensione se file)
+                            // Il nome è tutto ciò che segue tipo (e dimensione se file)
                             if (p.Length >= 4)
                             {
-                                // The name is taken as the last token.
-                                string nm = p[p.Length - 1].Trim();
+                                // The name is everything from the fourth token on, keeping inner spaces.
+                                int nameStart = 0, colCount = 0;
+                                for (int col = 1; col < ln.Length; col++)
+                                {
+                                    if (ln[col] != ' ' && ln[col - 1] == ' ') colCount++;
+                                    if (colCount == 3) { nameStart = col; break; }
+                                }
+                                string nm = ln.Substring(nameStart).Trim();
                                 if (nm == "" || nm == "." || nm == "..") continue;
                                 DateTime dt = DateTime.MinValue;
-                                // This parse uses the current culture, unlike the
-                                // invariant-culture parsing in the UNIX branch.
-                                try { dt = DateTime.Parse(p[0] + " " + p[1]).ToUniversalTime(); }
+                                // This parse uses the invariant culture, like the UNIX branch,
+                                // so the month is read first.
+                                try { dt = DateTime.Parse(p[0] + " " + p[1], CultureInfo.InvariantCulture).ToUniversalTime(); }
                                 catch { Log("TLSD: data Windows non parsata in: " + ln); }
                                 items.Add(new FI { Name = nm, IsDir = isDir, Date = dt });
                             }
