@@ -49,6 +49,12 @@ namespace GalsaTra
         /// <summary>Load every row in the tracker file.</summary>
         public static List<Entry> Load(string projectFolder)
         {
+            return Load(projectFolder, out _);
+        }
+
+        private static List<Entry> Load(string projectFolder, out bool readFailed)
+        {
+            readFailed = false;
             // A missing folder argument and a tracker file that does not exist yet both give an
             // empty list, so a first run looks like a project with no recorded files.
             List<Entry> result = new List<Entry>();
@@ -88,7 +94,7 @@ namespace GalsaTra
                     result.Add(e);
                 }
             }
-            catch { /* Fall through with whatever we parsed so far. */ }
+            catch { readFailed = true; /* Fall through with whatever we parsed so far. */ }
             return result;
         }
 
@@ -197,7 +203,8 @@ namespace GalsaTra
             // This is a full read-modify-write: the whole file is loaded, one entry is changed or
             // added, and everything is saved again. If the header was missing, the new file holds
             // only this entry.
-            List<Entry> entries = Load(projectFolder) ?? new List<Entry>();
+            List<Entry> entries = Load(projectFolder, out bool readFailed) ?? new List<Entry>();
+            if (readFailed) return false;
             Entry target = GetEntry(entries, relativePath);
             if (target != null)
             {
