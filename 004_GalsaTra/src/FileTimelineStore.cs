@@ -353,7 +353,9 @@ namespace GalsaTra
             {
                 // The whole file is loaded into memory. An unreadable file yields no events rather
                 // than an error.
-                content = File.ReadAllText(path, Encoding.UTF8);
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var sr = new StreamReader(fs, Encoding.UTF8))
+                    content = sr.ReadToEnd();
             }
             catch
             {
