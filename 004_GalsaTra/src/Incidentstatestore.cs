@@ -56,7 +56,7 @@ public static class IncidentStateStore
         try
         {
             int before = CountOpen(syncDir);
-            var list = Load(syncDir);
+            var list = Load(syncDir, true);
             string key = entry.Key();
             string now = DateTime.UtcNow.ToString("o");
             bool found = false;
@@ -137,6 +137,11 @@ public static class IncidentStateStore
     /// </summary>
     public static List<IncidentStateEntry> Load(string syncDir)
     {
+        return Load(syncDir, false);
+    }
+
+    static List<IncidentStateEntry> Load(string syncDir, bool throwOnError)
+    {
         var list = new List<IncidentStateEntry>();
         if (string.IsNullOrEmpty(syncDir)) return list;
         string file = FilePath(syncDir);
@@ -176,7 +181,7 @@ public static class IncidentStateStore
                 list.Add(e);
             }
         }
-        catch { }
+        catch { if (throwOnError) throw; }
         return list;
     }
 
@@ -240,7 +245,7 @@ public static class IncidentStateStore
         int closed = 0;
         try
         {
-            var list = Load(syncDir);
+            var list = Load(syncDir, true);
             string now = DateTime.UtcNow.ToString("o");
             string reason = "admin_reset:" + (operatorLabel ?? "user");
             bool dirty = false;
@@ -280,7 +285,7 @@ public static class IncidentStateStore
         try
         {
             int before = CountOpen(syncDir);
-            var list = Load(syncDir);
+            var list = Load(syncDir, true);
             string now = DateTime.UtcNow.ToString("o");
             bool found = false;
             string from = null, site = null, rp = null, sig = null;
