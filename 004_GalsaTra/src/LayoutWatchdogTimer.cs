@@ -288,7 +288,8 @@ namespace GalsaTra
         private static void MarshalReflow()
         {
             // The stamp and count are updated before invoking, so a reflow that times out or
-            // throws still starts the cooldown and counts toward the three-attempt limit.
+            // throws still starts the cooldown; a failed invoke is taken back from the
+            // three-attempt count below, so reflows keep coming while the UI thread is stuck.
             _lastReflowMarshaledTick = MonoClock.NowMs;
             _reflowAttempts++;
             int attempt = _reflowAttempts;
@@ -313,6 +314,7 @@ namespace GalsaTra
             if (!ok)
             {
                 _consecutiveInvokeTimeouts++;
+                _reflowAttempts--;
 
                 // Critical = UI unresponsive、 例外安全 return 値 ignore
                 try
