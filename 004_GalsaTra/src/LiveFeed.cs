@@ -158,6 +158,10 @@ namespace GalsaTra
         /// </summary>
         int _serverPollMs;
         readonly Dictionary<string, string> _revs = new Dictionary<string, string>(StringComparer.Ordinal);
+        /// <summary>
+        /// Guards the state shared by Tick and Done.
+        /// </summary>
+        readonly object _gate = new object();
 
         // counters read by the telemetry export
         internal int Requests, Changes, Errors;
@@ -210,6 +214,9 @@ namespace GalsaTra
         // returns at once.
         internal void Tick(long nowMs)
         {
+            if (!Monitor.TryEnter(_gate)) return;
+            try
+            {
             HostState h = null;
             // A Host that throws is treated like no window, so the site reads as "" and the tick
             // pauses.
@@ -249,6 +256,8 @@ namespace GalsaTra
             if (bearer.Length == 0 || bearer == _stopBearer) return;
 
             Send(site, bearer, nowMs);
+            }
+            finally { Monitor.Exit(_gate); }
         }
 
         void Send(string site, string bearer, long nowMs)
@@ -273,7 +282,7 @@ namespace GalsaTra
                 ApiResponse r = null;
                 // A transport that throws becomes a null response, which Done treats as a failure.
                 try { r = Transport(Endpoint, body, bearer); } catch { r = null; }
-                Action apply = delegate { Done(site, bearer, cursorSent, r); };
+                Action apply = delegate { lock (_gate) Done(site, bearer, cursorSent, r); };
                 // If Marshal throws, Done never runs, so _inFlight is cleared here to let later
                 // ticks send again.
                 if (Background && Marshal != null) { try { Marshal(apply); } catch { _inFlight = false; } }
