@@ -185,11 +185,12 @@ namespace GalsaTra
                     foreach (OrphanEntry o in orphans)
                     {
                         sb.AppendLine("  [PSCustomObject]@{");
-                        // Single quotes are doubled because that is how a PowerShell single-quoted
-                        // string escapes a quote. Without it, a name such as "Ann's" would end the
+                        // Single quotes, including the typographic ones PowerShell also accepts,
+                        // are doubled because that is how a PowerShell single-quoted string
+                        // escapes a quote. Without it, a name such as "Ann's" would end the
                         // string early.
-                        sb.AppendLine("    Name        = '" + (o.SiteFolderName ?? "").Replace("'", "''") + "'");
-                        sb.AppendLine("    Path        = '" + (o.FullPath ?? "").Replace("'", "''") + "'");
+                        sb.AppendLine("    Name        = '" + (o.SiteFolderName ?? "").Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'");
+                        sb.AppendLine("    Path        = '" + (o.FullPath ?? "").Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'");
                         sb.AppendLine("    AgeDays     = " + o.AgeDays);
                         sb.AppendLine("    ApproxFiles = " + o.ApproxFileCount);
                         sb.AppendLine("    ApproxBytes = " + o.ApproxSizeBytes);
