@@ -180,7 +180,7 @@ namespace GalsaTra
                 sb.Append("\"remember_me\":").Append(state.RememberMe ? "true" : "false").Append(",");
                 // The time is written with a literal T and Z; the restore side parses it back as
                 // universal time.
-                sb.Append("\"last_auth_utc\":\"").Append(state.LastAuthUtc.ToString("yyyy-MM-ddTHH:mm:ssZ")).Append("\",");
+                sb.Append("\"last_auth_utc\":\"").Append(state.LastAuthUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)).Append("\",");
                 // A missing timezone is saved as a fixed default zone name instead of an empty
                 // string.
                 sb.Append("\"timezone\":\"").Append(_JsonEscape(state.Timezone ?? "Europe/Rome")).Append("\",");

@@ -238,7 +238,7 @@ namespace GalsaTra
                 favicon_hash = e.FaviconHash,
                 favicon_url = e.FaviconUrl,
                 favicon_blob_b64 = faviconB64, // null when too large
-                last_metadata_update_utc = e.LastMetadataUpdateUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                last_metadata_update_utc = e.LastMetadataUpdateUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             };
         }
 
@@ -353,7 +353,7 @@ namespace GalsaTra
                 json.Append("  \"favicon_updated_at_utc\": \"")
                     .Append(faviconUpdatedUtc == DateTime.MinValue
                         ? ""
-                        : faviconUpdatedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"))
+                        : faviconUpdatedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture))
                     .Append("\"\n");
                 json.Append("}\n");
                 // Success depends on AppPaths.WriteAtomic returning true; false becomes null.

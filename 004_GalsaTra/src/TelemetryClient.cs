@@ -249,7 +249,7 @@ namespace GalsaTra {
                 sb.Append("{");
                 // Second-resolution UTC timestamp. PruneLines finds this exact "ts":" prefix and
                 // parses the value.
-                sb.Append("\"ts\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")).Append("\",");
+                sb.Append("\"ts\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Append("\",");
                 sb.Append("\"install_id\":\"").Append(_installId).Append("\",");
                 // The user_id field is left out entirely when the user id is empty.
                 if (!string.IsNullOrEmpty(_userId)) sb.Append("\"user_id\":\"").Append(_userId).Append("\",");
@@ -763,7 +763,7 @@ namespace GalsaTra {
                 if (stack.Length > 1024) stack = stack.Substring(0, 1024);
                 StringBuilder sb = new StringBuilder(512);
                 sb.Append("{");
-                sb.Append("\"ts\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")).Append("\",");
+                sb.Append("\"ts\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Append("\",");
                 sb.Append("\"install_id\":\"").Append(_installId).Append("\",");
                 if (!string.IsNullOrEmpty(_userId)) sb.Append("\"user_id\":\"").Append(_userId).Append("\",");
                 sb.Append("\"app_version\":\"").Append(_appVersion).Append("\",");
