@@ -66,12 +66,19 @@ namespace GalsaTra
                 {
                     if (!System.IO.Directory.Exists(newAbs))
                     {
-                        // When nothing exists at the target, a single rename moves everything. An
-                        // error here, such as a move across volumes, is caught below and returns
-                        // false.
-                        System.IO.Directory.Move(oldAbs, newAbs);
-                        FO.Log("MIGRAZIONE: " + oldAbs + " → " + newAbs);
-                        return true;
+                        // When nothing exists at the target, a single rename moves everything. If
+                        // the rename fails, such as a move across volumes, the file-by-file copy
+                        // below is used instead.
+                        try
+                        {
+                            System.IO.Directory.Move(oldAbs, newAbs);
+                            FO.Log("MIGRAZIONE: " + oldAbs + " → " + newAbs);
+                            return true;
+                        }
+                        catch (System.IO.IOException)
+                        {
+                            System.IO.Directory.CreateDirectory(newAbs);
+                        }
                     }
                     int cnt = 0;
                     foreach (string f in System.IO.Directory.GetFiles(oldAbs, "*", System.IO.SearchOption.AllDirectories))
