@@ -208,7 +208,9 @@ public static class RollbackShield
         // A cache failure also returns an empty result that does not block.
         try { cache = GetOrBuild(syncDir); } catch { return r; }
 
-        if (!cache.ByPath.TryGetValue(relPath!, out var hist))
+        FileHistory? hist;
+        lock (_lock) { if (!cache.ByPath.TryGetValue(relPath!, out hist)) hist = null; }
+        if (hist == null)
         {
             r.ReasonCode = "benign_no_history_for_path";
             return r;
