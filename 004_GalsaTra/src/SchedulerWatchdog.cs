@@ -213,18 +213,26 @@ namespace GalsaTra
         private static IsSitePausedProvider _sitePaused;
         private static IsTimerAliveProvider _timerAlive;
         private static CorrectionInvoker _correctionInvoker;
-        private static Thread _scanThread;
+        private static volatile Thread _scanThread;
+        [ThreadStatic] private static bool _isScanThread;
+
+        // True on a loop thread that a later Start has replaced with a new one.
+        private static bool IsStaleScanThread()
+        {
+            return _isScanThread && !ReferenceEquals(Thread.CurrentThread, _scanThread);
+        }
         private static int _stallWarnings;
         private static int _stallCorrections;
         private static int _rateDeviations;
 
         /// <summary>
         /// An exception in a pass is logged and the loop goes on; only Stop, through _running or
-        /// _stopEvt, ends it.
+        /// _stopEvt, or a newer loop thread from Start ends it.
         /// </summary>
         private static void ScanLoop()
         {
-            while (_running)
+            _isScanThread = true;
+            while (_running && !IsStaleScanThread())
             {
                 try { ScanOnce(); }
                 catch (Exception ex) { try { FO.Log("SCHEDULER_WATCHDOG_LOOP_ERR ex=" + ex.Message); } catch { } }
@@ -363,7 +371,7 @@ namespace GalsaTra
             {
                 // Lets Stop end a pass partway through the sites rather than waiting for the full
                 // list.
-                if (!_running) break;
+                if (!_running || IsStaleScanThread()) break;
                 if (string.IsNullOrEmpty(site)) continue;
                 try { EvaluateSite(site, now); }
                 catch (Exception ex) { try { FO.Log("SCHEDULER_WATCHDOG_SITE_ERR site=" + site + " ex=" + ex.Message); } catch { } }
