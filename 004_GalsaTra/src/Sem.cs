@@ -139,12 +139,12 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// A BLOCKED status is labelled as ACTIVE here, so the lead line of a blocked entry reads
-        /// 'In progress: title'; other statuses take their own label.
+        /// A BLOCKED status keeps its own label here, so the lead line of a blocked entry reads
+        /// 'Blocked: title'; other statuses take their own label.
         /// </summary>
         internal static string PlanLead(string status, string title)
         {
-            return PlanStateLabel(status == "BLOCKED" ? "ACTIVE" : status) + ": " + title;
+            return PlanStateLabel(status) + ": " + title;
         }
 
         /// <summary>
