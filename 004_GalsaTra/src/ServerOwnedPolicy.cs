@@ -60,7 +60,7 @@ namespace GalsaTra
                     return c.Patterns;
 
                 // File cambiato o assente: si rilegge da zero.
-                c.Patterns.Clear();
+                c.Patterns = new List<string>();
                 c.Mtime = mtime;
                 if (mtime == 0) return c.Patterns;
 
