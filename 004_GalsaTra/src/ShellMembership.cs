@@ -451,8 +451,8 @@ namespace GalsaTra
                                     SC scd;
                                     // The result goes to the live entry found again by site. An
                                     // anchor sets MyCredId; a project connection sets CredId on
-                                    // the first connection whose label equals the target, ignoring
-                                    // case.
+                                    // the first connection whose sanitized label, or user when the
+                                    // label is empty, equals the target, ignoring case.
                                     if (h.Cfg.Sites != null && h.Cfg.Sites.TryGetValue(site, out scd) && scd != null)
                                     {
                                         if (job.IsAnchor)
@@ -463,7 +463,7 @@ namespace GalsaTra
                                         {
                                             foreach (var mc in scd.MyConns)
                                             {
-                                                if (mc != null && string.Equals(mc.Label, job.Target, StringComparison.OrdinalIgnoreCase))
+                                                if (mc != null && string.Equals(SanitizeId(!string.IsNullOrEmpty(mc.Label) ? mc.Label : mc.Us), job.Target, StringComparison.OrdinalIgnoreCase))
                                                 { mc.CredId = cr.CredentialId; break; }
                                             }
                                         }
