@@ -325,7 +325,7 @@ namespace GalsaTra
                 if ((b.CollectedAtUtc - b.LastSyncCompletedUtc).TotalSeconds - NotAwakeSeconds(b.LastSyncCompletedUtc, b.CollectedAtUtc) < b.SchedulingIntervalSeconds * 2) return SchedulerStatus.UnknownOrUnverified;
             }
             // Dead solo con intervalli trusted + last cycle molto in passato senza grazia spiegabile dallo sleep.
-            if (!b.HasSchedulingIntervalEvidence) return SchedulerStatus.UnknownOrUnverified;
+            if (!b.HasSchedulingIntervalEvidence || b.SchedulingIntervalSeconds <= 0) return SchedulerStatus.UnknownOrUnverified;
             // Reached only with interval evidence, after both grace checks have failed.
             return SchedulerStatus.Dead;
         }
