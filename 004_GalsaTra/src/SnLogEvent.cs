@@ -157,6 +157,7 @@ namespace GalsaTra
                     lastFlush = DateTime.UtcNow;
                 }
             }
+            FlushBatch(batch);
         }
 
         private static void FlushRemaining()
