@@ -344,6 +344,8 @@ namespace GalsaTra
             lock (ProjectRegistryStore.SyncRoot)
             {
                 ProjectRegistryStore.RegistrySnapshot snap = ProjectRegistryStore.Load(userId);
+                if (snap.Projects == null)
+                    snap.Projects = new Dictionary<string, ProjectRegistryStore.ProjectEntry>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, string> kv in cloudActive)
                 {
                     string site = kv.Key;
@@ -352,7 +354,7 @@ namespace GalsaTra
                     // Local entries are changed only when hidden as pending_delete or deleted. An
                     // active or pending_add entry keeps its own ProjectId and fields, even if the
                     // cloud value differs.
-                    if (snap.Projects.ContainsKey(site))
+                    if (snap.Projects.ContainsKey(site) && snap.Projects[site] != null)
                     {
                         ProjectRegistryStore.ProjectEntry e = snap.Projects[site];
                         if (e.Status == "pending_delete" || e.Status == "deleted")
@@ -388,6 +390,8 @@ namespace GalsaTra
                             CreatedByWorkstation = workstationLabel ?? "",
                             UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
                         };
+                        if (snap.Tombstones.ContainsKey(site))
+                            snap.Tombstones.Remove(site);
                         seeded++;
                     }
                 }
