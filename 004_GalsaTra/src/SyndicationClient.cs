@@ -632,6 +632,7 @@ namespace GalsaTra
 			else if (q.State == "answered") shown = shown.FindAll(x => x.Status == "ANSWERED");
 			else if (q.State == "closed") shown = shown.FindAll(x => x.Status == "SUPERSEDED");
 			if (q.Accepted == "yes") shown = shown.FindAll(x => x.Accepted);
+			else if (q.Accepted == "no") shown = shown.FindAll(x => !x.Accepted);
 			if ((q.Tag ?? "").Length > 0)
 				shown = shown.FindAll(x => x.Tags.Exists(t => string.Equals(t, q.Tag,
 					StringComparison.OrdinalIgnoreCase)));
