@@ -26,6 +26,10 @@ namespace GalsaTra
         // heartbeat cannot pop it a second time. Owned by GalsaTraDesktop (SetUpdatePromptVisible).
         static volatile bool _promptVisible = false;
 
+        // In-session, non-persistent: true once the user snoozes "until restart" in this process,
+        // so a stored open-ended snooze only holds for the process that recorded it.
+        static volatile bool _snoozedUntilRestart = false;
+
         /// <summary>
         /// The flag is volatile, so a value set on one thread is seen by Decide on another. It is
         /// never persisted, so each process starts with the modal marked not visible.
@@ -161,7 +165,8 @@ namespace GalsaTra
             }
 
             // Same version snoozed and timer still running
-            if (state.SnoozeUntilUtc != DateTime.MinValue && nowUtc < state.SnoozeUntilUtc)
+            if (state.SnoozeUntilUtc != DateTime.MinValue && nowUtc < state.SnoozeUntilUtc
+                && (state.SnoozeUntilUtc.Year < DateTime.MaxValue.Year || _snoozedUntilRestart))
             {
                 // This timer governs any available version that is not newer than the snoozed one.
                 d.ShouldShowModal = false;
@@ -187,6 +192,7 @@ namespace GalsaTra
             if (snoozeMinutes < 0)
             {
                 snoozeUntil = DateTime.MaxValue;
+                _snoozedUntilRestart = true;
             }
             else
             {

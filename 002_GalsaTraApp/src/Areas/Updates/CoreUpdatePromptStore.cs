@@ -1,8 +1,9 @@
 /*
  * Adapts the Core's persisted prompt gate to the app's prompt-policy store. Load and Save copy the
  * four persisted fields between the gate's state and the policy's state, and turn null strings
- * into empty ones on the way. Prompt visibility is passed straight to the gate's static calls,
- * while the in-session postponement exists only in this instance.
+ * into empty ones on the way; Load ends an open-ended snooze saved by an earlier process. Prompt
+ * visibility is passed straight to the gate's static calls, while the in-session postponement
+ * exists only in this instance.
  */
 using System;
 using GalsaTra.Core.OTA;
@@ -40,7 +41,10 @@ namespace GalsaTra.App.Areas.Updates
             {
                 SnoozedVersion = g.SnoozedVersion ?? "",
                 LastPromptUtc = g.LastPromptUtc,
-                SnoozeUntilUtc = g.SnoozeUntilUtc,
+                // An open-ended ("until restart") snooze holds only in the process that chose
+                // Later; a new process reads it as no snooze.
+                SnoozeUntilUtc = g.SnoozeUntilUtc.Year == DateTime.MaxValue.Year && !PostponedInSession
+                    ? DateTime.MinValue : g.SnoozeUntilUtc,
                 DismissedBy = g.DismissedBy ?? ""
             };
         }
