@@ -209,10 +209,10 @@ namespace GalsaTra
         public static bool UpsertSelf(string projectFolder, WorkstationIdentity.WorkstationDescriptor self)
         {
             if (self == null || string.IsNullOrEmpty(self.WorkstationId)) return false;
-            // A null from Load, meaning an unreadable file or an unknown header, is treated as an
-            // empty registry. The Save below then writes a file holding only this workstation.
+            // A null from Load, meaning an unreadable file or an unknown header, ends the upsert
+            // with false and nothing written, so the stored entries are left as they are.
             List<WorkstationIdentity.WorkstationDescriptor> existing = Load(projectFolder);
-            if (existing == null) existing = new List<WorkstationIdentity.WorkstationDescriptor>();
+            if (existing == null) return false;
 
             int idx = -1;
             for (int i = 0; i < existing.Count; i++)
