@@ -157,7 +157,7 @@ namespace GalsaTra
         /// <summary>
         /// Not a pure read: when it reports RecoveryNeeded it also spends one attempt and stamps
         /// LastRecoveryUtc, so two calls in a row never both return RecoveryNeeded. Every caller
-        /// shares that effect, GetUserFacingBadge included.
+        /// shares that effect; GetUserFacingBadge reads the severity without it.
         /// </summary>
         public static StallInfo Check(string site)
         {
@@ -217,7 +217,7 @@ namespace GalsaTra
         /// </summary>
         public static string GetUserFacingBadge(string site)
         {
-            StallInfo si = Check(site);
+            StallInfo si = PeekSeverity(site);
             if (si.Severity == "warn")
                 return "Upload slow (" + si.CyclesSinceLastUpload + " cycles)";
             if (si.Severity == "stall")
@@ -225,6 +225,25 @@ namespace GalsaTra
             if (si.Severity == "needs_review")
                 return "Upload blocked — needs review";
             return null;
+        }
+
+        /// <summary>
+        /// Same severity as Check, but leaves the recovery budget and its timestamp untouched.
+        /// </summary>
+        private static StallInfo PeekSeverity(string site)
+        {
+            StallInfo si = new StallInfo { Severity = "ok" };
+            if (string.IsNullOrEmpty(site)) return si;
+            lock (_lock)
+            {
+                State s;
+                if (!_states.TryGetValue(site, out s) || s.PendingLocalLastSeen <= 0) return si;
+                si.CyclesSinceLastUpload = s.CyclesSinceLastUpload;
+                if (s.CyclesSinceLastUpload >= RECOVERY_TRIGGER_CYCLES) si.Severity = "needs_review";
+                else if (s.CyclesSinceLastUpload >= STALL_THRESHOLD_CYCLES) si.Severity = "stall";
+                else if (s.CyclesSinceLastUpload >= WARN_THRESHOLD_CYCLES) si.Severity = "warn";
+            }
+            return si;
         }
 
         /// <summary>
