@@ -12,6 +12,7 @@ using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using GalsaTra.App;
@@ -159,8 +160,8 @@ public class ShellTests
         w.Close();
     }
 
-    [AvaloniaFact]
-    public void SignIn_AsksForSixDigits_BeforeCallingTheService()
+    // Signs in with the sample service up to the code step; returns the code it sent.
+    static (AuthGateView, Window, string) OpenCodeStep()
     {
         var svc = new SampleAuthService();
         var view = new AuthGateView(svc) { AutoComplete = false, OfferClipboardCode = false };
@@ -172,7 +173,13 @@ public class ShellTests
         view.HandleLoginSubmit();
         Pump(() => view.CurrentStep == AuthGateView.Step.OtpEntry && !view.Busy);
         Assert.Equal(AuthGateView.Step.OtpEntry, view.CurrentStep);
-        string sent = svc.LastCodeSent;
+        return (view, win, svc.LastCodeSent);
+    }
+
+    [AvaloniaFact]
+    public void SignIn_AsksForSixDigits_BeforeCallingTheService()
+    {
+        var (view, win, sent) = OpenCodeStep();
 
         // Five digits never reach the service: no attempt is spent.
         view.CodeBoxes!.PasteText(sent[..5]);
@@ -185,6 +192,30 @@ public class ShellTests
         Pump(() => view.CurrentStep == AuthGateView.Step.Success && !view.Busy);
         Assert.Equal(AuthGateView.Step.Success, view.CurrentStep);
         Assert.Equal("ann@example.com", view.ResultState!.Email);
+        win.Close();
+    }
+
+    [AvaloniaFact]
+    public void CodeBoxes_TypedDigitOverwritesTheBoxAtTheCaret()
+    {
+        var (view, win, sent) = OpenCodeStep();
+        var boxes = view.CodeBoxes!;
+
+        // Typed by keyboard with a slip in the third box, then corrected in place.
+        string slip = sent[..2] + (sent[2] == '0' ? '1' : '0') + sent[3..5];
+        boxes.FocusBox(0);
+        foreach (char c in slip) win.KeyTextInput(c.ToString());
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(slip, boxes.Code);
+        boxes.FocusBox(2);
+        win.KeyTextInput(sent[2].ToString());
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(sent[..5], boxes.Code);
+        // A selection is replaced by the typed digit, and the digits after it stay.
+        boxes.Input.SelectionStart = 1; boxes.Input.SelectionEnd = 4;
+        win.KeyTextInput("7");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(sent[..1] + "7" + sent[4..5], boxes.Code);
         win.Close();
     }
 }
