@@ -22,10 +22,13 @@ public class ManifestTests
         public readonly List<(string Path, string Body)> Sent = new();
         public System.Func<string, string, ManifestHttpResponse> Answer = (p, b) => new ManifestHttpResponse { HttpStatus = 200, RawBody = "{\"ok\":true,\"data\":{}}" };
         public bool HasSession => true;
-        public Task<ManifestHttpResponse> PostJsonAsync(string path, string body, int timeoutMs)
+        // Later answers after a turn, as the network does, instead of before the call returns.
+        public bool Later;
+        public async Task<ManifestHttpResponse> PostJsonAsync(string path, string body, int timeoutMs)
         {
             Sent.Add((path, body));
-            return Task.FromResult(Answer(path, body));
+            if (Later) await Task.Yield();
+            return Answer(path, body);
         }
     }
 
@@ -173,6 +176,27 @@ public class ManifestTests
         Assert.Contains("\"action\":\"ai\",\"enabled\":false", wire.Sent[0].Body);
         wire.Answer = (p, b) => new ManifestHttpResponse { HttpStatus = 429, RawBody = "{\"ok\":false,\"code\":\"ERR_RATE\",\"message\":\"Updated a moment ago.\"}" };
         Assert.Equal("Updated a moment ago.", await svc.RefreshAsync(Site));
+    }
+
+    [AvaloniaFact]
+    public async Task KnowledgeBase_LeavingAnEntryOut_ShowsTheFilesEntriesAsReadAgain()
+    {
+        bool included = true;
+        var wire = new Wire { Later = true };
+        wire.Answer = (p, b) =>
+        {
+            if (b.Contains("\"action\":\"select_entries\"")) included = b.Contains("\"included\":true");
+            return b.Contains("\"action\":\"entries\"")
+                ? Ok("{\"source_document_id\":\"d1\",\"can_select\":true,\"entries\":[{\"entry_id\":\"e1\",\"title\":\"Invoices\",\"included\":" + (included ? "true" : "false") + "}]}")
+                : Ok("{}");
+        };
+        var view = new ChronicleView(new ChronicleService(() => wire), Site);
+        view.ToggleEntries("d1");
+        await view.EntriesLoaded;
+        Assert.True(Assert.Single(view.Entries.Items).Included);
+        await view.SelectEntries("d1", new[] { "e1" }, false);
+        await view.EntriesLoaded;
+        Assert.False(Assert.Single(view.Entries.Items).Included);
     }
     sealed class Unread : IManifestUnread
     {
