@@ -295,6 +295,24 @@ public class ProjectsTests
     }
 
     [AvaloniaFact]
+    public async Task ProjectsPage_ShownAgain_StillFollowsProjectChanges()
+    {
+        var svc = new SampleProjectsService { Latency = TimeSpan.Zero };
+        var view = new ProjectsView(SampleHub(svc));
+        var w = new Window { Content = view, Width = 900, Height = 700 };
+        w.Show();
+        Pump();
+        w.Content = null;               // the shell shows another page, then this one again
+        Pump();
+        w.Content = view;
+        Pump();
+        Assert.True((await svc.RemoveProjectAsync("blog.example.net", false, null)).Ok);
+        Pump(300);
+        Assert.DoesNotContain("blog.example.net", view.Rows.Select(r => r.Item.Name));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void NewProjectForm_EmptyHostShowsTheFormsOwnError()
     {
         var view = new NewProjectView(SampleHub(new SampleProjectsService { Latency = TimeSpan.Zero }));
