@@ -237,6 +237,31 @@ public class TimelineTests
         Assert.Equal(word, ActQrCode.FormatBits(System.Enum.Parse<GalsaTra.App.Areas.Timeline.ActQrEcc>(level), mask));
         Assert.Equal(word, GalsaTra.App.Areas.Syndication.QrCode.FormatBits(System.Enum.Parse<GalsaTra.App.Areas.Syndication.QrEcc>(level), mask));
     }
+
+    // A fetch that fails with a thrown fault (CoreTimelineService answers any exception other than
+    // a WebException this way) leaves the page saying why, not "Loading" for ever.
+    [Fact]
+    public async System.Threading.Tasks.Task Timeline_AFaultedFetch_IsShownAsUnavailable()
+    {
+        var m = new TimelineModel(new FaultingTimeline(), "www.example.com");
+        await m.FetchAndMergeAsync(0);
+        Assert.False(m.CloudFetchOk);
+        Assert.Contains("token store locked", m.EmptyMessage);
+    }
+
+    private sealed class FaultingTimeline : ITimelineService
+    {
+        public System.Threading.Tasks.Task<TimelineHttpAnswer> FetchEventsAsync(string project, long sinceSeq, long beforeSeq, int limit, System.Threading.CancellationToken ct)
+            => System.Threading.Tasks.Task.FromResult(TimelineHttpAnswer.Failed("token store locked"));
+        public string ReadRuntimeStateJson(string project) => "";
+        public string LocalStateSummary(string project) => "";
+        public System.DateTime GetLastSeen(string project) => System.DateTime.MinValue;
+        public void MarkSeen(string project) { }
+        public System.DateTime UtcNow => SampleTimelineService.SampleNowUtc;
+        public System.TimeZoneInfo LocalZone => System.TimeZoneInfo.Utc;
+        public TimelineIdentity Identity => new TimelineIdentity();
+        public void Trace(string component, string eventName, string detail) { }
+    }
 }
 
 // The live Activity path (CoreActivityService over the core's RemoteApi, with its test transport),
