@@ -328,4 +328,20 @@ public class ServicesTests
         Assert.Equal(GalsaTra.App.Services.Capacity.CapacityHeartbeatService.VisibleS, svc.Step());
         Assert.Equal(3, posts);
     }
+
+    // The apt.v2 prompt names the task's tools as the agent knows them: without the MCP server
+    // prefix, and without a leftover underscore.
+    [Fact]
+    public void TaskPromptListsAllowedToolsByTheirShortNames()
+    {
+        var e = new AgentTaskEnvelope
+        {
+            TaskId = "T-1", ProjectId = "p1", ProjectName = "Shop", Mode = "ANALYZE_ONLY",
+            RequestedBy = new AgentPerson { Label = "Ana" }, ResponsibleManager = new AgentPerson { Label = "Bo" },
+            AllowedTools = { "mcp__galsatra__open_project", "mcp__galsatra__read_file" },
+        };
+        var pack = AgentContextPack.Parse("{\"schema_version\":\"ctp.v1\",\"sections\":{}}");
+        Assert.Contains("Allowed tools: open_project, read_file\n", AgentPromptTemplate.FirstV2(e, pack));
+    }
+
 }
