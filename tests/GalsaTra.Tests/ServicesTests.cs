@@ -344,4 +344,11 @@ public class ServicesTests
         Assert.Contains("Allowed tools: open_project, read_file\n", AgentPromptTemplate.FirstV2(e, pack));
     }
 
+    // An assignment before the command, quoted or not, leaves the command classified by its recipe.
+    [Fact]
+    public void WorkloadRecipeSeesTheCommandAfterAQuotedAssignment()
+    {
+        Assert.Equal("GIT_OPERATION", WorkloadRecipes.Classify(new[] { "LANG=C git status" }, null, null).RecipeId);
+        Assert.Equal("GIT_OPERATION", WorkloadRecipes.Classify(new[] { "LANG=\"C\" git status" }, null, null).RecipeId);
+    }
 }
