@@ -29,4 +29,21 @@ public class McpTransferTests
             Assert.Contains("\"op\":\"RETR_BATCH\",\"paths\":[\"css/\"]", sent.Find(s => s.StartsWith("/agent/ftp/exec.php ", StringComparison.Ordinal)));
         });
     }
+
+    [Fact]
+    public void DownloadPath_AnAnswerThatDoesNotDecode_LeavesTheEarlierLocalCopyInPlace()
+    {
+        string b64 = Convert.ToBase64String(Encoding.UTF8.GetBytes("body{}"));
+        McpTests.WithBridgeAndCloud((path, b) => path == "/agent/ftp/exec.php"
+            ? "{\"ok\":true,\"data\":{\"results\":[{\"path\":\"/css/a.css\",\"ok\":true,\"content_b64\":\"" + b64 + "\"}]}}"
+            : null, sent =>
+        {
+            var first = McpTests.Call("download_path", "{\"project_name\":\"www.example.com\",\"folder\":\"css\"}");
+            string local = MiniJson.Str((Dictionary<string, object>)MiniJson.Arr(first.text, "files")![0], "saved_to");
+            b64 = "not base64!";
+            var again = McpTests.Call("download_path", "{\"project_name\":\"www.example.com\",\"folder\":\"css\"}");
+            Assert.Equal(0, MiniJson.Num(again.text, "saved"));
+            Assert.Equal("body{}", File.ReadAllText(local));
+        });
+    }
 }
