@@ -71,4 +71,13 @@ public class McpExecOpsTests
             Assert.Equal("/" + dir + "/shop.php", MiniJson.Str(match, "path"));
             Assert.Equal(3, MiniJson.Num(match, "line_no", 0));
         });
+
+    [Fact]
+    public System.Threading.Tasks.Task List_NamesAFileWithABracket_Whole() =>
+        OnFtpSite("listsite", "photo[1].jpg", "x", (token, pid, dir) =>
+        {
+            var list = AgentExecutorClient.List(token, pid, dir);
+            Assert.True(list.Ok);
+            Assert.Equal(new[] { "photo[1].jpg" }, list.Entries);
+        });
 }
