@@ -132,6 +132,33 @@ public class CoreTests
     }
 
     [Fact]
+    public void CloudAnswers_EscapesAndBracketsInsideStrings_AreReadAsTheServerMeantThem()
+    {
+        try
+        {
+            // The privacy notice and a refusal's message, as a server that escapes '/' and
+            // accented letters sends them.
+            RemoteApi.TestTransport = (method, path, body) => path.StartsWith("/privacy-notice.php", StringComparison.Ordinal)
+                ? "{\"ok\":true,\"data\":{\"version\":\"3\",\"sha256\":\"" + new string('a', 64) + "\",\"title\":\"Privacy\",\"text\":\"Perch\\u00e9: https:\\/\\/galsatra.example\\/privacy\"}}"
+                : "{\"ok\":false,\"code\":\"ERR_X\",\"message\":\"see https:\\/\\/galsatra.example\\/help\"}";
+            AuthClient.GetPrivacyNotice(out var notice);
+            Assert.Equal("Perch\u00e9: https://galsatra.example/privacy", notice!.Text);
+            Assert.Equal("see https://galsatra.example/help", RemoteApi.PostJson("/x.php", "{}", "tok", 1000).Message);
+
+            // The observe walk keeps every file: a '}' or ']' inside a name ends neither the
+            // object nor the array, and \uXXXX is the letter.
+            RemoteApi.TestTransport = (method, path, body) =>
+                "{\"ok\":true,\"complete\":true,\"files\":[{\"rel\":\"a}]b.php\",\"mtime\":1},{\"rel\":\"caf\\u00e9.php\",\"mtime\":2}],"
+                + "\"unreadable_dirs\":[{\"path\":\"x}y\"},\"caf\\u00e9\"]}";
+            var walk = AgentObserveClient.Walk("tok", "p1", "");
+            Assert.True(walk.Ok);
+            Assert.Equal(new[] { "a}]b.php", "caf\u00e9.php" }, walk.Files.ConvertAll(f => f.Rel));
+            Assert.Equal(new[] { "x}y", "caf\u00e9" }, walk.UnreadableDirs);
+        }
+        finally { RemoteApi.TestTransport = null; }
+    }
+
+    [Fact]
     public void OtaTrust_RefusesWhatNoTrustedKeySigned_AndADownloadUnlikeItsManifest()
     {
         Assert.False(OtaTrust.ParseEnvelope("not json").Ok);
