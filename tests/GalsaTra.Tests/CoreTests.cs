@@ -342,4 +342,26 @@ public class CoreTests
         UnreadTotals.Clear();
         Assert.Equal(0, UnreadTotals.OfProject(site, out capped));
     }
+
+    [Fact]
+    public void UtcStampsWrittenToFiles_KeepTheIsoYearAndSeparators_UnderAThaiCulture()
+    {
+        var old = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            var at = new DateTime(2026, 5, 1, 10, 0, 0, DateTimeKind.Utc);
+            var path = ProjectMetadataStore.WriteProjectJson(NewDir(), "shop.example", "p1", "Shop", "abc", at);
+            Assert.Contains("\"favicon_updated_at_utc\": \"2026-05-01T10:00:00Z\"", File.ReadAllText(path!));
+            InSandbox(_ =>
+            {
+                TelemetryClient.SetStateForTest(true, true);
+                try { TelemetryClient.Emit("sync.test", "info", "x"); } finally { TelemetryClient.SetStateForTest(false, false); }
+                var lines = TelemetryClient.SplitQueueLines(File.ReadAllText(AppPaths.TelemetryQueueFile));
+                Assert.Contains("\"ts\":\"" + DateTime.UtcNow.Year + "-", Assert.Single(lines));
+            });
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = old; }
+    }
+
 }
