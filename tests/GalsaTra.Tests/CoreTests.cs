@@ -364,4 +364,23 @@ public class CoreTests
         finally { System.Globalization.CultureInfo.CurrentCulture = old; }
     }
 
+    [Fact]
+    public void VaultReconcile_LinksTheStoredMysqlPassword_ToTheConnectionWhoseLabelTheVaultSanitized()
+    {
+        var bodies = new List<string>();
+        try
+        {
+            RemoteApi.TestTransport = (method, path, body) => { bodies.Add(body); return "{\"ok\":true,\"data\":{\"credential_id\":\"dbcred_shop-db\"}}"; };
+            var sc = new SC { CredentialId = "ftp-1", MyGwConsent = true,
+                MyConns = new List<MyConn> { new MyConn { Label = "Shop DB", Ho = "127.0.0.1", Us = "shop", Pa = "pw" } } };
+            var cfg = new AC();
+            cfg.Sites["v-" + Guid.NewGuid().ToString("N")[..8] + ".example"] = sc;
+            Assert.Equal(1, ShellMembership.VaultReconcileMysqlPending("tok", new ShellMembership.VaultHost { Cfg = cfg, PauseMs = 0 }));
+            Assert.Contains("\"connection\":\"shop-db\"", Assert.Single(bodies));
+            // Linked, so the next pass has nothing left to push.
+            Assert.Equal("dbcred_shop-db", sc.MyConns[0].CredId);
+            Assert.Equal(0, sc.MysqlVaultPendingCount());
+        }
+        finally { RemoteApi.TestTransport = null; }
+    }
 }
