@@ -383,4 +383,29 @@ public class CoreTests
         }
         finally { RemoteApi.TestTransport = null; }
     }
+
+    [Fact]
+    public void SnLog_ShutdownHandsOffTheLastPartialBatch()
+    {
+        long before = SnLogWriter.WrittenCount;
+        int queued = SnLogWriter.QueueDepth;
+        SnLogWriter.Init(NewDir());
+        for (int i = 0; i < 3; i++)
+            SnLogWriter.Emit(new SnLogEvent { Level = EventLevel.Error, Component = "sync", Event = "upload_failed" });
+        System.Threading.Thread.Sleep(150);   // taken into the worker's batch, before its 500 ms hand-off
+        SnLogWriter.Shutdown();
+        Assert.True(SnLogWriter.WrittenCount - before >= queued + 3, "handed off " + (SnLogWriter.WrittenCount - before) + " of " + (queued + 3));
+    }
+
+    [Fact]
+    public void SnLogCloud_WithoutConsent_SendsNoDecisionOrResultText()
+    {
+        var ev = new SnLogEvent { Level = EventLevel.Error, Component = "sync", Event = "upload_failed",
+            Decision = "skip /home/ann/site/index.php", Result = "denied /home/ann/site/index.php" };
+        string off = SnLogCloudQueue.BuildPushJson(new List<SnLogEvent> { SnLogCloudQueue.RedactForCloud(ev, false) });
+        Assert.DoesNotContain("index.php", off);
+        Assert.Contains("upload_failed", off);
+        string on = SnLogCloudQueue.BuildPushJson(new List<SnLogEvent> { SnLogCloudQueue.RedactForCloud(ev, true) });
+        Assert.Contains("index.php", on);
+    }
 }
