@@ -30,7 +30,7 @@ namespace GalsaTra
         // Throttle of re-saving a held grant while it is used - including the LIVE
         // ONE, whose in-registry lastSeen the beat already touches a few seconds
         // apart: an eternal session must not write its file to disk on every call.
-        // (_grantTouchedAt341 is declared once, in AgentMcpServer.19.cs.)
+        // (_grantTouchedAt341 is declared once, in AgentMcpServer.SharedState.cs.)
         /// <summary>
         /// Writes every well-formed grant in the registry to its state file. Without force it
         /// returns early while the last save is more recent than TouchEvery94, so frequent calls
@@ -740,7 +740,7 @@ namespace GalsaTra
         /// Flags and cached version checks kept for the life of the process. ResetStaleToolsForTest
         /// returns all of them and the reconnect cache to their starting values.
         /// </summary>
-        // (declared once, with _staleLive, in AgentMcpServer.19.cs; ReconnectVersionNow's 60 s
+        // (declared once, with _staleLive, in AgentMcpServer.SharedState.cs; ReconnectVersionNow's 60 s
         // cache is the _reconnCache pair there.)
         // Test seams (no real process / filesystem probe).
         internal static void ResetStaleToolsForTest()
