@@ -30,7 +30,7 @@ namespace GalsaTra.App.Areas.Projects
         public TimeSpan Latency = TimeSpan.FromMilliseconds(600);
 
         /// <summary>
-        /// Picks which canned answer LoadAsync gives (SampleScenario in ProjectsPage.2.cs); Full is
+        /// Picks which canned answer LoadAsync gives (SampleScenario in ProjectsPage.States.cs); Full is
         /// the enum's first member, so a service whose Scenario is never set lists the projects.
         /// </summary>
         public SampleScenario Scenario;
