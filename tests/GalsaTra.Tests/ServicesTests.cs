@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using GalsaTra.App.Services.Activation;
 using GalsaTra.App.Services.AgentHost;
-using GalsaTra.App.Services.Coworking506;
+using GalsaTra.App.Services.Coworking;
 using GalsaTra.App.Services.Governor;
 using GalsaTra.App.Services.Harvest;
 using GalsaTra.App.Services.Live;

@@ -19,7 +19,7 @@ using GalsaTra.App.Services.DeviceIdentity;
 using GalsaTra.App.Services.Governor;
 using GalsaTra.App.Services.Observation;
 using GalsaTra.App.Shell;
-using GalsaTra.App.Services.Coworking506;
+using GalsaTra.App.Services.Coworking;
 
 namespace GalsaTra.App.Services.AgentHost;
 

@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 using GalsaTra.App.Services.AgentHost;
 using GalsaTra.App.Services.Governor;
 
-namespace GalsaTra.App.Services.Coworking506;
+namespace GalsaTra.App.Services.Coworking;
 
 /// <summary>One file of a recipe run: its project-relative path and its text.</summary>
 public sealed class RecipeFile
