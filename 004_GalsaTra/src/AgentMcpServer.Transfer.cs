@@ -64,7 +64,7 @@ namespace GalsaTra
         }
 
         /// <summary>file_versions with local_path or saves[]: the kept versions saved into the
-        /// sandbox, slice by slice, through ep (FileVersionSave) and AgentMcp504Versions.Saves.</summary>
+        /// sandbox, slice by slice, through ep (FileVersionSave) and AgentMcpVersionSaves.Saves.</summary>
         private static string VersionSaves(string args, out bool ok)
         {
             var saver = new ep { fvGid = JStr(args, "grant_id"), fvPn = JStr(args, "project_name"), red4 = TopLevelRaw(args, "allow_redacted") == "true" };
@@ -76,7 +76,7 @@ namespace GalsaTra
                 return one.Value;
             }
             string err;
-            string answer = AgentMcp504Versions.Saves(saves, saver.vc, out ok, out err);
+            string answer = AgentMcpVersionSaves.Saves(saves, saver.vc, out ok, out err);
             return answer ?? "{\"ok\":false,\"error\":\"BAD_SAVES\",\"reason\":" + MiniJson.Q(err) + "}";
         }
 

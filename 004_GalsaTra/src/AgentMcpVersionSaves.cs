@@ -12,7 +12,7 @@ using System.Text;
 namespace GalsaTra {
 
 // TOOL MCP `file_versions`: salva copie-versione di file cloud tramite il bridge.
-static class AgentMcp504Versions {
+static class AgentMcpVersionSaves {
 
     // `saves` = una lista di 1..50 oggetti {path, version, local_path}. Tutte le
     // voci si validano prima di toccare il bridge; poi ogni voce va al bridge e il
