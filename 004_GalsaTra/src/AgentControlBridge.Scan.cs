@@ -2,7 +2,7 @@
  * The scan routes of the loopback bridge: the reads of the exec plane that search or sum up the
  * project's files instead of returning them (grep_batch = GREP, php_symbols = PHPMAP, error_log =
  * LOGSCAN, inspect_data = DATASCAN, leftovers = LEFTOVERS, file_versions = VERSIONS, the read ops
- * RemoteApi.PacerReadOps names), and code_map, which AgentMcp82CodeMap relays to the cloud's map.
+ * RemoteApi.PacerReadOps names), and code_map, which AgentMcpCodeMap relays to the cloud's map.
  * Like the other reads they run with grant_id or with project_name alone; every path named must
  * stay inside the project.
  */
@@ -44,7 +44,7 @@ namespace GalsaTra
             RelayExec(ctx, AgentExecutorClient.CoordPost(tok, "/agent/ftp/exec.php", cloudBody, 600000), op + "_FAILED", false);
         }
 
-        /// <summary>code_map: the body AgentMcp82CodeMap.BridgeBody built, relayed to the cloud's map.</summary>
+        /// <summary>code_map: the body AgentMcpCodeMap.BridgeBody built, relayed to the cloud's map.</summary>
         static void CodeMapRoute(HttpListenerContext ctx, string body)
         {
             AgentGrant g;
@@ -52,7 +52,7 @@ namespace GalsaTra
             if (project == null) return;
             string tok = AgentToken(ctx, g, project, false);
             if (tok == null) return;
-            KeyValuePair<int, string> r = AgentMcp82CodeMap.BridgeRelay(ProjectRef.Wire(project), body, tok);
+            KeyValuePair<int, string> r = AgentMcpCodeMap.BridgeRelay(ProjectRef.Wire(project), body, tok);
             Respond(ctx, r.Key, r.Value);
         }
     }

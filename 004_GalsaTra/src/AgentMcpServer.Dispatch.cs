@@ -8,7 +8,7 @@
  * /mcp/bridge/<route> (a read_file line range goes as a read_many slice, ReadFileLines;
  * finish_session first takes its token_usage step and copies the agent's memory files about
  * the project, whose outcome line its answer carries as agent_memory; code_map goes through
- * AgentMcp82CodeMap's body and rendering; download_path, upload_path, compare_file and
+ * AgentMcpCodeMap's body and rendering; download_path, upload_path, compare_file and
  * file_versions' saves through AgentMcpServer.Transfer.cs). A bridge answer that says ok comes back as the tool's text (an opened
  * session is remembered for this conversation, a finished one forgotten), any other
  * answer as a tool error; no bridge at all is a tool error that says GalsaTra is not running.
@@ -126,11 +126,11 @@ namespace GalsaTra
                 else if (tool == "code_map")
                 {
                     string err, note;
-                    string mapBody = AgentMcp82CodeMap.BridgeBody(args, out err, out note);
+                    string mapBody = AgentMcpCodeMap.BridgeBody(args, out err, out note);
                     if (mapBody == null) return ToolErr(id, err);
-                    fwd = Forward("POST", AgentMcp82CodeMap.Route, mapBody, out ok);
+                    fwd = Forward("POST", AgentMcpCodeMap.Route, mapBody, out ok);
                     string label = JStr(args, "project_name") != "" ? JStr(args, "project_name") : JStr(args, "grant_id");
-                    fwd = AgentMcp82CodeMap.Render(fwd, _lastForwardStatus, label, note, JInt(mapBody, "max_bytes", 0), out ok);
+                    fwd = AgentMcpCodeMap.Render(fwd, _lastForwardStatus, label, note, JInt(mapBody, "max_bytes", 0), out ok);
                 }
                 else
                 {

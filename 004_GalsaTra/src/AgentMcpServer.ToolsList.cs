@@ -4,7 +4,7 @@
  * inputSchema in JSON Schema form, in the shape a Model Context Protocol client reads from a tool
  * listing. ToolsListJson appends hand-written JSON literals to one StringBuilder in a fixed order.
  * It splices in text from other members of the partial class through JEsc, and lets
- * AgentMcp82CodeMap.ToolJson and Schema86 add their own entries in place. Every entry after the
+ * AgentMcpCodeMap.ToolJson and Schema86 add their own entries in place. Every entry after the
  * first begins with its own comma, so the array stays valid only while each insertion keeps that
  * convention.
  */
@@ -185,7 +185,7 @@ internal static partial class AgentMcpServer
         // the returned text must either be empty or begin with a comma before each object it adds.
         // The descriptions of read_file and grep_files point to a code_map tool that no literal in
         // this method defines.
-        sb.Append(AgentMcp82CodeMap.ToolJson());
+        sb.Append(AgentMcpCodeMap.ToolJson());
         // Nothing is required, because with no path the tool searches for the log itself. levels
         // is an array restricted to seven values. tail_lines defaults to 120 with a maximum of
         // 2000, and read_files defaults to 2 with a maximum of 5; both are stated only in text.

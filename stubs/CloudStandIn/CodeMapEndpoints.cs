@@ -1,6 +1,6 @@
 /*
  * STAND-IN, not the real service. /agent/code-map.php as CoreCodeMapExport (Projects row menu,
- * Export code map) and the MCP code_map tool (AgentMcp82CodeMap) read it: the project's code map,
+ * Export code map) and the MCP code_map tool (AgentMcpCodeMap) read it: the project's code map,
  * built on each call from the project's files on its FTP server (the stored credential, FluentFTP),
  * never kept. Every .php .phtml .php5 .php7 .inc .js .mjs .cjs .jsx .ts .tsx file below the root is
  * read; vendor, node_modules, .git, cache folders, the .sync / .galsatra control area, *.min.js and

@@ -19,7 +19,7 @@ namespace GalsaTra
   /// <summary>
   /// Tool <c>code_map</c>: where code is, without a FTP session and without reading files: one answer line per function, class, method and constant of every indexed source file, kept by the GalsaTra server. When the server keeps no map, the app has no route, or the map is being built or cannot be built, the tool explains itself instead of failing: grep_files and php_symbols stay the tools to locate code.
   /// </summary>
-  internal static class AgentMcp82CodeMap
+  internal static class AgentMcpCodeMap
   {
     /// <summary>App route of the tool.</summary>
     internal const string Route = "/mcp/bridge/code_map";
