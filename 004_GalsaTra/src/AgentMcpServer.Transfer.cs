@@ -5,7 +5,7 @@
  * body and pairs) with read_batch and em writes them into the sandbox; upload_path reads the local files and sends them with write_batch; compare_file reads
  * the remote files with read_batch for AgentMcp83Wr.CompareFilesReport (the single remote_path /
  * local_path form answers its file's line, a changed file with DiffReport's line range), or compares the live file
- * with a kept version (file_versions) through AgentMcp82Confronto; file_versions with local_path
+ * with a kept version (file_versions) through AgentMcpConfronto; file_versions with local_path
  * or saves[] saves kept versions into the sandbox. files_from lists are expanded before
  * (AgentMcp83Wr.ExpandFilesFrom, in HandleToolCall).
  */
@@ -163,7 +163,7 @@ namespace GalsaTra
             {
                 string remote = pairs[0][0], sha, kept, err;
                 long total;
-                string text = AgentMcp82Confronto.VersioneTesto((from, to) =>
+                string text = AgentMcpConfronto.VersioneTesto((from, to) =>
                 {
                     bool fok;
                     string ans = Forward("POST", "/mcp/bridge/file_versions", "{" + TransferProjectKeys(args) + "\"path\":" + MiniJson.Q(remote) + ",\"version\":" + MiniJson.Q(version)
@@ -174,7 +174,7 @@ namespace GalsaTra
                 string live = TransferRead(args, pairs.GetRange(0, 1), out ok);
                 if (!ok) return live;
                 List<string> rows = SplitTopLevelObjects(ExtractJsonArray(live, "results") ?? "");
-                return AgentMcp82Confronto.Rapporto(remote, version, rows.Count > 0 ? rows[0] : "{}", text, sha, total, kept);
+                return AgentMcpConfronto.Rapporto(remote, version, rows.Count > 0 ? rows[0] : "{}", text, sha, total, kept);
             }
             var local = new List<string[]>();
             foreach (string[] p in pairs)

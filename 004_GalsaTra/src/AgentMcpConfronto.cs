@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 
 namespace GalsaTra;
 
-internal static class AgentMcp82Confronto
+internal static class AgentMcpConfronto
 {
     /// <summary>
     /// DIFF_CONTEXT is the count of unchanged lines shown on each side of a change, and twice it is
