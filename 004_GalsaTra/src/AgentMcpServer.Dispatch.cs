@@ -141,7 +141,7 @@ namespace GalsaTra
                     {
                         // token_usage as the client reports it: asked for once, validated, kept for the session.
                         string frag, msg, sentStatus;
-                        if (AgentMcp82Token.FinishStep(JStr(args, "grant_id"), args, out frag, out msg, out sentStatus) != AgentMcp82Token.StepSend)
+                        if (AgentMcpTokenUsage.FinishStep(JStr(args, "grant_id"), args, out frag, out msg, out sentStatus) != AgentMcpTokenUsage.StepSend)
                             return ToolErr(id, msg);
                         body = AgentControlBridge.WithoutTopKeys(args, "token_usage").Trim();
                         if (frag != "") body = body == "{}" ? "{" + frag.Substring(1) + "}" : body.Substring(0, body.Length - 1) + frag + "}";

@@ -27,7 +27,7 @@ namespace GalsaTra {
 // The agent is ASKED for its usage once per session: the first close that carries no
 // token_usage comes back with the request, and the next close without it goes through with
 // the usage recorded as not declared.
-internal static class AgentMcp82Token
+internal static class AgentMcpTokenUsage
 {
     /// <summary>
     /// Read without the lock, so it is volatile. When false, FinishStep never asks for usage, and
