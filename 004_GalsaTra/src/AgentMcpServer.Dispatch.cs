@@ -115,7 +115,7 @@ namespace GalsaTra
                     // compact:true is rebuilt here from the full answer; the coworking status rides along.
                     if (ok && TopLevelRaw(args, "compact") == "true")
                     {
-                        string compact = AgentMcp96Synd.CompactProjects(fwd);
+                        string compact = AgentMcpSynd.CompactProjects(fwd);
                         if (compact != null) fwd = KeepCoworking393(fwd, compact);
                     }
                 }

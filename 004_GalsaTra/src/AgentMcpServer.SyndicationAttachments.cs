@@ -66,8 +66,8 @@ namespace GalsaTra
                     if (a != null) nomi.Add(SynLineOf(MiniJson.Str(a, "name"), 120));
                 }
             string utc = SynS(data, "utc");
-            string where = AgentMcp96Synd.PostWhere(data);
-            string domanda = AgentMcp96Synd.PostOpenQuestion(data);
+            string where = AgentMcpSynd.PostWhere(data);
+            string domanda = AgentMcpSynd.PostOpenQuestion(data);
             // The summary is one line: the id, the time, where it went, the attachments, the
             // conversation, and a clause picked by stored_as (answer, contribution or
             // clarification; any other value adds nothing). It ends with who is waiting, and the

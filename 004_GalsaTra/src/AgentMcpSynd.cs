@@ -18,7 +18,7 @@ namespace GalsaTra
     /// The syndication reading of the forward's reply, on the agent's side.
     /// Split out because AgentMcpServer.cs sits at its ceiling.
     /// </summary>
-    internal static class AgentMcp96Synd
+    internal static class AgentMcpSynd
     {
         /// <summary>How many unread topic codes the MCP tools and the
         /// connection gate name in their prose; the rest is counted, and
