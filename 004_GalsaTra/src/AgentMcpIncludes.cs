@@ -22,7 +22,7 @@ namespace GalsaTra
     /// and recurses the static includes; only here is there a local_dir to
     /// compare against.
     /// </summary>
-    internal static class AgentMcp98Inc
+    internal static class AgentMcpIncludes
     {
         /// <summary>
         /// A 64 MiB cap; a larger local file is reported not_compared instead of being hashed.
