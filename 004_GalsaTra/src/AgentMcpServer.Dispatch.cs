@@ -75,7 +75,7 @@ namespace GalsaTra
 
             // files_from: the list in the transfer folder becomes the call's files (or moves).
             string filesFromErr;
-            line = AgentMcp83Wr.ExpandFilesFrom(tool, line, out filesFromErr);
+            line = AgentMcpRewrites.ExpandFilesFrom(tool, line, out filesFromErr);
             if (line == null) return ToolErr(id, filesFromErr);
 
             if (tool == "syndication_post")

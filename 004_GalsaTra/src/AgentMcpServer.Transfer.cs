@@ -3,11 +3,11 @@
  * without their bytes passing through the agent's context, joined to the batches the bridge
  * already relays. download_path reads the named files (or a folder, through AgentMcp84L1's folder
  * body and pairs) with read_batch and em writes them into the sandbox; upload_path reads the local files and sends them with write_batch; compare_file reads
- * the remote files with read_batch for AgentMcp83Wr.CompareFilesReport (the single remote_path /
+ * the remote files with read_batch for AgentMcpRewrites.CompareFilesReport (the single remote_path /
  * local_path form answers its file's line, a changed file with DiffReport's line range), or compares the live file
  * with a kept version (file_versions) through AgentMcpConfronto; file_versions with local_path
  * or saves[] saves kept versions into the sandbox. files_from lists are expanded before
- * (AgentMcp83Wr.ExpandFilesFrom, in HandleToolCall).
+ * (AgentMcpRewrites.ExpandFilesFrom, in HandleToolCall).
  */
 using System;
 using System.Collections.Generic;
@@ -184,7 +184,7 @@ namespace GalsaTra
             }
             string fwd = TransferRead(args, local, out ok);
             if (!ok) return fwd;
-            string report = AgentMcp83Wr.CompareFilesReport(fwd, local);
+            string report = AgentMcpRewrites.CompareFilesReport(fwd, local);
             if (pairs.Count > 1 || TopLevelRaw(args, "remote_path") == null) return report;
             // The single remote_path / local_path form: that file's line, with the line diff of a changed file.
             string line = SplitTopLevelObjects(ExtractJsonArray(report, "files") ?? "")[0];

@@ -315,7 +315,7 @@ namespace GalsaTra
                 // the live line is optional in a held result
             }
 
-            string alsoNeeded = AgentMcp83Wr.PreWriteAlsoNeeded(answer);
+            string alsoNeeded = AgentMcpRewrites.PreWriteAlsoNeeded(answer);
             string msg = "NOT WRITTEN YET - " + PreWriteHeadline(answer)
                 + "\nGalsaTra knows things about these files you have NOT seen (below). Read them, then RE-SEND THE SAME CALL: "
                 + (alsoNeeded != null ? alsoNeeded + " Nothing is locked," : "nothing else is required, nothing is locked,")

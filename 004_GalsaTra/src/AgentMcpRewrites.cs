@@ -25,7 +25,7 @@ namespace GalsaTra
     /// move_files, reshaping of download and batch answers, all_or_nothing guards for upload_path,
     /// move reconciliation after a lost answer, and the local compare_files report.
     /// </summary>
-    internal static class AgentMcp83Wr
+    internal static class AgentMcpRewrites
     {
         /// <summary>
         /// Largest files_from list accepted: 4 * 1024 * 1024 = 4,194,304 bytes. The refusal divides
