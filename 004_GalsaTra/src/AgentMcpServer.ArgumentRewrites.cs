@@ -152,7 +152,7 @@ internal static partial class AgentMcpServer
             {
                 // A paths or slices value sent as JSON text inside a string is decoded first, and
                 // the object is parsed again from the decoded arguments.
-                bool wasString; var decoded = AgentMcp84L1.DecodeJsonTextArg(args, key, out wasString);
+                bool wasString; var decoded = AgentMcpFolderDownload.DecodeJsonTextArg(args, key, out wasString);
                 if (wasString)
                 {
                     args = decoded; d = MiniJson.ParseObject(args);

@@ -195,7 +195,7 @@ internal static partial class AgentMcpServer
                         || error.IndexOf("skipped_total_budget", StringComparison.Ordinal) >= 0
                         || error.IndexOf("skipped_time_budget", StringComparison.Ordinal) >= 0)
                     {
-                        advice = AgentMcp84L1.BudgetSkipAdvice(error, cause, detail);
+                        advice = AgentMcpFolderDownload.BudgetSkipAdvice(error, cause, detail);
                         retry = error == "content_omitted" ? "solo" : "lotto";
                         // A total-budget skip is moved to solo when its declared size exceeds
                         // 9437184 bytes. For example, size 10000000 gives solo and 5000000 stays

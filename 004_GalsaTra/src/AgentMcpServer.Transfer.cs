@@ -1,7 +1,7 @@
 /*
  * The tools that move files between the project and the transfer sandbox (AgentIo, agent_io)
  * without their bytes passing through the agent's context, joined to the batches the bridge
- * already relays. download_path reads the named files (or a folder, through AgentMcp84L1's folder
+ * already relays. download_path reads the named files (or a folder, through AgentMcpFolderDownload's folder
  * body and pairs) with read_batch and em writes them into the sandbox; upload_path reads the local files and sends them with write_batch; compare_file reads
  * the remote files with read_batch for AgentMcpRewrites.CompareFilesReport (the single remote_path /
  * local_path form answers its file's line, a changed file with DiffReport's line range), or compares the live file
@@ -44,7 +44,7 @@ namespace GalsaTra
         /// <summary>read_batch of the remote paths of the pairs, as the bridge answers it.</summary>
         private static string TransferRead(string args, List<string[]> pairs, out bool ok)
         {
-            return Forward("POST", "/mcp/bridge/read_batch", AgentMcp84L1.DownloadBatchBody95(JStr(args, "grant_id"), JStr(args, "project_name"), pairs.ConvertAll(p => p[0])), out ok);
+            return Forward("POST", "/mcp/bridge/read_batch", AgentMcpFolderDownload.DownloadBatchBody95(JStr(args, "grant_id"), JStr(args, "project_name"), pairs.ConvertAll(p => p[0])), out ok);
         }
 
         /// <summary>download_path, upload_path and compare_file: the answer to give, ok when it is no error.</summary>
@@ -111,13 +111,13 @@ namespace GalsaTra
             ok = false;
             string glob = JStr(args, "name_glob"), err, info;
             bool recursive = TopLevelRaw(args, "recursive") == "true", keep = TopLevelRaw(args, "keep") == "true";
-            string folder = AgentMcp84L1.NormFolder(JStr(args, "folder"), glob, out err);
+            string folder = AgentMcpFolderDownload.NormFolder(JStr(args, "folder"), glob, out err);
             if (folder == null) return "{\"ok\":false,\"error\":\"BAD_FOLDER\",\"reason\":" + MiniJson.Q(err) + "}";
-            string localBase = JStr(args, "local_path") != "" ? JStr(args, "local_path") : folder == "/" ? AgentMcp84L1.RootFolderLocalDefault : folder.TrimStart('/');
-            string fwd = Forward("POST", "/mcp/bridge/read_batch", AgentMcp84L1.FolderReadBody(gid, JStr(args, "project_name"), folder, glob, recursive, JStr(args, "continue_from"), TopLevelRaw(args, "exclude_globs")), out ok);
+            string localBase = JStr(args, "local_path") != "" ? JStr(args, "local_path") : folder == "/" ? AgentMcpFolderDownload.RootFolderLocalDefault : folder.TrimStart('/');
+            string fwd = Forward("POST", "/mcp/bridge/read_batch", AgentMcpFolderDownload.FolderReadBody(gid, JStr(args, "project_name"), folder, glob, recursive, JStr(args, "continue_from"), TopLevelRaw(args, "exclude_globs")), out ok);
             if (!ok) return fwd;
             List<string[]> refused;
-            List<string[]> found = AgentMcp84L1.FolderPairs(fwd, folder, localBase, glob, recursive, SandboxGrantId(gid), keep, out refused, out info);
+            List<string[]> found = AgentMcpFolderDownload.FolderPairs(fwd, folder, localBase, glob, recursive, SandboxGrantId(gid), keep, out refused, out info);
             if (found == null) { ok = false; return fwd; }
             var writer = new em { dlKeep82 = keep };
             foreach (string[] p in found) writer.byPath[p[0]] = p[1];

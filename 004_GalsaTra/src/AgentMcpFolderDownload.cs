@@ -20,7 +20,7 @@ using System.Text.RegularExpressions;
 
 namespace GalsaTra
 {
-    internal static class AgentMcp84L1
+    internal static class AgentMcpFolderDownload
     {
         /// <summary>
         /// Composite format string: {0} takes the name of the argument that arrived as JSON text
