@@ -87,14 +87,14 @@ namespace GalsaTra
         }
 
         /// <summary>read_file with a line range: the one-path read_many slice, turned back into a read_file
-        /// answer (AgentMcp81Dati); a file the slice path does not fit is read by the bridge's read_file.</summary>
+        /// answer (AgentMcpDati); a file the slice path does not fit is read by the bridge's read_file.</summary>
         private static string ReadFileLines(string args, out bool ok)
         {
             string path = JStr(args, "path");
-            string fwd = Forward("POST", "/mcp/bridge/read_batch", AgentMcp81Dati.ReadFileSliceBody(JStr(args, "grant_id"), JStr(args, "project_name"), path,
+            string fwd = Forward("POST", "/mcp/bridge/read_batch", AgentMcpDati.ReadFileSliceBody(JStr(args, "grant_id"), JStr(args, "project_name"), path,
                 JInt(args, "start_line", -1), JInt(args, "end_line", -1), JInt(args, "max_line_len", 0), TopLevelRaw(args, "want_sha256") == "false"), out ok);
             bool readAnotherWay;
-            string answer = AgentMcp81Dati.ReadFileFromSlice(fwd, path, out ok, out readAnotherWay);
+            string answer = AgentMcpDati.ReadFileFromSlice(fwd, path, out ok, out readAnotherWay);
             return readAnotherWay ? Forward("POST", "/mcp/bridge/read_file", args, out ok) : answer;
         }
 

@@ -211,7 +211,7 @@ namespace GalsaTra
                     // last argument is whether DbReadOp503 returns something for this path and
                     // body.
                     return BridgeNotRespondingJson(path, 0, PingMissesMax,
-                        AgentMcp81Dati.DbReadOp503(path, body) != null);
+                        AgentMcpDati.DbReadOp503(path, body) != null);
                 }
                 // The wait is computed HERE from the call's deadline, so the client
                 // never has to estimate it; _fwdCapMs, when set, caps the forward's
@@ -301,9 +301,9 @@ namespace GalsaTra
                             // once instead of waiting on the same bridge again.
                             _bridgeSilentThisCall = true;
                             return BridgeNotRespondingJson(path, spentSec, PingMissesMax,
-                                AgentMcp81Dati.DbReadOp503(path, body) != null);
+                                AgentMcpDati.DbReadOp503(path, body) != null);
                         }
-                        string noAns = AgentMcp81Dati.DbReadNoAnswer503(path, body, timeoutMs / 1000, null);
+                        string noAns = AgentMcpDati.DbReadNoAnswer503(path, body, timeoutMs / 1000, null);
                         if (noAns != null)
                         {
                             _bridgeSilentThisCall = true;
@@ -379,7 +379,7 @@ namespace GalsaTra
                         string lastOp = path;
                         string lastBody = body;
                         int elapsedSec = (int)(DateTime.UtcNow - sentAt).TotalSeconds;
-                        string noAns = AgentMcp81Dati.DbReadNoAnswer503(lastOp, lastBody, elapsedSec, we.Status);
+                        string noAns = AgentMcpDati.DbReadNoAnswer503(lastOp, lastBody, elapsedSec, we.Status);
                         // Only a wire timeout marks the call silent. Other ambiguous wire failures
                         // still let a later forward in the call try again.
                         if (noAns != null) { ok = false; _lastForwardStatus = 0; if (we.Status == WebExceptionStatus.Timeout) _bridgeSilentThisCall = true; return noAns; }
@@ -555,7 +555,7 @@ namespace GalsaTra
                 // syndication_post call with the same JSON-RPC id.
                 string? answerJson = HandleToolCallCore("{\"jsonrpc\":\"2.0\",\"id\":" + (id ?? "null") +
                     ",\"method\":\"tools/call\",\"params\":{\"name\":\"syndication_post\",\"arguments\":" +
-                    AgentMcp81Dati.JsonOf(one) + "}}", id);
+                    AgentMcpDati.JsonOf(one) + "}}", id);
                 string answer = ToolResultText97(answerJson);
                 // Failure is a null answer, a tool result flagged with isError (the exact form
                 // ToolErr writes), or a JSON-RPC error object.

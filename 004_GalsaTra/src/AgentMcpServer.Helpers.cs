@@ -437,7 +437,7 @@ namespace GalsaTra
                 da["retry_paths"] = retry;
             }
             if (retry.Count == 0 && da.ContainsKey("complete")) da["complete"] = true;
-            return AgentMcp81Dati.JsonOf(a);
+            return AgentMcpDati.JsonOf(a);
         }
 
         /// <summary>A saved-download answer with the key (saved_to) first and the local path and

@@ -21,7 +21,7 @@ namespace GalsaTra
     // Client-side adjustments of the MCP stdio bridge: integer arguments are normalized before they
     // are forwarded, a read_file line range is served through the read_many slice path, and an
     // oversize chat answer is replaced by a summary of the file it was saved to.
-    internal static class AgentMcp81Dati
+    internal static class AgentMcpDati
     {
         // The answer size the clients keep inline, in bytes of UTF-8.
         internal const int CLIENT_SAFE_BYTES = 45000;
