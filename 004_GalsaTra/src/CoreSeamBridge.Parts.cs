@@ -3,7 +3,7 @@
  * answer carries (ProjectOverviewStore), refreshes them from /coord/overview.php, and keeps the
  * items this user has opened since, so a plan or rule item reads as read at once. Roles reads the
  * cached project roles and the member-list refusals, NewProject the wording and reconciling rules
- * of ServerProject84, Account the account rules of AuthClient, the agent bridge and
+ * of ServerProjectOutcomes, Account the account rules of AuthClient, the agent bridge and
  * ContentLanguage, Vault the reveal window's ticket, ConfigSync the sites a config save sends, and
  * AuthClient the one account call the app names through the seam.
  */
@@ -165,17 +165,17 @@ namespace CoreSeamBridge
     {
         internal static bool IsCanonical(string pid) { return ProjectRef.IsCanonical(pid); }
         internal static bool IsSessionEndingResponse(ApiResponse r) { return GalsaTra.AuthClient.IsSessionEndingResponse(r); }
-        internal static string CreatingStatus(string site) { return ServerProject84.CreatingStatus(site); }
-        internal static string CheckingStatus(string site) { return ServerProject84.CheckingStatus(site); }
-        internal static string NotCreatedText(string site, string why) { return ServerProject84.NotCreatedText(site, why); }
-        internal static string UncertainText(string site, string why, bool askedAgain) { return ServerProject84.UncertainText(site, why, askedAgain); }
-        internal static string RestoreUncertainText(string site, string why, bool askedAgain) { return ServerProject84.RestoreUncertainText(site, why, askedAgain); }
-        internal static string UncertainWhy(ApiResponse r, int waitedMs) { return ServerProject84.UncertainWhy(r, waitedMs); }
+        internal static string CreatingStatus(string site) { return ServerProjectOutcomes.CreatingStatus(site); }
+        internal static string CheckingStatus(string site) { return ServerProjectOutcomes.CheckingStatus(site); }
+        internal static string NotCreatedText(string site, string why) { return ServerProjectOutcomes.NotCreatedText(site, why); }
+        internal static string UncertainText(string site, string why, bool askedAgain) { return ServerProjectOutcomes.UncertainText(site, why, askedAgain); }
+        internal static string RestoreUncertainText(string site, string why, bool askedAgain) { return ServerProjectOutcomes.RestoreUncertainText(site, why, askedAgain); }
+        internal static string UncertainWhy(ApiResponse r, int waitedMs) { return ServerProjectOutcomes.UncertainWhy(r, waitedMs); }
 
         internal static ApiResponse RestoreReconciling(ApiResponse first, Func<ApiResponse> again, ref bool uncertain)
         {
             bool u;
-            ApiResponse r = ServerProject84.RestoreReconciling(first, again, out u);
+            ApiResponse r = ServerProjectOutcomes.RestoreReconciling(first, again, out u);
             uncertain = u;
             return r;
         }

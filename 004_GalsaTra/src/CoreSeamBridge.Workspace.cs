@@ -1,6 +1,6 @@
 /*
  * The seam's Workspace part: what the app's project pages ask of the core. Project ids go through
- * ProjectRef, registration and the add outcome through ServerProject84 and ProjectMembership, the
+ * ProjectRef, registration and the add outcome through ServerProjectOutcomes and ProjectMembership, the
  * Overview through OverviewBrief, Insights through StatsClient, members through MembersClient, the
  * plan through ProjectPlanClient, connections through ProjectConnectionsClient and its store,
  * connection health through ConnectionHealthStore and Sem, the FTP password field through
@@ -25,7 +25,7 @@ namespace CoreSeamBridge
         internal static string Wire(string site) { return ProjectRef.Wire(site); }
         internal static string ForAccount(string site) { return ProjectRef.ForAccount(site); }
         internal static string ForAccount(string site, string given) { return ProjectRef.ForAccount(site, given); }
-        internal static bool NotRegisteredNow(string site, string localPid) { return ServerProject84.NotRegisteredNow(site, localPid); }
+        internal static bool NotRegisteredNow(string site, string localPid) { return ServerProjectOutcomes.NotRegisteredNow(site, localPid); }
         internal static void MembershipInvalidate() { ProjectMembership.Invalidate(); }
 
         // False when the membership list could not be read (error then says why); otherwise found
@@ -46,14 +46,14 @@ namespace CoreSeamBridge
         {
             pid = "";
             if (!ProjectMembership.TryGet(out List<MembershipEntry> list, out string error)) return false;
-            pid = ServerProject84.PidInMembership(list, site);
+            pid = ServerProjectOutcomes.PidInMembership(list, site);
             return pid.Length > 0;
         }
 
         // The membership pid when canonical, else the id the project list gives the site.
         internal static string PidForInvite(string membershipPid, string site)
         {
-            return ServerProject84.PidForInvite(membershipPid, ProjectAuthorityIndex.CanonicalProjectId(site ?? ""));
+            return ServerProjectOutcomes.PidForInvite(membershipPid, ProjectAuthorityIndex.CanonicalProjectId(site ?? ""));
         }
 
         internal sealed class AddOutcome
@@ -66,18 +66,18 @@ namespace CoreSeamBridge
 
         internal static AddOutcome DecideReconciling(ApiResponse first, Func<ApiResponse> again, Func<string> listPid)
         {
-            return SeamCopy.Of<AddOutcome>(ServerProject84.DecideReconciling(first, again, listPid, out ApiResponse answered));
+            return SeamCopy.Of<AddOutcome>(ServerProjectOutcomes.DecideReconciling(first, again, listPid, out ApiResponse answered));
         }
 
         // answered is the response the outcome rests on (null when only the list named the pid).
         internal static AddOutcome DecideReconciling(ApiResponse first, Func<ApiResponse> again, Func<string> listPid, ref ApiResponse answered)
         {
-            return SeamCopy.Of<AddOutcome>(ServerProject84.DecideReconciling(first, again, listPid, out answered));
+            return SeamCopy.Of<AddOutcome>(ServerProjectOutcomes.DecideReconciling(first, again, listPid, out answered));
         }
 
-        internal static string SessionEndedText(string why, bool uncertain) { return ServerProject84.SessionEndedText(why, uncertain); }
-        internal static string RegisterFailedText(string why) { return ServerProject84.RegisterFailedText(why); }
-        internal static string RegisterUncertainText(string why) { return ServerProject84.RegisterUncertainText(why); }
+        internal static string SessionEndedText(string why, bool uncertain) { return ServerProjectOutcomes.SessionEndedText(why, uncertain); }
+        internal static string RegisterFailedText(string why) { return ServerProjectOutcomes.RegisterFailedText(why); }
+        internal static string RegisterUncertainText(string why) { return ServerProjectOutcomes.RegisterUncertainText(why); }
 
         // ---- plan ----
         internal sealed class PlanItem

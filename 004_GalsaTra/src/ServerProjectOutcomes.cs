@@ -15,7 +15,7 @@ using System.Collections.Generic;
 
 namespace GalsaTra
 {
-    internal static class ServerProject84
+    internal static class ServerProjectOutcomes
     {
         /// <summary>
         /// NotCreated is the default for every outcome that is none of the other three, uncertain
