@@ -689,7 +689,7 @@ internal static partial class AgentMcpServer
             // A brief with no rest marker, or one that starts with it, stays whole.
             if (restAt > 0)
             {
-                string withCard = AgentMcp99Tok.BriefWithOpenCard(brief, sh.OpenCard, sh.CardsSection);
+                string withCard = AgentMcpBriefCards.BriefWithOpenCard(brief, sh.OpenCard, sh.CardsSection);
                 // The OPEN-card version from BriefWithOpenCard is used when it exists and is
                 // smaller; otherwise the section before the marker is swapped for a header naming
                 // its size.

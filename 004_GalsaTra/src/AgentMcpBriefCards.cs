@@ -17,7 +17,7 @@ using System.Text.RegularExpressions;
 
 namespace GalsaTra
 {
-    internal static class AgentMcp99Tok
+    internal static class AgentMcpBriefCards
     {
         internal const int OPEN_TARGET_BYTES = 12000;
 
