@@ -774,7 +774,7 @@ internal static partial class AgentMcpServer
         // Compact gets the include set, a predicate telling whether the answer is still over the
         // limit, a size function and the moved callback, so its moves are measured and reported
         // like the ones here.
-        AgentMcp504Open.Compact(coord, sh.Include, () => misura() > limite, v => Utf8Len(Json79(v)), moved);
+        AgentMcpOpen.Compact(coord, sh.Include, () => misura() > limite, v => Utf8Len(Json79(v)), moved);
 
         if (coord != null && misura() > limite)
         {
@@ -784,7 +784,7 @@ internal static partial class AgentMcpServer
             foreach (string[] movable in OpenServerMovable99)
             {
                 if (misura() <= limite) break;
-                if (sh.Include.Contains(AgentMcp504Open.SectionOf(movable[0]))) continue;
+                if (sh.Include.Contains(AgentMcpOpen.SectionOf(movable[0]))) continue;
                 string[] path = movable[0].Split('.');
                 var node = coord;
                 for (int p = 0; p < path.Length - 1 && node != null; p++) node = MiniJson.Obj(node, path[p]);

@@ -190,7 +190,7 @@ internal static partial class AgentMcpServer
             {
                 if (++n > 40) break;
                 sb.Append("- ").Append(JStr(no, "class")).Append(" ").Append(JStr(no, "id")).Append(" on ").Append(JStr(no, "path"))
-                    .Append(" (touches ").Append(JStr(no, "touches_change")).Append("): ").Append(AgentMcp503Up.NoteText(OneLine(JStr(no, "text"), SessionFolderWarnSeconds), JStr(no, "touches_excerpt"), JStr(no, "id"))).Append("\n");
+                    .Append(" (touches ").Append(JStr(no, "touches_change")).Append("): ").Append(AgentMcpUpload.NoteText(OneLine(JStr(no, "text"), SessionFolderWarnSeconds), JStr(no, "touches_excerpt"), JStr(no, "id"))).Append("\n");
             }
             foreach (var no in SplitTopLevelObjects(ExtractJsonArray(r, "notes_by_reference")))
             {

@@ -1,8 +1,8 @@
 /*
- * Helpers that shape gateway answers and requests. AgentMcp503Up builds local-path error JSON,
+ * Helpers that shape gateway answers and requests. AgentMcpUpload builds local-path error JSON,
  * extends truncated notes and merges a dry run's final fingerprints into a file list.
- * AgentMcp504Queries pulls the queries array out of a grep request, filters each query's paths
- * through the caller's permission check and writes the result back as JSON. AgentMcp504Open parses
+ * AgentMcpQueries pulls the queries array out of a grep request, filters each query's paths
+ * through the caller's permission check and writes the result back as JSON. AgentMcpOpen parses
  * open_project's include list and shrinks the coordination sections the caller did not ask for in
  * full. Merge edits the caller's file list in place, and Relay edits both the parsed queries and
  * the caller's denied list, so callers see those changes after the call.
@@ -17,7 +17,7 @@ using System.Text.RegularExpressions;
 
 namespace GalsaTra
 {
-    internal static class AgentMcp503Up
+    internal static class AgentMcpUpload
     {
         /// <summary>
         /// Equals the 8 MB per-call fingerprint budget that Merge names in its over_budget note.
@@ -132,7 +132,7 @@ namespace GalsaTra
             return ",\"final_sha256_count\":" + hashed + ((keyed > 0) ? (",\"final_sha256_keyed_count\":" + keyed) : "") + ((omitted > 0) ? (",\"final_sha256_omitted_count\":" + omitted) : "") + ",\"final_sha256_listed\":" + (list ? "true" : "false") + ",\"final_sha256_note\":" + MiniJson.Q(list ? "final_sha256 = the sha256 the real write of these same local bytes returns for that file (keyed: content with secrets, never the plain SHA-256)." : "The server computed the final sha256 of these files; with summary_only they are not listed: list_sha256:true lists them.");
         }
     }
-    internal static class AgentMcp504Queries
+    internal static class AgentMcpQueries
     {
         /// <summary>
         /// Returns the request with the queries value replaced by null and puts the original text
@@ -288,7 +288,7 @@ namespace GalsaTra
             return "grep_files: the GalsaTra app on this PC or the GalsaTra server is older than these tools and does not know queries. Nothing was searched: run the searches one by one with pattern.";
         }
     }
-    internal static class AgentMcp504Open
+    internal static class AgentMcpOpen
     {
         /// <summary>
         /// When true, Compact returns at once without changing anything.
