@@ -216,12 +216,12 @@ internal static partial class AgentMcpServer {
       }
       bool open = tool == "open_project";
       if (_staleSaid) return rpc;                 // una linea por conversacion
-      if (open && _staleSaidOpen) return rpc;     // open_project: anuncio propio (#91)
+      if (open && _staleSaidOpen) return rpc;     // open_project: anuncio propio
       string inst = InstalledVersionNow();
       if (inst == null) return rpc;
       Func<string> rh2 = RunningVersionHookForTest;
       string run = rh2 != null ? rh2() : AsmVersion();
-      // #174: the reconnect prognosis - the version a fresh client would start right now.
+      // The reconnect prognosis - the version a fresh client would start right now.
       string revUsed = ReconnectVersionNow();
       // Examples are gathered only for open_project; every other tool passes "" so its notice
       // lists none.
@@ -233,7 +233,7 @@ internal static partial class AgentMcpServer {
       }
       string text;
       if (open && NoToolMissing(rpc)) {
-        // #95: the one-line voice - nothing missing, installed build is
+        // The one-line voice - nothing missing, installed build is
         // NEWER, say so and that's it (the person decides when to update).
         text = StaleToolsOneLine(run, inst, revUsed);
       } else {
@@ -610,7 +610,7 @@ internal static partial class AgentMcpServer {
       // The previous-session map is keyed by the project name trimmed and lowercased;
       // PreviousSessionOfConversation looks it up with the same normalisation.
       _sessioni[s.LocalGrant] = s;
-      // #137: el ultimo server_session_id de la conversacion de este
+      // El ultimo server_session_id de la conversacion de este
       // project_name - para que continue_session distinga sesion muerta
       // de sesion ajena cerrada.
       if (s.ServerId != "" && !string.IsNullOrEmpty(project))

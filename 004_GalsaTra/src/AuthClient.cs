@@ -816,7 +816,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// ACC-DEL-03 — step 1: il server spedisce il codice di cancellazione.
+        /// Step 1: il server spedisce il codice di cancellazione.
         /// </summary>
         public static ApiResponse RequestDeleteCode(string bearerToken)
         {
@@ -827,7 +827,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// ACC-DEL-03 — step 2: richiesta di cancellazione CON re-auth (codice +
+        /// Step 2: richiesta di cancellazione CON re-auth (codice +
         /// email di conferma). Stessa regola di successo di DeleteMe(bearer).
         /// </summary>
         public static ApiResponse DeleteMe(string bearerToken, string code, string confirmEmail)

@@ -5,7 +5,7 @@
 namespace GalsaTra;
 
 /// <summary>
-/// The CLOSED typed correction scope (UP-6).
+/// The CLOSED typed correction scope.
 /// </summary>
 public enum CorrectionScope
 {

@@ -1070,7 +1070,7 @@ namespace GalsaTra
             }
         }
 
-        // Lane 9.6.2.1 self-heal step 3 (config_missing leg): mirror entry
+        // Self-heal (config_missing leg): mirror entry
         // says active/pending_add but definitive cfg is missing. Mark the
         // mirror entry 'config_missing' so the dropdown shows the warning
         // state. Does NOT touch tombstones — cloud remains the authority

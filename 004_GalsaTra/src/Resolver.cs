@@ -869,7 +869,7 @@ namespace GalsaTra
         // v12 T-055 helper
         private static KeyValuePair<string, object> KV(string k, object? v) => new KeyValuePair<string, object>(k, v!);
 
-        // v2.5.0.3 T-055 phase 1: Resolver events emise.
+        // Resolver events emise.
         private static void EmitTelemetry(string eventType, string severity, string siteName, params KeyValuePair<string, object>[] kvs) {
             try {
                 var d = new Dictionary<string, object>();

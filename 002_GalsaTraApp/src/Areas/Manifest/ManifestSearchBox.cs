@@ -24,7 +24,7 @@ namespace GalsaTra.App.Areas.Manifest
 {
     /// <summary>
     /// The one expanding search field. It owns the lens, the clear button and the keyboard path;
-    /// callers own the query and the filtering. Expanded it reads as the .sn-search field (#363):
+    /// callers own the query and the filtering. Expanded it reads as the .sn-search field:
     /// the dark lens inside a white box, so the two sit together; collapsed it is a 40px grey
     /// square, a plain point of entry. The box grows, it is not replaced. State, not typography,
     /// tells the two apart. The clear button is always inside the box, never at a page's edge.

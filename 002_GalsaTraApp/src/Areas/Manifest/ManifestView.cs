@@ -574,7 +574,7 @@ internal sealed partial class ManifestView : Grid
         HeadingBlock.VerticalAlignment = VerticalAlignment.Center;
         // Rules count only after load, so before load this call creates no Copy rules link.
         bool rulesShown = _loaded && ManifestProtocol.RuleCount(_items) > 0;
-        if (rulesShown) CopyRulesLink = new TextLink("Copy rules", () => CopyAllRules()); // EXACTLY the rule lines (issue 15)
+        if (rulesShown) CopyRulesLink = new TextLink("Copy rules", () => CopyAllRules()); // EXACTLY the rule lines
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 24 };
         btns.VerticalAlignment = VerticalAlignment.Center;
         btns.HorizontalAlignment = HorizontalAlignment.Right;

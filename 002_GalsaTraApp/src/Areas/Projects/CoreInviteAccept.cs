@@ -84,7 +84,7 @@ namespace GalsaTra.App.Areas.Projects
         /// <summary>Parse an accept response's hosting block by hand, in the
         /// file's dialect. Sets Vaulted from credential_vaulted, then reads
         /// the credentials block field by field with defaults for protocol,
-        /// encryption and remote root.</summary>                          // #31
+        /// encryption and remote root.</summary>
         internal static Hosting Parse(string raw)
         {
             // A null response is treated as empty so the IndexOf calls below cannot throw. An

@@ -676,7 +676,7 @@ public sealed class CoworkingClient
         // QA2: the work as it is, keys closed — what the owner endorses in both modes.
         JsonArray strs(System.Collections.Generic.List<string> l) =>
             new JsonArray((l ?? new System.Collections.Generic.List<string>()).Select(x => (JsonNode)x).ToArray());
-        // PR-6: a path that is not a project path is not sent.
+        // A path that is not a project path is not sent.
         b["checkpoint"] = new JsonObject
         {
             ["done"] = strs(o.Done),
