@@ -788,7 +788,7 @@ namespace GalsaTra {
                 "Operazione di rollback bloccata da safety guard.",
                 detail: "SyncEngine rollback safety block");
 
-            // Issue #1 — Delete project diagnostic
+            // Delete project diagnostic
             ReasonCatalogV2.AddV2("delete_project_initiated", ReasonCategory.Diagnostic,
                 EventLevel.Info, "Eliminazione progetto: avviata",
                 "L'utente ha cliccato 'Elimina' nella schermata di modifica progetto.",
@@ -815,13 +815,13 @@ namespace GalsaTra {
                 "L'utente ha annullato l'eliminazione al modal 3-opzioni (Mantieni/Elimina/Annulla).",
                 detail: "GalsaTra.cs modal 3-opzioni Cancel branch");
 
-            // Issue #1 v13.2.40 follow-up — Edit project cancel button
+            // Edit project cancel button
             ReasonCatalogV2.AddV2("edit_project_cancelled", ReasonCategory.Diagnostic,
                 EventLevel.Info, "Modifica progetto: annullata",
                 "L'utente ha cliccato 'Annulla' nella schermata di modifica progetto: nessuna modifica salvata.",
                 detail: "GalsaTra.cs bCancel.Click in edit mode (Issue #1 v13.2.40)");
 
-            // Issue #7 — UI responsive start/pause
+            // UI responsive start/pause
             ReasonCatalogV2.AddV2("ui_optimistic_toggle", ReasonCategory.Ui,
                 EventLevel.Info, "UI play/pause: toggle ottimistico",
                 "Click su tasto play/pause: UI aggiornata immediatamente prima del callback runtime.",
@@ -834,7 +834,7 @@ namespace GalsaTra {
                 "Tasto sito ha cambiato stato visivo (active sync / idle aligned / alert) basato su runtime_state.",
                 detail: "SiteRow Paint logic 3-state visual (Issue #8 v13.2.40)");
 
-            // Issue #5 — Scheduler watchdog OSS site-stall
+            // Scheduler watchdog OSS site-stall
             ReasonCatalogV2.AddV2("site_no_cycle_warning", ReasonCategory.Cycle,
                 EventLevel.Warn, "Sito fermo: nessun cycle entro soglia",
                 "Il sito non ha completato cicli entro la soglia attesa (3x interval o 3 min). Watchdog osservativo.",
@@ -851,13 +851,13 @@ namespace GalsaTra {
                 correctionAction: "recreate_scheduler",
                 audience: ReasonAudience.Both);
 
-            // Issue #6 — Cycle speed monitor OSS
+            // Cycle speed monitor OSS
             ReasonCatalogV2.AddV2("rate_baseline_deviation_detected", ReasonCategory.Diagnostic,
                 EventLevel.Info, "Rate cycle: deviazione dal baseline",
                 "Il rate corrente del sito devia significativamente dal baseline 24h (>50%). Telemetry only, NESSUNA correzione automatica.",
                 detail: "SchedulerWatchdog.EvaluateSiteRateDeviation telemetry-only (Issue #6 v13.2.40, PM correzione: no correzione)");
 
-            // Issue #9 — Cleanup intent handling OSS
+            // Cleanup intent handling OSS
             ReasonCatalogV2.AddV2("cleanup_intent_detected", ReasonCategory.Diagnostic,
                 EventLevel.Warn, "Cleanup intent: conferma utente",
                 "L'utente ha confermato l'intenzione di rimuovere uno o piu' file dal progetto. ProjectCleanupPlan registra il cleanup come decisione canonica.",
@@ -901,7 +901,7 @@ namespace GalsaTra {
                 requiresHumanAction: true,
                 audience: ReasonAudience.Both);
 
-            // Issue #9 v13.2.41 — lifecycle emit per ProjectCleanupPlan + CleanupExecutor + CleanupVerifier + CleanupGuard
+            // Lifecycle emit per ProjectCleanupPlan + CleanupExecutor + CleanupVerifier + CleanupGuard
             ReasonCatalogV2.AddV2("cleanup_plan_created", ReasonCategory.Diagnostic,
                 EventLevel.Info, "Cleanup plan: creato",
                 "Un nuovo piano di cleanup e' stato creato per il progetto. Lista paths registrata, in attesa di preview e conferma utente.",
@@ -994,7 +994,7 @@ namespace GalsaTra {
                 requiresHumanAction: true,
                 audience: ReasonAudience.Both);
 
-            // Issue #10 v13.2.41 — drift mlock_rules.php detector + ResolverStateStore extension
+            // Drift mlock_rules.php detector + ResolverStateStore extension
             ReasonCatalogV2.AddV2("drift_probe_started", ReasonCategory.Diagnostic,
                 EventLevel.Info, "Drift detector: probe avviato",
                 "Inizio scansione defensive size/hash mismatch per verificare drift su file dichiarato InSync.",
@@ -1061,7 +1061,7 @@ namespace GalsaTra {
                 detail: "Resolver.ForceFullRescan emit a fine ciclo trigger",
                 actionText: "Nessuna azione richiesta");
 
-            // PM Issue #11 — diagnostica esplicita timeline cloud vs sintetico + retry + copia diagnostica
+            // Diagnostica esplicita timeline cloud vs sintetico + retry + copia diagnostica
             ReasonCatalogV2.AddV2("timeline_cloud_unreachable", ReasonCategory.Diagnostic,
                 EventLevel.Warn, "Timeline online non disponibile",
                 "Il fetch del log cloud (admin-tail / timeline-query) e' fallito. La sincronizzazione file NON risulta bloccata: GalsaTra locale continua a monitorare il progetto. La timeline mostra l'ultimo stato locale noto come fallback.",
@@ -1187,7 +1187,7 @@ namespace GalsaTra {
                 actionText: "Incolla nel ticket di supporto o report bug",
                 audience: ReasonAudience.Both);
 
-            // Issue #13 + Issue #5 v13.2.40 — connessione ripristinata post-errore FTP
+            // Connessione ripristinata post-errore FTP
             ReasonCatalogV2.AddV2("ftp_transport_success_observed", ReasonCategory.Diagnostic,
                 EventLevel.Info, "Transport FTP attivo",
                 "Operazione FTP riuscita (upload/download/delete/list/probe). TransportHealthStore aggiornato.",
@@ -1276,7 +1276,7 @@ namespace GalsaTra {
                 "Una transizione di stato UI è stata trattenuta da StateHoldPolicy per evitare flapping (es. Error↔Aligned in pochi secondi). Lo stato precedente resta visibile fino a conferma stabile (min-hold 5s).",
                 detail: "GalsaTra.cs StateHoldPolicy.ApplyHold; vedi context.proposed, confirmed, site");
 
-            // Issue #10 v13.2.40 P0.6 — diagnostic_evidence v1
+            // diagnostic_evidence v1
             ReasonCatalogV2.AddV2("evidence_emit_throttled", ReasonCategory.Diagnostic,
                 EventLevel.Debug, "Evidence dedotta entro finestra (throttled)",
                 "EvidenceCollector ha rilevato un osservazione duplicata della stessa anomalia entro la DEDUP_WINDOW (5 min). Il record è stato saltato per evitare disk thrash; lo stato è già rappresentato dal record esistente.",
@@ -1299,7 +1299,7 @@ namespace GalsaTra {
                 detail: "UserFacingState.cs case resolve_parallel_upload return early con State=Syncing quando ctx.FirstSyncCompleted=true",
                 audience: ReasonAudience.Both);
 
-            // PM Step 4 v13.2.41: nuovi SnLog events (audit/observabilità)
+            // Nuovi SnLog events (audit/observabilità)
             // Riferimenti: ADR-146 (article: large project misleading UX), ADR-149 (wiring)
             ReasonCatalogV2.AddV2("large_project_pending_transfer", ReasonCategory.Ui,
                 EventLevel.Info, "Trasferimento in corso",
@@ -1338,7 +1338,7 @@ namespace GalsaTra {
                 detail: "ProjectModeDetector.Detect: pure function. SiteEvidenceCollector.EmitProjectModeChangedIfDifferent confronta con runtime_state.flags.project_mode precedente.",
                 audience: ReasonAudience.Both);
 
-            // Phase 6 v13.2.42 Checkpoint 5 — LargeProjectUx 4 stati user-facing nuovi.
+            // LargeProjectUx 4 stati user-facing nuovi.
             // PM mandate 2026-05-06: distinzioni visibili per minimizzare UX confusion
             // "perché 200k resta verde mentre 23k mostra trasferimento?" applicato a 200k.
             ReasonCatalogV2.AddV2("large_project_initial_bootstrap", ReasonCategory.Ui,
