@@ -166,7 +166,7 @@ namespace GalsaTra
             s = Regex.Replace(s, @"[\w\.\-]+@[\w\.\-]+\.\w+", "<email>", RegexOptions.IgnoreCase);
 
             // 3) Token-like: stringhe >=24 char alfanumerici 'forti' (base64/hex).
-            //    Lane 2.7: soglia abbassata da 32 a 24 char perche' hash e id
+            //    soglia abbassata da 32 a 24 char perche' hash e id
             //    piu' corti finivano in diag.jsonl.
             s = Regex.Replace(s, @"\b[A-Za-z0-9_\-]{24,}\b", "<token>");
 

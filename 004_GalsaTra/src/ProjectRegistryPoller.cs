@@ -54,7 +54,7 @@ namespace GalsaTra
         /// CompareExchange sets it to 1 on tick entry and the finally block puts it back to 0. A
         /// tick that finds 1 only reschedules.
         /// </summary>
-        private static int _reentrancyGuard; // 0 idle / 1 in-tick (Lane 9.1)
+        private static int _reentrancyGuard; // 0 idle / 1 in-tick
         /// <summary>
         /// Counts ticks whose events call failed or threw. It drives the backoff, blocks
         /// TriggerBurst while above zero, and is cleared by a successful events call, a successful
@@ -66,7 +66,7 @@ namespace GalsaTra
         /// goes back to zero on a clean tick or right after a reconcile is ordered.
         /// </summary>
         private static int _giriIndietro;
-        // Lane 9.3: il polling normale (120s) e' sempre attivo (rete di
+        // il polling normale (120s) e' sempre attivo (rete di
         // sicurezza integrita'). In idle aspettiamo un multiplo del
         // normale. Default 1 = nessun cambiamento.
         private static volatile int _idleNormalMultiplier = 1;
@@ -873,7 +873,7 @@ namespace GalsaTra
         }
 
         // ----------------------------------------------------------------
-        //  Test seam (Lane 9.1 ConnectionTest)
+        //  Test seam (ConnectionTest)
         // ----------------------------------------------------------------
         public static bool _TestIsRunning() { return _running; }
         /// <summary>

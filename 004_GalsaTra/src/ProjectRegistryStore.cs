@@ -15,7 +15,7 @@ using System.Text.Json;
 
 namespace GalsaTra
 {
-    // Lane 8: Desktop-side durable mirror of the per-user portal registry.
+    // Desktop-side durable mirror of the per-user portal registry.
     //
     // DESIGN CONTRACT:
     //
@@ -135,7 +135,7 @@ namespace GalsaTra
             /// changes it.
             /// </summary>
             public int RetryCount;
-            // Lane 9.1: per-site event version watermark. We track the
+            // per-site event version watermark. We track the
             // highest registry_version observed in an event for THIS
             // specific project. The aggregate RegistrySnapshot.RegistryVersion
             // is too coarse: a stale restore event for site-A could be
@@ -149,7 +149,7 @@ namespace GalsaTra
             // any versioned event.
             public int LastEventVersion;
 
-            // Lane 9.4: server region 宿主/SFTP 主机 (秘密: 不内嵌 definitive 凭据;
+            // server region 宿主/SFTP 主机 (秘密: 不内嵌 definitive 凭据;
             // 但 host/protocol/remote_root 是服务器只读容器 — 用来重建本机
             // project_sites.json, 这样 store 在删除本地 cfg 后依旧可读出
             // 这些值)。
@@ -207,7 +207,7 @@ namespace GalsaTra
         // ---- DiffPlan / CloudReplaceReport (recovery-path helpers) -------
 
         /// <summary>
-        /// Lane 8.1 in-memory plan for applying a fresh portal read back
+        /// in-memory plan for applying a fresh portal read back
         /// into the local mirror. Returned by ValidateAndBuildDiff and
         /// consumed by ApplyDiff. The plan is purely declarative: nothing
         /// is mutated until ApplyDiff commits.
@@ -243,7 +243,7 @@ namespace GalsaTra
             /// <summary>Site names currently in the local mirror (status=
             /// active or pending_add) that are absent from the remote
             /// active set. Recorded for telemetry only — cross-host
-            /// missing-from-remote does NOT auto-delete (Lane 8 Rule).</summary>
+            /// missing-from-remote does NOT auto-delete.</summary>
             public List<string> LocalActiveAbsentFromRemote = new List<string>();
 
             /// <summary>Remote tombstones NOT already present in the local
@@ -259,7 +259,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Lane 8.1 fail-closed report returned by ReplaceFromCloud so the
+        /// fail-closed report returned by ReplaceFromCloud so the
         /// caller can record summary telemetry without reparsing the body.
         /// </summary>
         public sealed class CloudReplaceReport
@@ -289,7 +289,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Lane 8.1 in-memory snapshot of the remote /api/list payload.
+        /// in-memory snapshot of the remote /api/list payload.
         /// Stage 1 parses these fields off the Transfer in the adapter;
         /// Stage 2 calls ValidateAndBuildDiff with it. Keeping the
         /// observation in a typed object (rather than passing the raw
@@ -467,7 +467,7 @@ namespace GalsaTra
         // ---- Mutators -----------------------------------------------------
 
         /// <summary>
-        /// Record a project the local user just created (Lane 9.3).
+        /// Record a project the local user just created.
         /// Sets the Projects entry with status=pending_add so other
         /// sources of truth (e.g. startup self-heal) know NOT to
         /// tombstone it based on cloud absence. Refuses to act when the
@@ -528,7 +528,7 @@ namespace GalsaTra
                 {
                     snap.Projects[siteName].Status = "active";
                     snap.Projects[siteName].UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-                    // Lane 9.1: remember the event version this entry was
+                    // remember the event version this entry was
                     // last confirmed against by the server.
                     if (registryVersion > 0 && registryVersion > snap.Projects[siteName].LastEventVersion)
                         snap.Projects[siteName].LastEventVersion = registryVersion;
@@ -624,7 +624,7 @@ namespace GalsaTra
             var snap = Load(userId);
             lock (_lock)
             {
-                // Lane 9.2: REJECT unversioned MarkDeleted (registryVersion <= 0).
+                // REJECT unversioned MarkDeleted (registryVersion <= 0).
                 // An unversioned tombstone write cannot be ordered against
                 // other events and could later be overridden by an
                 // UpsertActive on the same site. The delete path is
@@ -681,7 +681,7 @@ namespace GalsaTra
                 // watermark update that follows cannot miss.
                 if (!snap.Projects.ContainsKey(siteName))
                 {
-                    // Lane 9.3: always materialize a Projects entry alongside
+                    // always materialize a Projects entry alongside
                     // the tombstone, so the UI does not have to derive the
                     // deleted state purely from the tombstone map.
                     snap.Projects[siteName] = new ProjectEntry
@@ -749,7 +749,7 @@ namespace GalsaTra
         /// Add (or update) the canonical active entry for a cloud-enumerated
         /// site name. Used to repair local mirrors that have lost a project
         /// entry but are still visible in the portal registry.
-        /// Lane 9.1: tombstone-clear-on-restore is built into UpsertActive
+        /// tombstone-clear-on-restore is built into UpsertActive
         /// itself, guarded by a stale-event gate that keeps us from
         /// clearing a tombstone on an older event.
         /// </summary>
@@ -761,7 +761,7 @@ namespace GalsaTra
             var snap = Load(userId);
             lock (_lock)
             {
-                // Lane 9.1 stale-event gate: ignore an event whose version is older
+                // stale-event gate: ignore an event whose version is older
                 // than what we already know about THIS site. Callers that don't
                 // have a server version (registryVersion <= 0) are unaffected.
                 if (registryVersion > 0
@@ -773,7 +773,7 @@ namespace GalsaTra
                     catch { }
                     return;
                 }
-                // Lane 9.1: clear any tombstone on UpsertActive. The
+                // clear any tombstone on UpsertActive. The
                 // caller has just confirmed that this site should be
                 // active in the canonical registry, so a stale tombstone
                 // that survived a prior session must not win.
@@ -824,7 +824,7 @@ namespace GalsaTra
             }
         }
 
-        // ---- Lane 8.1: Replace + DiffPlan + ApplyDiff --------------------
+        // ---- Replace + DiffPlan + ApplyDiff --------------------
         //
         // These helpers let callers consume a fresh, validated portal read
         // while keeping the in-memory mirror safe: a failed enumeration
@@ -914,7 +914,7 @@ namespace GalsaTra
                             // positive check, so a listing version of 0 never lowers it.
                             if (cloudRegistryVersion > snap.Projects[site].LastEventVersion)
                                 snap.Projects[site].LastEventVersion = cloudRegistryVersion;
-                            // Lane 9.4: cloud row 自带服务器真值 → 同步到本地镜像,
+                            // cloud row 自带服务器真值 → 同步到本地镜像,
                             // 这样本地 cfg 即便被 reset 也有恢复路径。
                             if (entry != null)
                             {
@@ -948,7 +948,7 @@ namespace GalsaTra
                                 CreatedByWorkstation = workstationLabel ?? "cloud_hydrate",
                                 UpdatedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                                 LastEventVersion = cloudRegistryVersion,
-                                // Lane 9.4: the server listing carries
+                                // the server listing carries
                                 // host/protocol/remote_root; persist them so a
                                 // cold start can rebuild project_sites.json with
                                 // each project's own remote_root.
@@ -1043,7 +1043,7 @@ namespace GalsaTra
             return report;
         }
 
-        // ---- Lane 9.6.2.3: GetVisibleProjects ---------------------------
+        // ---- GetVisibleProjects ---------------------------
         //
         // Returns the set of Projects entries that the UI dropdown should
         // present: 'active', 'pending_add', 'error_registry', 'config_missing'.
@@ -1305,7 +1305,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Lane 8.1 Stage 2: commit a plan returned by
+        /// commit a plan returned by
         /// <see cref="ValidateAndBuildDiff"/> inside one lock, ending with
         /// at most one Save.
         ///
@@ -1461,7 +1461,7 @@ namespace GalsaTra
                 // Integers are written unquoted. ExtractIntField reads only digits and a minus
                 // sign, so the value must start right after the colon apart from spaces or tabs.
                 sb.Append("\"retry_count\":").Append(e.RetryCount).Append(",");
-                // Lane 9.4 host/protocol/remote_root 持久化, 这样本机冷启动/状态钳闭都不丢失。
+                // host/protocol/remote_root 持久化, 这样本机冷启动/状态钳闭都不丢失。
                 sb.Append("\"host\":\"").Append(JsonEscape(e.Host ?? "")).Append("\","); 
                 sb.Append("\"protocol\":\"").Append(JsonEscape(e.Protocol ?? "")).Append("\","); 
                 sb.Append("\"remote_root\":\"").Append(JsonEscape(e.RemoteRoot ?? "")).Append("\",");
@@ -1579,10 +1579,10 @@ namespace GalsaTra
                     UpdatedAtUtc = ExtractStringField(body, "updated_at_utc"),
                     LastError = ExtractStringField(body, "last_error"),
                     RetryCount = ExtractIntField(body, "retry_count"),
-                    // Lane 9.1: mirror files without a last_event_version
+                    // mirror files without a last_event_version
                     // field decode to 0 (no-event-yet).
                     LastEventVersion = ExtractIntField(body, "last_event_version"),
-                    // Lane 9.4 类型: host/protocol/remote_root optional strings.
+                    // 类型: host/protocol/remote_root optional strings.
                     Host = ExtractStringField(body, "host"),
                     Protocol = ExtractStringField(body, "protocol"),
                     RemoteRoot = ExtractStringField(body, "remote_root")
