@@ -48,7 +48,7 @@ namespace GalsaTra
             // string, takes the read path below.
             bool isWrite = WriteVerbs.Contains(verb ?? "");
 
-            // Phase 1.5 / §1.8 — .sync/.galsatra are GalsaTra control-plane, never agent-accessible:
+            // .sync/.galsatra are GalsaTra control-plane, never agent-accessible:
             // denied for read AND write (the 2026-10-01 Delete(recursive) incident guard).
             if (IsControlPath(rel))
                 return AgentDecision.Make(AgentVerdict.Deny, isWrite ? AgentSeverity.Grave : AgentSeverity.Medium,
@@ -76,7 +76,7 @@ namespace GalsaTra
                 return AgentDecision.Make(AgentVerdict.Deny, AgentSeverity.Light, "DENY_CLOUD_UNREACHABLE_FOR_WRITE",
                     "cloud authority unreachable", "retry shortly; no blind write without the turn");
 
-            // Phase 1.8 — server-owned read-only set (server-truth A5): manifest mirror ∪ login
+            // Server-owned read-only set (server-truth A5): manifest mirror ∪ login
             // journal ∪ convention, via the one shared predicate.
             if (st != null && !string.IsNullOrEmpty(st.SyncDir))
             {
@@ -211,7 +211,7 @@ namespace GalsaTra
             return false;
         }
 
-        // Read/list early deny for .sync/.galsatra (Phase 1.5). Null ⇒ denied/unsafe.
+        // Read/list early deny for .sync/.galsatra. Null ⇒ denied/unsafe.
         internal static string ReadPathAllowedRel(string p)
         {
             // Only the root-escape and control-path rules apply here; unlike Authorize, secret

@@ -9,7 +9,7 @@ using System.IO;
 namespace GalsaTra
 {
     /// <summary>
-    /// 7.5.37 P7.4: LE Escape Hatch — force_full_safe mode persistente.
+    /// LE Escape Hatch — force_full_safe mode persistente.
     /// Sblocco emergenza: se il mode configurato produce
     /// stati bloccanti inattesi, utente può forzare mode FULL_SAFE
     /// persistente finchè non viene esplicitamente rimosso.

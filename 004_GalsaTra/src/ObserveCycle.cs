@@ -698,7 +698,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// GalsaTra v11.7.15 (R2 Bridge Write Transaction Phase 3): rewrite the agent-readable
+        /// Rewrite the agent-readable
         /// local inventory. Header documents the file as a read-only observation, never a file copy.
         ///
         /// One TSV line per cloud-visible file (rel path + UTC mtime). Noise paths are already
