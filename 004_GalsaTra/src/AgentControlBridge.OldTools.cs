@@ -103,7 +103,7 @@ namespace GalsaTra
         /// Running totals for a delete walk; Bytes is a long so a large total does not overflow an
         /// int.
         /// </summary>
-        internal sealed class DeleteSoFar91
+        internal sealed class DeleteSoFar
         {
             internal string WalkId = "";
             internal int SegmentsConfirmed;

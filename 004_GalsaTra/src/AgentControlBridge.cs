@@ -659,7 +659,7 @@ namespace GalsaTra
                 + SleptWhen(startedUtc, resumedUtc) + ",\"reason\":\"" + JEsc("the computer was asleep during this call; nothing was confirmed, retry - for this database " + (o == "EXEC" ? "write (db_exec)" : "call (op " + (o == "" ? "missing" : o) + ", not a known read)") + " only after a check. When the computer woke up GalsaTra stopped waiting for the GalsaTra cloud, so it does NOT know whether the statement ran: its outcome is UNKNOWN, not failed. GalsaTra commits inside the same worker on the server that then answers you, so the statement may have been committed there and only the answer was lost. Do NOT send it again blind: first check with db_query (the same WHERE as a SELECT, or SELECT COUNT(*)) the rows it would have touched. If the change is there, it succeeded: carry on. If nothing changed, send it again once. If it is half done, finish it with a statement that is safe to run twice (UPDATE ... WHERE on what is still missing, or INSERT ... ON DUPLICATE KEY UPDATE) rather than repeating the original." + SleptAfter) + "\"}";
         }
 
-        internal static string SleptDeleteJson(bool dryRun, DateTime startedUtc, DateTime resumedUtc, DeleteSoFar91 sofar)
+        internal static string SleptDeleteJson(bool dryRun, DateTime startedUtc, DateTime resumedUtc, DeleteSoFar sofar)
         {
             string head = "{\"ok\":false,\"error\":\"ASLEEP_DURING_CALL\",\"code\":\"ASLEEP_DURING_CALL\",\"op\":\"DELETE\",\"dry_run\":" + (dryRun ? "true" : "false");
             // A dry run is always retryable, and any progress record is ignored for it.

@@ -698,7 +698,7 @@ namespace GalsaTra
             {
                 b.Append(",\"head\":{");
                 bool first = true;
-                // The prefix passed to AgentMcp95Ctx.HeadValue is "data." exactly when the fields
+                // The prefix passed to AgentMcpCtx.HeadValue is "data." exactly when the fields
                 // come from the data wrapper.
                 string pf = root != null && MiniJson.Obj(root, "data") != null ? "data." : "";
                 // The head order is firstKeys first, then every HeadKeys entry not yet listed.
@@ -714,7 +714,7 @@ namespace GalsaTra
                     object v;
                     if (!o.TryGetValue(k, out v))
                         continue;
-                    v = AgentMcp95Ctx.HeadValue(k, v, pf);
+                    v = AgentMcpCtx.HeadValue(k, v, pf);
                     // If writing a value fails, the key is still shown, with an empty string as
                     // its value.
                     string js = MiniJson.Q("");
@@ -752,7 +752,7 @@ namespace GalsaTra
                     // The file shape is built from the whole parsed answer, not only from its data
                     // part. Both the shape and the try around it leave out file_shape when it is
                     // empty or when building it fails.
-                    Dictionary<string, object> shape = AgentMcp95Ctx.FileShape(root);
+                    Dictionary<string, object> shape = AgentMcpCtx.FileShape(root);
                     if (shape != null && shape.Count > 0)
                     {
                         if (!first)

@@ -27,7 +27,7 @@ namespace GalsaTra
     /// worse, for it - what decides a reply is the substance, not the number of bytes.
     /// (13.2.50.8)
     /// </summary>
-    internal static class AgentMcp95Ctx
+    internal static class AgentMcpCtx
     {
         // ------------------------------------------------------------------
         // 1. WHAT THIS SESSION HAS ALREADY READ.

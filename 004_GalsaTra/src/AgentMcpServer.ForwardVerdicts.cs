@@ -666,7 +666,7 @@ namespace GalsaTra
             // The previous array is left out entirely when it is empty.
             if (previous.Count > 0)
                 sb.Append(",\"previous\":[").Append(string.Join(",", previous.ToArray())).Append("]");
-            sb.Append(AgentMcp95Ctx.StateJsonPart());
+            sb.Append(AgentMcpCtx.StateJsonPart());
             return sb.Append("}").ToString();
         }
 
@@ -748,7 +748,7 @@ namespace GalsaTra
                     }
                 }
             }
-            AgentMcp95Ctx.Restore(state);
+            AgentMcpCtx.Restore(state);
             // Records the restored state as saved, so the next save check does not write it back
             // at once.
             _convSaved = ConversationFingerprint();
@@ -842,7 +842,7 @@ namespace GalsaTra
                 _sessioni.Clear();
                 _prevByProject.Clear();
             }
-            AgentMcp95Ctx.ResetForTest();
+            AgentMcpCtx.ResetForTest();
             StartConversationPersistence();
         }
 

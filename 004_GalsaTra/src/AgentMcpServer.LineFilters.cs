@@ -379,9 +379,9 @@ internal static partial class AgentMcpServer
 
     internal static string FitOpenProjectAnswer(string fwd, List<string> altri, bool rulesShownAbove, out string info)
     {
-        // Wraps the single flag into an OpenShown99 with only RulesAbove set; its other members
+        // Wraps the single flag into an OpenShown with only RulesAbove set; its other members
         // stay as the parameterless constructor leaves them.
-        return FitOpenProjectAnswer(fwd, altri, new OpenShown99 { RulesAbove = rulesShownAbove }, out info);
+        return FitOpenProjectAnswer(fwd, altri, new OpenShown { RulesAbove = rulesShownAbove }, out info);
     }
 
     private static bool NotaLunga99(string k)
@@ -443,13 +443,13 @@ internal static partial class AgentMcpServer
         return count;
     }
 
-    internal static string FitOpenProjectAnswer(string fwd, List<string> altri, OpenShown99 sh, out string info)
+    internal static string FitOpenProjectAnswer(string fwd, List<string> altri, OpenShown sh, out string info)
     {
         info = "";
         // Empty input is returned with an empty info.
         if (string.IsNullOrEmpty(fwd)) return fwd;
-        // A null OpenShown99 is treated as a default one.
-        if (sh == null) sh = new OpenShown99();
+        // A null OpenShown is treated as a default one.
+        if (sh == null) sh = new OpenShown();
         // altri are other parts counted against the same budget, so their bytes are added to this
         // answer's size for every check below.
         int altriB = 0;

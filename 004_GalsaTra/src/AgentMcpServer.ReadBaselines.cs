@@ -200,7 +200,7 @@ namespace GalsaTra {
                 }
                 // Stamped with UtcNow, not a passed-in time. The same value orders eviction and is
                 // shown as HH:mm UTC in the baseline note.
-                _letture95[nk] = new LetturaConv95 { Sha = sha, Grant = grant ?? "", At = DateTime.UtcNow, How = how ?? "" };
+                _letture95[nk] = new LetturaConv { Sha = sha, Grant = grant ?? "", At = DateTime.UtcNow, How = how ?? "" };
             }
         }
 
@@ -230,11 +230,11 @@ namespace GalsaTra {
             return "recorded: this download is the BASELINE of this session for the files it saved (as a whole read_file is) - edit_file, upload_path or write_file of them need no stat_many and no if_match while they stay as downloaded (sha256 above: the real file, also for a REDACTED copy).";
         }
 
-        private static LetturaConv95 Read95For(string project, string path)
+        private static LetturaConv Read95For(string project, string path)
         {
             lock (_letture95)
             {
-                LetturaConv95 r;
+                LetturaConv r;
                 // Returns null when nothing is remembered for that project and path.
                 return _letture95.TryGetValue(Lettura95Key(project, path), out r) ? r : null;
             }
@@ -274,7 +274,7 @@ namespace GalsaTra {
                     // upload_path entries name their file with remote_path and fall back to path.
                     if (path == "" && pathKey == "remote_path") path = AgentControlBridge.TopLevelStr(obj, "path") ?? "";
                     if (path == "") return obj;
-                    LetturaConv95 r = Read95For(project, path);
+                    LetturaConv r = Read95For(project, path);
                     // A read recorded under this same grant is skipped, because this session
                     // already holds that file's baseline.
                     if (r == null || r.Grant == gid) return obj;

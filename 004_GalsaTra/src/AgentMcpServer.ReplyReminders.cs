@@ -417,7 +417,7 @@ namespace GalsaTra
             int recentlyAnswered = SynN(syn, "recently_answered");
             int unassigned = SynN(syn, "unassigned_relevant");
             int askedByYou = SynN(syn, "asked_by_you_awaiting");
-            bool compact = AgentMcp95Ctx.IsCompact(syn);
+            bool compact = AgentMcpCtx.IsCompact(syn);
             // With the compact flag and omitNeedsReply together, the waiting-for-you count is also
             // dropped from the header.
             if (compact && omitNeedsReply)
@@ -477,7 +477,7 @@ namespace GalsaTra
             }
             // The awaiting line is only built when the agent has questions awaiting. Without it,
             // the header says how to list them with syndication_list.
-            string awaitingLine = askedByYou > 0 ? AgentMcp95Ctx.AwaitingLine(syn) : null;
+            string awaitingLine = askedByYou > 0 ? AgentMcpCtx.AwaitingLine(syn) : null;
             if (askedByYou > 0)
             {
                 parts.Add(SynPlural(askedByYou, "of your questions", "of your questions") + " still awaiting an answer" + (awaitingLine == null ? " (asked by your user's agents, also in earlier sessions; syndication_list asked_by \"me\" status \"WAITING\" lists them)" : " (listed below)"));

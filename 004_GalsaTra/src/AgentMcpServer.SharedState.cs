@@ -316,7 +316,7 @@ namespace GalsaTra
         /// Read tools, listed by name.
         /// </summary>
         internal static readonly string[] BaselineReadTools = { "read_file", "read_many", "stat", "stat_many", "grep_files", "download_path", "compare_file" };
-        static readonly Dictionary<string, LetturaConv95> _letture95 = new Dictionary<string, LetturaConv95>(StringComparer.Ordinal);
+        static readonly Dictionary<string, LetturaConv> _letture95 = new Dictionary<string, LetturaConv>(StringComparer.Ordinal);
         internal static readonly string[] Read95WriteTools = { "edit_file", "edit_files", "write_file", "write_files", "upload_path" };
         /// <summary>
         /// Each pair names the key that takes a local file path and the inline key whose content it
@@ -444,7 +444,7 @@ namespace GalsaTra
             public string Tuple = "";
         }
 
-        sealed class LetturaConv95
+        sealed class LetturaConv
         {
             public DateTime At;
             public string Sha = "";
@@ -456,7 +456,7 @@ namespace GalsaTra
         /// SaveWhole is null unless assigned; Include uses the default case-sensitive string
         /// comparison.
         /// </summary>
-        internal sealed class OpenShown99
+        internal sealed class OpenShown
         {
             public bool RulesAbove;
             public bool AnswerFirstAbove;

@@ -202,9 +202,9 @@ return SynScrub(sb.ToString());
 /// <summary>Answer-first queue text for the conversations waiting for a reply, with ready-to-run calls per conversation; null when none wait.</summary>
 internal static string AnswerFirstText(string fwd) {
 Dictionary<string, object> o = OpenSyndication(fwd); if (o == null) return null;
-// Compact open responses go to AgentMcp95Ctx with the grant id taken from the raw text, or null,
+// Compact open responses go to AgentMcpCtx with the grant id taken from the raw text, or null,
 // and the reply clock. The rest of the method handles only the full form.
-if (AgentMcp95Ctx.IsCompact(o)) { var gm = Regex.Match(fwd ?? "", "\"grant_id\"\\s*:\\s*\"(agt_[0-9a-f]{32})\""); return AgentMcp95Ctx.AnswerFirstCompact(o, gm.Success ? gm.Groups[1].Value : null, ReplyNow()); }
+if (AgentMcpCtx.IsCompact(o)) { var gm = Regex.Match(fwd ?? "", "\"grant_id\"\\s*:\\s*\"(agt_[0-9a-f]{32})\""); return AgentMcpCtx.AnswerFirstCompact(o, gm.Success ? gm.Groups[1].Value : null, ReplyNow()); }
 List<object> nt = MiniJson.Arr(o, "needs_reply_topics"); var topics = new List<Dictionary<string, object>>();
 // Topics are kept only when they have a short_code or a conversation_id, because one of them is
 // needed to build the calls below.
@@ -413,7 +413,7 @@ st.LastKey = ReplyKey(st);
 if (st.Total <= 0) return null;
 st.LastShown = now;
 // Compact responses update the state and LastShown but return no text.
-if (AgentMcp95Ctx.IsCompact(o)) return null;
+if (AgentMcpCtx.IsCompact(o)) return null;
 return ReplyReminderText(st.Convs, st.Total, now, false);
 }
 }
