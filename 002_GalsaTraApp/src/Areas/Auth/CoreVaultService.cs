@@ -76,8 +76,8 @@ public sealed class CoreVaultSecretSource : IVaultSecretSource
             // gives Stored true, Length -1 and CanReveal false.
             check.Stored = i.FtpStored || i.FtpServerManaged;
             check.Length = i.FtpStored ? i.FtpLength : -1;
-            // Unreadable only describes a stored secret - the reveal path already reports it as
-            // "not stored" for a server-managed account with no local row, and so must this.
+            // Unreadable only describes a stored secret, a server-managed one included, as the
+            // workspace password field reads the same answer (the repair path, never "not stored").
             check.Unreadable = (i.FtpStored || i.FtpServerManaged) && i.FtpUnreadable;
             // No stored secret means no reveal at all, whatever the window flags say.
             if (!i.FtpStored) check.CanReveal = false;
