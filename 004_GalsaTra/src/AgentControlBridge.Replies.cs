@@ -172,7 +172,7 @@ namespace GalsaTra
             // The note's own acceptance, SEPARATE from the close: the member must be able to tell
             // "your handoff is stored and the session is closed" APART from "the server did not
             // keep your comment". A missing or unreadable answer is shown as not confirmed, NOT as true.
-            bool? cfb = sSummary != null ? AgentMcpServer.TopLevelBool(sSummary, "feedback_recorded") : (bool?)null;
+            bool? cfb = sSummary != null ? AgentMcpServer.TopLevelBool(sSummary, "feedback_recorded") : null;
             // This detects an explicit "feedback_recorded": null in the summary, which
             // TopLevelBool does not turn into true or false. It lets the answer repeat that null
             // instead of dropping the field.

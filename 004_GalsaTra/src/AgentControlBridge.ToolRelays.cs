@@ -131,7 +131,7 @@ namespace GalsaTra
             // example, declared 1000 with 1000 received gives size 1000 and received_bytes 1000,
             // and a mismatch shows up as two different numbers.
             return "{\"ok\":true,\"data\":{\"file\":\"" + JEsc(file) + "\",\"name\":\"" + JEsc(name) + "\",\"size\":"
-                + (size >= 0 ? size : (long)whole.Length) + ",\"mime\":\"" + JEsc(mime) + "\",\"sha256\":\"" + JEsc(sha)
+                + (size >= 0 ? size : whole.Length) + ",\"mime\":\"" + JEsc(mime) + "\",\"sha256\":\"" + JEsc(sha)
                 + "\",\"received_bytes\":" + whole.Length + ",\"data_b64\":\"" + Convert.ToBase64String(whole) + "\"}}";
         }
 

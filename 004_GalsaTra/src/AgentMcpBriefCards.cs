@@ -50,13 +50,13 @@ namespace GalsaTra
         /// Projects that have already received the WRITE card, compared case-insensitively; a null
         /// project is kept as the empty string.
         /// </summary>
-        private static readonly HashSet<string> _writeShown = new HashSet<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> _writeShown = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Projects that have already received the FINISH card, with the same comparison and null
         /// handling as the WRITE set.
         /// </summary>
-        private static readonly HashSet<string> _finishShown = new HashSet<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> _finishShown = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// UTC time of the last fetch attempt granted by TryFetchNow.
@@ -288,7 +288,7 @@ namespace GalsaTra
                     return fwd;
                 }
                 bool isRange = data.ContainsKey("is_range") && data["is_range"] is bool && (bool)data["is_range"];
-                Dictionary<string, object> compact = new Dictionary<string, object>((IEqualityComparer<string>)StringComparer.Ordinal);
+                Dictionary<string, object> compact = new Dictionary<string, object>(StringComparer.Ordinal);
                 string sha = MiniJson.Str(data, "sha256");
                 string fileSha = MiniJson.Str(data, "file_sha256");
                 // The two sizes get different defaults (-1 and -2), so file_size is dropped only
@@ -339,7 +339,7 @@ namespace GalsaTra
                 if (dropped == 0 && (string.IsNullOrEmpty(askedPath) || MiniJson.Str(data, "path") == askedPath)) {
                     return fwd;
                 }
-                Dictionary<string, object> answer = new Dictionary<string, object>((IEqualityComparer<string>)StringComparer.Ordinal);
+                Dictionary<string, object> answer = new Dictionary<string, object>(StringComparer.Ordinal);
                 // Rebuilds the top level with every other key kept and only "data" swapped for the
                 // compact form.
                 foreach (KeyValuePair<string, object> pair in root) {

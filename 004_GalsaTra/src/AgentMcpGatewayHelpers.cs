@@ -64,7 +64,7 @@ namespace GalsaTra
         /// </summary>
         internal static string Merge(List<string[]> files, string resp, HashSet<string> tooBig, bool list)
         {
-            Dictionary<string, string> byPath = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.Ordinal);
+            Dictionary<string, string> byPath = new Dictionary<string, string>(StringComparer.Ordinal);
             // Results are used only when the response says final_fingerprint is true; otherwise
             // only tooBig entries can produce notes.
             if (resp != null && Regex.IsMatch(resp, "\"final_fingerprint\"\\s*:\\s*true")) {
@@ -308,7 +308,7 @@ namespace GalsaTra
         internal static HashSet<string> Include(string args, out string err)
         {
             err = null;
-            HashSet<string> result = new HashSet<string>((IEqualityComparer<string>)StringComparer.Ordinal);
+            HashSet<string> result = new HashSet<string>(StringComparer.Ordinal);
             string raw = AgentMcpServer.TopLevelRaw(args ?? "", "include");
             if (raw == null || raw.Trim() == "null") {
                 return result;
@@ -544,7 +544,7 @@ namespace GalsaTra
                         }
                         // The session is copied so the current value in coord stays unchanged if
                         // the 80 threshold rejects this form.
-                        Dictionary<string, object> copy = new Dictionary<string, object>((IDictionary<string, object>)session);
+                        Dictionary<string, object> copy = new Dictionary<string, object>(session);
                         List<object> alsoWritten = new List<object>();
                         for (int i = 5; i < written.Count; i++) {
                             alsoWritten.Add((written[i] is Dictionary<string, object> d) ? MiniJson.Str(d, "path") : written[i]);

@@ -881,7 +881,7 @@ namespace GalsaTra
                 if (ReferenceEquals(data, root)) return AgentMcpServer.Json79(nd);
                 var no = new Dictionary<string, object>(StringComparer.Ordinal);
                 foreach (var kv in root)
-                    no[kv.Key] = kv.Key == "data" ? (object)nd : kv.Value;
+                    no[kv.Key] = kv.Key == "data" ? nd : kv.Value;
                 return AgentMcpServer.Json79(no);
             }
             catch { return fwd; }

@@ -310,7 +310,7 @@ namespace GalsaTra
             // writes run under the state's lock.
             lock (state)
             {
-                Func<KeyValuePair<int, string>> fetch = live.HasValue ? () => live.Value : (Func<KeyValuePair<int, string>>)null;
+                Func<KeyValuePair<int, string>> fetch = live.HasValue ? () => live.Value : null;
                 string text = ReplyReminderDecide(state, tool, ok, _argOnly(line), fwd, IsSignificantWrite(tool), ReplyNow(), fetch);
                 // FetchNow is consumed here by resetting the session's LastLive to
                 // DateTime.MinValue after a write that touched a listed conversation.

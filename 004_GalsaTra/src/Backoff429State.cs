@@ -74,7 +74,7 @@ namespace GalsaTra
                 int delaySec = new[] { 60, 120, 300, 900 }[idx];
                 // The new deadline counts from this hit and replaces the old one outright,
                 // including a longer one set by ApplyServerHint.
-                _backoffUntilTicks = DateTime.UtcNow.Ticks + (long)delaySec * TimeSpan.TicksPerSecond;
+                _backoffUntilTicks = DateTime.UtcNow.Ticks + delaySec * TimeSpan.TicksPerSecond;
                 // A throwing log call is swallowed, and the deadline above is already stored.
                 try { FO.Log("REMOTE_API_429_BACKOFF_ACTIVATE delay=" + delaySec + "s consec=" + _consecutive429); } catch {}
             }
@@ -106,7 +106,7 @@ namespace GalsaTra
             if (seconds <= 0) return;
             lock (_lock)
             {
-                long serverUntil = DateTime.UtcNow.Ticks + (long)seconds * TimeSpan.TicksPerSecond;
+                long serverUntil = DateTime.UtcNow.Ticks + seconds * TimeSpan.TicksPerSecond;
                 // A hint only lengthens the wait: with 60 s left, a 120 s hint gives 120 s and a
                 // 30 s hint changes nothing. The hit count is never touched here.
                 if (serverUntil > _backoffUntilTicks)

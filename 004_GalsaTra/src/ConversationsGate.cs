@@ -37,7 +37,7 @@ namespace GalsaTra
         internal static bool? Known(string site)
         {
             // A null or empty site always reads as unknown.
-            lock (_lk) { bool h; return string.IsNullOrEmpty(site) || !_solo.TryGetValue((site ?? "").Trim(), out h) ? (bool?)null : h; }
+            lock (_lk) { bool h; return string.IsNullOrEmpty(site) || !_solo.TryGetValue((site ?? "").Trim(), out h) ? null : h; }
         }
         internal static void Clear() { lock (_lk) _solo.Clear(); }
 
@@ -85,7 +85,7 @@ namespace GalsaTra
         {
             object v;
             // Only a genuine boolean counts. A string or number under solo_project gives null.
-            return d != null && d.TryGetValue("solo_project", out v) && v is bool ? (bool?)((bool)v) : (bool?)null;
+            return d != null && d.TryGetValue("solo_project", out v) && v is bool ? (bool)v : null;
         }
     }
 }

@@ -659,7 +659,7 @@ namespace GalsaTra
         {
             // Passing null unhooks the resolver. Otherwise the lambda keeps the provider and calls
             // it on every lookup, so each lookup sees the site list of that moment.
-            ConnectionHealthStore.SiteForRef = sites == null ? (Func<string, string>)null
+            ConnectionHealthStore.SiteForRef = sites == null ? null
                 : r => SiteForRef(r, sites);
         }
 

@@ -232,7 +232,7 @@ namespace CoreSeamBridge
             internal int Revision { get { return HasState ? Core.State.Revision : 0; } }
             internal bool Conflict { get { return Core != null && Core.Conflict; } }
             // Whether the server holds the hosting password; null when no hosting state came back.
-            internal bool? HostingPasswordStored { get { return HasState && Core.State.Hosting != null ? Core.State.Hosting.PasswordStored : (bool?)null; } }
+            internal bool? HostingPasswordStored { get { return HasState && Core.State.Hosting != null ? Core.State.Hosting.PasswordStored : null; } }
             internal string Describe() { return Core != null ? Core.Describe() : "no answer"; }
         }
 

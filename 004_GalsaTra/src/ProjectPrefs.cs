@@ -84,7 +84,7 @@ namespace GalsaTra
                 bool? v = null;
                 // A throwing chooser counts as "not chosen" for that key, so that key falls back
                 // to its default.
-                try { v = chosen == null ? (bool?)null : chosen(k); }
+                try { v = chosen == null ? null : chosen(k); }
                 catch { v = null; }
                 r[k] = v.HasValue ? v.Value : NotifyDefault(k);
                 any |= r[k];
@@ -116,7 +116,7 @@ namespace GalsaTra
             // null.
             bool fallback = Get(site, k, true);
             bool alternate = Get(site, k, false);
-            return fallback != alternate ? (bool?)null : fallback;
+            return fallback != alternate ? null : fallback;
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace GalsaTra
                 {
                     // The prior value, or null when there was none, is kept for each key so that a
                     // failed write can be undone exactly.
-                    bool p; before[c.Key] = e.Values.TryGetValue(c.Key, out p) ? (bool?)p : null;
+                    bool p; before[c.Key] = e.Values.TryGetValue(c.Key, out p) ? p : null;
                     e.Values[c.Key] = c.Value;
                 }
                 // The revision is captured under the lock together with the optimistic values, so

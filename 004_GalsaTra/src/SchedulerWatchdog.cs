@@ -824,7 +824,7 @@ namespace GalsaTra
             // A delta made up entirely of recorded sleep comes out zero or negative and is
             // dropped, which also keeps the division below from using zero.
             if (deltaMs <= 0 || intervalMs <= 0) return;
-            double ratio = (double)intervalMs / (double)deltaMs;
+            double ratio = (double)intervalMs / deltaMs;
             // Healthy band: ratio of configured interval to observed delta
             // between 0.5 and 1.5.
             if (ratio <= 1.5 && ratio >= 0.5) return;

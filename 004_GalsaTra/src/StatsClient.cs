@@ -1075,7 +1075,7 @@ namespace GalsaTra
             else return null;
             // NaN, infinities and negative values are rejected as well, so -3 gives null rather
             // than 0.
-            return double.IsNaN(d) || double.IsInfinity(d) || d < 0 ? (double?)null : d;
+            return double.IsNaN(d) || double.IsInfinity(d) || d < 0 ? null : d;
         }
 
         // A plain counter: a number or digits as text, rounded, up to the int
@@ -1086,7 +1086,7 @@ namespace GalsaTra
             // Rounds with Math.Round's default to-even rule, so 2.5 becomes 2 and 3.5 becomes 4.
             // Any value above int.MaxValue gives null.
             double? d = Measure(o, k);
-            return d == null || d.Value > int.MaxValue ? (int?)null : (int)Math.Round(d.Value);
+            return d == null || d.Value > int.MaxValue ? null : (int)Math.Round(d.Value);
         }
 
         internal static FactsData ParseFacts(Dictionary<string, object> o)

@@ -384,7 +384,7 @@ namespace GalsaTra {
                     // Contatore consultabile da GUI/admin.
                     List<string> newRemaining = allLines.GetRange(batchSize, allLines.Count - batchSize);
                     lock (_qLock) { CommitFlushLocked(queuePath, originalText, newRemaining); }
-                    Interlocked.Add(ref _discardedRejected, (long)toSend.Count);
+                    Interlocked.Add(ref _discardedRejected, toSend.Count);
                     FO.Log("TELEMETRY: Flush rejected " + resp.HttpStatus + " " + resp.Code + " → lotto di " + toSend.Count + " scartato");
                     return;
                 }

@@ -151,7 +151,7 @@ namespace GalsaTra
                 ClaudeConfigDir = w.ClaudeConfigDir, LocalAppData = w.LocalAppData,
                 Run = new McpAutoRegister.CfgRun(),
                 OpenConversationForTest = w.OpenConversation,
-                OptOut = w.OptOut ?? (Func<string>)(() => McpAutoRegister.OptOutReasonNow()),
+                OptOut = w.OptOut ?? (() => McpAutoRegister.OptOutReasonNow()),
                 // Windows Claude tools run from the app folder.
                 CliWorkDir = appDir,
             };
