@@ -99,7 +99,7 @@ public static class MacBatteryMath
         // A non-positive maximum would divide by zero and a negative current would give a negative
         // share, so both return null instead.
         if (max.Value <= 0 || current.Value < 0) return null;
-        var pct = (double)current.Value * 100d / max.Value;
+        var pct = current.Value * 100d / max.Value;
         // The value is rounded to the nearest integer with ties to even, then clamped: 4321 of
         // 5000 gives 86, 1 of 200 (0.5) gives 0, and 5200 of 5000 (104) gives 100.
         return (int)Math.Max(0, Math.Min(100, Math.Round(pct)));

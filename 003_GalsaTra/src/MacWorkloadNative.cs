@@ -138,7 +138,7 @@ namespace GalsaTra
             // Zero numer or denom values are rejected as well, so no caller ever receives a zero
             // in the ratio.
             if (mach_timebase_info(out t) != 0 || t.numer == 0 || t.denom == 0) { numer = 1; denom = 1; return; }
-            numer = (uint)t.numer; denom = (uint)t.denom;
+            numer = t.numer; denom = t.denom;
         }
 
         public ulong MachAbsoluteTime() { return mach_absolute_time(); }

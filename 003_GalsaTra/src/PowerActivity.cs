@@ -22,6 +22,6 @@ namespace GalsaTra
     public static class PowerActivity
     {
         public static IActivityHold ForThisPlatform()
-            => OperatingSystem.IsMacOS() ? new MacActivityHold() : (IActivityHold)NoActivityHold.Instance;
+            => OperatingSystem.IsMacOS() ? new MacActivityHold() : NoActivityHold.Instance;
     }
 }

@@ -78,7 +78,7 @@ internal sealed unsafe class WindowsCapacityProbe : ICapacityProbe
             if (GetSystemPowerStatus(out var s))
             {
                 r.PowerOk = true;
-                r.OnAc = s.ACLineStatus switch { 1 => true, 0 => false, _ => (bool?)null };
+                r.OnAc = s.ACLineStatus switch { 1 => true, 0 => false, _ => null };
                 // Flag 128 is "no system battery", 255 "unknown status".
                 r.HasBattery = (s.BatteryFlag & 128) == 0 && s.BatteryFlag != 255;
                 r.BatteryPercent = r.HasBattery && s.BatteryLifePercent <= 100 ? s.BatteryLifePercent : null;
