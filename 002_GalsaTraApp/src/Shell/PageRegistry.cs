@@ -93,7 +93,7 @@ public static class PageRegistry
         // only per-child staff names are not Core-computable yet (deferred, see the service file).
         hub.Register<IWorkspaceService>(!hub.SampleMode
             ? (CoreBoot.IsLoaded
-                ? (IWorkspaceService)new CoreWorkspaceService(hub)
+                ? new CoreWorkspaceService(hub)
                 : new UnwiredWorkspaceService())
             : new SampleWorkspaceService());
         // The workspace spine is a CHILD of the project implicitly; guardianship
@@ -106,32 +106,32 @@ public static class PageRegistry
         // protocol-bound; degrades to NotConfigured when the child is no one's manifest), scripted
         // in sample mode.
         hub.Register<IWorkloadCensusService>(!hub.SampleMode
-            ? (IWorkloadCensusService)new CoreWorkloadCensusService()
+            ? new CoreWorkloadCensusService()
             : new SampleWorkloadCensusService());
         // Cross-employer "Your work today" source (item 11; mirrors the census wiring
         // above). Core-backed in run mode (CoreContributorsCapacityService, protocol-bound,
         // whole census ONCE then in-memory filter/date-scope); scripted in sample mode.
         hub.Register<IContributorsCapacityService>(!hub.SampleMode
-            ? (IContributorsCapacityService)new CoreContributorsCapacityService()
+            ? new CoreContributorsCapacityService()
             : new SampleContributorsCapacityService());
         // Coworking state — the two-toggle consent hierarchy + observer header
         // visibility (coworking/23 §1/§4). Core-backed in run mode; an in-memory
         // service in sample mode (the BOUND style), sharing ONE instance between
         // the Connect (Workspace) and Lobby (Conversations) halves.
         hub.Register<ICoworkingPrefService>(!hub.SampleMode
-            ? (ICoworkingPrefService)new CoreCoworkingPrefService()
+            ? new CoreCoworkingPrefService()
             : new SampleCoworkingPrefService());
         // Coworking assignments follow the same sample-or-Core split as the preference service
         // above; run mode does not consult CoreBoot.IsLoaded for it.
         hub.Register<ICoworkingAssignmentsService>(!hub.SampleMode
-            ? (ICoworkingAssignmentsService)new CoreCoworkingAssignmentsService()
+            ? new CoreCoworkingAssignmentsService()
             : new SampleCoworkingAssignmentsService());
         // Visible history/audit (coworking/47 S4.24–26): the per-child receipt
         // service. Core-backed in run mode (CoreCoworkingActivityService —
         // activities + transition projection + signals); scripted sample so the
         // staging harness renders the receipt without a vault.
         hub.Register<ICoworkingActivityService>(!hub.SampleMode
-            ? (ICoworkingActivityService)new CoreCoworkingActivityService()
+            ? new CoreCoworkingActivityService()
             : new SampleCoworkingActivityService());
         // The tab gate has a single implementation, registered in both modes.
         hub.Register<IProjectTabGate>(new ProjectTabGate());

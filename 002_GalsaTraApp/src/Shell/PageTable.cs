@@ -72,7 +72,7 @@ public sealed class PageTable
 
     /// <summary>Pagine dell'area nell'ordine di registrazione.</summary>
     public IReadOnlyList<IPage> PagesOf(string? area)
-        => area is not null && _byArea.TryGetValue(area, out var list) ? (IReadOnlyList<IPage>)list : Array.Empty<IPage>();
+        => area is not null && _byArea.TryGetValue(area, out var list) ? list : Array.Empty<IPage>();
 
     /// <summary>Area senza pagine = non portata.</summary>
     public bool IsPorted(string area) => PagesOf(area).Count > 0;

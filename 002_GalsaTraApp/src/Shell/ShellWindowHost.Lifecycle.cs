@@ -116,7 +116,7 @@ internal sealed class ShellWindowHost : IShellWindow
 
     public double RenderScaling
     {
-        get { var w = _win; if (w != null) _lastRender = ((TopLevel)w).RenderScaling; return _lastRender; }
+        get { var w = _win; if (w != null) _lastRender = w.RenderScaling; return _lastRender; }
     }
     public double ScreenScaling
     {
@@ -130,7 +130,7 @@ internal sealed class ShellWindowHost : IShellWindow
                     // Prefers the primary screen's scaling and falls back to the window's render
                     // scaling; if the screens throw, the previously cached value is kept.
                     var s = w.Screens != null ? w.Screens.Primary : null;
-                    _lastScreen = s != null ? s.Scaling : ((TopLevel)w).RenderScaling;
+                    _lastScreen = s != null ? s.Scaling : w.RenderScaling;
                 }
                 catch { /* screens unavailable */ }
             }

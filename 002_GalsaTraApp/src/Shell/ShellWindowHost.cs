@@ -31,11 +31,11 @@ internal static class ShellStartup
     /// </summary>
     public const int WaitMs = 1500;
     /// <summary>ASCII 'oapp' -- kAEOpenApplication event id.</summary>
-    internal const uint KAEOpenApplication = (uint)0x6F617070;
+    internal const uint KAEOpenApplication = 0x6F617070;
     /// <summary>ASCII 'prdt' -- keyAEPropData parameter keyword on kAEOpenApplication.</summary>
-    internal const uint KeyAEPropData = (uint)0x70726474;
+    internal const uint KeyAEPropData = 0x70726474;
     /// <summary>Value of that parameter when the app was launched as a login item.</summary>
-    internal const uint KeyAELaunchedAsLogInItem = (uint)0x6C676974;
+    internal const uint KeyAELaunchedAsLogInItem = 0x6C676974;
 
     internal static ILaunchKindSource? LaunchSource { get; private set; }
 

@@ -66,7 +66,7 @@ namespace GalsaTra.App.Areas.Account
                 // A failure while reading the process path leaves null, which is passed to the
                 // bundle check unchanged.
                 string exe = null; try { exe = Environment.ProcessPath; } catch { }
-                return MacNotifierChoice.IsInsideAppBundle(exe) ? (ILoginItemNative)new MacLoginItemNative() : UnsupportedLoginItem.Instance;
+                return MacNotifierChoice.IsInsideAppBundle(exe) ? new MacLoginItemNative() : UnsupportedLoginItem.Instance;
             }
             catch { return UnsupportedLoginItem.Instance; }
         }

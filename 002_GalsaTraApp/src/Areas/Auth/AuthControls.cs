@@ -159,7 +159,7 @@ public sealed class SnCheckBox : Border
       _box.Background = fill;
       _box.BorderBrush = stroke;
       _mark.IsVisible = _checked;
-      _mark.Stroke = en ? (IBrush)Brushes.White : AuthUi.Muted;
+      _mark.Stroke = en ? Brushes.White : AuthUi.Muted;
       _label.Foreground = en ? AuthUi.Text : AuthUi.Muted;
    }
 

@@ -522,7 +522,7 @@ public sealed class AuthGateView : UserControl
             // request runs.
             if (child is Button or WelcomeRow)
             {
-                ((InputElement)child).IsEnabled = on;
+                child.IsEnabled = on;
             }
         }
         // Re-enabling also refreshes the countdown, so the resend link gets its ready look at once

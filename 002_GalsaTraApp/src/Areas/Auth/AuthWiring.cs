@@ -12,8 +12,8 @@ namespace GalsaTra.App.Areas.Auth;
 internal static class AuthWiring
 {
     internal static IAuthService AuthService(bool sampleMode) =>
-        sampleMode ? new SampleAuthService() : CoreBoot.IsLoaded ? (IAuthService)new CoreAuthService() : new UnwiredAuthService();
+        sampleMode ? new SampleAuthService() : CoreBoot.IsLoaded ? new CoreAuthService() : new UnwiredAuthService();
 
     internal static IVaultSourceFactory VaultSources(bool sampleMode) =>
-        sampleMode ? new SampleVaultSourceFactory() : CoreBoot.IsLoaded ? (IVaultSourceFactory)new CoreVaultSourceFactory() : new UnwiredVaultSourceFactory();
+        sampleMode ? new SampleVaultSourceFactory() : CoreBoot.IsLoaded ? new CoreVaultSourceFactory() : new UnwiredVaultSourceFactory();
 }

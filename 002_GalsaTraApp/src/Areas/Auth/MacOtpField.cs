@@ -126,7 +126,7 @@ internal sealed class MacOtpField : NativeControlHost
             StartPolling();
             // Deferred so the field can be in a window by the time it runs; FocusNative needs that
             // window to make the field first responder.
-            Dispatcher.UIThread.Post(() => { try { if (((InputElement) _owner.Input).IsFocused) FocusNative(); } catch { } }, DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(() => { try { if (_owner.Input.IsFocused) FocusNative(); } catch { } }, DispatcherPriority.Background);
             return new PlatformHandle(field, "NSView");
         }
         catch (Exception ex)

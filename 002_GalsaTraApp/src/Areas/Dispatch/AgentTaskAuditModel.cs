@@ -190,7 +190,7 @@ namespace GalsaTra.App.Areas.Dispatch
             // Non-boolean or absent "verified" values become null rather than false, so the
             // rendered row only claims a broken chain when the server said false.
             InsVerified = chain.ValueKind == JsonValueKind.Object && chain.TryGetProperty("verified", out var ver) && (ver.ValueKind == JsonValueKind.True || ver.ValueKind == JsonValueKind.False)
-                ? (bool?)(ver.ValueKind == JsonValueKind.True) : null;
+                ? (ver.ValueKind == JsonValueKind.True) : null;
             var res = O(r, "result_detail");
             // Strs returns empty lists when "result_detail" is missing, and the outcome rows turn
             // those into "none reported".

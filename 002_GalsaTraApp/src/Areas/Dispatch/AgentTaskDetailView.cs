@@ -257,7 +257,7 @@ public sealed class AgentTaskDetailModel
             m.ResultSummary = S(rs, "summary");
             var turns = D(rs, "turns");
             // Turns arrive as any JSON number and are truncated to int, so 12.7 becomes 12.
-            m.Turns = turns is null ? (int?)null : (int)turns.Value;
+            m.Turns = turns is null ? null : (int)turns.Value;
             m.CostUsd = D(rs, "cost_usd");
         }
         if (o.TryGetProperty("duration_estimate", out var de) && de.ValueKind == JsonValueKind.Object)
@@ -409,7 +409,7 @@ public sealed class AgentTaskStore
     {
         var a = Audit;
         if (a == null) return System.Threading.Tasks.Task.FromResult<string>(null);
-        return System.Threading.Tasks.Task.Run(() => { try { return a(site, taskId); } catch { return (string)null; } });
+        return System.Threading.Tasks.Task.Run(() => { try { return a(site, taskId); } catch { return null; } });
     }
 
     /// <summary>
@@ -515,7 +515,7 @@ public sealed class AgentTaskPanel : StackPanel
         var pr = _store.Prompt;
         // The three-argument Prompt delegate is narrowed to one argument by capturing this panel's
         // site and task id. A null Prompt stays null.
-        Audit = new AgentTaskAuditView(a, pr == null ? (System.Func<string, string[]>)null : prm => pr(_site, _taskId, prm));
+        Audit = new AgentTaskAuditView(a, pr == null ? null : prm => pr(_site, _taskId, prm));
         Children.Add(Audit);
     }
 }

@@ -283,7 +283,7 @@ internal sealed partial class ManifestView : Grid
         var d = ContextDetail;
         // Walks the detail's whole logical subtree and returns the first link whose text matches
         // exactly; null when no detail panel exists.
-        return d == null ? (TextLink?)null : d.GetLogicalDescendants().OfType<TextLink>().FirstOrDefault(l => l.Text == text);
+        return d == null ? null : d.GetLogicalDescendants().OfType<TextLink>().FirstOrDefault(l => l.Text == text);
     }
 
     /// <summary>

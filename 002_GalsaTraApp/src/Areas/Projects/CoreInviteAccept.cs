@@ -384,7 +384,7 @@ namespace GalsaTra.App.Areas.Projects
                 try { FO.Log("VAULT_FETCH_FAIL site=" + site + " err=" + perr); } catch { }
                 // server_managed becomes ServerManaged and not_found becomes NeedsReauth. Any
                 // other status records nothing and returns false.
-                var s = perr == "server_managed" ? "ServerManaged" : perr == "not_found" ? "NeedsReauth" : (string)null;
+                var s = perr == "server_managed" ? "ServerManaged" : perr == "not_found" ? "NeedsReauth" : null;
                 if (s == null) return false;
                 lock (CoreBoot.ConfigLock)
                 {

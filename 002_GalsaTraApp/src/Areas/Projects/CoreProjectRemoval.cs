@@ -151,7 +151,7 @@ namespace GalsaTra.App.Areas.Projects
             {
                 // Example: data {members_revoked: 3, owners_detached: 1} gives 4, and a missing
                 // field counts as 0. Any parse or cast failure returns 0.
-                var root = CoreSeamBridge.Json.Obj((Dictionary<string, object>)CoreSeamBridge.Json.ParseObject(raw ?? ""), "data");
+                var root = CoreSeamBridge.Json.Obj(CoreSeamBridge.Json.ParseObject(raw ?? ""), "data");
                 return (int)(CoreSeamBridge.Json.Num(root, "members_revoked", 0)
                              + CoreSeamBridge.Json.Num(root, "owners_detached", 0));
             }

@@ -176,7 +176,7 @@ namespace GalsaTra.App.Areas.Projects
                 result.Totals[row[0]]++;
             }
             Task gate = SearchGate != null ? SearchGate(q) : null;
-            return gate != null ? gate.ContinueWith(_ => (ProjectSearchResult)result, TaskScheduler.Default)
+            return gate != null ? gate.ContinueWith(_ => result, TaskScheduler.Default)
                                 : Task.FromResult<ProjectSearchResult>(result);
         }
 

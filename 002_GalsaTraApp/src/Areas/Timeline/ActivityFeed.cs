@@ -361,7 +361,7 @@ namespace GalsaTra.App.Areas.Timeline
                         sum += t.N;
                         seen = true;
                     }
-                return seen ? (int?)sum : null;
+                return seen ? sum : null;
             }
         }
 

@@ -211,7 +211,7 @@ namespace GalsaTra.App.Areas.Timeline
             // Focus goes to the row itself when onBox is false or the row's box cannot take focus.
             // The cue flag picks directional rather than pointer navigation.
             _rowsPanel.Refocus = (row, cue, onBox) =>
-                FocusQuiet(!onBox || !row.Box.Focusable ? (Control)row : row.Box,
+                FocusQuiet(!onBox || !row.Box.Focusable ? row : row.Box,
                     cue ? NavigationMethod.Directional : NavigationMethod.Pointer);
             _rowsPanel.KeyboardReveal = EnsureIndexVisible;
 

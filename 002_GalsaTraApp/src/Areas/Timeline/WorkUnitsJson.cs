@@ -153,7 +153,7 @@ internal static class WorkUnitsJson
         double v = (double)o;
         // NaN, infinities and negative values become null, so 0 stays a real reading while -1
         // reads as unknown.
-        return double.IsNaN(v) || double.IsInfinity(v) || v < 0 ? (double?)null : v;
+        return double.IsNaN(v) || double.IsInfinity(v) || v < 0 ? null : v;
     }
     internal static int? Int(Dictionary<string, object> d, string k)
     {
@@ -165,6 +165,6 @@ internal static class WorkUnitsJson
         // -2147483648. Fractions are truncated toward zero, so 2.9 gives 2, and infinities fall
         // outside the range and give null.
         return double.IsNaN(v) || v < int.MinValue || v > uint.MaxValue
-            ? (int?)null : v > int.MaxValue ? unchecked((int)(uint)v) : (int)v;
+            ? null : v > int.MaxValue ? unchecked((int)(uint)v) : (int)v;
     }
 }

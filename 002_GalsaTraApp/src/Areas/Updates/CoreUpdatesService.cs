@@ -351,13 +351,13 @@ namespace GalsaTra.App.Areas.Updates
             // A throwing build-stamp reader is treated like a missing stamp.
             try { builtUtc = _builtUtc(); } catch { builtUtc = null; }
             // Converted to local time before formatting; with no stamp, BuiltText receives null.
-            r.BuiltText = UpdatesText.BuiltText(builtUtc.HasValue ? builtUtc.Value.ToLocalTime() : (DateTime?)null);
+            r.BuiltText = UpdatesText.BuiltText(builtUtc.HasValue ? builtUtc.Value.ToLocalTime() : null);
             try { r.Notes = InstalledBuild.NotesFor(_changelog(), r.Version); } catch { r.Notes = ""; }
             // OTA off => the fact source is never asked.
             if (!_ota.Enabled) return r;
             // Facts are read only while OTA is on; when it is off, r.Facts keeps its default.
             CoreOtaWin.CurrentFacts(out var total, out var last);
-            r.Facts = UpdatesText.Facts(total, last.HasValue ? last.Value.ToLocalTime() : ((DateTime?)null));
+            r.Facts = UpdatesText.Facts(total, last.HasValue ? last.Value.ToLocalTime() : null);
             return r;
         }
 

@@ -125,7 +125,7 @@ internal sealed class ConnectionsView : StackPanel
     // The project's databases from the last load (empty before it), the editor opened last
     // and the outcome of the last database save.
     internal System.Collections.Generic.IReadOnlyList<DatabaseInfo> Databases =>
-        _c == null ? Array.Empty<DatabaseInfo>() : (System.Collections.Generic.IReadOnlyList<DatabaseInfo>)_c.Databases;
+        _c == null ? Array.Empty<DatabaseInfo>() : _c.Databases;
     /// <summary>
     /// Set on each Add or Edit before the editor is shown, so it holds the editor even when the
     /// user cancels.

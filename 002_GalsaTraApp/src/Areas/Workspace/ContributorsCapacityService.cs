@@ -544,7 +544,7 @@ namespace GalsaTra.App.Areas.Workspace
             double x = (double)v;
             // NaN, infinities and negatives are rejected too, so -5 becomes null rather than a
             // negative CPU or RAM figure, while 0 is kept.
-            return (double.IsNaN(x) || double.IsInfinity(x) || x < 0) ? (Nullable<double>)null : x;
+            return (double.IsNaN(x) || double.IsInfinity(x) || x < 0) ? null : x;
         }
 
         internal static Nullable<int> Int(Dictionary<string, object> d, string k)
@@ -553,14 +553,14 @@ namespace GalsaTra.App.Areas.Workspace
             // Num applies the same rejections first. The value is then rounded with Math.Round's
             // default midpoint-to-even rule: 41.6 gives 42 and 2.5 gives 2. A value above
             // int.MaxValue gives null instead of overflowing in the cast.
-            return x.HasValue && x.Value <= int.MaxValue ? (int)Math.Round(x.Value) : (Nullable<int>)null;
+            return x.HasValue && x.Value <= int.MaxValue ? (int)Math.Round(x.Value) : null;
         }
 
         private static Nullable<bool> Bool(Dictionary<string, object> d, string k)
         {
             object v;
             // Only a real boolean counts; the string true or the number 1 gives null.
-            return d != null && d.TryGetValue(k, out v) && v is bool ? (Nullable<bool>)(bool)v : null;
+            return d != null && d.TryGetValue(k, out v) && v is bool ? (bool)v : null;
         }
     }
 

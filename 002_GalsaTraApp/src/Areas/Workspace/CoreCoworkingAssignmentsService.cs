@@ -204,7 +204,7 @@ namespace GalsaTra.App.Areas.Workspace
         private static double? D(JsonElement o, string k)
         {
             JsonElement v;
-            return o.ValueKind == JsonValueKind.Object && o.TryGetProperty(k, out v) && v.ValueKind == JsonValueKind.Number ? (double?)v.GetDouble() : null;
+            return o.ValueKind == JsonValueKind.Object && o.TryGetProperty(k, out v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
         }
 
         /// <summary>

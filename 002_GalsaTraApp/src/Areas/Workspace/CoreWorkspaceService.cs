@@ -319,7 +319,7 @@ internal sealed class CoreWorkspaceService : IWorkspaceService
         {
             var raw = m.Name ?? "";
             int p = m.Presence;
-            d.Members.Add(new MemberInfo { UserId = m.UserId ?? "", Name = raw.Trim().Length > 0 ? CoreSeamBridge.Workspace.DisplayName(raw) : "", Email = m.Email ?? "", Role = m.Role ?? "", Status = m.Status ?? "", Online = p >= 0 ? (bool?)(p == 1) : null, LastSeenUtc = m.LastSeenUtc, JoinedUtc = CoreWorkspaceExtracts.Utc(m.JoinedUtc), LastActiveUtc = m.LastActivityUtc });
+            d.Members.Add(new MemberInfo { UserId = m.UserId ?? "", Name = raw.Trim().Length > 0 ? CoreSeamBridge.Workspace.DisplayName(raw) : "", Email = m.Email ?? "", Role = m.Role ?? "", Status = m.Status ?? "", Online = p >= 0 ? (p == 1) : null, LastSeenUtc = m.LastSeenUtc, JoinedUtc = CoreWorkspaceExtracts.Utc(m.JoinedUtc), LastActiveUtc = m.LastActivityUtc });
         }
         foreach (var inv in r.PendingInvites)
             d.Invites.Add(new InviteInfo { Id = inv.Id ?? "", Email = inv.Email ?? "", Role = inv.Role ?? "", InvitedBy = inv.InvitedBy ?? "", SentUtc = CoreWorkspaceExtracts.Utc(inv.SentUtc), ExpiresUtc = CoreWorkspaceExtracts.Utc(inv.ExpiresUtc) });

@@ -576,7 +576,7 @@ internal sealed class CoworkingModel
             checks.Add(new CwCheck
             {
                 Key = "provider", Label = CheckLabel("provider"),
-                Ok = pc.Providers.Count == 0 ? null : ready.Count > 0 ? true : runnable ? null : (bool?)false,
+                Ok = pc.Providers.Count == 0 ? null : ready.Count > 0 ? true : runnable ? null : false,
                 Detail = pc.Providers.Count == 0 ? "not measured" : ready.Count > 0 ? string.Join(" and ", ready) :
                     available.Count == 0 ? "neither is installed" : string.Join("; ", available.Select(x => x.Name + ": " + CapacityModel.ProviderText(x)))
             });

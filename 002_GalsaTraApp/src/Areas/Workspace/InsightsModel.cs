@@ -117,7 +117,7 @@ namespace GalsaTra.App.Areas.Workspace
             if (m == null)
             {
                 // Sample mode passes no lookup, so one guest model serves every view.
-                m = new InsightsModels(hub.SampleMode ? (Func<string>)null : delegate { return CoreBoot.UserId; });
+                m = new InsightsModels(hub.SampleMode ? null : delegate { return CoreBoot.UserId; });
                 // Registered so later views given the same hub find this instance.
                 hub.Register(m);
             }

@@ -136,7 +136,7 @@ internal sealed class SensitiveStartDialog
         // The veil's dismissal answers null, not false.
         layer = StyledDialog.Veil(part.Dialog, () => Done(null));
         // Escape on this layer is the cancel.
-        ((InputElement)layer).KeyDown += (s, e) =>
+        layer.KeyDown += (s, e) =>
         {
             // Escape answers false and marks the key handled, so it does not reach layers beneath.
             if (e.Key == Avalonia.Input.Key.Escape) { e.Handled = true; Done(false); }
@@ -145,7 +145,7 @@ internal sealed class SensitiveStartDialog
         // The host's own dismissal also answers null. Focus comes after the push, once the button
         // is in the visual tree.
         host.Push(layer, () => Done(null));
-        ((InputElement)CancelButton).Focus();
+        CancelButton.Focus();
         return tcs.Task;
     }
 }

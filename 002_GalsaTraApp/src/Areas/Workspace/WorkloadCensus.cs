@@ -266,7 +266,7 @@ namespace GalsaTra.App.Areas.Workspace
             double v = (double)o;
             // Negative values are rejected along with NaN and infinities, so -1 reads as absent,
             // the same as a missing key.
-            return Double.IsNaN(v) || Double.IsInfinity(v) || v < 0 ? (double?)null : v;
+            return Double.IsNaN(v) || Double.IsInfinity(v) || v < 0 ? null : v;
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace GalsaTra.App.Areas.Workspace
         {
             double? v = Num(d, k);
             return v == null || v.Value > Int32.MaxValue
-                ? (int?)null : (int)Math.Round(v.Value);
+                ? null : (int)Math.Round(v.Value);
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace GalsaTra.App.Areas.Workspace
         private static long? Long(Dictionary<string, object> d, string k)
         {
             double? v = Num(d, k);
-            return v == null || v.Value >= 9e15 ? (long?)null : (long)v.Value;
+            return v == null || v.Value >= 9e15 ? null : (long)v.Value;
         }
     }
 

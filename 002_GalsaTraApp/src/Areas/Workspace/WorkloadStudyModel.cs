@@ -166,7 +166,7 @@ internal sealed class WorkloadStudyModel
             // unrecorded count stays null and sinks to the bottom, below a count of zero.
             m.Blocks.Add(Top("repeated", BlockTitles[5],
                 "The kinds of work that ran most often.",
-                recipes, r => r.ExecutionCount.HasValue ? (double?)r.ExecutionCount.Value : null,
+                recipes, r => r.ExecutionCount.HasValue ? r.ExecutionCount.Value : null,
                 r => WorkloadText.Count(r.ExecutionCount!.Value) + (r.ExecutionCount.Value == 1 ? " run" : " runs"),
                 RepeatTip,
                 "Not recorded"));
@@ -366,7 +366,7 @@ internal sealed class WorkloadStudyModel
             Lead = "How much the resource figures of each kind of work can be trusted." };
         // Rows are ranked by execution count with the same rule as the most-repeated block, so
         // both blocks list the same recipes in the same order.
-        var ranked = Ranked(rs, r => r.ExecutionCount == null ? (double?)null : r.ExecutionCount.Value);
+        var ranked = Ranked(rs, r => r.ExecutionCount == null ? null : r.ExecutionCount.Value);
         foreach (var r in ranked.Take(TopN))
         {
             var parts = new List<string> { WorkloadText.Confidence(r.Confidence) };

@@ -110,7 +110,7 @@ namespace GalsaTra.App.Areas.Workspace
         {
             // The text is read back from the pill's child, which relies on WsUi.Pill giving a
             // Decorator whose child is a TextBlock.
-            get => _pill == null ? "" : ((TextBlock)((Decorator)_pill).Child).Text;
+            get => _pill == null ? "" : ((TextBlock)_pill.Child).Text;
             set
             {
                 var v = value ?? "";

@@ -35,7 +35,7 @@ namespace GalsaTra.App.Services.AgentHost
         public static ICoworkingCredentialSource Credential
         {
             get { return _credential; }
-            set { _credential = value ?? (ICoworkingCredentialSource)new NoCoworkingCredential(); }
+            set { _credential = value ?? new NoCoworkingCredential(); }
         }
         /// <summary>
         /// Shared by every call that supplies no source of its own.
@@ -63,7 +63,7 @@ namespace GalsaTra.App.Services.AgentHost
             if (IsExcluded(provider)) return null;
             bool completed;
             try { completed = cred != null && cred.Configured; } catch { completed = false; }
-            return completed ? (bool?)true : null;
+            return completed ? true : null;
         }
 
         /// <summary>Provider compatibility. Null for an excluded provider, an unparsable version or no tested range.</summary>

@@ -178,13 +178,13 @@ namespace GalsaTra.App.Services.Background
                 // returns true, while status 500 with an unlisted code returns false.
                 return Array.IndexOf(DbCodes, code) >= 0;
             }
-            Dictionary<string, object> data = root == null ? null : (Dictionary<string, object>)CoreSeamBridge.Json.Obj(root, "data");
-            List<object> connections = data == null ? null : (List<object>)CoreSeamBridge.Json.Arr(data, "connections");
+            Dictionary<string, object> data = root == null ? null : CoreSeamBridge.Json.Obj(root, "data");
+            List<object> connections = data == null ? null : CoreSeamBridge.Json.Arr(data, "connections");
             if (connections == null) return false;
             foreach (object item in connections)
             {
                 Dictionary<string, object> conn = item as Dictionary<string, object>;
-                Dictionary<string, object> probe = conn == null ? null : (Dictionary<string, object>)CoreSeamBridge.Json.Obj(conn, "probe");
+                Dictionary<string, object> probe = conn == null ? null : CoreSeamBridge.Json.Obj(conn, "probe");
                 if (probe == null) continue;
                 string status = CoreSeamBridge.Json.Str(probe, "status");
                 string via = CoreSeamBridge.Json.Str(probe, "via");

@@ -174,18 +174,18 @@ public static class CapacityBeat {
 				sampled ? x.CpuReason : "NOT_OBSERVABLE");
 			if (x.LogicalCores > 0) w.WriteNumber("logical_cores", x.LogicalCores); else Null(w, why, "logical_cores", "NOT_OBSERVABLE");
 			bool mem = sampled && r.MemoryOk;
-			Num(w, why, "ram_total_mb", mem ? Mb(r.TotalBytes) : (double?)null, "NOT_OBSERVABLE");
+			Num(w, why, "ram_total_mb", mem ? Mb(r.TotalBytes) : null, "NOT_OBSERVABLE");
 			// Available memory is capped at total, so a racing reading never reports more free
 			// memory than is installed.
-			Num(w, why, "ram_available_mb", mem ? Math.Min(Mb(r.AvailableBytes), Mb(r.TotalBytes)) : (double?)null, "NOT_OBSERVABLE");
+			Num(w, why, "ram_available_mb", mem ? Math.Min(Mb(r.AvailableBytes), Mb(r.TotalBytes)) : null, "NOT_OBSERVABLE");
 			Text(w, why, "memory_pressure", sampled ? Pressure(r.Pressure) : null, "NOT_OBSERVABLE");
 			bool pow = sampled && r.PowerOk;
 			if (pow && r.OnAc != null) w.WriteBoolean("on_ac_power", r.OnAc.Value); else Null(w, why, "on_ac_power", "NOT_OBSERVABLE");
-			Num(w, why, "battery_percent", pow && r.BatteryPercent != null ? r.BatteryPercent.Value : (double?)null,
+			Num(w, why, "battery_percent", pow && r.BatteryPercent != null ? r.BatteryPercent.Value : null,
 				!pow ? "NOT_OBSERVABLE" : (r.HasBattery ? "NOT_OBSERVABLE" : "NOT_APPLICABLE"));
 			// Milliseconds round to seconds, so 90499 gives 90; a negative idle value counts as
 			// unobserved.
-			Num(w, why, "user_idle_seconds", sampled && r.IdleOk && r.IdleMs >= 0 ? Math.Round(r.IdleMs / 1000.0) : (double?)null, "NOT_OBSERVABLE");
+			Num(w, why, "user_idle_seconds", sampled && r.IdleOk && r.IdleMs >= 0 ? Math.Round(r.IdleMs / 1000.0) : null, "NOT_OBSERVABLE");
 			Int(w, why, "agent_sessions_open", x.AgentSessionsOpen, x.WorkReason);
 			Int(w, why, "work_units_running", x.WorkUnitsRunning, x.WorkReason);
 
@@ -204,7 +204,7 @@ public static class CapacityBeat {
 					w.WriteStartObject();
 					Text(w, gw, "model", CleanGpu(g.Name), "NOT_OBSERVABLE");
 					w.WriteString("vendor", Vendor(g.VendorId, g.Name));
-					Num(w, gw, "utilization_percent", g.UtilizationPercent is double u ? Math.Round(Math.Max(0, Math.Min(100, u)), 1) : (double?)null, g.UtilizationReason ?? "NOT_OBSERVABLE");
+					Num(w, gw, "utilization_percent", g.UtilizationPercent is double u ? Math.Round(Math.Max(0, Math.Min(100, u)), 1) : null, g.UtilizationReason ?? "NOT_OBSERVABLE");
 					// With the clamp below, a used value of 8300 MB against a total of 8192 MB is
 					// reported as 8192.
 					double? total = g.VramTotalBytes is long tb ? Mb(tb) : null, used = g.VramUsedBytes is double ub ? Mb(ub) : null;

@@ -419,7 +419,7 @@ public sealed class CapacityHeartbeatService : IDisposable
         if (_stop) return;
         _stop = true; Nudge();
         try { _thr?.Join(2000); } catch { }
-        try { if (_o.Probe == null) ((IDisposable)_probe).Dispose(); } catch { }
+        try { if (_o.Probe == null) _probe.Dispose(); } catch { }
     }
     public void Dispose() => Stop();
 }

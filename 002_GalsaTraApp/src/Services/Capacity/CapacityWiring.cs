@@ -115,7 +115,7 @@ namespace GalsaTra.App.Services.Capacity
             System.Action nudgeOnChange = () => svc.Nudge();
             CoworkingPresence.Changed += nudgeOnChange;
             // s is null when no window was given, and then _visible keeps its initial true.
-            var s = sw as IShellWindow;
+            var s = sw;
             Action nudge = null;
             if (s != null)
             {

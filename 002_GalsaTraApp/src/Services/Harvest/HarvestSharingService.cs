@@ -67,7 +67,7 @@ public sealed class HarvestSharingService
     {
         // Uses the unlocked helper because _lock is already held, so the check and the returned
         // expiry come from one locked read.
-        get { lock (_lock) return HasPresenceUnlocked() ? _presenceUntilUtc : (DateTime?)null; }
+        get { lock (_lock) return HasPresenceUnlocked() ? _presenceUntilUtc : null; }
     }
 
     /// <summary>

@@ -119,7 +119,7 @@ public sealed class SampleSharingTransport : ISharingTransport
                     data = new JsonObject { ["presence"] = "sample-presence-" + (_next++), ["expires_in"] = 900 };
                     break;
                 case HarvestSharingService.SharePath + "#list":
-                    data = new JsonObject { ["proposals"] = new JsonArray(_proposals.Select(p => (JsonNode)p.DeepClone()).ToArray()) };
+                    data = new JsonObject { ["proposals"] = new JsonArray(_proposals.Select(p => p.DeepClone()).ToArray()) };
                     break;
                 case HarvestSharingService.SharePath + "#approve":
                 case HarvestSharingService.SharePath + "#reject":
@@ -128,7 +128,7 @@ public sealed class SampleSharingTransport : ISharingTransport
                     p["state"] = action == "approve" ? "APPROVED" : "REJECTED";
                     break;
                 case HarvestSharingService.ConsentPath + "#list":
-                    data = new JsonObject { ["given"] = new JsonArray(_given.Select(g => (JsonNode)g.DeepClone()).ToArray()) };
+                    data = new JsonObject { ["given"] = new JsonArray(_given.Select(g => g.DeepClone()).ToArray()) };
                     break;
                 case HarvestSharingService.ConsentPath + "#grant":
                     _given.Add(new JsonObject { ["grant_id"] = "grt_" + (_next++), ["reader_user_id"] = req["reader_user_id"]?.ToString(),

@@ -129,7 +129,7 @@ public sealed class CoordActivityPoller : System.IDisposable {
         // Without an injected clock this is a monotonic tick count; with one, it is Unix
         // milliseconds taken from that clock, so a fake clock at UnixEpoch + 2 s yields 2000.
         _nowMs = _o.NowMs ?? (_o.Clock == null
-            ? (Func<long>)(() => Environment.TickCount64)
+            ? (() => Environment.TickCount64)
             : (() => (long)(_clock.UtcNow - DateTime.UnixEpoch).TotalMilliseconds));
     }
 

@@ -67,7 +67,7 @@ internal sealed class MachineSampler
         bool fresh = _prevMono != long.MinValue && (mono - _prevMono) <= FreshMs;
         // The previous reading is passed only when fresh, so From computes CPU only for reads at
         // most 4500 ms apart.
-        var point = From(r, fresh ? _prev : (WorkloadMachineReading?)null, mono, _clock.UtcNow);
+        var point = From(r, fresh ? _prev : null, mono, _clock.UtcNow);
         if (_last != null && fresh && point.PagefileUsedMb.HasValue && _last.PagefileUsedMb.HasValue)
             point.PagefileGrowing = point.PagefileUsedMb.Value > _last.PagefileUsedMb.Value + 1;
         if (!fresh) point.PageReadsPerSec = null; // a rate over a gap is not a rate
@@ -168,7 +168,7 @@ internal sealed class CapacitySampler
         b.Number("system_cpu_percent", cpuPct, 1, cpuReason);
         int cores = _os.LogicalProcessorCount;
         // Free slots round down. For example, 8 logical cores at 40 % busy give floor(4.8) = 4.
-        b.Number("estimated_free_cpu_slots", cpuPct.HasValue ? Math.Floor(cores * (100.0 - cpuPct.Value) / 100.0) : (double?)null, 0, cpuReason);
+        b.Number("estimated_free_cpu_slots", cpuPct.HasValue ? Math.Floor(cores * (100.0 - cpuPct.Value) / 100.0) : null, 0, cpuReason);
         b.Number("user_idle_seconds", m.IdleSec, 0, WoReason.NOT_OBSERVABLE);
         b.Bool("on_ac_power", m.OnAc, m.OnAcReason);
         b.Number("battery_percent", m.BatteryPercent, 0, m.BatteryReason);

@@ -42,11 +42,11 @@ internal static class WorkloadInventory
         // Logical cores always gets a value, because the probe's own count is used when the facts
         // lack one.
         r.Integer("logical_cores", f.LogicalCores ?? os.LogicalProcessorCount);
-        r.Number("total_ram_mb", f.TotalRamBytes != null ? Wo.Mb(f.TotalRamBytes.Value) : (double?)null, 0, WoReason.NOT_OBSERVABLE);
+        r.Number("total_ram_mb", f.TotalRamBytes != null ? Wo.Mb(f.TotalRamBytes.Value) : null, 0, WoReason.NOT_OBSERVABLE);
         // A seek penalty marks the system disk as HDD and its absence as SSD; an unknown penalty
         // leaves the type unset.
         r.Enum("system_disk_type", f.SystemDiskSeekPenalty == null ? null : (f.SystemDiskSeekPenalty.Value ? "HDD" : "SSD"), Wo.DiskTypes, WoReason.NOT_OBSERVABLE);
-        r.Number("workspace_free_disk_mb", f.WorkspaceFreeBytes != null ? Wo.Mb(f.WorkspaceFreeBytes.Value) : (double?)null, 0, WoReason.NOT_OBSERVABLE);
+        r.Number("workspace_free_disk_mb", f.WorkspaceFreeBytes != null ? Wo.Mb(f.WorkspaceFreeBytes.Value) : null, 0, WoReason.NOT_OBSERVABLE);
         r.List("dotnet_versions", tc["dotnet"], Wo.VersionRe, 16, null);
         r.List("php_versions", tc["php"], Wo.VersionRe, 16, null);
         r.List("python_versions", tc["python"], Wo.VersionRe, 16, null);
@@ -65,7 +65,7 @@ internal static class WorkloadInventory
         // With no GPU the model and VRAM carry NOT_APPLICABLE instead of NOT_OBSERVABLE, which
         // separates "no card" from "card not read".
         r.Text("gpu_model", f.GpuPresent == true ? Model(f.GpuName) : null, Wo.GpuModelRe, f.GpuPresent == true ? WoReason.NOT_OBSERVABLE : WoReason.NOT_APPLICABLE);
-        r.Number("gpu_vram_mb", f.GpuPresent == true && f.GpuVramBytes != null ? Wo.Mb(f.GpuVramBytes.Value) : (double?)null, 0, f.GpuPresent == true ? WoReason.NOT_OBSERVABLE : WoReason.NOT_APPLICABLE);
+        r.Number("gpu_vram_mb", f.GpuPresent == true && f.GpuVramBytes != null ? Wo.Mb(f.GpuVramBytes.Value) : null, 0, f.GpuPresent == true ? WoReason.NOT_OBSERVABLE : WoReason.NOT_APPLICABLE);
         return r.ToJson();
     }
 
@@ -82,9 +82,9 @@ internal static class WorkloadInventory
         r.Enum("architecture", Arch(f.Architecture), Wo.Architectures, WoReason.NOT_OBSERVABLE);
         r.Integer("physical_cores", f.PhysicalCores, WoReason.NOT_OBSERVABLE);
         r.Integer("logical_cores", f.LogicalCores ?? os.LogicalProcessorCount);
-        r.Number("total_ram_mb", f.TotalRamBytes != null ? Wo.Mb(f.TotalRamBytes.Value) : (double?)null, 0, WoReason.NOT_OBSERVABLE);
+        r.Number("total_ram_mb", f.TotalRamBytes != null ? Wo.Mb(f.TotalRamBytes.Value) : null, 0, WoReason.NOT_OBSERVABLE);
         r.Enum("system_disk_type", null, Wo.DiskTypes, WoReason.NOT_IN_V1);
-        r.Number("workspace_free_disk_mb", f.WorkspaceFreeBytes != null ? Wo.Mb(f.WorkspaceFreeBytes.Value) : (double?)null, 0, WoReason.NOT_OBSERVABLE);
+        r.Number("workspace_free_disk_mb", f.WorkspaceFreeBytes != null ? Wo.Mb(f.WorkspaceFreeBytes.Value) : null, 0, WoReason.NOT_OBSERVABLE);
         foreach (var k in new[] { "dotnet_versions", "php_versions", "python_versions", "node_versions" })
             r.List(k, null, Wo.VersionRe, 16, WoReason.NOT_IN_V1);
         r.Text("git_version", null, Wo.VersionRe, WoReason.NOT_IN_V1);

@@ -262,7 +262,7 @@ internal sealed class WorkloadProfiler : IDisposable
           // handle's creation time and the creation time the session recorded.
           if (Math.Abs(ph.CreationFileTime - expected) > 10_000_000)
           {
-            ((IDisposable)ph).Dispose();
+            ph.Dispose();
             continue;
           }
           // Opened with an empty executable name, so the family is taken from a process listing
@@ -455,7 +455,7 @@ internal sealed class WorkloadProfiler : IDisposable
     // appears in a listing.
     if (cheap > 0 && ft != cheap)
     {
-      ((IDisposable)h).Dispose();
+      h.Dispose();
       return false; // PID reused between enumeration and open - re-evaluated when the new process is enumerated.
     }
     if (discovered != null)
@@ -464,7 +464,7 @@ internal sealed class WorkloadProfiler : IDisposable
       if (ft < discovered.Creation
           || (discovered.Exited && discovered.ExitFileTime > 0 && ft > discovered.ExitFileTime))
       {
-        ((IDisposable)h).Dispose();
+        h.Dispose();
         Reject(e);
         return false;
       }
@@ -484,7 +484,7 @@ internal sealed class WorkloadProfiler : IDisposable
       // which is never zero here.
       if (ft < a!.Creation)
       {
-        ((IDisposable)h).Dispose();
+        h.Dispose();
         Reject(e);
         return false;
       }
@@ -515,7 +515,7 @@ internal sealed class WorkloadProfiler : IDisposable
         AddToFoot(foot, fp);
         return true;
       }
-      ((IDisposable)h).Dispose();
+      h.Dispose();
       Reject(e);
       return false;
     }
@@ -1158,7 +1158,7 @@ internal sealed class WorkloadProfiler : IDisposable
         _procs.Remove(p.Pid);
       // Errors while disposing are ignored, so one failing handle does not stop the rest from
       // being freed.
-      try { ((IDisposable)p.H).Dispose(); } catch { }
+      try { p.H.Dispose(); } catch { }
       p.CommandLine = null;
     }
   }
@@ -1594,7 +1594,7 @@ internal sealed class WorkloadProfiler : IDisposable
     // counters are kept.
     foreach (var p in _procs.Values)
     {
-      try { ((IDisposable)p.H).Dispose(); } catch { }
+      try { p.H.Dispose(); } catch { }
       p.CommandLine = null;
     }
     foreach (var u in _units)

@@ -98,7 +98,7 @@ namespace GalsaTra.App.Services.Workload
             // A probe created here belongs to the service and is disposed in Stop; a supplied
             // probe is left to whoever supplied it.
             _os = _o.Probe ?? Platform.CreateWorkloadProbe();
-            _clock = _o.Clock ?? (IWorkloadClock)SystemWorkloadClock.Instance;
+            _clock = _o.Clock ?? SystemWorkloadClock.Instance;
 
             var popt = _o.Profiler ?? new WorkloadProfilerOptions();
             // When Profiler options are supplied, this assignment writes into the caller's object.
@@ -120,8 +120,8 @@ namespace GalsaTra.App.Services.Workload
         }
 
         public WorkloadState State { get { return _state; } }
-        public int? AgentSessionsOpen { get { var n = _sessionsNow; return n < 0 ? (int?)null : n; } }
-        public int? WorkUnitsRunning { get { var n = _unitsNow; return n < 0 ? (int?)null : n; } }
+        public int? AgentSessionsOpen { get { var n = _sessionsNow; return n < 0 ? null : n; } }
+        public int? WorkUnitsRunning { get { var n = _unitsNow; return n < 0 ? null : n; } }
         public bool Supported { get { return _os.Supported; } }
 
         internal WorkloadProfiler Profiler { get { return _profiler; } }
