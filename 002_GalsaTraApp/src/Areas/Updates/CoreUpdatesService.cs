@@ -182,8 +182,7 @@ namespace GalsaTra.App.Areas.Updates
             try { diag = StartupOTA.LastDiagnostic; providerBackoff = OtaProviderState.IsPrimaryProviderUnavailable(DateTime.UtcNow); } catch { }
             // All shared state has been read above, so ToCheck receives plain values and keeps no
             // state of its own.
-            var c = ToCheck(info, diag, providerBackoff);
-            return c;
+            return ToCheck(info, diag, providerBackoff);
         }
 
         /// <summary>Testable without a check in flight: what OFF means to the user.</summary>
