@@ -127,7 +127,7 @@ namespace GalsaTra
             string card = ((end < 0) ? section.Substring(start) : section.Substring(start, end - start)).Trim();
             // An empty card or one over 4096 UTF-8 bytes counts as missing, so callers never show
             // an oversized card.
-            if (card.Length == 0 || Encoding.UTF8.GetByteCount(card) > 4096) {
+            if (card.Length == 0 || Encoding.UTF8.GetByteCount(card) > CARD_MAX_BYTES) {
                 return null;
             }
             return card;

@@ -111,7 +111,7 @@ namespace GalsaTra
                     // when it is listed in tooBig.
                     omitted++;
                     if (tooBig != null && tooBig.Contains(path)) {
-                        extra = ",\"final_sha256_omitted\":" + MiniJson.Q("over_budget: a dry run fingerprints at most " + (8388608 / 1048576) + " MB of files per call");
+                        extra = ",\"final_sha256_omitted\":" + MiniJson.Q("over_budget: a dry run fingerprints at most " + (MaxBytes / 1048576) + " MB of files per call");
                     }
                 }
                 // Rows are rewritten only when listing. The new five-element row copies the first

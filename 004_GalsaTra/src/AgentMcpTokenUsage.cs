@@ -648,7 +648,7 @@ internal static class AgentMcpTokenUsage
         object v;
         if (d == null || !d.TryGetValue(k, out v) || !(v is double)) return null;
         double f = (double)v;
-        if (!(f >= 0) || !(f <= 999999999999999.0)) return null;
+        if (!(f >= 0) || !(f <= MaxInt)) return null;
         return (long)f;
     }
     internal static string AnswerText(string fwd, string sent, bool callsSent)

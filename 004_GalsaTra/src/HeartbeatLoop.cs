@@ -110,7 +110,7 @@ namespace GalsaTra {
         /// Overwritten by Start with the validated interval; the worker reads it fresh before every
         /// wait.
         /// </summary>
-        static int _intervalSeconds = 60;
+        static int _intervalSeconds = DEFAULT_INTERVAL_SECONDS;
 
         // Idle mode: the wait between beats is the interval times
         // _idleMultiplier, capped by _maxWaitSeconds when that is set.
