@@ -270,7 +270,7 @@ namespace GalsaTra.App.Areas.Manifest
         }
 
         /// <summary>Width the box holds right now - what a collapse animates toward and from.</summary>
-        public double CurrentWidth => _expanded ? _expandedW : 40;
+        public double CurrentWidth => _expanded ? _expandedW : IconWidth;
 
         /// <summary>
         /// The clear button is hidden while folded, while disabled, or while the query is empty.
@@ -382,7 +382,7 @@ namespace GalsaTra.App.Areas.Manifest
             var show = ClearVisible;
             _clear.IsVisible = show;
             // Text stops short of the x whenever the x is there; otherwise the query scrolls under it.
-            _box.Padding = new Thickness(41, 0, (show ? 40 : TextRightPad) - 1, 0);
+            _box.Padding = new Thickness(41, 0, (show ? ClearHitWidth : TextRightPad) - 1, 0);
         }
 
         private void SyncLens()
@@ -400,7 +400,7 @@ namespace GalsaTra.App.Areas.Manifest
 
             public ClearX()
             {
-                Width = 40;
+                Width = ClearHitWidth;
                 Cursor = new Cursor(StandardCursorType.Hand);
                 AutomationProperties.SetName(this, "Clear the search");
                 PointerPressed += (s, e) =>

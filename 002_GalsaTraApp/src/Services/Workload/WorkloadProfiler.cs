@@ -617,7 +617,7 @@ internal sealed class WorkloadProfiler : IDisposable
       if (!ok)
         continue;
       // 100 ns units divided by 10,000 give milliseconds. For example, 25,000,000 becomes 2500 ms.
-      if (c.TimesOk) { p.UserMs = c.UserTime100ns / 10000.0; p.KernelMs = c.KernelTime100ns / 10000.0; p.TimesEver = true; }
+      if (c.TimesOk) { p.UserMs = c.UserTime100ns / FtPerMs; p.KernelMs = c.KernelTime100ns / FtPerMs; p.TimesEver = true; }
       if (c.MemoryOk)
       {
         p.MemRead = true;
