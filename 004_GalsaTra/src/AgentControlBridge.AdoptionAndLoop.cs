@@ -130,7 +130,7 @@ namespace GalsaTra
         /// <summary>
         /// minutesAgo is placed into the escaped reason text exactly as given.
         /// </summary>
-        internal static string CloseUnusedInUseJson96(int minutesAgo)
+        internal static string CloseUnusedInUseJson(int minutesAgo)
         {
             return "{\"ok\":false,\"error\":\"ERR_SESSION_IN_USE\",\"code\":\"ERR_SESSION_IN_USE\",\"reason\":\"" + JEsc("An agent on this PC made a call through that session " + minutesAgo + " minute(s) ago: it may be another conversation of yours that is working. Nothing was closed. Try again later, or leave it: it ends by itself.") + "\"}";
         }

@@ -687,7 +687,7 @@ namespace GalsaTra {
             int status = 0;
             // With the test hook set, a null from the hook counts as status 0 and leads to the
             // unavailable note.
-            Func<string> test = CoworkingFetchForTest393;
+            Func<string> test = CoworkingFetchForTest;
             if (test != null) {
                 body = test();
                 status = body == null ? 0 : 200;
@@ -705,7 +705,7 @@ namespace GalsaTra {
             // the fixed note.
             if (raw == null || raw == "null") {
                 extra = ",\"coworking_status\":null,\"coworking_note\":\"" +
-                    JEsc(CoworkingUnavailable393) + "\"";
+                    JEsc(CoworkingUnavailable) + "\"";
             } else {
                 string note = AgentMcpServer.TopLevelRaw(data, "coworking_note");
                 string partial = AgentMcpServer.TopLevelRaw(data, "coworking_not_read");

@@ -311,7 +311,7 @@ namespace GalsaTra
                     sb.Append("\"source\":\"agent_grant\",\"operation\":\"").Append(JEsc(operation ?? "")).Append("\"");
                     if (!string.IsNullOrEmpty(reason)) sb.Append(",\"reason\":\"").Append(JEsc(reason)).Append("\"");
                     sb.Append("}]}");
-                    RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars503);
+                    RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars);
                 }
             }
             catch { /* a rejected cloud append must never leak as a stack trace */ }
@@ -362,7 +362,7 @@ namespace GalsaTra
                     sb.Append("\"decision\":\"").Append(JEsc(doing)).Append("\",");
                     sb.Append("\"payload_json\":{\"objective\":\"").Append(JEsc(doing)).Append("\"}");
                     sb.Append("}]}");
-                    RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars503);
+                    RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars);
                 }
             }
             catch { }
@@ -374,10 +374,10 @@ namespace GalsaTra
         {
             string site = GetSite(projectId);
             string fb = (feedback ?? "").Trim();
-            if (fb.Length > FeedbackSentChars503)
+            if (fb.Length > FeedbackSentChars)
             {
-                string tail = "\n[...troncato dal client: " + fb.Length + " caratteri, limite " + FeedbackSentChars503 + "]";
-                fb = fb.Substring(0, FeedbackSentChars503 - tail.Length) + tail;
+                string tail = "\n[...troncato dal client: " + fb.Length + " caratteri, limite " + FeedbackSentChars + "]";
+                fb = fb.Substring(0, FeedbackSentChars - tail.Length) + tail;
             }
             try
             {
@@ -396,13 +396,13 @@ namespace GalsaTra
                 if (!string.IsNullOrEmpty(cap))
                 {
                     var body = DevFeedbackEventBody(ProjectRef.Wire(site), GetAuthor(), agentLabel, fb, cloudGrantId, "evt_" + Guid.NewGuid().ToString("N"));
-                    var r = RemoteApi.PostJson("/coord/events/append.php", body, cap, FeedbackSentChars503);
+                    var r = RemoteApi.PostJson("/coord/events/append.php", body, cap, FeedbackSentChars);
                     // A session token refused for its own session: renew with an open
                     // capability once and resend.
                     if (OpenAfterSessionRefusal(cap, r, cloudGrantId))
                     {
                         var capReopen = AgentCapability.ForOpen(site);
-                        if (capReopen.Ok) r = RemoteApi.PostJson("/coord/events/append.php", body, capReopen.Token, FeedbackSentChars503);
+                        if (capReopen.Ok) r = RemoteApi.PostJson("/coord/events/append.php", body, capReopen.Token, FeedbackSentChars);
                     }
                     return FeedbackAccepted(r);
                 }
@@ -500,7 +500,7 @@ namespace GalsaTra
                 sb.Append("\"source\":\"agent_grant\",\"operation\":\"wait\",");
                 sb.Append("\"decision\":\"waiting for the project to free up\"");
                 sb.Append("}]}");
-                RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars503);
+                RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars);
             }
             catch { }
         }
@@ -528,7 +528,7 @@ namespace GalsaTra
                     sb.Append("\"source\":\"agent_grant\",\"operation\":\"session\",");
                     sb.Append("\"decision\":\"").Append(JEsc(doing)).Append("\"");
                     sb.Append("}]}");
-                    RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars503);
+                    RemoteApi.PostJson("/coord/events/append.php", sb.ToString(), cap, FeedbackSentChars);
                 }
             }
             catch { }

@@ -27,7 +27,7 @@ namespace GalsaTra
         static string JStr(string j, string key) { return AgentMcpServer.JStr(j, key); }
         static int JInt(string j, string key, int def) { return AgentMcpServer.JInt(j, key, def); }
         static int JIntS(string j, string key, int def) { return AgentMcpServer.JIntS(j, key, def); }
-        static string ExtractJsonArray(string j, string key) { return AgentMcpServer.ExtractJsonArrayForWr83(j, key); }
+        static string ExtractJsonArray(string j, string key) { return AgentMcpServer.ExtractJsonArrayForWr(j, key); }
 
         /// <summary>The string items of the array under key (non-strings skipped).</summary>
         static List<string> JArr(string j, string key)
@@ -140,7 +140,7 @@ namespace GalsaTra
 
             if (path == "/mcp/ping")
             {
-                Respond(ctx, 200, "{\"ok\":true,\"pong\":true,\"port\":" + _port + ",\"version\":\"" + JEsc(AsmVersion86()) + "\"}");
+                Respond(ctx, 200, "{\"ok\":true,\"pong\":true,\"port\":" + _port + ",\"version\":\"" + JEsc(BuildVersion()) + "\"}");
                 return;
             }
             if (path == "/mcp/projects")
@@ -162,7 +162,7 @@ namespace GalsaTra
             if (path == CoreWorkloadChannel.BridgePath)
             {
                 int pid = -1;
-                try { pid = CallerPid86(rq); } catch { }
+                try { pid = CallerPidOf(rq); } catch { }
                 Respond2(ctx, CoreWorkloadChannel.HandleBridgeRequest(rq.HttpMethod, body, pid));
                 return;
             }
@@ -398,17 +398,17 @@ namespace GalsaTra
         // ---- old tools callers ---------------------------------------------------------------
 
         /// <summary>This build's version, cached.</summary>
-        static string AsmVersion86()
+        static string BuildVersion()
         {
-            string v = _asm86;
+            string v = _buildVersion;
             if (v != null) return v;
             try { v = Assembly.GetExecutingAssembly().GetName().Version.ToString(); } catch { v = "0"; }
-            _asm86 = v;
+            _buildVersion = v;
             return v;
         }
 
         /// <summary>The pid of the process that made a request (the owner of its TCP endpoint), or -1.</summary>
-        static int CallerPid86(HttpListenerRequest rq)
+        static int CallerPidOf(HttpListenerRequest rq)
         {
             IPEndPoint ep = null;
             try { ep = rq != null ? rq.RemoteEndPoint : null; } catch { }

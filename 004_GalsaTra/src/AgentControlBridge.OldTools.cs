@@ -173,9 +173,9 @@ namespace GalsaTra
         /// <summary>
         /// Each row is a release version and a comma-separated list of tool.parameter names. A row
         /// with an empty version holds parameters newer than the last listed release, and
-        /// KnownNewParamsText86 treats them as arriving in the installed version.
+        /// KnownNewParamsText treats them as arriving in the installed version.
         /// </summary>
-        internal static readonly string[][] KnownNewParams86 = new string[][] {
+        internal static readonly string[][] KnownNewParams = new string[][] {
             new string[] { "13.2.49.83",
                 "download_path.files_from, download_path.out_file, download_path.summary_only, list_dir.count_only, preflight.history, stat_many.folder, stat_many.recursive, upload_path.all_or_nothing, upload_path.files_from" },
             new string[] { "13.2.49.84",
@@ -191,7 +191,7 @@ namespace GalsaTra
             // Without a version header, or when the installed build is not newer than the caller's
             // build, nothing is recorded.
             string ver = McpChildVersion(rq != null && rq.Headers != null ? rq.Headers["X-Galsatra-Mcp-Version"] : null);
-            if (ver == null || !AgentMcpServer.IsNewerVersion(AsmVersion86(), ver)) return;
+            if (ver == null || !AgentMcpServer.IsNewerVersion(BuildVersion(), ver)) return;
             var now = DateTime.UtcNow;
             int port = 0;
             // Reading the endpoint can throw; the port then stays 0, which turns off the port
@@ -208,7 +208,7 @@ namespace GalsaTra
             }
             if (pid <= 0)
             {
-                pid = CallerPid86(rq);
+                pid = CallerPidOf(rq);
                 if (pid > 0 && port > 0)
                 {
                     lock (_oldTools86)
@@ -253,7 +253,7 @@ namespace GalsaTra
         /// </summary>
         internal static List<OldToolsCaller> OldToolsConversations(DateTime nowUtc)
         {
-            string installed = AsmVersion86();
+            string installed = BuildVersion();
             var copies = new List<OldToolsCaller>();
             lock (_oldTools86)
             {
@@ -287,7 +287,7 @@ namespace GalsaTra
         /// non-empty runtime is returned in its original case, and null or empty gives "an AI
         /// client".
         /// </summary>
-        static string ClientLabel86(string rt)
+        static string ClientLabel(string rt)
         {
             string low = (rt ?? "").ToLowerInvariant();
             if (low.IndexOf("codex", StringComparison.Ordinal) >= 0) return "Codex";
@@ -319,7 +319,7 @@ namespace GalsaTra
                 var since = DateTime.MaxValue;
                 foreach (var c in g.Value)
                 {
-                    string label = ClientLabel86(c.Runtime);
+                    string label = ClientLabel(c.Runtime);
                     int n;
                     clients.TryGetValue(label, out n);
                     clients[label] = n + 1;
@@ -364,10 +364,10 @@ namespace GalsaTra
                     : "") + "}";
         }
 
-        internal static string KnownNewParamsText86(string sua, string mia)
+        internal static string KnownNewParamsText(string sua, string mia)
         {
             var found = new List<string>();
-            foreach (var row in KnownNewParams86)
+            foreach (var row in KnownNewParams)
             {
                 if (string.IsNullOrEmpty(row[1])) continue;
                 string ver = row[0] == "" ? mia : row[0];
@@ -388,7 +388,7 @@ namespace GalsaTra
         /// True for a grant marked expired, or still marked active past its ExpiresUtc; null and
         /// any other status give false.
         /// </summary>
-        internal static bool ExpiredNotEnded86(AgentGrant g)
+        internal static bool ExpiredNotEnded(AgentGrant g)
         {
             return g != null && (g.Status == "expired" || (g.Status == "active" && DateTime.UtcNow >= g.ExpiresUtc));
         }
@@ -422,7 +422,7 @@ namespace GalsaTra
         /// and project ("continued"). A known grant that is not live must be expired but not ended,
         /// and on the same project. An unknown id is tried as "expired" with known set to false.
         /// </summary>
-        internal static string AgentIoRecoveredJson86(string recFrom, AgentGrant g)
+        internal static string AgentIoRecoveredJson(string recFrom, AgentGrant g)
         {
             if (g == null || string.IsNullOrEmpty(recFrom) || !Regex.IsMatch(recFrom, "^agt_[0-9a-f]{32}$") || recFrom == g.GrantId)
                 return "";
@@ -441,7 +441,7 @@ namespace GalsaTra
             }
             else if (old != null)
             {
-                if (!ExpiredNotEnded86(old) || !string.Equals(old.ProjectId, g.ProjectId, StringComparison.OrdinalIgnoreCase))
+                if (!ExpiredNotEnded(old) || !string.Equals(old.ProjectId, g.ProjectId, StringComparison.OrdinalIgnoreCase))
                     return "";
                 how = "expired";
                 known = true;
@@ -494,7 +494,7 @@ namespace GalsaTra
         /// " 5" and "5.0", and the value must also equal kmin. Example: minutes 30 with an
         /// 18-character reason gives null.
         /// </summary>
-        internal static string KeepAliveWaitError86(string body, int kmin, string kwhy)
+        internal static string KeepAliveWaitError(string body, int kmin, string kwhy)
         {
             var raw = AgentMcpServer.TopLevelRaw(body ?? "", "minutes");
             if (raw == null || raw == "null")
@@ -541,7 +541,7 @@ namespace GalsaTra
         /// <summary>keep_session_alive long-wait answer: the server's declared_wait (the server keeps the
         /// session alive until its until_utc) plus attempts left; with no wait asked for, a wait
         /// declared earlier for the session still shows itself.</summary>
-        internal static string KeepAliveWaitAnswer86(string json, int kmin, string beat, string raw)
+        internal static string KeepAliveWaitAnswer(string json, int kmin, string beat, string raw)
         {
             // A reply that does not end with a closing brace is passed through unchanged, because
             // the fragments are added by cutting that brace off.

@@ -275,7 +275,7 @@ namespace GalsaTra
                 string theirs = (rq == null || rq.Headers == null) ? "" : (rq.Headers["X-Galsatra-Mcp-Version"] ?? "");
                 // The caller's process id is looked up only when the builds differ. -1 skips the
                 // per-process branch in AvvisoStrumentiVecchiPer.
-                int pid = theirs.Trim() == mine ? -1 : CallerPid86(rq);
+                int pid = theirs.Trim() == mine ? -1 : CallerPidOf(rq);
                 return AvvisoStrumentiVecchiPer(theirs, mine, pid, runtime, project, DateTime.UtcNow);
             } catch {
                 return "";
@@ -356,7 +356,7 @@ namespace GalsaTra
             }
             // The list of known new parameters is used only when no computed diff exists, as a
             // substitute in the notice text.
-            string knownNewParams = diff == null ? KnownNewParamsText86(sua, mia) : "";
+            string knownNewParams = diff == null ? KnownNewParamsText(sua, mia) : "";
             // The text continues from the output of ToolsOutdatedJson98 and opens the
             // tools_may_be_outdated string, which the branches below finish.
             var sb = new StringBuilder(ToolsOutdatedJson98(sua, mia, !reconnectSame, false)).Append(",\"tools_may_be_outdated\":\"");
@@ -432,8 +432,8 @@ namespace GalsaTra
                     if (!File.Exists(exe)) {
                         why = "its executable (galsatra-mcp-" + ver + ".exe) is no longer on this PC";
                     } else {
-                        // The child process is given FeedbackSentChars503 milliseconds to answer.
-                        json = ToolsListFromExe(exe, FeedbackSentChars503, out why);
+                        // The child process is given FeedbackSentChars milliseconds to answer.
+                        json = ToolsListFromExe(exe, FeedbackSentChars, out why);
                     }
                 }
             } catch (Exception ex) {

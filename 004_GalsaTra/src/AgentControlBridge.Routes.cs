@@ -199,7 +199,7 @@ namespace GalsaTra
             AgentGrant g = AgentGrantStore.Get(gid);
             bool repeat = g != null && !g.IsLive && g.Status == "completed";
             // An expired session still gets its END (SendEnd falls back to the opening capability).
-            bool ended = repeat || ExpiredNotEnded86(g);
+            bool ended = repeat || ExpiredNotEnded(g);
             if (g == null)
             {
                 string fc, fp, fl; DateTime fat;
@@ -253,7 +253,7 @@ namespace GalsaTra
             int http;
             string truth = EndTruth(repeat, cloud.HttpStatus, cloud.RawData, cloud.Ok ? "" : cloud.Error, false,
                 !string.IsNullOrEmpty(changed) || !string.IsNullOrEmpty(risks), feedback.Trim() != "", out http);
-            string cut = FeedbackTruncatedJson503(feedback, cloud.RawData, true) + FeedbackRepeatJson503(feedback, cloud.RawData, repeat);
+            string cut = FeedbackTruncatedJson(feedback, cloud.RawData, true) + FeedbackRepeatJson(feedback, cloud.RawData, repeat);
             if (cut.Length > 0 && truth.StartsWith("{", StringComparison.Ordinal)) truth = "{" + cut + truth.Substring(1);
             if (via != EndViaSession && truth.EndsWith("}", StringComparison.Ordinal))
                 truth = truth.Substring(0, truth.Length - 1) + ",\"end_via\":\"" + JEsc(via) + "\",\"end_note\":\"" + JEsc(EndResentNote) + "\"}";
@@ -278,7 +278,7 @@ namespace GalsaTra
             if (g == null) return;
             int kmin = JIntS(body, "minutes", 0);
             string kwhy = JStr(body, "reason");
-            string bad = KeepAliveWaitError86(body, kmin, kwhy);
+            string bad = KeepAliveWaitError(body, kmin, kwhy);
             if (bad != null) { Respond(ctx, 400, "{\"ok\":false,\"error\":\"BAD_WAIT\",\"reason\":\"" + JEsc(bad) + "\"}"); return; }
             string tok = AgentToken(ctx, g, g.ProjectId, true);
             if (tok == null) return;
@@ -300,7 +300,7 @@ namespace GalsaTra
             }
             string json = "{\"ok\":true,\"beat\":\"" + beat + "\",\"grant\":" + g.ToClientJson(null)
                 + (AtHardCap(g.ExpiresUtc, HardDeadlineOf(g.GrantId)) ? ",\"hard_cap_note\":\"" + JEsc(HardCapNote) + "\"" : "") + "}";
-            Respond(ctx, 200, KeepAliveWaitAnswer86(json, kmin, beat, r.RawData));
+            Respond(ctx, 200, KeepAliveWaitAnswer(json, kmin, beat, r.RawData));
         }
 
         // ---- writes ---------------------------------------------------------------------------
@@ -632,7 +632,7 @@ namespace GalsaTra
             var poster = new CoordPoster { Bearer = tok };
             string raw;
             int code = DispatchSigning.ProposeSigned(poster.Post, ProjectRef.Wire(g.ProjectId), g.CloudGrantId,
-                WithoutTopKeys(body, "grant_id", "project_name"), installation, AsmVersion86(), out raw);
+                WithoutTopKeys(body, "grant_id", "project_name"), installation, BuildVersion(), out raw);
             Respond(ctx, code, raw);
         }
 
@@ -784,7 +784,7 @@ namespace GalsaTra
             if (tok == null) return;
             string payload = WithKeyLast(WithoutTopKeys(body, "project_name", "site_name", "environment", "out_file", "action"), "action", action);
             string cloudBody = ProgramCloudBody(payload, ProjectRef.Wire(project), g != null ? g.CloudGrantId : null);
-            string env = EnvRelay501(body);
+            string env = EnvRelay(body);
             if (env.Length > 0) cloudBody = cloudBody.Substring(0, cloudBody.Length - 1) + env + "}";
             AgentExecutorClient.BatchResult r = AgentExecutorClient.CoordPost(tok, "/coord/program.php", cloudBody, 60000);
             RelayCoord(ctx, r, "project_program");

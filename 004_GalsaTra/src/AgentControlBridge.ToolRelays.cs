@@ -204,7 +204,7 @@ namespace GalsaTra
         }
 
         // Forward non-default environments so the remote knows which GalsaTra to talk to.
-        internal static string EnvRelay501(string body)
+        internal static string EnvRelay(string body)
         {
             // An empty target means the default environment, and the body gets nothing. Otherwise
             // the fragment starts with a comma so it can be appended after existing members.
@@ -704,13 +704,13 @@ namespace GalsaTra
         {
             string fb = (feedback ?? "").Trim();
             if (fb == "") return "";
-            // Trimmed feedback is cut to FeedbackSentChars503 UTF-16 units before sending. Blank
+            // Trimmed feedback is cut to FeedbackSentChars UTF-16 units before sending. Blank
             // feedback adds nothing.
-            if (fb.Length > FeedbackSentChars503) fb = fb.Substring(0, FeedbackSentChars503);
+            if (fb.Length > FeedbackSentChars) fb = fb.Substring(0, FeedbackSentChars);
             return ",\"feedback\":\"" + JEsc(fb) + "\"";
         }
 
-        internal static string FeedbackTruncatedJson503(string feedback, string cloudRaw, bool sentNow)
+        internal static string FeedbackTruncatedJson(string feedback, string cloudRaw, bool sentNow)
         {
             string fb = (feedback ?? "").Trim();
             // Server figures are used only when the answer contains "ok":true and a data object.
@@ -719,7 +719,7 @@ namespace GalsaTra
             Dictionary<string, object> data = dataJson != null ? MiniJson.ParseObject(dataJson) : null;
             // extra counts the characters this side cut before sending. It applies only when the
             // feedback was sent in this call.
-            int extra = sentNow ? Math.Max(0, fb.Length - FeedbackSentChars503) : 0;
+            int extra = sentNow ? Math.Max(0, fb.Length - FeedbackSentChars) : 0;
             int kept, lost;
             if (data != null && data.ContainsKey("feedback_truncated"))
             {
@@ -745,7 +745,7 @@ namespace GalsaTra
                     bool pair = char.IsHighSurrogate(fb[k]) && k + 1 < fb.Length && char.IsLowSurrogate(fb[k + 1]);
                     int units = pair ? 2 : 1;
                     int need = pair ? 4 : (fb[k] < 0x80 ? 1 : (fb[k] < 0x800 ? 2 : 3));
-                    if (lost == 0 && bytes + need <= FeedbackKeptBytes503) { bytes += need; kept++; }
+                    if (lost == 0 && bytes + need <= FeedbackKeptBytes) { bytes += need; kept++; }
                     else lost++;
                     k += units;
                 }
@@ -757,7 +757,7 @@ namespace GalsaTra
                 + JEsc("Your feedback was longer than the server keeps: the GalsaTra team receives only its first " + kept + " characters, the last " + lost + " were NOT stored. Repeating this finish_session does not add them: put what is missing in the feedback of a next session, most important first.") + "\"},";
         }
 
-        internal static string FeedbackRepeatJson503(string feedback, string cloudRaw, bool repeat)
+        internal static string FeedbackRepeatJson(string feedback, string cloudRaw, bool repeat)
         {
             string dataJson = !string.IsNullOrEmpty(cloudRaw) && cloudRaw.IndexOf("\"ok\":true", StringComparison.Ordinal) >= 0
                 ? AgentExecutorClient.JsonObjAfter(cloudRaw, "data") : null;

@@ -95,18 +95,18 @@ namespace GalsaTra
         [ThreadStatic] private static string _reqBody;
 
         // Seam: answers instead of the cloud GET - tests only.
-        internal static Func<string> CoworkingFetchForTest393;
+        internal static Func<string> CoworkingFetchForTest;
         /// <summary>
         /// Returned when the Coworking status read fails. It tells the agent that the project list
         /// it already received is complete and only the status part needs a second call.
         /// </summary>
-        internal const string CoworkingUnavailable393 = "The Coworking status could not be read just now: call list_projects with coworking:true again in a moment (the project list above is complete).";
+        internal const string CoworkingUnavailable = "The Coworking status could not be read just now: call list_projects with coworking:true again in a moment (the project list above is complete).";
         // Seam: answers a session listing instead of the cloud call - tests only.
         internal static Func<string, string, string> SessionListFetchForTest;
 
         internal const int OpenKey96WindowMin = 10;
         internal const string SameGrantNote96 = "CONTINUED with the SAME grant_id: this PC already held this session, so your grant_id, your exchange folder (agent_io) and your connection did not change.";
-        internal const int CloseUnusedQuietSec96 = 600;
+        internal const int CloseUnusedQuietSec = 600;
         /// <summary>
         /// 900000 ms is 15 minutes and 139000 ms is 139 s. At most six such segments fit in the
         /// budget (834 s), while a seventh would bring it to 973 s.
@@ -139,8 +139,8 @@ namespace GalsaTra
         internal const string EndViaOpenAfterRefusal = "open_after_refusal";
         internal const string EndResentNote = "The GalsaTra server no longer accepted this session's own credential: the session had already ended on the server (closed by an earlier attempt whose answer did not come back, closed by an earlier finish_session, or expired). This PC sent the END again with the project's opening capability, which can close only your own sessions; the outcome above is the server's answer to that second send.";
         internal static Action<int> EndRetrySleepForTest;
-        internal const int FeedbackKeptBytes503 = 4096;
-        internal const int FeedbackSentChars503 = 8000;
+        internal const int FeedbackKeptBytes = 4096;
+        internal const int FeedbackSentChars = 8000;
         internal static Func<string, string> ChildToolsHookForTest;
         internal static Func<string> ReconnectVersionHookForTest;
         internal const string GrepSingleFileHint = "A single file: narrowing the search will not help. Most likely a transient error of the GalsaTra server (retry once), or the regex hit an engine limit on a long line (try regex:false with a literal, or a simpler pattern).";
@@ -154,7 +154,7 @@ namespace GalsaTra
         internal const int KeepAliveReuseSeconds = 5;
         internal static Func<AgentGrant, AgentExecutorClient.BatchResult> PromptBeatHookForTest;
         internal const string HardCapNote = "Absolute deadline: it cannot be extended; finish_session, then open_project for a new session. (The inactivity window still starts again with every call, but the session ends at hard_expires_at_utc whatever you do.)";
-        private static string _asm86;
+        private static string _buildVersion;
         internal static Func<IPEndPoint, int> CallerPidHookForTest;
         internal static Func<int, bool> PidAliveHookForTest;
         internal static Func<AgentGrant, int, string, AgentExecutorClient.BatchResult> PromptBeatWaitHookForTest;
@@ -524,7 +524,7 @@ namespace GalsaTra
         {
             // Dead ids are collected first and acted on after the loop, because StopProxy removes
             // entries from _proxies and changing a Dictionary while it is being enumerated throws.
-            // Each grant is read again before acting. Grants for which ExpiredNotEnded86 holds go
+            // Each grant is read again before acting. Grants for which ExpiredNotEnded holds go
             // to StopProxyParked86 with their project id, and all others go to StopProxy.
             List<string> dead = new List<string>();
             lock (_proxies) foreach (var kv in _proxies)
@@ -532,7 +532,7 @@ namespace GalsaTra
                     var g = AgentGrantStore.Get(kv.Key);
                     if (g == null || !g.IsLive) dead.Add(kv.Key);
                 }
-            foreach (var gid in dead) { var g = AgentGrantStore.Get(gid); if (ExpiredNotEnded86(g)) StopProxyParked86(gid, g.ProjectId); else StopProxy(gid); }
+            foreach (var gid in dead) { var g = AgentGrantStore.Get(gid); if (ExpiredNotEnded(g)) StopProxyParked86(gid, g.ProjectId); else StopProxy(gid); }
         }
 
         // ---- Heartbeat ------------------------------------------------------

@@ -547,7 +547,7 @@ namespace GalsaTra
                 // recursive counts only when its raw value is exactly true; a quoted "true" or a
                 // missing key means not recursive.
                 bool entryRecursive = AgentMcpServer.TopLevelRaw(obj, "recursive") == "true";
-                string entryExcl = AgentMcpServer.ExtractJsonArrayForWr83(obj, "exclude_globs");
+                string entryExcl = AgentMcpServer.ExtractJsonArrayForWr(obj, "exclude_globs");
                 // All folders share one request and one filter, so glob, depth and excludes must
                 // match the first folder exactly. The excludes are compared as ordered lists.
                 if (entryGlob != (glob ?? "") || entryRecursive != recursive || NormArr95(entryExcl) != NormArr95(exclJson))

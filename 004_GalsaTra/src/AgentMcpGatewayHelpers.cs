@@ -68,7 +68,7 @@ namespace GalsaTra
             // Results are used only when the response says final_fingerprint is true; otherwise
             // only tooBig entries can produce notes.
             if (resp != null && Regex.IsMatch(resp, "\"final_fingerprint\"\\s*:\\s*true")) {
-                var results = AgentMcpServer.SplitTopLevelObjectsForBridge(AgentMcpServer.ExtractJsonArrayForWr83(resp, "results"));
+                var results = AgentMcpServer.SplitTopLevelObjectsForBridge(AgentMcpServer.ExtractJsonArrayForWr(resp, "results"));
                 foreach (string item in results) {
                     // Results are keyed by normalized path so they match the normalized file
                     // paths; a repeated path keeps the last result.

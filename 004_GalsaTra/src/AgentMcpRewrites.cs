@@ -283,7 +283,7 @@ namespace GalsaTra
             {
                 // Only the raw text of the results array is located. If none is found, the answer
                 // is returned as it came.
-                string arr = AgentMcpServer.ExtractJsonArrayForWr83(fwd ?? "", "results");
+                string arr = AgentMcpServer.ExtractJsonArrayForWr(fwd ?? "", "results");
                 if (string.IsNullOrEmpty(arr)) return fwd;
                 // The array text is found again in the answer to get its offset. The backward
                 // search from there finds the "results" key that introduces it, which is where new
@@ -372,7 +372,7 @@ namespace GalsaTra
             try
             {
                 // An answer without a files array is returned unchanged.
-                string files = AgentMcpServer.ExtractJsonArrayForWr83(fwd ?? "", "files"); if (files == null) return fwd;
+                string files = AgentMcpServer.ExtractJsonArrayForWr(fwd ?? "", "files"); if (files == null) return fwd;
                 var objs = AgentMcpServer.SplitTopLevelObjectsForBridge(files);
                 var kept = new List<string>(); long bytes = 0; int saved = 0;
                 var redacted = new List<string>(); int redactedN = 0; int redactedMore = 0;
@@ -529,7 +529,7 @@ namespace GalsaTra
             // Builds one clause per recognised finding of the pre-write answer; findings of other
             // classes are ignored.
             var parts = new List<string>();
-            foreach (string x in AgentMcpServer.SplitTopLevelObjectsForBridge(AgentMcpServer.ExtractJsonArrayForWr83(pr ?? "", "findings") ?? ""))
+            foreach (string x in AgentMcpServer.SplitTopLevelObjectsForBridge(AgentMcpServer.ExtractJsonArrayForWr(pr ?? "", "findings") ?? ""))
             {
                 var f = MiniJson.ParseObject(x); if (f == null) continue;
                 string c = MiniJson.Str(f, "class");
@@ -590,7 +590,7 @@ namespace GalsaTra
             // Signals are taken in this order: directory means present, then an exists boolean,
             // then ok true, then a not_found error. A path with none of these stays unknown.
             var f = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-            foreach (string x in AgentMcpServer.SplitTopLevelObjectsForBridge(AgentMcpServer.ExtractJsonArrayForWr83(statRaw, "results") ?? ""))
+            foreach (string x in AgentMcpServer.SplitTopLevelObjectsForBridge(AgentMcpServer.ExtractJsonArrayForWr(statRaw, "results") ?? ""))
             {
                 var o = MiniJson.ParseObject(x); if (o == null) continue;
                 string p = (MiniJson.Str(o, "path") ?? "").Trim('/'); if (p == "") continue;
@@ -784,7 +784,7 @@ namespace GalsaTra
         {
             // Counts non-blank entries of a supersedes array. With no array, a non-blank
             // supersedes string counts as one.
-            string raw = AgentMcpServer.ExtractJsonArrayForWr83(args ?? "", "supersedes");
+            string raw = AgentMcpServer.ExtractJsonArrayForWr(args ?? "", "supersedes");
             var list = string.IsNullOrEmpty(raw) ? null : MiniJson.Parse(raw) as List<object>;
             int n = 0;
             if (list != null) { foreach (object x in list) if (x != null && !(x is string && ((string)x).Trim() == "")) n++; }
@@ -801,7 +801,7 @@ namespace GalsaTra
         {
             // Indexes the server results by exact path, with the first result kept when a path
             // repeats. Each pair is read as remote path then local path.
-            string results = AgentMcpServer.ExtractJsonArrayForWr83(fwd ?? "", "results");
+            string results = AgentMcpServer.ExtractJsonArrayForWr(fwd ?? "", "results");
             var byPath = new Dictionary<string, string>(StringComparer.Ordinal);
             if (results != null) foreach (string r in AgentMcpServer.SplitTopLevelObjectsForBridge(results))
             {

@@ -500,7 +500,7 @@ internal static partial class AgentMcpServer {
     return sb.ToString();
   }
   internal static List<string> SplitTopLevelObjectsForBridge(string arr) { return SplitTopLevelObjects(arr); }
-  internal static string ExtractJsonArrayForWr83(string j, string key) { return ExtractJsonArray(j, key); }
+  internal static string ExtractJsonArrayForWr(string j, string key) { return ExtractJsonArray(j, key); }
   /// <summary>
   /// Returns each brace-balanced {...} at depth 0, ignoring braces inside strings. A stray '}' at
   /// depth 0 is ignored, elements that are not objects are skipped, and a final object that never
