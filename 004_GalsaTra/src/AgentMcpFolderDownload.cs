@@ -3,7 +3,7 @@
  * bodies, and turns the server's JSON answer into pairs of remote path and checked local path.
  * Folder arguments go through NormFolder, and through MoreFolders95 for extra folder entries,
  * before FolderReadBody builds the request. The answer then goes to FolderPairs or
- * FolderPairsMulti95, which filter by folder prefix, depth and glob and write a folder_info JSON
+ * FolderPairsMulti, which filter by folder prefix, depth and glob and write a folder_info JSON
  * object. The budget helpers turn skip errors and the server's "stopped" object into cause codes
  * and advice text, and the session helpers count leftover transfer files. Every member is static
  * and no state is shared, so the calls can be made in any order.
@@ -28,17 +28,17 @@ namespace GalsaTra
         /// </summary>
         internal const string JsonTextNote = "GalsaTra read '{0}' as the LIST it contains: it arrived as a string of JSON text (\"[...]\"), not as a list. Send the list itself next time.";
         /// <summary>
-        /// Sent as total_max_bytes by both DownloadBatchBody95 and FolderReadBody, so batch and
+        /// Sent as total_max_bytes by both DownloadBatchBody and FolderReadBody, so batch and
         /// folder requests share one byte budget per request.
         /// </summary>
-        internal const int DlRequestBytes95 = 9437184;
-        internal const int DlMaxRounds95 = 8;
+        internal const int DlRequestBytes = 9437184;
+        internal const int DlMaxRounds = 8;
         internal const int NotSavedFullMax95 = 12;
         /// <summary>
-        /// Placed in the answer that FolderNotContinued502 builds when a folder walk leaves a
+        /// Placed in the answer that FolderNotContinued builds when a folder walk leaves a
         /// continue_from behind.
         /// </summary>
-        internal const string FolderNotContinuedNote502 = "NOT continued by itself: GalsaTra re-requests by itself only the files you NAMED; a FOLDER entry is never walked whole in one call. This folder has more files: call download_path again with the SAME arguments plus continue_from (the value here, also in folder_info), and repeat until an answer has no continue_from.";
+        internal const string FolderNotContinuedNote = "NOT continued by itself: GalsaTra re-requests by itself only the files you NAMED; a FOLDER entry is never walked whole in one call. This folder has more files: call download_path again with the SAME arguments plus continue_from (the value here, also in folder_info), and repeat until an answer has no continue_from.";
         internal const string RootFolderLocalDefault = "project_root";
         /// <summary>
         /// Reads a top-level value as an int. The quotes are stripped so that 12 and "12" both
@@ -340,7 +340,7 @@ namespace GalsaTra
             // Every variant ends by telling the caller to retry only the files in not_saved.
             return "not fetched: " + reason + (string.IsNullOrEmpty(detail) ? "" : " [" + detail + "]") + " - nothing was written locally; call download_path again with ONLY the files in not_saved";
         }
-        internal static string DownloadBatchBody95(string gid, string pn, IList<string> paths)
+        internal static string DownloadBatchBody(string gid, string pn, IList<string> paths)
         {
             // Grant and project ids are sent only when present. Each one ends with a comma, which
             // is valid because the fixed fields always follow. paths must not be null; an empty
@@ -348,7 +348,7 @@ namespace GalsaTra
             StringBuilder sb = new StringBuilder("{");
             if (!string.IsNullOrEmpty(gid)) sb.Append("\"grant_id\":").Append(MiniJson.Q(gid)).Append(",");
             if (!string.IsNullOrEmpty(pn)) sb.Append("\"project_id\":").Append(MiniJson.Q(pn)).Append(",");
-            sb.Append("\"encoding\":\"base64\",\"r81\":false,\"max_total_inline_bytes\":71303168,\"total_max_bytes\":").Append(DlRequestBytes95).Append(",\"paths\":[");
+            sb.Append("\"encoding\":\"base64\",\"r81\":false,\"max_total_inline_bytes\":71303168,\"total_max_bytes\":").Append(DlRequestBytes).Append(",\"paths\":[");
             for (int i = 0; i < paths.Count; i++)
             {
                 if (i > 0) sb.Append(",");
@@ -356,7 +356,7 @@ namespace GalsaTra
             }
             return sb.Append("]}").ToString();
         }
-        internal static string DownloadOneBody95(string gid, string pn, string path)
+        internal static string DownloadOneBody(string gid, string pn, string path)
         {
             // One-file form: a single "path" key and no byte budget fields, used for a file that
             // the batch form cannot take.
@@ -365,7 +365,7 @@ namespace GalsaTra
             if (!string.IsNullOrEmpty(pn)) sb.Append("\"project_id\":").Append(MiniJson.Q(pn)).Append(",");
             return sb.Append("\"path\":").Append(MiniJson.Q(path)).Append(",\"encoding\":\"base64\"}").ToString();
         }
-        internal static string FolderNotReadNote95(int n, string cause, string detail)
+        internal static string FolderNotReadNote(int n, string cause, string detail)
         {
             // cause uses the codes of BudgetCause and StopCause95. "both" and "" fall through to
             // the generic wording.
@@ -388,7 +388,7 @@ namespace GalsaTra
             if (giri <= 0) return "GalsaTra did NOT re-request them by itself: " + fermo;
             return "GalsaTra re-requested by itself, in " + giri.ToString() + " more request(s), the files the first request could not take (the time or byte budget of one request, or a file over the 25MB per-file cap of the batch, fetched alone with the one-file form): " + presi.ToString() + " more saved" + (fermo != null ? "; it stopped because " + fermo : "");
         }
-        internal static string FolderNotContinued502(string folderInfo)
+        internal static string FolderNotContinued(string folderInfo)
         {
             Dictionary<string, object> info;
             // Text that cannot be parsed, or a folder_info without continue_from, gives null. Only
@@ -397,7 +397,7 @@ namespace GalsaTra
             catch { return null; }
             string cont = info == null ? "" : MiniJson.Str(info, "continue_from");
             if (cont == "") return null;
-            return "{\"rounds\":0,\"saved\":0,\"folder_entry\":true,\"continue_from\":" + MiniJson.Q(cont) + ",\"note\":" + MiniJson.Q(FolderNotContinuedNote502) + "}";
+            return "{\"rounds\":0,\"saved\":0,\"folder_entry\":true,\"continue_from\":" + MiniJson.Q(cont) + ",\"note\":" + MiniJson.Q(FolderNotContinuedNote) + "}";
         }
         // name_glob che alla radice prende TUTTO: vuoto, oppure fatto solo di '*' e '.' con almeno un '*'.
         internal static bool RootGlobTakesAll(string glob)
@@ -418,7 +418,7 @@ namespace GalsaTra
             StringBuilder sb = new StringBuilder("{");
             if (!string.IsNullOrEmpty(gid)) sb.Append("\"grant_id\":").Append(MiniJson.Q(gid)).Append(",");
             if (!string.IsNullOrEmpty(pn)) sb.Append("\"project_id\":").Append(MiniJson.Q(pn)).Append(",");
-            sb.Append("\"encoding\":\"base64\",\"r81\":false,\"max_total_inline_bytes\":71303168,\"total_max_bytes\":").Append(DlRequestBytes95);
+            sb.Append("\"encoding\":\"base64\",\"r81\":false,\"max_total_inline_bytes\":71303168,\"total_max_bytes\":").Append(DlRequestBytes);
             if (!string.IsNullOrEmpty(glob)) sb.Append(",\"name_glob\":").Append(MiniJson.Q(glob));
             // A walk that is not recursive is limited by sending max_depth 0; recursive walks send
             // no depth limit.
@@ -597,7 +597,7 @@ namespace GalsaTra
                 foreach (object o in list) items.Add(Convert.ToString(o, CultureInfo.InvariantCulture));
             return string.Join("\n", items.ToArray());
         }
-        internal static List<string[]> FolderPairsMulti95(string fwd, List<string[]> folders, string glob, bool recursive, string grant, bool keep, out List<string[]> refused, out string info, HashSet<string> skip = null)
+        internal static List<string[]> FolderPairsMulti(string fwd, List<string[]> folders, string glob, bool recursive, string grant, bool keep, out List<string[]> refused, out string info, HashSet<string> skip = null)
         {
             refused = new List<string[]>();
             info = null;

@@ -44,7 +44,7 @@ namespace GalsaTra
         /// <summary>read_batch of the remote paths of the pairs, as the bridge answers it.</summary>
         private static string TransferRead(string args, List<string[]> pairs, out bool ok)
         {
-            return Forward("POST", "/mcp/bridge/read_batch", AgentMcpFolderDownload.DownloadBatchBody95(JStr(args, "grant_id"), JStr(args, "project_name"), pairs.ConvertAll(p => p[0])), out ok);
+            return Forward("POST", "/mcp/bridge/read_batch", AgentMcpFolderDownload.DownloadBatchBody(JStr(args, "grant_id"), JStr(args, "project_name"), pairs.ConvertAll(p => p[0])), out ok);
         }
 
         /// <summary>download_path, upload_path and compare_file: the answer to give, ok when it is no error.</summary>
