@@ -604,7 +604,7 @@ namespace GalsaTra
             return ((queryTimeoutS > 0 ? Math.Min(25, queryTimeoutS) : 20) + 45) * 1000;
         }
         // The op of a read-only database bridge call, or null.
-        internal static string DbReadOp503(string path, string body)
+        internal static string DbReadOp(string path, string body)
         {
             // Only the database bridge path is considered, and the op is read from the top level
             // of the body.
@@ -619,11 +619,11 @@ namespace GalsaTra
         }
         // The answer for a database read that got no answer: either the wait ran out (st null or
         // Timeout) or the connection closed before the answer.
-        internal static string DbReadNoAnswer503(string path, string body, int waitedS, WebExceptionStatus? st)
+        internal static string DbReadNoAnswer(string path, string body, int waitedS, WebExceptionStatus? st)
         {
             // null tells the caller that this call is not a database read, so the caller must
             // handle the missing answer itself.
-            string op = DbReadOp503(path, body);
+            string op = DbReadOp(path, body);
             if (op == null)
                 return null;
             // A missing status counts as a wait that ran out. Any other status means the
@@ -837,7 +837,7 @@ namespace GalsaTra
             "db_time_zone", "cells_truncated" };
 
         // The head keys of a download answer.
-        internal static readonly string[] DownloadHeadKeys95 = new string[] { "saved", "requested",
+        internal static readonly string[] DownloadHeadKeys = new string[] { "saved", "requested",
             "not_saved_count", "saved_to_folder", "saved_to", "deleted_at_session_end", "saved_to_note",
             "folder_info", "auto_continued", "replaced_local_count", "redacted_count", "not_saved",
             "not_saved_local", "note" };
@@ -849,11 +849,11 @@ namespace GalsaTra
             "rollback_failed", "folders_removed", "folders_left", "note" };
 
         // The head keys of a fetch_url answer.
-        internal static readonly string[] FetchHeadKeys503 = new string[] { "url", "final_url", "status",
+        internal static readonly string[] FetchHeadKeys = new string[] { "url", "final_url", "status",
             "content_type", "body_bytes", "body_bytes_returned", "body_sha256", "find", "extract" };
 
         // The hint for a saved fetch_url answer that carries a body.
-        internal static string FetchHint503(string fwd)
+        internal static string FetchHint(string fwd)
         {
             // Returns null when the answer cannot be parsed or has no non-empty body, so that no
             // hint is added.

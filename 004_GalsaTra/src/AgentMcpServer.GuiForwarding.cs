@@ -208,10 +208,10 @@ namespace GalsaTra
                     // "Gemini is down"). No PING here by design.
                     ok = false; _lastForwardStatus = 0;
                     // Elapsed time is reported as 0 because this call did not wait at all. The
-                    // last argument is whether DbReadOp503 returns something for this path and
+                    // last argument is whether DbReadOp returns something for this path and
                     // body.
                     return BridgeNotRespondingJson(path, 0, PingMissesMax,
-                        AgentMcpDati.DbReadOp503(path, body) != null);
+                        AgentMcpDati.DbReadOp(path, body) != null);
                 }
                 // The wait is computed HERE from the call's deadline, so the client
                 // never has to estimate it; _fwdCapMs, when set, caps the forward's
@@ -301,9 +301,9 @@ namespace GalsaTra
                             // once instead of waiting on the same bridge again.
                             _bridgeSilentThisCall = true;
                             return BridgeNotRespondingJson(path, spentSec, PingMissesMax,
-                                AgentMcpDati.DbReadOp503(path, body) != null);
+                                AgentMcpDati.DbReadOp(path, body) != null);
                         }
-                        string noAns = AgentMcpDati.DbReadNoAnswer503(path, body, timeoutMs / 1000, null);
+                        string noAns = AgentMcpDati.DbReadNoAnswer(path, body, timeoutMs / 1000, null);
                         if (noAns != null)
                         {
                             _bridgeSilentThisCall = true;
@@ -379,7 +379,7 @@ namespace GalsaTra
                         string lastOp = path;
                         string lastBody = body;
                         int elapsedSec = (int)(DateTime.UtcNow - sentAt).TotalSeconds;
-                        string noAns = AgentMcpDati.DbReadNoAnswer503(lastOp, lastBody, elapsedSec, we.Status);
+                        string noAns = AgentMcpDati.DbReadNoAnswer(lastOp, lastBody, elapsedSec, we.Status);
                         // Only a wire timeout marks the call silent. Other ambiguous wire failures
                         // still let a later forward in the call try again.
                         if (noAns != null) { ok = false; _lastForwardStatus = 0; if (we.Status == WebExceptionStatus.Timeout) _bridgeSilentThisCall = true; return noAns; }
