@@ -277,7 +277,7 @@ namespace GalsaTra
         /// batch answer when folder is set, and, when some results say outside_planned_paths, lists
         /// their paths (and the first note) ahead of the results array, removing those two keys from
         /// the echoed results. Returns the answer unchanged when there is nothing to add.</summary>
-        internal static string BatchHead503(string fwd, bool folder)
+        internal static string BatchHead(string fwd, bool folder)
         {
             try
             {
@@ -316,7 +316,7 @@ namespace GalsaTra
                 var b = new StringBuilder();
                 // target_folder is computed only when the caller asks for it; with no ok paths it
                 // stays null.
-                string tf = folder ? CommonFolder503(paths) : null;
+                string tf = folder ? CommonFolder(paths) : null;
                 // Every added field ends in a comma, so the text can sit directly in front of the
                 // "results" key.
                 if (tf != null) b.Append("\"target_folder\":").Append(MiniJson.Q(tf)).Append(",");
@@ -333,7 +333,7 @@ namespace GalsaTra
             catch { return fwd; }
         }
 
-        internal static string CommonFolder503(List<string> paths)
+        internal static string CommonFolder(List<string> paths)
         {
             // Returns null for no paths; otherwise returns the deepest folder shared by all of
             // them, with a slash at each end.
@@ -410,7 +410,7 @@ namespace GalsaTra
                     // out, so it only shows up in the not-listed difference.
                     if (rp != "" && sha.Count < (listSha ? SummaryShaMax94 : SummarySampleMax501)) sha.Add(MiniJson.Q(rp) + ":" + MiniJson.Q(o != null ? MiniJson.Str(o, "sha256") : ""));
                 }
-                // The insertion point is found as in BatchHead503: the files array's offset, then
+                // The insertion point is found as in BatchHead: the files array's offset, then
                 // the "files" key before it.
                 int a = fwd.IndexOf(files, StringComparison.Ordinal); if (a < 0) return fwd;
                 int k = fwd.LastIndexOf("\"files\"", a, StringComparison.Ordinal); if (k < 0) return fwd;
