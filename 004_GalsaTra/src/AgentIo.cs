@@ -332,7 +332,7 @@ namespace GalsaTra
         }
 
         // Is this path a link (symlink / junction)? Unknown counts as a link.
-        static bool IsReparse86(string p)
+        static bool IsReparse(string p)
         {
             // If the attributes cannot be read, the entry is treated as a link and skipped, never
             // followed.
@@ -342,7 +342,7 @@ namespace GalsaTra
 
         // Every file under dir without following links; skipped links set saltati.
         // Bounded to 10000 folders.
-        internal static List<string> FilesNoLinks86(string dir, ref bool saltati)
+        internal static List<string> FilesNoLinks(string dir, ref bool saltati)
         {
             // The walk uses an explicit stack (depth first) rather than recursion; dir itself is
             // not checked for being a link, so callers test it first.
@@ -359,12 +359,12 @@ namespace GalsaTra
                 // RecoverSessionFolder catches that as an error.
                 foreach (string f in Directory.GetFiles(current))
                 {
-                    if (IsReparse86(f)) saltati = true;
+                    if (IsReparse(f)) saltati = true;
                     else result.Add(f);
                 }
                 foreach (string d in Directory.GetDirectories(current))
                 {
-                    if (IsReparse86(d)) saltati = true;
+                    if (IsReparse(d)) saltati = true;
                     else pending.Push(d);
                 }
             }
@@ -430,9 +430,9 @@ namespace GalsaTra
                         return false;
                     }
                 }
-                // FilesNoLinks86 only checks entries below the folder, so a folder that is itself
+                // FilesNoLinks only checks entries below the folder, so a folder that is itself
                 // a link is refused here.
-                if (IsReparse86(oldDir))
+                if (IsReparse(oldDir))
                 {
                     why = "the session folder is a link";
                     return false;
@@ -442,7 +442,7 @@ namespace GalsaTra
                 string oldSep = RootSep(oldDir);
                 var moving = new List<string>();
                 bool skipped = false;
-                foreach (string f in FilesNoLinks86(oldDir, ref skipped))
+                foreach (string f in FilesNoLinks(oldDir, ref skipped))
                 {
                     // Our own markers at the top of the folder are not files of the session.
                     string name = Path.GetFileName(f);
