@@ -259,14 +259,14 @@ namespace GalsaTra
                     return r;
                 }
             }
-            string qb = Base366(q);
+            string qb = DomainBase(q);
             if (qb.Length >= 3)
             {
                 string found = null;
                 int hits = 0;
                 foreach (MembershipEntry e in list)
                 {
-                    if (e.Ref.Length > 0 && Base366(e.Ref) == qb)
+                    if (e.Ref.Length > 0 && DomainBase(e.Ref) == qb)
                     {
                         found = e.Ref;
                         hits++;
@@ -291,9 +291,9 @@ namespace GalsaTra
                     {
                         continue;
                     }
-                    // With max 2, Dist366 returns 3 for anything farther. For example, exampel.com
+                    // With max 2, Dist returns 3 for anything farther. For example, exampel.com
                     // against example.com gives 2, from two substitutions.
-                    int d = Dist366(q.ToLowerInvariant(), e.Ref.ToLowerInvariant(), 2);
+                    int d = Dist(q.ToLowerInvariant(), e.Ref.ToLowerInvariant(), 2);
                     if (d < bestD)
                     {
                         bestD = d;
@@ -314,7 +314,7 @@ namespace GalsaTra
         }
 
         /// <summary>Strip one www. prefix and the last dot-separated extension.</summary>
-        internal static string Base366(string s)
+        internal static string DomainBase(string s)
         {
             s = (s ?? "").Trim().ToLowerInvariant();
             if (s.StartsWith("www.", StringComparison.Ordinal))
@@ -332,7 +332,7 @@ namespace GalsaTra
         /// <summary>
         /// Levenshtein with early exit: returns max+1 as soon as row min exceeds max.
         /// </summary>
-        internal static int Dist366(string a, string b, int max)
+        internal static int Dist(string a, string b, int max)
         {
             // The length gap alone is a lower bound on the distance, so a gap above max answers
             // max+1 without building any rows.
