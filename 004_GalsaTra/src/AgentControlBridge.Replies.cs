@@ -676,7 +676,7 @@ namespace GalsaTra
                     json = Pw99Splice(json, combined);
                 } catch { /* the body goes out as it was */ }
                 // clear it so the next request carries its own
-                try { RemoteApi.AmbientPw99 = null; } catch { }
+                try { RemoteApi.AmbientPw = null; } catch { }
             }
             // A request cut across the PC's sleep is answered as such, never as a success of the original action.
             try {

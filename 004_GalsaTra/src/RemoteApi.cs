@@ -77,7 +77,7 @@ namespace GalsaTra
         internal const int PacerOtherBounces   = 4;
         internal const int PacerOtherBudgetMs  = 20000;
         // The single bounded sleep before re-sending after a host-refused login.
-        internal const int HostConcurrentWaitMs236 = 8000;
+        internal const int HostConcurrentWaitMs = 8000;
 
         /// <summary>
         /// The ambient fields below are per thread: a caller sets them before a request on its own
@@ -97,7 +97,7 @@ namespace GalsaTra
         /// send.
         /// </summary>
         [ThreadStatic]
-        internal static RemoteApi.Pw99Ctx AmbientPw99;
+        internal static RemoteApi.Pw99Ctx AmbientPw;
         /// <summary>
         /// The combined_99 result of the last combined write on this thread, filled by PostJson and
         /// handed out once by TakePw99Combined.
@@ -147,9 +147,9 @@ namespace GalsaTra
 
         /// <summary>
         /// The reason and other_login values come from the 429 body; PostJson allows this re-send
-        /// once per call, with a fixed HostConcurrentWaitMs236 sleep.
+        /// once per call, with a fixed HostConcurrentWaitMs sleep.
         /// </summary>
-        internal static bool HostConcurrentRetry236(string reason, string otherLogin)
+        internal static bool HostConcurrentRetry(string reason, string otherLogin)
         {
             // Only an unclassified login refusal while another login is named earns the
             // single re-send.
@@ -711,7 +711,7 @@ namespace GalsaTra
             // The prewrite from the first attempt that bounced; the last re-send's own prewrite
             // may differ from it, so Pw99MergeFirst prefers this one.
             string pw99FirstPrewrite = null;
-            RemoteApi.Pw99Ctx pwc = AmbientPw99;
+            RemoteApi.Pw99Ctx pwc = AmbientPw;
             // Only calls to the exec path take part; a context set before a non-combinable op
             // stays pending for a later write.
             if (pwc != null && path != null && path.IndexOf(CutAtWakePath, StringComparison.Ordinal) >= 0)
@@ -721,7 +721,7 @@ namespace GalsaTra
                 {
                     // Cleared before the rewrite is tried, so even a refused combination consumes
                     // the context and cannot be applied twice.
-                    AmbientPw99 = null;          // one combined write consumes the context
+                    AmbientPw = null;          // one combined write consumes the context
                     _pw99Combined = null;
                     string combo = Pw99Body(jsonBody, w, pwc.Prewrite, pwc.Live);
                     if (combo == null)
@@ -770,10 +770,10 @@ namespace GalsaTra
                     // wrapping STOR_BATCH is treated as a batch write.
                     if (execOp == "WRITE_PW") execOp = _ExtractTopString(jsonBody ?? "", "write_op");
                     // bounce counts only pacer refusals, waited sums all sleeps, resent counts
-                    // every repeat, and extraUsed and hostRetried236 hold the two one-time
+                    // every repeat, and extraUsed and hostRetried hold the two one-time
                     // allowances.
                     int bounce = 0; int waited = 0; int resent = 0; bool extraUsed = false;
-                    bool hostRetried236 = false;
+                    bool hostRetried = false;
                     // A sticky-back-off skip also reports 429 but carries TransportError, so the
                     // loop stops instead of spinning on answers that were never sent.
                     while (resp != null && resp.HttpStatus == 429 && !resp.TransportError)
@@ -785,16 +785,16 @@ namespace GalsaTra
                         // answer.
                         if (reason != "ftp_login_pace_backoff" && reason != "ftp_login_lock_saturated")
                         {
-                            if (hostRetried236 || !HostConcurrentRetry236(reason, _ExtractTopString(rb, "other_login")))
+                            if (hostRetried || !HostConcurrentRetry(reason, _ExtractTopString(rb, "other_login")))
                                 break;
-                            hostRetried236 = true;
+                            hostRetried = true;
                             try { FtpOutcomeLog.Record(execOp, resp.HttpStatus, _ExtractTopString(rb, "code"),
                                 reason, _ExtractTopInt(rb, "retry_after_seconds", -1),
                                 _ExtractTopString(rb, "other_login")); } catch { }
                             // The test hook, when set, receives the wait instead of the thread
                             // actually sleeping.
-                            try { var hook = PacerSleepForTest; if (hook != null) hook(HostConcurrentWaitMs236); else System.Threading.Thread.Sleep(HostConcurrentWaitMs236); } catch { }
-                            waited += HostConcurrentWaitMs236;
+                            try { var hook = PacerSleepForTest; if (hook != null) hook(HostConcurrentWaitMs); else System.Threading.Thread.Sleep(HostConcurrentWaitMs); } catch { }
+                            waited += HostConcurrentWaitMs;
                             try { FO.Log("REMOTE API: host refused the FTP login while another session was logged in - re-sending once: " + path); } catch { }
                             // The prewrite is taken from the bounced answer before the re-send
                             // replaces it.
