@@ -1236,9 +1236,9 @@ namespace GalsaTra.App.Areas.Projects
                             done = true;
                             break;
                         }
-                        catch (Exception ex428)
+                        catch (Exception exAttempt)
                         {
-                            err = ex428.Message;
+                            err = exAttempt.Message;
                         }
                     }
                     // The last state read is applied even after failure, while the saved-status
