@@ -93,7 +93,7 @@ namespace GalsaTra
                     // omitted, with the server's reason when it gave one.
                     if (Regex.IsMatch(sha, "^[0-9a-f]{64}$")) {
                         hashed++;
-                        bool isKeyed = AgentMcpServer.IsKeyed98(entry);
+                        bool isKeyed = AgentMcpServer.IsKeyed(entry);
                         if (isKeyed) {
                             keyed++;
                         }

@@ -401,7 +401,7 @@ namespace GalsaTra
                     if (rp == "" && o != null) rp = MiniJson.Str(o, "path");
                     // keyedClear counts keyed entries saved without redaction; at most 50 keyed
                     // paths are listed.
-                    if (AgentMcpServer.IsKeyed98(r))
+                    if (AgentMcpServer.IsKeyed(r))
                     {
                         keyedN++; if (!red) keyedClear++;
                         if (rp != "" && keyed.Count < 50) keyed.Add(MiniJson.Q(rp));

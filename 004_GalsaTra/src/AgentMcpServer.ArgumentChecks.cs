@@ -546,15 +546,15 @@ internal static partial class AgentMcpServer {
         if (o == null)
             return "!'headers' must be an object such as {\"Content-Type\": \"application/json\", "
                 + "\"Accept\": \"application/json\", \"Origin\": \"https://www.example.com\"}: "
-                + "only " + string.Join(", ", FetchHeaderNames82) + " can be set.";
+                + "only " + string.Join(", ", FetchHeaderNames) + " can be set.";
         if (o.Count == 0) return null;   // an empty object keeps the server's own default set
         var sb = new StringBuilder(",\"headers\":{");
         int n = 0;
         foreach (var kv in o) {
             string name = null;
             // Matching ignores case and surrounding spaces, and the name sent is the spelling from
-            // FetchHeaderNames82, so 'content-type' goes out in its listed form.
-            foreach (string allowed in FetchHeaderNames82)
+            // FetchHeaderNames, so 'content-type' goes out in its listed form.
+            foreach (string allowed in FetchHeaderNames)
                 if (string.Equals(allowed, (kv.Key ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
                     name = allowed;                   // canonical case, on the way out
             if (name == null) {
@@ -568,7 +568,7 @@ internal static partial class AgentMcpServer {
                 // The echoed key is cut to 60 characters, so a long key does not flood the
                 // message.
                 return "!'headers': \"" + (kv.Key.Length > 60 ? kv.Key.Substring(0, 60) : kv.Key)
-                    + "\" cannot be set; fetch_url accepts only " + string.Join(", ", FetchHeaderNames82) + "." + say;
+                    + "\" cannot be set; fetch_url accepts only " + string.Join(", ", FetchHeaderNames) + "." + say;
             }
             // Duplicates are found by searching the fragment built so far for the quoted listed
             // name plus a colon, so 'Accept' and 'accept' in one object are refused.

@@ -399,7 +399,7 @@ internal static partial class AgentMcpServer
     static void Schema86(System.Text.StringBuilder sb)
     {
         AddSchemaProp86(sb, "open_project", "\"mode\":{\"type\":\"string\",\"enum\":[\"work\",\"talk\"],\"description\":\"" + JEsc(OpenModeDescription86) + "\"}");
-        AddSchemaProp86(sb, "keep_session_alive", "\"minutes\":{\"type\":\"integer\",\"minimum\":1,\"maximum\":120,\"description\":\"" + JEsc(KeepAliveMinutesDescription86) + "\"},\"reason\":{\"type\":\"string\",\"description\":\"" + JEsc(KeepAliveReasonDescription86) + "\"}");
+        AddSchemaProp86(sb, "keep_session_alive", "\"minutes\":{\"type\":\"integer\",\"minimum\":1,\"maximum\":120,\"description\":\"" + JEsc(KeepAliveMinutesDescription) + "\"},\"reason\":{\"type\":\"string\",\"description\":\"" + JEsc(KeepAliveReasonDescription) + "\"}");
     }
 
     /// <summary>
@@ -620,7 +620,7 @@ internal static partial class AgentMcpServer
         var code = JStr(a, "error"); if (code == "") code = JStr(a, "code");
         bool expired = code == "SESSION_EXPIRED" || code == "SESSION_NOT_ACTIVE" || code == "ERR_CAPABILITY_INVALID" || code == "ERR_SESSION_NOT_ACTIVE";
         if (!expired) return null; // any other reason: keep whatever the tool returned
-        if (tool == "fetch_url") return FetchSessionExpired87;
+        if (tool == "fetch_url") return FetchSessionExpired;
         return "SESSION_EXPIRED - this agent session is no longer active on the GalsaTra server (it expired after a long time without calls, or it was ended or revoked), so it can no longer write. Nothing was done by this call. An ended session cannot be resumed: call open_project again on the same project for a NEW session and use its new grant_id (continue_session:true only continues a session that is still alive; on this one it is refused and a new session is opened). Your earlier session's work stays recorded, and the new open_project shows it. Reads work with project_name alone, no session. If it EXPIRED, GalsaTra keeps its transfer folder for 60 minutes, and the next open_project on the same project in this conversation moves its files into the new session's folder (the answer says how many); a session that was finished or revoked took its folder with it: download again what you still need. Next time, while you wait without making calls (sub-agents, a person), call keep_session_alive at least every 30 minutes, or once with minutes and a reason for a wait of up to 120 minutes.";
     }
 

@@ -116,7 +116,7 @@ namespace GalsaTra
                     if (ok && TopLevelRaw(args, "compact") == "true")
                     {
                         string compact = AgentMcpSynd.CompactProjects(fwd);
-                        if (compact != null) fwd = KeepCoworking393(fwd, compact);
+                        if (compact != null) fwd = KeepCoworking(fwd, compact);
                     }
                 }
                 else if (tool == "download_path" || tool == "upload_path" || tool == "compare_file") fwd = TransferCall(tool, args, out ok);

@@ -30,7 +30,7 @@ namespace GalsaTra
         // Throttle of re-saving a held grant while it is used - including the LIVE
         // ONE, whose in-registry lastSeen the beat already touches a few seconds
         // apart: an eternal session must not write its file to disk on every call.
-        // (_grantTouchedAt341 is declared once, in AgentMcpServer.SharedState.cs.)
+        // (_grantTouchedAt is declared once, in AgentMcpServer.SharedState.cs.)
         /// <summary>
         /// Writes every well-formed grant in the registry to its state file. Without force it
         /// returns early while the last save is more recent than TouchEvery94, so frequent calls
@@ -45,7 +45,7 @@ namespace GalsaTra
             if (!_convPersist || !_policyAcked) return;
             try
             {
-                if (!force && DateTime.UtcNow - _grantTouchedAt341 < TouchEvery94) return;
+                if (!force && DateTime.UtcNow - _grantTouchedAt < TouchEvery94) return;
                 var list = new List<McpSess>();
                 // Takes a snapshot of the sessions under the lock, so the file writes below happen
                 // without holding _sessLock.
@@ -62,7 +62,7 @@ namespace GalsaTra
                 }
                 // The stamp moves forward even when no session qualified, so the next unforced
                 // call still waits out the full interval.
-                _grantTouchedAt341 = now;
+                _grantTouchedAt = now;
             }
             catch (Exception e) { McpDiag.Ex("grant-save", e); }
         }

@@ -287,18 +287,18 @@ namespace GalsaTra
         }
 
         /// <summary>Drops from a note the lines this session was already told; records the rest.</summary>
-        private static string KnownLineOnce94(string nota, string sessionKey)
+        private static string KnownLineOnce(string nota, string sessionKey)
         {
             if (string.IsNullOrEmpty(nota) || string.IsNullOrEmpty(sessionKey)) return nota;
             var kept = new List<string>();
             lock (_heldLock)
             {
-                if (_knownSaid94.Count > 5000) _knownSaid94.Clear();
+                if (_knownSaid.Count > 5000) _knownSaid.Clear();
                 foreach (string l in nota.Split('\n'))
                 {
                     string k = sessionKey + "\n" + l;
-                    if (l.Trim().Length > 0 && _knownSaid94.ContainsKey(k)) continue;
-                    if (l.Trim().Length > 0) _knownSaid94[k] = sessionKey;
+                    if (l.Trim().Length > 0 && _knownSaid.ContainsKey(k)) continue;
+                    if (l.Trim().Length > 0) _knownSaid[k] = sessionKey;
                     kept.Add(l);
                 }
             }
@@ -512,7 +512,7 @@ namespace GalsaTra
         // ---- misc ----------------------------------------------------------------------
 
         /// <summary>True for a download row whose content was keyed (secret values replaced by placeholders).</summary>
-        internal static bool IsKeyed98(string row)
+        internal static bool IsKeyed(string row)
         {
             return !string.IsNullOrEmpty(row) && (Regex.IsMatch(row, "\"keyed\"\\s*:\\s*true") || row.IndexOf("__GALSATRA_SECRET_", StringComparison.Ordinal) >= 0);
         }
@@ -526,7 +526,7 @@ namespace GalsaTra
         }
 
         /// <summary>The fingerprint fields of a read row (sha256 and size of what the server sent).</summary>
-        private static string FingerprintFields98(string r)
+        private static string FingerprintFields(string r)
         {
             string sha = JStr(r ?? "", "sha256");
             string size = TopLevelRaw(r ?? "", "size");
@@ -535,7 +535,7 @@ namespace GalsaTra
 
         /// <summary>Where a note goes in open_project's content: after its first item (the
         /// session block), else at the start.</summary>
-        private static int AfterSessionBlock98(string rpc, int contentStart)
+        private static int AfterSessionBlock(string rpc, int contentStart)
         {
             if (contentStart >= rpc.Length || rpc[contentStart] != '{') return contentStart;
             int depth = 0; bool inStr = false, esc = false;

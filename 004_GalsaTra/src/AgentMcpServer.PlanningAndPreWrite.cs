@@ -169,7 +169,7 @@ namespace GalsaTra {
             string cl = JStr(f, "class");
             if (cl == "PLANNING_OTHER_ENVIRONMENT") return true;
             if (cl == "ENVIRONMENT_CONTEXT") return JStr(f, "key") == "ENVIRONMENT_CONTEXT|no_program";
-            if (Array.IndexOf(_dryKnowledge98, cl) < 0) return false;             // otra clase: siempre va entera
+            if (Array.IndexOf(_dryKnowledge, cl) < 0) return false;             // otra clase: siempre va entera
             if (cl == "KNOWLEDGE_HISTORY" || cl == "KNOWLEDGE_IN_PASSING") return true;
             if (f.IndexOf("\"needs_revalidation\"", StringComparison.Ordinal) >= 0) return false;
             return f.IndexOf("\"off_change\"", StringComparison.Ordinal) >= 0
@@ -188,7 +188,7 @@ namespace GalsaTra {
         }
 
         // El informe del dry run: lo que pararia el write va entero y primero; las notas que
-        // nunca lo paran van al final, una línea cada una, hasta DryInfoMaxBytes98 bytes.
+        // nunca lo paran van al final, una línea cada una, hasta DryInfoMaxBytes bytes.
         // fields resume los recuentos (findings_by_kind cuenta cada idea de KNOWLEDGE_HISTORY).
         internal static string WouldHoldText98(string pr, out string fields) {
             fields = null;
@@ -286,13 +286,13 @@ namespace GalsaTra {
             }
             if (paraElWrite.Count > 0) { sb.Append("NEW, NOT HOLDING, IN FULL:\n"); foreach (string f in paraElWrite) sb.Append(renglon(f)); }
 
-            // Las notas acortadas tienen techo duro de DryInfoMaxBytes98 bytes; las que no caben
+            // Las notas acortadas tienen techo duro de DryInfoMaxBytes bytes; las que no caben
             // se cuentan en findings_not_shown.
             int omitidos = 0;
             if (sePuedeAcortar.Count > 0) {
                 List<string> dig = new List<string>();
                 foreach (KeyValuePair<string, int> cn in notaPorClase98) dig.Add(cn.Key + " " + cn.Value);
-                sb.Append("NOT ABOUT YOUR CHANGE - ").Append(sePuedeAcortar.Count).Append(" new finding(s) that never hold this write, one line each, at most ").Append(DryInfoMaxBytes98).Append(" bytes (findings_by_kind: ").Append(string.Join(", ", dig.ToArray())).Append("):\n");
+                sb.Append("NOT ABOUT YOUR CHANGE - ").Append(sePuedeAcortar.Count).Append(" new finding(s) that never hold this write, one line each, at most ").Append(DryInfoMaxBytes).Append(" bytes (findings_by_kind: ").Append(string.Join(", ", dig.ToArray())).Append("):\n");
                 int bytesAcort = 0;
                 foreach (string f in sePuedeAcortar) {
                     Match mK = Regex.Match(f, "\"knowledge_id\"\\s*:\\s*\"([^\"]+)\"");
@@ -301,7 +301,7 @@ namespace GalsaTra {
                     string por98 = FirstField(f, "off_change", "deferred_to_write", "does_not_hold");
                     if (por98 != "") nota += " (" + OneLine(por98, 90) + ")";
                     int ext = Encoding.UTF8.GetByteCount(nota) + 1;
-                    if (bytesAcort + ext > DryInfoMaxBytes98) { omitidos++; continue; }
+                    if (bytesAcort + ext > DryInfoMaxBytes) { omitidos++; continue; }
                     bytesAcort += ext;
                     sb.Append(nota).Append("\n");
                 }
@@ -322,7 +322,7 @@ namespace GalsaTra {
             StringBuilder fl = new StringBuilder("{\"would_hold_in_full\":").Append(paraElWriteCount).Append(",\"naming_a_symbol\":").Append(conAvisoYSimbolo.Count)
                 .Append(",\"other_new_in_full\":").Append(paraElWrite.Count).Append(",\"shortened\":").Append(sePuedeAcortar.Count).Append(",\"findings_not_shown\":").Append(omitidos).Append(",\"findings_by_kind\":{");
             int fk = 0; foreach (KeyValuePair<string, int> cn in notaPorClase98) { if (fk++ > 0) fl.Append(","); fl.Append(MiniJson.Q(cn.Key)).Append(":").Append(cn.Value); }
-            fl.Append("},\"shortened_cap_bytes\":").Append(DryInfoMaxBytes98).Append(",\"see_all\":\"all_findings:true (or preflight with only_new:false)\"}");
+            fl.Append("},\"shortened_cap_bytes\":").Append(DryInfoMaxBytes).Append(",\"see_all\":\"all_findings:true (or preflight with only_new:false)\"}");
             fields = fl.ToString();
             return sb.ToString();
         }
@@ -334,7 +334,7 @@ namespace GalsaTra {
                 if (!AllFindings98(args)) {
                     string fld;
                     string txt = WouldHoldText98(pr, out fld);
-                    _dryFindings98 = fld;
+                    _dryFindings = fld;
                     return txt;
                 }
             }
@@ -428,7 +428,7 @@ namespace GalsaTra {
         private static string Pw99NoteTail(string line, string nota) {
             // Una línea ya conocida por la sesión no se repite; los hints de syndication van
             // después, en una línea aparte si ya hay nota.
-            try { nota = KnownLineOnce94(nota, SessionKey94(line)); } catch { }
+            try { nota = KnownLineOnce(nota, SessionKey94(line)); } catch { }
             string hints;
             try { hints = _ultimoPreWrite != null ? SyndicationHints(_ultimoPreWrite, true) : null; } catch (Exception ex) { McpDiag.Log("syndication hints: " + ex.GetType().Name); hints = null; }
             if (hints != null) nota = nota == null ? hints : nota + "\n" + hints;

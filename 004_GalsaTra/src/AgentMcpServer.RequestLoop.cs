@@ -122,7 +122,7 @@ namespace GalsaTra {
                 catch (Exception e) { McpDiag.Ex("HandleLine(method=" + (method ?? "?") + ")", e); resp = ErrorMsg(JRawId(line), -32603, "internal error"); }
                 if (resp != null && method == "tools/call") {
                     string note = QueuedNote390(prevDurMs, gapMs);
-                    if (note != null) resp = InjectFirstText390(resp, note);
+                    if (note != null) resp = InjectFirstText(resp, note);
                 }
                 // Only tool calls move these marks. The measured duration covers handling and note
                 // injection but not the write below.
@@ -154,7 +154,7 @@ namespace GalsaTra {
         return "QUEUED: this call waited up to " + (prevDurMs / 1000) + " s behind your previous call - GalsaTra answers one call at a time per conversation, so calls sent in parallel run one after the other. Nothing was blocked or lost.";
     }
     // Puts a text item first in the response's content list.
-    internal static string InjectFirstText390(string resp, string text) {
+    internal static string InjectFirstText(string resp, string text) {
         // This is text splicing, not JSON parsing: it uses the first ordinal occurrence of
         // "content":[. Example: "content":[{...}] becomes "content":[{note},{...}], and
         // "content":[] gets the note with no comma. Without the marker, resp is returned
@@ -250,7 +250,7 @@ namespace GalsaTra {
     /// Example: compact {"a":1} with full's status "busy" gives {"a":1,"coworking_status":"busy"};
     /// coworking_note is appended only when full has it. Values are copied as raw JSON text.
     /// </summary>
-    internal static string KeepCoworking393(string full, string compact) { // carries coworking_status (and coworking_note) from the full answer onto the compact one
+    internal static string KeepCoworking(string full, string compact) { // carries coworking_status (and coworking_note) from the full answer onto the compact one
         string st = TopLevelRaw(full ?? "", "coworking_status"); if (st == null || string.IsNullOrEmpty(compact) || !compact.EndsWith("}", StringComparison.Ordinal)) return compact;
         string note = TopLevelRaw(full, "coworking_note");
         return compact.Substring(0, compact.Length - 1) + ",\"coworking_status\":" + st + (note != null ? ",\"coworking_note\":" + note : "") + "}";

@@ -3,7 +3,7 @@
  * together with the check that explains an unknown tool or parameter name. StaleParamBlock98
  * compares the installed release with the version of the running tools. Only when the installed
  * one is newer does it consult the bridge's record of names missing from the running tools. That
- * record is _bridgeMissing98 with _bridgeDiffKnown98, read under one lock. It returns either a
+ * record is _bridgeMissing with _bridgeDiffKnown, read under one lock. It returns either a
  * definite block, a softer hint or null. The remaining static fields carry per-conversation
  * sessions, reply tracking, alias maps and regex patterns, each guarded by a lock object kept
  * beside it where one is declared.
@@ -51,7 +51,7 @@ namespace GalsaTra
                 if (unknown != null) foreach (var name in unknown) { if (BridgeSaysMissing98(tool + "." + name)) diffMissing.Add(name); }
                 // The flag is read under the same lock object as the missing-name set, so the flag
                 // and set are seen together.
-                bool diffKnown; lock (_bridgeMissing98) diffKnown = _bridgeDiffKnown98;
+                bool diffKnown; lock (_bridgeMissing) diffKnown = _bridgeDiffKnown;
                 string how = "in Claude Code: /mcp, choose galsatra, Reconnect; in Codex: a new conversation";
                 // Any name listed by the bridge as missing from the running tools makes the result
                 // definite, and the call is reported as not run.
@@ -90,7 +90,7 @@ namespace GalsaTra
         /// The last four entries match the first column of PlanEnvToolEquivalents.
         /// </summary>
         internal static readonly string[] AliasToolNames = { "syndication_answer", "syndication_comment", "get_planning", "search_planning", "get_environment", "search_environment" };
-        internal static readonly string[] AliasTextTools363 = { "open_project", "preflight", "planning_preflight", "project_program", "team_update", "update_intent", "finish_session", "list_suggestions", "recent_changes", "project_memory", "syndication_get", "syndication_list" };
+        internal static readonly string[] AliasTextTools = { "open_project", "preflight", "planning_preflight", "project_program", "team_update", "update_intent", "finish_session", "list_suggestions", "recent_changes", "project_memory", "syndication_get", "syndication_list" };
 
         /// <summary>
         /// Ping timing in milliseconds; these fields are internal and not readonly, so they can be
@@ -119,7 +119,7 @@ namespace GalsaTra
         /// <summary>
         /// MinValue likewise treats the grant as never touched.
         /// </summary>
-        static DateTime _grantTouchedAt341 = DateTime.MinValue;
+        static DateTime _grantTouchedAt = DateTime.MinValue;
         /// <summary>
         /// _staleSaid is set by StaleParamBlock98 whenever it returns a message.
         /// </summary>
@@ -193,11 +193,11 @@ namespace GalsaTra
         /// </summary>
         static readonly object _heldLock = new object();
         static readonly HashSet<string> _heldOnce = new HashSet<string>(StringComparer.Ordinal);
-        static readonly Dictionary<string, string> _knownSaid94 = new Dictionary<string, string>(StringComparer.Ordinal);
+        static readonly Dictionary<string, string> _knownSaid = new Dictionary<string, string>(StringComparer.Ordinal);
         /// <summary>
         /// Knowledge classes named as fixed upper-case codes.
         /// </summary>
-        static readonly string[] _dryKnowledge98 = {
+        static readonly string[] _dryKnowledge = {
             "SUPERSEDED_DECISION", "REFUTED", "FAILED_APPROACH", "CURRENT_DECISION", "FIX_LINEAGE", "REGRESSION_LINEAGE",
             "OPEN_RISK", "OPEN_BLOCKER", "OPEN_QUESTION", "DISCOVERY", "KNOWLEDGE_HISTORY", "KNOWLEDGE_IN_PASSING" };
         /// <summary>
@@ -358,9 +358,9 @@ namespace GalsaTra
             new[] { "other_sessions_that_wrote_here", "project_activity" }
         };
         static readonly Dictionary<string, string> _replaced = new Dictionary<string, string>(StringComparer.Ordinal);
-        static readonly string[] _deleteKeys78 = { "if_match_own_writes" };
+        static readonly string[] _deleteKeys = { "if_match_own_writes" };
         internal static readonly string[] FetchUserAgents = { "galsatra", "browser", "mobile", "none", "gptbot", "chatgpt-user", "oai-searchbot", "claudebot", "claude-user", "perplexitybot" };
-        internal static readonly string[] FetchHeaderNames82 = { "Content-Type", "Accept", "Origin" };
+        internal static readonly string[] FetchHeaderNames = { "Content-Type", "Accept", "Origin" };
         /// <summary>
         /// A list of pairs, not a dictionary, because one key can appear more than once, as "path",
         /// "files" and "items" do.
@@ -394,8 +394,8 @@ namespace GalsaTra
         /// Names the bridge reports as missing; the flag beside it stays false until a diff is
         /// known, and StaleParamBlock98 reads both under this set's lock.
         /// </summary>
-        static readonly HashSet<string> _bridgeMissing98 = new HashSet<string>(StringComparer.Ordinal);
-        static bool _bridgeDiffKnown98 = false;
+        static readonly HashSet<string> _bridgeMissing = new HashSet<string>(StringComparer.Ordinal);
+        static bool _bridgeDiffKnown = false;
 
         /// <summary>
         /// Counters with per-class tallies; the SortedDictionary keys run in ordinal order.

@@ -246,9 +246,9 @@ internal static partial class AgentMcpServer {
       int i = rpc.IndexOf("\"result\":{\"content\":[", StringComparison.Ordinal);
       if (i < 0) return rpc;
       int ans = i + "\"result\":{\"content\":[".Length;
-      // For open_project the item goes at the index that AfterSessionBlock98 returns, counted from
+      // For open_project the item goes at the index that AfterSessionBlock returns, counted from
       // the start of the content array.
-      if (open) ans = AfterSessionBlock98(rpc, ans);
+      if (open) ans = AfterSessionBlock(rpc, ans);
       bool closed = ans < rpc.Length && rpc[ans] == ']';
       string nBloque = "{\"type\":\"text\",\"text\":\""
         + JEsc(text + (closed ? "" : StaleGap503)) + "\"}";

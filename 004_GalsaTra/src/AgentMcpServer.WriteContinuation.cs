@@ -6,7 +6,7 @@
  * SkippedBeforeSendingText and MergeWriteParts then turn the per-part answers into one answer.
  * FileVersionSave pulls a version slice by slice through a caller-supplied fetch, rebuilds and
  * checks the bytes, and only then writes the local file. NoteBridgeDiff98 fills the shared
- * _bridgeMissing98 set under its lock, and BridgeSaysMissing98 reads that set.
+ * _bridgeMissing set under its lock, and BridgeSaysMissing98 reads that set.
  */
 using System;
 using System.Collections.Generic;
@@ -862,16 +862,16 @@ namespace GalsaTra
         /// </summary>
         internal static void ResetBridgeDiff98ForTest()
         {
-            lock (_bridgeMissing98)
+            lock (_bridgeMissing)
             {
-                _bridgeMissing98.Clear();
-                _bridgeDiffKnown98 = false;
+                _bridgeMissing.Clear();
+                _bridgeDiffKnown = false;
             }
         }
 
         /// <summary>
         /// Reads the escaped tools_diff out of a bridge message. Each missing tool name, and each
-        /// missing parameter as tool.param, is added to _bridgeMissing98. Names must be 1 to 64
+        /// missing parameter as tool.param, is added to _bridgeMissing. Names must be 1 to 64
         /// letters, digits or underscores. Entries are only ever added here, so the set grows
         /// across messages until it is cleared. Exceptions are swallowed.
         /// </summary>
@@ -890,13 +890,13 @@ namespace GalsaTra
                 // escaped pair write with the array [mode] adds the key write.mode.
                 Match missingParams = Regex.Match(text, "\\\\\"missing_params\\\\\":\\{((?:\\\\\"[A-Za-z0-9_]{1,64}\\\\\":\\[[^\\]]*\\],?)*)\\}");
                 bool computed = Regex.IsMatch(text, "\\\\\"computed\\\\\":true");
-                lock (_bridgeMissing98)
+                lock (_bridgeMissing)
                 {
                     if (missingTools.Success)
                     {
                         foreach (Match tool in Regex.Matches(missingTools.Groups[1].Value, "\\\\\"([A-Za-z0-9_]{1,64})\\\\\""))
                         {
-                            _bridgeMissing98.Add(tool.Groups[1].Value);
+                            _bridgeMissing.Add(tool.Groups[1].Value);
                         }
                     }
                     if (missingParams.Success)
@@ -905,15 +905,15 @@ namespace GalsaTra
                         {
                             foreach (Match param in Regex.Matches(toolParams.Groups[2].Value, "\\\\\"([A-Za-z0-9_]{1,64})\\\\\""))
                             {
-                                _bridgeMissing98.Add(toolParams.Groups[1].Value + "." + param.Groups[1].Value);
+                                _bridgeMissing.Add(toolParams.Groups[1].Value + "." + param.Groups[1].Value);
                             }
                         }
                     }
-                    // _bridgeDiffKnown98 becomes true only when the diff says computed:true and at
+                    // _bridgeDiffKnown becomes true only when the diff says computed:true and at
                     // least one of the two parts matched. It is never set back to false here.
                     if (computed && (missingTools.Success || missingParams.Success))
                     {
-                        _bridgeDiffKnown98 = true;
+                        _bridgeDiffKnown = true;
                     }
                 }
             }
@@ -927,9 +927,9 @@ namespace GalsaTra
         /// </summary>
         private static bool BridgeSaysMissing98(string key)
         {
-            lock (_bridgeMissing98)
+            lock (_bridgeMissing)
             {
-                return _bridgeMissing98.Contains(key);
+                return _bridgeMissing.Contains(key);
             }
         }
     }

@@ -375,7 +375,7 @@ internal static partial class AgentMcpServer
         int redCount, deliveredSize;
         string deliveredSha;
         string localSha = Sha256Hex(data);
-        string fp = "," + FingerprintFields98(r);
+        string fp = "," + FingerprintFields(r);
         if (!ReadWasRedacted(r, out redCount, out deliveredSha, out deliveredSize))
             return fp + ",\"local_sha256\":\"" + localSha + "\"";
         if (deliveredSize >= 0 && deliveredSize != data.Length)

@@ -95,7 +95,7 @@ internal static partial class AgentMcpServer
     internal const long Queue390MaxGapMs = 50;
 
     /// <summary>The coworking argument of the list_projects schema.</summary>
-    internal const string CoworkingSchema393 =
+    internal const string CoworkingSchema =
         "\"coworking\":{\"type\":\"boolean\",\"description\":\"true = also each project's Coworking status (enabled, computers online, remote_execution): read only, no session\"}";
 
     /// <summary>Description of list_projects.</summary>
@@ -396,11 +396,11 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Up to how many bytes of a dry run's findings are kept.
     /// </summary>
-    internal const int DryInfoMaxBytes98 = 2500;
+    internal const int DryInfoMaxBytes = 2500;
 
     /// <summary>The "what blocks now" of this message, kept for the write after a wait notice.</summary>
     [ThreadStatic]
-    private static string _dryFindings98;
+    private static string _dryFindings;
 
     // Max. paths of one batch: the largest batch a GalsaTra client sends is 500 paths.
     internal const int PreWriteMaxPaths = 500;
@@ -452,14 +452,14 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Schema of the keep_all_versions argument of the write tools.
     /// </summary>
-    internal const string KeepAllVersionsSchema95 =
+    internal const string KeepAllVersionsSchema =
         ",\"keep_all_versions\":{\"type\":\"boolean\",\"description\":\"OPTIONAL (since 13.2.49.95, GalsaTra server and app), for a MIGRATION or any write where every previous version matters: each EXISTING file this call overwrites keeps a copy of its previous content (file_versions, restore_version) - binaries (images, fonts, archives) up to 2 MB included, which are never kept otherwise. A file whose previous content cannot be kept is NOT written (previous_version_not_keepable says why: over 2 MB for a binary or 8 MB for a text file, a credentials file name or a private key, keeping versions switched off): take your own copy first (download_path) and send it again without keep_all_versions. Past the first 12 s of a request an existing file is not written but deferred, and GalsaTra sends it again by itself in a new request, where its copy is kept: a big migration takes more requests. SPACE: the copies stay 30 days on the GalsaTra server, at most 20 per file (5 above 2 MB) and 512 MB / 20000 copies per project; past that the OLDEST copies of the project go first (never the newest of a file), so migrating many big files can push out older versions of other files. They are not in the site's own backup. Without it (the default) a binary is overwritten without a copy, and past 12 s of a request files are written without a copy (previous_versions_past_budget says how many). dry_run with keep_all_versions:true says per file whether its copy would be kept.\"}";
 
     /// <summary>
     /// edit_file's schema extension: to_eol + include_before_anchor (form 2), the base64 siblings that carry the
     /// exact bytes, the insertion form (form 3), the *_from_local_path sources and cut_as.
     /// </summary>
-    internal const string EditItemExtraSchema95 =
+    internal const string EditItemExtraSchema =
         ",\"to_eol\":{\"type\":\"boolean\",\"description\":\"form 2, since 13.2.49.95: true in place of before_anchor = replace from after_anchor to the END OF THAT LINE (the line break stays)\"},"
         + "\"include_before_anchor\":{\"type\":\"boolean\",\"description\":\"form 2, since 13.2.49.95: true = before_anchor is PART of the replaced span and goes away with the old text (by default it stays in the file after the span): put it in replacement yourself if you still want it\"},"
         + "\"old_b64\":{\"type\":\"string\",\"description\":\"form 1: base64 of the exact bytes of old, in place of old (text with literal backslash-escapes, a regex, a Windows path, a \\\\n you mean literally)\"},"
@@ -504,7 +504,7 @@ internal static partial class AgentMcpServer
     internal const int AonRollbackReserveS95 = 7;
 
     /// <summary>Maximum size of a line-ending conversion.</summary>
-    internal const long Eol502Max = 8388608L;
+    internal const long EolMax = 8388608L;
 
     /// <summary>
     /// A count limit of 50; as a const it is compiled into every use in the assembly.
@@ -609,7 +609,7 @@ internal static partial class AgentMcpServer
     internal const int OpenKey96WindowMin = 10;
 
     /// <summary>Refusal of finish_session close_unused_session with a bad session_ref.</summary>
-    internal const string CloseUnusedBadRef96 =
+    internal const string CloseUnusedBadRef =
         "finish_session close_unused_session: the session_ref of the session to close, exactly as open_project lists it (peer_ followed by 16 hex characters, "
         + "in same_objective_sessions or your_open_sessions_on_this_pc with usage never_used). Nothing was closed.";
 
@@ -665,7 +665,7 @@ internal static partial class AgentMcpServer
     private static AgentMcpServer.McpSess? _contOld;
 
     /// <summary>fetch_url on a session that is no longer active.</summary>
-    internal const string FetchSessionExpired87 =
+    internal const string FetchSessionExpired =
         "SESSION_EXPIRED - this agent session is no longer active on the GalsaTra server (it expired after a long time without calls, or it was ended or revoked). " +
         "Nothing was fetched. fetch_url needs an OPEN session even for a GET or a HEAD, and it does NOT take project_name (unlike list_dir / read_many / " +
         "grep_files / stat, which work with project_name alone): call open_project again on the same project for a NEW session (a one-line objective is enough) and pass " +
@@ -675,7 +675,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// fetch_url needs an open session even for GET/HEAD; refusing a call without one says so plainly.
     /// </summary>
-    internal const string FetchNeedsOpenSession83 =
+    internal const string FetchNeedsOpenSession =
         "fetch_url needs an OPEN session, even for a GET or a HEAD: it is a request GalsaTra makes to the customer's live site on your behalf, so it is tied " +
         "to a session that is open on the project and recorded with it. Unlike list_dir / read_many / grep_files / stat, it does not work with project_name " +
         "alone or with a session that has ended. Call open_project on the project (a one-line objective is enough), pass the grant_id it returns to fetch_url, " +
@@ -763,21 +763,21 @@ internal static partial class AgentMcpServer
         "mode talk: no brief, memory or changelog in a talk session (open_project without mode gives a work session with the whole context)";
 
     /// <summary>What happens to the transfer folder of an expired session.</summary>
-    internal const string ExpiredFolderSentence86 =
+    internal const string ExpiredFolderSentence =
         "If it EXPIRED, GalsaTra keeps its transfer folder for 60 minutes, and the next open_project on the same project in this conversation moves its files into the new session's folder (the answer says how many); a session that was finished or revoked took its folder with it: download again what you still need.";
 
     /// <summary>
     /// The same for a session that will expire.
     /// </summary>
-    internal const string ExpiringFolderSentence86 =
+    internal const string ExpiringFolderSentence =
         "If instead it EXPIRES, GalsaTra keeps the folder for 60 minutes and the next open_project on the same project in this conversation moves its files into the new session's folder.";
 
     /// <summary>Schema text of the keep_session_alive.minutes argument.</summary>
-    internal const string KeepAliveMinutesDescription86 =
+    internal const string KeepAliveMinutesDescription =
         "a declared long wait: 1-120 minutes kept alive without calls (two per session; needs reason)";
 
     /// <summary>Schema text of the keep_session_alive.reason argument.</summary>
-    internal const string KeepAliveReasonDescription86 =
+    internal const string KeepAliveReasonDescription =
         "with minutes: what you wait for (10-300 characters)";
 
     /// <summary>
@@ -836,10 +836,10 @@ internal static partial class AgentMcpServer
     /// calling keep_session_alive. Those texts spell out 30 minutes in words, so they do not follow
     /// this constant if it changes.
     /// </summary>
-    internal const int IdleWarnSeconds95 = 1800;
+    internal const int IdleWarnSeconds = 1800;
 
     /// <summary>How an idle session ends.</summary>
-    internal const string KeepAliveRuleText95 =
+    internal const string KeepAliveRuleText =
         "A session stops being extended after 45 minutes without any GalsaTra call and ends about 30 minutes later; an ended session cannot be resumed (open_project then opens a new one).";
 
     /// <summary>What to do while waiting for a reply.</summary>
