@@ -197,7 +197,7 @@ namespace GalsaTra {
                     sb.Append(",\"production_reason\":\"").Append(JEsc(productionReason)).Append("\"");
                 // A null headers result, or one beginning with '!', is left out; any other result
                 // is appended unchanged.
-                string headers = AgentMcpServer.FetchHeadersJson82(src);
+                string headers = AgentMcpServer.FetchHeadersJson(src);
                 if (headers != null && !headers.StartsWith("!", StringComparison.Ordinal))
                     sb.Append(headers);
             } catch { }

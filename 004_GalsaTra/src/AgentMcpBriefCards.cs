@@ -345,7 +345,7 @@ namespace GalsaTra
                 foreach (KeyValuePair<string, object> pair in root) {
                     answer[pair.Key] = ((pair.Key == "data") ? compact : pair.Value);
                 }
-                return AgentMcpServer.Json79(answer);
+                return AgentMcpServer.JsonText(answer);
             }
             catch {
                 return fwd;

@@ -99,7 +99,7 @@ internal static partial class AgentMcpServer {
     // THE PROOF VERSION HEADLINE: the server's ready-made sentence naming which version is
     // proven here, if it gave one - printed in the open_session block. null when the answer
     // carries none - then the headline just does not print. Pure.
-    internal static string DomainProofHeadline96(string fwd) {
+    internal static string DomainProofHeadline(string fwd) {
         // Takes the first "domain_proof_headline" string anywhere in the answer. A backslash and
         // the character after it match as a unit, so an escaped quote does not end the match.
         Match m = Regex.Match(fwd ?? "",
@@ -146,7 +146,7 @@ internal static partial class AgentMcpServer {
         if (expIn >= 0) sb.Append(", ").Append(expIn).Append(" s left now (every call keeps it alive)");
         if (srvId != "") sb.Append(", server_session_id ").Append(srvId);
         sb.Append(".");
-        string domProof = DomainProofHeadline96(fwd);
+        string domProof = DomainProofHeadline(fwd);
         if (domProof != null) sb.Append("\n").Append(domProof);  // the proof version, ready-made
         // The read order names the waiting conversations only when answersAbove is set. It points
         // at the next block or at coordination.rules, depending on rulesBelow.
@@ -285,7 +285,7 @@ internal static partial class AgentMcpServer {
 
     // GREP EXTRAS: an unwritten 'regex' turns to auto_regex, and code_only / every_match /
     // files_without_match are passed on when true. Pure.
-    internal static string GrepExtra95(string args) {
+    internal static string GrepExtra(string args) {
         // Returns comma-led fragments, or an empty string when nothing applies. A regex key given
         // in any form, even false, counts as written and stops auto_regex. The three flags are
         // copied only for a bare true.
@@ -300,7 +300,7 @@ internal static partial class AgentMcpServer {
     // THE ERROR LOG EXTRAS: error_logs / error_log_scan / error_log_index are the server's
     // tools: the server runs them, this menu only checks and sends the optional arguments.
     // Absent keys are the server's own defaults. Pure.
-    internal static string ErrorLogExtra84(string args) {
+    internal static string ErrorLogExtra(string args) {
         // Returns the fragments to forward, or a '!' message at the first malformed argument; one
         // bad key discards everything gathered. A JSON null counts as absent for most keys.
         // list_only, extract_with_source and group_messages refuse null, because they take only
@@ -532,12 +532,12 @@ internal static partial class AgentMcpServer {
         }
         // THE REQUEST HEADERS: only the listed header names can be set; a malformed header set
         // answers with a '!' line, absent keeps the server's default set.
-        string hj = FetchHeadersJson82(a);
+        string hj = FetchHeadersJson(a);
         if (hj != null && hj.StartsWith("!", StringComparison.Ordinal)) return hj;
         if (hj != null) sb.Append(hj);
         return sb.ToString();
     }
-    internal static string FetchHeadersJson82(string args) {
+    internal static string FetchHeadersJson(string args) {
         // Returns null when there is nothing to send, a '!' message at the first bad entry, or a
         // headers fragment with names in their listed spelling and values trimmed.
         string raw = TopLevelRaw(args ?? "", "headers");
@@ -592,7 +592,7 @@ internal static partial class AgentMcpServer {
     // THE SHAPE CHECK on the way back: an answer that carries "request_headers" passes through;
     // an "ok":true answer without one came from a server that ignored the 'headers' argument -
     // say SO in one line INSIDE the JSON. Pure.
-    internal static string FetchHeadersApplied82(string fwd) {
+    internal static string FetchHeadersApplied(string fwd) {
         // Only a trimmed answer that starts with '{', contains the exact text "ok":true and has no
         // request_headers key is changed. Everything else, including "ok": true written with a
         // space, comes back untouched.
@@ -612,7 +612,7 @@ internal static partial class AgentMcpServer {
     // 'key' (null: not named), next to whether it is deleted when the session ends and its
     // lifetime note; the rest of the answer is not edited. An answer that is not one JSON object
     // passes through.
-    internal static string DownloadSavedToFirst82(string json, string savedTo, string grantId,
+    internal static string DownloadSavedToFirst(string json, string savedTo, string grantId,
                                                    bool keep, string key) {
         string j = (json ?? "").Trim();
         // Without a saved path, or without an object to extend, the answer returns exactly as

@@ -398,8 +398,8 @@ internal static partial class AgentMcpServer
     /// </summary>
     static void Schema86(System.Text.StringBuilder sb)
     {
-        AddSchemaProp86(sb, "open_project", "\"mode\":{\"type\":\"string\",\"enum\":[\"work\",\"talk\"],\"description\":\"" + JEsc(OpenModeDescription86) + "\"}");
-        AddSchemaProp86(sb, "keep_session_alive", "\"minutes\":{\"type\":\"integer\",\"minimum\":1,\"maximum\":120,\"description\":\"" + JEsc(KeepAliveMinutesDescription) + "\"},\"reason\":{\"type\":\"string\",\"description\":\"" + JEsc(KeepAliveReasonDescription) + "\"}");
+        AddSchemaProp(sb, "open_project", "\"mode\":{\"type\":\"string\",\"enum\":[\"work\",\"talk\"],\"description\":\"" + JEsc(OpenModeDescription86) + "\"}");
+        AddSchemaProp(sb, "keep_session_alive", "\"minutes\":{\"type\":\"integer\",\"minimum\":1,\"maximum\":120,\"description\":\"" + JEsc(KeepAliveMinutesDescription) + "\"},\"reason\":{\"type\":\"string\",\"description\":\"" + JEsc(KeepAliveReasonDescription) + "\"}");
     }
 
     /// <summary>
@@ -408,7 +408,7 @@ internal static partial class AgentMcpServer
     /// skips strings and escapes, so braces inside descriptions do not end it early. If either
     /// anchor is missing, sb is left unchanged.
     /// </summary>
-    internal static void AddSchemaProp86(System.Text.StringBuilder sb, string tool, string props)
+    internal static void AddSchemaProp(System.Text.StringBuilder sb, string tool, string props)
     {
         var s = sb.ToString(); var ti = s.LastIndexOf("{\"name\":\"" + tool + "\"", StringComparison.Ordinal);
         if (ti < 0) return;
@@ -445,7 +445,7 @@ internal static partial class AgentMcpServer
     /// A line counts as a talk session only if it carries a grant_id and the session SessFor finds
     /// has Talk set; any exception counts as not talk.
     /// </summary>
-    static bool IsTalkSession86(string line)
+    static bool IsTalkSession(string line)
     {
         try { if (JStr(_argOnly(line), "grant_id") == "") return false;
               var s = SessFor(line); return s != null && s.Talk; } catch { return false; }
@@ -480,7 +480,7 @@ internal static partial class AgentMcpServer
     /// Stores prima for the project under its trimmed lowercase name, or removes that entry when
     /// prima is empty.
     /// </summary>
-    static void KeepPreviousAfterTalk86(string project, string prima)
+    static void KeepPreviousAfterTalk(string project, string prima)
     {
         if (string.IsNullOrEmpty(project)) return;
         var k = project.Trim().ToLowerInvariant();
@@ -491,7 +491,7 @@ internal static partial class AgentMcpServer
     /// fetch_url counts as sending a body for any method other than GET or HEAD, even with no body.
     /// For GET, HEAD or no method, it counts only when body is non-empty.
     /// </summary>
-    internal static bool FetchWithBody86(string tool, string line)
+    internal static bool FetchWithBody(string tool, string line)
     {
         if (tool != "fetch_url") return false;
         var a = _argOnly(line) ?? "";
@@ -504,7 +504,7 @@ internal static partial class AgentMcpServer
     /// Validates the optional long wait for keep_session_alive and returns it as a comma-led
     /// fragment. An empty result with err still null means no long wait was asked for.
     /// </summary>
-    internal static string KeepAliveWaitJson86(string args, out string err)
+    internal static string KeepAliveWaitJson(string args, out string err)
     {
         err = null;
         var minRaw = TopLevelRaw(args ?? "", "minutes");
@@ -535,7 +535,7 @@ internal static partial class AgentMcpServer
     /// from an earlier session's transfer folder. It returns null when the object is absent,
     /// reports no files or cannot be read.
     /// </summary>
-    internal static string AgentIoRecoveredText86(string fwd)
+    internal static string AgentIoRecoveredText(string fwd)
     {
         try {
             var o = BalancedAfter(fwd ?? "", "agent_io_recovered", '{', '}');

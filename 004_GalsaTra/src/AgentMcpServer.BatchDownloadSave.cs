@@ -1,7 +1,7 @@
 /*
  * Turns a server's batch read result into local files. Each per-file JSON object is matched to its
  * requested local path and checked for errors, flags, size and write refusal. It is then either
- * written and recorded as a saved entry in okSb, or recorded in bad95 as a failure with advice and
+ * written and recorded as a saved entry in okSb, or recorded in failedItems as a failure with advice and
  * a retry kind. The counters okN, redattiN and sostituitiN and the residuo flag are state shared
  * across the items va handles. The classes eo, ep and er post line-range requests to the
  * file_versions bridge endpoint, each closing a prebuilt JSON prefix with start_line and an
@@ -28,9 +28,9 @@ internal static partial class AgentMcpServer
         public HashSet<string> served = new HashSet<string>(StringComparer.Ordinal);
         public int redN0, redSz0, okN, redattiN, sostituitiN;
         public string redSha0;
-        public bool dlKeep82, residuo;
+        public bool dlKeep, residuo;
         public System.Text.StringBuilder okSb = new System.Text.StringBuilder();
-        public List<string[]> bad95 = new List<string[]>();
+        public List<string[]> failedItems = new List<string[]>();
 
         /// <summary>
         /// Walks each top-level object in resultJson; cause and detail are used only to build the
@@ -92,7 +92,7 @@ internal static partial class AgentMcpServer
                             error = "size_mismatch: the server declared " + declaredSize.ToString()
                                 + " bytes and the response carried " + bytes.Length.ToString();
                         }
-                        else if ((error = AgentIo.KeepWriteRefusal(localPath, dlKeep82)) == null)
+                        else if ((error = AgentIo.KeepWriteRefusal(localPath, dlKeep)) == null)
                         {
                             // A null return means RedactedDownloadFields has set error. A non-null
                             // return is a JSON fragment, possibly empty, appended to the saved
@@ -208,7 +208,7 @@ internal static partial class AgentMcpServer
                         }
                     }
                     // Each failure is stored as remote path, advice and retry kind, in that order.
-                    bad95.Add(new string[] { remotePath, advice, retry });
+                    failedItems.Add(new string[] { remotePath, advice, retry });
                 }
             }
         }

@@ -526,7 +526,7 @@ namespace GalsaTra
                 // The new syndication text is spliced into the coordination text first, and then
                 // that into the whole call, so bytes outside this object keep their original
                 // layout.
-                return Splice(fwd, coord, Splice(coord, syn, AgentMcpServer.Json79(d)));
+                return Splice(fwd, coord, Splice(coord, syn, AgentMcpServer.JsonText(d)));
             }
             catch { return fwd; }
         }
@@ -653,7 +653,7 @@ namespace GalsaTra
                 if (DedupeIn(d, project, 1) == 0) return fwd;
                 // Only the coordination text is replaced; the rest of the call keeps its exact
                 // original form.
-                return Splice(fwd, coord, AgentMcpServer.Json79(d));
+                return Splice(fwd, coord, AgentMcpServer.JsonText(d));
             }
             catch { return fwd; }
         }
@@ -878,11 +878,11 @@ namespace GalsaTra
                 }
                 // When the listing sits at the top level, the rebuilt object itself is the whole
                 // answer.
-                if (ReferenceEquals(data, root)) return AgentMcpServer.Json79(nd);
+                if (ReferenceEquals(data, root)) return AgentMcpServer.JsonText(nd);
                 var no = new Dictionary<string, object>(StringComparer.Ordinal);
                 foreach (var kv in root)
                     no[kv.Key] = kv.Key == "data" ? nd : kv.Value;
-                return AgentMcpServer.Json79(no);
+                return AgentMcpServer.JsonText(no);
             }
             catch { return fwd; }
         }

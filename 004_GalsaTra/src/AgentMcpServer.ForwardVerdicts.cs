@@ -22,7 +22,7 @@ namespace GalsaTra
     {
         // Rewrites the aliased tool names (get_planning, search_environment, ...) in a text into
         // their project_program form.
-        internal static string AliasNamesInText363(string s)
+        internal static string AliasNamesInText(string s)
         {
             // Fast path: when neither suffix appears, the text is returned untouched without
             // running the regex; null and empty are returned as they are.
@@ -413,7 +413,7 @@ namespace GalsaTra
 
         // A grant request or activity call that waited while the bridge answered its health check
         // at least twice is stuck, not slow.
-        internal static bool BridgeStuck95(string bridgePath, int pingsOk)
+        internal static bool BridgeStuck(string bridgePath, int pingsOk)
         {
             // pingsOk comes from WaitForBridge; any query string is ignored.
             string p = (bridgePath ?? "").Split('?')[0];
@@ -425,7 +425,7 @@ namespace GalsaTra
             return (bridgePath ?? "").Split('?')[0] == "/mcp/bridge/request_grant";
         }
 
-        internal static string BridgeStuckJson95(string bridgePath, int waitedSec, int pingsOk)
+        internal static string BridgeStuckJson(string bridgePath, int waitedSec, int pingsOk)
         {
             // A grant request may already have opened a session, so its outcome is UNKNOWN; an
             // activity call is simply retryable.
@@ -851,19 +851,19 @@ namespace GalsaTra
             RememberSession(project, fwd);
         }
 
-        internal static string GrantKey341(string localGrant)
+        internal static string GrantKey(string localGrant)
         {
             // Example: a local grant of agt_x gives the key grant=agt_x.
             return "grant=" + localGrant;
         }
 
-        internal static string GrantStateJson341(string localGrant, string serverId, string project, DateTime opened, bool talk, DateTime nowUtc)
+        internal static string GrantStateJson(string localGrant, string serverId, string project, DateTime opened, bool talk, DateTime nowUtc)
         {
             StringBuilder sb = new StringBuilder();
             // Unlike ConversationStateJson, this record uses round-trip "o" times with fractional
             // seconds. policy_acked is always written as true, and null server or project become
             // empty strings.
-            sb.Append("{\"key\":\"").Append(JEsc(GrantKey341(localGrant)))
+            sb.Append("{\"key\":\"").Append(JEsc(GrantKey(localGrant)))
               .Append("\",\"touched_utc\":\"").Append(nowUtc.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture))
               .Append("\",\"policy_acked\":true,\"local\":\"").Append(JEsc(localGrant))
               .Append("\",\"server\":\"").Append(JEsc(serverId ?? ""))

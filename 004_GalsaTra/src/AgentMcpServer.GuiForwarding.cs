@@ -57,7 +57,7 @@ namespace GalsaTra
                     // Sessions with no grant or a malformed one are skipped, and a null LocalGrant
                     // is tested as an empty string.
                     if (Regex.IsMatch(x.LocalGrant ?? "", "^agt_[0-9a-f]{32}$"))
-                        McpConversation.Save(GrantKey341(x.LocalGrant), GrantStateJson341(
+                        McpConversation.Save(GrantKey(x.LocalGrant), GrantStateJson(
                             x.LocalGrant, x.ServerId, x.Project, x.Opened, x.Talk, now));
                 }
                 // The stamp moves forward even when no session qualified, so the next unforced
@@ -88,7 +88,7 @@ namespace GalsaTra
                 if (!_convPersist || !Regex.IsMatch(gid ?? "", "^agt_[0-9a-f]{32}$")) return false;
                 if (ReplacedBy(gid) != null) return false; // not this one's any more
                 // The state file's own TTL decides whether it can still be loaded.
-                string raw = McpConversation.Load(GrantKey341(gid), DateTime.UtcNow);
+                string raw = McpConversation.Load(GrantKey(gid), DateTime.UtcNow);
                 // A missing or expired file yields a null raw, and null short-circuits the parse,
                 // so both cases reach the false return below.
                 Dictionary<string, object?>? o = raw == null ? null : MiniJson.ParseObject(raw);
@@ -311,10 +311,10 @@ namespace GalsaTra
                         }
                         // Pings were answered yet the call stayed stuck: report the
                         // stuck bridge with the same discipline.
-                        if (BridgeStuck95(path, missesUsed))
+                        if (BridgeStuck(path, missesUsed))
                         {
                             _bridgeSilentThisCall = true;
-                            return BridgeStuckJson95(path, spentSec, missesUsed);
+                            return BridgeStuckJson(path, spentSec, missesUsed);
                         }
                         // The only timeout path that does not mark the call silent, so a later
                         // forward in the same call still tries the bridge.

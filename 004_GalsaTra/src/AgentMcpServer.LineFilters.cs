@@ -6,7 +6,7 @@
  * under a "grant" key, then checks the result and blanks any login values still matched.
  * FitOpenProjectAnswer parses an oversized project-opening answer, replaces duplicated or large
  * parts with references in a fixed order until it fits the byte limit, and reports what moved.
- * JsonStringEnd, JsonValueEnd and Json79 are the shared scanning and re-serialising helpers.
+ * JsonStringEnd, JsonValueEnd and JsonText are the shared scanning and re-serialising helpers.
  */
 using System;
 using System.Collections.Generic;
@@ -97,7 +97,7 @@ internal static partial class AgentMcpServer
         // Otherwise blanking runs on that output, or on the original line if stripping gave null.
         if (stripped != null && !ProxyLoginLeft91(stripped)) return stripped;
         // fail closed: blank whatever is still there
-        string blanked = BlankProxyLogin91(stripped ?? fwd);
+        string blanked = BlankProxyLogin(stripped ?? fwd);
         McpDiag.Log("proxy login strip: fail-closed (values blanked)");
         return blanked;
     }
@@ -117,7 +117,7 @@ internal static partial class AgentMcpServer
     /// keeps its shape. Port is blanked only when a host match is present, the same pairing
     /// ProxyLoginLeft91 uses.
     /// </summary>
-    internal static string BlankProxyLogin91(string j)
+    internal static string BlankProxyLogin(string j)
     {
         string text = j ?? "";
         text = _rxPw91.Replace(text, "\"password\":null");
@@ -338,7 +338,7 @@ internal static partial class AgentMcpServer
     /// doubles. Anything else is written as its ToString text in quotes. Every size measured below
     /// comes from this output, not from the original text.
     /// </summary>
-    internal static string Json79(object v)
+    internal static string JsonText(object v)
     {
         if (v == null) return "null";
         if (v is string str) return MiniJson.Q(str);
@@ -360,7 +360,7 @@ internal static partial class AgentMcpServer
             {
                 if (!first) sb.Append(",");
                 first = false;
-                sb.Append(MiniJson.Q(kv.Key)).Append(":").Append(Json79(kv.Value));
+                sb.Append(MiniJson.Q(kv.Key)).Append(":").Append(JsonText(kv.Value));
             }
             return sb.Append("}").ToString();
         }
@@ -370,7 +370,7 @@ internal static partial class AgentMcpServer
             for (int i = 0; i < list.Count; i++)
             {
                 if (i > 0) sb.Append(",");
-                sb.Append(Json79(list[i]));
+                sb.Append(JsonText(list[i]));
             }
             return sb.Append("]").ToString();
         }
@@ -401,7 +401,7 @@ internal static partial class AgentMcpServer
     /// " [shortened]" is appended to any non-empty input, so a 300-character note with ". " at 60
     /// becomes its first 61 characters plus the marker.
     /// </summary>
-    internal static string FirstSentence99(string s)
+    internal static string FirstSentence(string s)
     {
         if (string.IsNullOrEmpty(s)) return s;
         int cut = -1;
@@ -413,7 +413,7 @@ internal static partial class AgentMcpServer
         return (cut > 0 ? s.Substring(0, cut + 1) : s.Length > 200 ? s.Substring(0, 200) : s) + " [shortened]";
     }
 
-    private static int AccorciaNote99(Dictionary<string, object> d, int prof, ref int bytes)
+    private static int AccorciaNote(Dictionary<string, object> d, int prof, ref int bytes)
     {
         // Objects at nesting levels 0 to 4 are processed. Lists are not entered, so notes inside
         // arrays stay as they are.
@@ -429,7 +429,7 @@ internal static partial class AgentMcpServer
                 // gains the old size minus the new.
                 if (NotaLunga99(key) && Utf8Len(text) > OpenNoteKeep99)
                 {
-                    string shortText = FirstSentence99(text);
+                    string shortText = FirstSentence(text);
                     bytes += Utf8Len(text) - Utf8Len(shortText);
                     d[key] = shortText;
                     count++;
@@ -437,7 +437,7 @@ internal static partial class AgentMcpServer
             }
             else if (value is Dictionary<string, object> child)
             {
-                count += AccorciaNote99(child, prof + 1, ref bytes);
+                count += AccorciaNote(child, prof + 1, ref bytes);
             }
         }
         return count;
@@ -486,7 +486,7 @@ internal static partial class AgentMcpServer
         var spost = new List<object>();
         // misura re-serialises the whole root on every call, so each check sees every change made
         // so far, at the cost of a full serialisation each time.
-        Func<int> misura = () => altriB + Utf8Len(Json79(root));
+        Func<int> misura = () => altriB + Utf8Len(JsonText(root));
         // moved records one relocated part with its byte saving and how to fetch it; zero or
         // negative savings are not recorded.
         Action<string, int, string> moved = (campo, bytes, come) =>
@@ -530,7 +530,7 @@ internal static partial class AgentMcpServer
             // their full size is counted, not the net saving.
             if (rulesBlock && ruleItems != null && ruleItems.Count > 0)
             {
-                int itemBytes = Utf8Len(Json79(ruleItems));
+                int itemBytes = Utf8Len(JsonText(ruleItems));
                 rules["items"] = "[every rule is in the RULES block above; get_environment returns them with their codes]";
                 duplicate("rules.items", itemBytes);
             }
@@ -539,7 +539,7 @@ internal static partial class AgentMcpServer
             // Environment rule items depend on RulesAbove alone, with no check of the text.
             if (sh.RulesAbove && envItems != null && envItems.Count > 0)
             {
-                int envBytes = Utf8Len(Json79(envItems));
+                int envBytes = Utf8Len(JsonText(envItems));
                 envRules["items"] = "[the same rules as the RULES block above]";
                 duplicate("always_included.environment_rules.items", envBytes);
             }
@@ -549,7 +549,7 @@ internal static partial class AgentMcpServer
             // when the SYNDICATION block is shown.
             if (syn != null && (sh.AnswerFirstAbove || sh.SynBlockAbove))
             {
-                int synBytes = Utf8Len(Json79(syn));
+                int synBytes = Utf8Len(JsonText(syn));
                 // idsOnly keeps conversation_id, question_id, short_code and priority from each
                 // topic object; entries that are not objects are dropped, and a null list yields
                 // an empty one.
@@ -585,7 +585,7 @@ internal static partial class AgentMcpServer
                     slim["texts_above"] = "the ANSWER FIRST / SYNDICATION blocks above carry these conversations in full; syndication_get <code> reads one";
                 coord["syndication"] = slim;
                 // The saving recorded is the size of the old syndication minus the slimmed one.
-                duplicate("syndication (texts)", synBytes - Utf8Len(Json79(slim)));
+                duplicate("syndication (texts)", synBytes - Utf8Len(JsonText(slim)));
             }
             var ctxMode = MiniJson.Obj(coord, "context_mode");
             // With the context line shown above, note and read_everything are removed from
@@ -594,7 +594,7 @@ internal static partial class AgentMcpServer
             {
                 int ctxBytes = 0;
                 foreach (string key in new[] { "note", "read_everything" })
-                    if (ctxMode.ContainsKey(key)) ctxBytes += Utf8Len(Json79(ctxMode[key]));
+                    if (ctxMode.ContainsKey(key)) ctxBytes += Utf8Len(JsonText(ctxMode[key]));
                 if (ctxBytes > 0)
                 {
                     var rest = new Dictionary<string, object>();
@@ -606,13 +606,13 @@ internal static partial class AgentMcpServer
             }
             if (sh.LangAbove && coord.ContainsKey("content_language_note"))
             {
-                int langBytes = Utf8Len(Json79(coord["content_language_note"]));
+                int langBytes = Utf8Len(JsonText(coord["content_language_note"]));
                 coord["content_language_note"] = "[the CONTENT LANGUAGE line above]";
                 duplicate("content_language_note", langBytes - 34);
             }
             if (sh.DomainHeadAbove && coord.ContainsKey("domain_proof_headline"))
             {
-                int headBytes = Utf8Len(Json79(coord["domain_proof_headline"]));
+                int headBytes = Utf8Len(JsonText(coord["domain_proof_headline"]));
                 coord["domain_proof_headline"] = "[the line under SESSION OPEN above]";
                 duplicate("domain_proof_headline", headBytes - 37);
             }
@@ -622,7 +622,7 @@ internal static partial class AgentMcpServer
             // saving is listed as moved, readable from the whole answer file.
             if (serverTrunc != null)
             {
-                int truncBytes = Utf8Len(Json79(serverTrunc));
+                int truncBytes = Utf8Len(JsonText(serverTrunc));
                 var lean = new Dictionary<string, object>();
                 foreach (KeyValuePair<string, object> kv in serverTrunc)
                 {
@@ -641,7 +641,7 @@ internal static partial class AgentMcpServer
                     }
                 }
                 coord["truncated_by_reference"] = lean;
-                moved("grant.coordination.truncated_by_reference (notes)", truncBytes - Utf8Len(Json79(lean)), "whole_answer_file");
+                moved("grant.coordination.truncated_by_reference (notes)", truncBytes - Utf8Len(JsonText(lean)), "whole_answer_file");
             }
         }
 
@@ -655,17 +655,17 @@ internal static partial class AgentMcpServer
             var entries = MiniJson.Arr(inventory, "entries");
             if (entries == null || entries.Count == 0)
             {
-                int invBytes = Utf8Len(Json79(inventory));
+                int invBytes = Utf8Len(JsonText(inventory));
                 var stub = new Dictionary<string, object>
                 {
                     { "complete", false },
                     { "note", "not looked at: pass include_snapshot:true for an inventory; read_many and grep_files take a folder or a glob in ONE login" }
                 };
                 // The stub replaces it only if that saves more than 50 bytes.
-                if (invBytes > Utf8Len(Json79(stub)) + 50)
+                if (invBytes > Utf8Len(JsonText(stub)) + 50)
                 {
                     data["inventory"] = stub;
-                    moved("context.data.inventory (empty, not requested)", invBytes - Utf8Len(Json79(stub)), "include_snapshot:true");
+                    moved("context.data.inventory (empty, not requested)", invBytes - Utf8Len(JsonText(stub)), "include_snapshot:true");
                 }
             }
         }
@@ -760,7 +760,7 @@ internal static partial class AgentMcpServer
         {
             int notesBytes = 0;
             // Shortens every long note found, without re-checking the size between notes.
-            int shortened = AccorciaNote99(coord, 0, ref notesBytes);
+            int shortened = AccorciaNote(coord, 0, ref notesBytes);
             if (shortened > 0)
                 spost.Add(new Dictionary<string, object>
                 {
@@ -774,7 +774,7 @@ internal static partial class AgentMcpServer
         // Compact gets the include set, a predicate telling whether the answer is still over the
         // limit, a size function and the moved callback, so its moves are measured and reported
         // like the ones here.
-        AgentMcpOpen.Compact(coord, sh.Include, () => misura() > limite, v => Utf8Len(Json79(v)), moved);
+        AgentMcpOpen.Compact(coord, sh.Include, () => misura() > limite, v => Utf8Len(JsonText(v)), moved);
 
         if (coord != null && misura() > limite)
         {
@@ -796,7 +796,7 @@ internal static partial class AgentMcpServer
                 if (movable[0] == "team_brief.project_program"
                     && node[leaf] is Dictionary<string, object> program
                     && MiniJson.Str(program, "mode") == "DELTA") continue;
-                int size = Utf8Len(Json79(node[leaf]));
+                int size = Utf8Len(JsonText(node[leaf]));
                 // Parts under 300 bytes are left in place.
                 if (size >= 300)
                 {
@@ -864,7 +864,7 @@ internal static partial class AgentMcpServer
         // The over_max_bytes message is added after the final count, so bytes_after does not
         // include it.
         if (after > limite) report["over_max_bytes"] = "Still above max_bytes: what is left must stay inline.";
-        string result = Json79(root);
+        string result = JsonText(root);
         // The "now" figure is measured on the returned text plus altri.
         info = "ANSWER SIZE: " + before + " bytes before, " + (altriB + Utf8Len(result)) + " now (kept under "
             + OPEN_ANSWER_MAX_BYTES + "): " + spost.Count

@@ -162,7 +162,7 @@ namespace GalsaTra {
         }
 
         // 98.1 — un hallazgo nuevo que no para el write y que el dry run puede acortar a una línea.
-        internal static bool DryShortenable98(string f) {
+        internal static bool DryShortenable(string f) {
             if (string.IsNullOrEmpty(f)) return false;
             if (!Regex.IsMatch(f, "\"new_to_you\"\\s*:\\s*true")) return false; // ya conocido
             if (Regex.IsMatch(f, "\"warn\"\\s*:\\s*true")) return false;        // para el write
@@ -178,7 +178,7 @@ namespace GalsaTra {
         }
 
         // 99.3 — el título que repite tras " - " lo que va delante: se queda sólo la parte de detrás.
-        private static string DryDedupTitle98(string tx) {
+        private static string DryDedupTitle(string tx) {
             if (string.IsNullOrEmpty(tx)) return tx ?? "";
             for (int p = tx.IndexOf(" - ", StringComparison.Ordinal); p > 0; p = tx.IndexOf(" - ", p + 3, StringComparison.Ordinal)) {
                 string a = tx.Substring(0, p), b = tx.Substring(p + 3);
@@ -202,7 +202,7 @@ namespace GalsaTra {
                     else conAvisoSolo.Add(f);
                     continue;
                 }
-                if (DryShortenable98(f)) { sePuedeAcortar.Add(f); continue; }
+                if (DryShortenable(f)) { sePuedeAcortar.Add(f); continue; }
                 paraElWrite.Add(f);
             }
             // 98.7 — las paths= del hallazgo se omiten cuando, sin blancos, son las mismas
@@ -225,7 +225,7 @@ namespace GalsaTra {
                 string paths = ExtractJsonArray(f, "paths");
                 if (!string.IsNullOrEmpty(paths) && paths.Trim() != "[]" && !(pcN != null && Regex.Replace(paths, @"\s+", "") == pcN))
                     sbR.Append(" paths=").Append(OneLine(paths, 300));
-                string title98 = DryDedupTitle98(FirstField(f, "text"));
+                string title98 = DryDedupTitle(FirstField(f, "text"));
                 if (title98 != "") sbR.Append(" : ").Append(OneLine(title98, 4000));
                 string why = FirstField(f, "why");
                 if (why != "") {
@@ -255,9 +255,9 @@ namespace GalsaTra {
                     foreach (KeyValuePair<string, object> bk in MiniJson.Obj(kh, "by_class"))
                         if (bk.Value is double) { int prev2; notaPorClase98.TryGetValue(bk.Key, out prev2); notaPorClase98[bk.Key] = prev2 + (int)(double)bk.Value; }
                 } else if (cl == "KNOWLEDGE_IN_PASSING" && kh != null) {
-                    string of98 = MiniJson.Str(kh, "of_class"); int ct98 = (int)MiniJson.Num(kh, "count", 1);
+                    string of98 = MiniJson.Str(kh, "of_class"); int classCount = (int)MiniJson.Num(kh, "count", 1);
                     if (of98 == "") of98 = cl;
-                    int prev3; notaPorClase98.TryGetValue(of98, out prev3); notaPorClase98[of98] = prev3 + Math.Max(1, ct98);
+                    int prev3; notaPorClase98.TryGetValue(of98, out prev3); notaPorClase98[of98] = prev3 + Math.Max(1, classCount);
                 } else { int prev4; notaPorClase98.TryGetValue(cl, out prev4); notaPorClase98[cl] = prev4 + 1; }
             }
             PreWriteConti ctw = CountPreWrite(pr);
@@ -297,7 +297,7 @@ namespace GalsaTra {
                 foreach (string f in sePuedeAcortar) {
                     Match mK = Regex.Match(f, "\"knowledge_id\"\\s*:\\s*\"([^\"]+)\"");
                     string nota = "- " + JStr(f, "class") + (mK.Success ? " [" + mK.Groups[1].Value + "]" : "") + ": "
-                        + OneLine(DryDedupTitle98(JStr(f, "text")), LIVE_LINE_PATHS);
+                        + OneLine(DryDedupTitle(JStr(f, "text")), LIVE_LINE_PATHS);
                     string por98 = FirstField(f, "off_change", "deferred_to_write", "does_not_hold");
                     if (por98 != "") nota += " (" + OneLine(por98, 90) + ")";
                     int ext = Encoding.UTF8.GetByteCount(nota) + 1;
@@ -329,9 +329,9 @@ namespace GalsaTra {
 
         // 98.2 — edit_file/edit_files en dry run usan el informe acortado salvo con
         // all_findings:true; el resto, el informe entero.
-        private static string DryNota98(string tool, string args, string pr) {
+        private static string DryNota(string tool, string args, string pr) {
             if (tool == "edit_file" || tool == "edit_files") {
-                if (!AllFindings98(args)) {
+                if (!AllFindings(args)) {
                     string fld;
                     string txt = WouldHoldText98(pr, out fld);
                     _dryFindings = fld;
@@ -340,7 +340,7 @@ namespace GalsaTra {
             }
             return WouldHoldText(pr);
         }
-        internal static bool AllFindings98(string args) { return TopLevelRaw(args ?? "", "all_findings") == "true"; }
+        internal static bool AllFindings(string args) { return TopLevelRaw(args ?? "", "all_findings") == "true"; }
 
         // El pre-write de más de PREWRITE_CHUNK archivos va por partes; basta una parte que
         // pare para que pare el write entero. Las partes que no responden se declaran en partiNota.
@@ -405,7 +405,7 @@ namespace GalsaTra {
         }
 
         // El combined_99 de una respuesta del forward, y la respuesta sin él.
-        internal static string Combined99Of(string fwd) { return RemoteApi.Pw99CombinedOf(fwd); }
+        internal static string CombinedOf(string fwd) { return RemoteApi.Pw99CombinedOf(fwd); }
         internal static string StripCombined99(string fwd) {
             string contenido = RemoteApi.Pw99CombinedOf(fwd);
             if (contenido == null) return fwd;

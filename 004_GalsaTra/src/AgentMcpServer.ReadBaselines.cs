@@ -68,7 +68,7 @@ namespace GalsaTra {
         /// {"a":1} with name_glob "*.php" becomes {"a":1,"name_glob":…}. When nothing applies,
         /// cmpBody is returned exactly as given.
         /// </summary>
-        internal static string CompareProjectExtras97(string cmpBody, string hereBody, string args, bool folder)
+        internal static string CompareProjectExtras(string cmpBody, string hereBody, string args, bool folder)
         {
             var extra = new StringBuilder();
             // This is a literal substring check, so only the compact form "php_ok":true is carried
@@ -205,7 +205,7 @@ namespace GalsaTra {
         }
 
         // drops the remembered reads of a path and of everything below it
-        internal static void ForgetRead95(string project, string pathOrFolder)
+        internal static void ForgetRead(string project, string pathOrFolder)
         {
             string nk = Lettura95Key(project, pathOrFolder);
             lock (_letture95)
@@ -222,7 +222,7 @@ namespace GalsaTra {
             lock (_letture95) _letture95.Clear();
         }
 
-        internal static string DownloadBaselineText95(bool withGrant)
+        internal static string DownloadBaselineText(bool withGrant)
         {
             // Picks the baseline explanation for a download answer, depending on whether the
             // download carried a grant.
@@ -340,7 +340,7 @@ namespace GalsaTra {
         /// bytes are written as fk[1] + "_b64" in base64, with no text decoding. The first failure
         /// returns null with err set, so a partial array is never produced.
         /// </summary>
-        internal static string EditsFromLocal95(string editsArr, string gid, out string err)
+        internal static string EditsFromLocal(string editsArr, string gid, out string err)
         {
             err = null;
             // Fast path: with no local-path key anywhere in the text, the array is returned as it
@@ -408,7 +408,7 @@ namespace GalsaTra {
             {
                 string eArr = ExtractJsonArray(aObj, "edits");
                 if (string.IsNullOrEmpty(eArr)) return line;
-                string newEd = EditsFromLocal95(eArr, gid, out err);
+                string newEd = EditsFromLocal(eArr, gid, out err);
                 // On error, err is set and the original line is returned, with nothing rewritten.
                 if (err != null) return line;
                 int i = aObj.IndexOf(eArr, StringComparison.Ordinal);
@@ -427,7 +427,7 @@ namespace GalsaTra {
                     // File entries without edits are passed through unchanged.
                     if (!string.IsNullOrEmpty(eArr))
                     {
-                        string newEd = EditsFromLocal95(eArr, gid, out err);
+                        string newEd = EditsFromLocal(eArr, gid, out err);
                         // The message is prefixed with the zero-based file index, for example
                         // "files[2] edit #0: ...".
                         if (err != null) { err = "files[" + k + "] " + err; return line; }
@@ -553,14 +553,14 @@ namespace GalsaTra {
                     if (tool == "delete_path")
                     {
                         string path = JStr(args, "path");
-                        if (path != "") ForgetRead95(project, path);
+                        if (path != "") ForgetRead(project, path);
                         // Non-string entries in paths are ignored.
                         var paths = MiniJson.Parse(ExtractJsonArray(args, "paths") ?? "") as List<object>;
                         if (paths != null)
                             foreach (object po in paths)
                             {
                                 string one = po as string;
-                                if (one != null) ForgetRead95(project, one);
+                                if (one != null) ForgetRead(project, one);
                             }
                     }
                     else
@@ -568,7 +568,7 @@ namespace GalsaTra {
                         foreach (string mv in SplitTopLevelObjects(ExtractJsonArray(args, "moves") ?? ""))
                         {
                             string from = AgentControlBridge.TopLevelStr(mv, "from") ?? "";
-                            if (from != "") ForgetRead95(project, from);
+                            if (from != "") ForgetRead(project, from);
                         }
                     }
                 }

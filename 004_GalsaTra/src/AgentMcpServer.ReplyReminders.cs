@@ -493,7 +493,7 @@ namespace GalsaTra
             string note = compact ? "" : SynS(syn, "note");
             if (compactUnassigned && note != "")
             {
-                note = FirstSentence99(note).Replace(" [shortened]", "");
+                note = FirstSentence(note).Replace(" [shortened]", "");
             }
             sb.Append(note != "" ? ". " + SynEndSentence(note) : ".").Append(StaleGap503);
             if (awaitingLine != null)

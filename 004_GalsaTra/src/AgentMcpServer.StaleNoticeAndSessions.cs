@@ -658,7 +658,7 @@ internal static partial class AgentMcpServer {
         if (kv.Key == gid || kv.Value.ServerId == gid) borrar.Add(kv.Key);
       foreach (string k in borrar) _sessioni.Remove(k);
       // Finalizacion explicita: borrado de disco inmediato.
-      if (_convPersist) foreach (string k in borrar) McpConversation.Delete(GrantKey341(k));
+      if (_convPersist) foreach (string k in borrar) McpConversation.Delete(GrantKey(k));
     }
     WorkloadSessionsChanged();
   }

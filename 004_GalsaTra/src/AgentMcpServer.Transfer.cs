@@ -83,12 +83,12 @@ namespace GalsaTra
         private static string Download(string args, string gid, List<string[]> pairs, out bool ok)
         {
             bool keep = TopLevelRaw(args, "keep") == "true";
-            var writer = new em { dlKeep82 = keep };
+            var writer = new em { dlKeep = keep };
             var asked = new List<string[]>();
             foreach (string[] p in pairs)
             {
                 string abs, why;
-                if (!AgentIo.ConfineDownload(p[1], SandboxGrantId(gid), keep, out abs, out why)) writer.bad95.Add(new[] { p[0], "local_path " + p[1] + ": " + why, "" });
+                if (!AgentIo.ConfineDownload(p[1], SandboxGrantId(gid), keep, out abs, out why)) writer.failedItems.Add(new[] { p[0], "local_path " + p[1] + ": " + why, "" });
                 else { writer.byPath[p[0]] = abs; asked.Add(p); }
             }
             if (asked.Count > 0)
@@ -97,10 +97,10 @@ namespace GalsaTra
                 if (!ok) return fwd;
                 writer.va(ExtractJsonArray(fwd, "results") ?? "[]", "", "");
             }
-            foreach (string[] p in asked) if (!writer.served.Contains(p[0])) writer.bad95.Add(new[] { p[0], "the server returned no result for this path", "" });
-            ok = writer.okN > 0 || writer.bad95.Count == 0;
+            foreach (string[] p in asked) if (!writer.served.Contains(p[0])) writer.failedItems.Add(new[] { p[0], "the server returned no result for this path", "" });
+            ok = writer.okN > 0 || writer.failedItems.Count == 0;
             if (pairs.Count == 1 && TopLevelRaw(args, "remote_path") != null && writer.okN == 1)
-                return DownloadSavedToFirst82(writer.okSb.ToString(), writer.byPath[pairs[0][0]], SandboxGrantId(gid), keep, null);
+                return DownloadSavedToFirst(writer.okSb.ToString(), writer.byPath[pairs[0][0]], SandboxGrantId(gid), keep, null);
             return DownloadAnswer(writer, null);
         }
 
@@ -119,23 +119,23 @@ namespace GalsaTra
             List<string[]> refused;
             List<string[]> found = AgentMcpFolderDownload.FolderPairs(fwd, folder, localBase, glob, recursive, SandboxGrantId(gid), keep, out refused, out info);
             if (found == null) { ok = false; return fwd; }
-            var writer = new em { dlKeep82 = keep };
+            var writer = new em { dlKeep = keep };
             foreach (string[] p in found) writer.byPath[p[0]] = p[1];
-            foreach (string[] p in refused) writer.bad95.Add(new[] { p[0], p[1], "" });
+            foreach (string[] p in refused) writer.failedItems.Add(new[] { p[0], p[1], "" });
             writer.va(ExtractJsonArray(fwd, "results") ?? "[]", "", "");
-            foreach (string[] p in found) if (!writer.served.Contains(p[0])) writer.bad95.Add(new[] { p[0], "the server returned no result for this path", "" });
-            ok = writer.okN > 0 || writer.bad95.Count == 0;
+            foreach (string[] p in found) if (!writer.served.Contains(p[0])) writer.failedItems.Add(new[] { p[0], "the server returned no result for this path", "" });
+            ok = writer.okN > 0 || writer.failedItems.Count == 0;
             return DownloadAnswer(writer, info);
         }
 
         /// <summary>The batch answer of download_path: what was saved and what was not (with the folder_info of a folder).</summary>
         private static string DownloadAnswer(em writer, string folderInfo)
         {
-            var sb = new StringBuilder("{\"ok\":").Append(writer.bad95.Count == 0 ? "true" : "false").Append(",\"op\":\"DOWNLOAD\",\"saved\":").Append(writer.okN);
+            var sb = new StringBuilder("{\"ok\":").Append(writer.failedItems.Count == 0 ? "true" : "false").Append(",\"op\":\"DOWNLOAD\",\"saved\":").Append(writer.okN);
             if (folderInfo != null) sb.Append(",\"folder_info\":").Append(folderInfo);
             sb.Append(",\"files\":[").Append(writer.okSb).Append("],\"not_saved\":[");
-            for (int i = 0; i < writer.bad95.Count; i++)
-                sb.Append(i > 0 ? "," : "").Append("{\"remote_path\":").Append(MiniJson.Q(writer.bad95[i][0])).Append(",\"reason\":").Append(MiniJson.Q(writer.bad95[i][1])).Append("}");
+            for (int i = 0; i < writer.failedItems.Count; i++)
+                sb.Append(i > 0 ? "," : "").Append("{\"remote_path\":").Append(MiniJson.Q(writer.failedItems[i][0])).Append(",\"reason\":").Append(MiniJson.Q(writer.failedItems[i][1])).Append("}");
             return sb.Append("]}").ToString();
         }
 

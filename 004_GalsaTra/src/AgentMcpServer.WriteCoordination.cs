@@ -46,7 +46,7 @@ namespace GalsaTra
             string request = "{\"grant_id\":\"" + JEsc(grantId) + "\",\"route\":\"" + route + "\",\"prewrite\":" + pw99
                 + ",\"live\":{\"max_items\":8,\"max_bytes\":" + LIVE_MAX_BYTES.ToString() + ",\"reply_reminder\":true},\"request\":" + body + "}";
             string reply = Forward("POST", "/mcp/bridge/write99", request, out ok);
-            string combined = Combined99Of(reply);
+            string combined = CombinedOf(reply);
 
             // daemon without the combined route: fall back to the separate calls for 10 minutes
             if (combined == null || combined.IndexOf("\"unsupported\":true", StringComparison.Ordinal) >= 0)
@@ -299,7 +299,7 @@ namespace GalsaTra
             if (_preWriteDry)
             {
                 _preWriteWouldHold = true;
-                nota = DryNota98(tool, args, answer);
+                nota = DryNota(tool, args, answer);
                 return null;
             }
 
