@@ -45,10 +45,10 @@ namespace GalsaTra
                 var diffMissing = new List<string>();
                 // A null list means the tool name itself is unknown, so only the bare tool name is
                 // checked against the bridge diff.
-                bool toolDiffMissing = unknown == null && BridgeSaysMissing98(tool);
+                bool toolDiffMissing = unknown == null && BridgeSaysMissing(tool);
                 // Each parameter is checked as "tool.param"; for example, tool read_file with
                 // unknown ["foo"] checks the key "read_file.foo".
-                if (unknown != null) foreach (var name in unknown) { if (BridgeSaysMissing98(tool + "." + name)) diffMissing.Add(name); }
+                if (unknown != null) foreach (var name in unknown) { if (BridgeSaysMissing(tool + "." + name)) diffMissing.Add(name); }
                 // The flag is read under the same lock object as the missing-name set, so the flag
                 // and set are seen together.
                 bool diffKnown; lock (_bridgeMissing) diffKnown = _bridgeDiffKnown;

@@ -6,7 +6,7 @@
  * SkippedBeforeSendingText and MergeWriteParts then turn the per-part answers into one answer.
  * FileVersionSave pulls a version slice by slice through a caller-supplied fetch, rebuilds and
  * checks the bytes, and only then writes the local file. NoteBridgeDiff98 fills the shared
- * _bridgeMissing set under its lock, and BridgeSaysMissing98 reads that set.
+ * _bridgeMissing set under its lock, and BridgeSaysMissing reads that set.
  */
 using System;
 using System.Collections.Generic;
@@ -925,7 +925,7 @@ namespace GalsaTra
         /// <summary>
         /// Membership test under the same lock. The key is a bare tool name or a tool.param pair.
         /// </summary>
-        private static bool BridgeSaysMissing98(string key)
+        private static bool BridgeSaysMissing(string key)
         {
             lock (_bridgeMissing)
             {

@@ -23,7 +23,7 @@ namespace GalsaTra
         /// The route is the last path segment, so "/x/patch_batch" gives "patch_batch"; only
         /// write_batch, patch and patch_batch try the combined route.
         /// </summary>
-        private static string ForwardWrite99(string tool, string line, string id, string httpMethod, string path, string body, string pw99, out bool ok, out string hold, ref string preNota)
+        private static string ForwardWrite(string tool, string line, string id, string httpMethod, string path, string body, string pw99, out bool ok, out string hold, ref string preNota)
         {
             hold = null;
             string route = path.Substring(path.LastIndexOf('/') + 1);
@@ -118,7 +118,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Uses the live block cached by ForwardWrite99 at most once, then clears it so later calls
+        /// Uses the live block cached by ForwardWrite at most once, then clears it so later calls
         /// poll again through LiveDelta. Setting LastLive makes this count for the 20-second
         /// throttle in LiveDelta, and _liveForReply gets status 200 with the cached block as if it
         /// had been polled.
@@ -757,7 +757,7 @@ namespace GalsaTra
             List<string> terms = new List<string>();
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
             HashSet<string> syms = new HashSet<string>(StringComparer.Ordinal);
-            HashSet<string> code96 = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> codeTerms = new HashSet<string>(StringComparer.Ordinal);
             bool b64 = false;
 
             Action<string> addEdits = arr =>
@@ -772,13 +772,13 @@ namespace GalsaTra
                         // unchanged context in an edit adds no terms.
                         string changed = Scr95ChangedText(oldText, newText);
                         Scr81AddTerms(changed, terms, seen, syms);
-                        Scr96AddCodeTerms(changed, code96);
+                        Scr96AddCodeTerms(changed, codeTerms);
                     }
                     foreach (string key in new string[] { "after_anchor", "before_anchor", "replacement" })
                     {
                         string value = AgentControlBridge.TopLevelStr(edit, key);
                         Scr81AddTerms(value, terms, seen, syms);
-                        Scr96AddCodeTerms(value, code96);
+                        Scr96AddCodeTerms(value, codeTerms);
                     }
                     if (Regex.IsMatch(edit, "\"[a-z_]+_b64\"\\s*:"))
                         b64 = true;
@@ -796,11 +796,11 @@ namespace GalsaTra
                     break;
                 case "bump_number":
                     Scr81AddTerms(AgentControlBridge.TopLevelStr(json, "find"), terms, seen, syms);
-                    Scr96AddCodeTerms(AgentControlBridge.TopLevelStr(json, "find"), code96);
+                    Scr96AddCodeTerms(AgentControlBridge.TopLevelStr(json, "find"), codeTerms);
                     break;
                 case "append_file":
                     Scr81AddTerms(AgentControlBridge.TopLevelStr(json, "text"), terms, seen, syms);
-                    Scr96AddCodeTerms(AgentControlBridge.TopLevelStr(json, "text"), code96);
+                    Scr96AddCodeTerms(AgentControlBridge.TopLevelStr(json, "text"), codeTerms);
                     break;
                 case "touch_file":
                     return "{\"kind\":\"no_content\"}";
@@ -858,7 +858,7 @@ namespace GalsaTra
             {
                 // A code term is listed only if Scr81AddTerms also produced it, so stop words and
                 // tokens shorter than three characters never appear here.
-                if (code96.Contains(term) && sent.Contains(term))
+                if (codeTerms.Contains(term) && sent.Contains(term))
                 {
                     if (written++ > 0)
                         sb.Append(",");
@@ -902,7 +902,7 @@ namespace GalsaTra
         /// Only the exact raw value true counts; absence or any other value means the findings were
         /// not acknowledged.
         /// </summary>
-        internal static bool AckFindings96(string args)
+        internal static bool AckFindings(string args)
         {
             return TopLevelRaw(args ?? "", "ack_findings") == "true";
         }

@@ -34,7 +34,7 @@ internal static partial class AgentMcpServer
     /// the same two steps before asking the ordinal set. A missing or empty array gives an empty
     /// set, never null.
     /// </summary>
-    internal static HashSet<string> DeferredPaths96(string pr)
+    internal static HashSet<string> DeferredPaths(string pr)
     {
         var set = new HashSet<string>(StringComparer.Ordinal);
         var arr = ExtractJsonArray(pr ?? "", "deferred_to_write_paths");
@@ -46,7 +46,7 @@ internal static partial class AgentMcpServer
         return set;
     }
 
-    internal static string? AckNote96(string pr)
+    internal static string? AckNote(string pr)
     {
         var m = Regex.Match(pr ?? "", "\"acknowledged\"\\s*:\\s*(\\d+)");
         // No acknowledged count, or a count of 0, means nothing was acknowledged and no text is
@@ -82,7 +82,7 @@ internal static partial class AgentMcpServer
     {
         // An empty deferred set means nothing waits for the real write, so no notes_check call is
         // made and null lets the caller print nothing.
-        var want = DeferredPaths96(pr);
+        var want = DeferredPaths(pr);
         if (want.Count == 0) return null;
         var argBody = _argOnly(line);
         // The grant id confines local reads for upload_path and is sent with the notes_check
@@ -93,7 +93,7 @@ internal static partial class AgentMcpServer
         long total = 0;
         string? trop = null;
         // Keeps only files whose normalised, lower-cased path is in the deferred set, the same key
-        // DeferredPaths96 builds. A null byte array, from an unreadable file or conflicting
+        // DeferredPaths builds. A null byte array, from an unreadable file or conflicting
         // content, is skipped silently. total grows before the size test, so once the sum passes
         // NotesCheckMaxBytes96 trop is set, and this file and every later one are dropped without
         // touching nf or files.
@@ -111,7 +111,7 @@ internal static partial class AgentMcpServer
         }
         // The conflict flag is ignored here: conflicting content comes back null and Add drops
         // that file.
-        byte[]? Content(string o) { bool c; return ContentBytes369(o, out c); }
+        byte[]? Content(string o) { bool c; return ContentBytes(o, out c); }
         if (tool == "write_file")
             Add(AgentControlBridge.TopLevelStr(argBody, "path") ?? "", TopLevelRaw(argBody, "truncate") == "true" ? Array.Empty<byte>() : Content(argBody));
         else if (tool == "write_files")
@@ -349,7 +349,7 @@ internal static partial class AgentMcpServer
         var change = ChangeJsonForPreWrite(tool, args);
         bool wholeFile = tool == "write_file" || tool == "write_files" || tool == "upload_path";
         return (change != "" ? ",\"change\":" + change : "") + ",\"inline_notes\":true" + (wholeFile ? ",\"whole_file_check\":true" : "")
-            + ",\"history\":\"grouped\"" + (AckFindings96(args) ? ",\"ack_findings\":true" : "");
+            + ",\"history\":\"grouped\"" + (AckFindings(args) ? ",\"ack_findings\":true" : "");
     }
 
     internal static string? Scr81NoStopNote(string tool, string pr)
@@ -470,7 +470,7 @@ internal static partial class AgentMcpServer
         return raw != null && raw.Trim() == "false";
     }
 
-    internal static string? KeepAllVersionsError95(string args, out bool keep)
+    internal static string? KeepAllVersionsError(string args, out bool keep)
     {
         // A missing key, false or null leaves keep false with no error. Exact true sets keep. Any
         // other raw value returns the error and the caller writes nothing.
@@ -483,7 +483,7 @@ internal static partial class AgentMcpServer
         return null;
     }
 
-    internal static string? KeepAllVersionsNotApplied95(string fwd)
+    internal static string? KeepAllVersionsNotApplied(string fwd)
     {
         // Any mention of keep_all_versions in the reply counts as confirmation. An empty reply
         // also gives null, so the warning only appears for a non-empty reply that never names the
@@ -508,7 +508,7 @@ internal static partial class AgentMcpServer
         return null;
     }
 
-    internal static byte[]? ContentBytes369(string o, out bool conflict)
+    internal static byte[]? ContentBytes(string o, out bool conflict)
     {
         // content_b64 wins over content. Whitespace is stripped before decoding, and bad base64
         // yields null.
@@ -535,21 +535,21 @@ internal static partial class AgentMcpServer
         return text == null ? null : Encoding.UTF8.GetBytes(text);
     }
 
-    internal static string? ContentConflict369(string tool, string args)
+    internal static string? ContentConflict(string tool, string args)
     {
         var bad = new List<string>();
         bool conflict;
         // Only write_file and write_files are checked; other tools always return null.
         if (tool == "write_file")
         {
-            ContentBytes369(args, out conflict);
+            ContentBytes(args, out conflict);
             if (conflict) bad.Add(AgentControlBridge.TopLevelStr(args ?? "", "path") ?? "");
         }
         else if (tool == "write_files")
         {
             foreach (var o in SplitTopLevelObjects(ExtractJsonArray(args ?? "", "files")))
             {
-                ContentBytes369(o, out conflict);
+                ContentBytes(o, out conflict);
                 if (conflict) bad.Add(AgentControlBridge.TopLevelStr(o, "path") ?? "");
             }
         }
@@ -561,7 +561,7 @@ internal static partial class AgentMcpServer
             + "): GalsaTra cannot tell which one you meant, so NOTHING was checked or written (code ERR_CONTENT_CONFLICT). Send ONE of the two per file: content for text, content_b64 for binary.";
     }
 
-    internal static string AtRiskPaths391(string corpo, int risk)
+    internal static string AtRiskPaths(string corpo, int risk)
     {
         // Keeps the paths of entries with exists:true in their order and marks the last risk of
         // them, capped at 50. With 8 existing files and risk 3, from is 5, so the last three paths
@@ -580,7 +580,7 @@ internal static partial class AgentMcpServer
             + MiniJson.Q("The existing files are written in the order of your call and their previous versions are kept only in the first seconds of the request: these, the LAST " + atRisk.Count + " existing ones, are the ones at risk. Put them first, send them in a separate call, or pass keep_all_versions:true.");
     }
 
-    internal static string? DryPreNota391(string preNota)
+    internal static string? DryPreNota(string preNota)
     {
         // Null or empty notes pass through unchanged; otherwise every occurrence of the
         // NoStopHead94 header gets the dry-run wording.

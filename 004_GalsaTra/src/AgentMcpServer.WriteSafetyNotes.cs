@@ -318,7 +318,7 @@ internal static partial class AgentMcpServer
     // Saves one file fetched by a single file read: the declared size and hash are checked before the
     // bytes touch disk, and an existing destination is kept unless the caller allows replacing it.
     // Returns null on success (entry set), otherwise why nothing was saved. Errors never carry the bytes.
-    internal static string DownloadSaveOne95(string fwdRead, string raw, string rpath, string dest, bool keep,
+    internal static string DownloadSaveOne(string fwdRead, string raw, string rpath, string dest, bool keep,
                                              out string entry, out bool replaced, out bool redacted, ref bool residuo)
     {
         entry = null; replaced = false; redacted = false;
