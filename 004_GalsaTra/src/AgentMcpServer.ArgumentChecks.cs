@@ -156,7 +156,7 @@ internal static partial class AgentMcpServer {
           .Append("then the context and the JSON below.");
         if (!string.IsNullOrEmpty(fitInfo)) sb.Append("\n").Append(fitInfo);
         // The UTC line always comes last, after any fitInfo line.
-        sb.Append("\n").Append(TimesUtcLine378);
+        sb.Append("\n").Append(TimesUtcLine);
         return sb.ToString();
     }
 

@@ -19,16 +19,16 @@ internal static partial class AgentMcpServer
 {
     /// <summary>
     /// Rebuilds a forwarded LIST answer as one that carries counts and no names. Text that cannot
-    /// be parsed gives ListDirCountOnlyUnreadable83, and an answer whose ok is not literally true
+    /// be parsed gives ListDirCountOnlyUnreadable, and an answer whose ok is not literally true
     /// is passed through untouched, so errors reach the caller as they were.
     /// </summary>
     internal static string ListDirCountOnly83(string fwd)
     {
         var d = MiniJson.ParseObject(fwd ?? "");
-        if (d == null) return ListDirCountOnlyUnreadable83;
+        if (d == null) return ListDirCountOnlyUnreadable;
         if (!(d.TryGetValue("ok", out var ok0) && ok0 is bool b0 && b0)) return fwd;
         var data = MiniJson.Obj(d, "data");
-        if (data == null) return ListDirCountOnlyUnreadable83;
+        if (data == null) return ListDirCountOnlyUnreadable;
         // An answer that is already count_only and carries neither files nor entries is returned
         // as is, so running the same text through twice changes nothing.
         if (data.TryGetValue("count_only", out var cov) && cov is bool cb && cb
@@ -398,7 +398,7 @@ internal static partial class AgentMcpServer
     /// </summary>
     static void Schema86(System.Text.StringBuilder sb)
     {
-        AddSchemaProp(sb, "open_project", "\"mode\":{\"type\":\"string\",\"enum\":[\"work\",\"talk\"],\"description\":\"" + JEsc(OpenModeDescription86) + "\"}");
+        AddSchemaProp(sb, "open_project", "\"mode\":{\"type\":\"string\",\"enum\":[\"work\",\"talk\"],\"description\":\"" + JEsc(OpenModeDescription) + "\"}");
         AddSchemaProp(sb, "keep_session_alive", "\"minutes\":{\"type\":\"integer\",\"minimum\":1,\"maximum\":120,\"description\":\"" + JEsc(KeepAliveMinutesDescription) + "\"},\"reason\":{\"type\":\"string\",\"description\":\"" + JEsc(KeepAliveReasonDescription) + "\"}");
     }
 
@@ -595,7 +595,7 @@ internal static partial class AgentMcpServer
 
     /// <summary>
     /// Puts the name hint into the policy gate text right after its fixed first sentence. If
-    /// PolicyGateText does not start with that sentence, StaleGap503 goes between the hint and the
+    /// PolicyGateText does not start with that sentence, StaleGap goes between the hint and the
     /// whole text.
     /// </summary>
     internal static string PolicyGateTextWith86(string nameNote)
@@ -603,7 +603,7 @@ internal static partial class AgentMcpServer
         var fr = PolicyGateText;
         var anchor = "Not an error: read the policy below, then call open_project again with policy_ack:true (same project_name and changelog).";
         if (!fr.StartsWith(anchor, StringComparison.Ordinal))
-            return "Not an error: read the policy below, then call open_project again with policy_ack:true - " + nameNote + StaleGap503 + fr;
+            return "Not an error: read the policy below, then call open_project again with policy_ack:true - " + nameNote + StaleGap + fr;
         return "Not an error: read the policy below, then call open_project again with policy_ack:true - " + nameNote + fr.Substring(anchor.Length);
     }
 

@@ -519,7 +519,7 @@ namespace GalsaTra
             // The threshold is measured in UTF-8 bytes of the trimmed body, so a 3000-character
             // text of two-byte characters (6000 bytes) still splits.
             if (Encoding.UTF8.GetByteCount(text) <= 4000) return null;
-            List<string> parts = SplitBody97(text, SplitPostPartBytes97);
+            List<string> parts = SplitBody97(text, SplitPostPartBytes);
             // Refuses before sending anything, so an oversized body never leaves a partial thread
             // of messages behind.
             if (parts.Count > 5)
@@ -638,7 +638,7 @@ namespace GalsaTra
                 int cut = -1;
                 // Separators are tried in order of strength. The first one found in the second
                 // half wins, even if a weaker one lies later.
-                foreach (string sep in new[] { StaleGap503, "\n", ". ", " " })
+                foreach (string sep in new[] { StaleGap, "\n", ". ", " " })
                 {
                     // Searching back from fit minus the separator's length keeps the whole
                     // separator inside the prefix that fits.
@@ -691,7 +691,7 @@ namespace GalsaTra
                     "Why every new conversation: a new conversation starts without the earlier ones, so the acknowledgement belongs to the conversation " +
                     "(a restart of the GalsaTra MCP server under the same client process keeps it for 12 hours; not under Codex, which runs all chats in one process)." +
                     (_policyAckNotCounted ? PolicyAckNotCountedNote : "") +
-                    (_policyCodeIgnored94 ? PolicyCodeIgnoredNote94 : "") +
+                    (_policyCodeIgnored ? PolicyCodeIgnoredNote : "") +
                     "\n\nGalsaTra operating policy (read before starting a session):\n" +
                     "1. ACCESS ONLY THROUGH GALSATRA. Reach the project's files and databases ONLY through the GalsaTra tools\n" +
                     "   (list_dir/read_many/write_files/edit_file/db_*). NEVER connect to the host by direct FTP/SFTP/SSH/SQL\n" +

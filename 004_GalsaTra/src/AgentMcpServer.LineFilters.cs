@@ -37,15 +37,15 @@ internal static partial class AgentMcpServer
             string grant = OwnSingleGrantFor(project.Trim());
             if (grant == null) return line;
             // said once per grant
-            lock (_notAttachedSaid96)
+            lock (_notAttachedSaid)
             {
                 // A grant already in the set returns here, so each grant is reported at most once
                 // while it stays in the set.
-                if (_notAttachedSaid96.Contains(grant)) return line;
+                if (_notAttachedSaid.Contains(grant)) return line;
                 // The set is emptied once it holds more than 2000 grants, which bounds its size;
                 // after a clear, grants noted before can be noted again.
-                if (_notAttachedSaid96.Count > 2000) _notAttachedSaid96.Clear();
-                _notAttachedSaid96.Add(grant);
+                if (_notAttachedSaid.Count > 2000) _notAttachedSaid.Clear();
+                _notAttachedSaid.Add(grant);
             }
             string objective = "";
             DateTime opened = DateTime.MinValue;
@@ -109,7 +109,7 @@ internal static partial class AgentMcpServer
     internal static bool ProxyLoginLeft91(string j)
     {
         string text = j ?? "";
-        return _rxPw91.IsMatch(text) || _rxUser91.IsMatch(text) || (_rxHost91.IsMatch(text) && _rxPort91.IsMatch(text));
+        return _rxPw.IsMatch(text) || _rxUser.IsMatch(text) || (_rxHost.IsMatch(text) && _rxPort.IsMatch(text));
     }
 
     /// <summary>
@@ -120,12 +120,12 @@ internal static partial class AgentMcpServer
     internal static string BlankProxyLogin(string j)
     {
         string text = j ?? "";
-        text = _rxPw91.Replace(text, "\"password\":null");
-        text = _rxUser91.Replace(text, "\"username\":null");
-        if (_rxHost91.IsMatch(text))
+        text = _rxPw.Replace(text, "\"password\":null");
+        text = _rxUser.Replace(text, "\"username\":null");
+        if (_rxHost.IsMatch(text))
         {
-            text = _rxHost91.Replace(text, "\"host\":null");
-            text = _rxPort91.Replace(text, "\"port\":null");
+            text = _rxHost.Replace(text, "\"host\":null");
+            text = _rxPort.Replace(text, "\"port\":null");
         }
         return text;
     }
@@ -781,7 +781,7 @@ internal static partial class AgentMcpServer
             // Each movable entry holds a dotted path under coordination and its fetch_with text.
             // The loop stops once the answer fits, and a path whose section is in sh.Include is
             // skipped.
-            foreach (string[] movable in OpenServerMovable99)
+            foreach (string[] movable in OpenServerMovable)
             {
                 if (misura() <= limite) break;
                 if (sh.Include.Contains(AgentMcpOpen.SectionOf(movable[0]))) continue;

@@ -385,15 +385,15 @@ namespace GalsaTra {
 #region item 25 - el servidor no entrega lo que su propio presupuesto prometia (99.1)
 
         // De prueba: vuelve a activar el pre-write de diferidas.
-        internal static void Pw99ResetForTest() { Interlocked.Exchange(ref _pw99OffTicks, 0L); _pw99Live = null; }
-        internal static bool Pw99OffNowForTest() { return DateTime.UtcNow.Ticks < Interlocked.Read(ref _pw99OffTicks); }
+        internal static void Pw99ResetForTest() { Interlocked.Exchange(ref _pwOffTicks, 0L); _pwLive = null; }
+        internal static bool Pw99OffNowForTest() { return DateTime.UtcNow.Ticks < Interlocked.Read(ref _pwOffTicks); }
 
         // El payload del pre-write de diferidas para una herramienta de escritura, o null
         // (dry run, all_or_nothing, ack_findings, sin grant_id, sin rutas o más de PREWRITE_CHUNK).
         internal static string Pw99BodyFor(string tool, string line) {
-            if (Array.IndexOf(_pw99Tools, tool) < 0) return null;
-            if (ForwardHookForTest != null && !Pw99ForTest) return null;
-            if (DateTime.UtcNow.Ticks < Interlocked.Read(ref _pw99OffTicks)) return null; // forward antiguo visto
+            if (Array.IndexOf(_pwTools, tool) < 0) return null;
+            if (ForwardHookForTest != null && !PwForTest) return null;
+            if (DateTime.UtcNow.Ticks < Interlocked.Read(ref _pwOffTicks)) return null; // forward antiguo visto
             string arg = _argOnly(line);
             if (TopLevelRaw(arg ?? "", "dry_run") == "true" || TopLevelRaw(arg ?? "", "all_or_nothing") == "true"
                 || TopLevelRaw(arg ?? "", "ack_findings") == "true") return null;

@@ -1,6 +1,6 @@
 /*
  * Rewrites and annotates the JSON lines of tool calls for a local tool server, mostly by working
- * on the raw text rather than parsing it. The per-conversation memory of file hashes (_letture95)
+ * on the raw text rather than parsing it. The per-conversation memory of file hashes (_letture)
  * is filled by RecordReadsWrites95 after successful reads, downloads and writes, and trimmed on
  * deletes and moves. WithReadBaseline95 reads that memory to add if_match to later writes, so the
  * memory only helps when RecordReadsWrites95 has run on earlier answers. WithLocalEditTexts95
@@ -125,13 +125,13 @@ namespace GalsaTra {
             // key. A null objective concatenates as empty.
             string pk = (project ?? "").Trim().ToLowerInvariant();
             string tuple = objective + "\n" + ((mode ?? "") == "talk" ? "talk" : "work");
-            lock (_openKey96)
+            lock (_openKey)
             {
-                OpenKey96Rec rec;
+                OpenKeyRec rec;
                 // Example: a key opened at 10:00 comes back at 10:10, since the test is <=, but a
                 // call at 10:10:01 gets a new key. A different objective or mode replaces the
                 // single record kept per project.
-                if (_openKey96.TryGetValue(pk, out rec) && rec.Tuple == tuple && (now - rec.At).TotalMinutes <= 10d)
+                if (_openKey.TryGetValue(pk, out rec) && rec.Tuple == tuple && (now - rec.At).TotalMinutes <= 10d)
                 {
                     // The found record's time is set to this call's time.
                     rec.At = now;
@@ -141,8 +141,8 @@ namespace GalsaTra {
                 // 16 random bytes become 32 lowercase hex characters once the dashes from
                 // BitConverter are removed.
                 using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(raw);
-                rec = new OpenKey96Rec { Key = BitConverter.ToString(raw).Replace("-", "").ToLowerInvariant(), Tuple = tuple, At = now };
-                _openKey96[pk] = rec;
+                rec = new OpenKeyRec { Key = BitConverter.ToString(raw).Replace("-", "").ToLowerInvariant(), Tuple = tuple, At = now };
+                _openKey[pk] = rec;
                 return rec.Key;
             }
         }
@@ -151,12 +151,12 @@ namespace GalsaTra {
         {
             // Uses the same key form as OpenKey96, so the next open of this project always gets a
             // fresh key.
-            lock (_openKey96) _openKey96.Remove((project ?? "").Trim().ToLowerInvariant());
+            lock (_openKey) _openKey.Remove((project ?? "").Trim().ToLowerInvariant());
         }
 
         internal static void ResetOpenKey96ForTest()
         {
-            lock (_openKey96) _openKey96.Clear();
+            lock (_openKey) _openKey.Clear();
         }
 
         // When two conversations each keep a session open on the SAME project, a call is
@@ -175,7 +175,7 @@ namespace GalsaTra {
 
         private static string Lettura95Key(string project, string path)
         {
-            // Every lookup, removal and prefix match on _letture95 relies on this
+            // Every lookup, removal and prefix match on _letture relies on this
             // "project|normalised path" form.
             return (project ?? "").Trim().ToLowerInvariant() + "|" + PreWriteNormPath(path ?? "");
         }
@@ -188,19 +188,19 @@ namespace GalsaTra {
                 !Regex.IsMatch(sha ?? "", "^[0-9a-f]{64}$")) return;
             string nk = Lettura95Key(project, path);
             if (nk.EndsWith("|", StringComparison.Ordinal)) return;   // empty normalised path: nothing to remember
-            lock (_letture95)
+            lock (_letture)
             {   // past 4000 entries the oldest goes
                 // Eviction happens only when a new key is added. Overwriting an existing path
                 // never evicts. Finding the oldest entry is a linear scan of all entries.
-                if (!_letture95.ContainsKey(nk) && _letture95.Count >= 4000)
+                if (!_letture.ContainsKey(nk) && _letture.Count >= 4000)
                 {
                     string oldKey = null; DateTime oldAt = DateTime.MaxValue;
-                    foreach (var kv in _letture95) if (kv.Value.At < oldAt) { oldAt = kv.Value.At; oldKey = kv.Key; }
-                    if (oldKey != null) _letture95.Remove(oldKey);
+                    foreach (var kv in _letture) if (kv.Value.At < oldAt) { oldAt = kv.Value.At; oldKey = kv.Key; }
+                    if (oldKey != null) _letture.Remove(oldKey);
                 }
                 // Stamped with UtcNow, not a passed-in time. The same value orders eviction and is
                 // shown as HH:mm UTC in the baseline note.
-                _letture95[nk] = new LetturaConv { Sha = sha, Grant = grant ?? "", At = DateTime.UtcNow, How = how ?? "" };
+                _letture[nk] = new LetturaConv { Sha = sha, Grant = grant ?? "", At = DateTime.UtcNow, How = how ?? "" };
             }
         }
 
@@ -208,18 +208,18 @@ namespace GalsaTra {
         internal static void ForgetRead(string project, string pathOrFolder)
         {
             string nk = Lettura95Key(project, pathOrFolder);
-            lock (_letture95)
+            lock (_letture)
             {
                 var drop = new List<string>();
-                foreach (var k in _letture95.Keys)
+                foreach (var k in _letture.Keys)
                     if (k == nk || k.StartsWith(nk.TrimEnd('/') + "/", StringComparison.Ordinal)) drop.Add(k);
-                foreach (var k in drop) _letture95.Remove(k);
+                foreach (var k in drop) _letture.Remove(k);
             }
         }
 
         internal static void ResetReads95ForTest()
         {
-            lock (_letture95) _letture95.Clear();
+            lock (_letture) _letture.Clear();
         }
 
         internal static string DownloadBaselineText(bool withGrant)
@@ -232,11 +232,11 @@ namespace GalsaTra {
 
         private static LetturaConv Read95For(string project, string path)
         {
-            lock (_letture95)
+            lock (_letture)
             {
                 LetturaConv r;
                 // Returns null when nothing is remembered for that project and path.
-                return _letture95.TryGetValue(Lettura95Key(project, path), out r) ? r : null;
+                return _letture.TryGetValue(Lettura95Key(project, path), out r) ? r : null;
             }
         }
 
@@ -251,9 +251,9 @@ namespace GalsaTra {
             note = null;
             try
             {
-                // Only the tools listed in Read95WriteTools are touched. Every early return hands
+                // Only the tools listed in ReadWriteTools are touched. Every early return hands
                 // back the line unchanged.
-                if (Array.IndexOf(Read95WriteTools, tool) < 0) return line;
+                if (Array.IndexOf(ReadWriteTools, tool) < 0) return line;
                 string p = BalancedAfter(line, "params", '{', '}');
                 string aObj = p != null ? BalancedAfter(p, "arguments", '{', '}') : null;
                 if (aObj == null) return line;
@@ -336,7 +336,7 @@ namespace GalsaTra {
         }
 
         /// <summary>
-        /// LocalEditKeys95 pairs a local-path key fk[0] with an inline field fk[1]. The file's
+        /// LocalEditKeys pairs a local-path key fk[0] with an inline field fk[1]. The file's
         /// bytes are written as fk[1] + "_b64" in base64, with no text decoding. The first failure
         /// returns null with err set, so a partial array is never produced.
         /// </summary>
@@ -350,7 +350,7 @@ namespace GalsaTra {
             foreach (string edObj in SplitTopLevelObjects(editsArr))
             {
                 string eo = edObj;
-                foreach (string[] fk in LocalEditKeys95)
+                foreach (string[] fk in LocalEditKeys)
                 {
                     if (TopLevelRaw(eo, fk[0]) == null) continue;
                     string rel = AgentControlBridge.TopLevelStr(eo, fk[0]) ?? "";
@@ -522,7 +522,7 @@ namespace GalsaTra {
                     }
                     return;
                 }
-                if (Array.IndexOf(Read95WriteTools, tool) >= 0 && gid != "")
+                if (Array.IndexOf(ReadWriteTools, tool) >= 0 && gid != "")
                 {
                     // dry_run is compared as raw text, so only a literal true skips recording.
                     if (TopLevelRaw(args, "dry_run") == "true") return;
@@ -583,7 +583,7 @@ namespace GalsaTra {
 
         internal static void ResetNotAttached96ForTest()
         {
-            lock (_notAttachedSaid96) _notAttachedSaid96.Clear();
+            lock (_notAttachedSaid) _notAttachedSaid.Clear();
         }
 
         internal static string NotAttachedNote96(string project, string grant, DateTime opened, string objective)

@@ -495,21 +495,21 @@ namespace GalsaTra
             {
                 note = FirstSentence(note).Replace(" [shortened]", "");
             }
-            sb.Append(note != "" ? ". " + SynEndSentence(note) : ".").Append(StaleGap503);
+            sb.Append(note != "" ? ". " + SynEndSentence(note) : ".").Append(StaleGap);
             if (awaitingLine != null)
             {
-                sb.Append(awaitingLine).Append(StaleGap503);
+                sb.Append(awaitingLine).Append(StaleGap);
             }
             foreach (Dictionary<string, object> item in items)
             {
                 // With compactUnassigned, a question in the unassigned_relevant box gets the
                 // one-line form unless it targets ALL_AGENTS. Items are then separated by single
-                // newlines instead of StaleGap503.
+                // newlines instead of StaleGap.
                 bool unassignedLine = compactUnassigned
                     && SynS(item, "type") == "SYNDICATION_QUESTION"
                     && SynS(item, "box") == "unassigned_relevant"
                     && SynS(SynO(item, "target"), "type").ToUpperInvariant() != "ALL_AGENTS";
-                sb.Append(unassignedLine ? SynUnassignedLine99(item) : SyndicationItemText(item)).Append(compactUnassigned ? "\n" : StaleGap503);
+                sb.Append(unassignedLine ? SynUnassignedLine99(item) : SyndicationItemText(item)).Append(compactUnassigned ? "\n" : StaleGap);
             }
             if (relevant.Count > 0)
             {
@@ -517,7 +517,7 @@ namespace GalsaTra
             }
             if (needsReplyLines != "")
             {
-                sb.Append(needsReplyLines).Append(StaleGap503);
+                sb.Append(needsReplyLines).Append(StaleGap);
             }
             // When the header counts exceed the items listed, some boxes were not itemised, so the
             // list tool is pointed to. For example, 2 waiting plus 1 answered with 2 items gives 3
@@ -942,7 +942,7 @@ namespace GalsaTra
                     : waitingNames.Count > 0
                         ? "It waits for a message from: " + string.Join(", ", waitingNames.ToArray()) + "."
                         : "Nobody is waiting for a reply.");
-                sb.Append(StaleGap503);
+                sb.Append(StaleGap);
             }
 
             sb.Append("SYNDICATION THREAD (the questions of this conversation):\n");

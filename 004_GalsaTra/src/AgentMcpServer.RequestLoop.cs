@@ -147,10 +147,10 @@ namespace GalsaTra {
     }
     // Queue note: calls are answered one at a time per conversation, so a call that arrives right after a long one has waited behind it.
     internal static string QueuedNote390(long prevDurMs, long gapMs) {
-        // A note is made only when the previous tool call took at least Queue390MinPrevMs and this
-        // one arrived within Queue390MaxGapMs of its end. Seconds use integer division, so 12999
+        // A note is made only when the previous tool call took at least QueueMinPrevMs and this
+        // one arrived within QueueMaxGapMs of its end. Seconds use integer division, so 12999
         // ms reads "12 s".
-        if (gapMs < 0 || gapMs > Queue390MaxGapMs || prevDurMs < Queue390MinPrevMs) return null;
+        if (gapMs < 0 || gapMs > QueueMaxGapMs || prevDurMs < QueueMinPrevMs) return null;
         return "QUEUED: this call waited up to " + (prevDurMs / 1000) + " s behind your previous call - GalsaTra answers one call at a time per conversation, so calls sent in parallel run one after the other. Nothing was blocked or lost.";
     }
     // Puts a text item first in the response's content list.

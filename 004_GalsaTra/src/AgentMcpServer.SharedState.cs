@@ -1,6 +1,6 @@
 /*
  * Holds the process-wide state and lookup tables that the agent server's tool handlers share,
- * together with the check that explains an unknown tool or parameter name. StaleParamBlock98
+ * together with the check that explains an unknown tool or parameter name. StaleParamBlock
  * compares the installed release with the version of the running tools. Only when the installed
  * one is newer does it consult the bridge's record of names missing from the running tools. That
  * record is _bridgeMissing with _bridgeDiffKnown, read under one lock. It returns either a
@@ -23,7 +23,7 @@ namespace GalsaTra
     internal static partial class AgentMcpServer
     {
         /// <summary>98: a tool or parameter name this process doesn't know. When the installed release is newer than the running tools, the bridge's tools_diff tells whether the name is missing from the running tools (definite block); otherwise a hint, or null.</summary>
-        internal static string StaleParamBlock98(string tool, List<string> unknown, out bool definite)
+        internal static string StaleParamBlock(string tool, List<string> unknown, out bool definite)
         {
             // Cleared first so that every exit, including the catch, reports a non-definite result
             // unless the blocking branch below is reached.
@@ -121,7 +121,7 @@ namespace GalsaTra
         /// </summary>
         static DateTime _grantTouchedAt = DateTime.MinValue;
         /// <summary>
-        /// _staleSaid is set by StaleParamBlock98 whenever it returns a message.
+        /// _staleSaid is set by StaleParamBlock whenever it returns a message.
         /// </summary>
         static bool _staleLive = false, _staleSaid = false, _staleSaidOpen = false, _staleSaidTalk94 = false;
         /// <summary>
@@ -152,14 +152,14 @@ namespace GalsaTra
             public DateTime LastUse = DateTime.MinValue;
             public DateTime LastExplicit = DateTime.MinValue;
             public DateTime DeclaredWaitUntil = DateTime.MinValue;
-            public bool PauseSaid503, Talk;
-            public int TimeSaid503;
+            public bool PauseSaid, Talk;
+            public int TimeSaid;
             /// <summary>
             /// No initializer, so this stays null until something creates it, unlike PlanIdsSeen,
             /// which always exists.
             /// </summary>
-            public HashSet<string> Looked96;
-            public int TimeLeft503 = -1;
+            public HashSet<string> LookedPaths;
+            public int TimeLeft = -1;
             public string Objective = "";
             public int EnvRevSeen = -1, PlanRevSeen = -1;
             public DateTime PlanCtxAt = DateTime.MinValue;
@@ -176,7 +176,7 @@ namespace GalsaTra
         /// Condition codes that a write can report; a second list follows with further codes.
         /// </summary>
         internal static readonly string[] WriteSafetyCodes = new string[] { "BASELINE_REQUIRED", "STALE_CONTEXT", "OUT_OF_BAND_DRIFT", "WRITE_IN_PROGRESS", "LIVE_STATE_UNKNOWN" };
-        internal static readonly string[] WriteSafetyCodes78 = new string[] { "CHANGED_UNDER_YOU", "PATH_HELD", "PENDING_DEPLOY" };
+        internal static readonly string[] WriteSafetyCodesLater = new string[] { "CHANGED_UNDER_YOU", "PATH_HELD", "PENDING_DEPLOY" };
         /// <summary>
         /// Each pair maps a standalone tool name to the project_program call with the same action
         /// and section.
@@ -203,18 +203,18 @@ namespace GalsaTra
         /// <summary>
         /// Write tools, and below them the read tools whose use is recorded.
         /// </summary>
-        static readonly string[] _pw99Tools = { "write_file", "write_files", "edit_file", "edit_files" };
-        static readonly string[] _look96Tools = { "download_path", "stat", "stat_many", "read_file", "read_many" };
+        static readonly string[] _pwTools = { "write_file", "write_files", "edit_file", "edit_files" };
+        static readonly string[] _lookTools = { "download_path", "stat", "stat_many", "read_file", "read_many" };
         /// <summary>
         /// Case-insensitive set of common English words and PHP, JavaScript and HTML keywords and
         /// tag names.
         /// </summary>
-        static readonly HashSet<string> _scr81Stop = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "the", "and", "for", "not", "with", "from", "that", "this", "self", "true", "false", "null", "none", "function", "return", "echo", "print", "array", "define", "defined", "const", "static", "public", "private", "protected", "class", "new", "var", "let", "else", "elseif", "endif", "foreach", "endforeach", "while", "switch", "case", "break", "continue", "default", "include", "include_once", "require", "require_once", "isset", "empty", "unset", "int", "string", "bool", "float", "void", "mixed", "use", "namespace", "try", "catch", "finally", "throw", "global", "list", "php", "div", "span", "style", "href", "src", "type", "value", "name", "html", "body", "head", "script", "window", "document", "async", "await", "export", "import", "undefined", "typeof", "instanceof", "extends", "implements", "interface", "abstract", "final" };
+        static readonly HashSet<string> _scrStop = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "the", "and", "for", "not", "with", "from", "that", "this", "self", "true", "false", "null", "none", "function", "return", "echo", "print", "array", "define", "defined", "const", "static", "public", "private", "protected", "class", "new", "var", "let", "else", "elseif", "endif", "foreach", "endforeach", "while", "switch", "case", "break", "continue", "default", "include", "include_once", "require", "require_once", "isset", "empty", "unset", "int", "string", "bool", "float", "void", "mixed", "use", "namespace", "try", "catch", "finally", "throw", "global", "list", "php", "div", "span", "style", "href", "src", "type", "value", "name", "html", "body", "head", "script", "window", "document", "async", "await", "export", "import", "undefined", "typeof", "instanceof", "extends", "implements", "interface", "abstract", "final" };
         /// <summary>
         /// Each pattern captures an identifier in group 1 of 3 to 80 characters: a letter or
         /// underscore plus 2 to 79 more, so "$abc" captures "abc" but "$ab" does not match.
         /// </summary>
-        static readonly string[] _scr96CodeForms = {
+        static readonly string[] _scrCodeForms = {
             @"\$([A-Za-z_][A-Za-z0-9_]{2,79})",                                  // $variable
             @"(?:->|::)([A-Za-z_][A-Za-z0-9_]{2,79})",                           // $obj->method / Class::CONST
             @"(?<![A-Za-z0-9_])([A-Za-z_][A-Za-z0-9_]{2,79})\(",                 // name(
@@ -236,7 +236,7 @@ namespace GalsaTra
         /// <summary>
         /// Tools that can create a file at a path.
         /// </summary>
-        internal static readonly string[] Scr81CreatingTools = { "write_file", "write_files", "upload_path", "copy_file" };
+        internal static readonly string[] ScrCreatingTools = { "write_file", "write_files", "upload_path", "copy_file" };
 
         /// <summary>
         /// The search filter list is the list filter list without "q".
@@ -311,39 +311,39 @@ namespace GalsaTra
             { "syndication_list", new[] { "addressed_to" } },
             { "syndication_search", new[] { "addressed_to" } },
             { "project_activity", new[] { "fields", "compact" } } };
-        static readonly Dictionary<string, OpenKey96Rec> _openKey96 = new Dictionary<string, OpenKey96Rec>(StringComparer.Ordinal);
+        static readonly Dictionary<string, OpenKeyRec> _openKey = new Dictionary<string, OpenKeyRec>(StringComparer.Ordinal);
         /// <summary>
         /// Read tools, listed by name.
         /// </summary>
         internal static readonly string[] BaselineReadTools = { "read_file", "read_many", "stat", "stat_many", "grep_files", "download_path", "compare_file" };
-        static readonly Dictionary<string, LetturaConv> _letture95 = new Dictionary<string, LetturaConv>(StringComparer.Ordinal);
-        internal static readonly string[] Read95WriteTools = { "edit_file", "edit_files", "write_file", "write_files", "upload_path" };
+        static readonly Dictionary<string, LetturaConv> _letture = new Dictionary<string, LetturaConv>(StringComparer.Ordinal);
+        internal static readonly string[] ReadWriteTools = { "edit_file", "edit_files", "write_file", "write_files", "upload_path" };
         /// <summary>
         /// Each pair names the key that takes a local file path and the inline key whose content it
         /// supplies.
         /// </summary>
-        static readonly string[][] LocalEditKeys95 = new[] {
+        static readonly string[][] LocalEditKeys = new[] {
             new[] { "new_from_local_path", "new" },
             new[] { "replacement_from_local_path", "replacement" },
             new[] { "text_from_local_path", "text" }
         };
-        static readonly HashSet<string> _notAttachedSaid96 = new HashSet<string>(StringComparer.Ordinal);
+        static readonly HashSet<string> _notAttachedSaid = new HashSet<string>(StringComparer.Ordinal);
         internal static readonly string[] ProxyLoginKeys = { "host", "port", "username", "password" };
         /// <summary>
         /// Matches a JSON "password" string, including escaped characters such as \" inside it, so
         /// the whole value is matched, not just the part up to the first escaped quote.
         /// </summary>
-        static readonly Regex _rxPw91 = new Regex(@"""password""\s*:\s*""(?:[^""\\]|\\.)*""");
+        static readonly Regex _rxPw = new Regex(@"""password""\s*:\s*""(?:[^""\\]|\\.)*""");
         /// <summary>
         /// Matches only the exact username "agent".
         /// </summary>
-        static readonly Regex _rxUser91 = new Regex(@"""username""\s*:\s*""agent""");
-        static readonly Regex _rxHost91 = new Regex(@"""host""\s*:\s*""(?:127\.0\.0\.1|localhost|::1|\[::1\])""");
-        static readonly Regex _rxPort91 = new Regex(@"""port""\s*:\s*[0-9]+");
+        static readonly Regex _rxUser = new Regex(@"""username""\s*:\s*""agent""");
+        static readonly Regex _rxHost = new Regex(@"""host""\s*:\s*""(?:127\.0\.0\.1|localhost|::1|\[::1\])""");
+        static readonly Regex _rxPort = new Regex(@"""port""\s*:\s*[0-9]+");
         /// <summary>
         /// Each pair names a field path and the tool call that can supply the same content.
         /// </summary>
-        internal static readonly string[][] OpenServerMovable99 = new[] {
+        internal static readonly string[][] OpenServerMovable = new[] {
             new[] { "previous_work", "project_memory name=CHANGELOG, or name=CAPSULE:<session_id>" },
             new[] { "team_brief.project_program", "project_program action brief" },
             new[] { "team_brief.team_updates", "project_memory name=TEAM" },
@@ -392,7 +392,7 @@ namespace GalsaTra
         static readonly Regex _vrFit = new Regex(@"start_line\s+(\d+),\s*end_line\s+(\d+)");
         /// <summary>
         /// Names the bridge reports as missing; the flag beside it stays false until a diff is
-        /// known, and StaleParamBlock98 reads both under this set's lock.
+        /// known, and StaleParamBlock reads both under this set's lock.
         /// </summary>
         static readonly HashSet<string> _bridgeMissing = new HashSet<string>(StringComparer.Ordinal);
         static bool _bridgeDiffKnown = false;
@@ -437,7 +437,7 @@ namespace GalsaTra
             public HashSet<string> Declined = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
-        sealed class OpenKey96Rec
+        sealed class OpenKeyRec
         {
             public DateTime At;
             public string Key = "";

@@ -205,13 +205,13 @@ internal static partial class AgentMcpServer {
         if (fi < 0) return rpc;
         int fans = fi + "\"result\":{\"content\":[".Length;
         // An empty content array (next char ']') gets the item alone, with no comma and no
-        // StaleGap503 suffix. Otherwise the suffix is added and a comma separates the item from
+        // StaleGap suffix. Otherwise the suffix is added and a comma separates the item from
         // the existing ones.
         bool fclosed = fans < rpc.Length && rpc[fans] == ']';
         _staleSaidTalk94 = true;
         _staleSaid = true; _staleSaidOpen = true;
         return rpc.Substring(0, fans)
-          + "{\"type\":\"text\",\"text\":\"" + JEsc(fln + (fclosed ? "" : StaleGap503)) + "\"}"
+          + "{\"type\":\"text\",\"text\":\"" + JEsc(fln + (fclosed ? "" : StaleGap)) + "\"}"
           + (fclosed ? "" : ",") + rpc.Substring(fans);
       }
       bool open = tool == "open_project";
@@ -251,7 +251,7 @@ internal static partial class AgentMcpServer {
       if (open) ans = AfterSessionBlock(rpc, ans);
       bool closed = ans < rpc.Length && rpc[ans] == ']';
       string nBloque = "{\"type\":\"text\",\"text\":\""
-        + JEsc(text + (closed ? "" : StaleGap503)) + "\"}";
+        + JEsc(text + (closed ? "" : StaleGap)) + "\"}";
       // _staleSaid is set only on this path, where the block really is inserted.
       _staleSaid = true;
       return rpc.Substring(0, ans)

@@ -190,13 +190,13 @@ return "SYNDICATION CLARIFICATION REQUESTED on your question " + WithCode(qid, S
 }
 /// <summary>
 /// Returns null when no live items are found. Otherwise it concatenates every item's text, each
-/// followed by StaleGap503, and scrubs the joined text once at the end.
+/// followed by StaleGap, and scrubs the joined text once at the end.
 /// </summary>
 internal static string SyndicationLiveBlock(string lr) {
 List<Dictionary<string, object>> live = LiveSyndicationItems(lr);
 if (live.Count == 0) return null;
 var sb = new StringBuilder();
-foreach (var it in live) sb.Append(SyndicationItemText(it)).Append(StaleGap503);
+foreach (var it in live) sb.Append(SyndicationItemText(it)).Append(StaleGap);
 return SynScrub(sb.ToString());
 }
 /// <summary>Answer-first queue text for the conversations waiting for a reply, with ready-to-run calls per conversation; null when none wait.</summary>

@@ -53,7 +53,7 @@ namespace GalsaTra
             {
                 // The fallback deadline is stored as UTC ticks ten minutes ahead; Interlocked
                 // keeps the write atomic when several calls race.
-                Interlocked.Exchange(ref _pw99OffTicks, DateTime.UtcNow.AddMinutes(10d).Ticks);
+                Interlocked.Exchange(ref _pwOffTicks, DateTime.UtcNow.AddMinutes(10d).Ticks);
                 hold = PreWriteLate99(tool, line, id, ref preNota);
                 if (hold != null)
                 {
@@ -79,7 +79,7 @@ namespace GalsaTra
             }
             string live = BalancedAfter(combined, "live", '{', '}');
             if (live != null)
-                _pw99Live = live;
+                _pwLive = live;
 
             // held:true is taken to mean the daemon waited for the local decision instead of
             // writing, which is why the write is forwarded again further down when no hold
@@ -125,8 +125,8 @@ namespace GalsaTra
         /// </summary>
         private static string LiveDelta99(string tool, string line, bool force)
         {
-            string live = _pw99Live;
-            _pw99Live = null;
+            string live = _pwLive;
+            _pwLive = null;
             if (live == null)
                 return LiveDelta(tool, line, force);
 
@@ -321,7 +321,7 @@ namespace GalsaTra
                 + (alsoNeeded != null ? alsoNeeded + " Nothing is locked," : "nothing else is required, nothing is locked,")
                 + " and these findings will not stop you again, not even on the project's other files. What you wrote yourself never stops you. Delivery before action, not a permission check. Next time: preflight or dry_run:true first, or ack_findings:true in the FIRST call (project notes then come in the result; live overlaps, changes since your start, plans and rules still stop it).\n\n"
                 + SummarizePreWrite(answer)
-                + (live != null ? StaleGap503 + live : "");
+                + (live != null ? StaleGap + live : "");
             // The text is escaped into an MCP content item with isError true, which the caller
             // returns in place of forwarding the write.
             return ResultMsg(id, "{\"content\":[{\"type\":\"text\",\"text\":\"" + JEsc(msg) + "\"}],\"isError\":true}");
@@ -502,26 +502,26 @@ namespace GalsaTra
 
         /// <summary>
         /// Returns a JSON array of paths this session reads for the first time, or null. Paths go
-        /// into Looked96 as they are reported, so each path is reported only once per session,
+        /// into LookedPaths as they are reported, so each path is reported only once per session,
         /// compared case-insensitively. At most 50 are added per call, and no new ones are added
         /// once more than 5000 are stored. Locking the session object guards the lazy creation of
         /// the set.
         /// </summary>
         private static string LookPaths96(string tool, string line, McpSess s)
         {
-            if (Array.IndexOf(_look96Tools, tool) < 0 || s == null)
+            if (Array.IndexOf(_lookTools, tool) < 0 || s == null)
                 return null;
 
             List<string> fresh = new List<string>();
             lock (s)
             {
-                if (s.Looked96 == null)
-                    s.Looked96 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                if (s.LookedPaths == null)
+                    s.LookedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string p in ReadPaths96(_argOnly(line)))
                 {
-                    if (fresh.Count >= 50 || s.Looked96.Count > 5000)
+                    if (fresh.Count >= 50 || s.LookedPaths.Count > 5000)
                         break;
-                    if (s.Looked96.Add(p))
+                    if (s.LookedPaths.Add(p))
                         fresh.Add(p);
                 }
             }
@@ -590,7 +590,7 @@ namespace GalsaTra
 
         private static string LiveTextBase96(string lr)
         {
-            return LiveHead99 + SummarizeLive(lr);
+            return LiveHead + SummarizeLive(lr);
         }
 
         // camelCase / PascalCase or an UPPER_CASE name with at least 3 capitals
@@ -626,7 +626,7 @@ namespace GalsaTra
             foreach (Match m in Regex.Matches(text, "[A-Za-z_][A-Za-z0-9_]{2,79}"))
             {
                 string term = m.Value.ToLowerInvariant();
-                if (_scr81Stop.Contains(term))
+                if (_scrStop.Contains(term))
                     continue;
                 if (syms != null && Scr95CaseShaped(m.Value))
                     syms.Add(term);
@@ -870,7 +870,7 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Each pattern in _scr96CodeForms must have a capture group 1, whose lowercased value is
+        /// Each pattern in _scrCodeForms must have a capture group 1, whose lowercased value is
         /// added. Quoted id, class, name, for and data-* attribute values of up to 300 characters
         /// are also split into identifiers. class="btn-primary nav_item" adds btn, primary and
         /// nav_item.
@@ -879,7 +879,7 @@ namespace GalsaTra
         {
             if (string.IsNullOrEmpty(text) || outSet == null)
                 return;
-            foreach (string form in _scr96CodeForms)
+            foreach (string form in _scrCodeForms)
             {
                 foreach (Match m in Regex.Matches(text, form))
                     outSet.Add(m.Groups[1].Value.ToLowerInvariant());

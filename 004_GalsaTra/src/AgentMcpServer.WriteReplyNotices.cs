@@ -295,7 +295,7 @@ internal static partial class AgentMcpServer
     {
         // Only creating tools with 1 to 60 paths are checked; anything else answers false without
         // a call.
-        if (Array.IndexOf(Scr81CreatingTools, tool) < 0 || paths == null || paths.Count == 0 || paths.Count > 60) return false;
+        if (Array.IndexOf(ScrCreatingTools, tool) < 0 || paths == null || paths.Count == 0 || paths.Count > 60) return false;
         var unknown = new List<string>();
         var ifMatch = PreWriteIfMatchJson(tool, _argOnly(line));
         // An empty if-match string is parsed as an empty object, which makes every path unknown.
@@ -583,8 +583,8 @@ internal static partial class AgentMcpServer
     internal static string? DryPreNota(string preNota)
     {
         // Null or empty notes pass through unchanged; otherwise every occurrence of the
-        // NoStopHead94 header gets the dry-run wording.
+        // NoStopHead header gets the dry-run wording.
         if (string.IsNullOrEmpty(preNota)) return preNota;
-        return preNota.Replace(NoStopHead94, NoStopDryHead391);
+        return preNota.Replace(NoStopHead, NoStopDryHead);
     }
 }

@@ -19,7 +19,7 @@ internal static partial class AgentMcpServer
         var found = new List<string>();
         foreach (string code in WriteSafetyCodes)
             if (body.IndexOf("\"" + code + "\"", StringComparison.Ordinal) >= 0) found.Add(code);
-        foreach (string code in WriteSafetyCodes78)
+        foreach (string code in WriteSafetyCodesLater)
             if (body.IndexOf("\"" + code + "\"", StringComparison.Ordinal) >= 0) found.Add(code);
         if (found.Count == 0) return null;
         var note = new StringBuilder("GALSATRA WRITE SAFETY: this answer contains ").Append(string.Join(", ", found.ToArray()))

@@ -84,15 +84,15 @@ internal static partial class AgentMcpServer
 
     /// <summary>
     /// A millisecond value going by its name: 3000 ms is 3 s, sixty times the 50 of
-    /// Queue390MaxGapMs below. Both are declared long, so any expression that mixes them with int
+    /// QueueMaxGapMs below. Both are declared long, so any expression that mixes them with int
     /// values is computed in long.
     /// </summary>
-    internal const long Queue390MinPrevMs = 3000;
+    internal const long QueueMinPrevMs = 3000;
     /// <summary>
-    /// The smaller bound of the pair, one sixtieth of the 3000 in Queue390MinPrevMs; it is an
+    /// The smaller bound of the pair, one sixtieth of the 3000 in QueueMinPrevMs; it is an
     /// independent const, so changing one leaves the other as it is.
     /// </summary>
-    internal const long Queue390MaxGapMs = 50;
+    internal const long QueueMaxGapMs = 50;
 
     /// <summary>The coworking argument of the list_projects schema.</summary>
     internal const string CoworkingSchema =
@@ -122,21 +122,21 @@ internal static partial class AgentMcpServer
 
     /// <summary>
     /// An item count of 8. Nothing in the code ties it to the "up to 8 tags" written in
-    /// TeamLabelsDesc95, so each value has to be changed on its own.
+    /// TeamLabelsDesc, so each value has to be changed on its own.
     /// </summary>
     internal const int VotesTextMax = 8;
 
     /// <summary>Max. characters of one team label.</summary>
-    internal const int TeamLabelMax95 = 64;
+    internal const int TeamLabelMax = 64;
 
     /// <summary>
-    /// The "1-64" and "up to 8" in this text are literals, not built from TeamLabelMax95 or any
+    /// The "1-64" and "up to 8" in this text are literals, not built from TeamLabelMax or any
     /// other constant, so changing those limits leaves this description stating the old ones until
     /// it is edited too. Tracing the rule on its own example: R-27 starts with R, a letter, its
     /// other characters are a hyphen and digits from the allowed set, and its 4 characters fall
     /// within 1-64, so the tag passes.
     /// </summary>
-    internal const string TeamLabelsDesc95 =
+    internal const string TeamLabelsDesc =
         "up to 8 tags (e.g. R-27): each 1-64 characters, letters, digits, _ . - , starting with a letter or digit (else ERR_LABEL)";
 
     /// <summary>Short reminder of the content language rule.</summary>
@@ -181,7 +181,7 @@ internal static partial class AgentMcpServer
     /// A minimum count of 2, going by its name. As a const int it is compiled into each use, so
     /// code and tests in the assembly read the same fixed value.
     /// </summary>
-    internal const int StuckPingsMin95 = 2;
+    internal const int StuckPingsMin = 2;
 
     /// <summary>
     /// Test seam: a delegate that captures the next Forward (method, path, body) and replies with no network.
@@ -201,10 +201,10 @@ internal static partial class AgentMcpServer
     internal static string? AgentMemoryProjectForTest;
 
     /// <summary>Max. parts per prose line.</summary>
-    internal const int SplitPostMaxParts97 = 5;
+    internal const int SplitPostMaxParts = 5;
 
     /// <summary>Bytes per part.</summary>
-    internal const int SplitPostPartBytes97 = 3992;
+    internal const int SplitPostPartBytes = 3992;
 
     /// <summary>
     /// First line of every reply without policy_ack:true: "not an error", the order to read
@@ -214,10 +214,10 @@ internal static partial class AgentMcpServer
 
     /// <summary>True in the current call only when policy_code was sent instead of policy_ack.</summary>
     [ThreadStatic]
-    private static bool _policyCodeIgnored94;
+    private static bool _policyCodeIgnored;
 
     /// <summary>The note added when policy_code was sent instead of policy_ack:true.</summary>
-    internal const string PolicyCodeIgnoredNote94 =
+    internal const string PolicyCodeIgnoredNote =
         " policy_code is not a GalsaTra parameter and was ignored: there is no policy code. policy_ack:true counts only after "
         + "the policy was shown in this conversation, and a restart of the GalsaTra MCP server keeps that for 12 hours from the last call.";
 
@@ -247,14 +247,14 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// The stale notice: the agent asks the user to reconnect when convenient and keeps working.
     /// </summary>
-    internal const string StaleAskUser98 =
+    internal const string StaleAskUser =
         "ask the user to reconnect GalsaTra (or open a new conversation) when convenient; you can keep working";
 
     /// <summary>
     /// Two line feeds. Placed between two texts, it ends the first line and leaves one empty line
     /// before the next, so the second text reads as a separate paragraph.
     /// </summary>
-    private const string StaleGap503 = "\n\n";
+    private const string StaleGap = "\n\n";
 
     /// <summary>Compare limits: an oversized text file is not slurped whole.</summary>
     private const int CMP_MAX_BYTES = 4194304; // 4 MB
@@ -308,7 +308,7 @@ internal static partial class AgentMcpServer
     /// A key in the same lowercase, underscore-joined style as the argument names the schema texts
     /// use, such as grant_id and project_name.
     /// </summary>
-    internal const string SessionBlockKey98 = "galsatra_session";
+    internal const string SessionBlockKey = "galsatra_session";
 
     /// <summary>
     /// A process-wide map from a string key to a set of strings, shared by every thread because it
@@ -359,13 +359,13 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// The head of a pre_write_check answer that found nothing holding the write.
     /// </summary>
-    internal const string NoStopHead94 =
+    internal const string NoStopHead =
         "GalsaTra pre-write: nothing new that holds this write, so it went ahead without a stop (";
 
     /// <summary>
     /// The byte budget of the pre-write evidence the wait notice carries.
     /// </summary>
-    internal const int PreWriteFullBudget99 = 3500;
+    internal const int PreWriteFullBudget = 3500;
 
     /// <summary>Evidence of the last pre_write_check answer.</summary>
     [ThreadStatic]
@@ -409,28 +409,28 @@ internal static partial class AgentMcpServer
     /// The block "GALSATRA LIVE": what is new on the project since the connection's last look.
     /// </summary>
     [ThreadStatic]
-    private static string _pw99Live;
+    private static string _pwLive;
 
     /// <summary>
-    /// Unlike its [ThreadStatic] neighbours _pw99Live and Pw99ForTest, this long is one value for
+    /// Unlike its [ThreadStatic] neighbours _pwLive and PwForTest, this long is one value for
     /// the whole process: what one thread writes is what every other thread reads. It starts at 0.
-    /// Ten minutes, the Pw99OffMinutes figure, is 6000000000 .NET ticks of 100 ns, which is beyond
+    /// Ten minutes, the PwOffMinutes figure, is 6000000000 .NET ticks of 100 ns, which is beyond
     /// int's range, so a tick count of that size needs a long.
     /// </summary>
-    private static long _pw99OffTicks;
+    private static long _pwOffTicks;
 
     /// <summary>The break's length, in minutes.</summary>
-    internal const int Pw99OffMinutes = 10;
+    internal const int PwOffMinutes = 10;
 
     /// <summary>
     /// A per-thread test switch that is false on every thread until a test sets it. Because of
     /// [ThreadStatic], a test that sets it affects only code running on its own thread.
     /// </summary>
     [ThreadStatic]
-    internal static bool Pw99ForTest;
+    internal static bool PwForTest;
 
     /// <summary>The mark put in front of the block.</summary>
-    internal const string LiveHead99 = "GALSATRA LIVE - new on this project since your last look (delivered once):\n";
+    internal const string LiveHead = "GALSATRA LIVE - new on this project since your last look (delivered once):\n";
 
     /// <summary>
     /// A limit of 2000 terms, going by its name. CMP_MAX_LINE_CHARS holds the same number, but the
@@ -480,7 +480,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// The head of the dry-run answer when nothing would hold the write.
     /// </summary>
-    internal const string NoStopDryHead391 =
+    internal const string NoStopDryHead =
         "GalsaTra pre-write (DRY RUN, nothing written): nothing new would hold this write, so the real write would go ahead without a stop (";
 
     /// <summary>
@@ -492,7 +492,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Placeholder marker of the secret redaction.
     /// </summary>
-    internal const string SecretPlaceholderMark94 = "__GALSATRA_SECRET_";
+    internal const string SecretPlaceholderMark = "__GALSATRA_SECRET_";
 
     /// <summary>Beyond this number of changed paths nothing more is stat()ed.</summary>
     internal const int DryRunStatMax = 500;
@@ -518,15 +518,15 @@ internal static partial class AgentMcpServer
     internal const int PLANENV_MAX_BYTES = 48000;
 
     /// <summary>The reserve open_project keeps for the minimal-context line.</summary>
-    internal const int OpenMinimalReserveBytes91 = 3000;
+    internal const int OpenMinimalReserveBytes = 3000;
 
     /// <summary>First line of a context-minimal answer.</summary>
-    internal const string MinimalFirstLine91 =
+    internal const string MinimalFirstLine =
         "MINIMAL CONTEXT (context \"minimal\"): a normal work session (you can write) with your session, the RULES, the conversations waiting for you and only the "
         + "delta entries that touch your planned_paths. No brief, memory or changelog here: project_memory reads them (without name the list of memory entries; name CHANGELOG; name BRIEF).";
 
     /// <summary>One-sentence note of a context-minimal answer.</summary>
-    internal const string MinimalContextNote91 =
+    internal const string MinimalContextNote =
         "context minimal: no brief, memory or changelog in this answer - project_memory reads them (without name: the memory entries; name CHANGELOG; name BRIEF); open_project with context full gives the whole context";
 
     /// <summary>Rules always apply - people write them.</summary>
@@ -535,7 +535,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// The pointer to the tools that read a whole section.
     /// </summary>
-    internal const string ReadEverythingLine99 =
+    internal const string ReadEverythingLine =
         "Read a whole section: get_planning, get_environment, project_activity, syndication_list; everything: open_project with context \"full\".";
 
     /// <summary>Conversations waiting for the agent's side are answered first.</summary>
@@ -603,7 +603,7 @@ internal static partial class AgentMcpServer
     internal static int _fwdCapMs;
 
     /// <summary>
-    /// A window of 10 minutes, going by its name. Pw99OffMinutes and PauseAfterMinutes503 are also
+    /// A window of 10 minutes, going by its name. PwOffMinutes and PauseAfterMinutes are also
     /// 10, but each is its own constant and changes alone.
     /// </summary>
     internal const int OpenKey96WindowMin = 10;
@@ -617,7 +617,7 @@ internal static partial class AgentMcpServer
     /// A limit of 4000. SynAskBodyMax and the 4000-byte message limit written in AnswerFirstRule
     /// use the same number as separate values.
     /// </summary>
-    internal const int Letture95Max = 4000;
+    internal const int LettureMax = 4000;
 
     /// <summary>Max. size of a local text source file (4 MB).</summary>
     internal const long LocalEditTextMax95 = 4194304L;
@@ -655,7 +655,7 @@ internal static partial class AgentMcpServer
     internal const int READ_MANY_MAX_SLICES = 50;
 
     /// <summary>Every time in GalsaTra answers is UTC.</summary>
-    internal const string TimesUtcLine378 = "TIMES: every time in GalsaTra answers is UTC (the Z or \" UTC\" suffix), not the local clock of this PC.";
+    internal const string TimesUtcLine = "TIMES: every time in GalsaTra answers is UTC (the Z or \" UTC\" suffix), not the local clock of this PC.";
 
     /// <summary>
     /// A per-thread reference of type AgentMcpServer.McpSess, nullable and null on each thread
@@ -684,37 +684,37 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Schema of the grant_id argument of syndication_get.
     /// </summary>
-    internal const string SynGetGrant95 =
+    internal const string SynGetGrant =
         "\"grant_id\":{\"type\":\"string\",\"description\":\"the grant_id open_project returned to you; or give project_name instead (a read without a session)\"}";
 
     /// <summary>Schema of the project_name argument of syndication_get.</summary>
-    internal const string SynGetProject95 =
+    internal const string SynGetProject =
         "\"project_name\":{\"type\":\"string\",\"description\":\"OPTIONAL (since 13.2.49.95), instead of grant_id: the project of the conversation (as list_projects names it) - a READ without a session: nothing is marked read, seen or delivered (as mark_read:false; the answer says without_session). not_replying needs your session.\"}";
 
     /// <summary>
-    /// Starts with a space, like ContentLangRule and PolicyCodeIgnoredNote94, so it can be appended
+    /// Starts with a space, like ContentLangRule and PolicyCodeIgnoredNote, so it can be appended
     /// directly after a sentence that ends with a full stop. The grant_id and project_name it
-    /// mentions are the two arguments whose schema texts are given in SynGetGrant95 and
-    /// SynGetProject95.
+    /// mentions are the two arguments whose schema texts are given in SynGetGrant and
+    /// SynGetProject.
     /// </summary>
-    internal const string SynGetSessionTail95 =
+    internal const string SynGetSessionTail =
         " Pass the grant_id of a session YOU opened on the conversation's project, or (since 13.2.49.95) project_name alone to READ "
         + "without a session (nothing is marked read or seen; to reply, open_project that project - mode talk is enough - and syndication_post with that grant_id).";
 
     /// <summary>Schema of the source_as_text argument.</summary>
-    internal const string SourceAsTextProp95 =
+    internal const string SourceAsTextProp =
         ",\"source_as_text\":{\"type\":\"boolean\",\"description\":\"OPTIONAL (since 13.2.49.95): true = send the attachments of this call as TEXT, so that source code that is otherwise refused "
         + "(.php .js .py .sh .ps1 .bat .asp ... - every script or program source) can go: each file must be UTF-8 text without NUL bytes and at most 2 MB; GalsaTra REPLACES every secret in "
         + "it with a __GALSATRA_SECRET_ placeholder before storing it (secrets_redacted counts them) and stores it under a text name (cart.php -> cart_php.txt; source_name keeps "
         + "the original name). It is never executed and never served as a script. Binary programs (.exe .dll .com .msi .scr .jar .phar .cer .lnk) stay refused.\"}";
 
     /// <summary>syndication_get not_replying needs a session.</summary>
-    internal const string SynGetNotReplyingNeedsSession95 =
+    internal const string SynGetNotReplyingNeedsSession =
         "syndication_get: not_replying is the \"this session will not reply\" of a SESSION, so it needs your grant_id (project_name alone is a "
         + "read without a session). Nothing was sent.";
 
     /// <summary>Refusal of list_dir count_only when the listing could not be read.</summary>
-    internal const string ListDirCountOnlyUnreadable83 =
+    internal const string ListDirCountOnlyUnreadable =
         "{\"ok\":false,\"error\":\"COUNT_ONLY_UNREADABLE\",\"reason\":"
         + "\"list_dir count_only: the listing could not be read here, so it is not shown (it could carry names). Retry; without count_only the same "
         + "call lists the names.\"}";
@@ -737,29 +737,29 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// open_project: mode is "talk" or "work".
     /// </summary>
-    internal const string OpenModeError86 =
+    internal const string OpenModeError =
         "open_project: mode is \"talk\" (a light session for conversations and team notes: it cannot change files or databases) or \"work\" (the default, a work session), or leave it out. Nothing was opened.";
 
     /// <summary>Schema text of the mode argument.</summary>
-    internal const string OpenModeDescription86 =
+    internal const string OpenModeDescription =
         "\"talk\" = a light session for conversations, team notes and reads only: it CANNOT write files or databases (TALK_SESSION); \"work\" (default) = a normal session. Not with continue_session.";
 
     /// <summary>Refusal of the calls a talk session cannot make.</summary>
-    internal const string TalkRefusal86 =
+    internal const string TalkRefusal =
         "TALK_SESSION - this session was opened with mode \"talk\" (conversations and team notes only), so it cannot change files or databases or send a request with a body. "
         + "Nothing was done. For a change: finish_session, then open_project again WITHOUT mode (a work session, with the whole context and the rules).";
 
     /// <summary>First line of a talk answer.</summary>
-    internal const string TalkFirstLine86 =
+    internal const string TalkFirstLine =
         "TALK SESSION (mode \"talk\"): conversations, team_update, update_intent and reads only - it cannot write, upload, move or delete files, change a database or "
         + "send a fetch_url with a body (those calls are refused). For a change: finish_session, then open_project without mode.";
 
     /// <summary>
-    /// A lowercase note in the same pattern as MinimalContextNote91, with "mode talk:" paired with
-    /// "context minimal:". TalkFirstLine86 and MinimalFirstLine91 are the matching first lines of
+    /// A lowercase note in the same pattern as MinimalContextNote, with "mode talk:" paired with
+    /// "context minimal:". TalkFirstLine and MinimalFirstLine are the matching first lines of
     /// the two kinds of answer.
     /// </summary>
-    internal const string TalkContextNote86 =
+    internal const string TalkContextNote =
         "mode talk: no brief, memory or changelog in a talk session (open_project without mode gives a work session with the whole context)";
 
     /// <summary>What happens to the transfer folder of an expired session.</summary>
@@ -832,7 +832,7 @@ internal static partial class AgentMcpServer
     internal static bool SessionAtHardCapForTest;
 
     /// <summary>
-    /// 1800 s is 30 minutes, the interval that KeepAliveDescription and WaitReplyText95 give for
+    /// 1800 s is 30 minutes, the interval that KeepAliveDescription and WaitReplyText give for
     /// calling keep_session_alive. Those texts spell out 30 minutes in words, so they do not follow
     /// this constant if it changes.
     /// </summary>
@@ -843,7 +843,7 @@ internal static partial class AgentMcpServer
         "A session stops being extended after 45 minutes without any GalsaTra call and ends about 30 minutes later; an ended session cannot be resumed (open_project then opens a new one).";
 
     /// <summary>What to do while waiting for a reply.</summary>
-    internal const string WaitReplyText95 =
+    internal const string WaitReplyText =
         "WAITING FOR A REPLY? This session stays alive only while you make GalsaTra calls. A session stops being extended after 45 minutes without any GalsaTra call and ends " +
         "about 30 minutes later; an ended session cannot be resumed (open_project then opens a new one). If you are going to wait without working, call keep_session_alive now " +
         "with minutes (up to 120) and a reason - at most twice per session - or make any GalsaTra call at least every 30 minutes; the reply reaches you in GALSATRA LIVE with " +
@@ -853,13 +853,13 @@ internal static partial class AgentMcpServer
     /// A count of minutes, 10 going by its name; at 60 s a minute that is 600 s, the same span as
     /// SessionNoteBelowSeconds.
     /// </summary>
-    internal const int PauseAfterMinutes503 = 10;
+    internal const int PauseAfterMinutes = 10;
 
     /// <summary>
     /// At most 5 paths, going by its name. This is the same number as PlannedNoteMaxPaths and
     /// ReplyListMax, each kept separately.
     /// </summary>
-    internal const int LeftPathsMax503 = 5;
+    internal const int LeftPathsMax = 5;
 
     /// <summary>At how many changed paths the answer becomes compact.</summary>
     internal const int BatchCompactAbove = 10;
@@ -906,7 +906,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Hint to save the redacted copy of a version.
     /// </summary>
-    internal const string VersionRedactedHint285 =
+    internal const string VersionRedactedHint =
         "pass allow_redacted:true to save the REDACTED copy anyway (placeholders instead of the secret values; the answer then says redacted:true, "
         + "and its sha256_delivered is the hash of the copy, never the version's)";
 }
