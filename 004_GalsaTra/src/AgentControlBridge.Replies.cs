@@ -360,10 +360,10 @@ namespace GalsaTra
             // The text continues from the output of ToolsOutdatedJson98 and opens the
             // tools_may_be_outdated string, which the branches below finish.
             var sb = new StringBuilder(ToolsOutdatedJson98(sua, mia, !reconnectSame, false)).Append(",\"tools_may_be_outdated\":\"");
-            if (diff != null) diffSummary = AgentMcpServer.ToolsDiffSummary91(diff);
+            if (diff != null) diffSummary = AgentMcpServer.ToolsDiffSummary(diff);
             // A diff whose summary is null means the tool names, parameters and accepted values
             // all match. The lighter "nothing is missing" notice is then returned.
-            if (diff != null && AgentMcpServer.ToolsDiffSummary91(diff) == null) {
+            if (diff != null && AgentMcpServer.ToolsDiffSummary(diff) == null) {
                 // Same tools, parameters and accepted values: only descriptions may differ.
                 sb.Append(JEsc("Information for the person, not a task for you: the GalsaTra tools you are calling come from " + whose
                     + ", the installed version is " + mia + "; nothing is missing from your list (same tools, parameters and accepted values; only descriptions may differ). You can keep working."

@@ -636,7 +636,7 @@ internal static partial class AgentMcpServer {
 
     // THE OPEN-SESSION GRANT MOVED TO THE FRONT: the 'grant_id' of the open, as a JSON fragment
     // to put in front. Pure; '' when there is no grant to name.
-    internal static string OpenProjectGrantIdTop83(string bridgeAnswer) {
+    internal static string OpenProjectGrantIdTop(string bridgeAnswer) {
         // Prefers grant_id inside the answer's grant object, then a top-level grant_id. Any
         // exception while parsing gives '' rather than failing the open.
         try {
@@ -651,7 +651,7 @@ internal static partial class AgentMcpServer {
     // READ_MANY PATH OBJECTS: in an array of paths, an object entry is {path, start_line,
     // end_line, max_line_len}; a malformed entry (a key it does not take, no path, or a bad
     // number) is refused in one line. null = nothing to refuse. Pure.
-    internal static string ReadManyPathObjects83(string pathsRaw) {
+    internal static string ReadManyPathObjects(string pathsRaw) {
         // Only object entries are checked. Paths that do not parse as an array, and string entries
         // inside one, are left to the bridge.
         if (string.IsNullOrEmpty(pathsRaw)) return null;
@@ -689,7 +689,7 @@ internal static partial class AgentMcpServer {
 
     // THE SAFE-USE HINT: the file name with every refused source extension turned to '_' plus
     // that part, and '.txt' added when the last part was one. Pure.
-    internal static string SourceTextNameHint95(string name) {
+    internal static string SourceTextNameHint(string name) {
         // Keeps only the last path part, then walks the dot-separated parts after the first,
         // joining each refused one with '_' instead of '.'. Only the last part decides whether
         // '.txt' is added. Example, if 'php' is in the refused list: 'dir/a.php' gives a_php.txt,
@@ -713,7 +713,7 @@ internal static partial class AgentMcpServer {
     }
 
     // THE NO-GRANT ANSWER of the syndication tools.
-    internal static string SyndicationNoGrantText83(string tool, string projectName) {
+    internal static string SyndicationNoGrantText(string tool, string projectName) {
         // Chooses among three refusals: one for syndication_get, one for tools where
         // SyndicationToolChanges is true, and one for the rest. Only the middle one mentions a
         // project_name that was passed.

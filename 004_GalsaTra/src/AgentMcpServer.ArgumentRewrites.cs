@@ -22,7 +22,7 @@ internal static partial class AgentMcpServer
     /// be parsed gives ListDirCountOnlyUnreadable, and an answer whose ok is not literally true
     /// is passed through untouched, so errors reach the caller as they were.
     /// </summary>
-    internal static string ListDirCountOnly83(string fwd)
+    internal static string ListDirCountOnly(string fwd)
     {
         var d = MiniJson.ParseObject(fwd ?? "");
         if (d == null) return ListDirCountOnlyUnreadable;
@@ -322,12 +322,12 @@ internal static partial class AgentMcpServer
 
     /// <summary>
     /// Builds the note for a call that was stopped by login spacing: the who note from
-    /// PacerWhoNote94, plus, when galsatra_resent is above 0, how often the call was resent and how
+    /// PacerWhoLine, plus, when galsatra_resent is above 0, how often the call was resent and how
     /// long it waited in all.
     /// </summary>
     internal static string PacerWhoNote(string fwd)
     {
-        var who = PacerWhoNote94(fwd);
+        var who = PacerWhoLine(fwd);
         var rm = System.Text.RegularExpressions.Regex.Match(fwd ?? "", "\"galsatra_resent\"\\s*:\\s*([0-9]{1,3})");
         if (!rm.Success || rm.Groups[1].Value == "0") return who;
         var wm = System.Text.RegularExpressions.Regex.Match(fwd ?? "", "\"galsatra_waited_ms\"\\s*:\\s*([0-9]{1,7})");
@@ -344,7 +344,7 @@ internal static partial class AgentMcpServer
     /// Only an answer marked ERR_FTP_BUSY or ftp_login_pace_backoff, with an other_login value made
     /// of lowercase letters and underscores, gets a note; an unknown value returns null.
     /// </summary>
-    internal static string PacerWhoNote94(string fwd)
+    internal static string PacerWhoLine(string fwd)
     {
         var a = fwd ?? "";
         if (a.IndexOf("ERR_FTP_BUSY", StringComparison.Ordinal) < 0 && a.IndexOf("ftp_login_pace_backoff", StringComparison.Ordinal) < 0) return null;
@@ -396,7 +396,7 @@ internal static partial class AgentMcpServer
     /// Adds extra properties to two tool schemas already written into sb, so it has to run after
     /// those tool entries are present.
     /// </summary>
-    static void Schema86(System.Text.StringBuilder sb)
+    static void SchemaExtras(System.Text.StringBuilder sb)
     {
         AddSchemaProp(sb, "open_project", "\"mode\":{\"type\":\"string\",\"enum\":[\"work\",\"talk\"],\"description\":\"" + JEsc(OpenModeDescription) + "\"}");
         AddSchemaProp(sb, "keep_session_alive", "\"minutes\":{\"type\":\"integer\",\"minimum\":1,\"maximum\":120,\"description\":\"" + JEsc(KeepAliveMinutesDescription) + "\"},\"reason\":{\"type\":\"string\",\"description\":\"" + JEsc(KeepAliveReasonDescription) + "\"}");
@@ -431,7 +431,7 @@ internal static partial class AgentMcpServer
     /// string, and work or talk after trimming and ignoring case. It gives null for a non-string
     /// value or any other word.
     /// </summary>
-    internal static string OpenMode86(string args)
+    internal static string OpenMode(string args)
     {
         var raw = TopLevelRaw(args ?? "", "mode");
         if (raw == null || raw == "null") return "";
@@ -455,20 +455,20 @@ internal static partial class AgentMcpServer
     /// The grant_id must be agt_ followed by 32 lowercase hex digits, and an id that is not in
     /// _sessioni changes nothing.
     /// </summary>
-    static void MarkTalkSession86(string fwd)
+    static void MarkTalkSession(string fwd)
     {
         var m = System.Text.RegularExpressions.Regex.Match(fwd ?? "", @"""grant_id""\s*:\s*""(agt_[0-9a-f]{32})""");
         if (!m.Success) return;
         lock (_sessLock) { if (_sessioni.TryGetValue(m.Groups[1].Value, out var s)) s.Talk = true; }
     }
 
-    internal static void MarkTalkSessionForTest(string fwd) { MarkTalkSession86(fwd); }
+    internal static void MarkTalkSessionForTest(string fwd) { MarkTalkSession(fwd); }
 
     /// <summary>
     /// Among sessions that are not talk sessions, picks the most recently opened one whose project
     /// matches ignoring case, or null when there is none; the whole scan runs under _sessLock.
     /// </summary>
-    static McpSess SessForProjectWork86(string project)
+    static McpSess SessForProjectWork(string project)
     {
         McpSess best = null;
         lock (_sessLock) foreach (var kv in _sessioni.Values) { if (kv.Talk) continue;
@@ -565,7 +565,7 @@ internal static partial class AgentMcpServer
     /// null. _fwdCapMs is set to 15000 for this one request and restored in finally, even if
     /// Forward throws.
     /// </summary>
-    static string PolicyNameNote86(string pn)
+    static string PolicyNameNote(string pn)
     {
         try {
             var hk = ProjectCheckHookForTest;
@@ -577,7 +577,7 @@ internal static partial class AgentMcpServer
                 try { bool b; body = Forward("GET", "/mcp/bridge/project_check?name=" + Uri.EscapeDataString(pn ?? ""), null, out b); }
                 finally { _fwdCapMs = popA; }
             }
-            return PolicyNameNoteFrom86(pn, body);
+            return PolicyNameNoteFrom(pn, body);
         } catch { return null; }
     }
 
@@ -585,7 +585,7 @@ internal static partial class AgentMcpServer
     /// A hint comes only for a PROJECT_NOT_FOUND error. A similar name of up to 256 characters
     /// between single quotes in the reason text is quoted back.
     /// </summary>
-    internal static string PolicyNameNoteFrom86(string pn, string body)
+    internal static string PolicyNameNoteFrom(string pn, string body)
     {
         if (string.IsNullOrEmpty(body) || (AgentControlBridge.TopLevelStr(body, "error") ?? "") != "PROJECT_NOT_FOUND") return null;
         var mm = System.Text.RegularExpressions.Regex.Match(JStr(body, "reason") ?? "", "similar name: '([^']{1,256})'");
@@ -598,7 +598,7 @@ internal static partial class AgentMcpServer
     /// PolicyGateText does not start with that sentence, StaleGap goes between the hint and the
     /// whole text.
     /// </summary>
-    internal static string PolicyGateTextWith86(string nameNote)
+    internal static string PolicyGateTextWith(string nameNote)
     {
         var fr = PolicyGateText;
         var anchor = "Not an error: read the policy below, then call open_project again with policy_ack:true (same project_name and changelog).";

@@ -80,7 +80,7 @@ namespace GalsaTra
 
             if (tool == "syndication_post")
             {
-                string split = SplitPost97(line, id);
+                string split = SplitPost(line, id);
                 if (split != null) return split;
             }
             return WithStaleTools(tool, HandleToolCallCore(line, id));
@@ -146,7 +146,7 @@ namespace GalsaTra
                         body = AgentControlBridge.WithoutTopKeys(args, "token_usage").Trim();
                         if (frag != "") body = body == "{}" ? "{" + frag.Substring(1) + "}" : body.Substring(0, body.Length - 1) + frag + "}";
                         // The agent's memory files about the project go to its memory cloud while the session still runs.
-                        memoryLine = ShareAgentMemory93(JStr(args, "grant_id"));
+                        memoryLine = ShareAgentMemory(JStr(args, "grant_id"));
                     }
                     if (route == "db") body = AgentControlBridge.WithKeyLast(args, "op", tool.Substring(3).ToUpperInvariant());
                     fwd = Forward("POST", "/mcp/bridge/" + route, body, out ok);

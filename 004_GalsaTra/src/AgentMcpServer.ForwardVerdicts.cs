@@ -216,7 +216,7 @@ namespace GalsaTra
 
         // When the verdict says the batch did not finish, the head of the forwarded answer becomes
         // its honest mirror (FAILED/PARTIAL), so a one-line reader gets the same truth.
-        internal static string ShortfallHead95(string fwd, string verdict)
+        internal static string ShortfallHead(string fwd, string verdict)
         {
             // A null verdict is read as empty; only FAILED or PARTIAL change the forwarded text.
             string vr = AgentControlBridge.TopLevelStr(verdict ?? "", "galsatra_result") ?? "";
@@ -420,7 +420,7 @@ namespace GalsaTra
             return pingsOk >= 2 && (p == "/mcp/bridge/request_grant" || p == "/mcp/bridge/activity");
         }
 
-        internal static bool OpensSession95(string bridgePath)
+        internal static bool OpensSession(string bridgePath)
         {
             return (bridgePath ?? "").Split('?')[0] == "/mcp/bridge/request_grant";
         }
@@ -429,7 +429,7 @@ namespace GalsaTra
         {
             // A grant request may already have opened a session, so its outcome is UNKNOWN; an
             // activity call is simply retryable.
-            bool opens = OpensSession95(bridgePath);
+            bool opens = OpensSession(bridgePath);
             return "{\"ok\":false,\"error\":\"BRIDGE_STUCK\",\"code\":\"BRIDGE_STUCK\"" +
                    (opens ? ",\"outcome\":\"UNKNOWN\"" : ",\"retryable\":true") +
                    ",\"session_ok\":true,\"action\":\"restart_galsatra\",\"actor\":\"human\"," +
@@ -456,7 +456,7 @@ namespace GalsaTra
         {
             // Example: /mcp/bridge/live counts as read-only and is retryable.
             // /mcp/bridge/request_grant and the long-budget uploads get outcome UNKNOWN instead.
-            bool readOnly = letturaDb || (IsShortBridgeRoute(bridgePath) && !OpensSession95(bridgePath));
+            bool readOnly = letturaDb || (IsShortBridgeRoute(bridgePath) && !OpensSession(bridgePath));
             return "{\"ok\":false,\"error\":\"BRIDGE_NOT_RESPONDING\",\"code\":\"BRIDGE_NOT_RESPONDING\"" +
                    (readOnly ? ",\"retryable\":true" : ",\"outcome\":\"UNKNOWN\"") +
                    ",\"session_ok\":true,\"action\":\"retry_then_restart_galsatra\",\"actor\":\"human\"," +
@@ -544,7 +544,7 @@ namespace GalsaTra
         }
 
         // Copies the agent's own memory files of the session's project to GalsaTra.
-        static string ShareAgentMemory93(string gid)
+        static string ShareAgentMemory(string gid)
         {
             if (string.IsNullOrEmpty(gid)) return null;
             string memoryDir;
@@ -785,19 +785,19 @@ namespace GalsaTra
             }
         }
 
-        // Saves the conversation when its state changed, or at least once every TouchEvery94.
+        // Saves the conversation when its state changed, or at least once every TouchEvery.
         internal static void SaveConversationIfChanged()
         {
             if (!_convPersist) return;
             // Grants are saved on every call, before the fingerprint check and outside its try
             // block.
-            SaveGrants341(false);
+            SaveGrants(false);
             try
             {
                 string fingerprint = ConversationFingerprint();
-                // An unchanged state is skipped until TouchEvery94 has passed since the last
+                // An unchanged state is skipped until TouchEvery has passed since the last
                 // write; after that it is saved again to refresh its time.
-                if (fingerprint == _convSaved && DateTime.UtcNow - _convTouchedAt < TouchEvery94) return;
+                if (fingerprint == _convSaved && DateTime.UtcNow - _convTouchedAt < TouchEvery) return;
                 string key = McpConversation.Key();
                 if (key == "") return;
                 // The fingerprint and touch time move only when Save reports success, so a failed

@@ -1,12 +1,12 @@
 /*
  * Forwards an agent's tool calls from this MCP child to the running desktop GUI and shapes the
  * answers, with helpers for grant persistence, splitting long posts, the policy gate and version
- * probing. SaveGrants341 writes grants held in the shared session registry to per-grant state
- * files, and RestoreGrant341 brings them back; both depend on the persistence and
+ * probing. SaveGrants writes grants held in the shared session registry to per-grant state
+ * files, and RestoreGrant brings them back; both depend on the persistence and
  * policy-acknowledged flags. Forward finds the GUI through DiscoverGuiControl and runs the
  * blocking HTTP exchange on a worker thread while WaitForBridge pings the bridge. It turns
- * silence, timeouts and busy 503 answers into one retry or a structured JSON answer. SplitPost97
- * cuts an oversized post with SplitBody97 and sends each numbered part back through the tool
+ * silence, timeouts and busy 503 answers into one retry or a structured JSON answer. SplitPost
+ * cuts an oversized post with SplitBody and sends each numbered part back through the tool
  * handler, stopping at the first failure. The version helpers compare file versions numerically
  * and answer null or false whenever they cannot tell.
  */
@@ -33,19 +33,19 @@ namespace GalsaTra
         // (_grantTouchedAt is declared once, in AgentMcpServer.SharedState.cs.)
         /// <summary>
         /// Writes every well-formed grant in the registry to its state file. Without force it
-        /// returns early while the last save is more recent than TouchEvery94, so frequent calls
+        /// returns early while the last save is more recent than TouchEvery, so frequent calls
         /// cost at most one disk pass per interval. The throttle stamp is shared by all grants, not
         /// kept per grant.
         /// </summary>
-        private static void SaveGrants341(bool force)
+        private static void SaveGrants(bool force)
         {
             // Nothing is persisted unless persistence is on and the policy has been acknowledged.
-            // RestoreGrant341 refuses files that were never acknowledged, so this keeps the two in
+            // RestoreGrant refuses files that were never acknowledged, so this keeps the two in
             // step.
             if (!_convPersist || !_policyAcked) return;
             try
             {
-                if (!force && DateTime.UtcNow - _grantTouchedAt < TouchEvery94) return;
+                if (!force && DateTime.UtcNow - _grantTouchedAt < TouchEvery) return;
                 var list = new List<McpSess>();
                 // Takes a snapshot of the sessions under the lock, so the file writes below happen
                 // without holding _sessLock.
@@ -77,7 +77,7 @@ namespace GalsaTra
         /// alive by this very call (else how would it know the grant id), and that
         /// same call carries the beat. Returns false when the state file is absent,
         /// corrupt, never policy-acknowledged, or already handed onward.</summary>
-        internal static bool RestoreGrant341(string gid)
+        internal static bool RestoreGrant(string gid)
         {
             // Any exception while loading or parsing is logged and reported as false, so a bad
             // state file never fails the incoming call.
@@ -507,7 +507,7 @@ namespace GalsaTra
         /// <summary>syndication_post with split:true and a body over 4000 bytes: posts
         /// the body as numbered messages, in order, and stops at the first one that
         /// does not succeed. Null when the call is not such a split.</summary>
-        internal static string? SplitPost97(string line, string? id)
+        internal static string? SplitPost(string line, string? id)
         {
             // Returns null whenever the call does not qualify, so the caller goes on with the
             // ordinary single post.
@@ -519,7 +519,7 @@ namespace GalsaTra
             // The threshold is measured in UTF-8 bytes of the trimmed body, so a 3000-character
             // text of two-byte characters (6000 bytes) still splits.
             if (Encoding.UTF8.GetByteCount(text) <= 4000) return null;
-            List<string> parts = SplitBody97(text, SplitPostPartBytes);
+            List<string> parts = SplitBody(text, SplitPostPartBytes);
             // Refuses before sending anything, so an oversized body never leaves a partial thread
             // of messages behind.
             if (parts.Count > 5)
@@ -556,7 +556,7 @@ namespace GalsaTra
                 string? answerJson = HandleToolCallCore("{\"jsonrpc\":\"2.0\",\"id\":" + (id ?? "null") +
                     ",\"method\":\"tools/call\",\"params\":{\"name\":\"syndication_post\",\"arguments\":" +
                     AgentMcpDati.JsonOf(one) + "}}", id);
-                string answer = ToolResultText97(answerJson);
+                string answer = ToolResultText(answerJson);
                 // Failure is a null answer, a tool result flagged with isError (the exact form
                 // ToolErr writes), or a JSON-RPC error object.
                 if (answerJson == null || answerJson.IndexOf("\"isError\":true", StringComparison.Ordinal) >= 0 ||
@@ -584,7 +584,7 @@ namespace GalsaTra
 
         /// <summary>The text of a tool answer: its first content item, else the
         /// JSON-RPC error message, else the raw answer.</summary>
-        private static string ToolResultText97(string? r)
+        private static string ToolResultText(string? r)
         {
             // Each lookup tolerates a missing parent. An unparsable answer falls through every
             // branch to the raw text, and null becomes an empty string.
@@ -604,7 +604,7 @@ namespace GalsaTra
         /// <summary>Cuts a text into pieces of at most <paramref name="max"/> UTF-8
         /// bytes, preferring a break in the second half of what fits (gap, line,
         /// sentence, word) and never splitting a surrogate pair.</summary>
-        internal static List<string> SplitBody97(string text, int max)
+        internal static List<string> SplitBody(string text, int max)
         {
             // Null input gives an empty list. Each piece is trimmed at its edges, and empty pieces
             // are never added.
@@ -744,7 +744,7 @@ namespace GalsaTra
         // cache is the _reconnCache pair there.)
         // Test seams (no real process / filesystem probe).
         internal static void ResetStaleToolsForTest()
-        { _staleSaid = false; _staleSaidOpen = false; _staleSaidTalk94 = false; _staleCacheVer = null; _staleCacheAt = DateTime.MinValue; _reconnCacheVer = null; _reconnCacheAt = DateTime.MinValue; ResetBridgeDiff98ForTest(); }
+        { _staleSaid = false; _staleSaidOpen = false; _staleSaidTalk = false; _staleCacheVer = null; _staleCacheAt = DateTime.MinValue; _reconnCacheVer = null; _reconnCacheAt = DateTime.MinValue; ResetBridgeDiffForTest(); }
 
         /// <summary>342.4 - what the launcher this child serves through would spawn
         /// RIGHT NOW (never the exe this child was built with - the whole point).

@@ -278,7 +278,7 @@ namespace GalsaTra
         }
 
         /// <summary>The session key of a line: its grant_id, else the conversation's live session.</summary>
-        private static string SessionKey94(string line)
+        private static string SessionKey(string line)
         {
             string gid = JStr(_argOnly(line) ?? "", "grant_id");
             if (gid != "") return gid;

@@ -2,7 +2,7 @@
  * Filters JSON lines passing between a client and the coordination host, working mostly on raw
  * text. WithOwnSessionGrant reads params.arguments from a request. When no grant_id was passed but
  * OwnSingleGrantFor finds a grant for the project, it builds a note once per grant.
- * StripProxyLoginSafe91 uses a hand-written scanner to remove proxy login keys from every object
+ * StripProxyLoginSafe uses a hand-written scanner to remove proxy login keys from every object
  * under a "grant" key, then checks the result and blanks any login values still matched.
  * FitOpenProjectAnswer parses an oversized project-opening answer, replaces duplicated or large
  * parts with references in a fixed order until it fits the byte limit, and reports what moved.
@@ -63,7 +63,7 @@ internal static partial class AgentMcpServer
                     }
                 }
             }
-            note = NotAttachedNote96(project, grant, opened, objective);
+            note = NotAttachedNote(project, grant, opened, objective);
             return line;
         }
         catch
@@ -75,7 +75,7 @@ internal static partial class AgentMcpServer
 
     // ---------------------------------------------------------- proxy login
 
-    internal static string StripProxyLoginSafe91(string fwd)
+    internal static string StripProxyLoginSafe(string fwd)
     {
         // Null here means no usable result, whether the stripper threw or returned nothing.
         string stripped = null;
@@ -95,7 +95,7 @@ internal static partial class AgentMcpServer
         }
         // The stripper's output is kept only if the leftover check finds no login value in it.
         // Otherwise blanking runs on that output, or on the original line if stripping gave null.
-        if (stripped != null && !ProxyLoginLeft91(stripped)) return stripped;
+        if (stripped != null && !ProxyLoginLeft(stripped)) return stripped;
         // fail closed: blank whatever is still there
         string blanked = BlankProxyLogin(stripped ?? fwd);
         McpDiag.Log("proxy login strip: fail-closed (values blanked)");
@@ -106,7 +106,7 @@ internal static partial class AgentMcpServer
     /// Password or username count as leftovers on their own, but a host counts only together with a
     /// port. Null input is checked as empty.
     /// </summary>
-    internal static bool ProxyLoginLeft91(string j)
+    internal static bool ProxyLoginLeft(string j)
     {
         string text = j ?? "";
         return _rxPw.IsMatch(text) || _rxUser.IsMatch(text) || (_rxHost.IsMatch(text) && _rxPort.IsMatch(text));
@@ -115,7 +115,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Replaces matched values with JSON null rather than removing keys, so the surrounding text
     /// keeps its shape. Port is blanked only when a host match is present, the same pairing
-    /// ProxyLoginLeft91 uses.
+    /// ProxyLoginLeft uses.
     /// </summary>
     internal static string BlankProxyLogin(string j)
     {
@@ -133,7 +133,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Scans the text token by token instead of parsing it, so everything around grant objects is
     /// copied character for character. Any unterminated string or object makes it return the input
-    /// untouched, leaving the leftover check in StripProxyLoginSafe91 to decide.
+    /// untouched, leaving the leftover check in StripProxyLoginSafe to decide.
     /// </summary>
     internal static string StripProxyLogin(string fwd)
     {
@@ -384,7 +384,7 @@ internal static partial class AgentMcpServer
         return FitOpenProjectAnswer(fwd, altri, new OpenShown { RulesAbove = rulesShownAbove }, out info);
     }
 
-    private static bool NotaLunga99(string k)
+    private static bool NotaLunga(string k)
     {
         // Keys counted as long notes: note, why_note, anything ending in _note or _notes,
         // note_openers, also_never_trimmed, and any key starting with headline_.
@@ -425,9 +425,9 @@ internal static partial class AgentMcpServer
             object value = d[key];
             if (value is string text)
             {
-                // Only note-like keys whose text exceeds OpenNoteKeep99 bytes are cut, and bytes
+                // Only note-like keys whose text exceeds OpenNoteKeep bytes are cut, and bytes
                 // gains the old size minus the new.
-                if (NotaLunga99(key) && Utf8Len(text) > OpenNoteKeep99)
+                if (NotaLunga(key) && Utf8Len(text) > OpenNoteKeep)
                 {
                     string shortText = FirstSentence(text);
                     bytes += Utf8Len(text) - Utf8Len(shortText);
@@ -764,7 +764,7 @@ internal static partial class AgentMcpServer
             if (shortened > 0)
                 spost.Add(new Dictionary<string, object>
                 {
-                    { "field", "grant.coordination notes (\"note\", \"*_note\", \"headline_*\" over " + OpenNoteKeep99 + " bytes)" },
+                    { "field", "grant.coordination notes (\"note\", \"*_note\", \"headline_*\" over " + OpenNoteKeep + " bytes)" },
                     { "entries", (double)shortened },
                     { "bytes", (double)notesBytes },
                     { "fetch_with", "whole_answer_file" }

@@ -190,13 +190,13 @@ namespace GalsaTra {
         // El informe del dry run: lo que pararia el write va entero y primero; las notas que
         // nunca lo paran van al final, una línea cada una, hasta DryInfoMaxBytes bytes.
         // fields resume los recuentos (findings_by_kind cuenta cada idea de KNOWLEDGE_HISTORY).
-        internal static string WouldHoldText98(string pr, out string fields) {
+        internal static string WouldHoldTextAndFields(string pr, out string fields) {
             fields = null;
             List<string> findings = SplitTopLevelObjects(ExtractJsonArray(pr ?? "", "findings"));
             List<string> conAvisoYSimbolo = new List<string>(), conAvisoSolo = new List<string>(), paraElWrite = new List<string>(), sePuedeAcortar = new List<string>();
-            int yaConocidos98 = 0;
+            int yaConocidos = 0;
             foreach (string f in findings) {
-                if (!Regex.IsMatch(f, "\"new_to_you\"\\s*:\\s*true")) { yaConocidos98++; continue; }
+                if (!Regex.IsMatch(f, "\"new_to_you\"\\s*:\\s*true")) { yaConocidos++; continue; }
                 if (Regex.IsMatch(f, "\"warn\"\\s*:\\s*true")) {
                     if (f.IndexOf("\"touches_symbol\"", StringComparison.Ordinal) >= 0) conAvisoYSimbolo.Add(f);
                     else conAvisoSolo.Add(f);
@@ -225,8 +225,8 @@ namespace GalsaTra {
                 string paths = ExtractJsonArray(f, "paths");
                 if (!string.IsNullOrEmpty(paths) && paths.Trim() != "[]" && !(pcN != null && Regex.Replace(paths, @"\s+", "") == pcN))
                     sbR.Append(" paths=").Append(OneLine(paths, 300));
-                string title98 = DryDedupTitle(FirstField(f, "text"));
-                if (title98 != "") sbR.Append(" : ").Append(OneLine(title98, 4000));
+                string dedupTitle = DryDedupTitle(FirstField(f, "text"));
+                if (dedupTitle != "") sbR.Append(" : ").Append(OneLine(dedupTitle, 4000));
                 string why = FirstField(f, "why");
                 if (why != "") {
                     string whyKey = ki != "" ? why.Replace(ki, "\u0001") : why;
@@ -245,25 +245,25 @@ namespace GalsaTra {
                 return sbR.Append("\n").ToString();
             };
             int paraElWriteCount = conAvisoYSimbolo.Count + conAvisoSolo.Count;
-            List<string> nombran98 = new List<string>();
-            foreach (string f in conAvisoYSimbolo) { string s = JStr(f, "touches_symbol"); if (s != "" && !nombran98.Contains(s)) nombran98.Add(s); }
-            SortedDictionary<string, int> notaPorClase98 = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            List<string> nombran = new List<string>();
+            foreach (string f in conAvisoYSimbolo) { string s = JStr(f, "touches_symbol"); if (s != "" && !nombran.Contains(s)) nombran.Add(s); }
+            SortedDictionary<string, int> notaPorClase = new SortedDictionary<string, int>(StringComparer.Ordinal);
             foreach (string f in sePuedeAcortar) {
                 string cl = JStr(f, "class");
                 Dictionary<string, object> kh = MiniJson.ParseObject(f);
                 if (cl == "KNOWLEDGE_HISTORY" && kh != null && MiniJson.Obj(kh, "by_class") != null) {
                     foreach (KeyValuePair<string, object> bk in MiniJson.Obj(kh, "by_class"))
-                        if (bk.Value is double) { int prev2; notaPorClase98.TryGetValue(bk.Key, out prev2); notaPorClase98[bk.Key] = prev2 + (int)(double)bk.Value; }
+                        if (bk.Value is double) { int prev2; notaPorClase.TryGetValue(bk.Key, out prev2); notaPorClase[bk.Key] = prev2 + (int)(double)bk.Value; }
                 } else if (cl == "KNOWLEDGE_IN_PASSING" && kh != null) {
-                    string of98 = MiniJson.Str(kh, "of_class"); int classCount = (int)MiniJson.Num(kh, "count", 1);
-                    if (of98 == "") of98 = cl;
-                    int prev3; notaPorClase98.TryGetValue(of98, out prev3); notaPorClase98[of98] = prev3 + Math.Max(1, classCount);
-                } else { int prev4; notaPorClase98.TryGetValue(cl, out prev4); notaPorClase98[cl] = prev4 + 1; }
+                    string ofClass = MiniJson.Str(kh, "of_class"); int classCount = (int)MiniJson.Num(kh, "count", 1);
+                    if (ofClass == "") ofClass = cl;
+                    int prev3; notaPorClase.TryGetValue(ofClass, out prev3); notaPorClase[ofClass] = prev3 + Math.Max(1, classCount);
+                } else { int prev4; notaPorClase.TryGetValue(cl, out prev4); notaPorClase[cl] = prev4 + 1; }
             }
             PreWriteConti ctw = CountPreWrite(pr);
             StringBuilder sb = new StringBuilder("WOULD_HOLD (dry run) - ");
             sb.Append(ctw.Nuovi).Append(" new finding(s) about these files: ").Append(paraElWriteCount).Append(" would hold the real write, listed IN FULL and first");
-            if (conAvisoYSimbolo.Count > 0) sb.Append(" (").Append(conAvisoYSimbolo.Count).Append(" of them name a symbol your change touches: ").Append(string.Join(", ", nombran98.ToArray())).Append(" - those come first)");
+            if (conAvisoYSimbolo.Count > 0) sb.Append(" (").Append(conAvisoYSimbolo.Count).Append(" of them name a symbol your change touches: ").Append(string.Join(", ", nombran.ToArray())).Append(" - those come first)");
             if (paraElWrite.Count > 0) sb.Append("; ").Append(paraElWrite.Count).Append(" that do not hold it but are not project notes, in full after them");
             if (sePuedeAcortar.Count > 0) sb.Append("; ").Append(sePuedeAcortar.Count).Append(" that never hold it (project notes about other things, or listed only in passing) shortened to one line each at the end");
             if (ctw.Noti > 0) {
@@ -291,15 +291,15 @@ namespace GalsaTra {
             int omitidos = 0;
             if (sePuedeAcortar.Count > 0) {
                 List<string> dig = new List<string>();
-                foreach (KeyValuePair<string, int> cn in notaPorClase98) dig.Add(cn.Key + " " + cn.Value);
+                foreach (KeyValuePair<string, int> cn in notaPorClase) dig.Add(cn.Key + " " + cn.Value);
                 sb.Append("NOT ABOUT YOUR CHANGE - ").Append(sePuedeAcortar.Count).Append(" new finding(s) that never hold this write, one line each, at most ").Append(DryInfoMaxBytes).Append(" bytes (findings_by_kind: ").Append(string.Join(", ", dig.ToArray())).Append("):\n");
                 int bytesAcort = 0;
                 foreach (string f in sePuedeAcortar) {
                     Match mK = Regex.Match(f, "\"knowledge_id\"\\s*:\\s*\"([^\"]+)\"");
                     string nota = "- " + JStr(f, "class") + (mK.Success ? " [" + mK.Groups[1].Value + "]" : "") + ": "
                         + OneLine(DryDedupTitle(JStr(f, "text")), LIVE_LINE_PATHS);
-                    string por98 = FirstField(f, "off_change", "deferred_to_write", "does_not_hold");
-                    if (por98 != "") nota += " (" + OneLine(por98, 90) + ")";
+                    string porQue = FirstField(f, "off_change", "deferred_to_write", "does_not_hold");
+                    if (porQue != "") nota += " (" + OneLine(porQue, 90) + ")";
                     int ext = Encoding.UTF8.GetByteCount(nota) + 1;
                     if (bytesAcort + ext > DryInfoMaxBytes) { omitidos++; continue; }
                     bytesAcort += ext;
@@ -321,7 +321,7 @@ namespace GalsaTra {
             sb.Append("Full detail: ").Append(dd != "" ? dd : "project_memory PREFLIGHT:<path>").Append(" - every line of what would hold is complete; only the notes that never hold it are shortened.");
             StringBuilder fl = new StringBuilder("{\"would_hold_in_full\":").Append(paraElWriteCount).Append(",\"naming_a_symbol\":").Append(conAvisoYSimbolo.Count)
                 .Append(",\"other_new_in_full\":").Append(paraElWrite.Count).Append(",\"shortened\":").Append(sePuedeAcortar.Count).Append(",\"findings_not_shown\":").Append(omitidos).Append(",\"findings_by_kind\":{");
-            int fk = 0; foreach (KeyValuePair<string, int> cn in notaPorClase98) { if (fk++ > 0) fl.Append(","); fl.Append(MiniJson.Q(cn.Key)).Append(":").Append(cn.Value); }
+            int fk = 0; foreach (KeyValuePair<string, int> cn in notaPorClase) { if (fk++ > 0) fl.Append(","); fl.Append(MiniJson.Q(cn.Key)).Append(":").Append(cn.Value); }
             fl.Append("},\"shortened_cap_bytes\":").Append(DryInfoMaxBytes).Append(",\"see_all\":\"all_findings:true (or preflight with only_new:false)\"}");
             fields = fl.ToString();
             return sb.ToString();
@@ -333,7 +333,7 @@ namespace GalsaTra {
             if (tool == "edit_file" || tool == "edit_files") {
                 if (!AllFindings(args)) {
                     string fld;
-                    string txt = WouldHoldText98(pr, out fld);
+                    string txt = WouldHoldTextAndFields(pr, out fld);
                     _dryFindings = fld;
                     return txt;
                 }
@@ -374,7 +374,7 @@ namespace GalsaTra {
             List<string> lineas = new List<string>(); lineas.Add(partiNota);
             List<string> respuestas = new List<string>(); respuestas.Add(pr); respuestas.AddRange(altre);
             foreach (string rsp in respuestas) {
-                string n = Scr81NoStopNote(tool, rsp);
+                string n = ScrNoStopNote(tool, rsp);
                 if (n == null) n = PreWriteNoStopNote(rsp, PlanEnvDigestForWrite(rsp));
                 if (!string.IsNullOrEmpty(n) && !lineas.Contains(n)) lineas.Add(n);
             }
@@ -385,12 +385,12 @@ namespace GalsaTra {
 #region item 25 - el servidor no entrega lo que su propio presupuesto prometia (99.1)
 
         // De prueba: vuelve a activar el pre-write de diferidas.
-        internal static void Pw99ResetForTest() { Interlocked.Exchange(ref _pwOffTicks, 0L); _pwLive = null; }
-        internal static bool Pw99OffNowForTest() { return DateTime.UtcNow.Ticks < Interlocked.Read(ref _pwOffTicks); }
+        internal static void PwResetForTest() { Interlocked.Exchange(ref _pwOffTicks, 0L); _pwLive = null; }
+        internal static bool PwOffNowForTest() { return DateTime.UtcNow.Ticks < Interlocked.Read(ref _pwOffTicks); }
 
         // El payload del pre-write de diferidas para una herramienta de escritura, o null
         // (dry run, all_or_nothing, ack_findings, sin grant_id, sin rutas o más de PREWRITE_CHUNK).
-        internal static string Pw99BodyFor(string tool, string line) {
+        internal static string PwBodyFor(string tool, string line) {
             if (Array.IndexOf(_pwTools, tool) < 0) return null;
             if (ForwardHookForTest != null && !PwForTest) return null;
             if (DateTime.UtcNow.Ticks < Interlocked.Read(ref _pwOffTicks)) return null; // forward antiguo visto
@@ -406,7 +406,7 @@ namespace GalsaTra {
 
         // El combined_99 de una respuesta del forward, y la respuesta sin él.
         internal static string CombinedOf(string fwd) { return RemoteApi.Pw99CombinedOf(fwd); }
-        internal static string StripCombined99(string fwd) {
+        internal static string StripCombined(string fwd) {
             string contenido = RemoteApi.Pw99CombinedOf(fwd);
             if (contenido == null) return fwd;
             int at = fwd.LastIndexOf("\"combined_99\":", StringComparison.Ordinal);
@@ -425,10 +425,10 @@ namespace GalsaTra {
             return fwd.Substring(0, cut) + fwd.Substring(end);
         }
 
-        private static string Pw99NoteTail(string line, string nota) {
+        private static string PwNoteTail(string line, string nota) {
             // Una línea ya conocida por la sesión no se repite; los hints de syndication van
             // después, en una línea aparte si ya hay nota.
-            try { nota = KnownLineOnce(nota, SessionKey94(line)); } catch { }
+            try { nota = KnownLineOnce(nota, SessionKey(line)); } catch { }
             string hints;
             try { hints = _ultimoPreWrite != null ? SyndicationHints(_ultimoPreWrite, true) : null; } catch (Exception ex) { McpDiag.Log("syndication hints: " + ex.GetType().Name); hints = null; }
             if (hints != null) nota = nota == null ? hints : nota + "\n" + hints;
@@ -436,7 +436,7 @@ namespace GalsaTra {
         }
 
         // El pre-write tardío: devuelve la respuesta que para el write, o null y deja la nota en preNota.
-        private static string PreWriteLate99(string tool, string line, string id, ref string preNota) {
+        private static string PreWriteLate(string tool, string line, string id, ref string preNota) {
             string nota = null;
             string para = null;
             try {
@@ -445,7 +445,7 @@ namespace GalsaTra {
                 nota = "GalsaTra pre-write check could not run (" + ex.Message + "): what the project knows about these files was NOT checked for this write.";
             }
             if (para != null) return para;
-            preNota = Pw99NoteTail(line, nota);
+            preNota = PwNoteTail(line, nota);
             return null;
         }
 #endregion

@@ -1,9 +1,9 @@
 /*
  * Rewrites and annotates the JSON lines of tool calls for a local tool server, mostly by working
  * on the raw text rather than parsing it. The per-conversation memory of file hashes (_letture)
- * is filled by RecordReadsWrites95 after successful reads, downloads and writes, and trimmed on
- * deletes and moves. WithReadBaseline95 reads that memory to add if_match to later writes, so the
- * memory only helps when RecordReadsWrites95 has run on earlier answers. WithLocalEditTexts95
+ * is filled by RecordReadsWrites after successful reads, downloads and writes, and trimmed on
+ * deletes and moves. WithReadBaseline reads that memory to add if_match to later writes, so the
+ * memory only helps when RecordReadsWrites has run on earlier answers. WithLocalEditTexts
  * inlines sandbox files into edit arrays as base64. OpenKey96 hands out reusable open keys. Shared
  * dictionaries are each guarded by locking on themselves.
  */
@@ -95,7 +95,7 @@ namespace GalsaTra {
         /// runs whenever syntax_ok is a bool, and rotto runs only when it is false. A null map or a
         /// missing or non-bool syntax_ok gives "" and runs neither callback.
         /// </summary>
-        private static string PhpOkFields97(Dictionary<string, object> r, Action rotto, Action visto)
+        private static string PhpOkFields(Dictionary<string, object> r, Action rotto, Action visto)
         {
             object ok;
             if (r == null || !r.TryGetValue("syntax_ok", out ok) || !(ok is bool)) return "";
@@ -154,7 +154,7 @@ namespace GalsaTra {
             lock (_openKey) _openKey.Remove((project ?? "").Trim().ToLowerInvariant());
         }
 
-        internal static void ResetOpenKey96ForTest()
+        internal static void ResetOpenKeyForTest()
         {
             lock (_openKey) _openKey.Clear();
         }
@@ -173,20 +173,20 @@ namespace GalsaTra {
             return n == 1 ? g : null;
         }
 
-        private static string Lettura95Key(string project, string path)
+        private static string LetturaKey(string project, string path)
         {
             // Every lookup, removal and prefix match on _letture relies on this
             // "project|normalised path" form.
             return (project ?? "").Trim().ToLowerInvariant() + "|" + PreWriteNormPath(path ?? "");
         }
 
-        internal static void RememberRead95(string project, string path, string sha, string grant, string how)
+        internal static void RememberRead(string project, string path, string sha, string grant, string how)
         {
             // The sha must be exactly 64 lowercase hex characters. Uppercase hex or any other form
             // is dropped silently.
             if (string.IsNullOrEmpty(project) || string.IsNullOrEmpty(path) ||
                 !Regex.IsMatch(sha ?? "", "^[0-9a-f]{64}$")) return;
-            string nk = Lettura95Key(project, path);
+            string nk = LetturaKey(project, path);
             if (nk.EndsWith("|", StringComparison.Ordinal)) return;   // empty normalised path: nothing to remember
             lock (_letture)
             {   // past 4000 entries the oldest goes
@@ -207,7 +207,7 @@ namespace GalsaTra {
         // drops the remembered reads of a path and of everything below it
         internal static void ForgetRead(string project, string pathOrFolder)
         {
-            string nk = Lettura95Key(project, pathOrFolder);
+            string nk = LetturaKey(project, pathOrFolder);
             lock (_letture)
             {
                 var drop = new List<string>();
@@ -217,7 +217,7 @@ namespace GalsaTra {
             }
         }
 
-        internal static void ResetReads95ForTest()
+        internal static void ResetReadsForTest()
         {
             lock (_letture) _letture.Clear();
         }
@@ -230,13 +230,13 @@ namespace GalsaTra {
             return "recorded: this download is the BASELINE of this session for the files it saved (as a whole read_file is) - edit_file, upload_path or write_file of them need no stat_many and no if_match while they stay as downloaded (sha256 above: the real file, also for a REDACTED copy).";
         }
 
-        private static LetturaConv Read95For(string project, string path)
+        private static LetturaConv ReadFor(string project, string path)
         {
             lock (_letture)
             {
                 LetturaConv r;
                 // Returns null when nothing is remembered for that project and path.
-                return _letture.TryGetValue(Lettura95Key(project, path), out r) ? r : null;
+                return _letture.TryGetValue(LetturaKey(project, path), out r) ? r : null;
             }
         }
 
@@ -246,7 +246,7 @@ namespace GalsaTra {
         // the session does not know the file yet. An explicit if_match always wins; the
         // check on the server is unchanged, so a file that moved since the read still
         // refuses with STALE_CONTEXT.
-        internal static string WithReadBaseline95(string tool, string line, out string note)
+        internal static string WithReadBaseline(string tool, string line, out string note)
         {
             note = null;
             try
@@ -274,7 +274,7 @@ namespace GalsaTra {
                     // upload_path entries name their file with remote_path and fall back to path.
                     if (path == "" && pathKey == "remote_path") path = AgentControlBridge.TopLevelStr(obj, "path") ?? "";
                     if (path == "") return obj;
-                    LetturaConv r = Read95For(project, path);
+                    LetturaConv r = ReadFor(project, path);
                     // A read recorded under this same grant is skipped, because this session
                     // already holds that file's baseline.
                     if (r == null || r.Grant == gid) return obj;
@@ -367,12 +367,12 @@ namespace GalsaTra {
                         FileInfo fi = new FileInfo(abs);
                         // The size is checked before the file is read. Edit numbers in messages
                         // start at zero.
-                        if (fi.Length > LocalEditTextMax95) { err = "edit #" + n + ": " + fk[0] + " is " + fi.Length + " bytes, over the " + LocalEditTextMax95 + "-byte limit of one edit text. NOTHING was written."; return null; }
+                        if (fi.Length > LocalEditTextMax) { err = "edit #" + n + ": " + fk[0] + " is " + fi.Length + " bytes, over the " + LocalEditTextMax + "-byte limit of one edit text. NOTHING was written."; return null; }
                         b = File.ReadAllBytes(abs);
                     }
                     catch (Exception e) { err = "edit #" + n + ": " + fk[0] + ": cannot read " + rel + " (" + e.Message + "). NOTHING was written."; return null; }
                     // The local key is removed first, so the edit never carries both forms.
-                    eo = RemoveTopLevelKey95(eo, fk[0]);
+                    eo = RemoveTopLevelKey(eo, fk[0]);
                     eo = AppendJsonFields(eo, ",\"" + fk[1] + "_b64\":\"" + Convert.ToBase64String(b) + "\"");
                 }
                 if (n++ > 0) sb.Append(',');
@@ -380,7 +380,7 @@ namespace GalsaTra {
             }
             return sb.Append(']').ToString();
         }
-        internal static string RemoveTopLevelKey95(string obj, string key)
+        internal static string RemoveTopLevelKey(string obj, string key)
         {   // ", \"key\":\"v\"" with the comma of the side it keeps - properly spaced or not
             // Matches an optional comma before, the key with a string value, and an optional comma
             // after. A key whose value is not a string is not matched, and obj is returned
@@ -393,7 +393,7 @@ namespace GalsaTra {
             // gives {"a":1,"b":2}, and {"k":"v","b":2} gives {"b":2}.
             return before + ((lead && trail) ? "," : "") + after;
         }
-        internal static string WithLocalEditTexts95(string tool, string line, out string err)
+        internal static string WithLocalEditTexts(string tool, string line, out string err)
         {
             err = null;
             // Only edit_file and edit_files are rewritten, and only when the line contains a
@@ -448,7 +448,7 @@ namespace GalsaTra {
 
         // after a successful call: remembers the sha256 of whole reads, downloads and
         // writes, and forgets the reads of deleted or moved paths
-        internal static void RecordReadsWrites95(string tool, string line, string fwd, bool ok)
+        internal static void RecordReadsWrites(string tool, string line, string fwd, bool ok)
         {
             try
             {
@@ -486,7 +486,7 @@ namespace GalsaTra {
                     string sha = MiniJson.Str(data, "file_sha256");
                     if (sha == "" && !byLines) sha = MiniJson.Str(data, "sha256");
                     // The How tag records the kind of read: read_lines, read_cut or read.
-                    RememberRead95(project, JStr(args, "path"), sha, readGrant, byLines ? "read_lines" : cut ? "read_cut" : "read");
+                    RememberRead(project, JStr(args, "path"), sha, readGrant, byLines ? "read_lines" : cut ? "read_cut" : "read");
                     return;
                 }
                 if (tool == "download_path")
@@ -497,13 +497,13 @@ namespace GalsaTra {
                         // Downloads always store the grant, whatever session_observation says. A
                         // single download has no files array and is read from the top-level
                         // fields.
-                        RememberRead95(project, MiniJson.Str(data, "remote_path"), MiniJson.Str(data, "sha256"), gid, "download");
+                        RememberRead(project, MiniJson.Str(data, "remote_path"), MiniJson.Str(data, "sha256"), gid, "download");
                         return;
                     }
                     foreach (object fo in files)
                     {
                         var f = fo as Dictionary<string, object>;
-                        if (f != null) RememberRead95(project, MiniJson.Str(f, "remote_path"), MiniJson.Str(f, "sha256"), gid, "download");
+                        if (f != null) RememberRead(project, MiniJson.Str(f, "remote_path"), MiniJson.Str(f, "sha256"), gid, "download");
                     }
                     return;
                 }
@@ -518,7 +518,7 @@ namespace GalsaTra {
                         // remembered.
                         if (r != null && r.TryGetValue("ok", out object rok) && rok is bool good && good
                             && !r.ContainsKey("is_slice") && !r.ContainsKey("content_omitted") && !r.ContainsKey("slice_requested"))
-                            RememberRead95(project, MiniJson.Str(r, "path"), MiniJson.Str(r, "sha256"), readGrant, "read");
+                            RememberRead(project, MiniJson.Str(r, "path"), MiniJson.Str(r, "sha256"), readGrant, "read");
                     }
                     return;
                 }
@@ -530,7 +530,7 @@ namespace GalsaTra {
                     {
                         // edit_file takes its path from the arguments and its hash from the
                         // answer.
-                        RememberRead95(project, JStr(args, "path"), MiniJson.Str(data, "sha256"), gid, "produced");
+                        RememberRead(project, JStr(args, "path"), MiniJson.Str(data, "sha256"), gid, "produced");
                         return;
                     }
                     // Other write tools take the path and hash from each ok result.
@@ -540,7 +540,7 @@ namespace GalsaTra {
                     {
                         var r = ro as Dictionary<string, object>;
                         if (r != null && r.TryGetValue("ok", out object rok) && rok is bool good && good)
-                            RememberRead95(project, MiniJson.Str(r, "path"), MiniJson.Str(r, "sha256"), gid, "produced");
+                            RememberRead(project, MiniJson.Str(r, "path"), MiniJson.Str(r, "sha256"), gid, "produced");
                     }
                     return;
                 }
@@ -581,12 +581,12 @@ namespace GalsaTra {
             }
         }
 
-        internal static void ResetNotAttached96ForTest()
+        internal static void ResetNotAttachedForTest()
         {
             lock (_notAttachedSaid) _notAttachedSaid.Clear();
         }
 
-        internal static string NotAttachedNote96(string project, string grant, DateTime opened, string objective)
+        internal static string NotAttachedNote(string project, string grant, DateTime opened, string objective)
         {
             // The opened time is left out when it is DateTime.MinValue and is otherwise shown in
             // UTC. The objective is passed through OneLine with a limit of 60.

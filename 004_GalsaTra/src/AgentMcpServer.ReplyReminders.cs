@@ -361,7 +361,7 @@ namespace GalsaTra
         /// One-line form of an unassigned question, used by the compact open block. It points
         /// syndication_get at the short code when there is one, else at the question id.
         /// </summary>
-        internal static string SynUnassignedLine99(Dictionary<string, object> q)
+        internal static string SynUnassignedLine(Dictionary<string, object> q)
         {
             string id = SynS(q, "question_id");
             string priority = SynS(q, "priority").ToUpperInvariant();
@@ -509,7 +509,7 @@ namespace GalsaTra
                     && SynS(item, "type") == "SYNDICATION_QUESTION"
                     && SynS(item, "box") == "unassigned_relevant"
                     && SynS(SynO(item, "target"), "type").ToUpperInvariant() != "ALL_AGENTS";
-                sb.Append(unassignedLine ? SynUnassignedLine99(item) : SyndicationItemText(item)).Append(compactUnassigned ? "\n" : StaleGap);
+                sb.Append(unassignedLine ? SynUnassignedLine(item) : SyndicationItemText(item)).Append(compactUnassigned ? "\n" : StaleGap);
             }
             if (relevant.Count > 0)
             {

@@ -100,7 +100,7 @@ namespace GalsaTra {
             string line;
             bool first = true;
             // prevEndMs == 0 means no tool call has finished yet. The gap is then -1, which
-            // QueuedNote390 rejects, so the first call never gets a note.
+            // QueuedNote rejects, so the first call never gets a note.
             long prevEndMs = 0, prevDurMs = 0;
             while ((line = Console.In.ReadLine()) != null) {
                 long recvMs = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
@@ -121,7 +121,7 @@ namespace GalsaTra {
                 try { resp = HandleLine(line, ref initialized); }
                 catch (Exception e) { McpDiag.Ex("HandleLine(method=" + (method ?? "?") + ")", e); resp = ErrorMsg(JRawId(line), -32603, "internal error"); }
                 if (resp != null && method == "tools/call") {
-                    string note = QueuedNote390(prevDurMs, gapMs);
+                    string note = QueuedNote(prevDurMs, gapMs);
                     if (note != null) resp = InjectFirstText(resp, note);
                 }
                 // Only tool calls move these marks. The measured duration covers handling and note
@@ -146,7 +146,7 @@ namespace GalsaTra {
         } catch (Exception e) { McpDiag.Ex("Run-loop", e); }
     }
     // Queue note: calls are answered one at a time per conversation, so a call that arrives right after a long one has waited behind it.
-    internal static string QueuedNote390(long prevDurMs, long gapMs) {
+    internal static string QueuedNote(long prevDurMs, long gapMs) {
         // A note is made only when the previous tool call took at least QueueMinPrevMs and this
         // one arrived within QueueMaxGapMs of its end. Seconds use integer division, so 12999
         // ms reads "12 s".

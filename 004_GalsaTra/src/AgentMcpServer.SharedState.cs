@@ -110,11 +110,11 @@ namespace GalsaTra
         static bool _convPersist = false;
         static string _convSaved = null;
         /// <summary>
-        /// MinValue makes the first elapsed-time comparison against TouchEvery94 always exceed ten
+        /// MinValue makes the first elapsed-time comparison against TouchEvery always exceed ten
         /// minutes.
         /// </summary>
         static DateTime _convTouchedAt = DateTime.MinValue;
-        internal static readonly TimeSpan TouchEvery94 = TimeSpan.FromMinutes(10);
+        internal static readonly TimeSpan TouchEvery = TimeSpan.FromMinutes(10);
 
         /// <summary>
         /// MinValue likewise treats the grant as never touched.
@@ -123,7 +123,7 @@ namespace GalsaTra
         /// <summary>
         /// _staleSaid is set by StaleParamBlock whenever it returns a message.
         /// </summary>
-        static bool _staleLive = false, _staleSaid = false, _staleSaidOpen = false, _staleSaidTalk94 = false;
+        static bool _staleLive = false, _staleSaid = false, _staleSaidOpen = false, _staleSaidTalk = false;
         /// <summary>
         /// Version string and time of a cached stale check; the pair below does the same for
         /// reconnect.

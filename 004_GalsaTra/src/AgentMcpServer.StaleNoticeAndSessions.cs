@@ -1,7 +1,7 @@
 /*
  * Injects a one-time notice into tool-call JSON-RPC responses when the installed build is newer
  * than the running tool set, and reads that installed version through a 60-second cache. The
- * static flags _staleSaid, _staleSaidOpen and _staleSaidTalk94 make the notice appear once per
+ * static flags _staleSaid, _staleSaidOpen and _staleSaidTalk make the notice appear once per
  * conversation, and open_project gets its own wording and placement. The light JSON helpers (JStr,
  * JInt, ExtractJsonArray, SplitTopLevelObjects) scan raw text for the first occurrence of a quoted
  * key instead of parsing. A session registry guarded by _sessLock maps local grant ids and server
@@ -87,7 +87,7 @@ internal static partial class AgentMcpServer {
   /// {"missing_tools":["a"],"missing_params":{"t":["x","y"]}} gives "Missing from your list: 1
   /// tool, 2 parameters - named in tools_diff (...)".
   /// </summary>
-  internal static string ToolsDiffSummary91(string diffJson) {
+  internal static string ToolsDiffSummary(string diffJson) {
     Dictionary<string, object> d = MiniJson.ParseObject(diffJson ?? "");
     if (d == null) return null;
     // A value that is not a list counts as zero, so a wrong type lowers the count instead of
@@ -121,7 +121,7 @@ internal static partial class AgentMcpServer {
   /// Talk-session wording. saidBefore swaps the reconnect advice for a short back-reference to the
   /// earlier notice.
   /// </summary>
-  internal static string StaleToolsTalkLine94(string running, string installed, bool saidBefore) {
+  internal static string StaleToolsTalkLine(string running, string installed, bool saidBefore) {
     if (!IsNewerVersion(installed, running)) return null;
     return "STALE TOOLS: your GalsaTra tools are from " + running + ", " + installed
       + " is installed. Nothing to do for a talk session"
@@ -134,7 +134,7 @@ internal static partial class AgentMcpServer {
   /// Short reminder for later calls. It gives the same null result when the installed build is not
   /// newer.
   /// </summary>
-  internal static string StaleToolsRepeatLine91(string running, string installed, string examples) {
+  internal static string StaleToolsRepeatLine(string running, string installed, string examples) {
     if (!IsNewerVersion(installed, running)) return null;
     return "STALE TOOLS (said above in this conversation): your GalsaTra tools are from "
       + running + ", " + installed + " is installed; missing from your list"
@@ -192,12 +192,12 @@ internal static partial class AgentMcpServer {
       // Talk path for open_project. It stays silent if any notice was already given, and
       // afterwards sets all three flags so the conversation gets no other notice.
       if (talk && tool == "open_project") {
-        if (_staleSaidOpen || _staleSaidTalk94 || _staleSaid) return rpc;
+        if (_staleSaidOpen || _staleSaidTalk || _staleSaid) return rpc;
         string fin = InstalledVersionNow();
         if (fin == null) return rpc;
         Func<string> rh = RunningVersionHookForTest;
         string frun = rh != null ? rh() : AsmVersion();
-        string fln = StaleToolsTalkLine94(frun, fin, _staleSaid);
+        string fln = StaleToolsTalkLine(frun, fin, _staleSaid);
         if (fln == null) return rpc;
         // An ordinal search for the exact compact text `"result":{"content":[`. A response that
         // has whitespace inside it does not match and comes back as it was.
@@ -208,7 +208,7 @@ internal static partial class AgentMcpServer {
         // StaleGap suffix. Otherwise the suffix is added and a comma separates the item from
         // the existing ones.
         bool fclosed = fans < rpc.Length && rpc[fans] == ']';
-        _staleSaidTalk94 = true;
+        _staleSaidTalk = true;
         _staleSaid = true; _staleSaidOpen = true;
         return rpc.Substring(0, fans)
           + "{\"type\":\"text\",\"text\":\"" + JEsc(fln + (fclosed ? "" : StaleGap)) + "\"}"
@@ -616,7 +616,7 @@ internal static partial class AgentMcpServer {
       if (s.ServerId != "" && !string.IsNullOrEmpty(project))
         _prevByProject[project.Trim().ToLowerInvariant()] = s.ServerId;
     }
-    SaveGrants341(true);
+    SaveGrants(true);
     OpenKey96Done(project);
     WorkloadSessionsChanged();
   }
@@ -694,7 +694,7 @@ internal static partial class AgentMcpServer {
         foreach (McpSess s in _sessioni.Values)
           if (s.LocalGrant == gid || s.ServerId == gid) return s;
       // No en memoria: es recupera del disc si el grant_id es pot restaurar.
-      if (!RestoreGrant341(gid)) return null;
+      if (!RestoreGrant(gid)) return null;
       lock (_sessLock)
         foreach (McpSess s in _sessioni.Values)
           if (s.LocalGrant == gid) return s;

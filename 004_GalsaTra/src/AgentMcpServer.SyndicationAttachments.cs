@@ -132,7 +132,7 @@ namespace GalsaTra
                         return "attachment '" + n + "': ." + bad + " files are refused as attachments (executables and scripts: ."
                             + string.Join(" .", AgentControlBridge.AttachmentRefusedExt) + ")"
                             + (AgentControlBridge.AttachmentRefusedAsText(n) == null
-                                ? "; source code can go as TEXT with source_as_text:true (since 13.2.49.95: checked as text, secrets replaced by placeholders, named " + SourceTextNameHint95(n) + ")."
+                                ? "; source code can go as TEXT with source_as_text:true (since 13.2.49.95: checked as text, secrets replaced by placeholders, named " + SourceTextNameHint(n) + ")."
                                 : ".");
                 }
                 // The 20 MB limit is checked here against the size on disk, and again after

@@ -4,7 +4,7 @@
  * inputSchema in JSON Schema form, in the shape a Model Context Protocol client reads from a tool
  * listing. ToolsListJson appends hand-written JSON literals to one StringBuilder in a fixed order.
  * It splices in text from other members of the partial class through JEsc, and lets
- * AgentMcpCodeMap.ToolJson and Schema86 add their own entries in place. Every entry after the
+ * AgentMcpCodeMap.ToolJson and SchemaExtras add their own entries in place. Every entry after the
  * first begins with its own comma, so the array stays valid only while each insertion keeps that
  * convention.
  */
@@ -22,7 +22,7 @@ internal static partial class AgentMcpServer
         // the method returns an independent string, and edits to any literal below show up on the
         // very next listing with no reset step.
         var sb = new StringBuilder();
-        // Opens the array. The matching ']' is appended only after Schema86 has run, so whatever
+        // Opens the array. The matching ']' is appended only after SchemaExtras has run, so whatever
         // it or the code-map splice writes lands inside the array and not after it.
         sb.Append('[');
         // This is the only entry with no leading comma. If another tool is placed before it, that
@@ -367,7 +367,7 @@ internal static partial class AgentMcpServer
         // Receives the builder itself and appends in place rather than returning text. It must run
         // before the closing bracket, and any entry it writes has to begin with a comma, because
         // the literal before it ends on a bare '}'.
-        Schema86(sb);
+        SchemaExtras(sb);
         // Closes the array. It must stay the last append, or anything added after it would fall
         // outside the JSON array.
         sb.Append(']');

@@ -5,7 +5,7 @@
  * each answer back in. PlanWriteSplit decides before sending whether a batch must be split;
  * SkippedBeforeSendingText and MergeWriteParts then turn the per-part answers into one answer.
  * FileVersionSave pulls a version slice by slice through a caller-supplied fetch, rebuilds and
- * checks the bytes, and only then writes the local file. NoteBridgeDiff98 fills the shared
+ * checks the bytes, and only then writes the local file. NoteBridgeDiff fills the shared
  * _bridgeMissing set under its lock, and BridgeSaysMissing reads that set.
  */
 using System;
@@ -470,7 +470,7 @@ namespace GalsaTra
         /// True only for a boxed bool true. A null dictionary, a missing key or a string "true" all
         /// give false.
         /// </summary>
-        internal static bool VersionFlag285(Dictionary<string, object> d, string k)
+        internal static bool VersionFlag(Dictionary<string, object> d, string k)
         {
             object value;
             return d != null && d.TryGetValue(k, out value) && value is bool && (bool)value;
@@ -482,7 +482,7 @@ namespace GalsaTra
         /// neither decodes. FileVersionSave hashes these bytes against a redacted slice's
         /// sha256_delivered.
         /// </summary>
-        internal static byte[] VersionDeliveredBytes285(Dictionary<string, object> d)
+        internal static byte[] VersionDeliveredBytes(Dictionary<string, object> d)
         {
             if (d == null)
             {
@@ -591,7 +591,7 @@ namespace GalsaTra
                 // starts at fromLine. That range is then fetched explicitly and must come back
                 // with content. Example: fromLine 1 and a named range of 1 to 4000 gives fetch(1,
                 // 4000).
-                if (VersionFlag285(data, "content_omitted"))
+                if (VersionFlag(data, "content_omitted"))
                 {
                     Match fit = _vrFit.Match(MiniJson.Str(data, "note_omitted"));
                     int fitFrom, fitTo;
@@ -608,21 +608,21 @@ namespace GalsaTra
                     }
                     Dictionary<string, object> fitParsed = MiniJson.ParseObject(fitText);
                     data = MiniJson.Obj(fitParsed, "data") ?? fitParsed;
-                    if (data == null || VersionFlag285(data, "content_omitted"))
+                    if (data == null || VersionFlag(data, "content_omitted"))
                     {
                         return AttachmentFail("ERR_VERSION_TOO_LARGE_TO_SAVE", "even the slice the server proposed did not fit in one answer: NOTHING was written locally.");
                     }
                 }
 
                 // Sticky: once any slice says stored_redacted, the reply reports it.
-                if (VersionFlag285(data, "stored_redacted"))
+                if (VersionFlag(data, "stored_redacted"))
                 {
                     storedRedacted = true;
                 }
                 long redactedHere = MiniJson.Num(data, "content_redacted", 0L);
                 // A slice counts as redacted when it is flagged or when content_redacted is above
                 // zero.
-                if (VersionFlag285(data, "redacted") || redactedHere > 0L)
+                if (VersionFlag(data, "redacted") || redactedHere > 0L)
                 {
                     if (!allowRedacted)
                     {
@@ -635,7 +635,7 @@ namespace GalsaTra
                     // whole-file hash check below is skipped for redacted copies, so this
                     // per-slice check is their only integrity test.
                     string deliveredSha = MiniJson.Str(data, "sha256_delivered").Trim().ToLowerInvariant();
-                    byte[] deliveredBytes = VersionDeliveredBytes285(data);
+                    byte[] deliveredBytes = VersionDeliveredBytes(data);
                     if (deliveredSha.Length != 64 || deliveredBytes == null || Sha256Hex(deliveredBytes) != deliveredSha)
                     {
                         return AttachmentFail("ERR_VERSION_NOT_EXACT", "a redacted slice of this version (from line " + fromLine + ") came "
@@ -654,7 +654,7 @@ namespace GalsaTra
                 {
                     string sliceSha = MiniJson.Str(data, "sha256").Trim().ToLowerInvariant();
                     Dictionary<string, object> fingerprint = MiniJson.Obj(data, "fingerprint");
-                    if ((VersionFlag285(data, "sha256_keyed") || fingerprint != null && MiniJson.Str(fingerprint, "alg") == "hmac-sha256") && sliceSha.Length == 64)
+                    if ((VersionFlag(data, "sha256_keyed") || fingerprint != null && MiniJson.Str(fingerprint, "alg") == "hmac-sha256") && sliceSha.Length == 64)
                     {
                         keyedSha = sliceSha;
                         keyVersion = fingerprint != null ? MiniJson.Num(fingerprint, "key_version", -1L) : -1L;
@@ -674,7 +674,7 @@ namespace GalsaTra
                 }
                 slices.Add(sliceBytes);
                 // has_more_after false ends the loop even when end_line is missing.
-                bool hasMore = VersionFlag285(data, "has_more_after");
+                bool hasMore = VersionFlag(data, "has_more_after");
                 long endLine = MiniJson.Num(data, "end_line", -1L);
                 if (!hasMore)
                 {
@@ -860,7 +860,7 @@ namespace GalsaTra
         /// <summary>
         /// Clears the shared set and the known flag together, under the same lock the readers take.
         /// </summary>
-        internal static void ResetBridgeDiff98ForTest()
+        internal static void ResetBridgeDiffForTest()
         {
             lock (_bridgeMissing)
             {
@@ -875,7 +875,7 @@ namespace GalsaTra
         /// letters, digits or underscores. Entries are only ever added here, so the set grows
         /// across messages until it is cleared. Exceptions are swallowed.
         /// </summary>
-        internal static void NoteBridgeDiff98(string rpc)
+        internal static void NoteBridgeDiff(string rpc)
         {
             try
             {

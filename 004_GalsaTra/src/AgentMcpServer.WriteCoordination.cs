@@ -4,7 +4,7 @@
  * routes, one combined request carries the pre-write check, the live-session feed and the write.
  * The daemon's decision is then read locally by PreWrite. For other routes, or when the daemon
  * lacks the combined route, the check and the write go as separate calls. The live result is
- * cached so the next LiveDelta99 call reuses it instead of polling again. The remaining helpers
+ * cached so the next LiveDeltaOrCached call reuses it instead of polling again. The remaining helpers
  * turn tool arguments into path lists, changed-line terms and short coordination headlines.
  */
 using System;
@@ -29,9 +29,9 @@ namespace GalsaTra
             string route = path.Substring(path.LastIndexOf('/') + 1);
             if (route != "write_batch" && route != "patch" && route != "patch_batch")
             {
-                // PreWriteLate99 runs the separate check; a non-null hold means nothing is
+                // PreWriteLate runs the separate check; a non-null hold means nothing is
                 // forwarded.
-                hold = PreWriteLate99(tool, line, id, ref preNota);
+                hold = PreWriteLate(tool, line, id, ref preNota);
                 if (hold != null)
                 {
                     ok = false;
@@ -54,7 +54,7 @@ namespace GalsaTra
                 // The fallback deadline is stored as UTC ticks ten minutes ahead; Interlocked
                 // keeps the write atomic when several calls race.
                 Interlocked.Exchange(ref _pwOffTicks, DateTime.UtcNow.AddMinutes(10d).Ticks);
-                hold = PreWriteLate99(tool, line, id, ref preNota);
+                hold = PreWriteLate(tool, line, id, ref preNota);
                 if (hold != null)
                 {
                     ok = false;
@@ -65,7 +65,7 @@ namespace GalsaTra
 
             // From here the reply is returned with the combined section removed, so the agent sees
             // only the write result.
-            reply = StripCombined99(reply);
+            reply = StripCombined(reply);
             // No prewrite section means the daemon did no check, so the reply goes back unchanged
             // and preNota is left as it was.
             if (combined.IndexOf("\"prewrite", StringComparison.Ordinal) < 0)
@@ -108,12 +108,12 @@ namespace GalsaTra
                 }
                 // The daemon held but the local check did not stop the call, so the original write
                 // is sent now as a separate request.
-                preNota = Pw99NoteTail(line, note);
+                preNota = PwNoteTail(line, note);
                 return Forward(httpMethod, path, body, out ok);
             }
             // Not held means the combined reply already contains the write's result, so no second
             // forward is made.
-            preNota = Pw99NoteTail(line, note);
+            preNota = PwNoteTail(line, note);
             return reply;
         }
 
@@ -123,7 +123,7 @@ namespace GalsaTra
         /// throttle in LiveDelta, and _liveForReply gets status 200 with the cached block as if it
         /// had been polled.
         /// </summary>
-        private static string LiveDelta99(string tool, string line, bool force)
+        private static string LiveDeltaOrCached(string tool, string line, bool force)
         {
             string live = _pwLive;
             _pwLive = null;
@@ -178,9 +178,9 @@ namespace GalsaTra
                 string ifMatch = PreWriteIfMatchJson(tool, args);
                 if (ifMatch != "")
                     sb.Append(",\"if_match\":").Append(ifMatch);
-                // Whatever Scr81PreWriteFields returns is appended right after if_match and before
+                // Whatever ScrPreWriteFields returns is appended right after if_match and before
                 // the two closing braces.
-                sb.Append(Scr81PreWriteFields(tool, args));
+                sb.Append(ScrPreWriteFields(tool, args));
                 // Closes the payload object and then the outer request object.
                 sb.Append("}}");
                 return sb.ToString();
@@ -189,11 +189,11 @@ namespace GalsaTra
 
         /// <summary>
         /// Returns a complete isError result message when the write must be stopped, otherwise
-        /// null, with nota set when the agent should be told something. prGiven99 is an answer
+        /// null, with nota set when the agent should be told something. prGiven is an answer
         /// already obtained through the combined route, so no request is made. Every failure or
         /// unclear answer ends in null, so the write proceeds.
         /// </summary>
-        private static string PreWrite(string tool, string line, string id, out string nota, string prGiven99 = null)
+        private static string PreWrite(string tool, string line, string id, out string nota, string prGiven = null)
         {
             nota = null;
             // Both last-answer fields are cleared first so a call that returns early leaves no
@@ -215,12 +215,12 @@ namespace GalsaTra
             List<string> parts;
             string partsNote;
             string answer;
-            if (prGiven99 != null)
+            if (prGiven != null)
             {
-                answer = prGiven99;
+                answer = prGiven;
                 // A given answer counts as successful only if it contains "ok":true; it is never
                 // split into parts.
-                ok = prGiven99.IndexOf("\"ok\":true", StringComparison.Ordinal) >= 0;
+                ok = prGiven.IndexOf("\"ok\":true", StringComparison.Ordinal) >= 0;
                 parts = new List<string>();
                 partsNote = null;
             }
@@ -253,10 +253,10 @@ namespace GalsaTra
                     nota = PreWritePartsNote(tool, partsNote, answer, parts);
                     return null;
                 }
-                string scr81Note = Scr81NoStopNote(tool, answer);
-                if (scr81Note != null)
+                string scrNote = ScrNoStopNote(tool, answer);
+                if (scrNote != null)
                 {
-                    nota = scr81Note == "" ? null : scr81Note;
+                    nota = scrNote == "" ? null : scrNote;
                     return null;
                 }
                 nota = PreWriteNoStopNote(answer, PlanEnvDigestForWrite(answer));
@@ -273,7 +273,7 @@ namespace GalsaTra
                 return null;
             }
 
-            string newFilesNote = Scr81NewFilesNote(tool, line, paths, answer);
+            string newFilesNote = ScrNewFilesNote(tool, line, paths, answer);
             if (newFilesNote != null)
             {
                 nota = newFilesNote;
@@ -308,7 +308,7 @@ namespace GalsaTra
             {
                 // force bypasses the 20-second throttle. Any failure only drops the live part from
                 // the held message.
-                live = LiveDelta99(tool, line, true);
+                live = LiveDeltaOrCached(tool, line, true);
             }
             catch
             {
@@ -330,11 +330,11 @@ namespace GalsaTra
         /// <summary>
         /// Builds a short headline from formatted live text. It picks rows with the
         /// SESSION_STARTED/SAME_WORK marker, and rows ending with "(TOUCHES YOUR PATHS)", which
-        /// OnPathsYouReadText96 writes. A row with both markers counts only as same work. With five
+        /// OnPathsYouReadText writes. A row with both markers counts only as same work. With five
         /// touching rows, three are shown followed by " | +2 more". The result is null when neither
         /// kind is present.
         /// </summary>
-        internal static string LiveTouchesHead95(string liveTxt)
+        internal static string LiveTouchesHead(string liveTxt)
         {
             if (string.IsNullOrEmpty(liveTxt))
                 return null;
@@ -368,7 +368,7 @@ namespace GalsaTra
         /// Setting that session's LastLive to DateTime.MinValue makes the next LiveDelta poll pass
         /// the 20-second throttle.
         /// </summary>
-        private static void LiveDueAfterOpen503(string fwd)
+        private static void LiveDueAfterOpen(string fwd)
         {
             Match m = Regex.Match(fwd ?? "", "\"grant_id\"\\s*:\\s*\"(agt_[0-9a-f]{32})\"");
             if (!m.Success)
@@ -387,7 +387,7 @@ namespace GalsaTra
         /// but formats only the first three. Five sessions give three entries and " | +2 more". It
         /// returns null when there are none or the object can't be parsed.
         /// </summary>
-        internal static string SameWorkLine503(string fwd)
+        internal static string SameWorkLine(string fwd)
         {
             Dictionary<string, object> coordination = MiniJson.ParseObject(TopLevelRaw(TopLevelRaw(fwd ?? "", "grant") ?? fwd ?? "", "coordination") ?? "");
             if (coordination == null)
@@ -460,7 +460,7 @@ namespace GalsaTra
 
             // Newly read paths are taken before LastLive is updated. LastLive is set before the
             // request, so a failed poll still starts the 20-second wait.
-            string lookPaths = LookPaths96(tool, line, sess);
+            string lookPaths = LookPaths(tool, line, sess);
             sess.LastLive = DateTime.UtcNow;
             bool ok;
             string reply;
@@ -492,12 +492,12 @@ namespace GalsaTra
         /// </summary>
         internal static string LiveText(string lr)
         {
-            string onPaths = OnPathsYouReadText96(lr);
+            string onPaths = OnPathsYouReadText(lr);
             if (Regex.IsMatch(lr ?? "", "\"items\"\\s*:\\s*\\[\\s*\\]") && LiveSyndicationItems(lr).Count == 0)
                 return onPaths;
             if (onPaths != null)
-                return onPaths + "\n" + LiveTextBase96(lr);
-            return LiveTextBase96(lr);
+                return onPaths + "\n" + LiveTextBase(lr);
+            return LiveTextBase(lr);
         }
 
         /// <summary>
@@ -507,7 +507,7 @@ namespace GalsaTra
         /// once more than 5000 are stored. Locking the session object guards the lazy creation of
         /// the set.
         /// </summary>
-        private static string LookPaths96(string tool, string line, McpSess s)
+        private static string LookPaths(string tool, string line, McpSess s)
         {
             if (Array.IndexOf(_lookTools, tool) < 0 || s == null)
                 return null;
@@ -517,7 +517,7 @@ namespace GalsaTra
             {
                 if (s.LookedPaths == null)
                     s.LookedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (string p in ReadPaths96(_argOnly(line)))
+                foreach (string p in ReadPathsOf(_argOnly(line)))
                 {
                     if (fresh.Count >= 50 || s.LookedPaths.Count > 5000)
                         break;
@@ -543,7 +543,7 @@ namespace GalsaTra
         /// entry, preferring remote_path there. They are normalized, empty results are dropped, and
         /// duplicates are dropped case-insensitively while keeping first-seen order.
         /// </summary>
-        internal static List<string> ReadPaths96(string args)
+        internal static List<string> ReadPathsOf(string args)
         {
             List<string> list = new List<string>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -565,10 +565,10 @@ namespace GalsaTra
 
         /// <summary>
         /// Formats the on_paths_you_read sessions one per line. Each line ends with the (TOUCHES
-        /// YOUR PATHS) marker that LiveTouchesHead95 looks for. The paths come from the raw JSON
+        /// YOUR PATHS) marker that LiveTouchesHead looks for. The paths come from the raw JSON
         /// array with brackets and quotes removed, not from a parsed list.
         /// </summary>
-        internal static string OnPathsYouReadText96(string lr)
+        internal static string OnPathsYouReadText(string lr)
         {
             List<string> sessions = SplitTopLevelObjects(ExtractJsonArray(lr ?? "", "on_paths_you_read") ?? "");
             if (sessions.Count == 0)
@@ -588,13 +588,13 @@ namespace GalsaTra
             return sb.ToString().TrimEnd('\n');
         }
 
-        private static string LiveTextBase96(string lr)
+        private static string LiveTextBase(string lr)
         {
             return LiveHead + SummarizeLive(lr);
         }
 
         // camelCase / PascalCase or an UPPER_CASE name with at least 3 capitals
-        internal static bool Scr95CaseShaped(string tok)
+        internal static bool ScrCaseShaped(string tok)
         {
             if (string.IsNullOrEmpty(tok))
                 return false;
@@ -619,7 +619,7 @@ namespace GalsaTra
         /// in first-seen order, and skips stop words. A longer run is matched in 80-character
         /// pieces. syms gets the lowercased form of tokens whose original spelling is case-shaped.
         /// </summary>
-        private static void Scr81AddTerms(string text, List<string> outl, HashSet<string> seen, HashSet<string> syms = null)
+        private static void ScrAddTerms(string text, List<string> outl, HashSet<string> seen, HashSet<string> syms = null)
         {
             if (string.IsNullOrEmpty(text))
                 return;
@@ -628,7 +628,7 @@ namespace GalsaTra
                 string term = m.Value.ToLowerInvariant();
                 if (_scrStop.Contains(term))
                     continue;
-                if (syms != null && Scr95CaseShaped(m.Value))
+                if (syms != null && ScrCaseShaped(m.Value))
                     syms.Add(term);
                 if (seen.Add(term))
                     outl.Add(term);
@@ -637,7 +637,7 @@ namespace GalsaTra
 
         // Lines added or removed between the two texts; very long lines only
         // contribute the identifiers whose count changed.
-        internal static string Scr95ChangedText(string oldT, string newT)
+        internal static string ScrChangedText(string oldT, string newT)
         {
             string[] oldLines = (oldT ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             string[] newLines = (newT ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
@@ -731,7 +731,7 @@ namespace GalsaTra
         /// "" when nothing applies. by_session and not_mine are copied only when their raw value is
         /// exactly true.
         /// </summary>
-        internal static string RecentChangesExtra95(string args)
+        internal static string RecentChangesExtra(string args)
         {
             string json = args ?? "";
             StringBuilder sb = new StringBuilder();
@@ -770,15 +770,15 @@ namespace GalsaTra
                     {
                         // Only the lines that actually differ between old and new are scanned, so
                         // unchanged context in an edit adds no terms.
-                        string changed = Scr95ChangedText(oldText, newText);
-                        Scr81AddTerms(changed, terms, seen, syms);
-                        Scr96AddCodeTerms(changed, codeTerms);
+                        string changed = ScrChangedText(oldText, newText);
+                        ScrAddTerms(changed, terms, seen, syms);
+                        ScrAddCodeTerms(changed, codeTerms);
                     }
                     foreach (string key in new string[] { "after_anchor", "before_anchor", "replacement" })
                     {
                         string value = AgentControlBridge.TopLevelStr(edit, key);
-                        Scr81AddTerms(value, terms, seen, syms);
-                        Scr96AddCodeTerms(value, codeTerms);
+                        ScrAddTerms(value, terms, seen, syms);
+                        ScrAddCodeTerms(value, codeTerms);
                     }
                     if (Regex.IsMatch(edit, "\"[a-z_]+_b64\"\\s*:"))
                         b64 = true;
@@ -795,12 +795,12 @@ namespace GalsaTra
                         addEdits(ExtractJsonArray(file, "edits"));
                     break;
                 case "bump_number":
-                    Scr81AddTerms(AgentControlBridge.TopLevelStr(json, "find"), terms, seen, syms);
-                    Scr96AddCodeTerms(AgentControlBridge.TopLevelStr(json, "find"), codeTerms);
+                    ScrAddTerms(AgentControlBridge.TopLevelStr(json, "find"), terms, seen, syms);
+                    ScrAddCodeTerms(AgentControlBridge.TopLevelStr(json, "find"), codeTerms);
                     break;
                 case "append_file":
-                    Scr81AddTerms(AgentControlBridge.TopLevelStr(json, "text"), terms, seen, syms);
-                    Scr96AddCodeTerms(AgentControlBridge.TopLevelStr(json, "text"), codeTerms);
+                    ScrAddTerms(AgentControlBridge.TopLevelStr(json, "text"), terms, seen, syms);
+                    ScrAddCodeTerms(AgentControlBridge.TopLevelStr(json, "text"), codeTerms);
                     break;
                 case "touch_file":
                     return "{\"kind\":\"no_content\"}";
@@ -856,7 +856,7 @@ namespace GalsaTra
             int written = 0;
             foreach (string term in terms)
             {
-                // A code term is listed only if Scr81AddTerms also produced it, so stop words and
+                // A code term is listed only if ScrAddTerms also produced it, so stop words and
                 // tokens shorter than three characters never appear here.
                 if (codeTerms.Contains(term) && sent.Contains(term))
                 {
@@ -875,7 +875,7 @@ namespace GalsaTra
         /// are also split into identifiers. class="btn-primary nav_item" adds btn, primary and
         /// nav_item.
         /// </summary>
-        internal static void Scr96AddCodeTerms(string text, HashSet<string> outSet)
+        internal static void ScrAddCodeTerms(string text, HashSet<string> outSet)
         {
             if (string.IsNullOrEmpty(text) || outSet == null)
                 return;
@@ -891,10 +891,10 @@ namespace GalsaTra
             }
         }
 
-        internal static HashSet<string> Scr96CodeTerms(string text)
+        internal static HashSet<string> ScrCodeTerms(string text)
         {
             HashSet<string> set = new HashSet<string>(StringComparer.Ordinal);
-            Scr96AddCodeTerms(text, set);
+            ScrAddCodeTerms(text, set);
             return set;
         }
 

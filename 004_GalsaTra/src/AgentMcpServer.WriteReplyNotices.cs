@@ -3,8 +3,8 @@
  * notices for the agent, and checks write arguments before anything is sent. Most replies are read
  * as text with regular expressions and small helpers, not fully parsed. The pre-write reply drives
  * the first half: its findings feed the acknowledgement, the brief and the context-only hold test.
- * Its deferred_to_write_paths list makes NotesCheck96 pair those paths with the content of the
- * write just sent and post it once to notes_check. After a write, Scr81FirstLine scans the
+ * Its deferred_to_write_paths list makes NotesCheck pair those paths with the content of the
+ * write just sent and post it once to notes_check. After a write, ScrFirstLine scans the
  * forwarded reply for fatal runtime warnings, size drops and previous versions not kept. Argument
  * checks return an error text, or null when the arguments pass.
  */
@@ -23,7 +23,7 @@ internal static partial class AgentMcpServer
     /// true. The key is regex-escaped so dots or brackets in it match literally. When BalancedAfter
     /// gives null, the feature counts as unsupported.
     /// </summary>
-    internal static bool ServerSupports96(string pr, string what)
+    internal static bool ServerSupports(string pr, string what)
     {
         var sup = BalancedAfter(pr ?? "", "server_supports", '{', '}');
         return sup != null && Regex.IsMatch(sup, "\"" + Regex.Escape(what) + "\"\\s*:\\s*true");
@@ -78,7 +78,7 @@ internal static partial class AgentMcpServer
     // are paired with those paths and their real content goes to notes_check once: a note that names what
     // the change really changes is delivered here and recorded as shown to you. The write is not re-sent
     // from here. Fail-open: anything unexpected is silent or says plainly what GalsaTra could not check.
-    private static string? NotesCheck96(string tool, string line, string pr, bool dry)
+    private static string? NotesCheck(string tool, string line, string pr, bool dry)
     {
         // An empty deferred set means nothing waits for the real write, so no notes_check call is
         // made and null lets the caller print nothing.
@@ -95,7 +95,7 @@ internal static partial class AgentMcpServer
         // Keeps only files whose normalised, lower-cased path is in the deferred set, the same key
         // DeferredPaths builds. A null byte array, from an unreadable file or conflicting
         // content, is skipped silently. total grows before the size test, so once the sum passes
-        // NotesCheckMaxBytes96 trop is set, and this file and every later one are dropped without
+        // NotesCheckMaxBytes trop is set, and this file and every later one are dropped without
         // touching nf or files.
         void Add(string path, byte[]? bytes)
         {
@@ -104,7 +104,7 @@ internal static partial class AgentMcpServer
             total += bytes.Length;
             // The limit is shown in whole megabytes by integer division, so any fraction of a
             // megabyte is left out of the text.
-            if (total > NotesCheckMaxBytes96) { trop = "over " + (NotesCheckMaxBytes96 / (1024 * 1024)) + " MB"; return; }
+            if (total > NotesCheckMaxBytes) { trop = "over " + (NotesCheckMaxBytes / (1024 * 1024)) + " MB"; return; }
             // A comma goes before every entry but the first, so the files array stays valid JSON.
             if (nf++ > 0) files.Append(",");
             files.Append("{\"path\":").Append(MiniJson.Q(path)).Append(",\"content_b64\":\"").Append(Convert.ToBase64String(bytes)).Append("\"}");
@@ -133,7 +133,7 @@ internal static partial class AgentMcpServer
                 // The file is read only when ConfineAgentIo accepts it for this grant, it exists
                 // and it is no larger than the limit. Any exception leaves lb null, so the file is
                 // skipped rather than failing the call.
-                try { if (ConfineAgentIo(AgentControlBridge.TopLevelStr(uo, "local_path") ?? "", false, grant, out full, out why) && File.Exists(full) && new FileInfo(full).Length <= NotesCheckMaxBytes96) lb = File.ReadAllBytes(full); }
+                try { if (ConfineAgentIo(AgentControlBridge.TopLevelStr(uo, "local_path") ?? "", false, grant, out full, out why) && File.Exists(full) && new FileInfo(full).Length <= NotesCheckMaxBytes) lb = File.ReadAllBytes(full); }
                 catch { lb = null; }
                 Add(rp, lb);
             }
@@ -143,15 +143,15 @@ internal static partial class AgentMcpServer
         if (trop != null)
             return "NOTES CHECK NOT RUN (" + trop + " of files with project notes waiting): the real write compares them when it lands and answers NOTES_TOUCH_YOUR_CHANGE once if one names what really changes. preflight with the same paths shows them now.";
         if (nf == 0) return null; // nothing readable here: the held response speaks for itself
-        // The reply body and Forward's ok flag both go to NotesCheckText96, which chooses between
+        // The reply body and Forward's ok flag both go to NotesCheckText, which chooses between
         // the hold, clear and no-answer texts.
         var respBody = Forward("POST", "/mcp/bridge/notes_check", "{\"grant_id\":\"" + JEsc(grant) + "\",\"files\":[" + files + "]}", out bool ok);
-        return NotesCheckText96(respBody, ok, dry);
+        return NotesCheckText(respBody, ok, dry);
     }
 
     // The body really carries the holding answer: code/error == NOTES_TOUCH_YOUR_CHANGE, or a body naming it
     // that is NOT an ack (ok:true) and reports notes_total above zero.
-    internal static bool NotesCheckIsStop384(string body)
+    internal static bool NotesCheckIsStop(string body)
     {
         body ??= "";
         // An exact code or error field is enough on its own.
@@ -172,10 +172,10 @@ internal static partial class AgentMcpServer
     /// none applies. Anything else, including a failed call, says the check did not answer and
     /// quotes a capped excerpt of the reply. A null reply falls into the last case.
     /// </summary>
-    internal static string NotesCheckText96(string? r, bool ok, bool dry)
+    internal static string NotesCheckText(string? r, bool ok, bool dry)
     {
         r ??= "";
-        if (NotesCheckIsStop384(r))
+        if (NotesCheckIsStop(r))
         {
             int total = JInt(r, "notes_total", 0);
             // In a dry run nothing was written, but the notes are now recorded as shown, so the
@@ -240,7 +240,7 @@ internal static partial class AgentMcpServer
             if (why != "") sb.Append(" (").Append(OneLine(why, 110)).Append(")");
             sb.Append("\n");
         }
-        // Null when nothing qualifies; Scr81NoStopNote depends on this to tell whether a brief
+        // Null when nothing qualifies; ScrNoStopNote depends on this to tell whether a brief
         // exists.
         if (n == 0) return null;
         if (n > ContinueMaxRounds) sb.Append("- (+").Append(n - ContinueMaxRounds).Append(" more: preflight with only_new:false)\n");
@@ -341,7 +341,7 @@ internal static partial class AgentMcpServer
         return paths.Count > 0;
     }
 
-    internal static string Scr81PreWriteFields(string tool, string args)
+    internal static string ScrPreWriteFields(string tool, string args)
     {
         // Returns extra members that begin with a comma, to be appended inside the pre-write
         // request object. For example, write_file with no change JSON and no ack yields
@@ -352,7 +352,7 @@ internal static partial class AgentMcpServer
             + ",\"history\":\"grouped\"" + (AckFindings(args) ? ",\"ack_findings\":true" : "");
     }
 
-    internal static string? Scr81NoStopNote(string tool, string pr)
+    internal static string? ScrNoStopNote(string tool, string pr)
     {
         var brief = PreWriteBriefNew(pr);
         // bump_number always gets a note, built from the one-line planning summary. Other tools
@@ -365,7 +365,7 @@ internal static partial class AgentMcpServer
         return note ?? "";
     }
 
-    private static string? Scr81NewFilesNote(string tool, string line, List<string> paths, string pr)
+    private static string? ScrNewFilesNote(string tool, string line, List<string> paths, string pr)
     {
         // Only real runs whose hold is context-only qualify. An exception in the absence check
         // leaves allNew false, so no note is given.
@@ -382,7 +382,7 @@ internal static partial class AgentMcpServer
             + PreWriteHeadline(pr) + ")\n" + SummarizePreWrite(pr);
     }
 
-    internal static string? Scr81FirstLine(string tool, string fwd)
+    internal static string? ScrFirstLine(string tool, string fwd)
     {
         // Nothing forwarded means no notice.
         if (string.IsNullOrEmpty(fwd)) return null;
@@ -462,7 +462,7 @@ internal static partial class AgentMcpServer
         return path + " would go from " + before + " to " + after + " bytes (" + (after * 100L / before) + "% of before): check that this is the whole file and not a fragment";
     }
 
-    internal static bool LintOff358(string args)
+    internal static bool LintOff(string args)
     {
         // True only when the trimmed raw top-level value is exactly false; a missing key keeps
         // linting on.
@@ -492,7 +492,7 @@ internal static partial class AgentMcpServer
         return "KEEP_ALL_VERSIONS NOT APPLIED: the GalsaTra server did not confirm keep_all_versions (it is older than 13.2.49.95, or the write did not reach it), so this call kept previous versions only as usual - not for binaries, and not past the first 12 s of a request (previous_version_kept:false on those files). If you need every copy, take your own (download_path) before writing again.";
     }
 
-    internal static string? WriteTruncateError95(string args)
+    internal static string? WriteTruncateError(string args)
     {
         var raw = TopLevelRaw(args ?? "", "truncate");
         // Unlike keep_all_versions, the raw value is compared untrimmed.

@@ -32,11 +32,11 @@ internal static partial class AgentMcpServer
             note.Append(" OUT_OF_BAND_DRIFT = the hosting was changed outside GalsaTra: that change must be imported or restored before you overwrite it;");
         if (found.Contains("WRITE_IN_PROGRESS") || found.Contains("LIVE_STATE_UNKNOWN"))
             note.Append(" WRITE_IN_PROGRESS / LIVE_STATE_UNKNOWN = retry shortly;");
-        return note.Append(" Re-send only those paths.").Append(WriteSafetyNote78(body)).ToString();
+        return note.Append(" Re-send only those paths.").Append(WriteSafetyNoteLater(body)).ToString();
     }
 
     // The remedies for the later codes (and the ranged-read baseline hint), appended to the note above.
-    internal static string WriteSafetyNote78(string body)
+    internal static string WriteSafetyNoteLater(string body)
     {
         if (string.IsNullOrEmpty(body)) return "";
         var more = new StringBuilder();
@@ -360,7 +360,7 @@ internal static partial class AgentMcpServer
     }
 
     // The redacted flag and local_sha256 out of a download entry's fields, or "" when it is not redacted.
-    internal static string RedactedEntry375(string redF)
+    internal static string RedactedEntry(string redF)
     {
         if (string.IsNullOrEmpty(redF) || !Regex.IsMatch(redF, "\"redacted\"\\s*:\\s*true")) return "";
         Match ls = Regex.Match(redF, "\"local_sha256\"\\s*:\\s*\"([0-9a-f]{64})\"");

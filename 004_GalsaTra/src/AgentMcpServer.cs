@@ -444,7 +444,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// Size guard for the local scan (16 MB).
     /// </summary>
-    internal const long NotesCheckMaxBytes96 = 16777216;
+    internal const long NotesCheckMaxBytes = 16777216;
 
     /// <summary>The 1 KB floor: an empty copy is not a copy that has dropped anything.</summary>
     internal const long SCR81_DROP_MIN_BYTES = 1024;
@@ -620,7 +620,7 @@ internal static partial class AgentMcpServer
     internal const int LettureMax = 4000;
 
     /// <summary>Max. size of a local text source file (4 MB).</summary>
-    internal const long LocalEditTextMax95 = 4194304L;
+    internal const long LocalEditTextMax = 4194304L;
 
     /// <summary>
     /// Test seam: replaces StripProxyLogin for a test of open_project. Null in production.
@@ -646,7 +646,7 @@ internal static partial class AgentMcpServer
     /// <summary>
     /// How much of a held note stays in open_project's notice.
     /// </summary>
-    internal const int OpenNoteKeep99 = 240;
+    internal const int OpenNoteKeep = 240;
 
     /// <summary>
     /// At most 50 slices, going by its name, which is one tenth of the 500 paths in
