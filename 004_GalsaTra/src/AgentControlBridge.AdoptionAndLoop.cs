@@ -2,8 +2,8 @@
  * Decides whether a local agent may continue a server work session, builds the JSON replies the
  * bridge returns, and runs the request loop of the local HTTP listener. AdoptForMcp validates the
  * session id and looks for a local grant holding it. It refuses a live grant that was not adopted,
- * and otherwise reuses or fetches an adopted grant; LocalHolderByPeerRef96 and LiveLocalHolderOf
- * scan the same live-grant snapshot. OpenKey96For and OpenKey96Done share the locked _openKeys96
+ * and otherwise reuses or fetches an adopted grant; LocalHolderByPeerRef and LiveLocalHolderOf
+ * scan the same live-grant snapshot. OpenKeyFor and OpenKeyDone share the locked _openKeys
  * table: a key is handed out before an open attempt and dropped once the attempt is done. Loop
  * hands each request to the thread pool, clears per-request ambient flags afterwards, and lets at
  * most one background sweep run at a time through _sweepRunning.
@@ -57,27 +57,27 @@ namespace GalsaTra
             lock (_adoptNeg) _adoptNeg.Clear();
             SessionListFetchForTest = null;
         }
-        internal static string OpenKey96For(string fromChild, string project, string label, string runtime, string objective, string mode, DateTime now)
+        internal static string OpenKeyFor(string fromChild, string project, string label, string runtime, string objective, string mode, DateTime now)
         {
             // A key that is already 32 lowercase hex characters is returned unchanged, so an
             // attempt that already holds a key keeps it across retries.
             if (Regex.IsMatch(fromChild ?? "", "^[0-9a-f]{32}$")) return fromChild;
             // The same project, label, runtime, objective and mode reuse one key for 10 minutes.
             string id = (project ?? "").Trim().ToLowerInvariant() + "\n" + label + "\n" + runtime + "\n" + objective + "\n" + ((mode ?? "").Trim().ToLowerInvariant() == "talk" ? "talk" : "work");
-            lock (_openKeys96)
+            lock (_openKeys)
             {
-                OpenKey96 e;
+                OpenKey e;
                 // A hit within 10 minutes, 10.0 included, moves At to now, so steady retries keep
                 // the same key alive indefinitely.
-                if (_openKeys96.TryGetValue(id, out e) && (now - e.At).TotalMinutes <= 10.0) { e.At = now; return e.Key; }
+                if (_openKeys.TryGetValue(id, out e) && (now - e.At).TotalMinutes <= 10.0) { e.At = now; return e.Key; }
                 // Once the table holds more than 200 entries it is emptied entirely, so every
                 // pending attempt loses its key rather than only the oldest.
-                if (_openKeys96.Count > 200) _openKeys96.Clear();
+                if (_openKeys.Count > 200) _openKeys.Clear();
                 byte[] b = new byte[16]; using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) { rng.GetBytes(b); }
                 // 16 random bytes become 32 lowercase hex characters, the same form that the first
                 // check passes straight through.
-                e = new OpenKey96 { Key = BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(), At = now };
-                _openKeys96[id] = e;
+                e = new OpenKey { Key = BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(), At = now };
+                _openKeys[id] = e;
                 return e.Key;
             }
         }
@@ -85,22 +85,22 @@ namespace GalsaTra
         /// Removes the entry that holds this key value; a null, empty or unknown key changes
         /// nothing.
         /// </summary>
-        internal static void OpenKey96Done(string key)
+        internal static void OpenKeyDone(string key)
         {
             if (string.IsNullOrEmpty(key)) return;
-            lock (_openKeys96)
+            lock (_openKeys)
             {
                 string rm = null;
-                foreach (KeyValuePair<string, OpenKey96> kv in _openKeys96) if (kv.Value.Key == key) { rm = kv.Key; break; }
-                if (rm != null) _openKeys96.Remove(rm);
+                foreach (KeyValuePair<string, OpenKey> kv in _openKeys) if (kv.Value.Key == key) { rm = kv.Key; break; }
+                if (rm != null) _openKeys.Remove(rm);
             }
         }
-        internal static void ResetOpenKeys96ForTest() { lock (_openKeys96) _openKeys96.Clear(); }
+        internal static void ResetOpenKeysForTest() { lock (_openKeys) _openKeys.Clear(); }
         /// <summary>
         /// hs == 0 means the server gave no answer in time; withKey says whether re-sending with
         /// the same open key will be recognised as the same attempt.
         /// </summary>
-        internal static string TransientOpenJson96(int hs, bool withKey)
+        internal static string TransientOpenJson(int hs, bool withKey)
         {
             string msg = "GalsaTra cloud was momentarily throttled/contended reserving this project's turn — TRANSIENT. WAIT retry_after_seconds, THEN re-send the SAME request_grant (do NOT tight-loop, do NOT use direct FTP). Reads stay available.";
             if (hs == 0) msg += " The server did not answer in time: it may have opened the session anyway.";
@@ -110,9 +110,9 @@ namespace GalsaTra
             return "{\"ok\":false,\"error\":\"DENY_CLOUD_UNREACHABLE_FOR_WRITE\",\"reason\":\"" + JEsc(msg) + "\",\"retry_after_seconds\":15,\"transient\":true" + (withKey ? ",\"same_attempt_recognised\":true" : "") + "}";
         }
         // First 16 hex of a sha256 over the server session id.
-        internal static string PeerRef96(string serverSessionId)
+        internal static string PeerRef(string serverSessionId)
         {
-            // An empty id gives an empty ref, which LocalHolderByPeerRef96 never matches.
+            // An empty id gives an empty ref, which LocalHolderByPeerRef never matches.
             if (string.IsNullOrEmpty(serverSessionId)) return "";
             // The fixed prefix makes the ref differ from a plain sha256 of the id; the result is
             // "peer_" plus 16 hex characters, 21 in all.
@@ -121,10 +121,10 @@ namespace GalsaTra
         /// <summary>
         /// Only non-adopted live grants count; a failing snapshot gives null, the same as no match.
         /// </summary>
-        internal static AgentGrant LocalHolderByPeerRef96(string peerRef)
+        internal static AgentGrant LocalHolderByPeerRef(string peerRef)
         {
             if (string.IsNullOrEmpty(peerRef)) return null;
-            try { foreach (AgentGrant g in AgentGrantStore.SnapshotLiveCloudGrants()) if (!g.Adopted && PeerRef96(g.CloudGrantId) == peerRef) return g; } catch { }
+            try { foreach (AgentGrant g in AgentGrantStore.SnapshotLiveCloudGrants()) if (!g.Adopted && PeerRef(g.CloudGrantId) == peerRef) return g; } catch { }
             return null;
         }
         /// <summary>

@@ -87,7 +87,7 @@ namespace GalsaTra {
         /// True when a read answered not_modified for exactly the cached sha256
         /// and nothing changed under the caller.
         /// </summary>
-        internal static bool ReadNotModified99(string body, string sha) {
+        internal static bool ReadNotModified(string body, string sha) {
             // "ok":true is found by an exact substring with no whitespace allowed, while
             // not_modified goes through a regex that allows whitespace around the colon; an empty
             // body or empty sha is never a match.
@@ -678,7 +678,7 @@ namespace GalsaTra {
         /// Appends the cross-workstation coworking status to a list_projects
         /// payload; a fixed note when it cannot be read just now.
         /// </summary>
-        internal static string WithCoworking393(string projectsJson) {
+        internal static string WithCoworking(string projectsJson) {
             // A payload that is empty or does not end with '}' is returned unchanged, because the
             // note is spliced in before that final brace.
             if (string.IsNullOrEmpty(projectsJson) || !projectsJson.EndsWith("}", StringComparison.Ordinal))
@@ -723,7 +723,7 @@ namespace GalsaTra {
         // Notes in a list_projects payload that the syndication counts could
         // not be read; the memberships stay exactly as they are.
         internal static string WithInboxNote(string projectsJson, bool inboxOk) {
-            // The "]}" suffix that BuildProjectsJson produces is required; after WithCoworking393
+            // The "]}" suffix that BuildProjectsJson produces is required; after WithCoworking
             // the payload usually no longer ends that way, and then the note is skipped without
             // notice.
             if (inboxOk || string.IsNullOrEmpty(projectsJson) ||

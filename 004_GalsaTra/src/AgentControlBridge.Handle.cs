@@ -111,7 +111,7 @@ namespace GalsaTra
             _reqPath = rq.Url != null ? rq.Url.AbsolutePath : "";
             _reqGrant = null;
             _reqBody = null;
-            _w99 = false;
+            _wantsCombined = false;
 
             // Loopback only, whatever the listener prefix: nothing else may reach the bridge.
             if (rq.RemoteEndPoint == null || !IPAddress.IsLoopback(rq.RemoteEndPoint.Address))
@@ -133,7 +133,7 @@ namespace GalsaTra
                 using (var rd = new StreamReader(rq.InputStream, rq.ContentEncoding ?? Encoding.UTF8)) body = rd.ReadToEnd();
             }
             _reqBody = body;
-            try { NoteOldToolsRequest86(rq); } catch { }
+            try { NoteOldToolsRequest(rq); } catch { }
 
             string path = _reqPath ?? "";
             string query = rq.Url != null ? rq.Url.Query ?? "" : "";
@@ -155,7 +155,7 @@ namespace GalsaTra
                 bool inboxOk = true;
                 if (list != null) foreach (MembershipEntry e in list) if (e != null && e.SynState == "unavailable") { inboxOk = false; break; }
                 string json = WithInboxNote(BuildProjectsJson(list), inboxOk);
-                if (QueryFlag(query, "coworking")) json = WithCoworking393(json);
+                if (QueryFlag(query, "coworking")) json = WithCoworking(json);
                 Respond(ctx, 200, json);
                 return;
             }
@@ -419,28 +419,28 @@ namespace GalsaTra
             catch { return -1; }
         }
 
-        /// <summary>Records (under _oldTools86's lock) a caller running an older tools build.</summary>
-        static void OldToolsEntry86(int pid, string ver, DateTime now)
+        /// <summary>Records (under _oldTools's lock) a caller running an older tools build.</summary>
+        static void OldToolsEntry(int pid, string ver, DateTime now)
         {
             string key = pid.ToString(CultureInfo.InvariantCulture) + "|" + ver;
             OldToolsCaller c;
-            if (!_oldTools86.TryGetValue(key, out c))
+            if (!_oldTools.TryGetValue(key, out c))
             {
-                if (_oldTools86.Count > 500) _oldTools86.Clear();
+                if (_oldTools.Count > 500) _oldTools.Clear();
                 c = new OldToolsCaller { Pid = pid, Version = ver, FirstUtc = now, ToldUtc = DateTime.MinValue };
-                _oldTools86[key] = c;
+                _oldTools[key] = c;
             }
             c.LastUtc = now;
         }
 
         /// <summary>An open_project from an old-tools caller: true when it was already told the full
         /// notice (so the short one is enough); the first time records that it is told now.</summary>
-        static bool NoteOldToolsOpen86(int pid, string ver, string runtime, string project, DateTime nowUtc)
+        static bool NoteOldToolsOpen(int pid, string ver, string runtime, string project, DateTime nowUtc)
         {
-            lock (_oldTools86)
+            lock (_oldTools)
             {
-                OldToolsEntry86(pid, ver, nowUtc);
-                OldToolsCaller c = _oldTools86[pid.ToString(CultureInfo.InvariantCulture) + "|" + ver];
+                OldToolsEntry(pid, ver, nowUtc);
+                OldToolsCaller c = _oldTools[pid.ToString(CultureInfo.InvariantCulture) + "|" + ver];
                 c.Opens++;
                 if (!string.IsNullOrEmpty(runtime)) c.Runtime = runtime;
                 if (!string.IsNullOrEmpty(project)) c.Project = project;
@@ -452,12 +452,12 @@ namespace GalsaTra
         }
 
         /// <summary>When an old-tools caller was told the full notice (MinValue if never).</summary>
-        static DateTime OldToolsToldUtc86(int pid, string ver)
+        static DateTime OldToolsToldUtc(int pid, string ver)
         {
-            lock (_oldTools86)
+            lock (_oldTools)
             {
                 OldToolsCaller c;
-                return _oldTools86.TryGetValue(pid.ToString(CultureInfo.InvariantCulture) + "|" + ver, out c) ? c.ToldUtc : DateTime.MinValue;
+                return _oldTools.TryGetValue(pid.ToString(CultureInfo.InvariantCulture) + "|" + ver, out c) ? c.ToldUtc : DateTime.MinValue;
             }
         }
 

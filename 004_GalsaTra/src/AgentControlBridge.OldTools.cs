@@ -3,8 +3,8 @@
  * installed assembly, and turns them into advice text and JSON fragments for the worker's replies.
  * It also builds reply fragments for long-wait keep-alive answers, for transfer files carried over
  * from an earlier session, and for denied entries added to a results array. The static
- * dictionaries are shared state, each locked on its own instance; the lock on _oldTools86 also
- * guards _portPid86. NoteOldToolsRequest86 records a caller on each request, OldToolsConversations
+ * dictionaries are shared state, each locked on its own instance; the lock on _oldTools also
+ * guards _portPid. NoteOldToolsRequest records a caller on each request, OldToolsConversations
  * prunes the records and returns the live callers, and OldToolsLine formats that list. The JSON
  * helpers work by searching the raw text, not by parsing it, and they extend an object by cutting
  * off its final brace or by returning a fragment that begins with a comma.
@@ -28,7 +28,7 @@ namespace GalsaTra
         static string _controlToken = "";
         static DateTime _startedUtc = DateTime.MinValue;
         /// <summary>
-        /// One proxy per grant id, compared by ordinal key; StopProxyParked86 removes a proxy while
+        /// One proxy per grant id, compared by ordinal key; StopProxyParked removes a proxy while
         /// holding the lock and stops it after releasing the lock.
         /// </summary>
         static readonly Dictionary<string, AgentFtpProxy> _proxies = new Dictionary<string, AgentFtpProxy>(StringComparer.Ordinal);
@@ -36,7 +36,7 @@ namespace GalsaTra
         static readonly Dictionary<string, KeyValuePair<string, DateTime>> _srvCheck =
             new Dictionary<string, KeyValuePair<string, DateTime>>(StringComparer.Ordinal);
         static readonly object _wakeLock = new object();
-        static readonly Action<DateTime> _onResumed = new Action<DateTime>(OnResumed91);
+        static readonly Action<DateTime> _onResumed = new Action<DateTime>(OnResumed);
         /// <summary>
         /// Comparison ignores case, and the set holds accented and unaccented spellings side by
         /// side (perché, perche, perchè), so a word matches whether or not it is typed with the
@@ -76,7 +76,7 @@ namespace GalsaTra
             "cannot tell which projects you can open. Nothing was done. Retry shortly.\"}";
 
         static readonly Dictionary<string, DateTime> _adoptNeg = new Dictionary<string, DateTime>(StringComparer.Ordinal);
-        static readonly Dictionary<string, OpenKey96> _openKeys96 = new Dictionary<string, OpenKey96>(StringComparer.Ordinal);
+        static readonly Dictionary<string, OpenKey> _openKeys = new Dictionary<string, OpenKey>(StringComparer.Ordinal);
         internal static bool OfflineForTest = false;
         /// <summary>
         /// Extensions are stored without a leading dot.
@@ -112,7 +112,7 @@ namespace GalsaTra
             internal long Bytes;
         }
 
-        sealed class OpenKey96
+        sealed class OpenKey
         {
             public DateTime At;
             public string Key = "";
@@ -157,19 +157,19 @@ namespace GalsaTra
         static readonly Dictionary<string, DateTime> _hardDeadline = new Dictionary<string, DateTime>(StringComparer.Ordinal);
         /// <summary>
         /// Keyed as "pid|version", the same form the removal in OldToolsConversations rebuilds; the
-        /// lock on this dictionary also guards _portPid86.
+        /// lock on this dictionary also guards _portPid.
         /// </summary>
-        static readonly Dictionary<string, OldToolsCaller> _oldTools86 = new Dictionary<string, OldToolsCaller>(StringComparer.Ordinal);
+        static readonly Dictionary<string, OldToolsCaller> _oldTools = new Dictionary<string, OldToolsCaller>(StringComparer.Ordinal);
         /// <summary>
         /// Maps a caller's remote port to the pid found for it and the time of that lookup, so
         /// later requests from the same connection skip the pid lookup for up to 10 minutes.
         /// </summary>
-        static readonly Dictionary<int, KeyValuePair<int, DateTime>> _portPid86 = new Dictionary<int, KeyValuePair<int, DateTime>>();
+        static readonly Dictionary<int, KeyValuePair<int, DateTime>> _portPid = new Dictionary<int, KeyValuePair<int, DateTime>>();
         /// <summary>
         /// A caller not seen for longer than this is dropped by OldToolsConversations, even while
         /// its process still runs.
         /// </summary>
-        internal static readonly TimeSpan OldToolsKeep86 = TimeSpan.FromHours(12);
+        internal static readonly TimeSpan OldToolsKeep = TimeSpan.FromHours(12);
         /// <summary>
         /// Each row is a release version and a comma-separated list of tool.parameter names. A row
         /// with an empty version holds parameters newer than the last listed release, and
@@ -186,7 +186,7 @@ namespace GalsaTra
 
         // ----- helpers -----
 
-        static void NoteOldToolsRequest86(HttpListenerRequest rq)
+        static void NoteOldToolsRequest(HttpListenerRequest rq)
         {
             // Without a version header, or when the installed build is not newer than the caller's
             // build, nothing is recorded.
@@ -198,12 +198,12 @@ namespace GalsaTra
             // cache for this request.
             try { port = rq.RemoteEndPoint != null ? rq.RemoteEndPoint.Port : 0; } catch { }
             int pid = -1;
-            lock (_oldTools86)
+            lock (_oldTools)
             {
                 KeyValuePair<int, DateTime> seen;
                 // A cached pid is trusted for only 10 minutes, because a port can later belong to
                 // a different process.
-                if (port > 0 && _portPid86.TryGetValue(port, out seen) && (now - seen.Value).TotalMinutes < 10)
+                if (port > 0 && _portPid.TryGetValue(port, out seen) && (now - seen.Value).TotalMinutes < 10)
                     pid = seen.Key;
             }
             if (pid <= 0)
@@ -211,20 +211,20 @@ namespace GalsaTra
                 pid = CallerPidOf(rq);
                 if (pid > 0 && port > 0)
                 {
-                    lock (_oldTools86)
+                    lock (_oldTools)
                     {
                         // Past 500 ports the whole cache is cleared instead of evicting single
                         // entries, which keeps its size bounded.
-                        if (_portPid86.Count > 500) _portPid86.Clear();
-                        _portPid86[port] = new KeyValuePair<int, DateTime>(pid, now);
+                        if (_portPid.Count > 500) _portPid.Clear();
+                        _portPid[port] = new KeyValuePair<int, DateTime>(pid, now);
                     }
                 }
             }
             // With no pid the caller cannot be told apart from others, so nothing is stored.
             if (pid <= 0) return;
-            lock (_oldTools86)
+            lock (_oldTools)
             {
-                OldToolsEntry86(pid, ver, now);
+                OldToolsEntry(pid, ver, now);
             }
         }
 
@@ -233,7 +233,7 @@ namespace GalsaTra
         /// any exception from the lookup, such as when no process has that id, counts as not
         /// running.
         /// </summary>
-        static bool PidAlive86(int pid)
+        static bool PidAlive(int pid)
         {
             var hook = PidAliveHookForTest;
             if (hook != null) return hook(pid);
@@ -255,27 +255,27 @@ namespace GalsaTra
         {
             string installed = BuildVersion();
             var copies = new List<OldToolsCaller>();
-            lock (_oldTools86)
+            lock (_oldTools)
             {
                 var gone = new List<string>();
-                foreach (var kv in _oldTools86)
+                foreach (var kv in _oldTools)
                 {
                     var c = kv.Value;
-                    if (nowUtc - c.LastUtc > OldToolsKeep86 || !AgentMcpServer.IsNewerVersion(installed, c.Version))
+                    if (nowUtc - c.LastUtc > OldToolsKeep || !AgentMcpServer.IsNewerVersion(installed, c.Version))
                         gone.Add(kv.Key);
                     else
                         copies.Add(new OldToolsCaller { Pid = c.Pid, Version = c.Version, Runtime = c.Runtime, Project = c.Project,
                             FirstUtc = c.FirstUtc, LastUtc = c.LastUtc, ToldFull = c.ToldFull, Opens = c.Opens });
                 }
-                foreach (var key in gone) _oldTools86.Remove(key);
+                foreach (var key in gone) _oldTools.Remove(key);
             }
             var alive = new List<OldToolsCaller>();
             foreach (var c in copies)
             {
-                if (PidAlive86(c.Pid)) alive.Add(c);
+                if (PidAlive(c.Pid)) alive.Add(c);
                 else
                 {
-                    lock (_oldTools86) { _oldTools86.Remove(c.Pid.ToString() + "|" + c.Version); }
+                    lock (_oldTools) { _oldTools.Remove(c.Pid.ToString() + "|" + c.Version); }
                 }
             }
             alive.Sort((a, b) => a.FirstUtc.CompareTo(b.FirstUtc));
@@ -342,7 +342,7 @@ namespace GalsaTra
         /// blocking is always false, reconnect_helps appears only when its value is known, and
         /// said_before appears only when true.
         /// </summary>
-        internal static string ToolsOutdatedJson98(string sua, string mia, bool? reconnectHelps, bool saidBefore)
+        internal static string ToolsOutdatedJson(string sua, string mia, bool? reconnectHelps, bool saidBefore)
         {
             return ",\"tools_outdated\":{\"client\":" + MiniJson.Q(sua ?? "") + ",\"server\":" + MiniJson.Q(mia ?? "") +
                 ",\"blocking\":false" +
@@ -350,13 +350,13 @@ namespace GalsaTra
                 (saidBefore ? ",\"said_before\":true" : "") + "}";
         }
 
-        internal static string StaleShortJson86(string sua, string mia, DateTime toldUtc)
+        internal static string StaleShortJson(string sua, string mia, DateTime toldUtc)
         {
             // Only a Local time is converted; a Utc or Unspecified value is written out unchanged
             // with a Z suffix.
             if (toldUtc.Kind == DateTimeKind.Local) toldUtc = toldUtc.ToUniversalTime();
             // said_at_utc is left out when toldUtc is DateTime.MinValue, meaning no time is known.
-            return ToolsOutdatedJson98(sua, mia, null, true) +
+            return ToolsOutdatedJson(sua, mia, null, true) +
                 ",\"tools_diff\":{\"your_build\":" + MiniJson.Q(sua) + ",\"installed_build\":" + MiniJson.Q(mia) +
                 ",\"said_before\":true" +
                 (toldUtc > DateTime.MinValue
@@ -398,7 +398,7 @@ namespace GalsaTra
         /// failures. The transfer folder is parked even when no proxy was registered, and a failure
         /// to park is ignored.
         /// </summary>
-        static void StopProxyParked86(string grantId, string projectId)
+        static void StopProxyParked(string grantId, string projectId)
         {
             if (string.IsNullOrEmpty(grantId)) return;
             AgentFtpProxy proxy = null;
@@ -512,8 +512,8 @@ namespace GalsaTra
             return null;
         }
 
-        /// <summary>Text inside an object value, nested braces included: ObjAfter86("{prefetch:{turn},...}","prefetch") = "{turn}".</summary>
-        static string ObjAfter86(string j, string key)
+        /// <summary>Text inside an object value, nested braces included: ObjTextAfter("{prefetch:{turn},...}","prefetch") = "{turn}".</summary>
+        static string ObjTextAfter(string j, string key)
         {
             if (string.IsNullOrEmpty(j)) return null;
             // Only the first occurrence of the key anywhere in the text is found, even a nested
@@ -546,7 +546,7 @@ namespace GalsaTra
             // A reply that does not end with a closing brace is passed through unchanged, because
             // the fragments are added by cutting that brace off.
             if (string.IsNullOrEmpty(json) || !json.EndsWith("}", StringComparison.Ordinal)) return json;
-            var wait = ObjAfter86(raw, "declared_wait");
+            var wait = ObjTextAfter(raw, "declared_wait");
             bool recorded = (raw ?? "").IndexOf("\"declared_wait_recorded\":true", StringComparison.Ordinal) >= 0;
             string refused = JStr(raw ?? "", "declared_wait_refused");
             // With no wait asked for and none declared earlier, nothing is added.

@@ -5,7 +5,7 @@
  * AvvisoStrumentiVecchi family compares the caller's MCP build header with this assembly's
  * version; when they differ, it runs that build's executable over stdio to diff tool lists,
  * caching the result per version. ServerPageJson and GuardServerPage turn non-JSON error pages
- * into a structured error. Respond reads static per-request state set earlier (_w99, _reqGrant,
+ * into a structured error. Respond reads static per-request state set earlier (_wantsCombined, _reqGrant,
  * _reqPath, _reqBody, _reqCorr and the ambient values), rewrites the body, logs, clears that
  * state, then writes.
  */
@@ -329,10 +329,10 @@ namespace GalsaTra
             sua = (sua ?? "").Trim();
             if (sua == mia) return "";
             // This branch runs only with a real process id and a well-formed version, and only
-            // when NoteOldToolsOpen86 returns true. It then answers with StaleShortJson86, which
-            // carries the time from OldToolsToldUtc86, instead of the full notice below.
-            if (pid > 0 && McpChildVersion(sua) != null && NoteOldToolsOpen86(pid, sua, runtime, project, nowUtc)) {
-                return StaleShortJson86(sua, mia, OldToolsToldUtc86(pid, sua));
+            // when NoteOldToolsOpen returns true. It then answers with StaleShortJson, which
+            // carries the time from OldToolsToldUtc, instead of the full notice below.
+            if (pid > 0 && McpChildVersion(sua) != null && NoteOldToolsOpen(pid, sua, runtime, project, nowUtc)) {
+                return StaleShortJson(sua, mia, OldToolsToldUtc(pid, sua));
             }
             // The reconnect version is looked up only for a well-formed version. reconnectSame
             // then chooses between "reconnecting would not help yet" and "ask the user to
@@ -357,9 +357,9 @@ namespace GalsaTra
             // The list of known new parameters is used only when no computed diff exists, as a
             // substitute in the notice text.
             string knownNewParams = diff == null ? KnownNewParamsText(sua, mia) : "";
-            // The text continues from the output of ToolsOutdatedJson98 and opens the
+            // The text continues from the output of ToolsOutdatedJson and opens the
             // tools_may_be_outdated string, which the branches below finish.
-            var sb = new StringBuilder(ToolsOutdatedJson98(sua, mia, !reconnectSame, false)).Append(",\"tools_may_be_outdated\":\"");
+            var sb = new StringBuilder(ToolsOutdatedJson(sua, mia, !reconnectSame, false)).Append(",\"tools_may_be_outdated\":\"");
             if (diff != null) diffSummary = AgentMcpServer.ToolsDiffSummary(diff);
             // A diff whose summary is null means the tool names, parameters and accepted values
             // all match. The lighter "nothing is missing" notice is then returned.
@@ -637,7 +637,7 @@ namespace GalsaTra
         }
 
         /// <summary>Adds the combined_99 object as the last member of a JSON object body, unless it is already there or the body is not an object.</summary>
-        internal static string Pw99Splice(string json, string combined) {
+        internal static string PwSplice(string json, string combined) {
             if (string.IsNullOrEmpty(combined) || string.IsNullOrEmpty(json)) return json;
             // If the body already holds a combined_99 block, it is returned unchanged, so a
             // repeated splice never adds a second one.
@@ -657,10 +657,10 @@ namespace GalsaTra
         /// logs the relay, clears the per-request state and adds the session-time headers.</summary>
         private static void Respond(HttpListenerContext ctx, int code, string json) {
             // The combined_99 block gathered for this request goes into this body only; taking it clears the marker.
-            if (_w99) {
+            if (_wantsCombined) {
                 // The flag is cleared before the work, so a failure inside the try cannot leave it
                 // set for the next request.
-                _w99 = false;
+                _wantsCombined = false;
                 try {
                     // When nothing was gathered, {"v":0} is spliced in, so the body still carries
                     // a combined_99 member.
@@ -673,7 +673,7 @@ namespace GalsaTra
                     if (liveSnap != null && gv != null && !string.IsNullOrEmpty(gv.ProjectId)) {
                         try { InvalidateReadCacheFromLive(gv.ProjectId, liveSnap); } catch { }
                     }
-                    json = Pw99Splice(json, combined);
+                    json = PwSplice(json, combined);
                 } catch { /* the body goes out as it was */ }
                 // clear it so the next request carries its own
                 try { RemoteApi.AmbientPw = null; } catch { }

@@ -124,7 +124,7 @@ namespace GalsaTra
                 Respond(ctx, cc, refused);
                 return;
             }
-            string key = OpenKey96For(JStr(body, "open_key"), m.Ref, label, runtime, objective, mode, DateTime.UtcNow);
+            string key = OpenKeyFor(JStr(body, "open_key"), m.Ref, label, runtime, objective, mode, DateTime.UtcNow);
             AgentExecutorClient.SessionMode = mode;
             AgentExecutorClient.SessionContextMinimal = JStr(body, "context") == "minimal";
             AgentExecutorClient.SessionTasksJson = TopLevelArray(body, "tasks");
@@ -135,17 +135,17 @@ namespace GalsaTra
             if (!r.Ok)
             {
                 // A 2xx answer without a grant (the operating policy) is the cloud's own answer.
-                if (r.Error == "no_grant_id") { OpenKey96Done(key); Respond(ctx, 200, r.RawData); return; }
+                if (r.Error == "no_grant_id") { OpenKeyDone(key); Respond(ctx, 200, r.RawData); return; }
                 if (r.Error == "transport" || r.HttpStatus == 429 || r.HttpStatus == SleptStatus)
                 {
-                    Respond(ctx, SleptStatus, TransientOpenJson96(r.HttpStatus, true));
+                    Respond(ctx, SleptStatus, TransientOpenJson(r.HttpStatus, true));
                     return;
                 }
-                OpenKey96Done(key);
+                OpenKeyDone(key);
                 Respond(ctx, r.HttpStatus >= 400 ? r.HttpStatus : 502, BuildReserveFailed(r.Error, r.HttpStatus, m.Ref, r.ServerMessage, r.ServerField));
                 return;
             }
-            OpenKey96Done(key);
+            OpenKeyDone(key);
 
             // The cloud continued the session this PC already holds: the same local grant carries on.
             if (held != null && held.IsLive && string.Equals(held.CloudGrantId, r.GrantId, StringComparison.Ordinal))
@@ -158,7 +158,7 @@ namespace GalsaTra
                 NoteHardDeadline(held.GrantId, r.RawData);
                 try { AgentGrantPersistence.Upsert(held); } catch { }
                 SegnaTraffico(held);
-                string same = "{\"grant\":" + held.ToClientJson(null) + ",\"server_session_id\":\"" + JEsc(r.GrantId) + "\",\"project\":\"" + JEsc(m.Ref) + "\",\"note\":\"" + JEsc(SameGrantNote96) + "\"}";
+                string same = "{\"grant\":" + held.ToClientJson(null) + ",\"server_session_id\":\"" + JEsc(r.GrantId) + "\",\"project\":\"" + JEsc(m.Ref) + "\",\"note\":\"" + JEsc(SameGrantNote) + "\"}";
                 Respond(ctx, 200, WithRawFirst(LooksJson(r.RawData) ? r.RawData : "{\"ok\":true}", "grant", same));
                 return;
             }
@@ -760,7 +760,7 @@ namespace GalsaTra
             string answer = SyndicationCloudAnswer(r.Error == "transport" ? 0 : r.HttpStatus, r.RawData, r.Error, bridgePath, requestId,
                 r.TransportKind, r.HostHttpStatus, r.HostServer, out code);
             if (!changes && code == 404 && g == null && answer == SyndicationUnavailableJson && r.Error != "transport" && name == "syndication_get")
-                answer = SynGetNoSessionOldServerJson95;
+                answer = SynGetNoSessionOldServerJson;
             Respond(ctx, code, answer);
         }
 

@@ -104,8 +104,8 @@ namespace GalsaTra
         // Seam: answers a session listing instead of the cloud call - tests only.
         internal static Func<string, string, string> SessionListFetchForTest;
 
-        internal const int OpenKey96WindowMin = 10;
-        internal const string SameGrantNote96 = "CONTINUED with the SAME grant_id: this PC already held this session, so your grant_id, your exchange folder (agent_io) and your connection did not change.";
+        internal const int OpenKeyWindowMin = 10;
+        internal const string SameGrantNote = "CONTINUED with the SAME grant_id: this PC already held this session, so your grant_id, your exchange folder (agent_io) and your connection did not change.";
         internal const int CloseUnusedQuietSec = 600;
         /// <summary>
         /// 900000 ms is 15 minutes and 139000 ms is 139 s. At most six such segments fit in the
@@ -119,7 +119,7 @@ namespace GalsaTra
         /// </summary>
         internal const string SessionHeldJson = "{\"ok\":false,\"error\":\"SESSION_HELD_BY_ANOTHER_AGENT\",\"reason\":\"That id is the server_session_id of a live session opened on this PC by an agent - another agent's, unless you passed your own server_session_id. Writes, deletes and finish_session take the client_grant_id that open_project returned to you, never a server_session_id: a session identity is never borrowed. If the session is yours pass your client_grant_id, otherwise call open_project to get your own.\"}";
         private static int _sweepRunning;
-        internal const string SynGetNoSessionOldServerJson95 = "{\"ok\":false,\"error\":\"ERR_SESSION_REQUIRED_BY_SERVER\",\"retryable\":false,\"reason\":\"This GalsaTra server reads a conversation only from a session (a read without a session, with project_name alone, needs a server of 13.2.49.95 or later). Nothing was read: open_project the conversation's project (mode talk is enough), then syndication_get with that grant_id.\"}";
+        internal const string SynGetNoSessionOldServerJson = "{\"ok\":false,\"error\":\"ERR_SESSION_REQUIRED_BY_SERVER\",\"retryable\":false,\"reason\":\"This GalsaTra server reads a conversation only from a session (a read without a session, with project_name alone, needs a server of 13.2.49.95 or later). Nothing was read: open_project the conversation's project (mode talk is enough), then syndication_get with that grant_id.\"}";
         internal const string SyndicationUnavailableJson = "{\"ok\":false,\"error\":\"ERR_SYNDICATION_UNAVAILABLE\",\"retryable\":false,\"reason\":\"This GalsaTra server does not offer Syndication yet (the endpoint does not exist). Nothing was sent or saved: do not retry; continue your task without it.\"}";
         /// <summary>
         /// 20971520 bytes is 20 MiB and 2097152 is 2 MiB. For a file at the 20 MiB limit, 20971520
@@ -144,7 +144,7 @@ namespace GalsaTra
         internal static Func<string, string> ChildToolsHookForTest;
         internal static Func<string> ReconnectVersionHookForTest;
         internal const string GrepSingleFileHint = "A single file: narrowing the search will not help. Most likely a transient error of the GalsaTra server (retry once), or the regex hit an engine limit on a long line (try regex:false with a literal, or a simpler pattern).";
-        [ThreadStatic] private static bool _w99;
+        [ThreadStatic] private static bool _wantsCombined;
         /// <summary>
         /// 2700 s is 45 minutes, 600 s is 10 minutes and 60 s is one minute.
         /// </summary>
@@ -525,14 +525,14 @@ namespace GalsaTra
             // Dead ids are collected first and acted on after the loop, because StopProxy removes
             // entries from _proxies and changing a Dictionary while it is being enumerated throws.
             // Each grant is read again before acting. Grants for which ExpiredNotEnded holds go
-            // to StopProxyParked86 with their project id, and all others go to StopProxy.
+            // to StopProxyParked with their project id, and all others go to StopProxy.
             List<string> dead = new List<string>();
             lock (_proxies) foreach (var kv in _proxies)
                 {
                     var g = AgentGrantStore.Get(kv.Key);
                     if (g == null || !g.IsLive) dead.Add(kv.Key);
                 }
-            foreach (var gid in dead) { var g = AgentGrantStore.Get(gid); if (ExpiredNotEnded(g)) StopProxyParked86(gid, g.ProjectId); else StopProxy(gid); }
+            foreach (var gid in dead) { var g = AgentGrantStore.Get(gid); if (ExpiredNotEnded(g)) StopProxyParked(gid, g.ProjectId); else StopProxy(gid); }
         }
 
         // ---- Heartbeat ------------------------------------------------------
@@ -582,7 +582,7 @@ namespace GalsaTra
         // went to sleep get cut; RemoteApi.MarkCutStartedBefore decides that
         // on their start stamps. A pool that rejects the work aborts the calls
         // directly.
-        internal static void OnResumed91(DateTime resumedUtc)
+        internal static void OnResumed(DateTime resumedUtc)
         {
             List<RemoteApi.InflightCall> cut;
             try { cut = RemoteApi.MarkCutStartedBefore(resumedUtc); }

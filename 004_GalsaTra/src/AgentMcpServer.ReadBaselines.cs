@@ -4,7 +4,7 @@
  * is filled by RecordReadsWrites after successful reads, downloads and writes, and trimmed on
  * deletes and moves. WithReadBaseline reads that memory to add if_match to later writes, so the
  * memory only helps when RecordReadsWrites has run on earlier answers. WithLocalEditTexts
- * inlines sandbox files into edit arrays as base64. OpenKey96 hands out reusable open keys. Shared
+ * inlines sandbox files into edit arrays as base64. OpenKey hands out reusable open keys. Shared
  * dictionaries are each guarded by locking on themselves.
  */
 using System;
@@ -118,7 +118,7 @@ namespace GalsaTra {
 
         // OPEN IDEMPOTENCY: project + objective + mode repeated within ten minutes
         // return the SAME open key; anything else gets a fresh one.
-        internal static string OpenKey96(string project, string objective, string mode, DateTime now)
+        internal static string OpenKey(string project, string objective, string mode, DateTime now)
         {
             // The dictionary key ignores case and surrounding spaces in the project. Any mode
             // other than "talk", null included, counts as "work", so "plan" and "work" share a
@@ -147,9 +147,9 @@ namespace GalsaTra {
             }
         }
 
-        internal static void OpenKey96Done(string project)
+        internal static void OpenKeyDone(string project)
         {
-            // Uses the same key form as OpenKey96, so the next open of this project always gets a
+            // Uses the same key form as OpenKey, so the next open of this project always gets a
             // fresh key.
             lock (_openKey) _openKey.Remove((project ?? "").Trim().ToLowerInvariant());
         }

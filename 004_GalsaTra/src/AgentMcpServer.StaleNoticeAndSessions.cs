@@ -594,7 +594,7 @@ internal static partial class AgentMcpServer {
 
   /// <summary>
   /// Requires a grant_id in fwd. It replaces any existing record for that local grant, so every
-  /// timestamp is reset to now. The save, OpenKey96Done and the snapshot publish run after the lock
+  /// timestamp is reset to now. The save, OpenKeyDone and the snapshot publish run after the lock
   /// is released.
   /// </summary>
   private static void RememberSession(string project, string fwd) {
@@ -617,7 +617,7 @@ internal static partial class AgentMcpServer {
         _prevByProject[project.Trim().ToLowerInvariant()] = s.ServerId;
     }
     SaveGrants(true);
-    OpenKey96Done(project);
+    OpenKeyDone(project);
     WorkloadSessionsChanged();
   }
   /// <summary>

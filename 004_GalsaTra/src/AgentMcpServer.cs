@@ -606,7 +606,7 @@ internal static partial class AgentMcpServer
     /// A window of 10 minutes, going by its name. PwOffMinutes and PauseAfterMinutes are also
     /// 10, but each is its own constant and changes alone.
     /// </summary>
-    internal const int OpenKey96WindowMin = 10;
+    internal const int OpenKeyWindowMin = 10;
 
     /// <summary>Refusal of finish_session close_unused_session with a bad session_ref.</summary>
     internal const string CloseUnusedBadRef =
