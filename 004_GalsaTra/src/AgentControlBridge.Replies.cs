@@ -641,7 +641,7 @@ namespace GalsaTra
             if (string.IsNullOrEmpty(combined) || string.IsNullOrEmpty(json)) return json;
             // If the body already holds a combined_99 block, it is returned unchanged, so a
             // repeated splice never adds a second one.
-            if (RemoteApi.Pw99CombinedOf(json) != null) return json;      // already there
+            if (RemoteApi.PwCombinedOf(json) != null) return json;      // already there
             string j = json.TrimEnd();
             // Only a body that starts with '{' and ends with '}' is changed. Arrays and other text
             // are returned as they are.
@@ -664,7 +664,7 @@ namespace GalsaTra
                 try {
                     // When nothing was gathered, {"v":0} is spliced in, so the body still carries
                     // a combined_99 member.
-                    string combined = RemoteApi.TakePw99Combined() ?? "{\"v\":0}";
+                    string combined = RemoteApi.TakePwCombined() ?? "{\"v\":0}";
                     // The live snapshot just taken is fresher than the read cache: drop what the cache holds for this project.
                     string liveSnap = AgentExecutorClient.JsonObjAfter(combined, "live");
                     AgentGrant gv = _reqGrant;

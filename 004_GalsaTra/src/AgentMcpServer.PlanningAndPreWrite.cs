@@ -405,9 +405,9 @@ namespace GalsaTra {
         }
 
         // El combined_99 de una respuesta del forward, y la respuesta sin él.
-        internal static string CombinedOf(string fwd) { return RemoteApi.Pw99CombinedOf(fwd); }
+        internal static string CombinedOf(string fwd) { return RemoteApi.PwCombinedOf(fwd); }
         internal static string StripCombined(string fwd) {
-            string contenido = RemoteApi.Pw99CombinedOf(fwd);
+            string contenido = RemoteApi.PwCombinedOf(fwd);
             if (contenido == null) return fwd;
             int at = fwd.LastIndexOf("\"combined_99\":", StringComparison.Ordinal);
             if (at < 0) return fwd;

@@ -97,13 +97,13 @@ namespace GalsaTra
         /// send.
         /// </summary>
         [ThreadStatic]
-        internal static RemoteApi.Pw99Ctx AmbientPw;
+        internal static RemoteApi.PwCtx AmbientPw;
         /// <summary>
         /// The combined_99 result of the last combined write on this thread, filled by PostJson and
-        /// handed out once by TakePw99Combined.
+        /// handed out once by TakePwCombined.
         /// </summary>
         [ThreadStatic]
-        private static string _pw99Combined;
+        private static string _pwCombined;
         /// <summary>
         /// Only while this is true on the calling thread do exec, db and delete calls enter the
         /// cut-at-wake registry.
@@ -213,7 +213,7 @@ namespace GalsaTra
         };
 
         // Writes that can be combined with the pre-write snapshot.
-        internal static readonly string[] Pw99Ops = new string[]
+        internal static readonly string[] PwOps = new string[]
         {
             "STOR_BATCH", "PATCH", "PATCH_BATCH",
         };
@@ -321,12 +321,12 @@ namespace GalsaTra
 
         /// <summary>Hand the combined_99 captured for the combined write attempt to
         /// the caller (once - reads and clears).</summary>
-        internal static string TakePw99Combined()
+        internal static string TakePwCombined()
         {
             // Read-and-clear, so a second call on the same thread returns null until another
             // combined write runs.
-            string c = _pw99Combined;
-            _pw99Combined = null;
+            string c = _pwCombined;
+            _pwCombined = null;
             return c;
         }
 
@@ -334,15 +334,15 @@ namespace GalsaTra
         /// original op in "write_op", prewrite + live inside "pw99"), or null when it
         /// does not apply (not a combinable op, no prewrite, or the op field is not
         /// found exactly once).</summary>
-        internal static string Pw99Body(string jsonBody, string op, string prewrite, string live)
+        internal static string PwBody(string jsonBody, string op, string prewrite, string live)
         {
             // Rewrites an exec body into the combined write. Example: {"op":"PATCH","path":"a"}
             // with prewrite P and live L becomes
             // {"op":"WRITE_PW","write_op":"PATCH","path":"a","pw99":{"prewrite":P,"live":L}}; with
-            // no live the "live" member is left out. The op must match a Pw99Ops entry exactly,
+            // no live the "live" member is left out. The op must match a PwOps entry exactly,
             // including case.
             if (string.IsNullOrEmpty(jsonBody) || string.IsNullOrEmpty(prewrite)) return null;
-            if (Array.IndexOf(Pw99Ops, op) < 0) return null;
+            if (Array.IndexOf(PwOps, op) < 0) return null;
             string t = jsonBody.TrimEnd();
             // The envelope must name this operation exactly once.
             string marker = "\"op\":\"" + op + "\"";
@@ -361,7 +361,7 @@ namespace GalsaTra
 
         /// <summary>The combined_99 object out of a response body: the LAST
         /// one, found by a string-aware brace-balance scan. Null when absent.</summary>
-        internal static string Pw99CombinedOf(string raw)
+        internal static string PwCombinedOf(string raw)
         {
             // Takes the last "combined_99": occurrence, skips whitespace, and requires an object
             // there. The scan counts braces only outside strings, tracking backslash escapes, so
@@ -392,7 +392,7 @@ namespace GalsaTra
         /// first_attempt. The final answer is kept unchanged when either input is empty or when it
         /// reports "held":true.
         /// </summary>
-        private static string Pw99MergeFirst(string firstPrewrite, string finalCombined)
+        private static string PwMergeFirst(string firstPrewrite, string finalCombined)
         {
             if (string.IsNullOrEmpty(firstPrewrite) || string.IsNullOrEmpty(finalCombined)) return finalCombined;
             if (finalCombined.IndexOf("\"held\":true", StringComparison.Ordinal) >= 0) return finalCombined;
@@ -427,12 +427,12 @@ namespace GalsaTra
             string kind = CutAtWakeKind(path);
             if (kind == null) return null;
             string b = body ?? "";
-            var call = new InflightCall(DateTime.UtcNow, _ExtractTopString(b, "op"), kind, kind == "delete" && TopDryRun91(b));
+            var call = new InflightCall(DateTime.UtcNow, _ExtractTopString(b, "op"), kind, kind == "delete" && TopDryRun(b));
             lock (_inflight) { _inflight.Add(call); }
             return call;
         }
 
-        private static bool TopDryRun91(string body)
+        private static bool TopDryRun(string body)
         {
             int i = (body ?? "").IndexOf("\"dry_run\":", StringComparison.Ordinal);
             // Looks for the exact text "dry_run":true with no space after the colon; the offset 10
@@ -496,7 +496,7 @@ namespace GalsaTra
         /// The pre-write snapshot (and optional live snapshot) that PostJson embeds into the next
         /// combinable write; both are JSON object texts placed verbatim into the body.
         /// </summary>
-        internal sealed class Pw99Ctx
+        internal sealed class PwCtx
         {
             public string Prewrite;
             public string Live;
@@ -700,7 +700,7 @@ namespace GalsaTra
         /// Flow: fold a pending pre-write context into the write, send, re-mint a capability token
         /// once if it is refused, then for FTP exec calls absorb pacer and host-login 429s with
         /// bounded sleeps and re-sends, record the outcome, and finally store the combined
-        /// pre-write result for TakePw99Combined.
+        /// pre-write result for TakePwCombined.
         /// </summary>
         public static ApiResponse PostJson(string path, string jsonBody, string bearer = null, int timeoutMs = DEFAULT_TIMEOUT_MS)
         {
@@ -709,26 +709,26 @@ namespace GalsaTra
             // it is never sent unprotected.
             bool pw99 = false;
             // The prewrite from the first attempt that bounced; the last re-send's own prewrite
-            // may differ from it, so Pw99MergeFirst prefers this one.
-            string pw99FirstPrewrite = null;
-            RemoteApi.Pw99Ctx pwc = AmbientPw;
+            // may differ from it, so PwMergeFirst prefers this one.
+            string pwFirstPrewrite = null;
+            RemoteApi.PwCtx pwc = AmbientPw;
             // Only calls to the exec path take part; a context set before a non-combinable op
             // stays pending for a later write.
             if (pwc != null && path != null && path.IndexOf(CutAtWakePath, StringComparison.Ordinal) >= 0)
             {
                 string w = _ExtractTopString(jsonBody ?? "", "op");
-                if (Array.IndexOf(Pw99Ops, w) >= 0)
+                if (Array.IndexOf(PwOps, w) >= 0)
                 {
                     // Cleared before the rewrite is tried, so even a refused combination consumes
                     // the context and cannot be applied twice.
                     AmbientPw = null;          // one combined write consumes the context
-                    _pw99Combined = null;
-                    string combo = Pw99Body(jsonBody, w, pwc.Prewrite, pwc.Live);
+                    _pwCombined = null;
+                    string combo = PwBody(jsonBody, w, pwc.Prewrite, pwc.Live);
                     if (combo == null)
                     {
                         // Refused locally with a 501 answer and the unsupported marker, so a write
                         // that cannot be combined is never sent without its pre-write.
-                        _pw99Combined = "{\"unsupported\":true}";
+                        _pwCombined = "{\"unsupported\":true}";
                         return new ApiResponse { Ok = false, HttpStatus = 501, Code = "WRITE_COMBINED_UNSUPPORTED",
                             RawBody = "{\"ok\":false,\"code\":\"WRITE_COMBINED_UNSUPPORTED\",\"message\":\"The write could not be combined with the pre-write; nothing was sent.\"}" };
                     }
@@ -798,8 +798,8 @@ namespace GalsaTra
                             try { FO.Log("REMOTE API: host refused the FTP login while another session was logged in - re-sending once: " + path); } catch { }
                             // The prewrite is taken from the bounced answer before the re-send
                             // replaces it.
-                            if (pw99 && pw99FirstPrewrite == null)
-                                pw99FirstPrewrite = AgentExecutorClient.JsonObjAfter(Pw99CombinedOf(resp != null ? resp.RawBody : null) ?? "", "prewrite");
+                            if (pw99 && pwFirstPrewrite == null)
+                                pwFirstPrewrite = AgentExecutorClient.JsonObjAfter(PwCombinedOf(resp != null ? resp.RawBody : null) ?? "", "prewrite");
                             resp = _Send("POST", path, jsonBody, "application/json", bearer, null, timeoutMs);
                             resent++;
                             continue;
@@ -824,8 +824,8 @@ namespace GalsaTra
                         // The log shows the server's seconds, not the padded wait.
                         try { FO.Log("REMOTE API: absorbed FTP pacer bounce #" + bounce + " (" + reason + ") wait=" + retryAfter + "s — re-sending: " + path); } catch { }
                         // Same first-attempt capture as in the host-login branch.
-                        if (pw99 && pw99FirstPrewrite == null)
-                            pw99FirstPrewrite = AgentExecutorClient.JsonObjAfter(Pw99CombinedOf(resp != null ? resp.RawBody : null) ?? "", "prewrite");
+                        if (pw99 && pwFirstPrewrite == null)
+                            pwFirstPrewrite = AgentExecutorClient.JsonObjAfter(PwCombinedOf(resp != null ? resp.RawBody : null) ?? "", "prewrite");
                         resp = _Send("POST", path, jsonBody, "application/json", bearer, null, timeoutMs);
                         resent++;
                     }
@@ -849,16 +849,16 @@ namespace GalsaTra
             {
                 // ERR_OP_NOT_ALLOWED on the combined write stores the unsupported marker;
                 // otherwise the last combined_99 is merged with the first attempt's prewrite. Any
-                // exception leaves nothing for TakePw99Combined.
+                // exception leaves nothing for TakePwCombined.
                 try
                 {
                     string rx2 = resp != null ? (resp.RawBody ?? "") : "";
                     if (_ExtractTopString(rx2, "code") == "ERR_OP_NOT_ALLOWED")
-                        _pw99Combined = "{\"unsupported\":true}";
+                        _pwCombined = "{\"unsupported\":true}";
                     else
-                        _pw99Combined = Pw99MergeFirst(pw99FirstPrewrite, Pw99CombinedOf(rx2));
+                        _pwCombined = PwMergeFirst(pwFirstPrewrite, PwCombinedOf(rx2));
                 }
-                catch { _pw99Combined = null; }
+                catch { _pwCombined = null; }
             }
             // Failed transports come back as a response with TransportError set, never as an
             // exception.
