@@ -50,10 +50,10 @@ namespace GalsaTra
         /// </summary>
         [ThreadStatic] internal static string SessionTasksJson;
         /// <summary>
-        /// Expected to hold the fragment built by Syndication95Fields; it is spliced into the
+        /// Expected to hold the fragment built by SyndicationFields; it is spliced into the
         /// session request verbatim.
         /// </summary>
-        [ThreadStatic] internal static string SessionSyndication95;
+        [ThreadStatic] internal static string SessionSyndication;
         /// <summary>
         /// Sent only when it is exactly 32 lowercase hex characters and the request is not
         /// continuing an earlier session.
@@ -279,10 +279,10 @@ namespace GalsaTra
         /// <summary>
         /// Returns null unless the body contains "syndication_compact" set to true, with whitespace
         /// allowed around the colon. Otherwise it returns a comma-less fragment for
-        /// WithSyndication95. If conversations_shown is missing or is not an array, the list is
+        /// WithSyndication. If conversations_shown is missing or is not an array, the list is
         /// empty and the result is "syndication_compact":true,"conversations_shown":[].
         /// </summary>
-        internal static string Syndication95Fields(string body)
+        internal static string SyndicationFields(string body)
         {
             if (!Regex.IsMatch(body ?? "", "\"syndication_compact\"\\s*:\\s*true")) return null;
             var sb = new StringBuilder("\"syndication_compact\":true,\"conversations_shown\":[");
@@ -306,10 +306,10 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Adds the leading comma itself, because the fragment from Syndication95Fields starts
+        /// Adds the leading comma itself, because the fragment from SyndicationFields starts
         /// directly with a key.
         /// </summary>
-        internal static string WithSyndication95(string reqBody, string fields)
+        internal static string WithSyndication(string reqBody, string fields)
         {
             if (string.IsNullOrEmpty(fields)) return reqBody;
             if (string.IsNullOrEmpty(reqBody) || !reqBody.EndsWith("}", StringComparison.Ordinal)) return reqBody;
@@ -392,7 +392,7 @@ namespace GalsaTra
             string reqMode = SessionMode; SessionMode = null; // one-shot: never leak to a later request
             bool reqMin = SessionContextMinimal; SessionContextMinimal = false; // one-shot
             string reqTasks = SessionTasksJson; SessionTasksJson = null; // one-shot
-            string reqSyn95 = SessionSyndication95; SessionSyndication95 = null; // one-shot
+            string reqSyn = SessionSyndication; SessionSyndication = null; // one-shot
             string reqOpenKey = SessionOpenKey; SessionOpenKey = null; // one-shot
             // The five values above are already cleared when this check fails. ClientReserveBytes
             // and PreviousSessionId are cleared only inside the try, so a "missing_inputs" return
@@ -409,7 +409,7 @@ namespace GalsaTra
                 body = WithSessionMode(body, reqMode);
                 body = WithSessionContextMinimal(body, reqMin);
                 body = WithSessionTasks(body, reqTasks);
-                body = WithSyndication95(body, reqSyn95);
+                body = WithSyndication(body, reqSyn);
                 body = WithInstallation(body);
                 body = WithOpenKey(body, reqOpenKey);
                 var resp = RemoteApi.PostJson("/agent/sessions/request.php", body, bearer, RequestSessionTimeoutMs);

@@ -939,7 +939,7 @@ namespace GalsaTra
 
         // A file in the sandbox root with the same relative name as this one in a
         // session folder, or null.
-        static string SameNameInRoot83(string abs)
+        static string SameNameInRoot(string abs)
         {
             try
             {
@@ -971,7 +971,7 @@ namespace GalsaTra
             if (keep && !deletedAtSessionEnd)
                 return "keep:true - in the root of the transfer sandbox: GalsaTra will NOT delete this, it stays until you or the person remove it. A file that holds secrets is saved REDACTED (placeholders instead of the values), as a read shows it.";
             string note = LifetimeNote(abs, grantId);
-            string inRoot = deletedAtSessionEnd ? SameNameInRoot83(abs) : null;
+            string inRoot = deletedAtSessionEnd ? SameNameInRoot(abs) : null;
             // The extra sentence is added only for a file in a deletable folder whose relative
             // name also exists in the root.
             if (inRoot != null)

@@ -63,7 +63,7 @@ namespace GalsaTra
     /// <summary>Code of a build that cannot move.</summary>
     internal const string StalledCode = "ERR_CODE_MAP_STALLED";
     /// <summary>Mapped file types when the answer carries no 'coverage' section.</summary>
-    internal const string MappedTypes82 = ".php .phtml .php5 .php7 .inc .js .mjs .cjs .jsx .ts .tsx";
+    internal const string MappedTypesDefault = ".php .phtml .php5 .php7 .inc .js .mjs .cjs .jsx .ts .tsx";
     /// <summary>TEST HOOK for the open line.</summary>
     internal static bool OpenLineInTests;
     /// <summary>Label of the menu item that exports the map to 'CODEMAP.md'.</summary>
@@ -436,7 +436,7 @@ namespace GalsaTra
     }
 
     /// <summary>Label of a file's index level: a path-only file is searched with grep_files.</summary>
-    internal static string LevelLabel503(Dictionary<string, object> f)
+    internal static string LevelLabelOf(Dictionary<string, object> f)
     {
       // Only the 'path' and 'functions' levels get a label; any other or missing level gets none.
       string lv = MiniJson.Str(f, "index_level");
@@ -446,12 +446,12 @@ namespace GalsaTra
     }
 
     /// <summary>
-    /// List of the server's coverage types, e.g. ".php .phtml .js .ts"; answers without it keep <see cref="MappedTypes82"/>.
+    /// List of the server's coverage types, e.g. ".php .phtml .js .ts"; answers without it keep <see cref="MappedTypesDefault"/>.
     /// </summary>
-    internal static string MappedTypes83(Dictionary<string, object> coverage)
+    internal static string MappedTypes(Dictionary<string, object> coverage)
     {
       // Non-string entries, empty strings and entries over 12 characters are dropped, and the
-      // fixed MappedTypes82 list is used when nothing remains.
+      // fixed MappedTypesDefault list is used when nothing remains.
       List<object> tl = coverage != null ? MiniJson.Arr(coverage, "file_types") : null;
       List<string> parts = new List<string>();
       if (tl != null) foreach (object t in tl)
@@ -459,7 +459,7 @@ namespace GalsaTra
         string s = t as string;
         if (!string.IsNullOrEmpty(s) && s.Length <= 12) parts.Add(s);
       }
-      return parts.Count > 0 ? string.Join(" ", parts.ToArray()) : MappedTypes82;
+      return parts.Count > 0 ? string.Join(" ", parts.ToArray()) : MappedTypesDefault;
     }
 
     /// <summary>Renders the 'data' of an 'ok' envelope: header (indexed_at, source, counts, coverage, stale files, mapped types), server notes and symbols grouped by file, cut at a file boundary when the answer would exceed the cap.</summary>
@@ -507,7 +507,7 @@ namespace GalsaTra
       else if (complete && !building && pending == 0) hdr.Append("COVERAGE: the WHOLE project's source files are indexed").Append(excluded > 0 ? " (except the " + excluded + " excluded by the map's rules)" : "").Append(".\n");
       else hdr.Append("COVERAGE: NOT the whole project").Append(pending > 0 ? " - " + pending + " files are not indexed yet" : "").Append(building ? " (the map is still being built)" : "").Append(". A name missing here may still be defined in a file not indexed yet: confirm with grep_files or php_symbols.\n");
       if (stale > 0) hdr.Append("STALE: ").Append(stale).Append(" files have symbols from an older content (changed outside GalsaTra, or a GalsaTra write that could not be re-read and indexed at once), marked [STALE]: their line numbers may be wrong - read_file before relying on them.\n");
-      hdr.Append("MAPPED FILE TYPES: ").Append(MappedTypes83(MiniJson.Obj(d, "coverage"))).Append(" only (a .phtml template is mapped, as PHP). HTML, CSS, JSON, other template formats (.twig .tpl .mustache .hbs ...) and every other extension are never mapped: a file that is not in the map is not proof that it does not exist (list_dir, stat_many and grep_files see every file).\n");
+      hdr.Append("MAPPED FILE TYPES: ").Append(MappedTypes(MiniJson.Obj(d, "coverage"))).Append(" only (a .phtml template is mapped, as PHP). HTML, CSS, JSON, other template formats (.twig .tpl .mustache .hbs ...) and every other extension are never mapped: a file that is not in the map is not proof that it does not exist (list_dir, stat_many and grep_files see every file).\n");
       /* The server's notes, each line cut to 600 characters. */
       List<object> notes = MiniJson.Arr(d, "notes");
       // Non-string and empty notes are skipped, and each note is flattened to one line so it
@@ -528,7 +528,7 @@ namespace GalsaTra
         List<object> syms = MiniJson.Arr(fd, "symbols");
         // Each file block is its path line with its labels followed by one line per symbol. The
         // block is built whole before the size test, so a cut can fall only between files.
-        part.Append(OneLine(MiniJson.Str(fd, "path"), EXPORT_MAX_PAGES)).Append(lang != "" ? "  [" + lang + "]" : "").Append(Bool(fd, "stale") ? "  [STALE]" : "").Append(Bool(fd, "from_write") ? "  [written after the indexed commit]" : "").Append(LevelLabel503(fd)).Append(PartLabel(fd, syms == null ? 0 : syms.Count, cursor != "")).Append("\n");
+        part.Append(OneLine(MiniJson.Str(fd, "path"), EXPORT_MAX_PAGES)).Append(lang != "" ? "  [" + lang + "]" : "").Append(Bool(fd, "stale") ? "  [STALE]" : "").Append(Bool(fd, "from_write") ? "  [written after the indexed commit]" : "").Append(LevelLabelOf(fd)).Append(PartLabel(fd, syms == null ? 0 : syms.Count, cursor != "")).Append("\n");
         int nSym = 0;
         if (syms != null) foreach (object s in syms)
         {

@@ -231,7 +231,7 @@ namespace GalsaTra
         //    already leads the orientation, written by the server because only
         //    the server knows. (13.2.50.8)
         // ------------------------------------------------------------------
-        internal static string ListedOnlyLead502(Dictionary<string, object> syn, int n)
+        internal static string ListedOnlyLead(Dictionary<string, object> syn, int n)
         {
             // Picks the lead for topics listed by header only: with no "texts_left_out" in
             // compact, n=3 gives "3 more, beyond the text this answer carries: ", otherwise the
@@ -425,7 +425,7 @@ namespace GalsaTra
                   .Append(" already listed earlier in this conversation, unchanged since (they still wait): ")
                   .Append(string.Join(", ", shownBefore.ToArray())).Append(".");
             if (headers.Count > 0)
-                sb.Append("\n").Append(ListedOnlyLead502(syn, headers.Count))
+                sb.Append("\n").Append(ListedOnlyLead(syn, headers.Count))
                   .Append(string.Join(", ", headers.ToArray())).Append(".");
             // Points to syndication_list for the topics counted but not listed, instead of
             // numbering items that cannot be shown.

@@ -31,12 +31,12 @@ namespace GalsaTra
         // Forward budget of a database read.
         internal const int DbReadForwardCapMs = 100 * 1000;
         // Added to the out_file note: the saved file's absolute path needs no cd.
-        internal const string OutFileNoCdNote94 =
+        internal const string OutFileNoCdNote =
             " Use the absolute path above as it is: no cd into that folder is needed (a cd in your shell stays for your later commands, and GalsaTra never changes your working directory).";
         // How many entries of a list the chat head shows before it only counts the rest.
-        internal const int NotFoundHeadMax95 = 20;
+        internal const int NotFoundHeadMax = 20;
         // How many remote_path/local_path pairs the read_many hint spells out.
-        internal const int ReadManyHintFiles503 = 10;
+        internal const int ReadManyHintFiles = 10;
 
         // ---- integer-key normalization ------------------------------------------------------------
         // A JSON integer for an integer-typed key is left byte for byte. An integer-valued float
@@ -692,7 +692,7 @@ namespace GalsaTra
                 + " could refuse it. ")
                 + "Read it with your own file tools; only its first fields are repeated below (a long note only by its key in the file),"
                 + " and head.file_shape says where the data are in the file and with which keys (since 13.2.49.95)."
-                + OutFileNoCdNote94
+                + OutFileNoCdNote
                 + (lifetime != null ? " " + lifetime : "")));
             if (o != null)
             {
@@ -719,9 +719,9 @@ namespace GalsaTra
                     // its value.
                     string js = MiniJson.Q("");
                     // A warnings list is cut to 3 entries and every other list to
-                    // NotFoundHeadMax95. Because ToJson passes the cap down, lists nested inside a
+                    // NotFoundHeadMax. Because ToJson passes the cap down, lists nested inside a
                     // value are cut in the same way.
-                    try { js = ToJson(v, k == "warnings" ? 3 : (k == "not_found_paths" ? NotFoundHeadMax95 : NotFoundHeadMax95)); }
+                    try { js = ToJson(v, k == "warnings" ? 3 : (k == "not_found_paths" ? NotFoundHeadMax : NotFoundHeadMax)); }
                     catch { }
                     if (!first)
                         b.Append(",");
@@ -731,8 +731,8 @@ namespace GalsaTra
                     List<object> nfp = k == "not_found_paths" ? v as List<object> : null;
                     // For 27 not-found paths the head shows 20 of them and
                     // "not_found_paths_more":7.
-                    if (nfp != null && nfp.Count > NotFoundHeadMax95)
-                        b.Append(",\"not_found_paths_more\":").Append(nfp.Count - NotFoundHeadMax95);
+                    if (nfp != null && nfp.Count > NotFoundHeadMax)
+                        b.Append(",\"not_found_paths_more\":").Append(nfp.Count - NotFoundHeadMax);
                 }
                 // The head gives only the length of results, so a large list never comes back into
                 // the chat.
@@ -842,7 +842,7 @@ namespace GalsaTra
             "folder_info", "auto_continued", "replaced_local_count", "redacted_count", "not_saved",
             "not_saved_local", "note" };
         // The head keys of an upload answer.
-        internal static readonly string[] UploadHeadKeys95 = new string[] { "written", "skipped", "deferred",
+        internal static readonly string[] UploadHeadKeys = new string[] { "written", "skipped", "deferred",
             "failed", "total", "complete", "target_folder", "outside_planned_paths_files",
             "outside_planned_paths_note", "aborted", "all_or_nothing", "stage", "results_summary",
             "retry_paths", "continued_after_time_budget", "failed_path", "failed_error", "rolled_back",
@@ -868,7 +868,7 @@ namespace GalsaTra
 
         // The hint for a saved read_many answer: a ready download_path call for the paths that
         // were read, and a count of the files whose content was omitted.
-        internal static string ReadManyHint503(string fwd, string who)
+        internal static string ReadManyHint(string fwd, string who)
         {
             // Returns null when the answer has no results list or no successful paths, so that no
             // hint is added.
@@ -903,13 +903,13 @@ namespace GalsaTra
                 + " THEMSELVES on disk in one call, with nothing to extract and the same secret placeholders as a read, call download_path INSTEAD of"
                 + " read_many: {" + who + ", files:[");
             // Each path is used as both remote_path and local_path. Only the first
-            // ReadManyHintFiles503 paths are written out: for 13 paths, 10 are listed and the text
+            // ReadManyHintFiles paths are written out: for 13 paths, 10 are listed and the text
             // adds "(and the other 3 in the same way)".
-            for (int i = 0; i < ps.Count && i < ReadManyHintFiles503; i++)
+            for (int i = 0; i < ps.Count && i < ReadManyHintFiles; i++)
                 b.Append(i > 0 ? "," : "").Append("{\"remote_path\":").Append(MiniJson.Q(ps[i])).Append(",\"local_path\":").Append(MiniJson.Q(ps[i])).Append("}");
             b.Append("]}");
-            if (ps.Count > ReadManyHintFiles503)
-                b.Append(" (and the other " + (ps.Count - ReadManyHintFiles503) + " in the same way)");
+            if (ps.Count > ReadManyHintFiles)
+                b.Append(" (and the other " + (ps.Count - ReadManyHintFiles) + " in the same way)");
             b.Append(".");
             // The omitted count comes from the same ok results and is phrased in the singular for
             // one file.

@@ -1,7 +1,7 @@
 /*
  * Validates the folder and name-pattern arguments of a download tool, builds the JSON request
  * bodies, and turns the server's JSON answer into pairs of remote path and checked local path.
- * Folder arguments go through NormFolder, and through MoreFolders95 for extra folder entries,
+ * Folder arguments go through NormFolder, and through MoreFolders for extra folder entries,
  * before FolderReadBody builds the request. The answer then goes to FolderPairs or
  * FolderPairsMulti, which filter by folder prefix, depth and glob and write a folder_info JSON
  * object. The budget helpers turn skip errors and the server's "stopped" object into cause codes
@@ -33,7 +33,7 @@ namespace GalsaTra
         /// </summary>
         internal const int DlRequestBytes = 9437184;
         internal const int DlMaxRounds = 8;
-        internal const int NotSavedFullMax95 = 12;
+        internal const int NotSavedFullMax = 12;
         /// <summary>
         /// Placed in the answer that FolderNotContinued builds when a folder walk leaves a
         /// continue_from behind.
@@ -256,25 +256,25 @@ namespace GalsaTra
             return "";
         }
         // Causa dichiarata dal server nell'oggetto "stopped".
-        internal static string StopCause95(string fwd)
+        internal static string StopCause(string fwd)
         {
             // Maps the server's own cause names onto the codes BudgetCause uses, so both sources
             // can feed the same advice text. A missing or unknown cause gives "".
-            Dictionary<string, object> stopped = StoppedOf95(fwd);
+            Dictionary<string, object> stopped = StoppedOf(fwd);
             string cause = stopped == null ? "" : MiniJson.Str(stopped, "cause");
             if (cause == "time") return "time";
             if (cause == "answer_bytes") return "inline";
             if (cause == "transfer_bytes") return "bytes";
             return "";
         }
-        internal static string StopDetail95(string fwd)
+        internal static string StopDetail(string fwd)
         {
             // Builds a one-line summary of the server's "stopped" object, or returns null when
             // there is none. Each numeric field defaults to -1 and is left out when negative.
             // Example: at_path "a/b.jpg", at_size 5000, files_read 3, bytes_read 9000 and
             // elapsed_s 24.37 give "the server stopped at a/b.jpg (5000 bytes) after 3 file(s) /
             // 9000 bytes read, 24.4 s into the request".
-            Dictionary<string, object> stopped = StoppedOf95(fwd);
+            Dictionary<string, object> stopped = StoppedOf(fwd);
             if (stopped == null) return null;
             string atPath = MiniJson.Str(stopped, "at_path");
             long atSize = MiniJson.Num(stopped, "at_size", -1L);
@@ -297,7 +297,7 @@ namespace GalsaTra
             if (elapsed >= 0d) sb.Append(", ").Append(elapsed.ToString("0.#", CultureInfo.InvariantCulture)).Append(" s into the request");
             return sb.ToString();
         }
-        private static Dictionary<string, object> StoppedOf95(string fwd)
+        private static Dictionary<string, object> StoppedOf(string fwd)
         {
             Dictionary<string, object> r = MiniJson.ParseObject(fwd ?? "");
             if (r == null) return null;
@@ -367,7 +367,7 @@ namespace GalsaTra
         }
         internal static string FolderNotReadNote(int n, string cause, string detail)
         {
-            // cause uses the codes of BudgetCause and StopCause95. "both" and "" fall through to
+            // cause uses the codes of BudgetCause and StopCause. "both" and "" fall through to
             // the generic wording.
             string because = cause == "time" ? "the GalsaTra server's ~24 s TIME budget of one request (not a size limit)"
                 : cause == "bytes" ? "the byte budget of one request (about 9 MB of file content since 13.2.49.95)"
@@ -380,7 +380,7 @@ namespace GalsaTra
         /// fermo the reason the retries stopped, or null. Example: giri 2, presi 5 and fermo null
         /// give "...in 2 more request(s)...: 5 more saved".
         /// </summary>
-        internal static string RoundsNote95(int giri, int presi, string fermo)
+        internal static string RoundsNote(int giri, int presi, string fermo)
         {
             // With no extra rounds and no stop reason there is nothing to report, so the caller
             // gets null.
@@ -510,7 +510,7 @@ namespace GalsaTra
             return good;
         }
         // Altre voci-cartella dei files[]: stesso filtro della prima, niente doppioni o annidamenti, una local_path ciascuna.
-        internal static List<string[]> MoreFolders95(string firstFolder, string firstLocal, string glob, bool recursive, string exclJson, List<string[]> entries, out string err)
+        internal static List<string[]> MoreFolders(string firstFolder, string firstLocal, string glob, bool recursive, string exclJson, List<string[]> entries, out string err)
         {
             // Returns the folder list with [firstFolder, firstLocal] always at index 0, or null
             // with err set. Each entry is [JSON object text, entry number].
@@ -550,7 +550,7 @@ namespace GalsaTra
                 string entryExcl = AgentMcpServer.ExtractJsonArrayForWr(obj, "exclude_globs");
                 // All folders share one request and one filter, so glob, depth and excludes must
                 // match the first folder exactly. The excludes are compared as ordered lists.
-                if (entryGlob != (glob ?? "") || entryRecursive != recursive || NormArr95(entryExcl) != NormArr95(exclJson))
+                if (entryGlob != (glob ?? "") || entryRecursive != recursive || NormArr(entryExcl) != NormArr(exclJson))
                 {
                     err = "download_path: files[] entry #" + num + " is a folder with a different name_glob, recursive or exclude_globs than the first folder entry: the folders of ONE call are walked in one request with ONE filter. Give it the same ones, or download it in a call of its own. NOTHING was downloaded.";
                     return null;
@@ -586,7 +586,7 @@ namespace GalsaTra
             }
             return folders;
         }
-        private static string NormArr95(string arr)
+        private static string NormArr(string arr)
         {
             // Turns an exclude list into one string for comparison by joining its items with
             // newlines. A missing or empty argument equals "[]". Order counts, so ["a","b"]
@@ -619,7 +619,7 @@ namespace GalsaTra
                 if (p == "" || !seenP.Add(p)) continue;
                 if (skip != null && skip.Contains(p)) continue;
                 int idx = -1;
-                // Because MoreFolders95 refuses nested folders, at most one folder prefix can
+                // Because MoreFolders refuses nested folders, at most one folder prefix can
                 // match a given path.
                 for (int t = 0; t < folders.Count; t++)
                 {

@@ -5,7 +5,7 @@
  * files_from; ExcludeGlobsError, TeamUpdateSupersedesRefusal and the all_or_nothing helpers refuse
  * calls before anything is sent. Coming back, several methods build a lead sentence or splice new
  * fields ahead of a results or files array by string surgery, so the rest of the answer text stays
- * as the server wrote it. MoveTransportFollowup96 and CompareFilesReport join an earlier request
+ * as the server wrote it. MoveTransportFollowup and CompareFilesReport join an earlier request
  * with a stat or read answer to build fresh JSON. No mutable state is shared, only constants and
  * two compiled regexes.
  */
@@ -36,21 +36,21 @@ namespace GalsaTra
         /// How many redacted files the lead sentence names one by one; any beyond this are only
         /// counted as "and N more".
         /// </summary>
-        internal const int RedactedFirstMax95 = 10;
+        internal const int RedactedFirstMax = 10;
         /// <summary>
         /// Cap on sha256_by_path entries in a download summary when the full sha listing is asked
         /// for.
         /// </summary>
-        internal const int SummaryShaMax94 = 200;
+        internal const int SummaryShaListMax = 200;
         /// <summary>
         /// Cap on the entries kept in files[] and on the paths listed in redacted_paths of a
         /// download summary; the counts still cover every file.
         /// </summary>
-        internal const int SummaryKeepMax95 = 20;
+        internal const int SummaryKeepMax = 20;
         /// <summary>
         /// Size of sha256_sample when the full sha listing is not asked for.
         /// </summary>
-        internal const int SummarySampleMax501 = 5;
+        internal const int SummarySampleMax = 5;
         internal const string CmpFolderMarker = "\u0001folder";
         /// <summary>
         /// JSON fragment that starts with a comma, so it can only be appended after an existing
@@ -209,14 +209,14 @@ namespace GalsaTra
         /// least one REDACTED copy: then a sentence naming the file(s) and their hashes. summaryOnly
         /// changes the closing remark to point at files_summary when more files are redacted than
         /// the sentence lists.</summary>
-        internal static string RedactedDownloadFirstLine95(string fwd)
+        internal static string RedactedDownloadFirstLine(string fwd)
         {
             // Same as the two-argument form with summaryOnly false, so the tail points at files[]
             // rather than files_summary.
-            return RedactedDownloadFirstLine95(fwd, false);
+            return RedactedDownloadFirstLine(fwd, false);
         }
 
-        internal static string RedactedDownloadFirstLine95(string fwd, bool summaryOnly)
+        internal static string RedactedDownloadFirstLine(string fwd, bool summaryOnly)
         {
             try
             {
@@ -256,14 +256,14 @@ namespace GalsaTra
                 // gives "1 saved file holds ... saved it".
                 b.Append("REDACTED COPY: ").Append(named.Count).Append(named.Count == 1 ? " saved file holds" : " saved files hold").Append(" secret values, so GalsaTra saved ").Append(named.Count == 1 ? "it" : "them").Append(" with __GALSATRA_SECRET_ placeholders in their place (the real values never reach you). ");
                 b.Append("A sha256 you compute on the local copy will NOT match the server's, and that is expected, not a corruption. The REAL file on the server (use its sha256 as if_match) and your local copy:");
-                // At most RedactedFirstMax95 files are named, and an empty hash prints as "(not
+                // At most RedactedFirstMax files are named, and an empty hash prints as "(not
                 // given)". Example: 13 redacted files name the first 10, and the next step adds
                 // "and 3 more".
-                for (int k = 0; k < named.Count && k < RedactedFirstMax95; k++)
+                for (int k = 0; k < named.Count && k < RedactedFirstMax; k++)
                     b.Append(" ").Append(named[k][0]).Append(" server sha256 ").Append(named[k][1] == "" ? "(not given)" : named[k][1]).Append(", local copy sha256 ").Append(named[k][2] == "" ? "(not given)" : named[k][2]).Append(";");
                 // With summaryOnly the remainder is pointed at files_summary and out_file;
                 // otherwise it is pointed at the redacted flags in files[].
-                if (named.Count > RedactedFirstMax95) b.Append(" and ").Append(named.Count - RedactedFirstMax95).Append(summaryOnly ? " more (with summary_only files[] keeps at most " + SummaryKeepMax95 + " whole entries, redacted:true on each: the others are counted in files_summary - redacted, redacted_paths, listed_more - and out_file:true saves every entry with both sha256 in a file);" : " more (redacted:true in files[]);");
+                if (named.Count > RedactedFirstMax) b.Append(" and ").Append(named.Count - RedactedFirstMax).Append(summaryOnly ? " more (with summary_only files[] keeps at most " + SummaryKeepMax + " whole entries, redacted:true on each: the others are counted in files_summary - redacted, redacted_paths, listed_more - and out_file:true saves every entry with both sha256 in a file);" : " more (redacted:true in files[]);");
                 b.Append(" Written back to the SAME path through GalsaTra the copy gets its real values again; to know BEFORE a download which files come redacted, stat_many says secrets_on_read.");
                 return b.ToString();
             }
@@ -311,7 +311,7 @@ namespace GalsaTra
                     // The flag and its note are stripped from the echoed object. Both patterns
                     // need a leading comma, so they match a key only when it follows another
                     // field, and only the first match is removed.
-                    echoRenamed.Add(_oppNote503.Replace(_opp503.Replace(r, "", 1), "", 1));
+                    echoRenamed.Add(_oppNote.Replace(_opp.Replace(r, "", 1), "", 1));
                 }
                 var b = new StringBuilder();
                 // target_folder is computed only when the caller asks for it; with no ok paths it
@@ -357,13 +357,13 @@ namespace GalsaTra
 
         /// <summary>Puts a files_summary object ahead of the files[] array of a download answer
         /// and keeps in files[] only the entries replaced locally or saved REDACTED (at most
-        /// <see cref="SummaryKeepMax95"/>). With listSha the summary lists sha256 by path for up
-        /// to <see cref="SummaryShaMax94"/> files, otherwise a small sample. Anything that is not
+        /// <see cref="SummaryKeepMax"/>). With listSha the summary lists sha256 by path for up
+        /// to <see cref="SummaryShaListMax"/> files, otherwise a small sample. Anything that is not
         /// such an answer is returned unchanged.</summary>
         internal static string DownloadSummaryOnly(string fwd)
         {
             // Same as the two-argument form without the full sha listing, so the summary carries a
-            // sample of SummarySampleMax501 hashes.
+            // sample of SummarySampleMax hashes.
             return DownloadSummaryOnly(fwd, false);
         }
 
@@ -391,12 +391,12 @@ namespace GalsaTra
                     // around the colon does not matter.
                     bool red = Regex.IsMatch(r, "\"redacted\"\\s*:\\s*true");
                     // redactedN counts every redacted entry, while redacted_paths stops at
-                    // SummaryKeepMax95 paths.
-                    if (red) { redactedN++; if (redacted.Count < SummaryKeepMax95) redacted.Add(MiniJson.Q(MiniJson.Str(o, "remote_path"))); }
+                    // SummaryKeepMax paths.
+                    if (red) { redactedN++; if (redacted.Count < SummaryKeepMax) redacted.Add(MiniJson.Q(MiniJson.Str(o, "remote_path"))); }
                     // Entries carrying a replaced_local key, whatever its value, or redacted ones
                     // are kept in files[] up to the cap. Any further such entries are counted in
                     // listed_more.
-                    if (r.IndexOf("\"replaced_local\"", StringComparison.Ordinal) >= 0 || red) { if (kept.Count < SummaryKeepMax95) kept.Add(r); else redactedMore++; }
+                    if (r.IndexOf("\"replaced_local\"", StringComparison.Ordinal) >= 0 || red) { if (kept.Count < SummaryKeepMax) kept.Add(r); else redactedMore++; }
                     string rp = o != null ? MiniJson.Str(o, "remote_path") : "";
                     if (rp == "" && o != null) rp = MiniJson.Str(o, "path");
                     // keyedClear counts keyed entries saved without redaction; at most 50 keyed
@@ -408,7 +408,7 @@ namespace GalsaTra
                     }
                     // The sha listing stops at 200 or 5 entries. An entry with no path is left
                     // out, so it only shows up in the not-listed difference.
-                    if (rp != "" && sha.Count < (listSha ? SummaryShaMax94 : SummarySampleMax501)) sha.Add(MiniJson.Q(rp) + ":" + MiniJson.Q(o != null ? MiniJson.Str(o, "sha256") : ""));
+                    if (rp != "" && sha.Count < (listSha ? SummaryShaListMax : SummarySampleMax)) sha.Add(MiniJson.Q(rp) + ":" + MiniJson.Q(o != null ? MiniJson.Str(o, "sha256") : ""));
                 }
                 // The insertion point is found as in BatchHead: the files array's offset, then
                 // the "files" key before it.
@@ -424,8 +424,8 @@ namespace GalsaTra
                     (keyedN > 0 ? ",\"fingerprint_keyed\":" + keyedN + ",\"fingerprint_keyed_paths\":[" + string.Join(",", keyed.ToArray()) + "],\"fingerprint_keyed_note\":" + MiniJson.Q(keyedN + " file(s) have a KEYED fingerprint as sha256 (fingerprint.alg hmac-sha256), not the plain SHA-256 of the bytes you saved: use it as if_match, do not compare it with a local hash." + (keyedClear > 0 ? " " + keyedClear + " of them were saved IN CLEAR (not redacted): their path held secret values at some point in its history, so its fingerprint stays keyed, but THIS copy has no masked value - it is the whole file." : "")) : "") +
                     (listSha ? ",\"sha256_by_path\":{" + string.Join(",", sha.ToArray()) + "}" + (saved > sha.Count ? ",\"sha256_by_path_more\":" + (saved - sha.Count) : "")
                              : ",\"sha256_sample\":{" + string.Join(",", sha.ToArray()) + "},\"sha256_listed\":" + sha.Count + (saved > sha.Count ? ",\"sha256_not_listed\":" + (saved - sha.Count) : "")) +
-                    ",\"note\":" + MiniJson.Q("summary_only: the " + saved + " saved file(s) are not listed one by one; " + (listSha ? "sha256_by_path names " + (saved > sha.Count ? "the first " + sha.Count + "" : "each of them") + " with its server sha256 (your next if_match; for a REDACTED copy it is the real file's, not your local bytes')" : "their sha256 are NOT listed here (sha256_sample shows " + (saved > sha.Count ? "the first " + sha.Count + " of them" : "them") + " with the server sha256: your next if_match; for a REDACTED copy it is the real file's, not your local bytes')") + ", files[] keeps only those replaced in your local folder or saved REDACTED" + (redactedMore > 0 ? " (the first " + SummaryKeepMax95 + ": " + redactedMore + " more are counted in listed_more)" : "") + ", and not_saved[] every file that was not saved." + (!listSha && saved > sha.Count ? " Every file with its sha256: pass out_file:true together with summary_only (the whole answer goes in a .json file of your transfer folder, this summary stays here), or list_sha256:true for sha256_by_path of up to " + SummaryShaMax94 + " files here; stat_many want_sha256 gives them for files already saved." : listSha && (saved > sha.Count || redactedMore > 0) ? " The rest: download_path again with out_file:true for the whole list in a file." : redactedMore > 0 ? " The rest: out_file:true with summary_only saves the whole list in a file." : "")) +
-                    ",\"redacted_note\":" + MiniJson.Q((redactedN > 0 ? redactedN + " of the saved files are REDACTED copies (redacted_paths" + (redactedN > SummaryKeepMax95 ? ", the first 20" : "") + "): their LIVE content holds secret values." : "None of the saved files is a REDACTED copy: their live content holds no secret value GalsaTra recognises.") + " previous_version_redacted in an upload_path answer is about the KEPT COPY of the content before a write, not about the live file: a download is redacted only when the live file itself holds secrets.") + "},";
+                    ",\"note\":" + MiniJson.Q("summary_only: the " + saved + " saved file(s) are not listed one by one; " + (listSha ? "sha256_by_path names " + (saved > sha.Count ? "the first " + sha.Count + "" : "each of them") + " with its server sha256 (your next if_match; for a REDACTED copy it is the real file's, not your local bytes')" : "their sha256 are NOT listed here (sha256_sample shows " + (saved > sha.Count ? "the first " + sha.Count + " of them" : "them") + " with the server sha256: your next if_match; for a REDACTED copy it is the real file's, not your local bytes')") + ", files[] keeps only those replaced in your local folder or saved REDACTED" + (redactedMore > 0 ? " (the first " + SummaryKeepMax + ": " + redactedMore + " more are counted in listed_more)" : "") + ", and not_saved[] every file that was not saved." + (!listSha && saved > sha.Count ? " Every file with its sha256: pass out_file:true together with summary_only (the whole answer goes in a .json file of your transfer folder, this summary stays here), or list_sha256:true for sha256_by_path of up to " + SummaryShaListMax + " files here; stat_many want_sha256 gives them for files already saved." : listSha && (saved > sha.Count || redactedMore > 0) ? " The rest: download_path again with out_file:true for the whole list in a file." : redactedMore > 0 ? " The rest: out_file:true with summary_only saves the whole list in a file." : "")) +
+                    ",\"redacted_note\":" + MiniJson.Q((redactedN > 0 ? redactedN + " of the saved files are REDACTED copies (redacted_paths" + (redactedN > SummaryKeepMax ? ", the first 20" : "") + "): their LIVE content holds secret values." : "None of the saved files is a REDACTED copy: their live content holds no secret value GalsaTra recognises.") + " previous_version_redacted in an upload_path answer is about the KEPT COPY of the content before a write, not about the live file: a download is redacted only when the live file itself holds secrets.") + "},";
                 // Result: the text before the key, the summary ending in a comma, the key text up
                 // to the array, the kept entries as the new array, and the rest of the answer.
                 return fwd.Substring(0, k) + sum + fwd.Substring(k, a - k) + "[" + string.Join(",", kept.ToArray()) + "]" + fwd.Substring(a + files.Length);
@@ -553,7 +553,7 @@ namespace GalsaTra
         /// <summary>Estimates how many existing files of a batch will not fit in the first
         /// <see cref="VersionsBudgetS96"/> s of one request, from the time a dry run needed to
         /// read them. Returns null with no basis or when none is at risk.</summary>
-        internal static string VersionsAtRiskLine96(int existing, double statS, bool keepAll, out int atRisk)
+        internal static string VersionsAtRiskLine(int existing, double statS, bool keepAll, out int atRisk)
         {
             // Assumes each existing file costs twice its share of the dry-run read time, with a
             // floor of 0.05 s per file. Example: 100 files read in 10 s give 0.1 * 2 = 0.2 s each,
@@ -582,7 +582,7 @@ namespace GalsaTra
         /// ends against a stat_many answer and returned as JSON fields in three lists - moved,
         /// resume_moves (source still there, destination not) and unclear_moves. Empty when there
         /// is nothing to check.</summary>
-        internal static string MoveTransportFollowup96(string movesArr, string statRaw)
+        internal static string MoveTransportFollowup(string movesArr, string statRaw)
         {
             // Both inputs are needed; if either is empty nothing can be checked and "" comes back.
             if (string.IsNullOrEmpty(movesArr) || string.IsNullOrEmpty(statRaw)) return "";
@@ -863,7 +863,7 @@ namespace GalsaTra
         /// Both patterns include the comma before the key, so removing a match leaves the object
         /// well formed when the key is not the first field.
         /// </summary>
-        private static readonly Regex _opp503 = new Regex(",\\s*\"outside_planned_paths\"\\s*:\\s*true");
-        private static readonly Regex _oppNote503 = new Regex(",\\s*\"outside_planned_paths_note\"\\s*:\\s*\"(?:[^\"\\\\]|\\\\.)*\"");
+        private static readonly Regex _opp = new Regex(",\\s*\"outside_planned_paths\"\\s*:\\s*true");
+        private static readonly Regex _oppNote = new Regex(",\\s*\"outside_planned_paths_note\"\\s*:\\s*\"(?:[^\"\\\\]|\\\\.)*\"");
     }
 }

@@ -4,7 +4,7 @@
  * key once per process from --mcp-client or from the parent process. An empty key turns Load, Save
  * and Delete into no-ops. Load decrypts a record and checks its stored key and its touched_utc age
  * against TtlHours, and Save encrypts and writes through a per-process temp file. PruneOld removes
- * stale files by modification time. Every secret-store call goes through Secret95, which runs it
+ * stale files by modification time. Every secret-store call goes through SecretCall, which runs it
  * on a worker thread with a deadline; after one timeout, every later call fails at once.
  */
 using System;
@@ -48,37 +48,37 @@ namespace GalsaTra
         /// </summary>
         private static bool _keyDone;
         /// <summary>
-        /// The first timeout sets this to true, and only ResetSecretForTest95 clears it.
+        /// The first timeout sets this to true, and only ResetSecretForTest clears it.
         /// </summary>
-        private static volatile bool _secretStuck95;
-        internal static Func<byte[], byte[]> ProtectHookForTest95;
-        internal static Func<byte[], byte[]> UnprotectHookForTest95;
+        private static volatile bool _secretStuck;
+        internal static Func<byte[], byte[]> ProtectHookForTest;
+        internal static Func<byte[], byte[]> UnprotectHookForTest;
         /// <summary>
         /// Deadline in milliseconds for each protect or unprotect call.
         /// </summary>
-        internal static int SecretWaitMs95 = 4000;
+        internal static int SecretWaitMs = 4000;
 
-        internal static bool SecretStuck95
+        internal static bool SecretStuck
         {
-            get { return _secretStuck95; }
+            get { return _secretStuck; }
         }
 
-        internal static void ResetSecretForTest95()
+        internal static void ResetSecretForTest()
         {
             // Restores every secret-store setting to its default: not stuck, a 4000 ms deadline
             // and no hooks.
-            _secretStuck95 = false;
-            SecretWaitMs95 = 4000;
-            ProtectHookForTest95 = null;
-            UnprotectHookForTest95 = null;
+            _secretStuck = false;
+            SecretWaitMs = 4000;
+            ProtectHookForTest = null;
+            UnprotectHookForTest = null;
         }
 
         // The secret store is called on a background thread with a deadline. Once it
         // has failed to answer, every later call in this process fails at once and the
         // conversation state stays in this process.
-        private static byte[] Secret95(bool protect, byte[] data)
+        private static byte[] SecretCall(bool protect, byte[] data)
         {
-            if (_secretStuck95)
+            if (_secretStuck)
             {
                 throw new TimeoutException("the secret store did not answer earlier in this process");
             }
@@ -86,10 +86,10 @@ namespace GalsaTra
             // has been signalled.
             byte[] result = null;
             Exception error = null;
-            Func<byte[], byte[]> hook = protect ? ProtectHookForTest95 : UnprotectHookForTest95;
+            Func<byte[], byte[]> hook = protect ? ProtectHookForTest : UnprotectHookForTest;
             // The hook and deadline are copied before the thread starts, so changing them mid-call
             // does not affect this call.
-            int waitMs = SecretWaitMs95;
+            int waitMs = SecretWaitMs;
             ManualResetEvent done = new ManualResetEvent(false);
             Thread worker = new Thread(() =>
             {
@@ -117,7 +117,7 @@ namespace GalsaTra
             {
                 // The worker is abandoned rather than stopped, and setting the flag makes later
                 // calls fail at once instead of piling up more stuck threads.
-                _secretStuck95 = true;
+                _secretStuck = true;
                 McpDiag.Log("conversation: the secret store did not answer within " + waitMs + " ms (" + (protect ? "protect" : "unprotect") + ") - the conversation state stays in this process");
                 throw new TimeoutException("the secret store did not answer within " + waitMs + " ms");
             }
@@ -280,7 +280,7 @@ namespace GalsaTra
                 string f = FileFor(key);
                 if (!File.Exists(f)) { return null; }
                 byte[] protectedBytes = File.ReadAllBytes(f);
-                byte[] bytes = Secret95(false, protectedBytes);
+                byte[] bytes = SecretCall(false, protectedBytes);
                 string json = Encoding.UTF8.GetString(bytes);
                 Dictionary<string, object> o = MiniJson.ParseObject(json);
                 // The key stored inside the record must equal the requested one, so a record
@@ -321,7 +321,7 @@ namespace GalsaTra
                 string tmp = f + "." + Process.GetCurrentProcess().Id + ".tmp";
                 // Encryption finishes before the temp file is written, so a secret-store timeout
                 // leaves the existing record untouched.
-                File.WriteAllBytes(tmp, Secret95(true, Encoding.UTF8.GetBytes(json)));
+                File.WriteAllBytes(tmp, SecretCall(true, Encoding.UTF8.GetBytes(json)));
                 // The old record is deleted before the move because the move would not replace an
                 // existing file; between the two steps, no record exists.
                 if (File.Exists(f)) { File.Delete(f); }

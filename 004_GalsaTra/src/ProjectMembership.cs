@@ -561,8 +561,8 @@ namespace GalsaTra
             }
             // Unread topics keep up to 30 code/title pairs. waiting_on_others_with_news keeps up
             // to 5 through the shorter overload.
-            ParseCodeTitles91(s, "unread_topics", e.SynUnreadTopics, 30);
-            ParseCodeTitles91(s, "waiting_on_others_with_news", e.SynWaitingOnOthersNews);
+            ParseCodeTitles(s, "unread_topics", e.SynUnreadTopics, 30);
+            ParseCodeTitles(s, "waiting_on_others_with_news", e.SynWaitingOnOthersNews);
             long? um = OtaJson.Int(s, "unread_more");
             // unread_more is taken only when it lies in 1..100000. Zero, negative or missing
             // values leave the field at its default.
@@ -581,7 +581,7 @@ namespace GalsaTra
                 {
                     e.SynOwnAgentsOnly = (int)oc.Value;
                     List<string[]> oaTop = new List<string[]>();
-                    ParseCodeTitles91(oa, "topics", oaTop);
+                    ParseCodeTitles(oa, "topics", oaTop);
                     foreach (string[] oaT in oaTop)
                     {
                         e.SynOwnAgentsCodes.Add(oaT[0]);
@@ -592,13 +592,13 @@ namespace GalsaTra
         /// <summary>
         /// Overload with the default cap of 5 items.
         /// </summary>
-        private static void ParseCodeTitles91(
+        private static void ParseCodeTitles(
             Dictionary<string, OtaJson.Val> sd, string key, List<string[]> into)
         {
-            ParseCodeTitles91(sd, key, into, 5);
+            ParseCodeTitles(sd, key, into, 5);
         }
 
-        private static void ParseCodeTitles91(
+        private static void ParseCodeTitles(
             Dictionary<string, OtaJson.Val> sd, string key, List<string[]> into, int max)
         {
             OtaJson.Val av;
