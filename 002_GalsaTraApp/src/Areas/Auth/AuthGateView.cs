@@ -389,7 +389,7 @@ public sealed class AuthGateView : UserControl
         // The code is remembered even when no chip exists, so AcceptPasteOffer can still use it.
         _offeredCode = code;
         if (_pasteOffer == null) { return; }
-        var label = AuthTexts.Since91.PasteCode(code);
+        var label = AuthTexts.SavedSignIn.PasteCode(code);
         _pasteOffer.Content = label;
         AuthUi.AutomationName(_pasteOffer, label);
         _pasteOffer.IsVisible = true;
@@ -1033,7 +1033,7 @@ public sealed class AuthGateView : UserControl
         PlaceStatus(y + 34);
 
         // Paste-last-code chip: dormant until a digit-pure clipboard offer arrives.
-        _pasteOffer = AuthUi.LargeButton(AuthTexts.Since91.PasteCode("000000"), "default", width: 240);
+        _pasteOffer = AuthUi.LargeButton(AuthTexts.SavedSignIn.PasteCode("000000"), "default", width: 240);
         _pasteOffer.Height = 40;
         _pasteOffer.CornerRadius = new CornerRadius(Math.Min(30, 20));
         _pasteOffer.IsVisible = false;

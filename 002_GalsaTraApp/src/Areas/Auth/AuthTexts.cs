@@ -4,7 +4,7 @@
  * constants, while the functions format countdowns, attempt counts and greetings and check an
  * email's shape. LoginErrorText builds the red error line on top of MapErrorMessage: it handles a
  * missing reply and transport failures first, then asks the mapper, then falls back to the reply's
- * own description. The nested Since91 class builds the warnings shown when a session could not be
+ * own description. The nested SavedSignIn class builds the warnings shown when a session could not be
  * saved or opened.
  */
 using System.Text.RegularExpressions;
@@ -197,7 +197,7 @@ public static class AuthTexts
 
     // ---- 9.1 file.20260724 ---------------------------------------------------
 
-    public static class Since91
+    public static class SavedSignIn
     {
         /// <summary>The title too, so the line reads as a sentence of its own.</summary>
         public const string NotSavedTitle = "Your sign-in was not saved";

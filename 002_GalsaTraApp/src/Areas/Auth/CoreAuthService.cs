@@ -173,7 +173,7 @@ public sealed class CoreAuthService : IAuthService
             if (st.RememberMe && !AuthDatSaved())
             {
                 var why = AuthClient.LastPersistFailure;
-                reply.Session.PersistWarning = AuthTexts.Since91.NotSavedText(why);
+                reply.Session.PersistWarning = AuthTexts.SavedSignIn.NotSavedText(why);
                 Log("stay signed in requested but the session was not saved: "
                     + (why.Length > 0 ? why : "auth.dat missing"));
             }

@@ -833,12 +833,12 @@ namespace GalsaTra.App.Areas.Projects
                     catch
                     {
                     }
-                    // Declining only writes a log entry; accepting runs Lane95Restore on the
+                    // Declining only writes a log entry; accepting runs LaneRestore on the
                     // thread pool.
                     o.Ask = new CreateQuestion
                     {
                         Title = "Restore project",
-                        Text = ProjectsText.RestoreBodyLane95(site),
+                        Text = ProjectsText.RestoreBodyLane(site),
                         Ok = "Restore",
                         Cancel = "Cancel",
                         Declined = () =>
@@ -851,7 +851,7 @@ namespace GalsaTra.App.Areas.Projects
                             {
                             }
                         },
-                        Next = Later(() => Lane95Restore(site, projectId, ws))
+                        Next = Later(() => LaneRestore(site, projectId, ws))
                     };
                 }
                 // Covers success from either the first call or the fallback. The version returned
@@ -952,7 +952,7 @@ namespace GalsaTra.App.Areas.Projects
         /// version and upserts the project as active; on a failed answer it sets an error. An
         /// exception is only logged and the Ok outcome comes back unchanged.
         /// </summary>
-        private CreateOutcome Lane95Restore(string site, string projectId, string ws)
+        private CreateOutcome LaneRestore(string site, string projectId, string ws)
         {
             var outcome = new CreateOutcome { Ok = true, ProjectName = site, OpenRules = false };
             string token = Token;

@@ -686,7 +686,7 @@ namespace GalsaTra.App.Areas.Projects
         /// The text is the same as RestoreBody, except that em dashes set off the parenthetical
         /// instead of hyphens.
         /// </summary>
-        public static string RestoreBodyLane95(string site)
+        public static string RestoreBodyLane(string site)
         {
             return "Project '" + site + "' exists as deleted on the cloud.\n\n"
                 + "Restore reactivates the project's coordination record — its collective memory,"
