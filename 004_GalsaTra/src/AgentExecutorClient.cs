@@ -1016,8 +1016,7 @@ namespace GalsaTra
                     if (c == '\\' && i + 1 < arr.Length)
                     {
                         char n = arr[i + 1];
-                        int cp;
-                        if (n == 'u' && i + 5 < arr.Length && int.TryParse(arr.Substring(i + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); i += 4; }
+                        if (n == 'u' && MiniJson.Hex4(arr, i + 2, out char hex)) { sb.Append(hex); i += 4; }
                         else if (n == 'n') sb.Append('\n');
                         else if (n == 'r') sb.Append('\r');
                         else if (n == 't') sb.Append('\t');
@@ -1055,8 +1054,7 @@ namespace GalsaTra
             for (int p = s; p < json.Length; p++)
             {
                 char c = json[p];
-                int cp;
-                if (c == '\\' && p + 5 < json.Length && json[p + 1] == 'u' && int.TryParse(json.Substring(p + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); p += 5; continue; }
+                if (c == '\\' && MiniJson.Hex4(json, p + 2, out char hex) && json[p + 1] == 'u') { sb.Append(hex); p += 5; continue; }
                 if (c == '\\' && p + 1 < json.Length) { sb.Append(json[p + 1]); p++; continue; }
                 if (c == '"') break;
                 sb.Append(c);

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 
 namespace GalsaTra
@@ -143,8 +142,7 @@ namespace GalsaTra
                         char c2 = arr[m];
                         // A backslash keeps only the character after it, so \" becomes a quote and
                         // \\ a single backslash; \uXXXX becomes its character.
-                        int cp;
-                        if (c2 == '\\' && m + 5 < arr.Length && arr[m + 1] == 'u' && int.TryParse(arr.Substring(m + 2, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); m += 6; continue; }
+                        if (c2 == '\\' && MiniJson.Hex4(arr, m + 2, out char hex) && arr[m + 1] == 'u') { sb.Append(hex); m += 6; continue; }
                         if (c2 == '\\' && m + 1 < arr.Length) { sb.Append(arr[m + 1]); m += 2; continue; }
                         if (c2 == '"') break;
                         sb.Append(c2); m++;
@@ -219,8 +217,7 @@ namespace GalsaTra
             for (int k = start; k < json.Length; k++)
             {
                 char c = json[k];
-                int cp;
-                if (c == '\\' && k + 5 < json.Length && json[k + 1] == 'u' && int.TryParse(json.Substring(k + 2, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); k += 5; continue; }
+                if (c == '\\' && MiniJson.Hex4(json, k + 2, out char hex) && json[k + 1] == 'u') { sb.Append(hex); k += 5; continue; }
                 if (c == '\\' && k + 1 < json.Length) { sb.Append(json[k + 1]); k++; continue; }
                 if (c == '"') break;
                 sb.Append(c);

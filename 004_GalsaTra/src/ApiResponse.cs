@@ -158,7 +158,7 @@ namespace GalsaTra
                     else if (next == 't') { sb.Append('\t'); i++; }
                     else if (next == 'r') { sb.Append('\r'); i++; }
                     else if (next == '/') { sb.Append('/'); i++; }
-                    else if (next == 'u' && i + 5 < raw.Length && int.TryParse(raw.Substring(i + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out int code)) { sb.Append((char)code); i += 5; }
+                    else if (next == 'u' && MiniJson.Hex4(raw, i + 2, out char hex)) { sb.Append(hex); i += 5; }
                     else sb.Append(c);
                 }
                 else if (c == '"') return sb.ToString();

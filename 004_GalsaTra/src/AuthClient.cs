@@ -1461,7 +1461,7 @@ namespace GalsaTra
                     if (n == 'n') { sb.Append('\n'); k++; continue; }
                     if (n == 't') { sb.Append('\t'); k++; continue; }
                     if (n == '/') { sb.Append('/'); k++; continue; }
-                    if (n == 'u' && k + 5 < raw.Length && int.TryParse(raw.Substring(k + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out int code)) { sb.Append((char)code); k += 5; continue; }
+                    if (n == 'u' && MiniJson.Hex4(raw, k + 2, out char hex)) { sb.Append(hex); k += 5; continue; }
                     sb.Append(c);
                     continue;
                 }

@@ -813,8 +813,7 @@ public static class CredentialVaultClient
             if (ch == '\\' && pos + 1 < json.Length)
             {
                 char next = json[pos + 1];
-                int cp;
-                if (next == 'u' && pos + 5 < json.Length && int.TryParse(json.Substring(pos + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out cp)) { sb.Append((char)cp); pos += 4; }
+                if (next == 'u' && MiniJson.Hex4(json, pos + 2, out char hex)) { sb.Append(hex); pos += 4; }
                 else if (next == 'n') sb.Append('\n');
                 else if (next == 'r') sb.Append('\r');
                 else if (next == 't') sb.Append('\t');

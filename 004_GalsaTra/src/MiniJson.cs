@@ -146,5 +146,17 @@ namespace GalsaTra
                 }
             }
         }
+
+        /// <summary>
+        /// The character that the four hex digits at s[at] stand for, as a \uXXXX escape writes it;
+        /// false when fewer than four characters remain or they are not hex.
+        /// </summary>
+        internal static bool Hex4(string s, int at, out char c)
+        {
+            c = '\0';
+            if (at + 4 > s.Length || !int.TryParse(s.AsSpan(at, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int v)) return false;
+            c = (char)v;
+            return true;
+        }
     }
 }

@@ -1397,7 +1397,7 @@ namespace GalsaTra
                     if (nx == 'n')  { sb.Append('\n'); i++; continue; }
                     if (nx == 't')  { sb.Append('\t'); i++; continue; }
                     if (nx == '/')  { sb.Append('/');  i++; continue; }
-                    if (nx == 'u' && i + 5 < raw.Length && int.TryParse(raw.Substring(i + 2, 4), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out int code)) { sb.Append((char)code); i += 5; continue; }
+                    if (nx == 'u' && MiniJson.Hex4(raw, i + 2, out char hex)) { sb.Append(hex); i += 5; continue; }
                     sb.Append(ch);
                     continue;
                 }
