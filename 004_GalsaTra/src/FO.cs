@@ -304,7 +304,7 @@ namespace GalsaTra
         /// encryption mode UI label is anything other than "Nessuna criptazione".
         /// Legacy labels ("Nessuna") are still accepted so older configs still load.
         /// </summary>
-        private static bool _EncryptionRequiresSsl(string en)
+        internal static bool _EncryptionRequiresSsl(string en)
         {
             if (string.IsNullOrEmpty(en)) return false;
             string e = en.Trim();

@@ -214,12 +214,8 @@ namespace GalsaTra.App.Areas.Projects
                 // opens and closes its own connection.
                 FtpWebRequest req = (FtpWebRequest)WebRequest.Create(url);
                 req.Credentials = new NetworkCredential(sc.Us, sc.Pa);
-                // Same rule as FO's requests: a blank label or a no-encryption label (None,
-                // Nessuna, Nessuna criptazione, No) stays plain, any other label turns TLS on.
-                string en = (sc.En ?? "").Trim();
-                req.EnableSsl = en.Length > 0 && !(en.Equals("None", StringComparison.OrdinalIgnoreCase)
-                    || en.Equals("Nessuna", StringComparison.OrdinalIgnoreCase) || en.Equals("Nessuna criptazione", StringComparison.OrdinalIgnoreCase)
-                    || en.Equals("No", StringComparison.OrdinalIgnoreCase));
+                // Same rule as FO's requests: a blank or no-encryption label stays plain.
+                req.EnableSsl = FO._EncryptionRequiresSsl(sc.En);
                 req.Method = "LIST";
                 req.UseBinary = true;
                 req.UsePassive = true;
