@@ -189,8 +189,8 @@ namespace GalsaTra
                         // are doubled because that is how a PowerShell single-quoted string
                         // escapes a quote. Without it, a name such as "Ann's" would end the
                         // string early.
-                        sb.AppendLine("    Name        = '" + (o.SiteFolderName ?? "").Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'");
-                        sb.AppendLine("    Path        = '" + (o.FullPath ?? "").Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'");
+                        sb.AppendLine("    Name        = '" + PsQuoted(o.SiteFolderName) + "'");
+                        sb.AppendLine("    Path        = '" + PsQuoted(o.FullPath) + "'");
                         sb.AppendLine("    AgeDays     = " + o.AgeDays);
                         sb.AppendLine("    ApproxFiles = " + o.ApproxFileCount);
                         sb.AppendLine("    ApproxBytes = " + o.ApproxSizeBytes);
@@ -218,6 +218,15 @@ namespace GalsaTra
                 return orphans.Count;
             }
             catch (Exception ex) { try { FO.Log("ORPHAN_FS_SCAN_ERR ex=" + ex.Message); } catch { } return 0; }
+        }
+
+        /// <summary>
+        /// Text for a PowerShell single-quoted string: each quote PowerShell takes as one, the
+        /// plain ' and the typographic \u2018-\u201B, is doubled. Null gives "".
+        /// </summary>
+        internal static string PsQuoted(string s)
+        {
+            return (s ?? "").Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B");
         }
     }
 }

@@ -670,7 +670,7 @@ namespace GalsaTra
                 // Single quotes in the path, including the typographic ones PowerShell also
                 // accepts, are doubled because the path sits inside a PowerShell single-quoted
                 // string.
-                sb.AppendLine("  powershell -NoProfile -WindowStyle Hidden -Command \"Start-Process -FilePath '" + currentExe.Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'\" >> %OTA_LOG% 2>&1");
+                sb.AppendLine("  powershell -NoProfile -WindowStyle Hidden -Command \"Start-Process -FilePath '" + OrphanFsScanner.PsQuoted(currentExe) + "'\" >> %OTA_LOG% 2>&1");
                 sb.AppendLine("  timeout /t 2 /nobreak >nul");
                 sb.AppendLine("  tasklist /FI \"IMAGENAME eq GalsaTra.exe\" 2>nul | find /I \"GalsaTra.exe\" >nul");
                 sb.AppendLine("  if errorlevel 1 (");
