@@ -113,11 +113,6 @@ namespace GalsaTra
         internal static Func<string, string, string, ApiResponse> Transport = (path, body, bearer) =>
             RemoteApi.PostJson(path, body, bearer, 15000);
 
-        private static bool ApplyResponse(ApiResponse r)
-        {
-            return ApplyResponse(r, null);
-        }
-
         // A non-null user keeps the echoed value only while that account is still signed in.
         private static bool ApplyResponse(ApiResponse r, string user)
         {
