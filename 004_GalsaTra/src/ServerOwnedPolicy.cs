@@ -123,7 +123,7 @@ namespace GalsaTra
         /// <summary>
         /// Supported globs:
         ///   "path"     = exact path
-        ///   "dir/**"   = anything starting with dir
+        ///   "dir/**"   = dir itself and anything under dir/
         ///   "dir/"     = anything under dir/
         ///   "**/name"  = a file with that name in any folder
         ///   "*.ext"    = any file with that extension
@@ -139,7 +139,7 @@ namespace GalsaTra
             if (pat.EndsWith("/**"))
             {
                 string baseStr = pat.Substring(0, pat.Length - 3);
-                return path.StartsWith(baseStr, StringComparison.OrdinalIgnoreCase);
+                return path.Equals(baseStr, StringComparison.OrdinalIgnoreCase) || path.StartsWith(baseStr + "/", StringComparison.OrdinalIgnoreCase);
             }
             if (pat.EndsWith("/"))
             {

@@ -293,6 +293,21 @@ public class CoreTests
     }
 
     [Fact]
+    public void AgentWrite_BesideAServerOwnedFolder_IsNotRefusedAsServerOwned()
+    {
+        var sync = NewDir();
+        ServerOwnedPolicy.Add(sync, "cache/**");
+        string id = "agt_" + Guid.NewGuid().ToString("N");
+        var grant = AgentGrantStore.RecreateFromPersisted(id, "", "p-" + id[4..12], "", "write", "", "u1", true, false,
+            null, null, 900, 0, 0, "");
+        var st = new AgentProjectState { SyncDir = sync };
+        Assert.Equal("SERVER_OWNED_FILE", AgentAuthorizationCore.Authorize("STOR", "cache/x.php", grant, st).Code);
+        Assert.Equal("SERVER_OWNED_FILE", AgentAuthorizationCore.Authorize("RMD", "cache", grant, st).Code);
+        Assert.Equal("", AgentAuthorizationCore.Authorize("STOR", "cache_notes.php", grant, st).Code);
+        AgentGrantStore.Revoke(id, "test");
+    }
+
+    [Fact]
     public void ProjectRowBadge_FollowsRevocationGrantAndFreshness()
     {
         var now = DateTime.UtcNow;
