@@ -79,13 +79,13 @@ public static class SourceTypeClassifier
         if (string.Equals(ev.Status, "external_observed", StringComparison.Ordinal))
             return "ftp_direct_or_external";
         var ws = ev.WorkstationId ?? "";
+        if (string.Equals(ws, "unknown", StringComparison.Ordinal))
+            return "ftp_direct_or_external";
         // This peer test needs both ids non-empty, unlike Classify, where an empty own id still
         // allows gate_remote_peer.
         if (ws.Length > 0 && !string.IsNullOrEmpty(myWorkstationId)
             && !string.Equals(ws, myWorkstationId, StringComparison.OrdinalIgnoreCase))
             return "gate_remote_peer";
-        if (string.Equals(ws, "unknown", StringComparison.Ordinal))
-            return "ftp_direct_or_external";
         return "gate_local";
     }
 }

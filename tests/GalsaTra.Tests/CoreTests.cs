@@ -342,6 +342,13 @@ public class CoreTests
         Assert.Equal(0, CoreRowsBridge.ApplySummary(raw, rx.AddSeconds(60)));
     }
     [Fact]
+    public void ChangelogSourceType_AnUnknownWorkstation_IsExternalEvenWhenThisClientHasItsOwnId()
+    {
+        var ev = new FileTimelineStore.TimelineEvent { RelativePath = "index.php", WorkstationId = "unknown" };
+        var rows = ProjectChangelogStore.Materialize(new[] { ev }, null!, "ws-mine", DateTime.UtcNow);
+        Assert.Equal("ftp_direct_or_external", Assert.Single(rows).SourceType);
+    }
+    [Fact]
     public void UnreadTotals_AddTheOverviewsSectionBadges_AndForgetThemOnAnAccountSwitch()
     {
         string site = "u-" + Guid.NewGuid().ToString("N")[..8] + ".example";
