@@ -33,7 +33,7 @@ namespace GalsaTra
                 // A null context or an empty CoordLastActivity gives an empty primary text instead
                 // of an exception or the Unknown state.
                 string aSite = ctx != null && !string.IsNullOrEmpty(ctx.CoordLastActivity) ? ctx.CoordLastActivity : "";
-                string aStatus = "In pausa";
+                string aStatus = "";
                 return Make(UserFacingSiteState.Aligned, aSite, aStatus,
                     "",
                     BadgeColorRole.Info, ProgressMode.None,

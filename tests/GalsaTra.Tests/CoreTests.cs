@@ -342,6 +342,13 @@ public class CoreTests
         Assert.Equal(0, CoreRowsBridge.ApplySummary(raw, rx.AddSeconds(60)));
     }
     [Fact]
+    public void ProjectRowState_ARunningProjectThatWasNeverPaused_CarriesNoPausedText()
+    {
+        var d = UserStateDeriver.Derive(new UserStateContext { Running = true, CoordLastActivity = "Ana · modified /index.php" });
+        Assert.Equal(UserFacingSiteState.Aligned, d.State);
+        Assert.Equal("", d.SecondaryText);
+    }
+    [Fact]
     public void ChangelogSourceType_AnUnknownWorkstation_IsExternalEvenWhenThisClientHasItsOwnId()
     {
         var ev = new FileTimelineStore.TimelineEvent { RelativePath = "index.php", WorkstationId = "unknown" };
