@@ -249,6 +249,28 @@ public class TimelineTests
         Assert.Contains("token store locked", m.EmptyMessage);
     }
 
+    // A second failed fetch, with the first one's alert row held, raises the fallback banner; it
+    // is painted in the 28 pixels above the author tabs, not hidden under the tab strip.
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async System.Threading.Tasks.Task Timeline_TheFallbackBanner_IsPaintedAboveTheTabs()
+    {
+        var m = new TimelineModel(new FaultingTimeline(), "www.example.com");
+        await m.FetchAndMergeAsync(0);
+        await m.FetchAndMergeAsync(0);
+        Assert.True(m.ShowLocalFallbackBanner);
+        var body = new TimelineBody(m);
+        body.Measure(new Avalonia.Size(600, 300));
+        body.Arrange(new Avalonia.Rect(0, 0, 600, 300));
+        var dg = new Avalonia.Media.DrawingGroup();
+        using (var ctx = dg.Open()) body.Render(ctx);
+        var top = Fills(dg).Last(d => d.Geometry!.FillContains(new Avalonia.Point(100, 14)));
+        Assert.Equal(GalsaTra.App.Theme.Tokens.AlertWarningBg, Assert.IsAssignableFrom<Avalonia.Media.ISolidColorBrush>(top.Brush).Color);
+    }
+
+    private static System.Collections.Generic.IEnumerable<Avalonia.Media.GeometryDrawing> Fills(Avalonia.Media.DrawingGroup group)
+        => group.Children.SelectMany(c => c is Avalonia.Media.DrawingGroup inner ? Fills(inner)
+            : c is Avalonia.Media.GeometryDrawing d && d.Brush != null ? new[] { d } : System.Array.Empty<Avalonia.Media.GeometryDrawing>());
+
     private sealed class FaultingTimeline : ITimelineService
     {
         public System.Threading.Tasks.Task<TimelineHttpAnswer> FetchEventsAsync(string project, long sinceSeq, long beforeSeq, int limit, System.Threading.CancellationToken ct)

@@ -243,6 +243,7 @@ public sealed class TimelineBody : Control
     {
         double w = Bounds.Width, h = Bounds.Height;
         g.FillRectangle(BgBrush, new Rect(0, 0, w, h));
+        PaintTabStrip(g, w);
         // The banner text is cut to one line with an ellipsis, and its MaxTextWidth never drops
         // below 1.
         if (_model.ShowLocalFallbackBanner)
@@ -254,7 +255,6 @@ public sealed class TimelineBody : Control
             bt.MaxTextWidth = Math.Max(1, w - 30); bt.MaxLineCount = 1; bt.Trimming = TextTrimming.CharacterEllipsis;
             g.DrawText(bt, new Point(15, (28 - bt.Height) / 2));
         }
-        PaintTabStrip(g, w);
         // With no rows, a centred message fills the area below the header; that area is at least
         // 40 pixels tall even when the control is shorter than the header.
         if (_rows.Count == 0)
