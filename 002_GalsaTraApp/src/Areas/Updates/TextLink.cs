@@ -1,8 +1,9 @@
 /*
  * Shows clickable text whose colour follows state in this priority: disabled, pressed, hovered or
- * focused, then normal. Every pointer and focus handler updates its flag and calls Apply. A
- * pointer click fires on release only if the press happened on the link and the pointer has not
- * left since. Enter and Space also fire it, and PerformClick does nothing while disabled.
+ * focused, then normal. Every pointer and focus handler updates its flag and calls Apply, and so
+ * does an IsEnabled change. A pointer click fires on release only if the press happened on the
+ * link and the pointer has not left since. Enter and Space also fire it, and PerformClick does
+ * nothing while disabled.
  */
 using System;
 using Avalonia.Controls;
@@ -64,6 +65,7 @@ public sealed class TextLink : Border
         Apply();
         if (fire) { e.Handled = true; PerformClick(); }
     }
+    protected override void OnPropertyChanged(Avalonia.AvaloniaPropertyChangedEventArgs change) { base.OnPropertyChanged(change); if (change.Property == IsEnabledProperty) Apply(); }
     protected override void OnGotFocus(FocusChangedEventArgs e) { base.OnGotFocus(e); Apply(); }
     protected override void OnLostFocus(FocusChangedEventArgs e) { base.OnLostFocus(e); Apply(); }
     protected override void OnKeyDown(KeyEventArgs e)
